@@ -1,0 +1,8 @@
+using Godot;
+
+namespace TorsaTec.Game
+{
+	public partial class CareerScreen : Control
+	{
+	}
+}

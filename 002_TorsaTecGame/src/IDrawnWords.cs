@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace TorsaTec.Game;
+
+/// <summary>
+/// Words drawn, each paired with a number.
+/// </summary>
+public interface IDrawnWords
+{
+    IReadOnlyList<(string, int)> Drawn { get; }
+}
