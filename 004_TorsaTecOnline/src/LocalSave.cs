@@ -16,8 +16,6 @@ public sealed record LocalSave(string Kind, string Slot, string? Body, long Base
     public bool Changed => Body is not null && Hash != SyncedHash;
 }
 
-public enum SyncMove { Same, Push, Pull, Conflict }
-
 /// <summary>
 /// <para>Three-way sync, per kind and per slot.</para>
 /// <para>A push that loses the revision race is a conflict and is never auto-pulled.</para>
@@ -27,12 +25,12 @@ public static class CloudSync
     public static SyncMove Plan(LocalSave local, CloudSaveInfo? remote)
     {
         // With no local body there is nothing to push. Take the remote copy if one exists.
-        if (local.Body is null) return remote is null ? SyncMove.Same : SyncMove.Pull;
+        if (local.Body is null) return remote is null ? SyncMove.Nothing : SyncMove.Pull;
         if (remote is null) return SyncMove.Push;
         // Identical bodies are still a conflict when the revision or synced hash disagrees,
         // because the bookkeeping can't be trusted.
         if (local.Hash == remote.Hash)
-            return local.BaseRevision == remote.Revision && local.SyncedHash == remote.Hash ? SyncMove.Same : SyncMove.Conflict;
+            return local.BaseRevision == remote.Revision && local.SyncedHash == remote.Hash ? SyncMove.Nothing : SyncMove.Conflict;
 
         var changed = local.Changed;
         // Someone else has pushed since this side last synced.

@@ -140,7 +140,7 @@ public partial class LiveLine : Node
          // The leave goes straight to the socket rather than through Send, so the pick is kept for
          // a later quick race.
          if (_peer?.GetReadyState() == WebSocketPeer.State.Open)
-            _peer.SendText(OnlineJson.Write(new LiveLeave()));
+            _peer.SendText(OnlineJson.Write<LiveIn>(new LiveLeave()));
          Room = null;
       }
       Changed?.Invoke();
@@ -184,7 +184,7 @@ public partial class LiveLine : Node
       if (!_welcomed && _helloFor == 0)
       {
          // Sent the frame the socket opens; the hello goes before anything else.
-         peer.SendText(OnlineJson.Write(new LiveHello(OnlineConfig.Token ?? "", RulesStamp.Id)));
+         peer.SendText(OnlineJson.Write<LiveIn>(new LiveHello(OnlineConfig.Token ?? "", RulesStamp.Id)));
          // A tiny nonzero value marks the hello as sent while letting the wait count up from near
          // zero.
          _helloFor = 0.0001;

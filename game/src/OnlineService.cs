@@ -831,7 +831,7 @@ public partial class OnlineService : Node
         // Away from the menu, both a newer cloud copy and a conflict are held rather than settled,
         // so nothing replaces a save the game may be using. The key goes into _held, and
         // PushChanged and PushLooks then skip it until a sync runs at the menu.
-        if (move is SyncMove.PullNewer or SyncMove.Conflict && !pull)
+        if (move is SyncMove.Pull or SyncMove.Conflict && !pull)
         {
             // Away from the menu, a save the cloud out-ranks is held until the trainer is back.
             _held.Add(file.Key);
@@ -841,12 +841,12 @@ public partial class OnlineService : Node
         _held.Remove(file.Key);
         switch (move)
         {
-            case SyncMove.Agrees:
+            case SyncMove.Nothing:
                 OnlineConfig.SetSynced(file, info.Revision, info.Hash);
                 return true;
-            case SyncMove.Unsaved:
+            case SyncMove.Push:
                 return await Push(file, local.Body, info?.Revision ?? 0, pull);
-            case SyncMove.PullNewer:
+            case SyncMove.Pull:
             case SyncMove.Conflict:
                 var one = await Send("GET", Routes.Save(file.Kind, file.Slot));
                 if (!one.Ok)
@@ -877,7 +877,7 @@ public partial class OnlineService : Node
                     return true;
                 }
 
-                // A plain PullNewer overwrites the file with no backup, because nothing here was
+                // A plain Pull overwrites the file with no backup, because nothing here was
                 // changed since the last sync. Only a conflict keeps this computer's copy first.
                 Take(file, save, backup: move is SyncMove.Conflict);
                 return true;
