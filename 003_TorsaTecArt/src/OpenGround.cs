@@ -5,7 +5,7 @@ using System.Numerics;
 using TorsaTec.Art.Geometry;
 using TorsaTec.Art.Materials;
 
-namespace TorsaTec.Art;
+namespace TorsaTec.Art.Dressing;
 
 /// <summary>The surfaces as bodies see them: heights and water of the dressed terrain, and overhead maps of the top of every solid mesh and the lowest foliage over each square (props, back dressing, sets).</summary>
 public sealed class OpenGround {

@@ -4,7 +4,6 @@ using TorsaTec.Art.Props;
 
 namespace TorsaTec.Art.Kit;
 
-public enum DoorHood { None, Flat, Gable }
 
 /// <summary>
 /// Door panel with side frames, a head trim and a step, plus an optional flat

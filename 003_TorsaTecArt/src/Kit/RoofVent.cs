@@ -1,5 +1,4 @@
 using System.Numerics;
-using TorsaTec.Art.Freight;
 using TorsaTec.Art.Geometry;
 
 namespace TorsaTec.Art.Kit;

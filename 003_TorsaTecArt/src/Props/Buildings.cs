@@ -2,7 +2,6 @@ using System.Numerics;
 
 using TorsaTec.Art.Geometry;
 using TorsaTec.Art.Kit;
-using TorsaTec.Art.Plants;
 
 using static TorsaTec.Art.Geometry.Shapes;
 

@@ -1,0 +1,2 @@
+// A point on a part sheet, in whole pixels.
+global using Pt = (int X, int Y);
