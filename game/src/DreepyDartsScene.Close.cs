@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using Godot;
 using TorsaTec.Sim;
+using static SignatureArt;
 
 public sealed partial class DreepyDartsScene
 {

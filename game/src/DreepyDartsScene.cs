@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Godot;
 using TorsaTec.Sim;
+using static SignatureArt;
 
 public sealed partial class DreepyDartsScene : CutawayScene {
 	/// <summary>

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using static Godot.Mathf;
-using static SpeedFx;
-using static SignatureArt;
+using static TorsaTec.Game.SpeedFx;
+using static TorsaTec.Game.SignatureArt;
 
 namespace TorsaTec.Game;
 
