@@ -248,6 +248,21 @@ public partial class OnlineService : Node
     public async System.Threading.Tasks.Task CheckStatus()
         { if (HasServer && await ReadStatus()) Changed?.Invoke(); }
 
+    /// <summary>Reads /status: the sign-ins, passwords, email and newest release this server
+    /// offers. False when it didn't answer.</summary>
+    private async System.Threading.Tasks.Task<bool> ReadStatus()
+    {
+        var reply = await Send("GET", Routes.Status, signedIn: false);
+        if (!reply.Ok || OnlineJson.Read<ServerStatus>(reply.Body) is not { } status) return false;
+        var offered = status.SignIn ?? System.Array.Empty<string>();
+        SignInServices = Providers.All.Where(offered.Contains).ToArray();
+        PasswordsOn = offered.Contains(Providers.Password);
+        EmailOn = offered.Contains(Providers.Email);
+        Latest = status.Latest;
+        Download = status.Download;
+        return true;
+    }
+
     /// <summary>Fills in whoever is signed in on the screen, after a restart or when a view appears.</summary>
     public async System.Threading.Tasks.Task LoadAccount()
     {
