@@ -1,4 +1,3 @@
-using TorsaTec.Content;
 
 namespace TorsaTec.Sim;
 
@@ -16,7 +15,7 @@ public static class CheerPlanner
         // Grades of 2 or below count as suitable, since a lower grade value is better. Ties in
         // total length go to the lower kind.
         var shapes = course.Segments
-            .Where(seg => seg.Kind is SegmentKind.Corner or SegmentKind.Straight or SegmentKind.Uphill or SegmentKind.Downhill)
+            .Where(seg => seg.Kind is SegmentKind.Run or SegmentKind.Swim or SegmentKind.Fly or SegmentKind.Climb)
             .GroupBy(seg => seg.Kind)
             .Select(g => (Kind: g.Key, Length: g.Sum(x => x.Length)))
             .Where(k => (int)s.Grades.For(k.Kind) <= 2) // a course shape the species grades poorly on is no shape of theirs to address

@@ -73,12 +73,12 @@ public sealed record Course(
         {
             // The general mix: mostly clear, sometimes rain, rarely the rest.
             var roll = rng.Next(10);
-            // Out of ten rolls: 0-4 clear (50%), 5-6 rain (20%), 7 sun, 8 wind and 9 fog (10%
+            // Out of ten rolls: 0-4 clear (50%), 5-6 rain (20%), 7 sun, 8 sandstorm and 9 snow (10%
             // each).
             return roll < 5 ? TorsaTec.Sim.Weather.Clear
                 : roll < 7 ? TorsaTec.Sim.Weather.Rain
                 : roll < 8 ? TorsaTec.Sim.Weather.Sun
-                : roll < 9 ? TorsaTec.Sim.Weather.Wind : TorsaTec.Sim.Weather.Fog;
+                : roll < 9 ? TorsaTec.Sim.Weather.Sandstorm : TorsaTec.Sim.Weather.Snow;
         }
 
         // The course's odds. A name that isn't a weather throws.

@@ -26,6 +26,9 @@ public static class GradeNames
         Route.Contains(name) ? "route" :
         Distance.Contains(name) ? "distance" :
         Style.Contains(name) ? "style" : null;
+
+    /// <summary>Whether a name is a route or distance grade, never a style.</summary>
+    public static bool MovementOrDistance(string name) => FamilyOf(name) is "route" or "distance";
 }
 
 public sealed record SignatureRivals(string[]? Only = null, string[]? Skip = null, string[]? Double = null);

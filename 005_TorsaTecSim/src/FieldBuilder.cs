@@ -1,4 +1,3 @@
-using TorsaTec.Content;
 
 namespace TorsaTec.Sim;
 
@@ -45,7 +44,7 @@ public static class FieldBuilder
         if (rng.Next(4) == 0) style = (RunningStyle)rng.Next(4); // ~25% ignore their own temperament
 
         // Throws if the species has no abilities at all.
-        var ability = s.Abilities.FirstOrDefault(a => a.Family != AbilityFamily.Innate) ?? s.Abilities[0];
+        var ability = s.Abilities.FirstOrDefault(a => a.Family != AbilityFamily.Flavor) ?? s.Abilities[0];
         CheerPush[] planned = CheerPlanner.Suggest(s, course);
         return new RaceEntry(s.Key, stats, style, ability.Key, planned);
     }
@@ -114,7 +113,7 @@ public static class FieldBuilder
         {
             for (int i = 0; i < entries.Length; i++)
             {
-                var eligible = picked[i].Abilities.Where(a => a.Family != AbilityFamily.Innate || pack.Reactions.ContainsKey(a.Key)).ToList();
+                var eligible = picked[i].Abilities.Where(a => a.Family != AbilityFamily.Flavor || pack.Reactions.ContainsKey(a.Key)).ToList();
                 if (eligible.Count > 0) entries[i] = entries[i] with { Ability = eligible[Rng.Derive(seed, 800 + (ulong)i).Next(eligible.Count)].Key };
             }
         }

@@ -39,15 +39,15 @@ public static class InheritedSkills
             seconds = Math.Min(rules.SecondsMax, rules.LiftSeconds);
         }
 
-        // Grade 1 and MaxLane 30 are the same for every inherited skill, whatever the signature.
+        // Uses 1 and Cooldown 30 are the same for every inherited skill, whatever the signature.
         return new SkillInfo(KeyFor(sig.Key), sig.Name + " (inherited)", "normal",
             Kind: kind,
-            Phase: sig.When is { Length: > 0 } phase ? phase : rules.Fallback,
-            Speed: speed, Seconds: seconds, Chance: 100, Heal: heal, Slow: slow,
+            When: sig.When is { Length: > 0 } phase ? phase : rules.Fallback,
+            Speed: speed, Seconds: seconds, Drain: 100, Heal: heal, Slow: slow,
             // The signature's range in metres, 6 if it draws none, at least 1.
-            Dodge: Math.Max(1, sig.Reach is { } reach ? reach.Metres : sig.Throw is { } throws ? throws.Reach : 6),
+            Range: Math.Max(1, sig.Reach is { } reach ? reach.Metres : sig.Throw is { } throws ? throws.Reach : 6),
             null, null, null, null, null, null,
-            Cost: rules.Cost, Grade: 1, MaxLane: 30, "", null, sig.Key)
+            Cost: rules.Cost, Uses: 1, Cooldown: 30, "", null, sig.Key)
         {
             // InheritsName holds the bare move name without the " (inherited)" suffix.
             InheritsName = sig.Name,

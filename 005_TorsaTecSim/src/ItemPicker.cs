@@ -97,8 +97,8 @@ public static class ItemPicker
             ItemEffect.Leftovers    => st.Stamina < 650 ? 22 : 14,     // grit the drain into healing
             ItemEffect.BlackSludge  => Types("poison") > 0 ? 24 : -1,   // poison only heals a poison type
             ItemEffect.Sitrus       => st.Stamina < 600 ? 21 : 12,      // top-up insurance
-            ItemEffect.Salac        => entry.Style is RunningStyle.Last or RunningStyle.Closer ? 20 : 10,
-            ItemEffect.QuickClaw    => entry.Style == RunningStyle.Front ? 21 : 6,
+            ItemEffect.Salac        => entry.Style is RunningStyle.LateSurger or RunningStyle.EndCloser ? 20 : 10,
+            ItemEffect.QuickClaw    => entry.Style == RunningStyle.FrontRunner ? 21 : 6,
             ItemEffect.FocusSash    => st.Stamina < 550 ? 18 : 6,       // bulk or it goes unspent
             ItemEffect.Lum          => 12,
             ItemEffect.MentalHerb   => st.Focus < 450 ? 15 : 3,

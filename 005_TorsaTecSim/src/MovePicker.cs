@@ -116,7 +116,7 @@ public static class MovePicker
                 MoveFamily.Slow when m.Key == "whirlpool" =>
                     kinds.GetValueOrDefault(SegmentKind.Swim) >= 300 ? 19 : 4,
                 MoveFamily.Slow when m.Note == "blows away" =>
-                    entry.Style is RunningStyle.Closer or RunningStyle.LastSpurt ? 7 : 14,
+                    entry.Style is RunningStyle.EndCloser or RunningStyle.LateSurger ? 7 : 14,
                 MoveFamily.Slow => 15 + (m.Type is { } st && s.Types.Contains(st) ? 4 : 0),
                 MoveFamily.Status => 13,
                 MoveFamily.Guard => m.Note switch { "evasive" or "counter" => 10, "half as hard" => 11, _ => 9 },
@@ -125,8 +125,8 @@ public static class MovePicker
                 MoveFamily.Tailwind => 12,
                 MoveFamily.HazardLay => entry.Style == default(RunningStyle) ? 15 : 6,
                 MoveFamily.Comeback => m.Note is "rage" or "bide" ?
-                                         (entry.Style is RunningStyle.Closer or RunningStyle.LastSpurt ? 13 : 9) :
-                                        (entry.Style is RunningStyle.Closer or RunningStyle.LastSpurt ? 18 : 10),
+                                         (entry.Style is RunningStyle.EndCloser or RunningStyle.LateSurger ? 13 : 9) :
+                                        (entry.Style is RunningStyle.EndCloser or RunningStyle.LateSurger ? 18 : 10),
                 MoveFamily.Terrain => m.Type is { } tt && s.Types.Contains(tt) ? 22 : 3,   // terrain of its own type
                 MoveFamily.Strike => 12 + StrikeShape.Power(m) / 20 +
                     (m.Type is { } bt && s.Types.Contains(bt) && !StrikeShape.IgnoresTypes(m) ? 4 : 0) +

@@ -1,4 +1,3 @@
-using TorsaTec.Content;
 
 namespace TorsaTec.Sim;
 

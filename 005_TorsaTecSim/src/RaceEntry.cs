@@ -1,7 +1,7 @@
 namespace TorsaTec.Sim;
 
 /// <summary>One runner as it lines up: species, trained stats, style, ability and cheer plan, plus
-/// what the career, lobby or picker added (grades, moves, item, plan, skills, mood, nature).
+/// what the career, lobby or picker added (grades, moves, item, plan, skills, mood, nature, skin).
 /// Null fields fall back to the species or to a roll at the gate.</summary>
 public sealed record RaceEntry(
     string Species,
@@ -21,7 +21,7 @@ public sealed record RaceEntry(
     string? Nature = null,
     DistanceGrades? Distance = null,
     string[]? Equipped = null,
-    string? Name = null,
+    string? Skin = null,
     StyleGrades? Styles = null,
     int? SignatureLevel = null)
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using TorsaTec.Data;
 
 namespace TorsaTec.Sim;
 
@@ -263,10 +262,10 @@ public static partial class RaceSimulator
 
         private void InitPlans()
         {
-            // Racers are ranked by RacePickCore.Single of their stats, with ties broken by index,
+            // Racers are ranked by StatTotal of their stats, with ties broken by index,
             // so the rival is always the same for the same field. A stalker targets the top racer,
             // or the second when it is the top itself; this needs at least two racers.
-            var ordered = _racers.OrderByDescending(r => RacePickCore.Single(r.Stats)).ThenBy(r => r.Index).ToArray();
+            var ordered = _racers.OrderByDescending(r => StatTotal(r.Stats)).ThenBy(r => r.Index).ToArray();
             foreach (var r in _racers)
             {
                 r.Plan = r.Entry.Plan;

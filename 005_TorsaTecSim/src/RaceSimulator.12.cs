@@ -664,8 +664,8 @@ public static partial class RaceSimulator
         private long SapTenths(int from, int key, int value, bool burn) =>
             _racers[from].Signature.Tenths(
                 key < 0
-                    ? (burn ? SignatureField.SapBurn : SignatureField.SapSlow)
-                    : (burn ? SignatureField.ClauseSapBurn : SignatureField.ClauseSapSlow),
+                    ? (burn ? SignatureField.SapBurn : SignatureField.SapNow)
+                    : (burn ? SignatureField.ClauseSapBurn : SignatureField.ClauseSapNow),
                 value);
 
         private void InitSaps(SignatureInfo sig)

@@ -161,9 +161,9 @@ public static partial class RaceSimulator {
             // returned.
             if (lost > Fix.Zero) {
                 if (r.SapBurns != null)
-                    foreach (var b in r.SapBurns) if (b.Steal) Win(b.From, drain * b.Burn, ref extra, ref lost);
+                    foreach (var b in r.SapBurns) if (b.Steal) AddSapGain(b.From, drain * b.Burn, lost, extra);
                 if (r.SapHeld != null)
-                    foreach (var h in r.SapHeld) if (h.Steal) Win(h.From, drain * h.Burn, ref extra, ref lost);
+                    foreach (var h in r.SapHeld) if (h.Steal) AddSapGain(h.From, drain * h.Burn, lost, extra);
             }
             return extra;
         }

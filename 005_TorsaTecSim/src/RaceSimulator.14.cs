@@ -181,7 +181,7 @@ public static partial class RaceSimulator
 		}
 
 		private bool SpotEligible (Racer r, Fix leaderPos) => !r.Finished && !r.SpotDone && !r.Exhausted && r.SpotTicks == 0
-			&& (r.Style == RunningStyle.Front || FiredUp(r))
+			&& (r.Style == RunningStyle.FrontRunner || FiredUp(r))
 			&& r.Pos >= F(100, 1) && r.Pos * ChaseLineMetres <= _total * 3 && leaderPos - r.Pos <= F(5, 1);
 		// A duel only starts in the final stretch, between racers with more than a tenth of
 		// their stamina left or holding on regardless.
@@ -253,7 +253,7 @@ public static partial class RaceSimulator
 			return start <= 0 || r.Pos * 100 >= _total * start;
 		}
 
-		private RunningStyle KeptStyle (Racer r) => FiredUp(r) ? RunningStyle.Front : r.ReadSettled > 0 ? RunningStyle.Pace : r.Style;
+		private RunningStyle KeptStyle (Racer r) => FiredUp(r) ? RunningStyle.FrontRunner : r.ReadSettled > 0 ? RunningStyle.PaceChaser : r.Style;
 
 		// The racers still running, front first with ties by index, sorted again only when a
 		// new snapshot comes in.
@@ -354,7 +354,7 @@ public static partial class RaceSimulator
 			if (!_rules.Terrains) return Terrain.None;
 			var seg = _course.Segments[r.Segment];
 			var kind = CurrentKind(r, seg);
-			bool running = kind is SegmentKind.Run or SegmentKind.Final or SegmentKind.Traverse or SegmentKind.Hazard;
+			bool running = kind is SegmentKind.Run or SegmentKind.Final or SegmentKind.Berry or SegmentKind.Hazard;
 			if (!running) return Terrain.None;
 			// A laid patch is checked before the segment's own ground. When the racer is off the
 			// patch, where falls back to the segment.

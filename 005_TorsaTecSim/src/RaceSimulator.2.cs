@@ -1,4 +1,3 @@
-using TorsaTec.Json;
 
 namespace TorsaTec.Sim;
 
@@ -75,7 +74,7 @@ public static partial class RaceSimulator
         {
             Segment[] segs = _course.Segments;
             if (s < 0 || s >= segs.Length || segs[s].Bend == 0 || !Flat(segs[s])) return false;
-            return (s > 0 && Reverses(segs[s - 1], segs[s])) || (s + 1 < segs.Length && Reverses(segs[s], segs[s + 1]));
+            return (s > 0 && IsStraightbetweenarc(segs[s - 1], segs[s])) || (s + 1 < segs.Length && IsStraightbetweenarc(segs[s], segs[s + 1]));
         }
 
         /// On a half of an S and in the middle of the road.
@@ -271,15 +270,15 @@ public static partial class RaceSimulator
                 // far is the last free spot in this lane before the first taken one, or -1 if spot
                 // 0 is taken.
                 for (int s = 0; s < spots; s++) if (taken[l, s]) { far = s - 1; break; }
-                // Ties between lanes are settled by Wins, and only when the tied lanes have a
+                // Ties between lanes are settled by Nearer, and only when the tied lanes have a
                 // usable spot.
-                if (far > bestSpot || (far == bestSpot && far >= 0 && Wins(l, best, r.Index)))
+                if (far > bestSpot || (far == bestSpot && far >= 0 && Nearer(l, best, r)))
                     (best, bestSpot) = (l, far);
             }
             if (bestSpot < 0)
                 for (int far = spots - 1; far >= 0 && bestSpot < 0; far--)
                     for (int l = 0; l < lanes; l++)
-                        if (!taken[l, far] && (bestSpot < 0 || Wins(l, best, r.Index)))
+                        if (!taken[l, far] && (bestSpot < 0 || Nearer(l, best, r)))
                             (best, bestSpot) = (l, far);
 
             r.BerryLane = F(best, 1);

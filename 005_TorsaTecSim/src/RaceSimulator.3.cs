@@ -40,7 +40,7 @@ public static partial class RaceSimulator
             {
                 // In phase 2, frontrunners and bold runners hold their lane rather than drifting
                 // toward the apex.
-                bool phaseOk = PhaseOf(r.Pos) is not 2 || r.Style is not (RunningStyle.Frontrunner or RunningStyle.Bold);
+                bool phaseOk = PhaseOf(r.Pos) is not 2 || r.Style is not (RunningStyle.FrontRunner or RunningStyle.PaceChaser);
                 if (phaseOk)
                 {
                     bool apex = bend > 0
@@ -280,8 +280,8 @@ public static partial class RaceSimulator
                 _shiftTo = others[wrng.Next(others.Length)];
             }
             Fix[] lanes = [.. Gates(setup).Select(g => Fix.FromInt(g))];
-            StatTable stats = RaceStats(setup);
-            _racers = [.. setup.Entries.Select((e, i) => Make(pack, e, i, lanes[i], setup.Personality, stats, setup.CourseKey, _rules, setup.Regulation, Badges(setup, e.Species)))];
+            StatBlock[] stats = RaceStats(setup);
+            _racers = [.. setup.Entries.Select((e, i) => MakeRacer(pack, setup, stats, lanes, e, i))];
 
             _varOf = (v, token) => VarOf(v, token);
             if (_rules.Moves) InitMoves();
@@ -372,7 +372,7 @@ public static partial class RaceSimulator
                 .ThenBy(r => r.Finished ? r.FinishTime : -r.Pos)
                 .ThenBy(r => r.Index)
                 .Select(r => r.Index)];
-            yield return new RaceResult(_setup, _course, [.. _racers.Select(r => Info(r))], _frames, _events, placings,
+            yield return new RaceResult(_setup, _course, [.. _racers.Select(r => RacerInfoOf(r))], _frames, _events, placings,
                 [.. _racers.Select(r => r.FinishTime)],
                 _rules.Terrains ? _patches.ToArray() : null,
                 _grabs ? _drops.ToArray() : null,

@@ -336,9 +336,9 @@ public static partial class RaceSimulator
             return Ratio(seg, alt) / k;
 
             Fix Grade(Segment s, bool onAlt) => _rules.LatePacing
-                ? GradeDrain(r.Grades[s.Kind, onAlt]) * F(_tune.Styles.For(r.Style).Drain[1], 1000)
+                ? GradeDrain(r.Grades.For(onAlt && s.Fork != null ? s.Fork.Kind : s.Kind)) * F(_tune.Styles.For(r.Style).Drain[1], 1000)
                 : Fix.One;
-            Fix FeltAt(Fix x) => r.Grit >= 1000 || !Moment() ? x : Fix.One + (x - Fix.One) * F(r.Grit, 1000);
+            Fix FeltAt(Fix x) => r.Savvy >= 1000 || !Moment() ? x : Fix.One + (x - Fix.One) * F(r.Savvy, 1000);
             // This is true one second in five, staggered per runner by Index*7 so runners don't
             // share the same seconds.
             bool Moment() => (_tick / TicksPerSecond + r.Index * 7) % 5 == 0;
@@ -346,21 +346,23 @@ public static partial class RaceSimulator
             // multiplier. Otherwise the drain counts as neutral.
             Fix HazardDrain(Fix mul) => (mul < Fix.One) == (FeltAt(mul) < Fix.One) ? FeltAt(mul) : Fix.One;
             bool Immune(Hazard h) => IgnoresHazard(r, h, countAir: true);
+            // A durable ability eases the drain on open ground and hazards alike.
+            Fix Rhythm(Fix durable, bool air, bool climb) => r.Ability.Family == AbilityFamily.Durability && !air && !climb ? durable : Fix.One;
 
             Fix Ratio(Segment s, bool onAlt)
             {
-                Fix rain = s.Weather == Weather.Rain && r.Ability.Weather == Weather.Rain ? F(115, 100) : Fix.One;
-                if (onAlt) return Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
+                Fix rain = _weather == Weather.Rain && r.Ability.Weather == Weather.Rain ? F(115, 100) : Fix.One;
+                if (onAlt) return Grade(s, onAlt) * rain * FeltAt(Fix.One)
                     * (HazardDrain(F(_tune.Hazard.Drain, 100)) * Rhythm(F(_tune.Abilities.Durability, 100), false, false));
                 return s.Kind switch
                 {
                     SegmentKind.Swim => Grade(s, onAlt) * F(14, 10) * rain * HazardDrain(F(_tune.Hazard.Drain, 100)),
                     SegmentKind.Fly => Grade(s, onAlt) * F(6, 10),
                     SegmentKind.Climb => Grade(s, onAlt) * F(13, 10),
-                    SegmentKind.Hazard => Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
+                    SegmentKind.Hazard => Grade(s, onAlt) * rain * FeltAt(Fix.One)
                         * (Immune(s.Hazard) ? Fix.One : HazardDrain(F(_tune.Hazard.Drain, 100)))
                         * Rhythm(F(_tune.Abilities.Durability, 100), false, false),
-                    _ => Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
+                    _ => Grade(s, onAlt) * rain * FeltAt(Fix.One)
                 };
             }
         }
@@ -397,7 +399,7 @@ public static partial class RaceSimulator
             {
                 // The immunity moment is raised at most once per whole second, and only when there
                 // is weather at all.
-                if (_weather != Weather.None && _tick % TicksPerSecond == 0)
+                if (_weather != Weather.Clear && _tick % TicksPerSecond == 0)
                     ImmuneMoment(r, "weather");
                 return;
             }
@@ -532,7 +534,7 @@ public static partial class RaceSimulator
             Fix offPace = r.Pos - mid;
             // A fired-up runner keeps as a front-runner, a settled reader as a pacer.
             RunningStyle kept = FiredUp(r) ? RunningStyle.FrontRunner
-                : r.ReadSettled > 0 ? RunningStyle.Pacer : r.Style;
+                : r.ReadSettled > 0 ? RunningStyle.PaceChaser : r.Style;
             PositionKeepTuning keep = _tune.PositionKeep;
             StyleTuning curve = _tune.Styles.For(kept);
             Fix allowance = F(curve.Allowance, 1);

@@ -72,7 +72,7 @@ namespace TorsaTec.Sim
                         bool preferInside = _rules.Racecraft
                             ? Room(r, inside, snap, sight) >= Room(r, outside, snap, sight)
                             : r.Rng.Next(2) == 0;
-                        Fix? wait = Try(GapScale(r) ?? Fix.One);
+                        Fix? wait = PickLane(GapScale(r) ?? Fix.One, r, snap, preferInside, inside, outside);
                         if (wait != null)
                         {
                             if (!GapWaits(r)) r.TargetLane = wait.Value;
@@ -83,7 +83,7 @@ namespace TorsaTec.Sim
                         if (r.Temper.Power != 0 && r.TemperCooldown == 0 && r.Rank <= 5)
                         {
                             bool diving = wait != null;
-                            bool room = Try(Fix.One) != null;
+                            bool room = PickLane(Fix.One, r, snap, preferInside, inside, outside) != null;
                             // A bold racer is logged diving when it takes a gap that would not
                             // open at full scale. A cautious one is logged waiting when a full gap
                             // was there but it took none.
@@ -221,7 +221,7 @@ namespace TorsaTec.Sim
                         break;
                     case SegmentKind.Focus:
                         var chance = F(45, 100) + F(45, 100) * r.SFocus
-                            + (r.Ability.Family == AbilityFamily.PsychicType
+                            + (HasType(r, "psychic")
                                 ? F(5, 100) : Fix.Zero)
                             + (_rules.HeldItems
                                 && r.Item?.Effect == ItemEffect.WiseGlasses

@@ -361,7 +361,7 @@ public static partial class RaceSimulator
             // A fresh stream is derived only when no item is held, so one already held keeps its
             // sequence.
             if (!had) r.ItemRng = Rng.Derive(_setup.Seed, 700 + (uint)r.Index);
-            var eats = item.Effect is ItemEffect.Sitrus or ItemEffect.Genki;
+            var eats = item.Effect is ItemEffect.Sitrus or ItemEffect.Salac;
             string line;
             if (eats)
             {

@@ -162,7 +162,7 @@ public static partial class RaceSimulator
                     drain = drain * (Fix.One + Pct(r.Item.Amount2)); break;
                 case ItemEffect.MuscleBand:
                     // Muscle Band boosts only on flat and descent segments, not on climbs.
-                    if (kind is SegmentKind.Flat or SegmentKind.Descent) per = Fix.One + Pct(r.Item.Amount);
+                    if (kind is SegmentKind.Run or SegmentKind.Final) per = Fix.One + Pct(r.Item.Amount);
                     break;
                 case ItemEffect.Goggles:
                     if (_weather == Weather.Sandstorm && !HasType(r, "rock") && !HasType(r, "ground") && !HasType(r, "steel"))
@@ -439,9 +439,8 @@ public static partial class RaceSimulator
                 bool onRun = snap[i].Segment == r.Segment && snap[i].OnAlt == r.OnAlt;
                 var other = _racers[i];
                 // The landing spot is checked against both the snapshot and the live positions.
-                // Aov may move pos and lane through its refs before a clash is found.
-                if ((onRun || snap[i].Segment == r.Segment + 1)
-                    && (Aov(snap[i].Pos, snap[i].Lane, ref pos, ref lane) || Aov(other.Pos, other.Lane, ref pos, ref lane)))
+                                if ((onRun || snap[i].Segment == r.Segment + 1)
+                    && (ParallelToRacer(snap[i].Pos, snap[i].Lane, pos, lane) || ParallelToRacer(other.Pos, other.Lane, pos, lane)))
                     return null;
                 var di = inside && other.ClauseInside && snap[i].Pos > r.Pos && snap[i].Pos < pos && onRun
                     ? FromRail(snap[i].Lane, dir) - FromRail(lane, dir) : Fix.Zero;
@@ -591,7 +590,7 @@ public static partial class RaceSimulator
         private static LineArg ItemArg(ItemInfo item, string name = "item") => new(name, LineArgKind.Item, item.Key);
         private static LineArg AbilityArg(AbilityInfo a, string name = "ability") => new(name, LineArgKind.Ability, a.Key);
         private static LineArg SignatureArg(SignatureInfo s, string name = "signature") => new(name, LineArgKind.Signature, s.Key);
-        private static LineArg TerrainArg(Terrain t, string name = "terrain") => new(name, LineArgKind.Terrain, RaceSimulator.TerrainKey(t));
+        private static LineArg TerrainArg(Terrain t, string name = "terrain") => new(name, LineArgKind.Terrain, TerrainKey(t));
         private static LineArg NatureArg(Racer r) => new("nature", LineArgKind.Nature, r.NatureKey);
         private static LineArg WeatherArg(Weather w) => new("weather", LineArgKind.Weather, w.ToString());
         private static LineArg HazardArg(Hazard h) => new("hazard", LineArgKind.Hazard, h.ToString());
@@ -599,8 +598,8 @@ public static partial class RaceSimulator
             ? new LineArg("obstacle", LineArgKind.Obstacle, o.Kind.ToString())
             : new LineArg("obstacle", LineArgKind.Label, o.Label);
         private static LineArg LabelArg(string label) => new("label", LineArgKind.Label, label);
-        private static LineArg TerrainLayArg(Terrain t) => new("text", LineArgKind.TerrainLay, RaceSimulator.TerrainKey(t));
-        private static LineArg TerrainZoneArg(Terrain t) => new("text", LineArgKind.TerrainZone, RaceSimulator.TerrainKey(t));
+        private static LineArg TerrainLayArg(Terrain t) => new("text", LineArgKind.TerrainLay, TerrainKey(t));
+        private static LineArg TerrainZoneArg(Terrain t) => new("text", LineArgKind.TerrainZone, TerrainKey(t));
         private static LineArg PlaceArg(int place) => new("place", LineArgKind.Ordinal, Index(place));
         /// <summary>
         /// Text is built in English as the event is added, using racer names at that moment.

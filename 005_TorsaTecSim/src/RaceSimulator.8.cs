@@ -253,7 +253,7 @@ public static partial class RaceSimulator
                 {
                     // A spell that runs its full length leaves the racer confused unless it
                     // already has a status or has own-tempo.
-                    if (r.Status == StatusCondition.OK && r.Ability.Key != "own-tempo")
+                    if (r.Status == StatusCondition.None && r.Ability.Key != "own-tempo")
                     {
                         Inflict(r, StatusCondition.Confusion);
                         if (r.Status == StatusCondition.Confusion) AddEvent(RaceEventKind.FiredUp, r.Index, Line("event.fired-up.fatigue", Who(r, "racer")));
@@ -353,7 +353,7 @@ public static partial class RaceSimulator
                 Trigger.Var.Overtaken => r.Rank > r.RankSecondAgo ? 1 : 0,
                 Trigger.Var.Bumped => r.LastBump < _tick - TicksPerSecond ? 0 : 1,
                 Trigger.Var.Stamina => Math.Clamp((r.Stamina * 100 / r.StaminaMax).Floor, 0, 100),
-                Trigger.Var.Status => r.Status != StatusCondition.OK ? 1 : 0,
+                Trigger.Var.Status => r.Status != StatusCondition.None ? 1 : 0,
                 Trigger.Var.FiredUp => FiredUp(r) ? 1 : 0,
                 Trigger.Var.Bend => BendOf(r, seg),
                 Trigger.Var.Lane => Math.Clamp((FromRail(r.Lane, RailDir(r.Segment)) + Fix.Half).Floor, 0, OuterLane),
@@ -363,12 +363,12 @@ public static partial class RaceSimulator
                 Trigger.Var.Sun => _weather == Weather.Sun ? 1 : 0,
                 Trigger.Var.Sandstorm => _weather == Weather.Sandstorm ? 1 : 0,
                 Trigger.Var.Snow => _weather == Weather.Snow ? 1 : 0,
-                Trigger.Var.Sand => OnHazard(Hazard.Sand, r, seg),
-                Trigger.Var.Ice => OnHazard(Hazard.Ice, r, seg),
-                Trigger.Var.Mud => OnHazard(Hazard.Mud, r, seg),
-                Trigger.Var.TallGrass => OnHazard(Hazard.TallGrass, r, seg),
-                Trigger.Var.Embers => OnHazard(Hazard.Embers, r, seg),
-                Trigger.Var.ToxicMarsh => OnHazard(Hazard.ToxicMarsh, r, seg),
+                Trigger.Var.Sand => OnHazardNow(Hazard.Sand, seg),
+                Trigger.Var.Ice => OnHazardNow(Hazard.Ice, seg),
+                Trigger.Var.Mud => OnHazardNow(Hazard.Mud, seg),
+                Trigger.Var.TallGrass => OnHazardNow(Hazard.TallGrass, seg),
+                Trigger.Var.Embers => OnHazardNow(Hazard.Embers, seg),
+                Trigger.Var.ToxicMarsh => OnHazardNow(Hazard.ToxicMarsh, seg),
                 Trigger.Var.Distance => _course.Length,
                 Trigger.Var.Sprint => _distance == DistanceClass.Sprint ? 1 : 0,
                 Trigger.Var.Mile => _distance == DistanceClass.Mile ? 1 : 0,
@@ -392,11 +392,11 @@ public static partial class RaceSimulator
                 Trigger.Var.LeftFly => r.LeftKind == SegmentKind.Fly ? 1 : 0,
                 Trigger.Var.LeftClimb => r.LeftKind == SegmentKind.Climb ? 1 : 0,
                 Trigger.Var.LeftHazard => r.LeftKind == SegmentKind.Hazard ? 1 : 0,
-                Trigger.Var.SinceRun => SinceKind(SegmentKind.Run, r, seg),
-                Trigger.Var.SinceSwim => SinceKind(SegmentKind.Swim, r, seg),
-                Trigger.Var.SinceFly => SinceKind(SegmentKind.Fly, r, seg),
-                Trigger.Var.SinceClimb => SinceKind(SegmentKind.Climb, r, seg),
-                Trigger.Var.SinceHazard => SinceKind(SegmentKind.Hazard, r, seg),
+                Trigger.Var.SinceRun => DistanceSinceLeft(SegmentKind.Run, r),
+                Trigger.Var.SinceSwim => DistanceSinceLeft(SegmentKind.Swim, r),
+                Trigger.Var.SinceFly => DistanceSinceLeft(SegmentKind.Fly, r),
+                Trigger.Var.SinceClimb => DistanceSinceLeft(SegmentKind.Climb, r),
+                Trigger.Var.SinceHazard => DistanceSinceLeft(SegmentKind.Hazard, r),
                 Trigger.Var.Downhill => seg.Downhill && !r.OnAlt ? 1 : 0,
                 Trigger.Var.Spurting => r.Spurting ? 1 : 0,
                 Trigger.Var.RivalSpurt => SpurtsNear(r, _tSnap),

@@ -90,7 +90,7 @@ public static partial class RaceSimulator {
                     MoveFamily.Slow => phase >= 1 && (target = Nearest(r, snap, Fix.One, F(10, 1))) >= 0 && BindFits(m, target),
 
                     // In the middle phase, on a racer just ahead who has arrived.
-                    MoveFamily.Status => phase == 1 && (target = Nearest(r, snap, Fix.One, F(12, 1), arrived: true)) >= 0,
+                    MoveFamily.Status => phase == 1 && (target = Nearest(r, snap, Fix.One, F(12, 1), needsNoStatus: true)) >= 0,
 
                     MoveFamily.Strike => phase >= 1 && (target = StrikeTarget(r, m, snap)) >= 0,
 
@@ -250,7 +250,7 @@ public static partial class RaceSimulator {
                     _setterWeather = m.Weather;
                     _setterUntil = _total * WeatherShare(r, m.Weather);
                     _weather = m.Weather;
-                    Say(r, Line(m.Weather == Weather.None ? "event.move.used" : $"event.move.weather.{WeatherKey(m.Weather)}", Who(r), MoveArg(m)));
+                    Say(r, Line(m.Weather == Weather.Clear ? "event.move.used" : $"event.move.weather.{WeatherKey(m.Weather)}", Who(r), MoveArg(m)));
                     break;
                 case MoveFamily.Dash:
                     // A dash gives a 110% boost with a 1.30 cap, lasting 5 or 4 seconds' worth of
@@ -275,7 +275,7 @@ public static partial class RaceSimulator {
                 case MoveFamily.Finisher:
                     if (m.Note == "can miss" && !r.MoveRng.Chance(F(m.Accuracy, 100)))
                         Say(r, Line("event.move.whiffed", Who(r), MoveArg(m)));
-                    else if (m.Note == "winds up" && (m.Weather == Weather.None || _weather != m.Weather))
+                    else if (m.Note == "winds up" && (m.Weather == Weather.Clear || _weather != m.Weather))
                     {
                         r.WindUp = m;
                         // The charge fires one second later through the wind-up check at the top
@@ -313,7 +313,7 @@ public static partial class RaceSimulator {
                     Fix frac = F(18, 100);
                     // A weather recover heals 24% in its own weather, 18% in clear weather and 9%
                     // in any other weather.
-                    if (m.Weather != Weather.None) frac = _weather == m.Weather ? F(24, 100) : _weather == Weather.None ? F(18, 100) : F(9, 100);
+                    if (m.Weather != Weather.Clear) frac = _weather == m.Weather ? F(24, 100) : _weather == Weather.Clear ? F(18, 100) : F(9, 100);
                     // Rest overrides the fraction with 40% but puts her to sleep for 50 ticks.
                     if (m.Note == "falls asleep") { frac = F(40, 100); r.SleepTicks = 50; Cause(r, "asleep", MoveSource, r.Index); }
                     // Late pacing cuts every heal to two thirds; for example, 18% becomes 12%.

@@ -4,7 +4,7 @@ public static partial class RaceSimulator
 {
   private sealed partial class Simulation
   {
-    private Racer MakeRacer(GameMaster pack, RaceSetup setup, StatBlock[] stats, Fix[] lanes, RaceEntry e, int i)
+    private Racer MakeRacer(ContentPack pack, RaceSetup setup, StatBlock[] stats, Fix[] lanes, RaceEntry e, int i)
     {
       var sp = pack.GetSpecies(e.Species);
       var ab = sp.Abilities.FirstOrDefault(a => a.Key == e.Ability) ??
@@ -258,7 +258,7 @@ public static partial class RaceSimulator
     public bool Drafting;
     public int Drafted;
     public List<SapBurn> SapBurns;
-    public List<(int, Fix, bool)> SapHeld;
+    public List<(int From, Fix Burn, bool Steal)> SapHeld;
     public Fix SapGain;
     public Dictionary<string, int> FieldCounts;
     public Trigger SigUntil;
@@ -337,7 +337,7 @@ public static partial class RaceSimulator
     public int LastHardBump = -100;
     public int SplitRank = -1;
     public readonly List<TimedEffect> BumpSlows = [];
-    public readonly List<(int, TimedEffect)> SigLater = [];
+    public readonly List<(int Time, TimedEffect Effect)> SigLater = [];
     public int AteTick = -1;
     public Trigger[] ClauseWhen = [];
     public Fix ClauseSpeed = Fix.One;
@@ -399,7 +399,7 @@ public static partial class RaceSimulator
   /// A timed multiplier on speed and drain lasting Ticks; OnlySegment -1 and OnlyKind null mean it
   /// applies everywhere, and Span -1 means it belongs to no span.
   /// </summary>
-  private readonly record struct TimedEffect(
+  private record struct TimedEffect(
     Fix Speed, Fix Drain, int Ticks, int OnlySegment = -1, SegmentKind? OnlyKind = null,
     bool Burst = false, int Span = -1, bool Uncapped = false);
 

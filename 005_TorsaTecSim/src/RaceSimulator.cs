@@ -115,6 +115,13 @@ public static partial class RaceSimulator
 			Bonus(e.Stats.Focus, e.Boost[4], scale))).ToArray();
 	}
 
+	/// <summary>A stat scaled per mille to the field, plus the entry's own boost.</summary>
+	private static int Bonus(int stat, int boost, long scale) => (int)(stat * scale / 1000) + boost;
+
+	/// <summary>The setup with one entry's running style forced; null when no style is asked for.</summary>
+	private static RaceSetup? Plan(RaceSetup setup, int entry, RunningStyle? style) => style is not { } s ? null
+		: setup with { Entries = [.. setup.Entries.Select((e, i) => i == entry ? e with { Style = s } : e)] };
+
 	/// <summary>The fired-up chance in per mille at a focus, read off the table between its rows.</summary>
 	private static int FiredUpChance(int focus)
 	{
@@ -297,7 +304,7 @@ public static partial class RaceSimulator
 	{
 		if (reactions is null) return false;
 		foreach (var r in reactions)
-			if (r.On == ReactionTrigger.Blocked && r.Effect == effect && (match == "" || r.Match == match))
+			if (r.On == ReactionTrigger.Always && r.Effect == effect && (match == "" || r.Match == match))
 				return true;
 		return false;
 	}

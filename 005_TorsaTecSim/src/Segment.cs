@@ -3,28 +3,6 @@ namespace TorsaTec.Sim;
 // A course is its stats plus a segment list. A segment is a value: its kind and length, plus
 // whatever hazard, fork, bend, obstacle or terrain it carries.
 
-public enum SegmentKind { Straight, Hazard, Downhill, Widen, Bend, Fork, Obstacle, Terrain }
-
-/// <summary>The hazard a segment may carry.</summary>
-public enum Hazard
-{
-    /// <summary>
-    /// None comes first so it is the default value, which a Segment with no hazard takes.
-    /// </summary>
-    None,
-    /// <summary>
-    /// Hazard values are stored by position, so new ones go at the end to keep stored numbers
-    /// stable.
-    /// </summary>
-    Trick,
-    Steel,
-    IceWater,
-    GroundWater,
-}
-
-/// <summary>The kinds of obstacle a segment may carry.</summary>
-public enum ObstacleKind { Timber, Pit, Water, Dark, Poison, Electric, Transport }
-
 /// <summary>An obstacle on a segment: its kind, where it stands, the lanes it blocks (null for
 /// all), a label and how long it takes to regrow.</summary>
 public sealed record Obstacle(ObstacleKind Kind, int At, int[]? Lanes = null, string Label = "", int Regrow = 0);

@@ -1,5 +1,3 @@
-using TorsaTec.Sim.Play;
-using TorsaTec.Sim.Effects;
 
 namespace TorsaTec.Sim;
 
@@ -161,7 +159,7 @@ public static partial class RaceSimulator
             if (sig.Spent != null)
                 r.SigLater.Add((_tick + ticks, Logged(r,
                     new TimedEffect(FadeOf(sig, sig.Spent), Fix.One, (sig.Spent.Seconds > 0 ? sig.Spent.Seconds : MaxSeconds) * TicksPerSecond),
-                    "signature:" + sig.Key, r.Index, null, Recomputable: true)));
+                    "signature:" + sig.Key, r.Index, null, later: true)));
             if (sig.Aura != null)
                 r.AuraUntil = sig.Aura.Seconds > 0 ? _tick + Ticks(sig.Aura.Seconds) : UntilUsed;
             if (sig.Push != null)
@@ -182,7 +180,7 @@ public static partial class RaceSimulator
                 if (ti.Back > 0)
                     r.SigLater.Add((_tick + Ticks(sig.Seconds), Logged(r,
                         new TimedEffect(Fix.One - F(sig.Tenths(SignatureField.ThrowBack, ti.Back), 1000), Fix.One, ti.BackSeconds * TicksPerSecond),
-                        "signature:" + sig.Key, r.Index, null, Recomputable: true)));
+                        "signature:" + sig.Key, r.Index, null, later: true)));
             }
             // Otherwise every racer in reach that it prefers and picks is hit.
             else if (sig.Slow > 0 || sig.Blind || sig.Flier is > 0 || sig.RivalSpurt != null || sig.Calm || sig.Sap != null)
@@ -202,7 +200,7 @@ public static partial class RaceSimulator
                 }
 
             // Announce it, with whether the target was hit.
-            ContentEvent(RaceEventKind.SignatureUsed, r, ContentKeys.Key("signature", sig.Key, "text"),
+            ContentEvent(RaceEventKind.Signature, r, ContentKeys.Key("signature", sig.Key, "text"),
                 string.Format(sig.Text, Name(r)), "signature:" + sig.Key, hitOne, hitOne >= 0 ? wasHit : null);
             // The jump comes after the announcement, so the event is logged at the position before
             // the jump.
@@ -266,8 +264,8 @@ public static partial class RaceSimulator
             // still starts when the burst stops.
             if (sig.Spent is { } spent)
                 for (var i = 0; i < r.SigLater.Count; i++)
-                    if (r.SigLater[i].T == r.BurstUntil && r.SigLater[i].E.Speed == FadeOf(sig, spent))
-                        r.SigLater[i] = (r.BurstUntil + ticks, r.SigLater[i].E);
+                    if (r.SigLater[i].Time == r.BurstUntil && r.SigLater[i].Effect.Speed == FadeOf(sig, spent))
+                        r.SigLater[i] = (r.BurstUntil + ticks, r.SigLater[i].Effect);
             r.BurstUntil += ticks;
             // The cooldown moves with the burst end, keeping the 60-tick gap.
             r.SigAgainAt += ticks;
@@ -296,7 +294,7 @@ public static partial class RaceSimulator
         {
             var amount = sig.Flier is { } flier && InAir(_racers[i]) ? flier : sig.Slow;
             // A flier caught in the air takes the flier slow.
-            var slow = sig.Tenths(InAir(_racers[i]) && sig.Flier != null ? SignatureField.FlierSlow : SignatureField.Slow, amount);
+            var slow = sig.Tenths(InAir(_racers[i]) && sig.Flier != null ? SignatureField.Flier : SignatureField.Slow, amount);
             // A zero slow counts as dazing, so immunity blocks only a real slow. An immune target
             // is still hit when the move has other effects.
             var dazing = amount <= 0 || !Immune(_racers[i], Immunities.Daze);

@@ -76,7 +76,7 @@ public sealed record SignatureInfo(
     }
 
     /// <summary>A clause's raw value at this signature's level.</summary>
-    public long Tenths(SignatureField field, int value) => SignatureLevels.Tenths(field, value, Level);
+    public int Tenths(SignatureField field, int value) => (int)SignatureLevels.Tenths(field, value, Level);
 
     /// <summary>
     /// The clause kinds carried, derived from which fields are set.
@@ -86,8 +86,8 @@ public sealed record SignatureInfo(
         | (Stack is not null ? SignatureKinds.Stack : 0)
         | (Release is not null ? SignatureKinds.Release : 0)
         | (Blink ? SignatureKinds.Blink : 0)
-        | (Reach is not null ? SignatureKinds.Reach : 0)
+        | (Reach is not null ? SignatureKinds.Area : 0)
         | (Throw is not null ? SignatureKinds.Throw : 0)
         | (Spent is not null ? SignatureKinds.Spent : 0)
-        | (After is not null ? SignatureKinds.After : 0);
+        | (After is not null ? SignatureKinds.Item : 0);
 }

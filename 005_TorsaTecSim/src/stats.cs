@@ -4,41 +4,6 @@ using System.Linq;
 
 namespace TorsaTec.Sim;
 
-/// One row of the race-end stat comparison: this racer's roll in a stat
-/// and where every racer rolled that stat, so we can place its bar.
-///
-/// <param name="Fact">The row's verdict, for the stat page's footnote.</param>
-public sealed record StatRow(
-    int Stat,
-    int Value,
-    /// Place in the field for this stat, 1 is the highest roll.
-    int Place,
-    int LowestSeen,
-    int MedianSeen,
-    int HighestSeen,
-    /// The roll of the winner in this stat.
-    int WinnerValue,
-    StatFact Fact
-);
-
-/// One mark the stat page draws along its own race line. Course share runs
-/// 0 (the wall) to 1 (the finish); the UI picks its X from it.
-///
-/// <param name="Side">"gate"/"out"/"field-out"/"finish": which mark it is.
-/// The gate mark is where the racer was at frame 200.</param>
-public sealed record StatMark(string Side, double Share, int Rank);
-
-/// The line that names what held a racer back: nothing (it won), one stat
-/// with its evidence, or none of the four, with the margin named.
-public sealed record StatVerdict(
-    string Key,
-    /// 0..4 = the stat whose page it points at, -1 = none of the four
-    /// (it won, or lost with no one stat to blame).
-    int Stat,
-    IReadOnlyDictionary<string, int> Vars,
-    string Text
-);
-
 /// The race-end stat page: where every racer in the field rolled each
 /// stat, where this one placed in it, one line on how it managed them over
 /// the race, and the one line that says what held it back.
@@ -95,11 +60,11 @@ public sealed record StatReport(
             // Place counts only strictly higher rolls, so ties share a place: rolls 9, 7, 7, 5
             // place 1, 2, 2, 4.
             rows[s] = new StatRow(s, winnerValue,
-                Place: 1 + all.Count(v => v > winnerValue),
-                LowestSeen: sorted[0],
-                MedianSeen: (sorted[(n - 1) / 2] + sorted[n / 2]) / 2,
-                HighestSeen: sorted[^1],
-                WinnerValue: all[race.Placings[0]],
+                Rank: 1 + all.Count(v => v > winnerValue),
+                Lowest: sorted[0],
+                Middle: (sorted[(n - 1) / 2] + sorted[n / 2]) / 2,
+                Highest: sorted[^1],
+                Winner: all[race.Placings[0]],
                 Fact: fact);
         }
 

@@ -69,9 +69,9 @@ public static class HallRacers
             null,
             default,
             h.SkillList.ToArray(),
-            styles: styles,
-            nature: h.Nature is { } nature && Natures.IsNature(nature) ? nature : null,
-            distances: cards ? new DistanceGrades(Of(Apt.Sprint), Of(Apt.Mile), Of(Apt.Medium), Of(Apt.Long)) : null);
+            Styles: styles,
+            Nature: h.Nature is { } nature && Natures.IsNature(nature) ? nature : null,
+            Distance: cards ? new DistanceGrades(Of(Apt.Sprint), Of(Apt.Mile), Of(Apt.Medium), Of(Apt.Long)) : null);
     }
 
     /// <summary>Whether a record has steps for any running style and grades for all of them.</summary>
