@@ -145,4 +145,6 @@ public enum SpanKind
     /// Then <b>neither</b> Neighbours nor TileStyle — the three-tier lore module has no motif,
     /// and TileStyle fails loudly. A fresh read at case insensitivity still reaches sea or pond.</summary>
     Water,
+    /// <summary>Open grass flooring beside the track.</summary>
+    Grass,
 }

@@ -9,4 +9,7 @@ public enum LandKind
     Rise,
     Dip,
     Pond,
+    Scree,
+    Lake,
+    River,
 }

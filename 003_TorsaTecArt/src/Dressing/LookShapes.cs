@@ -145,6 +145,16 @@ public static partial class LookShapes
         return value.EnumerateArray().Select(point => Point(point, what)).ToList();
     }
 
+    /// <summary>The one key of <paramref name="each"/> that <paramref name="names"/> holds; none or
+    /// more than one is refused.</summary>
+    private static string Key(JsonElement each, IReadOnlyList<string> names, string field)
+    {
+        List<string> keys = each.EnumerateObject().Select(p => p.Name).Where(names.Contains).ToList();
+        if (keys.Count != 1)
+            throw new FormatException($"Each of \"{field}\" names one of: {string.Join(", ", names)}");
+        return keys[0];
+    }
+
     private static Vector2 Size(JsonElement each, string what)
     {
         if (!each.TryGetProperty("size", out JsonElement dims))

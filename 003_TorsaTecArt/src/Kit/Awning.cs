@@ -25,10 +25,10 @@ public sealed record Awning(Level At, float Out = 0.9f, float Drop = 0.4f,
         // with Out 0.9 and Drop 0.4 it is about 0.985.
         float span = 2 * halfW, slant = MathF.Sqrt(Out * Out + Drop * Drop);
         Shapes.Facet(surf, [back0, lip0, lip1, back1], 0.6f, null, 0.55f,
-            uv: [new(0, 0), new(0, slant), new(span, slant), new(span, 0)],
-            tintAmount: 0.5f);
+            uvs: [new(0, 0), new(0, slant), new(span, slant), new(span, 0)],
+            mat: 0.5f);
         // Under-edge a little darker, grounding it against the wall.
         Shapes.Box(surf, new Vector3(s.C.X, y - Drop - 0.12f, s.At.Z + Out), X, Y, Z,
-            halfW, 0.12f, 0.02f, 0.55f, tintAmount: 0.5f);
+            halfW, 0.12f, 0.02f, 0.55f, mat: 0.5f);
     }
 }

@@ -58,7 +58,7 @@ public sealed record BuildingStyle
     /// <summary>Generic framed window panel.</summary>
     public static void FramedWindow(Site site, Vector3 c, Vector3 right)
     {
-        Props.Buildings.Panel(site.Surf("frame"), c - Shapes.Up * 0.5f, right, w: 1.17f, h: 1.0f, pw: .5f, ph: .5f);
+        Props.Buildings.Panel(site.Surf("frame"), c - Shapes.Up * 0.5f, right, w: 1.17f, h: 1.0f, tone: .5f, mat: .5f);
         // Outward normal from right × up; with right = +X and up = +Y this gives +Z.
         var outn = Vector3.Cross(right, Shapes.Up);
         // The strip sits 0.04 below the panel's centre and 0.05 out along the normal, so it stands

@@ -153,7 +153,7 @@ public static class FinishGates
             Shapes.Facet(s, quad, 0.7f);
             // Each quad is emitted in both windings so the flat crescent shows from front and
             // back.
-            Shapes.Facet(s, quad.Reverse().ToArray(), 0.5f);
+            Shapes.Facet(s, Enumerable.Reverse(quad).ToArray(), 0.5f);
         }
     }
 

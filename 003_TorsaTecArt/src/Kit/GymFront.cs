@@ -101,20 +101,20 @@ public sealed record GymFront(float BayOfWidth = 0.40f, float BayMax = 5.4f, flo
         Vector3 T = foot + Y * 1.0f; // torso starts at the plinth cap
         // body stands tall on the plinth
         Shapes.Tube(stone, [T, T + Y * 0.45f, T + Y * 0.95f, T + Y * 1.25f],
-            [0.44f, 0.46f, 0.34f, 0.05f], seg: 8, phase: _ => 0.4f + 0.25f * Math.Clamp((_.Y - T.Y) / 1.3f, 0f, 1f));
+            [0.44f, 0.46f, 0.34f, 0.05f], sides: 8, tone: _ => 0.4f + 0.25f * Math.Clamp((_.Y - T.Y) / 1.3f, 0f, 1f));
 
         // head up
         Vector3 head = T + Y * 1.20f + Z * 0.18f;
         Shapes.Tube(stone, [head - Y * 0.22f, head, head + Y * 0.20f, head + Y * 0.3f],
-            [0.20f, 0.28f, 0.22f, 0.04f], seg: 8, phase: _ => 0.6f);
+            [0.20f, 0.28f, 0.22f, 0.04f], sides: 8, tone: _ => 0.6f);
         // snout & nose tip stick out toward the front
-        Shapes.Tube(stone, [head + Z * 0.22f + Y * 0.02f, head + Z * 0.42f + Y * 0.2f], [0.09f, 0.01f], seg: 5, phase: _ => 0.66f);
+        Shapes.Tube(stone, [head + Z * 0.22f + Y * 0.02f, head + Z * 0.42f + Y * 0.2f], [0.09f, 0.01f], sides: 5, tone: _ => 0.66f);
         // These are the ears, tilted outward and up from the head.
         foreach (int sgn in new[] { -1, 1 })
-            Shapes.Tube(stone, [head + X * (sgn * 0.16f) + Y * 0.18f, head + X * (sgn * 0.24f) + Y * 0.42f - Z * 0.05f], [0.07f, 0.01f], seg: 5, phase: _ => 0.62f);
+            Shapes.Tube(stone, [head + X * (sgn * 0.16f) + Y * 0.18f, head + X * (sgn * 0.24f) + Y * 0.42f - Z * 0.05f], [0.07f, 0.01f], sides: 5, tone: _ => 0.62f);
 
         // forepaws reach forward
         foreach (int sgn in new[] { -1, 1 })
-            Shapes.Tube(stone, [T + X * (sgn * 0.38f) + Y * 0.70f + Z * 0.08f, T + X * (sgn * 0.50f) + Y * 0.45f + Z * 0.25f], [0.11f, 0.07f], seg: 5, phase: _ => 0.5f);
+            Shapes.Tube(stone, [T + X * (sgn * 0.38f) + Y * 0.70f + Z * 0.08f, T + X * (sgn * 0.50f) + Y * 0.45f + Z * 0.25f], [0.11f, 0.07f], sides: 5, tone: _ => 0.5f);
     }
 }

@@ -14,7 +14,7 @@ public sealed record Emblem(Level At, float R = 0.55f, string Role = "gold") : P
         Shapes.Disc(s.Surf(Role), c + Part.Z * 0.06f, Part.Z, R * 0.7f, sides: 12);
         // The tube spans 0.06 either side of the centre, so its front rim sits flush with the
         // front disc, and the red disc at 0.07 stands just proud of both.
-        Shapes.Tube(s.Surf(Role), new[] { c - Part.Z * 0.06f, c + Part.Z * 0.06f }, new[] { R, R }, sides: 12, twist: _ => 0.5f);
+        Shapes.Tube(s.Surf(Role), new[] { c - Part.Z * 0.06f, c + Part.Z * 0.06f }, new[] { R, R }, sides: 12, tone: _ => 0.5f);
         Shapes.Disc(s.Surf("red"), c + Part.Z * 0.07f, Part.Z, R * 0.28f, sides: 10);
     }
 }
@@ -22,26 +22,26 @@ public sealed record Emblem(Level At, float R = 0.55f, string Role = "gold") : P
 /// <summary>Styles and recipes for the region's buildings.</summary>
 public static class HoennRecipes
 {
-    public static readonly BuildingStyle Plank = new() { Materials = new() { ["wall"] = "plank_wall", ["trim"] = "wood" } };
+    public static readonly BuildingStyle Plank = new() { Materials = new Dictionary<string, string> { ["wall"] = "plank_wall", ["trim"] = "wood" } };
     /// <summary>
     /// A with-expression copies Plank but replaces the whole Materials dictionary, so any role
     /// added to Plank later is not inherited here.
     /// </summary>
-    public static readonly BuildingStyle Painted = Plank with { Materials = new() { ["wall"] = "plank_green", ["trim"] = "wood" } };
-    public static readonly BuildingStyle Modern = new() { Materials = new() { ["wall"] = "wall_white" } };
+    public static readonly BuildingStyle Painted = Plank with { Materials = new Dictionary<string, string> { ["wall"] = "plank_green", ["trim"] = "wood" } };
+    public static readonly BuildingStyle Modern = new() { Materials = new Dictionary<string, string> { ["wall"] = "wall_white" } };
     /// <summary>
     /// Roles absent from a style's Materials fall to whatever Surf does with an unmapped role.
     /// </summary>
-    public static readonly BuildingStyle League = new() { Materials = new() { ["wall"] = "wall_white", ["post"] = "lacquer_red", ["trim"] = "lacquer_red", ["lantern"] = "gold" } };
+    public static readonly BuildingStyle League = new() { Materials = new Dictionary<string, string> { ["wall"] = "wall_white", ["post"] = "lacquer_red", ["trim"] = "lacquer_red", ["lantern"] = "gold" } };
 
     public static readonly BuildingRecipe House = new("timber house", new Part[]
     {
         new Footing(),
         new Walls(Tone: 0.55f),
-        new Leaves("door", N: 1f, H: 1.6f, D: new[] { 0f }, 0.5f, 0f, 0.02f, 0f, -0.15f),
-        new Logs(N: 0.15f),
-        new WindowRow(new Level(Base.Floor, 0, 0.62f, 0), W: 0.75f, H: 1.9f, 0.4f, 1.17f, 0.58f, 0.8f),
-        new Step(W: 0.6f),
+        new Leaves("door", Width: 1f, Height: 1.6f, At: new[] { 0f }, 0.5f, 0f, 0.02f, 0f, -0.15f),
+        new Logs(R: 0.15f),
+        new WindowRow(new Level(Base.Floor, 0, 0.62f, 0), Start: 0.75f, Step: 1.9f, 0.4f, 1.17f, 0.58f, 0.8f),
+        new Step(0.6f, 0.3f, 0.32f),
         new Roof(),
     });
 
@@ -49,11 +49,11 @@ public static class HoennRecipes
     {
         new Footing(),
         new Walls(Tone: 0.55f),
-        new Leaves("door", N: 1f, H: 1.6f, D: new[] { 0f }, 0.5f, 0f, 0.02f, 0f, -0.2f),
-        new Logs(N: 0.15f),
-        new Porthole(new Level(Base.Floor, 0, 0.34f, 0), R: 0.18f, Y: 0.36f),
-        new WindowRow(new Level(Base.Floor, 0, 0.82f, 0), W: 0.6f, H: 2.4f, 0.4f, 1.17f, 0.58f, 0.6f),
-        new Step(W: 0.6f),
+        new Leaves("door", Width: 1f, Height: 1.6f, At: new[] { 0f }, 0.5f, 0f, 0.02f, 0f, -0.2f),
+        new Logs(R: 0.15f),
+        new Porthole(new Level(Base.Floor, 0, 0.34f, 0), R: 0.18f, OfWidth: 0.36f),
+        new WindowRow(new Level(Base.Floor, 0, 0.82f, 0), Start: 0.6f, Step: 2.4f, 0.4f, 1.17f, 0.58f, 0.6f),
+        new Step(0.6f, 0.3f, 0.32f),
         new Roof(),
     });
 
@@ -61,10 +61,10 @@ public static class HoennRecipes
     {
         new Footing(),
         new Walls(Tone: 0.65f),
-        new Leaves("frame", N: 1f, H: 1.9f, D: new[] { -0.52f, 0.52f }, 0.5f, 0.5f, 0.03f),
-        new GlassBand(new Level(Base.Floor, 0, 0.52f, 0), W: 0.28f),
+        new Leaves("frame", Width: 1f, Height: 1.9f, At: new[] { -0.52f, 0.52f }, 0.5f, 0.5f, 0.03f),
+        new GlassBand(new Level(Base.Floor, 0, 0.52f, 0), Half: 0.28f),
         new PokeBallMark(0.84f),
-        new Step(W: 1.5f, 0.5f, D: 0.55f),
+        new Step(HalfX: 1.5f, 0.5f, Inset: 0.55f),
         new SweepRoof(),
     });
 
@@ -72,10 +72,10 @@ public static class HoennRecipes
     {
         new Footing(),
         new Walls(Tone: 0.62f),
-        new Leaves("frame", N: 1f, H: 1.8f, D: new[] { -0.5f, 0.5f }, 0.5f, 0.5f, 0.03f),
-        new GlassBand(new Level(Base.Floor, 0, 0.5f, 0), W: 0.28f),
-        new Signboard("sign", new Level(Base.Eaves, -0.4f, 0, 0), Size: new Vector3(1.2f, 0.3f, 0.1f), Drop: 0.12f, GlyphSize: new Vector3(0.75f, 0.07f, 0.02f), GlyphY: 0.23f),
-        new Step(W: 1.3f, 0.4f, D: 0.4f),
+        new Leaves("frame", Width: 1f, Height: 1.8f, At: new[] { -0.5f, 0.5f }, 0.5f, 0.5f, 0.03f),
+        new GlassBand(new Level(Base.Floor, 0, 0.5f, 0), Half: 0.28f),
+        new Signboard("sign", new Level(Base.Eaves, -0.4f, 0, 0), Half: new Vector3(1.2f, 0.3f, 0.1f), Inset: 0.12f, Bar: new Vector3(0.75f, 0.07f, 0.02f), BarInset: 0.23f),
+        new Step(HalfX: 1.3f, 0.4f, Inset: 0.4f),
         new SweepRoof(),
     });
 
@@ -83,12 +83,12 @@ public static class HoennRecipes
     {
         new Footing(),
         new Walls(Tone: 0.62f),
-        new Leaves("frame", N: 1f, H: 1.9f, D: new[] { -0.5f, 0.5f }, 0.5f, 0.5f, 0.03f),
-        new GlassBand(new Level(Base.Floor, 0, 0.42f, 0), W: 0.28f),
-        new GlassBand(new Level(Base.Floor, 0, 0.8f, 0), W: 0.28f, H: 0.3f),
-        new Step(W: 1.3f, 0.4f, D: 0.4f),
-        new FlatRoof("footing", Comb: 0.3f, Rim: 0.2f),
-        new Radome(Pod: 0.22f, H: 0.9f, Inset: 0.3f),
+        new Leaves("frame", Width: 1f, Height: 1.9f, At: new[] { -0.5f, 0.5f }, 0.5f, 0.5f, 0.03f),
+        new GlassBand(new Level(Base.Floor, 0, 0.42f, 0), Half: 0.28f),
+        new GlassBand(new Level(Base.Floor, 0, 0.8f, 0), Half: 0.28f, Margin: 0.3f),
+        new Step(HalfX: 1.3f, 0.4f, Inset: 0.4f),
+        new FlatRoof("footing", Thick: 0.3f, Overhang: 0.2f),
+        new Radome(OfWidth: 0.22f, R: 0.9f, Thick: 0.3f),
     });
 
     // The timber house with a chimney added.
@@ -100,13 +100,13 @@ public static class HoennRecipes
     {
         new Footing(0.3f),
         new Walls(Tone: 0.62f),
-        new Leaves("lacquer_red", N: 1.2f, H: 2.2f, D: new[] { -0.6f, 0.6f }, 0.4f, 0f, 0.02f),
+        new Leaves("lacquer_red", Width: 1.2f, Height: 2.2f, At: new[] { -0.6f, 0.6f }, 0.4f, 0f, 0.02f),
         new Posts("post", 1.5f, 0.16f, Out: 0.08f, Tone: 0.45f),
         new Band("post", Y: 1, W: 0.12f, Pro: 0.1f),
         new Emblem(new Level(Base.Floor, 0f, 0.86f, 0f), R: 0.6f),
-        new Step(W: 2.2f, 0.6f, D: 0.7f),
+        new Step(HalfX: 2.2f, 0.6f, Inset: 0.7f),
         new Skirt(Rise: 0.55f, Overhang: 0.9f, Inset: 1.1f, Upturn: 0.32f),
         new UpperStorey(Inset: 1.1f, Height: 0.8f),
-        new UpperRoof(Inset: 1.1f, RiseM: 0.8f, WidthM: 0.65f, Pitch: 0.3f),
+        new UpperRoof(Inset: 1.1f, Height: 0.8f, RiseK: 0.65f, Overhang: 0.3f),
     });
 }

@@ -40,7 +40,7 @@ public sealed record Skirt(string Role = "roof", float Rise = 0.55f, float Overh
         // A Role of "roof" uses the site's own roof surface when one is set.
         var surf = Role == "roof" && s.Roof != null ? s.Surf(s.Roof) : s.Surf(Role);
         Roofs.CurvedHip(surf, new Vector3(s.C.X, s.Top, s.C.Z), s.W, s.D, rise: Rise, overhang: Overhang,
-            upturn: Upturn, cap: 0.08f, bodyW: s.W - 2 * Inset, bodyD: s.D - 2 * Inset);
+            ridgeInset: 0, upturn: Upturn, sag: 0.08f, topW: s.W - 2 * Inset, topD: s.D - 2 * Inset);
     }
 }
 
@@ -61,7 +61,7 @@ public sealed record UpperStorey(string Role = "wall", float Inset = 0.7f, float
         for (var i = 0; i < bays; i++)
         {
             var bulb = new Vector3(at.X - hw + 2 * hw * (i + 0.5f) / bays, s.Top + Height * 0.5f, at.Z + hd + 0.08f);
-            Shapes.Icosphere(s.Surf(Lantern), bulb, 0.17f, glow: 1.1f);
+            Shapes.Icosphere(s.Surf(Lantern), bulb, 0.17f, mat: 1.1f);
         }
     }
 }

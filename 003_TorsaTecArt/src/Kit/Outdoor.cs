@@ -44,7 +44,7 @@ public sealed record Porthole(Level At, float OfWidth, float R = 0.36f, string R
         {
             var p = Pt(k, R + 0.05f);
             var q = Pt(k + 1, R + 0.05f);
-            Shapes.Beam(s.Surf(Ring), p, q, 0.13f, 0.1f, 0.5f, Facer: Z, Jitter: 0.04f);
+            Shapes.Beam(s.Surf(Ring), p, q, 0.13f, 0.1f, 0.5f, up: Z, tv: 0.04f);
         }
 
         return;

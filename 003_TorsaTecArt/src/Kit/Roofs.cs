@@ -14,7 +14,7 @@ public sealed record SweepRoof(string Role = "roof", float Thick = 0.75f, float 
         // explicitly is kept.
         var surf = Role == "roof" && s.Roof is not null ? s.Surf(s.Roof) : s.Surf(Role);
         var at = new Vector3(s.C.X, s.Top, s.C.Z);
-        Roofs.Cushion(surf, s.Surf(Rim), at, s.W, s.D, Thick, Overhang, Round);
+        Roofs.Cushion(surf, s.Surf(Rim), at, s.W, s.D, Thick, Overhang, Round, 0.3f);
         var gw = s.W * OfWidth / 2;
         // Glass band depth is 28% of the building depth but never more than 1.2, so a deep
         // building keeps a narrow band.
@@ -58,10 +58,10 @@ public sealed record Radome(float OfWidth = 0.22f, float R = 0.9f, float Thick =
         // Pedestal
         Shapes.Tube(s.Surf("paint"), [at, at + (Y * 0.4f)], [R * 0.7f, R * 0.7f], 10, _ => 0.5f, 0);
         // Dome
-        Shapes.Icosphere(s.Surf("paint"), at + (Y * (0.4f + (R * 0.35f))), R, 0.62f, level: 1, flatten: 0.85f);
+        Shapes.Icosphere(s.Surf("paint"), at + (Y * (0.4f + (R * 0.35f))), R, 0.62f, sub: 1, squash: 0.85f);
         // Mast
         var m = new Vector3(s.C.X - (s.W * OfWidth), s.Top + Thick, s.C.Z - (s.D * 0.2f));
-        Shapes.Beam(s.Surf("metal"), m, m + (Y * 2.2f), 0.08f, 0.08f, 0.5f, Facer: Z, Jitter: 0.04f);
+        Shapes.Beam(s.Surf("metal"), m, m + (Y * 2.2f), 0.08f, 0.08f, 0.5f, up: Z, tv: 0.04f);
         foreach (var yy in new[] { 1.4f, 1.9f })
             Shapes.Beam(s.Surf("metal"), m + (Y * yy) - (X * 0.4f), m + (Y * yy) + (X * 0.4f), 0.05f, 0.05f, 0.5f);
     }

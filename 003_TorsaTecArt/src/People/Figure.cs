@@ -71,7 +71,7 @@ public sealed class Figure
         parts = parts.OrderBy(q => Array.IndexOf(book.Layers, q.Slot)).ToList();
 
         // Where everything goes: joints add, starting from the body's own joints.
-        var up = new Dictionary<string, (int X, int Y)>(body?.Joints ?? new());
+        var up = new Dictionary<string, (int X, int Y)>(body?.Joints ?? new Dictionary<string, (int X, int Y)>());
         var at = new Dictionary<Part, (int X, int Y)>();
         // Passes repeat until nothing new is placed, so a part may name a joint made by a part
         // that comes later in the list; parts left out sit on a joint nothing makes or on each
@@ -228,7 +228,7 @@ public sealed class Figure
     /// Index 3 is the light tone, 1 the shaded one and 2 the base, as chosen in Ink.
     /// </summary>
     public static Rgba[] Tones(Rgba c) =>
-        ToneCache.GetOrAdd(c, k => Ramp.Build(k, 5, l: 0.36, lift: 0.2, hue: 285, swing: 95, shade: 0.45).Steps.ToArray());
+        ToneCache.GetOrAdd(c, k => Ramp.Build(k, 5, spread: 0.36, shift: 0.2, shadowHue: 285, lightHue: 95, chromaDip: 0.45).Steps.ToArray());
 
     private IEnumerable<(int X, int Y)> Around(int x, int y)
     {

@@ -61,7 +61,7 @@ public static class Banking
             Vector3 kc = new(mx, my + 0.12f - 0.02f, face + s * -0.14999999f);  // nosed past the coping top, dug in so no shear line shows
             // The half-height grows with the slope between panel ends, so tilted panels stay
             // covered.
-            Shapes.Box(cop, kc, X, Y, Z, (xb - xa) / 2 - 0.02f, 0.12f + MathF.Abs(yb - ya) / 2, 0.21f, drift: 0.6f);
+            Shapes.Box(cop, kc, X, Y, Z, (xb - xa) / 2 - 0.02f, 0.12f + MathF.Abs(yb - ya) / 2, 0.21f, tone: 0.6f);
         }
         foreach (var (xe, side) in new[] { (x0, -1f), (x1, 1f) })  // the wall's ends close where it meets the level's
         {

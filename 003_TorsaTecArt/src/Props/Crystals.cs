@@ -27,8 +27,8 @@ public static class Crystals
 			{
 				int k = (j + 1) % 6;
 				// Alternating shade per side, 0.15 then 0.35, makes the faceting visible.
-				Shapes.Facet(s, new[] { outer[j], outer[k], top[k], top[j] }, 0.15f + 0.2f * (j % 2), glow: 0.55f);
-				Shapes.Facet(s, new[] { top[j], top[k], apex }, 0.72f, glow: 0.55f);
+				Shapes.Facet(s, new[] { outer[j], outer[k], top[k], top[j] }, 0.15f + 0.2f * (j % 2), mat: 0.55f);
+				Shapes.Facet(s, new[] { top[j], top[k], apex }, 0.72f, mat: 0.55f);
 			}
 		}
 	}

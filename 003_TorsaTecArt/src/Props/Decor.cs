@@ -282,7 +282,7 @@ public static class Decor
 		// Despite its name this is the horizontal axis perpendicular to the turned x axis;
 		// together with axis and Up it forms the crate's frame.
 		var up = Vector3.Cross(axis, Up);
-		Box(wood, c, axis, Up, up, s, s, s, .52f, rng: rng, jitter: .05f);
+		Box(wood, c, axis, Up, up, s, s, s, .52f, rng: rng, tv: .05f);
 		// Corner bracing strips.
 		foreach (var sx in new[] { -1, 1 })
 			foreach (var sz in new[] { -1, 1 })
@@ -820,7 +820,7 @@ public static class Decor
 		if (fl.Lamp == "wood")      // Regions with wooden lamps get a lacquered lantern post
 		{
 			Lanterns.Post(m.Surf("lacquer"), m.Surf("glass"), f.At, rng,
-				height: 2.6f, face: MathF.Atan2(f.F.Z, f.F.X));
+				h: 2.6f, armYaw: MathF.Atan2(f.F.Z, f.F.X));
 			return;
 		}
 		var metal = m.Surf(fl.Lamp);

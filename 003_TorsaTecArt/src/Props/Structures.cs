@@ -57,7 +57,7 @@ public static class Furnishings
         Shapes.Box(s, at+Y*(0.25f*k), X,Y,Z, 0.42f*k, 0.25f*k, 0.42f*k, 0.45f);
         Shapes.Box(s, at+Y*(0.56f*k), X,Y,Z, 0.34f*k, 0.06f*k, 0.34f*k, 0.6f);
         var body = at+Y*(0.95f*k);
-        Shapes.Icosphere(s, body, 0.3f*k, 0.55f, subdivisions:1, taper:1.2f);
+        Shapes.Icosphere(s, body, 0.3f*k, 0.55f, sub:1, squash:1.2f);
         var head = body+Y*(0.50f*k);
         Shapes.Icosphere(s, head, 0.22f*k, 0.6f);
         foreach (int side in new[] { -1, 1 })
@@ -87,7 +87,7 @@ public static class Furnishings
           Shapes.Facet(s, new[]{a[i],t[i],t[k],a[k]}, i%2==0?0.56f:0.44f, p=>Shapes.Norm(new Vector3(p.X-foot.X,0,p.Z-foot.Z))); }  // fluting
         if (broken)
         { var mid=foot+Y*top;
-          for (int i=0;i<n;i++) Shapes.Facet(s, new[]{t[(i+1)%n],t[i],mid}, 0.62f, shade:0.55f);     // jagged sheared top
+          for (int i=0;i<n;i++) Shapes.Facet(s, new[]{t[(i+1)%n],t[i],mid}, 0.62f, k:0.55f);     // jagged sheared top
           // About 70% of broken columns get a fallen drum beside them.
           if (rng.Next()<0.7)
           { // the fallen drum alongside
@@ -154,10 +154,10 @@ public static class Furnishings
         // the bin flares toward the top, which is left open for the heap
         for (int i=0;i<4;i++)
         { int j=(i+1)%4;
-          Shapes.Facet(box, new[]{Lw(rim,0.55f,0.4f,i),Lw(rim,0.55f,0.4f,j),Lw(top,0.7f,0.52f,j),Lw(top,0.7f,0.52f,i)}, i==0?0.55f:0.45f, shade:0.55f); }
+          Shapes.Facet(box, new[]{Lw(rim,0.55f,0.4f,i),Lw(rim,0.55f,0.4f,j),Lw(top,0.7f,0.52f,j),Lw(top,0.7f,0.52f,i)}, i==0?0.55f:0.45f, k:0.55f); }
         // The corner order is reversed here so the bottom faces the other way from the walls.
-        Shapes.Facet(box, new[]{Lw(rim,0.55f,0.4f,3),Lw(rim,0.55f,0.4f,2),Lw(rim,0.55f,0.4f,1),Lw(rim,0.55f,0.4f,0)}, 0.2f, shade:0.55f);  // closed bottom
-        for (int i=0;i<6;i++) { var s=m.Surf("coal"); Rocks.Rock(s, rng.Int(0,1<<30), rng.Uniform(0.18,0.28), shade:0.7f, center:top+new Vector3(rng.Uniform(-0.4,0.4),-0.08f,rng.Uniform(-0.3,0.3)), flatY:0.12f); }
+        Shapes.Facet(box, new[]{Lw(rim,0.55f,0.4f,3),Lw(rim,0.55f,0.4f,2),Lw(rim,0.55f,0.4f,1),Lw(rim,0.55f,0.4f,0)}, 0.2f, k:0.55f);  // closed bottom
+        for (int i=0;i<6;i++) { var s=m.Surf("coal"); Rocks.Rock(s, rng.Int(0,1<<30), rng.Uniform(0.18,0.28), squash:0.7f, at:top+new Vector3(rng.Uniform(-0.4,0.4),-0.08f,rng.Uniform(-0.3,0.3)), sink:0.12f); }
         foreach (int side in new[] { -1, 1 })
             foreach (int end in new[] { -1, 1 })
                 Shapes.Tube(m.Surf("door"), new Vector3[]{at+new Vector3(side*0.35f,0.15f,end*0.5f-0.04f), at+new Vector3(side*0.35f,0.15f,end*0.5f+0.04f)}, new float[]{0.15f,0.15f},8, _=>0.25f);
@@ -185,7 +185,7 @@ public static class Furnishings
               Shapes.Beam(m.Surf("metal"), new Vector3(p.X, ground(p.X,p.Z+s*0.45f)-0.05f, p.Z+s*0.45f), p-Y*0.15f+Z*(s*0.45f), 0.08f,0.08f,0.45f,Z,null,0.04f); }
         // on it: coal scattered along the belt
         for (float t=0.05f;t<0.95f;t+=0.11f)
-        { var s=m.Surf("coal"); Rocks.Rock(s, rng.Int(0,1<<30), rng.Uniform(0.12,0.2), shade:0.7f, center:Vector3.Lerp(a,b,t)+Z*rng.Uniform(-0.2,0.2)+Y*0.06f, flatY:0.12f); }
+        { var s=m.Surf("coal"); Rocks.Rock(s, rng.Int(0,1<<30), rng.Uniform(0.12,0.2), squash:0.7f, at:Vector3.Lerp(a,b,t)+Z*rng.Uniform(-0.2,0.2)+Y*0.06f, sink:0.12f); }
     }
 }
 

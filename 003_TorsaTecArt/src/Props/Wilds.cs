@@ -31,7 +31,7 @@ public static class Wilds
         VEC3[] axis = [Line(0), Line(0.35f), Line(0.7f), Line(1)];
         float[] rad = [r * 1.06f, r, r * 0.94f, r * 0.84f];
         Surface log = m.Surf(bark);
-        Shapes.Tube(log, axis, rad, 8, u: t =>
+        Shapes.Tube(log, axis, rad, 8, tone: t =>
             0.36f + 0.24f * System.Math.Clamp((t.Y - at.Y) / (1.7f * r), 0, 1));
 
         Surface cut = m.Surf("wood_cut");
@@ -48,18 +48,18 @@ public static class Wilds
             // of the yaw.
             VEC3 nd = Shapes.Norm(root ? axis[0] - axis[1] : axis[^1] - axis[^2]);
             float r2 = (root ? rad[0] : rad[^1]) * 0.98f;
-            Shapes.Disc(cut, n, nd, r2, 8, ring: 0.66f);
+            Shapes.Disc(cut, n, nd, r2, 8, tone: 0.66f);
             if (root && dark)
             {
                 // Nudged 0.01 along the face normal so the shade disc draws over the cut face
                 // rather than fighting it for depth.
                 Shapes.Disc(m.Surf("shade"), n + nd * 0.01f, nd, r2 * 0.62f, 8,
-                    ring: 0.3f);                // the dark hollow
+                    tone: 0.3f);                // the dark hollow
                 // A hollow root end skips the inner rings; the far end always gets them.
                 continue;
             }
-            Shapes.Disc(cut, n + nd * 0.01f, nd, r2 * 0.64f, 8, ring: 0.48f);
-            Shapes.Disc(cut, n + nd * 0.02f, nd, r2 * 0.26f, 6, ring: 0.34f);
+            Shapes.Disc(cut, n + nd * 0.01f, nd, r2 * 0.64f, 8, tone: 0.48f);
+            Shapes.Disc(cut, n + nd * 0.02f, nd, r2 * 0.26f, 6, tone: 0.34f);
         }
 
         // Snapped-off branch stubs along the sides.
@@ -74,15 +74,15 @@ public static class Wilds
             // Started at 0.7 r from the centreline so the stub's base sits just inside the bark.
             VEC3 from = Line(t) + n * (r * 0.7f);
             Shapes.Tube(log, [from, from + n * (r * rng.Uniform(0.9, 1.8))],
-                [r * 0.3f, r * 0.16f], 6, u: _ => 0.48f);
+                [r * 0.3f, r * 0.16f], 6, tone: _ => 0.48f);
         }
 
         var shrooms = m.Surf("moss");
         // The moss patches are flattened rocks laid along the top of the trunk at 0.78 r above the
         // centreline.
         for (int k = rng.Int(1, 4); k > 0; k--)
-            Rocks.Rock(shrooms, rng.Int(), r * rng.Uniform(0.4, 0.6), 0.35f,
-                detail: (2, 4), moss: 0, dome: 0, at: Line(rng.Uniform(0.15, 0.85))
+            Rocks.Rock(shrooms, rng.Int(0, 1 << 30), r * rng.Uniform(0.4, 0.6), 0.35f,
+                cuts: (2, 4), moss: 0, sub: 0, at: Line(rng.Uniform(0.15, 0.85))
                     + Shapes.Up * (r * 0.78f), 0.3f, 1.7f);
     }
 
@@ -99,7 +99,7 @@ public static class Wilds
         // 0.38.
         float T(VEC3 q) => 0.38f + 0.2f * System.Math.Clamp((q.Y - at.Y) / h, 0, 1);
         Shapes.Tube(b, [at - Shapes.Up * 0.2f, at + Shapes.Up * (h * 0.45f),
-            at + Shapes.Up * h], [r * 1.2f, r * 1.03f, r], 9, u: T);
+            at + Shapes.Up * h], [r * 1.2f, r * 1.03f, r], 9, tone: T);
         int few = rng.Int(3, 6);
         float yaw = rng.Uniform(0, 2 * System.Math.PI);
         for (int k = 0; k < few; k++)                // the roots
@@ -111,7 +111,7 @@ public static class Wilds
             Shapes.Tube(b, [at + dir * (r * 0.75f) + Shapes.Up * (h * 0.4f),
                 at + dir * (r * 1.35f) + Shapes.Up * (h * 0.1f),
                 at + dir * far - Shapes.Up * 0.12f], [r * 0.4f, r * 0.24f, r * 0.07f],
-                6, u: T);
+                6, tone: T);
         }
 
         // Drawn before broken is consulted so passing broken leaves every later draw unchanged.
@@ -120,7 +120,7 @@ public static class Wilds
         if (dead)                                    // snapped, not sawn
         {
             Shapes.Disc(m.Surf("shade"), at + Shapes.Up * (h * 0.85f), Shapes.Up,
-                r * 0.9f, 9, ring: 0.3f);
+                r * 0.9f, 9, tone: 0.3f);
             for (int k = 0; k < 7; k++)
             {
                 // Seven splinters share the rim, each spanning one seventh of a turn between a1
@@ -130,11 +130,11 @@ public static class Wilds
                 var a2 = at + Shapes.Up * h + Flat(yaw3 + 2 * MathF.PI / 7f) * r;
                 var hub = at + Shapes.Up * (h + r * rng.Uniform(0.3, 1.3))
                     + Flat(yaw3 + MathF.PI / 7f) * (r * 0.82f);
-                Shapes.Facet(b, [a2, a1, hub], light: 0.55f, shade: 0.55f);
+                Shapes.Facet(b, [a2, a1, hub], tone: 0.55f, k: 0.55f);
                 // The second facet's apex is pulled 0.25 r inward so each splinter shows a back
                 // face toward the hollow.
                 Shapes.Facet(b, [a1, a2, hub - Flat(yaw3 + MathF.PI / 7f) *
-                    (r * 0.25f)], light: 0.4f, shade: 0.55f);
+                    (r * 0.25f)], tone: 0.4f, k: 0.55f);
             }
         }
         else
@@ -143,11 +143,11 @@ public static class Wilds
             // The three discs step up by 0.005 each so the smaller ring always draws on top of the
             // larger.
             Shapes.Disc(cut, at + Shapes.Up * (h + 0.005f), Shapes.Up, r * 0.99f,
-                9, ring: 0.66f);                    // bark ring under the rings
+                9, tone: 0.66f);                    // bark ring under the rings
             Shapes.Disc(cut, at + Shapes.Up * (h + 0.01f), Shapes.Up, r * 0.66f,
-                9, ring: 0.5f);
+                9, tone: 0.5f);
             Shapes.Disc(cut, at + Shapes.Up * (h + 0.015f), Shapes.Up, r * 0.28f,
-                7, ring: 0.36f);                    // the heart
+                7, tone: 0.36f);                    // the heart
         }
     }
 
@@ -187,9 +187,9 @@ public static class Wilds
                 {
                     VEC3 tip = from + side * (side2 * w) + fall
                         - Shapes.Up * (w * 0.35f);   // leaflets tip downward
-                    int va = s.AddVert(from, up, default, shade: 0.28f + 0.42f * t0, lean: croziers ? 1 : 0, t0);
-                    int vb = s.AddVert(to, up, default, shade: 0.28f + 0.42f * t1, lean: croziers ? 1 : 0, t1);
-                    int vt = s.AddVert(tip, up, default, shade: 0.4f + 0.42f * tm, lean: croziers ? 1 : 0, tm);
+                    int va = s.AddVert(from, up, default, tone: 0.28f + 0.42f * t0, mat: croziers ? 1 : 0, t0);
+                    int vb = s.AddVert(to, up, default, tone: 0.28f + 0.42f * t1, mat: croziers ? 1 : 0, t1);
+                    int vt = s.AddVert(tip, up, default, tone: 0.4f + 0.42f * tm, mat: croziers ? 1 : 0, tm);
                     // Winding is reversed on the left side so both leaflets face the same way as
                     // the up normal.
                     if (side2 > 0) s.Tri(va, vb, vt);
@@ -220,14 +220,14 @@ public static class Wilds
             var top = c + Shapes.Up * h
                 + Flat(rng.Uniform(0, 2 * System.Math.PI)) * (h * rng.Uniform(0, 0.15));
             Shapes.Tube(stem, [c - Shapes.Up * 0.05f, top], [s * 0.13f, s * 0.1f],
-                6, u: _ => 0.55f);
+                6, tone: _ => 0.55f);
             // The cap: one tube over the ring table, lighter toward the crown.
             Shapes.Tube(cap, CapYs.Select(y => top + Shapes.Up * (cr * y)).ToArray(),
                 CapRs.Select(r => r * cr).ToArray(), 9,
-                u: q => 0.38f + 0.32f * System.Math.Clamp((q.Y - top.Y) / (cr * 0.58f), 0, 1));
+                tone: q => 0.38f + 0.32f * System.Math.Clamp((q.Y - top.Y) / (cr * 0.58f), 0, 1));
             // Faces downward, just under the lowest cap ring, to close the cap's underside.
             Shapes.Disc(stem, top - Shapes.Up * (cr * 0.05f), -Shapes.Up,
-                cr * 0.96f, 9, ring: 0.3f);            // the dark gill mouth
+                cr * 0.96f, 9, tone: 0.3f);            // the dark gill mouth
 
             // Only the first two mushrooms, which include the full-size centre one, get spots, and
             // only when red.
@@ -249,7 +249,7 @@ public static class Wilds
                 // The outward normal of the chosen band's slope, so spots lie flat on the cap.
                 var nrm = Shapes.Norm(dir * dy - Shapes.Up * run);
                 Shapes.Disc(stem, top + dir * (rr * cr) + Shapes.Up * (y * cr)
-                    + nrm * 0.012f, nrm, cr * rng.Uniform(0.1, 0.15), 6, ring: 0.82f);
+                    + nrm * 0.012f, nrm, cr * rng.Uniform(0.1, 0.15), 6, tone: 0.82f);
             }
         }
     }
@@ -281,13 +281,13 @@ public static class Wilds
             float squat = System.Math.Clamp(h / teeth * 1.5f / span, 0.25f, 0.65f);
             var off = at + Shapes.Up * (h * t * 0.8f)
                 + Flat(yaw + rng.Uniform(-0.6, 0.6)) * (w * 0.1f * k);
-            Rocks.Rock(s, rng.Int(), span, squat, detail: (6, 10), moss: moss,
-                dome: 1, at: off, 0.12f, 1.6f);
+            Rocks.Rock(s, rng.Int(0, 1 << 30), span, squat, cuts: (6, 10), moss: moss,
+                sub: 1, at: off, 0.12f, 1.6f);
         }
 
         for (int k = rng.Int(3, 6); k > 0; k--)            // lesser slabs
-            Rocks.Rock(s, rng.Int(), w * rng.Uniform(0.07, 0.15),
-                rng.Uniform(0.5, 0.75), detail: (3, 6), moss: moss * 0.5f, dome: 0,
+            Rocks.Rock(s, rng.Int(0, 1 << 30), w * rng.Uniform(0.07, 0.15),
+                rng.Uniform(0.5, 0.75), cuts: (3, 6), moss: moss * 0.5f, sub: 0,
                 at: at + Flat(rng.Uniform(0, 2 * System.Math.PI))
                     * (w * rng.Uniform(0.5, 0.8)), 0.1f, 1f);
     }
@@ -296,16 +296,16 @@ public static class Wilds
     /// around it, and gravel trampled in.</summary>
     public static void Pile(Surface s, Rng rng, VEC3 at, float r, float moss)
     {
-        Rocks.Rock(s, rng.Int(), r * 0.48f, rng.Uniform(0.6, 0.8), detail: null, moss: moss,
-            dome: 1, at: at, 0.12f, 1f);
+        Rocks.Rock(s, rng.Int(0, 1 << 30), r * 0.48f, rng.Uniform(0.6, 0.8), cuts: null, moss: moss,
+            sub: 1, at: at, 0.12f, 1f);
         for (int k = rng.Int(3, 7); k > 0; k--)       // the heavy slabs around it
-            Rocks.Rock(s, rng.Int(), r * rng.Uniform(0.17, 0.32),
-                rng.Uniform(0.5, 0.8), detail: (4, 7), moss: moss * 0.6f, dome: 0,
+            Rocks.Rock(s, rng.Int(0, 1 << 30), r * rng.Uniform(0.17, 0.32),
+                rng.Uniform(0.5, 0.8), cuts: (4, 7), moss: moss * 0.6f, sub: 0,
                 at: at + Flat(rng.Uniform(0, 2 * System.Math.PI)) * (r * rng.Uniform(0.4, 0.8)),
                 0.12f, 1f);
         for (int k = rng.Int(4, 9); k > 0; k--)        // gravel trampled in
-            Rocks.Rock(s, rng.Int(), r * rng.Uniform(0.05, 0.1),
-                rng.Uniform(0.45, 0.7), detail: (2, 4), moss: 0, dome: 0,
+            Rocks.Rock(s, rng.Int(0, 1 << 30), r * rng.Uniform(0.05, 0.1),
+                rng.Uniform(0.45, 0.7), cuts: (2, 4), moss: 0, sub: 0,
                 at: at + Flat(rng.Uniform(0, 2 * System.Math.PI))
                     * (r * rng.Uniform(0.6, 1.2)), 0.1f, 1f);
     }

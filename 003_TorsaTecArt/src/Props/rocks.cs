@@ -92,8 +92,8 @@ public static class Rocks
             var above = Math.Clamp((fc.Y - at.Y) / MathF.Max(size * squash * 1.1f, 0.05f), 0f, 1f);
             var roughn = 0.26f + 0.34f * above + 0.10f * (Noise3.At(fc * 1.7f, 1, seed + 5) - 0.5f);
             Shapes.Facet(s, new[] { a, b, cc }, roughn,
-                         x => Shapes.Norm(x - ctr), ao: 0.94f,
-                         uv: new[] { a, b, cc }.Select(p => PlanarUv(p, fn)).ToArray());
+                         x => Shapes.Norm(x - ctr), k: 0.94f,
+                         uvs: new[] { a, b, cc }.Select(p => PlanarUv(p, fn)).ToArray());
             if (moss <= 0f) continue;
             for (int h = 0; h < 3; h++)
             {
@@ -150,15 +150,15 @@ public static class Rocks
                 var q = new[] { b, a, cc3, d };
                 // Roughness rises with ring height and alternates by column for a faceted read.
                 float rough = 0.28f + 0.30f * (ring + 0.5f) / 4f + 0.06f * (i % 2);
-                Shapes.Facet(s, q, rough, outward, ao: 0.70f,
-                             uv: q.Select(p => new Vector2(p.X + p.Z, -p.Y) * 24f / 24f).ToArray());
+                Shapes.Facet(s, q, rough, outward, k: 0.70f,
+                             uvs: q.Select(p => new Vector2(p.X + p.Z, -p.Y) * 24f / 24f).ToArray());
             }
         // cap: facets converging on the apex
         for (int i = 0; i < 6; i++)
         {
             var q = new[] { ringsV[4, (i + 1) % 6], ringsV[4, i], apex };
-            Shapes.Facet(s, q, 0.62f, outward, ao: 0.70f,
-                         uv: q.Select(p => new Vector2(p.X + p.Z, -p.Y) * 24f / 24f).ToArray());
+            Shapes.Facet(s, q, 0.62f, outward, k: 0.70f,
+                         uvs: q.Select(p => new Vector2(p.X + p.Z, -p.Y) * 24f / 24f).ToArray());
         }
     }
 

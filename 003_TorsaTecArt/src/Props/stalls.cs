@@ -38,7 +38,7 @@ public static class Stalls
                 Shapes.Box(wood, p + Y * 0.05f, X, Y, Z, 0.24f, 0.05f, 0.2f, 0.45f);
                 for (int i = 0; i < 4; i++)
                     Shapes.Icosphere(good, p + new Vector3(rng.Uniform(-0.12, 0.12), 0.16f + (i / 3) * 0.06f,
-                                                           rng.Uniform(-0.1, 0.1)), 0.1f, 0.6f, sub: 0, kn: 1, jn: 0, at: null, shiny: true);
+                                                           rng.Uniform(-0.1, 0.1)), 0.1f, 0.6f, sub: 0, squash: 1, jitter: 0, rng: null, flat: true);
             }
         }
         for (int i = 0; i < 2; i++)
@@ -50,7 +50,7 @@ public static class Stalls
             foreach (var (sz, hk) in new[] { (at.Z - 0.05f, hFront), (at.Z - d + 0.1f, hBack) })
                 Shapes.Beam(wood, new Vector3(c.X + sx * (w / 2 - 0.08f), at.Y - 0.1f, sz),
                             new Vector3(c.X + sx * (w / 2 - 0.08f), at.Y + hk, sz), 0.1f, 0.1f, 0.45f,
-                            Z, kn: 0.04f);
+                            Z, tv: 0.04f);
         var aw = m.Surf(awning);
         float aoh = w / 2 + 0.25f;
         var fl = new Vector3(c.X - aoh, at.Y + hFront, at.Z + 0.35f);
@@ -62,10 +62,10 @@ public static class Stalls
         // UV v runs along the sloped length and u along the width in world units, so the texture
         // does not stretch with stall size.
         float alen = Vector3.Distance(fl, bl);
-        Shapes.Facet(aw, new[] { fl, fr, br, bl }, roughn: 0.6f, ao: 0.55f,
-                     uv: new[] { new Vector2(0, alen), new Vector2(2 * aoh, alen),
+        Shapes.Facet(aw, new[] { fl, fr, br, bl }, tone: 0.6f, k: 0.55f,
+                     uvs: new[] { new Vector2(0, alen), new Vector2(2 * aoh, alen),
                                  new Vector2(2 * aoh, 0), new Vector2(0, 0) },
-                     shiny: 0, emissive: 0.5f);
+                     wind: 0, mat: 0.5f);
         // The front is divided into scallops of about 0.5 width each, with a minimum of 3.
         int scallops = Math.Max(3, (int)MathF.Round(2 * aoh / 0.5f));
         for (int i = 0; i < scallops; i++)            // cosmetic scallop dips along the front edge
@@ -74,10 +74,10 @@ public static class Stalls
             float b2 = fl.X + 2 * aoh * (i + 1) / scallops;
             var p0 = new Vector3(a, fl.Y, fl.Z); var p1 = new Vector3(b2, fl.Y, fl.Z);
             var dip = new Vector3((a + b2) / 2, fl.Y - 0.28f, fl.Z + 0.02f);
-            Shapes.Facet(aw, new[] { p0, dip, p1 }, roughn: 0.5f, ao: 0.55f,
-                         uv: new[] { new Vector2(a - fl.X, 0), new Vector2((a + b2) / 2 - fl.X, 0.3f),
+            Shapes.Facet(aw, new[] { p0, dip, p1 }, tone: 0.5f, k: 0.55f,
+                         uvs: new[] { new Vector2(a - fl.X, 0), new Vector2((a + b2) / 2 - fl.X, 0.3f),
                                      new Vector2(b2 - fl.X, 0) },
-                         shiny: 0, emissive: 0.5f);
+                         wind: 0, mat: 0.5f);
         }
     }
 }

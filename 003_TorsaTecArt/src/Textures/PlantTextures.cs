@@ -88,7 +88,7 @@ public static class PlantTextures
                 // which overrides the earlier adjustments.
                 if ((!iU[y, x] || !iD[y, x]) && nhat[y, x] < 0.2f) base_[y, x] = 0.12f;
             }
-            vs.Add(ToneMap.Make(base_, bitDepth: 6, alpha: inside));
+            vs.Add(ToneMap.Make(base_, steps: 6, alpha: inside));
         }
         return ToneMap.Row(vs);
     }
@@ -135,7 +135,7 @@ public static class PlantTextures
     public static Pixmap Bark(long seed = 2, int w = 16, int h = 32)
     {
         var noise = Noise.Value(w, h, 4, 2, seed);
-        var grain = Noise.Fbm(w, h, octaves: 2, lacunarity: 2, seed: seed + 1, persistence: 0.5, period: 4);
+        var grain = Noise.Fbm(w, h, octaves: 2, seed: seed + 1, gain: 0.5, cells: 4);
         var v = new float[h, w];
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
@@ -146,7 +146,7 @@ public static class PlantTextures
                 // The deepest troughs (s < -0.6) become flat dark cracks instead of shaded ridges.
                 v[y, x] = s < -0.6f ? 0.12f : 0.5f + 0.25f * s + (grain[y, x] - 0.5f) * 0.4f;
             }
-        return ToneMap.Make(v, bitDepth: 5);
+        return ToneMap.Make(v, steps: 5);
     }
 
     public static Pixmap Needles(long seed = 12, int w = 24, int h = 24)
@@ -169,7 +169,7 @@ public static class PlantTextures
             // when y is a multiple of 8.
             if (y % 8 == 0) for (int k = 0; k < w; k++) if (rng.Next() < 0.4) v[(y + 3) % h, k] = 0.3f;
         }
-        return ToneMap.Make(v, bitDepth: 6);
+        return ToneMap.Make(v, steps: 6);
     }
 
     public static Pixmap Tuft(long seed = 21, int w = 24, int h = 16, int blades = 11)
@@ -197,7 +197,7 @@ public static class PlantTextures
                 if (t < 0.45f && col + 1 < w) { on[row, col + 1] = true; v[row, col + 1] = 0.15f + 0.4f * t; }
             }
         }
-        return ToneMap.Make(v, bitDepth: 6, alpha: on);
+        return ToneMap.Make(v, steps: 6, alpha: on);
     }
 
     public static Pixmap Reed(long seed = 81, int w = 16, int h = 32, int blades = 7, bool cattails = true)
@@ -243,7 +243,7 @@ public static class PlantTextures
                     v[r, c] = c == lastCol ? r == row - 5 ? 0.75f : 0.6f : 0.35f;
                 }
         }
-        return ToneMap.Make(v, bitDepth: 6, chroma: cat, alpha: on);
+        return ToneMap.Make(v, steps: 6, green: cat, alpha: on);
     }
 
     /// <summary>
@@ -286,7 +286,7 @@ public static class PlantTextures
                 }
             }
         }
-        return ToneMap.Make(v, bitDepth: 6, alpha: on);
+        return ToneMap.Make(v, steps: 6, alpha: on);
     }
 
     public static Pixmap LeafyAtlas(long seed = 23, int variants = 3) =>
@@ -331,7 +331,7 @@ public static class PlantTextures
                 }
             }
         }
-        return ToneMap.Make(v, bitDepth: 6, alpha: on);
+        return ToneMap.Make(v, steps: 6, alpha: on);
     }
 
     public static Pixmap BladesAtlas(long seed = 27, int variants = 3) =>
@@ -378,7 +378,7 @@ public static class PlantTextures
                 }
             }
         }
-        return ToneMap.Make(v, bitDepth: 6, chroma: chroma, alpha: on);
+        return ToneMap.Make(v, steps: 6, green: chroma, alpha: on);
     }
 
     public static Pixmap FlowerAtlas(long seed = 51, int variants = 3) =>

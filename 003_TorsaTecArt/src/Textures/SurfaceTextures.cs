@@ -118,7 +118,7 @@ public static class SurfaceTextures
     {
         var rng = new Rng(seed);
         // The depth field only biases tip odds and spacing; it never sets a tone directly.
-        var depth = Noise.Fbm(size, size, octaves: 2, baseFreq: 3, seed: seed + 3);
+        var depth = Noise.Fbm(size, size, octaves: 2, cells: 3, seed: seed + 3);
         var v = new int[size, size];
         for (int r = 0; r < size; r++)
             for (int c = 0; c < size; c++)
@@ -162,7 +162,7 @@ public static class SurfaceTextures
             float tone = 0.5f + rng.Pick(drift);
             // A one-row noise line per bed gives each bed its own wavy top, offset by the bed
             // index.
-            var noise = Noise.Value(w, 1, 4, baseFreq: 1, seed: seed + d);
+            var noise = Noise.Value(w, 1, 4, cellsY: 1, seed: seed + d);
             for (int x = 0; x < w; x++)
             {
                 // Noise in 0..1 shifts the bed start by -1..2 rows; Mod wraps negative rows to the
@@ -214,7 +214,7 @@ public static class SurfaceTextures
         var rng = new Rng(seed);
         var v = ToneMap.Filled(w, h, 0.5f);
         float[] drift = [-0.05f, 0f, 0.05f];
-        var grain = Noise.Value(1, h, 1, baseFreq: 12, seed: seed);
+        var grain = Noise.Value(1, h, 1, cellsY: 12, seed: seed);
         // The loops step by 24 and index y0 + dy + 1 directly, so w and h must be multiples of 24
         // or the writes fall outside the array.
         for (int y0 = 0; y0 < h; y0 += 24)
