@@ -4,6 +4,7 @@ using Godot;
 using TorsaTec.Sim;
 using TorsaTec.Career;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 
 namespace TorsaTec.Game;
 

@@ -7,12 +7,6 @@ using TorsaTec.Sim;
 namespace TorsaTec.Game;
 
 /// <summary>
-/// One face in the Coach Flash: the species portrait, shiny or not, the side it comes in from
-/// (East faces are flipped, since sprite art faces right) and whether it is the coach.
-/// </summary>
-public readonly record struct CampCoachFace(Species Species, bool Shiny, bool East, bool Coach);
-
-/// <summary>
 /// The Coach Flash: a white flash, then a slanted band with a headline and caption. Faces slide
 /// in from both sides while sparkles twinkle over the band, and finally the band sweeps off to
 /// the left. Tuneable constants first.

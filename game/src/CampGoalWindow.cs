@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
-using TorsaTec.Sim.Core;
+using TorsaTec.Sim;
 using TorsaTec.Career;
 
 namespace TorsaTec.Game;

@@ -4,7 +4,7 @@ using System.Linq;
 using Godot;
 using TorsaTec.Career;
 using TorsaTec.Sim;
-using static TorsaTec.Career.CareerTheme;
+using static TorsaTec.Game.CareerTheme;
 
 namespace TorsaTec.Game;
 

@@ -815,7 +815,7 @@ public partial class CampShop : Control
         if (j.Never)
         {
             // A skill that is never used is worded as zero, whatever its replay would say.
-            cell.AddChild(CareerTheme.Text(GameText.Get(ShopWords.WorthNumberKey(0, EffectWay.MistakenSurge)), CareerTheme.Data, WorthSize, CareerTheme.Muted));
+            cell.AddChild(CareerTheme.Text(GameText.Get(ShopWords.WorthNumberKey(0, EffectWay.Own)), CareerTheme.Data, WorthSize, CareerTheme.Muted));
             Label note = CareerTheme.Text(GameText.Get("shop.worth.never"), CareerTheme.Label, 14, CareerTheme.Muted);
             note.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             note.CustomMinimumSize = new Vector2(1, 0);
@@ -847,7 +847,7 @@ public partial class CampShop : Control
         Color direction = worthValue > 0 ? CareerTheme.Readable(CareerTheme.Good) : worthValue < 0 ? CareerTheme.Readable(CareerTheme.Bad) : CareerTheme.Muted;
 
         // Worded from this row's own effect, so each way of helping says what it does.
-        EffectWay way = j.Effect?.Way ?? EffectWay.MistakenSurge;
+        EffectWay way = j.Effect?.Way ?? EffectWay.Own;
         KeywordArgs args = ShopWords.WorthArgs(worthValue, j.Effect, racedAs, j.Item.Skill.Speed);
         cell.AddChild(new KeywordLink { Id = "worth", Words = GameText.Format(ShopWords.WorthNumberKey(worthValue, way), args), Ink = direction, Font = CareerTheme.Data, FontSize = CareerTheme.Size(WorthSize), Context = new KeywordContext(id => id == "worth" ? args : null) });
         Label words = CareerTheme.Text(GameText.Format(ShopWords.WorthWordsKey(worthValue, way), args), CareerTheme.Label, 14, CareerTheme.Muted);

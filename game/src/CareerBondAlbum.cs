@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TorsaTec.Career;
+using TorsaTec.Sim;
 using Godot;
 
 namespace TorsaTec.Game;

@@ -1,6 +1,7 @@
 using Godot;
 using TorsaTec.Career;
 using TorsaTec.Sim;
+using RacePlan = TorsaTec.Sim.RacePlan;
 using System;
 using System.Collections.Generic;
 

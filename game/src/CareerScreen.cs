@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace TorsaTec.Game;
 
-[Godot.ScriptPath("res://scripts/Career/CareerScreen.cs")]
 public partial class CareerScreen : Godot.Control
 {
 	private ulong? _seedArg;
@@ -27,9 +26,6 @@ public partial class CareerScreen : Godot.Control
 	private string _goalsDemoArg;
 
 	private TorsaTec.Sim.ContentPack _pack;
-	private TorsaTec.Career.CareerContent _content;
-	private TorsaTec.Career.CareerRun _run;
-	private TorsaTec.Career.TurnPreview _preview;
 	private TorsaTec.Career.ICareerPolicy _policy;
 	private double _clock;
 	private TorsaTec.Career.CareerAction _pick;

@@ -12,7 +12,6 @@ namespace TorsaTec.Game;
 
 public partial class CareerSetupScreen : Control
 {
-	public static bool PlaysOpening;
 	private string _slot = "current";
 	private int _bondArg = 1;
 	private readonly List<System.ValueTuple<int, string>> _partnerNatureArgs = new();

@@ -4,7 +4,6 @@ using Godot;
 using TorsaTec.Art;
 using TorsaTec.Career;
 using TorsaTec.Design;
-using TorsaTec.Design.Items;
 using TorsaTec.Design.Skins;
 using TorsaTec.Sim;
 

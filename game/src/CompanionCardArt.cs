@@ -7,7 +7,7 @@ using TorsaTec.Sim;
 namespace TorsaTec.Game;
 
 /// <summary>The card-generator file for a renderer. Reads `CardArtFile` from content/career/cards.json.</summary>
-public sealed record CardArtFile(CardHabitat[] Habitats, Grade SwimGrade = Grade.Good);
+public sealed record CardArtFile(CardHabitat[] Habitats, Grade SwimGrade = Grade.B);
 
 /// <summary>
 /// Room names the painting file together with the facility: facility "lake" and room "dock" load

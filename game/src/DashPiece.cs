@@ -62,7 +62,7 @@ public sealed class DashPiece : StagePiece
 						new Vector2(40f + i * FanSpan / 8f + j * 90, 166 + j * 34), 3));
 	}
 
-	public override (string place, string drill) News(int level) => level switch
+	public override (string, string) News(int level) => level switch
 	{
 		2 => (GameText.Get("camp.stage.news.dash-2.place"), GameText.Get("camp.stage.news.dash-2.drill")),
 		3 => (GameText.Get("camp.stage.news.dash-3.place"), GameText.Get("camp.stage.news.dash-3.drill")),

@@ -63,7 +63,7 @@ public sealed class FallsPiece : StagePiece
     /// <summary>
     /// Any level outside 2–5 gets empty title and lead.
     /// </summary>
-    public override (string Title, string Lead) News(int level) => level switch
+    public override (string, string) News(int level) => level switch
     {
         2 => (GameText.Get("camp.stage.news.falls-2.place"), GameText.Get("camp.stage.news.falls-2.drill")),
         3 => (GameText.Get("camp.stage.news.falls-3.place"), GameText.Get("camp.stage.news.falls-3.drill")),

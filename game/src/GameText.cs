@@ -6,7 +6,6 @@ using TorsaTec.Career;
 using TorsaTec.Design;
 using TorsaTec.Design.Skins;
 using TorsaTec.Sim;
-using TorsaTec.Sim.About;
 using Skin = TorsaTec.Design.Skins.Skin;
 
 namespace TorsaTec.Game;

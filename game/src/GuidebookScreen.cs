@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using TorsaTec.Career;
-using StatGuideLook = TorsaTec.Game.StatGuide.StatGuideLook;
 
 namespace TorsaTec.Game;
 

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Godot;
 using TorsaTec.Career;
 using TorsaTec.Sim;
+using RacePlan = TorsaTec.Sim.RacePlan;
 
 namespace TorsaTec.Game;
 

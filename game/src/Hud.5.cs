@@ -1,7 +1,5 @@
 using System;
 using Godot;
-using TorsaTec.Data;
-using TorsaTec.Progress;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game;

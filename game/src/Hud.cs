@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using TorsaTec.Sim;
-using Img = TorsaTec.Game.RaceArt;
-using Music = TorsaTec.Game.RaceGame.Music;
 
 namespace TorsaTec.Game;
 

@@ -7,5 +7,5 @@ namespace TorsaTec.Game;
 /// </summary>
 public interface IDrawnWords
 {
-    IReadOnlyList<(string, int)> Drawn { get; }
+    IReadOnlyList<(string Text, int Size)> Drawn { get; }
 }

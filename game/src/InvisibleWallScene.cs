@@ -12,7 +12,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using SignatureArt = TorsaTec.Art.Signature;
 
 namespace TorsaTec.Game;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Godot;
+using TorsaTec.Sim;
 using Array = System.Array;
 
 namespace TorsaTec.Game

@@ -18,6 +18,12 @@ public sealed partial class RaceDirector
         return (Math.Cos(b) * Math.Sin(a), Math.Sin(b), Math.Cos(b) * Math.Cos(a));
     }
 
+    // What the shot-merging steps below share: the shots merged so far, each with how long it holds.
+    private struct P { public List<(Shot Shot, double Held)> Merged; }
+
+    // The frame the rank step below reads.
+    private struct A { public Frame f; }
+
     private double HeldFor(int i, ref P a) => a.Merged[i].Shot.End - a.Merged[i].Shot.Start;
 
     private void Absorb(int a, Shot merged, ref P b)

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using TorsaTec.Art;
 using TorsaTec.Career;
-using TorsaTec.Game.Beats;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game;

@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using TorsaTec.Career;
 using TorsaTec.Sim;
+using RacePlan = TorsaTec.Sim.RacePlan;
 using TorsaTec.Design;
 
 namespace TorsaTec.Game;

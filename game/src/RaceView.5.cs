@@ -7,7 +7,6 @@ using System.Text.Json;
 using Godot;
 using TorsaTec.Career;
 using TorsaTec.Game.Art;
-using TorsaTec.Game.Data;
 using TorsaTec.Game.Hd2d;
 using TorsaTec.Sim;
 using static TorsaTec.Game.Hd2d.Hd2dCurve;

@@ -5,14 +5,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Godot;
-using TorsaTec.Game.Settings;
 using TorsaTec.Sim;
 using TorsaTec.Career;
 using TorsaTec.Design;
 using TorsaTec.Game.Art;
 using TorsaTec.Game.Film;
 using TorsaTec.Game.Hd2d;
-using TorsaTec.Game.Workbench;
 using Course = TorsaTec.Sim.Course;
 using static TorsaTec.Game.Hd2d.Hd2dSight;
 
@@ -55,7 +53,6 @@ namespace TorsaTec.Game
 		(RaceDirector.Look, double)? _settle;
 		bool _printShots;
 		int _watchArg, _viewing;
-		ulong _planSeed;
 		float _orbit;
 		bool _frameStats;
 		float? _orbitFrom;

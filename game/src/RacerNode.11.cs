@@ -1,8 +1,6 @@
 using System;
 using Godot;
 using TorsaTec.Art;
-using TorsaTec.Art.Showdown;
-using TorsaTec.Design.Renderer;
 using TorsaTec.Design.Skins;
 using TorsaTec.Game;
 using TorsaTec.Game.Hd2d;

@@ -2,8 +2,6 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TorsaTec.Art.Library;
-using TorsaTec.Game.Config;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game;

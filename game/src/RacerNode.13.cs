@@ -1,7 +1,5 @@
 using Godot;
 using TorsaTec.Art;
-using TorsaTec.Ground;
-using TorsaTec.Running;
 
 namespace TorsaTec.Game;
 

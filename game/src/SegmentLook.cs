@@ -1,6 +1,6 @@
 namespace TorsaTec.Game;
 
-using Art.Dressing;
+using TorsaTec.Art.Dressing;
 
 /// <summary>
 /// What a segment looks like, as data.

@@ -109,14 +109,14 @@ public static class ShopWords
     }
 
     /// <summary>How a worth measures up on either side of level, whatever the effect (spec §18.5).</summary>
-    public static string WorthWay(int hundredths, EffectWay way = EffectWay.OwnClock) =>
-        hundredths > 0 ? (way == EffectWay.AgainstRivals ? "rivals" : "faster") : hundredths < 0 ? "slower" : "same";
+    public static string WorthWay(int hundredths, EffectWay way = EffectWay.Own) =>
+        hundredths > 0 ? (way == EffectWay.Rivals ? "rivals" : "faster") : hundredths < 0 ? "slower" : "same";
 
     /// <summary>The message key for a worth's number (spec §18.5, §20.8).</summary>
-    public static string WorthNumberKey(int hundredths, EffectWay way = EffectWay.OwnClock) => "shop.worth.secs." + WorthWay(hundredths, way);
+    public static string WorthNumberKey(int hundredths, EffectWay way = EffectWay.Own) => "shop.worth.secs." + WorthWay(hundredths, way);
 
     /// <summary>The message key for a worth's single chosen word (spec §18.5, §20.8).</summary>
-    public static string WorthWordsKey(int hundredths, EffectWay way = EffectWay.OwnClock) => "shop.worth." + WorthWay(hundredths, way);
+    public static string WorthWordsKey(int hundredths, EffectWay way = EffectWay.Own) => "shop.worth." + WorthWay(hundredths, way);
 
     /// <summary>The key of a worth's placemat line, by what the skill does and by the synthesis's achieved evidence (spec §18.8).</summary>
     public static string WorthCardKey(int hundredths, SkillEffectWorth? e)
@@ -124,19 +124,19 @@ public static class ShopWords
         // No evidence and zero firings both give "none", except weather effects, which get their
         // own none line when they never fired.
         if (e is null) { return "shop.worth.card.none"; }
-        if (e.Firings == 0) { return e.Way == EffectWay.DuringWeather ? "shop.worth.card.weather.none" : "shop.worth.card.none"; }
+        if (e.Firings == 0) { return e.Way == EffectWay.Weather ? "shop.worth.card.weather.none" : "shop.worth.card.none"; }
         // A single firing adds ".one" for the singular wording; only the run-time, rivals and own
         // scopes use it.
         var n = e.Firings == 1 ? ".one" : "";
         var way = WorthWay(hundredths, e.Way);
         var scope = e.Way switch
         {
-            EffectWay.RunTime when hundredths == 0 && e.ShortRuns * 2 < e.Runs => "stamina.spare",
-            EffectWay.RunTime => (hundredths > 0 ? "stamina.faster" : "stamina.same") + n,
-            EffectWay.AgainstRivals when e.Hit < 0.5 => "rivals.nobody",
-            EffectWay.AgainstRivals => (hundredths > 0 ? "rivals.faster" : "rivals.same") + n,
-            EffectWay.DuringWeather => hundredths > 0 ? "weather.faster" : "weather.same",
-            EffectWay.RaceWide => hundredths > 0 ? "all-race.faster" : "all-race.same",
+            EffectWay.Stamina when hundredths == 0 && e.ShortRuns * 2 < e.Runs => "stamina.spare",
+            EffectWay.Stamina => (hundredths > 0 ? "stamina.faster" : "stamina.same") + n,
+            EffectWay.Rivals when e.Hit < 0.5 => "rivals.nobody",
+            EffectWay.Rivals => (hundredths > 0 ? "rivals.faster" : "rivals.same") + n,
+            EffectWay.Weather => hundredths > 0 ? "weather.faster" : "weather.same",
+            EffectWay.AllRace => hundredths > 0 ? "all-race.faster" : "all-race.same",
             EffectWay.LateRace => hundredths > 0 ? "late-race.faster" : "late-race.same",
             _ => "own." + way + n,
         };

@@ -91,7 +91,7 @@ public sealed class ShrinePiece : StagePiece
                 _wisps.Add((new Vector2(80 + i * 331 % 1140, 80 + i * 173 % 600), i * 0.7f));
     }
 
-    public override (string Place, string Drill) News(int level) => level switch
+    public override (string, string) News(int level) => level switch
     {
         2 => (GameText.Get("camp.stage.news.shrine-2.place"), GameText.Get("camp.stage.news.shrine-2.drill")),
         3 => (GameText.Get("camp.stage.news.shrine-3.place"), GameText.Get("camp.stage.news.shrine-3.drill")),

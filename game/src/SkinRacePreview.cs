@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game;

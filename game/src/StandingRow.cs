@@ -60,7 +60,7 @@ public partial class StandingRow : Button
         => _skinFx?.Step(time, moments, pose);
 
     public void Setup(RacerInfo info, Color color, string[] moves = null, ItemInfo item = null,
-        SignatureInfo signature = null, RacePlan plan = RacePlan.Base, bool latePacing = false, bool signatureLevel = false)
+        SignatureInfo signature = null, RacePlan plan = RacePlan.None, bool latePacing = false, bool signatureLevel = false)
     {
         _info = info;
         _card = (hint, wide) => RacerCard.Build(info, color, moves, item, signature, plan, hint, latePacing, signatureLevel, wide);

@@ -97,7 +97,7 @@ public sealed class TrailPiece : StagePiece
         }
     }
 
-    public override (string Place, string Drill) News(int level) => level switch
+    public override (string, string) News(int level) => level switch
     {
         2 => (GameText.Get("camp.stage.news.trail-2.place"), GameText.Get("camp.stage.news.trail-2.drill")),
         3 => (GameText.Get("camp.stage.news.trail-3.place"), GameText.Get("camp.stage.news.trail-3.drill")),

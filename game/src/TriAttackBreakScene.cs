@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Godot;
-using TorsaTec.Engine;
 
 namespace TorsaTec.Game;
 

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Art = TorsaTec.Art.People;
 
 namespace TorsaTec.Game.Designer;
+using Art = TorsaTec.Art.People;
 
 /// <summary>One part, on its own. The part builds in the same frame it lives in on the figure.</summary>
 public partial class PeoplePartCanvas : Control

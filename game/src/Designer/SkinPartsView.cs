@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Godot;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 using TorsaTec.Sim;
 using SC = TorsaTec.Design.Skins.SkinColour;
 using SP = TorsaTec.Design.Skins.SkinParts;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game.Designer;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game.Designer;

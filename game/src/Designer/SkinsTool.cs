@@ -3,6 +3,7 @@ using TorsaTec.Art;
 using TorsaTec.Design;
 using TorsaTec.Design.Jsonc;
 using TorsaTec.Design.Skins;
+using Skin = TorsaTec.Design.Skins.Skin;
 using TorsaTec.Sim;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using Godot;
-using TorsaTec.Art.Characters;
 
 namespace TorsaTec.Game.Film;
 

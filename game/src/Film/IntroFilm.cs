@@ -7,7 +7,6 @@ using System.Text.Json;
 using Godot;
 using TorsaTec.Game.Art;
 using TorsaTec.Game.Hd2d;
-using TorsaTec.Game.UI;
 using TorsaTec.Online;
 namespace TorsaTec.Game.Film;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using TorsaTec.Game.Art;
-using TorsaTec.Game.Render;
-using TorsaTec.Game.Ui;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Game.Hd2d;
@@ -115,7 +113,7 @@ public sealed partial class Hd2dStage : Node3D
     /// Builds the shot's rig from the framing and then lets Pack clear it. When a Stand point is
     /// set, the result is drawn toward the rig looking from that point.
     /// </summary>
-    private Rig RigFor(Framing f, ref clk clock)
+    private Rig RigFor(Framing f, ref Screen clock)
     {
         Rig rig = Clearing(RigOf(f.Centre, f.Zoom, clock.view, f.Yaw, f.Tilt, f.Near, f.Lens), f.Pack);
         // With no Stand set, StandShare has no effect.

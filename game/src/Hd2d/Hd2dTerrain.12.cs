@@ -2,7 +2,7 @@ using Godot;
 using System.Collections.Generic;
 using System.Linq;
 using TorsaTec.Sim;
-using static TorsaTec.Game.Hd2d.TrackRenderer;
+using static TorsaTec.Game.TrackRenderer;
 
 namespace TorsaTec.Game.Hd2d;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using TorsaTec.Game.Core;
-using TorsaTec.Game.Sim;
 using SimSeg = TorsaTec.Sim.Segment;
 using SimSegKind = TorsaTec.Sim.SegmentKind;
 using TorsaTec.Game.Art;

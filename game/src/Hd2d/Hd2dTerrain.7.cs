@@ -1,7 +1,6 @@
 namespace TorsaTec.Game.Hd2d;
 
 using Godot;
-using TorsaTec.Art.Tilemap;
 using TorsaTec.Design;
 using TorsaTec.Sim;
 using System;
