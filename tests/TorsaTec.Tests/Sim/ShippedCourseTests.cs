@@ -1,0 +1,25 @@
+using System.Text.Json;
+using TorsaTec.Sim;
+
+namespace TorsaTec.Tests.Sim;
+
+public class ShippedCourseTests
+{
+    /// <summary>The repository's path of a shipped file, found above this source file.</summary>
+    static string Shipped(string rel, [System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
+        throw new FileNotFoundException(rel);
+    }
+
+    [Fact]
+    public void TheIntroFilmsRoadReadsAsACourse()
+    {
+        var course = JsonSerializer.Deserialize<Course>(
+            File.ReadAllText(Shipped("game/content/film/intro-film-road.json")), ContentJson.Options)!;
+        Assert.Equal("intro-film-road", course.Key);
+        Assert.Equal(800, course.Length);
+        Assert.Equal(SegmentKind.Final, course.Segments[^1].Kind);
+    }
+}
