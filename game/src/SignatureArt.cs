@@ -16,6 +16,9 @@ public static class SignatureArt
     /// <summary>The flame's orange.</summary>
     public static readonly Color Orange = Rgb(0xF0, 0x80, 0x30);
 
+    /// <summary>The flame's red.</summary>
+    public static readonly Color Red = Rgb(0xD8, 0x30, 0x20);
+
     /// <summary>A flame ramp, white-hot core to dark red tip.</summary>
     public static readonly Color[] Flame = [Colors.White, Yellow, Orange, Rgb(0xC8, 0x38, 0x20), Rgb(0x70, 0x18, 0x18)];
 
@@ -24,6 +27,20 @@ public static class SignatureArt
 
     /// <summary>An opaque colour from 0..255 channels.</summary>
     public static Color Rgb(int r, int g, int b) => new(r / 255f, g / 255f, b / 255f);
+
+    /// <summary>
+    /// The picture's plain white silhouette: every pixel keeps its alpha and turns white. Null in, null out.
+    /// </summary>
+    public static Texture2D White(Texture2D picture)
+    {
+        if (picture?.GetImage() is not { } image) return null;
+        image.Decompress();
+        image.Convert(Image.Format.Rgba8);
+        for (int y = 0; y < image.GetHeight(); y++)
+            for (int x = 0; x < image.GetWidth(); x++)
+                image.SetPixel(x, y, Colors.White with { A = image.GetPixel(x, y).A });
+        return ImageTexture.CreateFromImage(image);
+    }
 
     /// <summary>The frame number at <paramref name="t"/> for an animation running at <paramref name="fps"/>.</summary>
     public static int Step(float t, float fps) => (int)Mathf.Floor(t * fps);
