@@ -1,0 +1,38 @@
+using TorsaTec.Game;
+
+namespace TorsaTec.Tests.Game;
+
+public class ShippedContentTests
+{
+    /// <summary>The repository's path of a shipped file or folder, found above this source file.</summary>
+    static string Shipped(string rel, [System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
+            if (Path.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
+        throw new FileNotFoundException(rel);
+    }
+
+    [Fact]
+    public void TheEnglishTextReadsWithoutProblemsAndJoinsLists()
+    {
+        var table = GameTextTable.ReadFolder(Shipped("game/content/text"));
+        Assert.Empty(table.Problems());
+        Assert.Equal("A, B and C", GameTextMarkup.List(["A", "B", "C"], table.Text("list.and.middle")!, table.Text("list.and.end")!));
+        Assert.Equal("{n}nd", table.Form("num.ordinal", "two"));
+    }
+
+    [Fact]
+    public void EveryEnglishAnnouncerCallHasItsClipAndSubtitle()
+    {
+        var script = AnnouncerScript.Parse(File.ReadAllText(Shipped("game/content/audio/announcer/en/lines.json")));
+        var bank = AnnouncerBank.Load(script, File.ReadAllText(Shipped("game/content/audio/announcer/en/bank.json")));
+        var text = GameTextTable.ReadFolder(Shipped("game/content/text"));
+        Assert.NotEmpty(script.Calls);
+        foreach (var (call, def) in script.Calls)
+            for (int line = 0; line < def.Lines.Length; line++)
+            {
+                Assert.NotNull(bank.Seconds(AnnouncerScript.SentenceClip(call, line, 0), def.Lines[line].Sentences[0]));
+                Assert.NotNull(text.Text(script.SubtitleKey(call, line)));
+            }
+    }
+}
