@@ -415,6 +415,17 @@ public partial class GuidebookScreen : CanvasLayer
                         + (left > 0 ? $" {left}" : "");
     }
 
+    /// The ids the search and the NEW filter leave, best match first; null when neither is on.
+    private IReadOnlyList<string> Found()
+    {
+        bool query = GuidebookIndex.Fold(_search.Text).Length > 0;
+        if (!query && !_newOnly) return null;
+        var found = query
+            ? GuidebookIndex.Search(GameText.Table.Keywords.Values, _search.Text, GameText.Find, _open.Contains)
+            : GameText.Table.Keywords.Keys.ToList();
+        return _newOnly ? found.Where(Guidebook.Fresh.Contains).ToList() : found;
+    }
+
     private void Filter()
     {
         var matches = Found();
