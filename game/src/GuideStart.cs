@@ -325,6 +325,9 @@ public partial class GuideStart : Control
         Go(Lines.Length - 1);
     }
 
+    /// <summary>The answer card for guided (true) or skipped (false).</summary>
+    public MenuCard OptionCard(bool guided) => _options[guided ? 0 : 1];
+
     public void Pick(bool guided)
     {
         // Guards against a second pick while the fade runs; _answered also stops the focus
