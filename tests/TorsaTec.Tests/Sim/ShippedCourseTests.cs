@@ -22,4 +22,14 @@ public class ShippedCourseTests
         Assert.Equal(800, course.Length);
         Assert.Equal(SegmentKind.Final, course.Segments[^1].Kind);
     }
+
+    [Fact]
+    public void TheReleaseKeepsEveryShippedSpeciesAndItsRegion()
+    {
+        var release = ReleaseInfo.FromJson(File.ReadAllText(Shipped("game/content/pokemon/release.json")));
+        var pack = ContentPack.Load(Path.GetDirectoryName(Shipped("game/content/pokemon/species.json"))!, release: true);
+        Assert.Empty(release.Check(pack.AllSpecies));
+        Assert.Equal(pack.AllSpecies.Count, pack.Species.Count);
+        Assert.True(release.RacesIn("meadowland"));
+    }
 }
