@@ -37,8 +37,12 @@ void fragment() {
 	c = mix(c, zenith, smoothstep(0.7, 1.0, h));
 	float cloud = step(1.0 - cover, 0.5 + 0.5 * sin(UV.x * 40.0 + drift * 0.01 + hd2d_time * 0.02) * sin(UV.y * 23.0));
 	c = mix(c, cloud_body, cloud * 0.5);
-	float band = 0.5 + 0.5 * sin(UV.x * 12.0 + m_shape[0].x);
-	if (h < 0.45 + 0.04 * band) c = mix(mix(land_shade, land_lit, 0.5) * m_col[2], horizon, murk);
+	// The horizon ranges, far to near: each a ridge m_shape.x tall (in the quad's pixels) rising
+	// and falling along x, its colour lit by the land light as m_look.x says and hazed by murk.
+	for (int i = 0; i < 3; i++) {
+		float ridge = 0.5 + m_shape[i].x / 2400.0 * (0.6 + 0.4 * sin(UV.x * 6.2832 * (4.0 + m_shape[i].y * 0.05) + float(i) * 1.7 + drift * 0.001));
+		if (h < ridge) c = mix(m_col[i] * mix(land_shade, land_lit, m_look[i].x) * 2.0, horizon, clamp(murk + m_look[i].y * 0.3, 0.0, 1.0));
+	}
 	c += flash;
 	ALBEDO = c;
 }
