@@ -130,9 +130,13 @@ public partial class SettingsSheet : Control
         _help = MenuStyle.Para("", _s.T(14), MenuStyle.Muted);
         column.AddChild(_help);
 
-        // The hint closes the sheet on a tap as well as on its key.
-        var hint = TouchTargets.Grow(MenuStyle.Hints(("Esc", GameText.Get("menu.hint.back"))));
+        // The close hint: its key where keys show, and a tap on it closes the sheet on any screen.
+        var hint = TouchTargets.Grow(MenuStyle.HBox(6));
         hint.MouseFilter = MouseFilterEnum.Stop;
+        hint.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
+        hint.AddChild(MenuStyle.Key("Esc"));
+        hint.AddChild(MenuStyle.IconRect("close", MenuStyle.Muted, 18));
+        hint.AddChild(MenuStyle.Caps(GameText.Get("menu.hint.back"), _s.T(12)));
         hint.GuiInput += e => { if (Taps.Up(e)) { hint.AcceptEvent(); Close(); } };
         column.AddChild(hint);
 
