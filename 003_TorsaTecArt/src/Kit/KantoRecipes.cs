@@ -37,7 +37,7 @@ public static class KantoRecipes
         new GlassBand(new Level(Base.Floor, OfWall: 0.52f)),
         new PokeBallMark(0.84f),
         new Step(1.5f, 0.5f, 0.55f, 0.5f),
-        new SweepRoof(),
+        new SweepRoof("roof_center"),
     ]);
 
     public static readonly BuildingRecipe Gym = new("gym",
@@ -64,17 +64,23 @@ public static class KantoRecipes
         new Footing(0.06f, 0.45f),
         new Walls("wall", 0.5f),
         new RollingDoor("metal", 0.5f, 2.6f, 0.5f, 0.7f),
-        new Lintel("trim", new Level(Base.Floor, OfWall: 0.72f), new Vector3(1.4f, 0.07f, 0.07f), 0.06f),
-        new Roof("roof", 0.7f, 0.3f, 0.3f),
+        new Lintel("wood", new Level(Base.Floor, OfWall: 0.72f), new Vector3(1.4f, 0.07f, 0.07f), 0.06f),
+        new Roof("roof_metal", 0.7f, 0.3f, 0.3f),
     ]);
+
+    /// <summary>Timber trim and board decking, for the houses that carry a porch or dormers.</summary>
+    public static readonly BuildingStyle Timber = new()
+    {
+        Materials = new Dictionary<string, string> { ["trim"] = "wood", ["deck"] = "boards" },
+    };
 
     /// <summary>The town's house designs, in the order the street uses them.</summary>
     public static readonly IReadOnlyList<HouseDesign> Houses =
     [
         new("cottage", House, BuildingStyle.Kanto),
         new("two storeys", House, BuildingStyle.Kanto, Storeys: 2, Pitch: 0.8f),
-        new("porch house", new("porch house", [.. House.Parts, new Porch()]), BuildingStyle.Kanto, Recess: 1.5f),
-        new("dormer house", new("dormer house", [.. House.Parts, new Dormer(0.25f)]), BuildingStyle.Kanto, Pitch: 1.2f),
+        new("porch house", new("porch house", [.. House.Parts, new Porch()]), Timber, Recess: 1.5f),
+        new("dormer house", new("dormer house", [.. House.Parts, new Dormer(0.25f)]), Timber, Pitch: 1.2f),
     ];
 
     /// <summary>A design for a house at <paramref name="x"/> along the street, other than the last two picked.</summary>
