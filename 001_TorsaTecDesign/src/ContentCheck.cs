@@ -554,6 +554,12 @@ public static partial class ContentCheck
         if (grab.Taste is < 0 or > 3) error($"{what}: taste is how long it stops for each item, 1 to 3 s (0 or left out: it doesn't stop).");
     }
 
+    private static void CheckImmune(string[] immune, string what, Action<string> error)
+    {
+        foreach (var key in immune.Where(k => !SignatureImmune.All.Contains(k)))
+            error($"{what} is to {string.Join(", ", SignatureImmune.All)}, not \"{key}\".");
+    }
+
     private static void CheckGrades(SignatureGrades g, Action<string> error)
     {
         var reads = g.As ?? new();
@@ -929,8 +935,8 @@ public static partial class ContentCheck
                     CourseCrossings.Find(course, bridges.GetValueOrDefault(course.Key))))
                     add(Severity.Warning, "Courses", file, course.Name, CourseCrossings.Warning(course, crossing));
             }
-            if (course.Segments.Last().Kind != SegmentKind.Finish) add(Severity.Error, "Courses", file, course.Name, "The last section should be the final straight (kind final).");
-            if (course.Segments[..^1].Any(s => s.Kind == SegmentKind.Finish)) add(Severity.Error, "Courses", file, course.Name, "Only the last section can be the final straight.");
+            if (course.Segments.Last().Kind != SegmentKind.Final) add(Severity.Error, "Courses", file, course.Name, "The last section should be the final straight (kind final).");
+            if (course.Segments[..^1].Any(s => s.Kind == SegmentKind.Final)) add(Severity.Error, "Courses", file, course.Name, "Only the last section can be the final straight.");
             for (var i = 0; i < course.Segments.Length; i++)
             {
                 var s = course.Segments[i];
@@ -938,7 +944,7 @@ public static partial class ContentCheck
                 if (s.Length <= 0) add(Severity.Error, "Courses", file, course.Name, $"{where} is {s.Length} m long.");
                 if (s.Kind == SegmentKind.Hazard && s.Hazard == Hazard.None) add(Severity.Error, "Courses", file, course.Name, $"{where} is a hazard section with no hazard.");
                 if (s.Bend is < -4 or > 4) add(Severity.Error, "Courses", file, course.Name, $"{where} has bend {s.Bend}; bends go -4 (a hairpin right) to 4 (a hairpin left), 0 straight.");
-                if (s.Downhill && s.Kind is not (SegmentKind.Straight or SegmentKind.Hazard or SegmentKind.Finish)) add(Severity.Error, "Courses", file, course.Name, $"{where} is a {s.Kind.ToString().ToLowerInvariant()} section marked downhill; only running, hazard and final sections run downhill.");
+                if (s.Downhill && s.Kind is not (SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final)) add(Severity.Error, "Courses", file, course.Name, $"{where} is a {s.Kind.ToString().ToLowerInvariant()} section marked downhill; only running, hazard and final sections run downhill.");
                 if (s.Banked && s.Bend == 0) add(Severity.Error, "Courses", file, course.Name, $"{where} is banked but doesn't bend; only bends are banked.");
                 // A lanes list must hold exactly two values, the first at least 0 and the second
                 // at most 11, in order. For example, [3, 5].

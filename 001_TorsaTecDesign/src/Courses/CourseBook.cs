@@ -117,7 +117,7 @@ public static partial class CourseBook
     // ---------------------------------------------------------- sections etc.
 
     /// <summary>One part across the catalogue — every obstacle, every other path.</summary>
-    public static IReadOnlyList<RuleEntry> Parts(ContentWorkspace ws, RuleSet set, string? part) =>
+    public static IReadOnlyList<RuleEntry> Parts(ContentWorkspace ws, RuleSet set, string? part = null) =>
         All(ws).SelectMany(t => PartsOf(set, t, part))
             .Select((e, i) => e with { Index = i }).ToList();
 
@@ -154,7 +154,7 @@ public static partial class CourseBook
         return entries;
     }
 
-    public static RuleEntry? FindPart(ContentWorkspace ws, RuleSet set, string key, string part)
+    public static RuleEntry? FindPart(ContentWorkspace ws, RuleSet set, string key, string? part = null)
     {
         string course;
         int i;

@@ -159,8 +159,8 @@ public sealed class CourseLayout
             float perMetre = seg.Kind switch
             {
                 SegmentKind.Climb => ClimbRise,
-                SegmentKind.Glide => -GlideFall,
-                _ when seg.Downhill && seg.Kind is SegmentKind.Straight or SegmentKind.Take or SegmentKind.Probe => -DownhillFall,
+                SegmentKind.Fly => -GlideFall,
+                _ when seg.Downhill && seg.Kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final => -DownhillFall,
                 _ => 0f,
             };
             // Running height at each segment start: climbs rise, glides and downhill straights,

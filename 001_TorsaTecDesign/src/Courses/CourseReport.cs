@@ -1,4 +1,3 @@
-using TorsaTec.Design.Tables;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Design.Courses;

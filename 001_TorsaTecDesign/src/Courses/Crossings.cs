@@ -159,8 +159,8 @@ public static class CourseCrossings
     /// <summary>
     /// A flight is a shortcut fork's straight or slope segment with a non-zero bend.
     /// </summary>
-    private static bool IsFlight(Segment s) => s.Fork is { Kind: SegmentKind.Shortcut } && s.Bend != 0
-        && s.Kind is SegmentKind.Straight or SegmentKind.Slope;
+    private static bool IsFlight(Segment s) => s.Fork is { Kind: SegmentKind.Fly } && s.Bend != 0
+        && s.Kind is SegmentKind.Run or SegmentKind.Climb;
 
     /// <summary>The ground that a shortcut's flight covers between two distances along the track. It is as wide as the track
     /// from one outer line to the other.</summary>

@@ -48,10 +48,16 @@ public static class JsoncEdit
     /// lines.
     /// </para>
     /// </summary>
-    public static string Set(string text, JPath path, JsonNode? value, string? before)
+    public static string Set(string text, JPath path, JsonNode? value, string? before = null, string? pastField = null)
     {
         var document = JsoncDocument.Parse(text);
         var found = document.Find(path);
+
+        // A missing property that goes past a field goes in front of the one after that field.
+        if (found == null && pastField is not null && path.Steps.Count > 0
+            && document.Find(path.Parent) is { Kind: JKind.Object } owner
+            && owner.Props.FindIndex(p => p.Name == pastField) is var past and >= 0 && past + 1 < owner.Props.Count)
+            before = owner.Props[past + 1].Name;
 
         // The before-name is only used when the property is missing, the parent exists and is an
         // object, and it already holds a property with that name. Otherwise the property is

@@ -43,7 +43,7 @@ public sealed class RacerBook {
 
     /// <summary>The fields where what species.json holds differs from the imported reading with the
     /// overrides folded over it, with both values.</summary>
-    public IEnumerable<(Racer Racer, RacerField Field, int Imported, int Should)> Stale() {
+    public IEnumerable<(Racer Racer, RacerField Field, int Have, int Want)> Stale() {
         foreach (Racer r in All) {
             Species should = Overrides.Apply(r.Imported);
             foreach (RacerField f in Enum.GetValues<RacerField>()) {

@@ -26,10 +26,10 @@ public static class AbilityBook
     public const string ReactionsFile = "game/content/pokemon/reactions.json";
 
     /// <summary>The families whose behaviour depends on the weather.</summary>
-    public static bool UsesWeather(AbilityFamily f) => f is AbilityFamily.Mist or AbilityFamily.Storm;
+    public static bool UsesWeather(AbilityFamily f) => f is AbilityFamily.WeatherRider or AbilityFamily.WeatherSetter;
 
     /// <summary>The family whose behaviour depends on the hazard.</summary>
-    public static bool UsesHazard(AbilityFamily f) => f == AbilityFamily.Spikes;
+    public static bool UsesHazard(AbilityFamily f) => f == AbilityFamily.HazardImmunity;
 
     // -------- reading -------------------------------------------------------
 
@@ -139,7 +139,7 @@ public static class AbilityBook
             throw new FormatException($"{Table}: \"{key}\" has no family the race knows");
         // An unknown weather or hazard string throws from Enum.Parse, while a missing one reads as
         // None.
-        return (family, S("weather") is { } w ? Enum.Parse<Weather>(w, ignoreCase: true) : Weather.None,
+        return (family, S("weather") is { } w ? Enum.Parse<Weather>(w, ignoreCase: true) : Weather.Clear,
             S("hazard") is { } h ? Enum.Parse<Hazard>(h, ignoreCase: true) : Hazard.None);
     }
 
@@ -159,7 +159,7 @@ public static class AbilityBook
             if (!Enum.TryParse(raw, ignoreCase: true, out AbilityFamily family)) continue;
             // An explicit family of None drops the whole row. Tag then returns the default tuple
             // for that key, which should be the same as a row with no weather or hazard.
-            if (family == AbilityFamily.None) { drop.Add(JPath.Of(row.Name)); continue; }  // no family answers nothing
+            if (family == AbilityFamily.Flavor) { drop.Add(JPath.Of(row.Name)); continue; }  // no family answers nothing
             if (!UsesWeather(family) && row.Value["weather"] != null) drop.Add(JPath.Of(row.Name, "weather"));
             if (!UsesHazard(family) && row.Value["hazard"] != null) drop.Add(JPath.Of(row.Name, "hazard"));
         }

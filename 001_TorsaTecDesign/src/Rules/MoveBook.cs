@@ -202,7 +202,7 @@ public static class MoveBook
                 Stages = o["stages"]?.GetValue<int>() ?? 0,
                 Status = Field("status", o) is { } s ? Enum.Parse<StatusCondition>(s, ignoreCase: true) : StatusCondition.None,
                 Weather = Field("weather", o) is { } wx ? Enum.Parse<Weather>(wx, ignoreCase: true) : Weather.Clear,
-                Segment = Field("segment", o) is { } sg ? Enum.Parse<SegmentKind>(sg, ignoreCase: true) : SegmentKind.Straight,
+                Segment = Field("segment", o) is { } sg ? Enum.Parse<SegmentKind>(sg, ignoreCase: true) : SegmentKind.Run,
                 Hazard = Field("hazard", o) is { } hz ? Enum.Parse<Hazard>(hz, ignoreCase: true) : Hazard.None,
                 Note = Field("note", o) ?? "",
                 When = whenSrc,

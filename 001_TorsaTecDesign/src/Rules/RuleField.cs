@@ -21,12 +21,12 @@ public sealed record RuleField(string Name, string Label, FieldKind Kind, string
     /// <summary>
     /// Tooltip text for each choice, keyed by the choice value.
     /// </summary>
-    public IReadOnlyDictionary<string, string> ChoiceHints { init; get; }
+    public Dictionary<string, string> ChoiceHints { init; get; }
 
     /// <summary>
     /// Display text for each choice, keyed by the choice value.
     /// </summary>
-    public IReadOnlyDictionary<string, string> ChoiceLabels { init; get; }
+    public Dictionary<string, string> ChoiceLabels { init; get; }
 
     /// <summary>File a Reference points at.</summary>
     public string RefTo { init; get; }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using TorsaTec.Sim;
-using TorsaTec.Sim.Graphics;
 
 namespace TorsaTec.Design.Skins;
 

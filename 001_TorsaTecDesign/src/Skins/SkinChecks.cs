@@ -60,7 +60,7 @@ public static class SkinChecks
                     part[i] = on ? k + 1 : -1;
                     // On the Topos surface a known part's own role decides whether it is a line;
                     // elsewhere the role is worked out from the two colours.
-                    line[i] = (on && p.Surface == Surface.Topos ? parts.Parts[k].Role : SkinPainter.Role(a, b, p.Surface)) == "line";
+                    line[i] = (on && p.Surface == SkinSurface.Topos ? parts.Parts[k].Role : SkinPainter.Role(a, b, p.Surface)) == "line";
                     if (!on) colourless++;
                     // Line pixels are left out of the part counts, the hue tallies and both
                     // lightness lists, so outlines never weigh on merge sizes or on the shading

@@ -10,7 +10,7 @@ public sealed record SkinRamp(uint[] Colours, double[] At)
 {
 	/// <summary>colours spread evenly over 0 to 1</summary>
 	public static double[] Spread(int n) => Enumerable.Range(0, n).Select(i => n == 1 ? 0 : (double)i / (n - 1)).ToArray();
-	public static SkinRamp Even(IReadOnlyList<uint> colours) => new(colours.ToArray(), Spread(colours.Count));
+	public static SkinRamp Even(params IReadOnlyList<uint> colours) => new(colours.ToArray(), Spread(colours.Count));
 	public int Length => Colours.Length;
 
 	/// <summary>whether the colours have fallen back to an even spread</summary>
@@ -43,7 +43,7 @@ public sealed record SkinRamp(uint[] Colours, double[] At)
 
 	/// <summary>read a ramp: a named palette (<c>@name</c>), or a list of colours, evenly spread or with
 	/// <c>@position</c> set</summary>
-	public static SkinRamp Read(JsonElement e, IReadOnlyDictionary<string, SkinRamp>? palettes)
+	public static SkinRamp Read(JsonElement e, IReadOnlyDictionary<string, SkinRamp>? palettes = null)
 	{
 		if (e.ValueKind == JsonValueKind.String)
 		{
@@ -120,7 +120,9 @@ public sealed record SkinKind(string Key, string Label, string Tip);
 /// <param name="Hues">cycles through a palette</param>
 /// <param name="Wave">lets the waves be set by hand</param>
 public sealed record SkinEffectKind(string Key, string Label, string Tip,
-	bool From = false, bool Colour = false, bool Ramp = false, bool Hues = false, bool Wave = false)
+	bool From = false, bool Colour = false, bool Ramp = false, bool Hues = false, bool Wave = false,
+	bool NamesParts = false, bool WantsBody = false, bool ShiftsParts = false, bool TravelsFurther = false,
+	bool WantsSizeNormalising = false)
 {
 	public bool Blends => SkinEffect.Blends.Contains(Key);
 }

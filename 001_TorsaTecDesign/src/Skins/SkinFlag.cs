@@ -1,15 +1,6 @@
 namespace TorsaTec.Design.Skins;
 
 /// <summary>
-/// Kinds of skin finding.
-/// </summary>
-public enum SkinFlagKind
-{
-	Warning,
-	Note,
-}
-
-/// <summary>
 /// One finding about a skin: its kind, whether it is bad, a picture, a line of text and, where it
 /// has them, the colours to show.
 /// </summary>

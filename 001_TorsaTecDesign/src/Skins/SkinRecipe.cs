@@ -1,7 +1,6 @@
 using System.Text.Json;
 using TorsaTec.Career;
 using TorsaTec.Sim;
-using TorsaTec.Sim.Graphics;
 
 namespace TorsaTec.Design.Skins;
 

@@ -3,40 +3,6 @@ using System.Text.Json.Nodes;
 
 namespace TorsaTec.Design.Skins;
 
-/// <summary>Which field a recipe kind lets you set, and what kind of paint it is.</summary>
-public enum SkinFieldType { Hue, Amount, Ramps, Bands, OptionalRamp, Theme, Number, OptionalNumber, OptionalColour, Bool, Steps, Span, Levels, Cuts, Recipe, Parts }
-
-/// <summary>One adjustable field of a recipe: where it lives, what it is, and its range.</summary>
-public sealed record SkinField(
-    string Key,
-    string Label,
-    SkinFieldType Type,
-    string Help,
-    double Min = 0,
-    double Max = 1,
-    double Step = 0.01,
-    double Default = 0);
-
-/// <summary>One recipe kind: how a skin gets its colours, in the words a game design tool uses.</summary>
-/// <param name="Key">The kind's name in the skin's JSON, kind.</param>
-public sealed record SkinKind(string Key, string Name, string Help);
-
-/// <summary>One skin effect: the little pixel movement it draws.</summary>
-public sealed record SkinEffectKind(
-    string Key,
-    string Name,
-    string Help,
-    /// <summary>It can name the body <c>parts</c> it comes from.</summary>
-    bool NamesParts = false,
-    /// <summary>It draws its motes on, or near, the body's pixels only.</summary>
-    bool WantsBody = false,
-    /// <summary>It can shift the body's own pixels in hue, so it flows through them rather than across them.</summary>
-    bool ShiftsParts = false,
-    /// <summary>It has more points along its course than the one it glints from.</summary>
-    bool TravelsFurther = false,
-    /// <summary>The screen-space moves are normalised with the other skins instead of drawn raw (so they stay visible at big sizes).</summary>
-    bool WantsSizeNormalising = false);
-
 /// <summary>How a skin is built, and the one file format for it: the <c>pd-skin</c> JSON the game reads.</summary>
 public static class SkinRecipeSpec
 {

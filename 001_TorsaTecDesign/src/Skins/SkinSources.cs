@@ -94,7 +94,7 @@ public sealed class SkinSources
     }
 
     /// <summary>A skin's race sheets, from the sprite's <c>AnimData.xml</c>: anims with their own pngs (a copy points at another's), in file order.</summary>
-    public IReadOnlyList<(string anim, int frameWidth, int frameHeight)> RaceSheets(string sprite)
+    public IReadOnlyList<(string Label, int frameWidth, int frameHeight)> RaceSheets(string sprite)
     {
         // There is no caching here: every call reloads and parses the XML.
         var xml = At($"sprites/{sprite}/AnimData.xml");
@@ -122,10 +122,10 @@ public sealed class SkinSources
     /// <summary>One race sheet, its cells those the sprite's <c>AnimData.xml</c> lays out; null when the game doesn't have it.</summary>
     public SkinPicture? Race(string sprite, string anim)
     {
-        var sheet = RaceSheets(sprite).FirstOrDefault(s => s.anim == anim);
+        var sheet = RaceSheets(sprite).FirstOrDefault(s => s.Label == anim);
         // The default tuple has a null anim, so this test tells "not found" apart from a real
         // sheet.
-        if (sheet.anim is null)
+        if (sheet.Label is null)
         {
             return null;
         }

@@ -1,0 +1,209 @@
+namespace TorsaTec.Design.Skins;
+
+/// <summary>
+/// Repaints a picture by a recipe. Every shown pixel is known by its normal and shiny colours
+/// together (<see cref="Pair"/>), which name its part; the recipe then gives each part its new
+/// colours, worked in Oklch so a part keeps its own shading from dark to light.
+/// </summary>
+public static class SkinPainter
+{
+    /// <summary>A normal colour and its shiny counterpart as one key: the normal in the high 24 bits.</summary>
+    public static ulong Pair(uint normal, uint shiny) => (ulong)(normal & 0xFFFFFF) << 24 | (shiny & 0xFFFFFF);
+
+    /// <summary>How many shown pixels (half opaque or more, off the backdrop) carry each pair.</summary>
+    public static Dictionary<ulong, int> Count(SkinPicture p)
+    {
+        var counts = new Dictionary<ulong, int>();
+        for (int y = 0; y < p.Height; y++)
+            for (int x = 0; x < p.Width; x++)
+            {
+                int o = (y * p.Width + x) * 4;
+                if (p.Normal[o + 3] < 128 || p.Backdrop?[x, y] == true) continue;
+                var key = Pair(Rgb(p.Normal, o), Rgb(p.Shiny, o));
+                counts[key] = counts.GetValueOrDefault(key) + 1;
+            }
+        return counts;
+    }
+
+    /// <summary>
+    /// The role two colours play where no part says: a line where both are dark, neutral where the
+    /// normal colour has next to no chroma, else a colour.
+    /// </summary>
+    public static string Role(uint normal, uint shiny, SkinSurface surface)
+    {
+        var (l, c, _) = SkinColour.Lch(normal);
+        if (l < 0.3 && SkinColour.Lch(shiny).L < 0.3) return "line";
+        return c < 0.03 ? "neutral" : "colour";
+    }
+
+    /// <summary>
+    /// Each part's tone over the pixels counted for it: its mean lightness, chroma and hue, and the
+    /// lightness at its 5th and 95th percentile.
+    /// </summary>
+    public static (double L, double C, double H, double Lo, double Hi)[] Shades(SkinParts parts, SkinSurface surface,
+        IReadOnlyDictionary<ulong, int> counts)
+    {
+        var tones = new (double L, double C, double H, double Lo, double Hi)[parts.Parts.Count];
+        for (int k = 0; k < tones.Length; k++)
+        {
+            var own = counts.Where(c => parts.PartOf.TryGetValue(c.Key, out int i) && i == k)
+                .Select(c => (Lch: SkinColour.Lch((uint)(c.Key >> 24)), N: c.Value))
+                .OrderBy(c => c.Lch.L).ToList();
+            double n = own.Sum(c => c.N);
+            if (n == 0) continue;
+            double x = own.Sum(c => c.N * Math.Cos(c.Lch.H * Math.PI / 180)), y = own.Sum(c => c.N * Math.Sin(c.Lch.H * Math.PI / 180));
+            tones[k] = (own.Sum(c => c.N * c.Lch.L) / n, own.Sum(c => c.N * c.Lch.C) / n,
+                SkinColour.Mod(Math.Atan2(y, x) * 180 / Math.PI, 360), Percentile(own, n * 0.05), Percentile(own, n * 0.95));
+        }
+        return tones;
+    }
+
+    static double Percentile(List<((double L, double C, double H) Lch, int N)> sorted, double at)
+    {
+        double seen = 0;
+        foreach (var c in sorted)
+            if ((seen += c.N) >= at) return c.Lch.L;
+        return sorted[^1].Lch.L;
+    }
+
+    /// <summary>The picture repainted by the recipe, as RGBA8 of its size.</summary>
+    public static byte[] Paint(SkinRecipe r, SkinParts parts, SkinPicture p)
+    {
+        var tones = Shades(parts, p.Surface, Count(p));
+        var keep = r.Keep.Length == 0 ? [] : SkinPick.Parts(parts, r.Keep);
+        var painted = (byte[])p.Normal.Clone();
+        double strength = r.StrengthFor(p.Surface);
+        for (int y = 0; y < p.Height; y++)
+            for (int x = 0; x < p.Width; x++)
+            {
+                int o = (y * p.Width + x) * 4;
+                if (p.Normal[o + 3] == 0 || (!r.PaintBackdrop && p.Backdrop?[x, y] == true)) continue;
+                uint a = Rgb(p.Normal, o), b = Rgb(p.Shiny, o);
+                if (!parts.PartOf.TryGetValue(Pair(a, b), out int k) || keep.Contains(k)) continue;
+                uint c = Colour(r, parts, tones, k, r.FromShiny ? b : a, b, p, x, y);
+                c = Drawn(r, p, o / 4, c);
+                Put(painted, o, strength >= 1 ? c : Mix(a, c, strength));
+            }
+        return painted;
+    }
+
+    /// <summary>A part's new colour for one pixel of <paramref name="source"/>.</summary>
+    static uint Colour(SkinRecipe r, SkinParts parts, (double L, double C, double H, double Lo, double Hi)[] tones,
+        int k, uint source, uint shiny, SkinPicture p, int x, int y)
+    {
+        var part = parts.Parts[k];
+        var tone = tones[k];
+        var (l, ch, h) = SkinColour.Lch(source);
+        // Where the pixel sits in its part's lightness, 0 at its darkest and 1 at its lightest.
+        double t = tone.Hi - tone.Lo > 1e-6 ? Math.Clamp((l - tone.Lo) / (tone.Hi - tone.Lo), 0, 1) : 0.5;
+        t = Math.Pow(t, r.Gamma);
+        uint c;
+        if (part.Role == "line" && r.Line is { } line)
+        {
+            var (ll, lc, lh) = SkinColour.Lch(line);
+            c = SkinColour.FromLch(ll + (l - tone.L) * r.LineLift, lc, lh);
+        }
+        else
+            c = r.Kind switch
+            {
+                "shiny" => shiny,
+                "parts" => r.Parts.TryGetValue(part.Name, out var paint) ? Paint(paint, l, ch, h, tone, t) : source,
+                "ramps" => Ramps(r, parts, part, t, source),
+                "levels" => r.Levels.Length == 0 ? source : r.Levels[Level(r.Cuts, r.Levels.Length, l)],
+                "metal" => r.Ramp.Length == 0 ? source : r.Ramp.Colour(Math.Clamp(l * r.LightScale + r.LightLift, 0, 1)),
+                "theme" => Theme(r, part, l, ch, h),
+                "gradient" => (Top(p, x, y) ? r.Top : r.Bottom) is { } half ? Colour(half, parts, tones, k, source, shiny, p, x, y) : source,
+                _ => source,
+            };
+        foreach (var pattern in r.Patterns)
+            if (pattern.Ramp.Length > 0 && SkinPick.Parts(parts, pattern.On).Contains(k) && pattern.Covers(x, y))
+                c = pattern.Ramp.Colour(t);
+        foreach (var (name, tune) in r.Tune)
+            if (name == part.Name)
+            {
+                var (tl, tc, th) = SkinColour.Lch(c);
+                c = SkinColour.FromLch(tone.L + (tl - tone.L) * tune.Contrast + tune.Light, tc * tune.Chroma, th);
+            }
+        if (r.HueShift != 0)
+        {
+            var (sl, sc, sh) = SkinColour.Lch(c);
+            c = SkinColour.FromLch(sl, sc, sh + r.HueShift);
+        }
+        return c;
+    }
+
+    /// <summary>A hand-made part: a ramp walked by lightness, or a colour its shading is moved onto.</summary>
+    static uint Paint(PartPaint paint, double l, double ch, double h, (double L, double C, double H, double Lo, double Hi) tone, double t)
+    {
+        if (paint.Ramp is { Length: > 0 } ramp) return ramp.Colour(Math.Clamp(0.5 + (t - 0.5) * paint.Contrast, 0, 1));
+        if (paint.To is not { } to) return SkinColour.FromLch(l, ch, h);
+        var (tl, tc, th) = SkinColour.Lch(to);
+        return SkinColour.FromLch(tl + (l - tone.L) * paint.Contrast, tc + (ch - tone.C) * paint.ChromaFollow, th);
+    }
+
+    /// <summary>Palettes by size: the biggest colour part walks the first, the next the second, and so on.</summary>
+    static uint Ramps(SkinRecipe r, SkinParts parts, SkinPart part, double t, uint source)
+    {
+        if (part.Role == "neutral") return r.Neutral is { Length: > 0 } n ? n.Colour(t) : source;
+        if (r.Ramps.Length == 0) return source;
+        var rank = parts.Parts.Where(q => q.Role == "colour").OrderByDescending(q => q.Share).ToList().IndexOf(part);
+        var ramp = r.Ramps[Math.Max(0, rank) % r.Ramps.Length];
+        return ramp.Colour(r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t);
+    }
+
+    /// <summary>Every hue leans toward the recipe's, by less the further it has to go.</summary>
+    static uint Theme(SkinRecipe r, SkinPart part, double l, double ch, double h)
+    {
+        if (part.Role == "neutral")
+            return SkinColour.FromLch(l * r.NeutralScale + r.NeutralLift, r.NeutralChroma, r.Hue);
+        double pull = 1 - r.Spread;
+        return SkinColour.FromLch(l * r.LightScale + r.LightLift, ch * r.ChromaScale + r.ChromaAdd,
+            h + SkinColour.HueDiff(r.Hue, h) * pull);
+    }
+
+    /// <summary>Which of <paramref name="count"/> levels a lightness falls in: by the cuts, else evenly.</summary>
+    static int Level(double[] cuts, int count, double l)
+    {
+        int i = cuts.Length > 0 ? cuts.Count(c => l >= c) : (int)(l * count);
+        return Math.Clamp(i, 0, count - 1);
+    }
+
+    /// <summary>Whether a pixel is in the top half of its cell (the whole picture where it has no cells).</summary>
+    static bool Top(SkinPicture p, int x, int y)
+    {
+        var cell = p.Cells?.FirstOrDefault(c => x >= c.X && x < c.X + c.W && y >= c.Y && y < c.Y + c.H)
+            ?? (0, 0, p.Width, p.Height);
+        var middle = cell.Y + cell.H / 2.0;
+        // The row on the middle is dithered between the two.
+        return Math.Abs(y + 0.5 - middle) < 0.5 ? (x + y) % 2 == 0 : y < middle;
+    }
+
+    /// <summary>The recipe's markings over the picture's own drawings of them: each layer in its colour.</summary>
+    static uint Drawn(SkinRecipe r, SkinPicture p, int i, uint c)
+    {
+        if (p.Drawn is null) return c;
+        foreach (var marking in r.Markings)
+            if (p.Drawn.TryGetValue(marking.Kind, out var layers) && layers[i] > 0)
+            {
+                var colour = marking.Colours[Math.Min(layers[i] - 1, marking.Colours.Length - 1)];
+                var (l, _, _) = SkinColour.Lch(c);
+                var (ml, mc, mh) = SkinColour.Lch(colour);
+                c = SkinColour.FromLch(ml + (l - ml) * marking.Shade, mc, mh);
+            }
+        return c;
+    }
+
+    static uint Mix(uint a, uint b, double f)
+    {
+        var (l1, a1, b1) = SkinColour.Lab(a);
+        var (l2, a2, b2) = SkinColour.Lab(b);
+        return SkinColour.FromLab(l1 + (l2 - l1) * f, a1 + (a2 - a1) * f, b1 + (b2 - b1) * f);
+    }
+
+    static uint Rgb(byte[] px, int o) => (uint)(px[o] << 16 | px[o + 1] << 8 | px[o + 2]);
+
+    static void Put(byte[] px, int o, uint c)
+    {
+        px[o] = (byte)(c >> 16); px[o + 1] = (byte)(c >> 8); px[o + 2] = (byte)c;
+    }
+}
