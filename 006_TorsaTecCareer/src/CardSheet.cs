@@ -31,6 +31,8 @@ public sealed record CardSheet(
     /// Hints may be null as well; this returns an empty list in that case.
     /// </summary>
     public IReadOnlyList<string> HintList => Hints ?? Array.Empty<string>();
+    /// <summary>The gold skills the card's story plays.</summary>
+    public IEnumerable<string> Gold => new[] { Story?.Gold, Story?.ChoiceGold }.OfType<string>();
 }
 
 /// <summary>"The card evolves as this pokemon evolves".</summary>

@@ -1,6 +1,13 @@
 using System;
 namespace TorsaTec.Career;
-public sealed record CardEffect(string Kind,int Value,int From=1,string? Stat=null);
+public sealed record CardEffect(string Kind,int Value,int From=1,string? Stat=null,string? Skill=null){
+    /// <summary>What is wrong with this effect where a <paramref name="kind"/> goes: another kind, no value, a kick without a stat.</summary>
+    public IEnumerable<string> Validate(string kind){
+        if(Kind!=kind) yield return $"a {Kind} where a {kind} goes";
+        if(Value<=0) yield return $"{Kind} value {Value} isn't above 0";
+        if(Kind==CardEffects.Kick&&!Enum.TryParse(Stat,true,out TorsaTec.Career.Stat _)) yield return $"kick without a stat ('{Stat}')";
+    }
+}
 public sealed record CardStory(string? Gold=null,string? Gate=null,string? Fallback=null,string? ChoiceGold=null,string[]? Whites=null,string? White=null,string? Star=null);
 /// <summary>
 /// Off zeroes the gold, white and fallback counts but keeps Success 70 and SecondGold 6.

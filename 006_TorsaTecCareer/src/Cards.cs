@@ -11,6 +11,7 @@ public static class CardEffects
     /// These strings are the stored kind keys, so renaming one changes what existing data refers
     /// to. Text for each comes from CareerText keys, which differ from these values in places.
     /// </summary>
+    public const string Star = "star"; // a star skill on its own partner's card
     public const string Kick = "kick"; // +power · session · naming a target stat
     public const string Home = "home";
     public const string HintRate = "hintRate"; // +% chance a hint appears this week

@@ -147,6 +147,9 @@ public sealed partial class CareerContent
             problems.Add("friendship: the start is outside 0-max");
 
         return problems;
+
+        void CheckConditions(EventInfo e, bool chain) =>
+            new EventCheck(this, pack, problems, conditionKeys, conditions, actions).CheckEvent(e, chain);
     }
 
     public IReadOnlyList<string> CheckWild(ContentPack pack)

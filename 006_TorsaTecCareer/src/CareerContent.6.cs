@@ -212,3 +212,34 @@ public sealed partial class CareerContent
         }
     }
 }
+
+public sealed partial class CareerContent
+{
+    /// <summary>One pass of the event checks: what they report into and what they check against.</summary>
+    private sealed partial class EventCheck(CareerContent content, ContentPack pack, List<string> problems,
+        HashSet<string> keys, HashSet<string> conditions, string[] actions)
+    {
+        /// <summary>A problem for each condition key in the list that events.json's conditions don't hold;
+        /// "bad" and "good" stand for any held condition where <paramref name="held"/> says the list asks about held ones.</summary>
+        private void CheckConditions(string where, string[]? list, bool held)
+        {
+            foreach (var key in list ?? [])
+                if (!conditions.Contains(key) && !(held && key is "bad" or "good"))
+                    problems.Add($"{where}: unknown condition '{key}'");
+        }
+    }
+}
+
+/// <summary>The kinds of events.json's events.</summary>
+public static class EventKinds
+{
+    public const string Plain = "event";
+    public const string Stone = "stone";
+    public const string Trade = "trade";
+    public const string Friendship = "friendship";
+
+    public static readonly string[] All = [Plain, Stone, Trade, Friendship];
+
+    /// <summary>Whether an event of this kind evolves the racer.</summary>
+    public static bool Evolves(string? kind) => kind is Stone or Trade or Friendship;
+}

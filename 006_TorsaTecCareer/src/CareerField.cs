@@ -17,10 +17,10 @@ public static class CareerField
         var bias = (stats.Speed - stats.Stamina) * styleLean / sum + nudge;
         return bias switch
         {
-            >= 2 => RunningStyle.Front,
-            1 => RunningStyle.Stalker,
-            0 => RunningStyle.Sashi,
-            _ => RunningStyle.Close,
+            >= 2 => RunningStyle.FrontRunner,
+            1 => RunningStyle.PaceChaser,
+            0 => RunningStyle.LateSurger,
+            _ => RunningStyle.EndCloser,
         };
     }
 
@@ -28,8 +28,12 @@ public static class CareerField
     /// Prefers the first ability with a family and falls back to the first listed, so a species
     /// with no abilities throws.
     /// </summary>
+    /// <summary>Whether a species may learn a skill under a cost cap: any skill when the cap is 0.</summary>
+    public static bool CanLearn(ContentPack pack, Species s, SkillInfo skill, int cap) =>
+        pack.Skills.ContainsKey(skill.Key) && (cap <= 0 || skill.Cost <= cap);
+
     public static string Ability(Species s) =>
-        (s.Abilities.FirstOrDefault(a => a.Family != AbilityFamily.None) ?? s.Abilities[0]).Key;
+        (s.Abilities.FirstOrDefault(a => a.Family != AbilityFamily.Flavor) ?? s.Abilities[0]).Key;
 
     public static RaceEntry Rival(
         Species s,
@@ -70,10 +74,10 @@ public static class CareerField
     public static SegmentKind AptitudeKind(Course course) =>
         course.Theme switch
         {
-            "swim" or "water" => SegmentKind.Water,
+            "swim" or "water" => SegmentKind.Swim,
             "climb" or "mountain" => SegmentKind.Climb,
-            "fly" or "sky" => SegmentKind.Flight,
-            _ => SegmentKind.Ground,
+            "fly" or "sky" => SegmentKind.Fly,
+            _ => SegmentKind.Run,
         };
 
     public static Grade Aptitude(Species s, Course course) =>

@@ -9,7 +9,6 @@
 namespace TorsaTec.Career;
 
 using System.Text.Json.Serialization;
-using TorsaTec.Game;
 
 /// <summary>One entry in the PC box.</summary>
 /// <param name="Turn">The turn this happened on (for the PC panel).</param>

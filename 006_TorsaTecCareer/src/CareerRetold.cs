@@ -69,6 +69,6 @@ public static class CareerHistory
         // empty.
         var pool = pack.Species.Where(s => !s.Legendary).ToList();
         // The same seed always picks the same starter from the same pack order.
-        return pool[Rng.Derive(seed).Next(pool.Count)].Key;
+        return pool[new Rng(seed).Next(pool.Count)].Key;
     }
 }

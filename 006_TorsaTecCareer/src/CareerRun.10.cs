@@ -18,9 +18,9 @@ public sealed partial class CareerRun
     private static readonly AptitudeSteps NoSteps = new AptitudeSteps(0, 0, 0);
     private static readonly (SegmentKind Kind, string Skill)[] MovementSkills =
     {
-        (SegmentKind.Water, "strong-swimmer"),
-        (SegmentKind.Air, "updraft-rider"),
-        (SegmentKind.Rough, "sure-footed"),
+        (SegmentKind.Swim, "strong-swimmer"),
+        (SegmentKind.Fly, "updraft-rider"),
+        (SegmentKind.Climb, "sure-footed"),
     };
 
     /// <summary>The racer's titles, in rulebook order.</summary>
@@ -192,7 +192,7 @@ public sealed partial class CareerRun
         // then a species that cannot learn it.
         var block = LearnsMoves
             ? LearnedMoves.Contains(moveKey) ? TmBlock.Knows
-                : i.Teaches(State.Species) ? TmBlock.None : TmBlock.Unfit
+                : i.Teaches(State.Species) ? TmBlock.None : TmBlock.CantLearn
             : TmBlock.NoMoves;
         return new TmOffer(item, i.Shown, i.Number, moveKey, CareerText.Name("move", moveKey, move.Name), move.Type, move.Family, State.Items.GetValueOrDefault(item), block,
             block == TmBlock.None && EquippedMoves.Count < 4, UsePrefix + item);
@@ -295,5 +295,4 @@ public sealed partial class CareerRun
         return new ItemCount(item.Key, item.Shown, item.Kind, 1, false);
     }
 
-    private readonly partial record struct WildRolls(int Appear, ulong Facility, ulong Tier, ulong Species, ulong Level, int Shiny, ulong Stay, int Throw);
 }

@@ -287,7 +287,7 @@ public sealed partial class CareerRun
                 foreach (var spot in picking) for (var s = 0; s < 5; s++) kick[s] += _cards[spot.Index].Sum("kick", (Stat)s);
                 var mood = picking.Sum(s => _cards[s.Index].Sum("mood"));
                 // The mood's training bonus is the difference to the same gains without it.
-                var trainMood = mood != 0 ? Gains(trained.Gains, picking, here, mood: false) : gains;
+                var trainMood = mood != 0 ? Gains(trained.Gains, picking, here, moodBoost: false) : gains;
                 var cards = new SessionCards(new StatBlock(kick[0], kick[1], kick[2], kick[3], kick[4]),
                     new StatBlock(gains[0] - trainMood[0], gains[1] - trainMood[1], gains[2] - trainMood[2], gains[3] - trainMood[3], gains[4] - trainMood[4]), mood,
                     failPercent - guarded, energy - trained.Energy,
@@ -306,7 +306,7 @@ public sealed partial class CareerRun
             {
                 // This relies on wild being set whenever a current sighting exists, and here is
                 // only true in that case.
-                wild = wild!.Value with { Chase = Chase(current!.Value.Item1, facility, gains, picking, true) };
+                wild = wild! with { Chase = Chase(current!.Value.Item1, facility, gains, picking, true) };
                 option = option with { Wild = wild };
             }
             options.Add(option);
@@ -351,7 +351,7 @@ public sealed partial class CareerRun
             // This filter runs after the gate, so closed races still appear in Closed even while
             // one race is being answered.
             if (onlyRace != null && races[i].Key != onlyRace) continue; // answering one race: its options, nothing else's
-            var day = BuildRace(State.Turn, i, style: null, item: null, moves: null).Item2;
+            var day = BuildRace(State.Turn, i, style: null, held: null, moves: null).Item2;
             listed.Add((new OptionPreview(CareerAction.Race(races[i].Key), CareerShown.Shown(races[i]),
                 Zero, Content.Scenario.Energy, 0, 0, 0, [], day, 0, State.Level), i));
         }

@@ -112,7 +112,7 @@ public sealed partial class CareerRun
                 // Fills are drawn here in seat order so that the sub-stream is used just as it is
                 // in the unnamed path.
                 var e = CareerField.Rival(pool[j - 1], course, par * sub.Range(field.SpreadMin, top) / 100, field, sub);
-                all.Add((pool[j - 1], e, scenario.Rating.Rate(e.Stats, Grades.Terrain(pool[j - 1], course), Grades.Distance(pool[j - 1], course), Mood.Worried, 0)));
+                all.Add((pool[j - 1], e, scenario.Rating.Rate(e.Stats, Grades.Terrain(pool[j - 1], course), Grades.Distance(pool[j - 1], course), Mood.Bad, 0)));
             }
             var keys = named.Select(n => n.Species.Key).ToHashSet();
             // Named species go first so none is duplicated, then the highest rated, with index as
@@ -194,12 +194,13 @@ public sealed partial class CareerRun
         var rivalSkills = skills ? scenario.Rating.RivalSkills : 0;
         // Counts only the skills of yours that appear in Skills.Pc; it stays 0 when skills are
         // off.
-        var own = skills ? entries[0].Skills.Count(Skills.Pc.ContainsKey) : 0;
+        var own = skills ? entries[0].Skills.Count(Pack.Skills.ContainsKey) : 0;
         var setup = new RaceSetup(course.Key, raceArg, (Weather)weather, entries, scenario.Rules);
         var raced = RaceSimulator.RaceStats(setup);
         // s counts from seat 1, so species[s + 1] lines up with the entry.
-        var rivalView = entries.Skip(1).Select((e, s) => new RivalPreview(e.Total, (int)e.Style)
-        { Karat = e.Karat, Key = species[s + 1].Key, Skills = e.Skills, Nature = e.Nature, SignatureLevel = e.SignatureLevel, Instruments = e.Instruments, Grade = scenario.Rules.Tack ? Grades.For(e.Style) : null, Equipped = e.Equipped, Savvy = e.Savvy }).ToArray();
+        var rivalView = entries.Skip(1).Select((e, s) => new RivalPreview(species[s + 1].Key, species[s + 1].Name, TotalOf(e.Stats),
+            RatingOf(species[s + 1], raced[s + 1], e.Mood ?? Mood.Normal, rivalSkills), e.Style, e.Shiny, e.Savvy)
+        { Item = e.Item, Plan = e.Plan }).ToArray();
 
         RivalCard? rival4 = null;
         if (w > 0)
@@ -248,6 +249,13 @@ public sealed partial class CareerRun
                 Crowd = visit.Crowd is { Chance: > 0 } ? scenario.CrowdOf(race) : null
             };
         return (setup, preview);
+
+        // The named runner in a seat, null for a fill.
+        NamedRunner? Named(int seat) => seat >= firstNamed && seat - firstNamed < named.Count ? named[seat - firstNamed] : null;
+
+        // A runner's rating on this course, as the scenario weighs strength.
+        int RatingOf(Species s, StatBlock stats, Mood mood, int skillCount) =>
+            scenario.Rating.Rate(stats, Grades.Terrain(s, course), Grades.Distance(s, course), mood, skillCount);
     }
 
     /// <summary>A failure chance cut by each present partner's guard.</summary>
@@ -315,7 +323,7 @@ public sealed partial class CareerRun
             var earned = State.Bonds[i];
             layout[i] = new PartnerSpot(i, _partners[i].Key, _partners[i].Name, where >= 0 ? Rules.Facilities[where].Key : null, earned,
                 where == specialty && earned >= partners.Bond.BondTrainingAt, tells, tells ? told : null, _deck[i].Nature)
-            { Lean = new(_lean[i]), BondBonus = (view.BondTrainingH + 50) / 100, BondBonusH = view.BondTrainingH,
+            { Lean = new ValueList<int>(_lean[i]), Gain = view.TrainingH, BondBonus = (view.BondTrainingH + 50) / 100, BondBonusH = view.BondTrainingH,
               HintLevels = tells && told != null ? 1 + view.Sum("hintDepth") : 0 };
         }
         return layout;
@@ -326,7 +334,7 @@ public sealed partial class CareerRun
     {
         var mood = Rules.MoodPercent[(int)State.Mood];
         var p = Content.Partners;
-        var boost = moodBoost ? partners.Sum(p => Content.Responses.Of(Content.Partners.Cards[p.Card].Physique).Tunes) : 0;
+        var boost = moodBoost ? partners.Sum(p => _cards[p.Index].Sum(CardEffects.Mood)) : 0;
         // Boost scales only the mood's distance from 100: mood 120 with boost 50 gives 130, and
         // mood 80 gives 70.
         if (boost != 0) mood = 100 + (mood - 100) * (100 + boost) / 100;
@@ -337,7 +345,7 @@ public sealed partial class CareerRun
         // Partner gains are in hundredths, so training / heads is a percent; the 100 and / 10000
         // cancel the two percent factors. No partners and no wild gives zero heads and an empty
         // average.
-        int S(int i) => (int)((baseGains[i] * mood / 100 + conditions) * 100 * (100 + (bond ? p.BondedPercent(partners.Average(p => (long)p.Bond)) : 0)) * (100 + training / heads) / 10000);
+        int S(int i) => (int)((baseGains[i] * mood / 100 + conditions) * 100 * (100 + (bond && partners.Count > 0 ? p.BondedPercent(partners.Average(p => (long)p.Bond)) : 0)) * (100 + (heads > 0 ? training / heads : 0)) / 10000);
         return new StatBlock(S(0), S(1), S(2), S(3), S(4));
     }
 }

@@ -82,7 +82,7 @@ public sealed partial class CareerRun
         {
             case ActionKind.Train:
             {
-                var facilityIndex = Array.FindIndex(Rules.Facilities, f => f.Name == action.FacilityName);
+                var facilityIndex = Array.FindIndex(Rules.Facilities, f => f.Key == action.Facility);
                 var facility = Rules.Facilities[facilityIndex];
                 failed = rng.Next(100) < chosen.FailPercent;
                 // A condition that stops the racer training: the loaf is forced (design/CAREER.md §4.3),
@@ -274,7 +274,7 @@ public sealed partial class CareerRun
             case ActionKind.Center:
             {
                 var cured = WorstCondition();
-                State.Conditions = State.Conditions.Where(c => c != cured).ToArray();
+                State.Conditions = State.Conditions.Where(c => c != cured.Key).ToArray();
                 State.Energy += Rules.Center.Energy;
                 chase(TurnPart.Action, CareerText.Format("turn.center", ("center", CareerShown.ShownCenter(Content)), ("condition", CareerShown.Shown(cured))));
                 break;
@@ -310,7 +310,7 @@ public sealed partial class CareerRun
         }
         // The egg: only a rest counts a session against it; the steps are banked, then the hatch fires
         // once at the threshold — after the turn's result, before the events.
-        HatchReport hatch = null;
+        EggHatch hatch = null;
         // The step is only counted when every earlier condition holds, because the &&
         // short-circuits the ++. A loafed turn, a career with no egg or an egg already hatched
         // adds no step. Because the hatch records State.Hatched, it fires only once.
@@ -349,7 +349,7 @@ public sealed partial class CareerRun
         // What next: the venue hints from where the racer stands now, none on a turn that ended the career.
         var hints = State.Ended == null ? VenueHints(State.Turn) : [];
         if (hints.Count > 0)
-            chase(TurnPart.Hint, string.Join(" ", hints.Select(h => h.Text)));
+            chase(TurnPart.Hint, string.Join(" ", hints.Select(h => HintText(h))));
         var report = new TurnReport(State.Turn, options.Date, action, failed,
             new StatBlock(
                 State.Stats[0] - statsBefore[0], State.Stats[1] - statsBefore[1],
@@ -357,7 +357,7 @@ public sealed partial class CareerRun
             State.Energy - energyBefore, moodBefore, State.Mood, State.SkillPoints - spBefore,
             bonded, cheapBonded, hinted, action.RaceKey, placing, fans, goal, raceMood, level, State.Level, evolved, loafed, conditionsLine)
         {
-            Events = new(events.ToArray()),
+            Events = new ValueList<RaisedEvent>(events.ToArray()),
             // The wild Pokémon's sighting this turn or its departure: the sheet writes the line when it's there.
             Wild = options.Wild,
             Chase = wildChase,
@@ -371,14 +371,14 @@ public sealed partial class CareerRun
             TmWon = tmWon,
             Learned = allLearned,
             VenueHints = hints.Count == 0 ? ValueList<string>.Empty
-                : new(hints.Select(h => h.Text).ToArray()),
+                : new(hints.Select(h => HintText(h)).ToArray()),
             Recruit = join,
             RivalPlacing = rivalPlacing,
             RegularPlacings = regularPlacings == null ? ValueList<int>.Empty : new(regularPlacings),
             // What the race pays.
             Pay = chosen.Race?.Pay ?? 0,
             // The turn's text lines, each tagged with its part of the screen.
-            Lines = new(lines.ToArray())
+            Lines = new ValueList<TurnLine>(lines.ToArray())
         };
         _choices.Add(action.ToString());
         _playing = false;
@@ -387,7 +387,7 @@ public sealed partial class CareerRun
         State.Turn++;
         // A finished career gets its titles; otherwise the next turn's Coach visit and signature check.
         if (IsOver)
-            report = report with { Titles = new(AwardTitles()) };
+            report = report with { Titles = new ValueList<CareerTitle>(AwardTitles()) };
         else
         {
             // The Coach's visit, on its turns, unless one is already recorded there.

@@ -7,7 +7,7 @@ public sealed partial class CareerRun
     // One turn's rolls, in the fixed order a run always makes them, so asking again for a
     // turn that was already asked gives the same answer.
     readonly record struct WildRolls(int Appear, ulong Facility, ulong Species, ulong Level,
-        ulong Morph, int Shiny, ulong Stay, int Tier);
+        ulong Morph, int Shiny, ulong Stay, ulong Tier, int Throw);
 
     // What the held species evolves into now, and the condition that fired. Null when nothing
     // is due, or when an Everstone or a cancelled step holds it back. When more than one
@@ -205,7 +205,8 @@ public sealed partial class CareerRun
             Morph: rng.NextULong(),
             Shiny: rng.Next(Math.Max(1, file.ShinyOdds)),
             Stay: rng.NextULong(),
-            Tier: rng.Next(100));
+            Tier: rng.NextULong(),
+            Throw: rng.Next(100));
     }
 
     // Re-derive a wild catch's traits from its turn's stream, drawn after that turn's rolls.

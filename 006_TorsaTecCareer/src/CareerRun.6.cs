@@ -39,13 +39,13 @@ public sealed partial class CareerRun
             return new ChasePreview(f.Stat, racer, wildStat, closeness, close?.Name, null, null, 100, "friend", beside);
         }
 
-        var capture = Content.Wild.Capture(w.Species);
+        var capture = CaptureOf(w.Species);
         var lured = w.Source == "lure" ? Content.Lures.Catch : 0;
-        var ball = PickBall(w.Rarity, b => capture.Chance(b.Key, w.Stage, gauge, closeness, lured, State.Style));
+        var ball = PickBall(w.Rarity, b => capture.Chance(b.Key, w.Stage, gauge, closeness, lured, BuildStyle));
         return new ChasePreview(
             f.Stat, racer, wildStat, closeness, close?.Name,
             ball?.Key, ball is null ? null : CareerShown.Shown(ball),
-            ball is null ? 0 : capture.Chance(ball.Key, w.Stage, gauge, closeness, lured, State.Style),
+            ball is null ? 0 : capture.Chance(ball.Key, w.Stage, gauge, closeness, lured, BuildStyle),
             "throw", beside);
     }
 
@@ -454,10 +454,10 @@ public sealed partial class CareerRun
         else if (before >= friends.Max) { how = "friend"; chance = 100; }
         else
         {
-            var capture = Content.Wild.Capture(w.Species);
-            ball = PickBall(w.Rarity, b => capture.Chance(b.Key, w.Stage, before, rule.Closeness, 0, State.Style));
+            var capture = CaptureOf(w.Species);
+            ball = PickBall(w.Rarity, b => capture.Chance(b.Key, w.Stage, before, rule.Closeness, 0, BuildStyle));
             how = "throw";
-            chance = ball is null ? 0 : capture.Chance(ball.Key, w.Stage, before, rule.Closeness, 0, State.Style);
+            chance = ball is null ? 0 : capture.Chance(ball.Key, w.Stage, before, rule.Closeness, 0, BuildStyle);
         }
         if (ball is { Unlimited: false })
         {
@@ -553,10 +553,16 @@ public sealed partial class CareerRun
             "rest" => CareerText.Get("turn.where.rest"),
             "rival" => CareerText.Format("turn.where.rival", ("race", PlaceOrFacility(place, facility))),
             "event" when place is not null && Content.Events.Find(place) is not null
-                && State.Events.LastOrDefault(ev => ev.Turn == turn && ev.EventKey == place) is { } rec
+                && State.Events.LastOrDefault(ev => ev.Turn == turn && ev.Key == place) is { } rec
                 => CareerText.Format("turn.where.event", ("event", EventTitle(rec))),
             "event" => CareerText.Get("turn.where.story"),
             _ => CareerText.Format("turn.where.facility", ("facility", CareerShown.Shown(Content.GetFacility(facility)))),
         };
     }
+}
+
+public sealed partial class CareerRun
+{
+    /// <summary>One visit's rolls, in the order VisitDraws makes them.</summary>
+    private readonly record struct VisitRolls(int Appear, ulong Tier, ulong Species, ulong Level, int Shiny, int Throw);
 }

@@ -33,7 +33,7 @@ public sealed partial class CareerRun
 		var story = (ec.Text != null
 			? CareerText.Content(CareerKeys.Catch(e.Key), ec.Text)
 			: CareerText.Get(ec.Egg ? "turn.event.egg" : "turn.event.joined")).Replace("{species}", pokemon);
-		var text = Fill(story, r);
+		var text = Fill(story, r, null);
 		return Meet(r.Turn, "event", new VisitRule(100, 0, null, 100, 100, true, null), s, draws, rng, e.Key, EventTitle(r), ec.Egg ? "egg" : "event", text);
 	}
 

@@ -43,7 +43,7 @@ public sealed partial class CareerRun
         {
             var ladder = Content.MoveRules.Levels;
             // Starting moves are tagged with turn 0 so they read as known from the outset.
-            moves.AddRange(species.MoveList(1).Take(Content.MoveRules.Start).Select(k => new RivalMove(k, 0)));
+            moves.AddRange(MoveOrder(species).Take(Content.MoveRules.Start).Select(k => new RivalMove(k, 0)));
             for (var t = 2; t <= turn; t++)
             {
                 // Moves unlocked this turn: one for each ladder entry equal to t, plus `extra` on
@@ -52,7 +52,7 @@ public sealed partial class CareerRun
                 if (n == 0) continue;
                 // Keys already known are skipped, so a move is never listed twice, and Take(n) may
                 // add fewer than n when the species' list runs short.
-                foreach (var key in species.MoveList(t).Where(k => !moves.Any(m => m.Key == k)).Take(n)) moves.Add(new RivalMove(key, t));
+                foreach (var key in MoveOrder(species).Where(k => !moves.Any(m => m.Key == k)).Take(n)) moves.Add(new RivalMove(key, t));
             }
         }
         return new RivalNow(line, species.Key, rules.LevelAt(turn), step, traits, shiny, moves);
@@ -120,6 +120,9 @@ public sealed partial class CareerRun
         if (lean != null) for (var i = 0; i < 5; i++) f[i] = f[i] * (100 + lean.GetValueOrDefault(RivalRules.StatKeys[i]) * step) / 100;
         var sum = f.Sum();
         return new StatBlock(Give(f[0]), Give(f[1]), Give(f[2]), Give(f[3]), Give(f[4]));
+
+        // A stat's share of the budget, in proportion to the species' own.
+        int Give(int x) => sum <= 0 ? budget / 5 : (int)((long)x * budget / sum);
     }
 
     private (RaceEntry Entry, Species Species) NamedEntry(RivalNow now, StatBlock stats, Course course, ulong seed, int index)
@@ -236,7 +239,7 @@ public sealed partial class CareerRun
             ? CareerText.Format("rival-lib.recruit-shiny", ("rival", now.Line.Name), ("species", kept), ("level", now.Level))
             : CareerText.Format("rival-lib.recruit", ("rival", now.Line.Name), ("species", kept), ("level", now.Level));
         return new ChaseReport(species.Key, species.Name, facility, now.Level, odds, now.Shiny, Content.GetFacility(facility).Stat, 0, 0, 100, null, null, null, 100, true, "join", 0, 0, false, msg)
-            { Traits = now.Traits, Source = "rival", Place = Shown(race.Race) };
+            { Traits = now.Traits, Source = "rival", Place = race.Race.Shown() };
     }
 
     /// <summary>Whether the signature level ladder is on (17 7 20).</summary>
@@ -308,17 +311,17 @@ public sealed partial class CareerRun
             own.Add(s.Key);
         }
         // The first normal skill whose style grades 3 or lower for this build.
-        Take(normal.FirstOrDefault(s => s.Style is { } k && Natures.StyleGrade(style, k) <= 3));
+        Take(normal.FirstOrDefault(s => s.Style is { } k && StyleGrade(style, k) <= 3));
         var grades = Grades.Distances(sp);
-        var goals = Content.Scenario.Goals.Select(g => g.Distance).ToArray();
-        DistanceClass[] order = [DistanceClass.Medium, DistanceClass.Long, DistanceClass.Short, DistanceClass.Sprint];
+        var goals = Content.Scenario.Goals.Select(g => Pack.GetCourse(g.Course).DistanceClass).ToArray();
+        DistanceClass[] order = [DistanceClass.Medium, DistanceClass.Long, DistanceClass.Mile, DistanceClass.Sprint];
         // Distances with the lowest grade value come first. Ties go to the distance with more
         // goals, then to the order listed above.
-        var distance = order.OrderBy(d => grades[d]).ThenByDescending(d => goals.Count(g => g == d)).ThenBy(d => Array.IndexOf(order, d)).First();
-        Take(normal.FirstOrDefault(s => s.Distance == distance));
+        var distance = order.OrderBy(d => grades.For(d)).ThenByDescending(d => goals.Count(g => g == d)).ThenBy(d => Array.IndexOf(order, d)).First();
+        Take(normal.FirstOrDefault(s => s.Distance == distance.ToString().ToLowerInvariant()));
         var movement = MovementSkills.OrderBy(s => sp.Grades.For(s.Kind)).ThenBy(m => Array.IndexOf(MovementSkills, m)).First();
         // The movement skill is taken only when its grade is 2 or lower and the pack has it.
-        if ((int)sp.Grades.For(movement.Kind) <= 2 && Pack.Skills.TryGetValue(movement.Key, out var move)) Take(move);
+        if ((int)sp.Grades.For(movement.Kind) <= 2 && Pack.Skills.TryGetValue(movement.Skill, out var move)) Take(move);
         // Then the first plain normal hint from the specialty facility's partners (17 7 15c).
         foreach (var venue in Content.Partners.Hint.For(Rules.Facilities[Content.Specialty(sp)].Key))
         {
@@ -360,4 +363,39 @@ public sealed partial class CareerRun
     /// Always false with the gate off.
     /// </summary>
     public bool IsOwnSkill(string key) => SkillGate && OwnSkills.Contains(key);
+}
+
+public sealed partial class CareerRun
+{
+    /// <summary>The run's rival line, drawn once for the racer; null when the scenario has none.</summary>
+    public RivalLine Rival
+    {
+        get
+        {
+            if (!_rivalRead) { _rival = Content.RivalFor(Pack, Start.Species); _rivalRead = true; }
+            return _rival;
+        }
+    }
+
+    /// <summary>The scenario's regulars, each with its slot and line.</summary>
+    public IReadOnlyList<RegularLine> Regulars => _regulars ??= (Content.Scenario.Rival?.Regulars ?? [])
+        .Select((p, i) => (Pick: p, Slot: i, Species: Pack.FindSpecies(p.Species)))
+        .Where(x => x.Species is not null)
+        .Select(x => new RegularLine(x.Slot, x.Pick, new RivalLine(x.Pick.Name, x.Species!.Key,
+            RivalMatch.Forms(Pack, Content.Evolutions, x.Species), Grades.Distances(x.Species), Grades.Distances(Species))))
+        .ToArray();
+
+    /// <summary>The regulars who run a race: those whose distances hold its course's.</summary>
+    public IEnumerable<RegularLine> RegularsIn(CalendarRace race)
+    {
+        var distance = Pack.GetCourse(race.Course).DistanceClass.ToString();
+        return Regulars.Where(r => r.Pick.Distances?.Contains(distance, StringComparer.OrdinalIgnoreCase) == true);
+    }
+
+    /// <summary>Whether the rival runs a race: a big goal it doesn't sit out.</summary>
+    public bool RivalRuns(CalendarRace race) =>
+        Rival is not null && Content.Scenario.Rival is { } rules && Content.Scenario.IsBig(race) && !rules.SitsOut(race);
+
+    /// <summary>One named runner in today's field: its roster slot (-1 for the rival), its entry, species and form.</summary>
+    private sealed record NamedRunner(int Slot, RaceEntry Entry, Species Species, RivalNow Now);
 }

@@ -268,5 +268,8 @@ public sealed partial class CareerRun
     if (gold.Count > 0) parts.Add(CareerText.Format("turn.story.gold", gold.Count, ("skills", yg(gold))));
     if (steps.Count > 0) parts.Add(CareerText.Format("turn.story.white", steps.Count, ("skills", yg(steps))));
     return string.Join(" ", parts);
+
+    // The skills of some hints, listed.
+    string yg(List<StoryHint> hints) => CareerText.List(hints.Select(h => SkillName(h.Skill)).ToList(), false);
   }
 }

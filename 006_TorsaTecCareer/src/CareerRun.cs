@@ -102,7 +102,7 @@ public sealed partial class CareerRun
     public const int SkillGateVersion = 18;
     /// <summary>The grade at which a race grants a movement skill the
     /// trainee does not know.</summary>
-    public const Grade OwnMovementAt = Grade.C;
+    public const TorsaTec.Sim.Grade OwnMovementAt = TorsaTec.Sim.Grade.C;
     private string[] _ownSkills;
 
     /// <summary>Save version 16: TMs.</summary>

@@ -54,7 +54,7 @@ public sealed partial class CareerRun
                 ? CareerText.Format("turn.out.partner-evolves-boost", ("partner", Bef(r)), ("to", Continues(partnerTo)), ("n", EvolveBoost), ("stat", StatName(PartnerSpecialty(r.Partner).Stat)))
                 : CareerText.Format("turn.out.partner-evolves", ("partner", Bef(r)), ("to", Continues(partnerTo))));
         if (stays && Content.Cards.For(_partners[r.Partner].Key)?.Stays is { } ability)
-            story2.Add(CareerText.Format("turn.out.stays", ("partner", Bef(r)), ("perk", CardEffects.Name(ability.Kind)), ("value", CardEffects.Value(ability.Kind, Content.Partners.CardRule.Scale(ability.Value)))));
+            story2.Add(CareerText.Format("turn.out.stays", ("partner", Bef(r)), ("perk", CardEffects.Name(ability.Kind)), ("value", CardEffects.Value(ability.Kind, Content.Partners.CardRule.Scale(ability.Value), null))));
         string? item = bag == null ? null : Content.WildRules.FindRule.Name(bag);
         string? itemEvolves = bag == null ? null : EvolvesWith(bag);
         if (bag is not null) story2.Add(itemEvolves is not null
@@ -69,7 +69,7 @@ public sealed partial class CareerRun
         // value minus the unboosted one; with a raw +10 boosted to +12, CardStats shows 2.
         return new EventOutcomeView(chance ?? o.Chance, boosted, energy, o.Mood, o.SkillPoints, bond, bondAll, hint, skill, o.Exp, o.Friendship, new ValueList<string>(adopts), new ValueList<string>(leaves), evolves,
             story2.Count == 0 ? CareerText.Get("turn.out.nothing") : string.Join(", ", story2))
-        { Item = bag, ItemName = item, ItemEvolves = itemEvolves, CardStats = new StatBlock(boosted[0] - adds[0], boosted[1] - adds[1], boosted[2] - adds[2], boosted[3] - adds[3], boosted[4] - adds[4]), CardEnergy = energy - o.Energy, Style = style?.style, StyleFrom = style?.from ?? Grade.New, StyleTo = style?.to ?? Grade.New, Story = new ValueList<StoryHint>(told), PartnerEvolves = partnerTo, PartnerStays = stays, PartnerBoost = new StatBlock(boost[0], boost[1], boost[2], boost[3], boost[4]), Teaches = moveName != null ? teaches : null, TeachesName = moveName };
+        { Item = bag, ItemName = item, ItemEvolves = itemEvolves, CardStats = new StatBlock(boosted[0] - adds[0], boosted[1] - adds[1], boosted[2] - adds[2], boosted[3] - adds[3], boosted[4] - adds[4]), CardEnergy = energy - o.Energy, Style = style?.style, StyleFrom = style?.from ?? default, StyleTo = style?.to ?? default, Story = new ValueList<StoryHint>(told), PartnerEvolves = partnerTo, PartnerStays = stays, PartnerBoost = new StatBlock(boost[0], boost[1], boost[2], boost[3], boost[4]), Teaches = moveName != null ? teaches : null, TeachesName = moveName };
     }
 
     // What one pass over the style steps would do: where the style is, and how high this one pass
@@ -250,7 +250,7 @@ public sealed partial class CareerRun
         var next = s.Upgrades != null && Pack.Skills.TryGetValue(s.Upgrades, out var n) ? n : null;
         // Buying a skill whose base isn't owned also charges the base's discounted price, since
         // Buy adds the base too.
-        int cost = price + (next is not null && !State.Skills.Contains(next.Key) ? hint.Discount(next) : 0);
+        int cost = price + (next is not null && !State.Skills.Contains(next.Key) ? hint.Discount(State.SkillHints.GetValueOrDefault(next.Key, 0)) : 0);
         bool fits = SkillTriggers.Usable(s, Content.Scenario.Rules);
         string? why = !Content.Scenario.Rules.Skills ? CareerText.Format("skill-shop.no-skills", ("scenario", CareerShown.ShownName(Content.Scenario)))
             : have ? CareerText.Get(better ? "skill-shop.replaced" : "skill-shop.learned")

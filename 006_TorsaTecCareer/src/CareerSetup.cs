@@ -314,13 +314,13 @@ public static class CareerSetup
                                nature,
                                ability,
                                entryAsked?.Id ?? 0,
-                               items: (Dictionary<string, int>?)(collection.Items.Count == 0 ? null
+                               Items: (Dictionary<string, int>?)(collection.Items.Count == 0 ? null
                                : collection.Items.Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value)),
                                // The deck's entries by id, 0 for a borrowed friend or
                                // a species the collection lacks.
-                               deckEntries: deck.Count == 0 ? null
+                               DeckEntries: deck.Count == 0 ? null
                                : deck.Select(c => FriendSlot.Borrowed(c) ? 0 : collection.Best(c.Species)?.Id ?? 0).ToArray(),
-                               trainerSlots: content is null ? 0 : TrainerRank.Standing(content, collection)?.Slots ?? 0);
+                               Slots: content is null ? 0 : TrainerRank.Standing(content, collection)?.Slots ?? 0);
     }
 
     /// <summary>The strongest stat a species has, first by index on ties.</summary>

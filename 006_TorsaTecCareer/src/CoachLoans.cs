@@ -71,7 +71,7 @@ public static class CoachLoans
     /// This is the loan (<see cref="Take"/>) without the owner.</summary>
     public static CoachCard Lent(CareerContent content, TorsaTec.Sim.ContentPack pack,
         HallEntry h, CoachLessons lessons) =>
-        CoachPicks.Card(content, h with { Teaches = lessons }, pack, lent: true);
+        CoachPicks.Card(content, h with { Teaches = lessons }, pack, mentors: true);
 
     /// <summary>The loan as it goes to a roster: the lent card with the loan and its owner.</summary>
     public static CoachCard Take(CoachCard lent, long loan, string owner) => lent with { Loan = new CoachLoan(loan, owner) };

@@ -49,8 +49,8 @@ public static class CoachPicks
         // species.
         if(h.Grades is { Count: > 0 }) return Apts.All.ToDictionary(
             a => a, a => h.Grades.TryGetValue(Apts.Key(a), out var g) ? g
-                      : sp is null ? Grade.Decent : grades.Of(sp, a));
-        return Apts.All.ToDictionary(a => a, a => sp is null ? Grade.Decent : grades.Of(sp, a));
+                      : sp is null ? Grade.C : grades.Of(sp, a));
+        return Apts.All.ToDictionary(a => a, a => sp is null ? Grade.C : grades.Of(sp, a));
     }
 
     /// <summary>The species' own grades for a win, or null when the pack lacks the species.</summary>

@@ -86,9 +86,9 @@ public static class CoachSparks
             var signatures = rules.GreenRules;
             // The order of the checks decides which reason is reported: a missing career copy wins
             // over a mentor, and a mentor wins over the racer's own line.
-            var off = signatures is null || green.Copy is null ? GreenOff.NoCareer
-                : mentor ? GreenOff.CoachesOnly
-                : green.OwnLine ? GreenOff.OwnGreen
+            var off = signatures is null || green.Copy is null ? GreenOff.Later
+                : mentor ? GreenOff.Mentor
+                : green.OwnLine ? GreenOff.OwnLine
                 : GreenOff.None;
             // Only an unblocked signature carries a start value, a roll and a stack of one;
             // otherwise all three stay zero and the spark is not taught.

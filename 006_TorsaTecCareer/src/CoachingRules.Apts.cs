@@ -70,10 +70,10 @@ public static class Apts
 
     public static RunningStyle? StyleOf(Apt a) => a switch
     {
-        Apt.Front => RunningStyle.Front,
-        Apt.Pace => RunningStyle.Pace,
-        Apt.Late => RunningStyle.Late,
-        Apt.End => RunningStyle.End,
+        Apt.Front => RunningStyle.FrontRunner,
+        Apt.Pace => RunningStyle.PaceChaser,
+        Apt.Late => RunningStyle.LateSurger,
+        Apt.End => RunningStyle.EndCloser,
         _ => null,
     };
 
@@ -82,9 +82,9 @@ public static class Apts
     /// </summary>
     public static Apt Of(RunningStyle style) => style switch
     {
-        RunningStyle.Front => Apt.Front,
-        RunningStyle.Pace => Apt.Pace,
-        RunningStyle.Late => Apt.Late,
+        RunningStyle.FrontRunner => Apt.Front,
+        RunningStyle.PaceChaser => Apt.Pace,
+        RunningStyle.LateSurger => Apt.Late,
         _ => Apt.End,
     };
 

@@ -3,7 +3,7 @@ using TorsaTec.Sim;
 
 namespace TorsaTec.Career;
 
-public enum EntryOrigin { Caught, Rival }
+public enum EntryOrigin { Caught, Rival, Starter, Gift, Joined, Hatched, InEgg, Random, Given, Loan }
 
 public sealed record CollectionEntry(
     int Id,

@@ -15,4 +15,9 @@ public sealed record ConditionInfo(
     int Loaf = 0,
     int Energy = 0,
     int EnergyChance = 0,
-    int WearOff = 0);
+    int WearOff = 0,
+    string? Stops = null)
+{
+    /// <summary>The condition's name as the player reads it.</summary>
+    [JsonIgnore] public string Display => this.Shown();
+}

@@ -98,22 +98,22 @@ public sealed record CourseCheck(bool Can, int Spots, string? Feature, int Metre
                         Trigger.Var.CornerAgo => pos - starts[i],
                         Trigger.Var.IsRun => kind == SegmentKind.Run ? 1 : 0,
                         Trigger.Var.IsSwim => kind == SegmentKind.Swim ? 1 : 0,
-                        Trigger.Var.IsFlight => kind == SegmentKind.Flight ? 1 : 0,
+                        Trigger.Var.IsFlight => kind == SegmentKind.Fly ? 1 : 0,
                         Trigger.Var.IsClimb => kind == SegmentKind.Climb ? 1 : 0,
                         Trigger.Var.IsHazard => kind == SegmentKind.Hazard ? 1 : 0,
-                        Trigger.Var.InLastStraight => kind == SegmentKind.HomeStraight ? 1 : 0,
+                        Trigger.Var.InLastStraight => kind == SegmentKind.Final ? 1 : 0,
                         Trigger.Var.Cornering => Cornering(),
                         Trigger.Var.InBendLeft => Cornering() > 0 && seg.Bend > 0 ? 1 : 0,
                         Trigger.Var.InBendRight => Cornering() > 0 && seg.Bend < 0 ? 1 : 0,
                         Trigger.Var.Banked => Cornering() > 0 && seg.Banked ? 1 : 0,
                         Trigger.Var.RightCorner => course.Handed < 0 ? 1 : 0,
                         Trigger.Var.LeftCorner => course.Handed > 0 ? 1 : 0,
-                        Trigger.Var.SuiteWetSlope => Hz(Hazard.WetSlope),
-                        Trigger.Var.SuiteMudPuddle => Hz(Hazard.MudPuddle),
-                        Trigger.Var.SuiteInfirmary => Hz(Hazard.Infirmary),
-                        Trigger.Var.SuiteConstruction => Hz(Hazard.Construction),
-                        Trigger.Var.SuiteWindy => Hz(Hazard.Windy),
-                        Trigger.Var.SuiteSilence => Hz(Hazard.Silence),
+                        Trigger.Var.SuiteWetSlope => Hz(Hazard.Ice),
+                        Trigger.Var.SuiteMudPuddle => Hz(Hazard.Mud),
+                        Trigger.Var.SuiteInfirmary => Hz(Hazard.ToxicMarsh),
+                        Trigger.Var.SuiteConstruction => Hz(Hazard.Sand),
+                        Trigger.Var.SuiteWindy => Hz(Hazard.TallGrass),
+                        Trigger.Var.SuiteSilence => Hz(Hazard.Embers),
                         Trigger.Var.TotalDistance => total,
                         Trigger.Var.DistSprint => course.DistanceClass == DistanceClass.Sprint ? 1 : 0,
                         Trigger.Var.DistMile => course.DistanceClass == DistanceClass.Mile ? 1 : 0,
@@ -124,12 +124,12 @@ public sealed record CourseCheck(bool Can, int Spots, string? Feature, int Metre
                         Trigger.Var.FlightMetres => kindMetres[2],
                         Trigger.Var.ClimbMetres => kindMetres[3],
                         Trigger.Var.HazardMetres => kindMetres[4],
-                        Trigger.Var.WetSlopeMetres => hazardMetres[(int)Hazard.WetSlope],
-                        Trigger.Var.DirtMetres => hazardMetres[(int)Hazard.MudPuddle],
-                        Trigger.Var.InfirmaryMetres => hazardMetres[(int)Hazard.Infirmary],
-                        Trigger.Var.ConstructionMetres => hazardMetres[(int)Hazard.Construction],
-                        Trigger.Var.StrongWindMetres => hazardMetres[(int)Hazard.Windy],
-                        Trigger.Var.StrongTailwindMetres => hazardMetres[(int)Hazard.Silence],
+                        Trigger.Var.WetSlopeMetres => hazardMetres[(int)Hazard.Ice],
+                        Trigger.Var.DirtMetres => hazardMetres[(int)Hazard.Mud],
+                        Trigger.Var.InfirmaryMetres => hazardMetres[(int)Hazard.ToxicMarsh],
+                        Trigger.Var.ConstructionMetres => hazardMetres[(int)Hazard.Sand],
+                        Trigger.Var.StrongWindMetres => hazardMetres[(int)Hazard.TallGrass],
+                        Trigger.Var.StrongTailwindMetres => hazardMetres[(int)Hazard.Embers],
                         Trigger.Var.GateNumber => i + 1,
                         Trigger.Var.GateOdd => i % 2 == 0 ? 1 : 0,
                         Trigger.Var.DownhillAndNotDeep => seg.Downhill && !alt2 ? 1 : 0,
@@ -143,7 +143,7 @@ public sealed record CourseCheck(bool Can, int Spots, string? Feature, int Metre
                         // Forks never corner, and nothing corners when the race rules turn corners
                         // off; that also zeroes the left, right and banked bend vars.
                         var live = rules.Corners && !alt2;
-                        return live && kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.HomeStraight
+                        return live && kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final
                             ? Math.Abs(seg.Bend) : 0;
                     }
                 }
@@ -153,7 +153,7 @@ public sealed record CourseCheck(bool Can, int Spots, string? Feature, int Metre
             // run length an alternative asks for; it is 0 for any other feature.
             var metres = feature switch
             {
-                "final-straight" => course.Segments.Where(g => g.Kind == SegmentKind.HomeStraight).Sum(g => g.Length),
+                "final-straight" => course.Segments.Where(g => g.Kind == SegmentKind.Final).Sum(g => g.Length),
                 "run" => alt.FirstOrDefault(c => c.Var == Trigger.Var.Metres && c.Lo > 0)?.Lo ?? 0,
                 _ => 0,
             };
@@ -208,7 +208,7 @@ public sealed record CourseCheck(bool Can, int Spots, string? Feature, int Metre
         if (Has(Trigger.Var.Cornering) || Has(Trigger.Var.InBendLeft) || Has(Trigger.Var.InBendRight) || Has(Trigger.Var.Banked)) return "bends";
         // A home-straight need is labelled only when it also caps the distance left below its
         // range top; otherwise it gets no label.
-        if (Has(Trigger.Var.InLastStraight)) return alt.Any(c => c.Var == Trigger.Var.DistLeft && c.Hi < SkillTrigger.Range(Trigger.Var.DistLeft).Top) ? "final-straight" : null;
+        if (Has(Trigger.Var.InLastStraight)) return alt.Any(c => c.Var == Trigger.Var.DistLeft && c.Hi < SkillTrigger.Range(Trigger.Var.DistLeft).Hi) ? "final-straight" : null;
         if (Has(Trigger.Var.IsRun)) return alt.Any(c => c.Var == Trigger.Var.Metres && c.Lo > 0) ? "run" : null;
         return null;
 

@@ -92,3 +92,40 @@ public sealed record EventCatchInfo
 	public int	Level	{ get; init; }
 	public string	Text	{ get; init; }
 }
+
+/// <summary>One entry of events.json: when it may fire, who speaks, and its choices.</summary>
+public sealed record EventInfo
+{
+	public string			Key { get; init; } = "";
+	public string			Kind { get; init; }
+	public string			Title { get; init; }
+	public string			Text { get; init; }
+	public string			Speaker { get; init; }
+	public string			SpeakerName { get; init; }
+	public string			Stranger { get; init; }
+	public int			Weight { get; init; }
+	public int?			Max { get; init; }
+	public int?			Cooldown { get; init; }
+	public bool			Once { get; init; }
+	public int			MinTurn { get; init; }
+	public int			MaxTurn { get; init; }
+	public int			MinPlacing { get; init; }
+	public int			MaxPlacing { get; init; }
+	public bool			Failed { get; init; }
+	public bool			Hints { get; init; }
+	public int			BondLevel { get; init; }
+	public int			Gauge { get; init; }
+	public int?			StoryChoice { get; init; }
+	public string[]			After { get; init; }
+	public string[]			Needs { get; init; }
+	public string[]			Without { get; init; }
+	public string[]			Types { get; init; }
+	public EventChoiceInfo[]	Choices { get; init; } = [];
+	public EventEvolveInfo		Evolve { get; init; }
+	public EventEvolveInfo		Version { get; init; }
+	public EventInfo		Evolving { get; init; }
+	public EventCatchInfo		Catch { get; init; }
+
+	/// <summary>The weight a draw picks this event by.</summary>
+	[JsonIgnore] public int Pick => Weight;
+}

@@ -24,7 +24,7 @@ public static class FiredUp
     }
 
     public static bool IsHerb(ContentPack pack, string item)
-        => RaceKit.Item(pack, item) is { Effect: ItemEffect.SkipSave };
+        => RaceKit.Item(pack, item) is { Effect: ItemEffect.PowerHerb };
 
     /// <summary>Rounded like every other number on this screen.</summary>
     public static int Percent(int perMille) => (perMille + 5) / 10;

@@ -48,7 +48,7 @@ public static class FriendRaces
             // A move is kept only when no kept move shares its family. Transforms are the
             // exception: only another transform on the same segment blocks one. Scanning stops at
             // four moves, so the count depends on Learnable's order.
-            if (!kept.Any(p => p.Family == m.Family && (m.Family != MoveFamily.Transform || p.Segment == m.Segment)))
+            if (!kept.Any(p => p.Family == m.Family && (m.Family != MoveFamily.Traverse || p.Segment == m.Segment)))
                 kept.Add(m);
         }
         return kept.Count;
@@ -68,7 +68,7 @@ public static class FriendRaces
             Moves = [.. moves],
             Mood = null,
             Savvy = null,
-            Plan = RacePlan.Auto,
+            Plan = TorsaTec.Sim.RacePlan.None,
             Item = null,
             Trainer = "",
         };

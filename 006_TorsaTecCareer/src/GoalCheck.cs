@@ -54,9 +54,9 @@ public sealed record GoalCheck(
         bool sim = f.Moves && f.SkillTriggers;
         // 9000 divided by the judging focus, taken from 100 and kept within 20 to 100; a focus of
         // 150 gives 100 - 60 = 40. The Max guards against dividing by zero.
-        int fired = sim ? Math.Clamp(100 - 9000 / Math.Max(1, RaceSimulator.JudgingFocus(pack, setup)), 20, 100) : -1;
+        int fired = sim ? Math.Clamp(100 - 9000 / Math.Max(1, RaceSimulator.JudgingFocus(pack, setup, 0)), 20, 100) : -1;
         // Minus one marks both reads as unknown, which FocusShort relies on.
-        int firedTax = sim ? RaceSimulator.FiredUpOdds(pack, setup).PerMille : -1;
+        int firedTax = sim ? RaceSimulator.FiredUpOdds(pack, setup, 0).PerMille : -1;
 
         return new GoalCheck(r, r.Turn - run.State.Turn, preview.Favourite,
             setup.Entries.Length, r.Need, setup.Entries[0].Stats,
@@ -104,7 +104,7 @@ public sealed record GoalCheck(
                 if (step is not null) r = step; else yield return null;
 
             // Only the last non-null step is read, as the run's final result.
-            early.Add(StatReport.RanOutEarly(r));
+            early.Add(StatReport.RanOutEarly(r, 0));
         }
 
         // Sorting a copy picks the middle read; with reads 40, 120, 90 the median is 90.

@@ -11,7 +11,10 @@ public enum GuideMode
     /// <summary>
     /// Any mode other than Guided leaves every switch on and nothing due.
     /// </summary>
-    Skipped
+    Skipped,
+
+    /// <summary>Turned off for good.</summary>
+    Out
 }
 
 /// <summary>

@@ -8,7 +8,7 @@ namespace TorsaTec.Career;
 public sealed record HallEntry(ulong Seed, string Racer, string Species, bool Shiny = false, int Stars = 1,
                                string? Nature = null, string? Ability = null, bool Hidden = false, int Entry = 0,
                                string Grade = "", int Score = 0, int StatTotal = 0, int[]? Stats = null,
-                               RunningStyle Style = RunningStyle.Pace, string[]? Skills = null, int Level = 0,
+                               RunningStyle Style = RunningStyle.PaceChaser, string[]? Skills = null, int Level = 0,
                                int GoalsCleared = 0, int Goals = 0, bool Completed = false, string Ending = "",
                                int LastTurn = 0, int Races = 0, int Wins = 0, int Fans = 0,
                                HallWin[]? BigWins = null, CareerEgg? Egg = null, int Career = 0, string? Date = null,

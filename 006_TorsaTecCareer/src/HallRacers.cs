@@ -37,7 +37,7 @@ public static class HallRacers
         var s = pack.GetSpecies(h.Species);
         var stats = h.StatList;
         var ability = h.Ability;
-        var familyFirst = s.Abilities.FirstOrDefault(x => x.Family != AbilityFamily.None) ?? s.Abilities[0];
+        var familyFirst = s.Abilities.FirstOrDefault(x => x.Family != AbilityFamily.Flavor) ?? s.Abilities[0];
         // A stamped ability counts only if the species has it; otherwise the first ability with a
         // family is used, else the species' first ability.
         var key = !string.IsNullOrEmpty(ability) && s.Abilities.Any(x => x.Key == ability) ? ability : familyFirst.Key;
@@ -86,7 +86,7 @@ public static class HallRacers
 
     /// <summary>Whether the rules allow a move: flying moves need terrains, and a move's need must be met.</summary>
     private static bool Allowed(MoveInfo m, RaceRules? rules) =>
-        (m.Family != MoveFamily.Fly || (rules?.Terrains ?? false)) &&
+        (m.Family != MoveFamily.Terrain || (rules?.Terrains ?? false)) &&
         m.Needs switch {
             null or "" => true,
             "fieldMoves" => rules?.FieldMoves == true && rules.FieldObstacles,
@@ -95,7 +95,7 @@ public static class HallRacers
 
     /// <summary>Two moves clash when they share a family, unless they are cuts of different segments.</summary>
     private static bool Clashes(MoveInfo a, MoveInfo b) =>
-        a.Family == b.Family && (a.Family != MoveFamily.Cut || a.Segment == b.Segment);
+        a.Family == b.Family && (a.Family != MoveFamily.Traverse || a.Segment == b.Segment);
 
     /// <summary>The moves the game would pick for the racer on the course, at the racer's own seed.</summary>
     public static string[] DefaultMoves(ContentPack pack, HallEntry h, Course course, RaceRules rules) =>
@@ -130,7 +130,7 @@ public static class HallRacers
         return
         [
             .. Learnable(pack, s, rules)
-                .Where(m => m.Key == moves[slot] || (m.Family != MoveFamily.Engine && !others.Any(o => Clashes(o, m))))
+                .Where(m => m.Key == moves[slot] || (m.Family != MoveFamily.Flavor && !others.Any(o => Clashes(o, m))))
                 .OrderBy(m => m.Family).ThenBy(m => m.Name, StringComparer.Ordinal),
         ];
     }

@@ -28,7 +28,7 @@ public sealed record EggHatch(
 }
 
 public sealed record HaulPokemon(
-    string Species, bool Shiny, EntryOrigin Origin, bool New,
+    string Species, bool Shiny, EntryOrigin Origin, bool New = false,
     WildCatch? Catch = null, HatchRecord? Hatch = null, int Entry = 0)
 {
     public Traits Traits => Catch?.Traits ?? Hatch?.Traits ?? Traits.Plain;

@@ -7,7 +7,7 @@ public sealed record HookFact(
     string Key,
     string Name,
     string Where,
-    int Turns,
+    int Turns = 0,
     string? Rival = null,
     int Times = 100
 )

@@ -30,25 +30,6 @@ public enum Stat
     Focus
 }
 
-/// <summary>
-/// The aptitudes: four distances, four terrains and four running styles.
-/// </summary>
-public enum Apt
-{
-    Sprint,
-    Mile,
-    Medium,
-    Long,
-    Run,
-    Swim,
-    Fly,
-    Climb,
-    Front,
-    Pace,
-    Late,
-    End
-}
-
 public enum BagWhen
 {
     Now,
@@ -73,16 +54,8 @@ public enum EffectWay
     Rivals,
     Weather,
     AllRace,
-    LateRace
-}
-
-public enum EntryOrigin
-{
-    Starter,
-    Gift,
-    Caught,
-    Joined,
-    Hatched
+    LateRace,
+    Feet
 }
 
 public enum FitKind
@@ -119,13 +92,6 @@ public enum GreenOff
     Later,
     Mentor,
     OwnLine
-}
-
-public enum GuideMode
-{
-    Unasked,
-    Guided,
-    Skipped
 }
 
 public enum GuideSwitch
@@ -167,14 +133,6 @@ public interface ICareerWords
     /// </summary>
     string Name(string kind, string key, string english);
     string Content(string key, string english);
-}
-
-public enum StyleFit
-{
-    Best,
-    Good,
-    Fair,
-    Off
 }
 
 public enum PaddockMark
@@ -248,64 +206,6 @@ public enum CoachLessonKind
     Signature
 }
 
-public enum WhenKind
-{
-    Bends,
-    TightBends,
-    Straights,
-    FinalStraight,
-    BeforeFinal,
-    OnRun,
-    IntoRun,
-    OnSwim,
-    IntoSwim,
-    OnFlight,
-    IntoFlight,
-    OnClimb,
-    IntoClimb,
-    OnHazard,
-    IntoHazard,
-    IntoSection,
-    Downhill,
-    SectionAtLeast,
-    Handed,
-    Venue,
-    Gate,
-    Early,
-    MidRace,
-    LateRace,
-    FromProgress,
-    BeforeProgress,
-    LastMetres,
-    MetresToGo,
-    AllRace,
-    Leading,
-    Top,
-    Places,
-    PlaceOrBehind,
-    BackOfField,
-    FrontOfField,
-    NearLead,
-    BehindLead,
-    StaminaAtMost,
-    StaminaAtLeast,
-    RivalsClose,
-    BoxedIn,
-    Challenged,
-    Pressed,
-    Overtaking,
-    Overtaken,
-    Duel,
-    Drafting,
-    Drafted,
-    FiredUp,
-    Spurting,
-    Status,
-    Weather,
-    DistanceClass,
-    Moment
-}
-
 /// <summary>
 /// Carries no turn number, unlike WildFind, so where it happened must come from its caller.
 /// </summary>
@@ -359,7 +259,8 @@ public enum BagPocket
     Evolution,
     Tms,
     Held,
-    Balls
+    Balls,
+    Items
 }
 
 /// <summary>

@@ -36,7 +36,7 @@ public static class MoveLearning
     /// Whether the race rules allow this move: terrain moves need Terrains
     /// on, and a move needing field moves needs FieldMoves and
     /// FieldObstacles; any other need rules it out.
-    public static bool Usable(MoveInfo m, RaceRules race) => (m.Family != MoveFamily.Terrains || race.Terrains)
+    public static bool Usable(MoveInfo m, RaceRules race) => (m.Family != MoveFamily.Terrain || race.Terrains)
         && m.Needs switch
         {
             null or "" => true,

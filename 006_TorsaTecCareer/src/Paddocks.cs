@@ -110,16 +110,16 @@ public static class Paddocks
             int favourite = Favourite(ratings, i);
             RaceGrades grades = RaceSimulator.RaceGrades(pack, setup, i);
             runners.Add(new PaddockRunner(
-                Entry: i,
+                Index: i,
                 Gate: gates[i] + 1,
-                Info: entry,
+                Entry: entry,
                 Species: species,
                 Rating: ratings[i],
                 Favourite: favourite,
                 Mark: MarkFor(favourite),
-                Aptitude: grades.Route.For(CareerField.AptitudeKind(course)),
+                Terrain: grades.Route.For(CareerField.AptitudeKind(course)),
                 Distance: grades.Distance.For(course.DistanceClass),
-                Kit: kits[i],
+                Skills: kits[i],
                 Racer: i == 0));
         }
 

@@ -102,10 +102,13 @@ public sealed record PartnerRules(
     int DeckMax, int BondLevelMax, PlacementRules Placement, BondRules Bond, int HeadCount,
     HintRules Hint, BondLevel[] Levels, Dictionary<string, string> Specialties,
     string[] AutoDeck, int NatureLean = 0, BondGrowthRules? Growth = null, CardRules? Cards = null, int EvolveBoost = 0,
-    BondPaceBefore? Before = null)
+    BondPaceBefore? Before = null, string? SpecialSkill = null)
 {
     /// <summary>the growth rules a partner uses, with none when unset.</summary>
     public BondGrowthRules Grows => Growth ?? BondGrowthRules.None;
+
+    /// <summary>What a bond adds to training, in percent: a tenth of its share of the gauge.</summary>
+    public int BondedPercent(double bond) => (int)(bond * 10 / Math.Max(1, Bond.Max));
 
     /// <summary>the story-slot rules the partner puts behind its cards, named everywhere else: the pass and the tests read it as
     /// <c>…CardRule</c>, and each default keeps the run unlocked here, exactly as before the rules moved to the character.</summary>

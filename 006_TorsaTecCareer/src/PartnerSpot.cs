@@ -19,4 +19,8 @@ public sealed record PartnerSpot(int Index, string Species, string Name,
     public int HintLevels { get; init; }
     /// <summary>True when any stat lean is non-zero.</summary>
     public bool Leans => Lean.Any(x => x != 0);
+    /// <summary>The partner's training gain, in hundredths of a percent.</summary>
+    public int Gain { get; init; }
+    /// <summary>The species the partner knows about: its own.</summary>
+    public string AboutKey => Species;
 }

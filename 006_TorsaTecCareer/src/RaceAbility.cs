@@ -10,13 +10,13 @@ namespace TorsaTec.Career
             // counts as having no reaction in Use, Works and Line. Text still tells it apart
             // through its own check on pack.Reactions. Turning off ReactiveAbilities also hides
             // every reaction.
-            return !rules.ReactiveAbilities || !pack.Reactions.TryGetValue(ability, out ReactionInfo[] v) ? Array.Empty<ReactionInfo>() : v.Where(x => x.Effect != ReactionEffect.BerryLater && x.Effect != ReactionEffect.BerryOften).ToArray();
+            return !rules.ReactiveAbilities || !pack.Reactions.TryGetValue(ability, out ReactionInfo[] v) ? Array.Empty<ReactionInfo>() : v.Where(x => x.Effect != ReactionEffect.BerryEarly && x.Effect != ReactionEffect.Harvest).ToArray();
         }
         public static AbilityUse Use(ContentPack pack, AbilityInfo a, RaceRules rules)
         {
             bool family = a.Family != 0;
             bool reactive = Reactions(pack, a.Key, rules).Count > 0;
-            return family ? (reactive ? AbilityUse.Both : AbilityUse.Family) : reactive ? AbilityUse.Reaction : AbilityUse.Neither;
+            return family ? (reactive ? AbilityUse.Both : AbilityUse.Family) : reactive ? AbilityUse.Reaction : AbilityUse.Nothing;
         }
         /// <summary>
         /// True for every result of Use except the zero value of AbilityUse.
@@ -46,25 +46,25 @@ namespace TorsaTec.Career
             List<string> parts = [];
             // Passive immunities are gathered into one sentence. Distinct keeps two reactions with
             // the same match from naming it twice.
-            List<string> immunity = rs.Where(x => x.On == ReactionTrigger.Passive && x.Effect == ReactionEffect.Immunity).Select(x => Immunity(x.Match)).Distinct().ToList();
+            List<string> immunity = rs.Where(x => x.On == ReactionTrigger.Always && x.Effect == ReactionEffect.Immune).Select(x => Immunity(x.Match)).Distinct().ToList();
             if (immunity.Count > 0) Add(CareerText.Cap(CareerText.Format("abilities.immunities", ("immunities", CareerText.List(immunity, false)))));
             List<string> speedy = [];
             // Types keep the order of their first appearance, so pool[0] is the first
             // type-triggered speed-up in rs.
-            List<string> pool = rs.Where(x => x.Effect == ReactionEffect.SpeedUp && x.On == ReactionTrigger.TypeUsed).Select(x => x.Type).Distinct().ToList();
+            List<string> pool = rs.Where(x => x.Effect == ReactionEffect.SpeedUp && x.On == ReactionTrigger.HitByType).Select(x => x.Type).Distinct().ToList();
             List<string> poolName = pool.Select(TypeName).ToList();
             foreach (ReactionInfo x in rs)
             {
                 if (x.Effect != ReactionEffect.SpeedUp) continue;
                 string? w = x.On switch
                 {
-                    ReactionTrigger.TypeUsed when x.Type == pool[0] => CareerText.Format("abilities.when.type", ("types", CareerText.List(poolName, true))),
-                    ReactionTrigger.MoveUsed => CareerText.Get("abilities.when.move"),
-                    ReactionTrigger.SuperEffective => CareerText.Get("abilities.when.super"),
+                    ReactionTrigger.HitByType when x.Type == pool[0] => CareerText.Format("abilities.when.type", ("types", CareerText.List(poolName, true))),
+                    ReactionTrigger.HitByMove => CareerText.Get("abilities.when.move"),
+                    ReactionTrigger.HitSuper => CareerText.Get("abilities.when.super"),
                     ReactionTrigger.Intimidated => CareerText.Get("abilities.when.intimidated"),
-                    ReactionTrigger.Passed => CareerText.Get("abilities.when.overtaken"),
-                    ReactionTrigger.PassingOthers => CareerText.Get("abilities.when.overtaking"),
-                    ReactionTrigger.AfterStumble => CareerText.Get("abilities.when.stumble"),
+                    ReactionTrigger.Overtaken => CareerText.Get("abilities.when.overtaken"),
+                    ReactionTrigger.Overtaking => CareerText.Get("abilities.when.overtaking"),
+                    ReactionTrigger.Stumble => CareerText.Get("abilities.when.stumble"),
                     _ => null
                 };
                 // Two reactions with the same trigger, for example two MoveUsed speed-ups, give
@@ -77,20 +77,20 @@ namespace TorsaTec.Career
             // The passive immunities and the triggered speed-ups are already covered above, so
             // they are skipped here; only Enter and Tick speed-ups remain. Grouping on Seconds > 0
             // keeps timed and untimed forms of the same effect apart.
-            foreach (IGrouping<(ReactionEffect, StatusCondition, string, bool), ReactionInfo> g in rs.Where(x => x.On != ReactionTrigger.Passive || x.Effect != ReactionEffect.Immunity).Where(x => !(x.Effect == ReactionEffect.SpeedUp && x.On is not (ReactionTrigger.Enter or ReactionTrigger.Tick))).GroupBy(x => (x.Effect, x.Status, x.Match, x.Seconds > 0)))
+            foreach (IGrouping<(ReactionEffect, StatusCondition, string, bool), ReactionInfo> g in rs.Where(x => x.On != ReactionTrigger.Always || x.Effect != ReactionEffect.Immune).Where(x => !(x.Effect == ReactionEffect.SpeedUp && x.On is not (ReactionTrigger.Gate or ReactionTrigger.Tick))).GroupBy(x => (x.Effect, x.Status, x.Match, x.Seconds > 0)))
             {
                 ReactionInfo first = g.First();
                 // Every Nudge in the group is folded into one sentence listing its weathers.
-                if (first.Effect == ReactionEffect.Nudge)
+                if (first.Effect == ReactionEffect.WeatherSpeed)
                 {
                     Add(CareerText.Format("abilities.weather.speed", ("weathers", CareerText.List(g.Select(x => WeatherWord(x.Weather)).Distinct().ToList(), true))));
                     continue;
                 }
                 // Merges only when one status or stamina effect comes from more than one trigger,
                 // such as contact and hit. A single one falls through to its own phrase.
-                if (first.Effect is ReactionEffect.StatusOnStumble or ReactionEffect.DrainStamina && g.Count() > 1)
+                if (first.Effect is ReactionEffect.RivalStatus or ReactionEffect.RivalStamina && g.Count() > 1)
                 {
-                    Add(first.Effect == ReactionEffect.StatusOnStumble ? CareerText.Format("abilities.contact-or-hit.status", ("verb", StatusVerb(first.Status))) : CareerText.Get("abilities.contact-or-hit.stamina"));
+                    Add(first.Effect == ReactionEffect.RivalStatus ? CareerText.Format("abilities.contact-or-hit.status", ("verb", StatusVerb(first.Status))) : CareerText.Get("abilities.contact-or-hit.stamina"));
                     continue;
                 }
                 foreach (ReactionInfo x in g) Add(Phrase(x));
@@ -127,39 +127,39 @@ namespace TorsaTec.Career
         /// </summary>
         private static string Phrase(ReactionInfo x) => (x.On, x.Effect) switch
         {
-            (ReactionTrigger.Enter, ReactionEffect.SpeedUp) => CareerText.Get("abilities.gate.speed"),
-            (ReactionTrigger.Enter, ReactionEffect.Slow) => CareerText.Get("abilities.gate.slow"),
-            (ReactionTrigger.Collision, ReactionEffect.StatusOnStumble) => CareerText.Format("abilities.contact.status", ("verb", StatusVerb(x.Status))),
-            (ReactionTrigger.MoveUsed, ReactionEffect.StatusOnStumble) => CareerText.Format("abilities.hit.status", ("verb", StatusVerb(x.Status)), ("moves", MoveWord(x.Match))),
-            (ReactionTrigger.Collision, ReactionEffect.DrainStamina) => CareerText.Get("abilities.contact.stamina"),
-            (ReactionTrigger.MoveUsed, ReactionEffect.DrainStamina) => x.Match == "drain" ? CareerText.Get("abilities.hit.drain") : CareerText.Get("abilities.hit.stamina"),
-            (ReactionTrigger.Collision, ReactionEffect.Slow) => CareerText.Get("abilities.contact.slow"),
-            (ReactionTrigger.MoveUsed, ReactionEffect.Slow) => CareerText.Get("abilities.hit.slow"),
-            (ReactionTrigger.MoveUsed, ReactionEffect.Disable) => CareerText.Get("abilities.hit.disable"),
-            (ReactionTrigger.TypeUsed, ReactionEffect.AbsorbType) => x.Amount == 0 ? CareerText.Format("abilities.absorb.none", ("type", TypeName(x.Type))) : x.Seconds > 0 ? CareerText.Format("abilities.absorb.speed", ("type", TypeName(x.Type))) : CareerText.Format("abilities.absorb.stamina", ("type", TypeName(x.Type))),
-            (ReactionTrigger.TypeUsed, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Format("abilities.when.type", ("types", TypeName(x.Type)))),
-            (ReactionTrigger.MoveUsed, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.move")),
-            (ReactionTrigger.SuperEffective, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.super")),
+            (ReactionTrigger.Gate, ReactionEffect.SpeedUp) => CareerText.Get("abilities.gate.speed"),
+            (ReactionTrigger.Gate, ReactionEffect.RivalsSlow) => CareerText.Get("abilities.gate.slow"),
+            (ReactionTrigger.Contact, ReactionEffect.RivalStatus) => CareerText.Format("abilities.contact.status", ("verb", StatusVerb(x.Status))),
+            (ReactionTrigger.HitByMove, ReactionEffect.RivalStatus) => CareerText.Format("abilities.hit.status", ("verb", StatusVerb(x.Status)), ("moves", MoveWord(x.Match))),
+            (ReactionTrigger.Contact, ReactionEffect.RivalStamina) => CareerText.Get("abilities.contact.stamina"),
+            (ReactionTrigger.HitByMove, ReactionEffect.RivalStamina) => x.Match == "drain" ? CareerText.Get("abilities.hit.drain") : CareerText.Get("abilities.hit.stamina"),
+            (ReactionTrigger.Contact, ReactionEffect.RivalsSlow) => CareerText.Get("abilities.contact.slow"),
+            (ReactionTrigger.HitByMove, ReactionEffect.RivalsSlow) => CareerText.Get("abilities.hit.slow"),
+            (ReactionTrigger.HitByMove, ReactionEffect.DisableMove) => CareerText.Get("abilities.hit.disable"),
+            (ReactionTrigger.HitByType, ReactionEffect.Absorb) => x.Amount == 0 ? CareerText.Format("abilities.absorb.none", ("type", TypeName(x.Type))) : x.Seconds > 0 ? CareerText.Format("abilities.absorb.speed", ("type", TypeName(x.Type))) : CareerText.Format("abilities.absorb.stamina", ("type", TypeName(x.Type))),
+            (ReactionTrigger.HitByType, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Format("abilities.when.type", ("types", TypeName(x.Type)))),
+            (ReactionTrigger.HitByMove, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.move")),
+            (ReactionTrigger.HitSuper, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.super")),
             (ReactionTrigger.Intimidated, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.intimidated")),
-            (ReactionTrigger.Passed, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.overtaken")),
-            (ReactionTrigger.PassingOthers, ReactionEffect.SpeedUp) => CareerText.Get("abilities.speed.each-pass"),
-            (ReactionTrigger.AfterStumble, ReactionEffect.SpeedUp) => CareerText.Get("abilities.speed.after-stumble"),
+            (ReactionTrigger.Overtaken, ReactionEffect.SpeedUp) => SpeedsUp(CareerText.Get("abilities.when.overtaken")),
+            (ReactionTrigger.Overtaking, ReactionEffect.SpeedUp) => CareerText.Get("abilities.speed.each-pass"),
+            (ReactionTrigger.Stumble, ReactionEffect.SpeedUp) => CareerText.Get("abilities.speed.after-stumble"),
             (ReactionTrigger.Tick, ReactionEffect.SpeedUp) => CareerText.Get("abilities.tick.speed"),
-            (ReactionTrigger.Weather, ReactionEffect.Cure) => CareerText.Format("abilities.weather.cure", ("weather", WeatherWord(x.Weather))),
-            (ReactionTrigger.Weather, ReactionEffect.Heal) => CareerText.Format("abilities.weather.heal", ("weather", WeatherWord(x.Weather))),
+            (ReactionTrigger.InWeather, ReactionEffect.Cure) => CareerText.Format("abilities.weather.cure", ("weather", WeatherWord(x.Weather))),
+            (ReactionTrigger.InWeather, ReactionEffect.Heal) => CareerText.Format("abilities.weather.heal", ("weather", WeatherWord(x.Weather))),
             (ReactionTrigger.Tick, ReactionEffect.Heal) => CareerText.Get("abilities.tick.heal"),
-            (_, ReactionEffect.StepBoost) => x.Match switch { "punch" => CareerText.Get("abilities.boost.punch"), "recoil" => CareerText.Get("abilities.boost.recoil"), "finisher" => CareerText.Get("abilities.boost.finisher"), "stab" => CareerText.Get("abilities.boost.stab"), "weak" => CareerText.Get("abilities.boost.weak"), "boost" => CareerText.Get("abilities.boost.boost"), _ => CareerText.Get("abilities.boost.all") },
+            (_, ReactionEffect.BoostMoves) => x.Match switch { "punch" => CareerText.Get("abilities.boost.punch"), "recoil" => CareerText.Get("abilities.boost.recoil"), "finisher" => CareerText.Get("abilities.boost.finisher"), "stab" => CareerText.Get("abilities.boost.stab"), "weak" => CareerText.Get("abilities.boost.weak"), "boost" => CareerText.Get("abilities.boost.boost"), _ => CareerText.Get("abilities.boost.all") },
             (_, ReactionEffect.NeverMiss) => CareerText.Get("abilities.never-miss"),
             (_, ReactionEffect.BypassGuard) => CareerText.Format("abilities.bypass-guard", ("move", CareerText.Name("move", "protect", "Protect"))),
-            (_, ReactionEffect.Recoil) => CareerText.Get("abilities.short-stumble"),
-            (_, ReactionEffect.MoveSpeed) => CareerText.Get("abilities.status-speed"),
+            (_, ReactionEffect.ShortStumble) => CareerText.Get("abilities.short-stumble"),
+            (_, ReactionEffect.StatusSpeed) => CareerText.Get("abilities.status-speed"),
             (_, ReactionEffect.Dodge) => CareerText.Get("abilities.dodge"),
-            (_, ReactionEffect.AccuracyStage) => x.Amount >= 0 ? CareerText.Get("abilities.accuracy.up") : CareerText.Get("abilities.accuracy.down"),
-            (_, ReactionEffect.ResistDamage) => CareerText.Get("abilities.resist"),
-            (_, ReactionEffect.StepImmunity) => x.Match switch { "climb" => CareerText.Get("abilities.segment.climb"), "fly" => CareerText.Get("abilities.segment.fly"), "swim" => CareerText.Get("abilities.segment.swim"), "hazard" => CareerText.Get("abilities.segment.hazard"), _ => CareerText.Get("abilities.segment.flat") },
-            (_, ReactionEffect.IgnoreMiss) => CareerText.Get("abilities.ignore"),
-            (_, ReactionEffect.BerryLater) => CareerText.Get("abilities.berry.early"),
-            (_, ReactionEffect.BerryOften) => CareerText.Get("abilities.berry.harvest"),
+            (_, ReactionEffect.Accuracy) => x.Amount >= 0 ? CareerText.Get("abilities.accuracy.up") : CareerText.Get("abilities.accuracy.down"),
+            (_, ReactionEffect.Resist) => CareerText.Get("abilities.resist"),
+            (_, ReactionEffect.SegmentSpeed) => x.Match switch { "climb" => CareerText.Get("abilities.segment.climb"), "fly" => CareerText.Get("abilities.segment.fly"), "swim" => CareerText.Get("abilities.segment.swim"), "hazard" => CareerText.Get("abilities.segment.hazard"), _ => CareerText.Get("abilities.segment.flat") },
+            (_, ReactionEffect.IgnoreAbilities) => CareerText.Get("abilities.ignore"),
+            (_, ReactionEffect.BerryEarly) => CareerText.Get("abilities.berry.early"),
+            (_, ReactionEffect.Harvest) => CareerText.Get("abilities.berry.harvest"),
             (_, ReactionEffect.Cure) => CareerText.Get("abilities.cure"),
             (_, ReactionEffect.Heal) => CareerText.Get("abilities.heal"),
             _ => CareerText.Get("abilities.other")

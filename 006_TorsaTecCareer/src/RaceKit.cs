@@ -53,34 +53,34 @@ public static class RaceKit
     }
 
     /// The narration name for a plan.
-    public static string PlanName(RacePlan plan) => CareerText.Get(plan switch
+    public static string PlanName(TorsaTec.Sim.RacePlan plan) => CareerText.Get(plan switch
     {
-        RacePlan.HugRail => "kit.plan.hug-rail.name",
-        RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.name",
-        RacePlan.StalkRival => "kit.plan.stalk-rival.name",
-        RacePlan.GoWide => "kit.plan.go-wide.name",
-        RacePlan.PushPace => "kit.plan.push-pace.name",
+        TorsaTec.Sim.RacePlan.HugRail => "kit.plan.hug-rail.name",
+        TorsaTec.Sim.RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.name",
+        TorsaTec.Sim.RacePlan.StalkRival => "kit.plan.stalk-rival.name",
+        TorsaTec.Sim.RacePlan.GoWide => "kit.plan.go-wide.name",
+        TorsaTec.Sim.RacePlan.PushPace => "kit.plan.push-pace.name",
         _ => "kit.plan.none.name",
     });
 
     /// What the plan means, as told to the player.
-    public static string PlanText(RacePlan plan) => CareerText.Get(plan switch
+    public static string PlanText(TorsaTec.Sim.RacePlan plan) => CareerText.Get(plan switch
     {
-        RacePlan.HugRail => "kit.plan.hug-rail.text",
-        RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.text",
-        RacePlan.StalkRival => "kit.plan.stalk-rival.text",
-        RacePlan.GoWide => "kit.plan.go-wide.text",
-        RacePlan.PushPace => "kit.plan.push-pace.text",
+        TorsaTec.Sim.RacePlan.HugRail => "kit.plan.hug-rail.text",
+        TorsaTec.Sim.RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.text",
+        TorsaTec.Sim.RacePlan.StalkRival => "kit.plan.stalk-rival.text",
+        TorsaTec.Sim.RacePlan.GoWide => "kit.plan.go-wide.text",
+        TorsaTec.Sim.RacePlan.PushPace => "kit.plan.push-pace.text",
         _ => "kit.plan.none.text",
     });
 
     /// "I'll switch if …" — only when plans and plan switching are on and
     /// the declared plan can switch.
-    public static string SwitchText(RacePlan plan, RaceRules rules) => rules.RacePlans && rules.PlanSwitching ? CareerText.Get(plan switch
+    public static string SwitchText(TorsaTec.Sim.RacePlan plan, RaceRules rules) => rules.RacePlans && rules.PlanSwitching ? CareerText.Get(plan switch
     {
-        RacePlan.StalkRival => "kit.plan.stalk-rival.switch",
-        RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.switch",
-        RacePlan.PushPace => "kit.plan.push-pace.switch",
+        TorsaTec.Sim.RacePlan.StalkRival => "kit.plan.stalk-rival.switch",
+        TorsaTec.Sim.RacePlan.SaveForSpurt => "kit.plan.save-for-spurt.switch",
+        TorsaTec.Sim.RacePlan.PushPace => "kit.plan.push-pace.switch",
         _ => "",
     }) : "";
 
@@ -100,7 +100,7 @@ public static class RaceKit
         // Falls back to the key as the name when the pack has no such item.
         string name = CareerText.Name("item", key, ItemName(pack, key));
         ItemInfo? item = Item(pack, key);
-        return item is not null && item.Effect == ItemEffect.Rearrange ? CareerText.Format("kit.used.calm", ("item", name)) : CareerText.Format("kit.used.kicked-in", ("item", name));
+        return item is not null && item.Effect == ItemEffect.MentalHerb ? CareerText.Format("kit.used.calm", ("item", name)) : CareerText.Format("kit.used.kicked-in", ("item", name));
     }
     /// <summary>
     /// Returns the first item with this key, or null when the key is null or unknown.
@@ -116,13 +116,13 @@ public static class RaceKit
         // match.
         string? held = race.Racers[racer].Entry.Item;
         string? own = held is null ? null : "item:" + held;
-        return race.Events.Where(e => e.Racer == racer && (e.Kind == RaceEventKind.PlanDeclared
+        return race.Events.Where(e => e.Racer == racer && (e.Kind == RaceEventKind.Plan
             || (e.Kind == RaceEventKind.Item && (e.Source == own || e.Source == "rule:item-clause")))).ToList();
     }
     /// Did this racer get fired up?
     public static bool FiredUpIn(RaceResult race, int racer = 0) => race.Events.Any(e => e.Racer == racer && RaceEventReading.IsFiredUp(e));
     /// Did this racer's plan switch?
-    public static bool Switched(RaceResult race, int racer = 0) => race.Events.Any(e => e.Racer == racer && e.Kind == RaceEventKind.PlanDeclared && e.Source == "plan:switch");
+    public static bool Switched(RaceResult race, int racer = 0) => race.Events.Any(e => e.Racer == racer && e.Kind == RaceEventKind.Plan && e.Source == "plan:switch");
     /// Did this racer's own item's effect fire?
     public static bool ItemWent(RaceResult race, int racer = 0)
     {

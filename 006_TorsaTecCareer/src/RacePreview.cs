@@ -41,7 +41,7 @@ public sealed record RacePreview(CalendarRace Race, RaceTier Tier, Course Course
     /// </summary>
     public string Item { get; init; }
 
-    public RacePlan Plan { get; init; }
+    public TorsaTec.Sim.RacePlan Plan { get; init; }
 
     public FiredUpForecast FiredUp { get; init; }
 

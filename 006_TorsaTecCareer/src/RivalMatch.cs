@@ -108,7 +108,7 @@ public static class RivalMatch {
     /// <summary>The evolution path from a species: at each step the first form it evolves into that is
     /// in the pack, not legendary and of the same generation, for at most four steps and never
     /// revisiting a form.</summary>
-    static IReadOnlyList<string> Forms(ContentPack pack, EvolutionTable evolutions, Species first) {
+    internal static IReadOnlyList<string> Forms(ContentPack pack, EvolutionTable evolutions, Species first) {
         var gen = ReleaseInfo.GenOf(first.Id);
         var forms = new List<string> { first.Key };
         const int limit = 4;

@@ -20,7 +20,7 @@ public sealed record RivalPreview(
     public string? Item { get; init; }
 
     /// <summary>The plan the rival would run.</summary>
-    public RacePlan Plan { get; init; }
+    public TorsaTec.Sim.RacePlan Plan { get; init; }
 
     /// <summary>The boss's name, or null for a rank-and-file trainee.</summary>
     public string? Named { get; init; }

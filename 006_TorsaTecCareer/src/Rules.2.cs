@@ -78,6 +78,12 @@ public sealed record EventRules {
     /// </summary>
     public bool IsChainStep(string key) => Index.Steps.Contains(key);
 
+    /// <summary>Whether an event only replays one already lived: a "rewatch" kind.</summary>
+    public bool IsRewatch(string key) => Find(key)?.Kind == "rewatch";
+
+    /// <summary>How many copies of a condition the racer may hold at once: one.</summary>
+    public int DuplicateCap(string condition) => 1;
+
     // Cached lookup, rebuilt when the collections it was built from change.
     KeyIndex? _index;
 
@@ -180,3 +186,9 @@ public sealed record EventRules {
     public string ConditionName(string key) =>
         Condition(key)?.Shown() ?? key;
 }
+
+/// <summary>The chance in 100 of a partner's event after training, and of another event.</summary>
+public sealed record EventRates(int Partner, int Other);
+
+/// <summary>How often an event may fire by default, and the turns between two firings.</summary>
+public sealed record EventRepeats(int Max, int Cooldown);

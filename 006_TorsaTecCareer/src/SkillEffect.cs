@@ -63,7 +63,7 @@ public static class SkillEffect
     {
         // Events name their source with this prefix, so the key alone would never match.
         string source = "skill:" + key;
-        return race.Events.Where(e => e.Racer == entry && e.Kind == RaceEventKind.SkillActivated && e.Source == source)
+        return race.Events.Where(e => e.Racer == entry && e.Kind == RaceEventKind.Skill && e.Source == source)
             .Select(e => e.Tick).ToArray();
     }
 
@@ -145,7 +145,7 @@ public static class SkillEffect
     /// </summary>
     public static StaminaEmpty? Empty(RaceResult race, int entry = 0)
     {
-        var e = race.Events.FirstOrDefault(e => e.Racer == entry && e.Kind == RaceEventKind.StaminaExhausted);
+        var e = race.Events.FirstOrDefault(e => e.Racer == entry && e.Kind == RaceEventKind.Exhausted);
         if (e == null) return null;
         int at = e.Tick, finish = FinishTick(race, entry);
         // Looks back up to 100 ticks, five seconds, clamped to the first recorded frame.

@@ -66,7 +66,7 @@ public sealed record SkillFit(FitMark Mark, IReadOnlyList<FitLine> Lines)
         {
             var c = CourseCheck.Of(s.When, course, rules);
             if (!c.Can)
-                lines.Add(new(c.Elsewhere ? FitKind.Elsewhere : FitKind.NoFeature, FitMark.Never,
+                lines.Add(new(c.Elsewhere ? FitKind.FeatureElsewhere : FitKind.NoFeature, FitMark.Never,
                     c.Feature ?? "course"));
             else if (c.Feature is not null)
                 lines.Add(new(FitKind.Feature, FitMark.Good, c.Feature, null, c.Spots, c.Metres));

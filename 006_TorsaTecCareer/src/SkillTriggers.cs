@@ -73,12 +73,12 @@ public static class SkillTriggers
     /// <summary>Clause names that ask the course for a kind of segment.</summary>
     private static readonly Dictionary<string, SegmentKind> Kinds = new()
     {
-        ["run"] = SegmentKind.Runway,
-        ["swim"] = SegmentKind.Surface,
+        ["run"] = SegmentKind.Run,
+        ["swim"] = SegmentKind.Swim,
         ["fly"] = SegmentKind.Fly,
         ["climb"] = SegmentKind.Climb,
         ["hazard"] = SegmentKind.Hazard,
-        ["final"] = SegmentKind.Finale,
+        ["final"] = SegmentKind.Final,
     };
 
     /// <summary>Two-character operators are tried before one-character ones.</summary>

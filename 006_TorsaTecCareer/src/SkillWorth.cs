@@ -52,7 +52,7 @@ public static class SkillWorth
 	public static (RaceResult Race, bool Acted) RaceWith(ContentPack pack, RaceSetup setup, string key, int entry = 0)
 	{
 		var seen = new List<RaceMoment>();
-		var race = RaceSimulator.Run(pack, With(pack, setup, key, entry), seen: seen);
+		var race = RaceSimulator.Run(pack, With(pack, setup, key, entry), skip: null, seen: seen);
 		return (race, Acted(race, seen, key, entry));
 	}
 
@@ -63,7 +63,7 @@ public static class SkillWorth
 		// Either record counts: a skill seen as a moment or only logged as an activation event
 		// both mean it played.
 		return seen.Any(m => m.Key.Entry == entry && m.Key.Kind == MomentKind.Skill && m.Source == source)
-			|| result.Events.Any(e => e.Racer == entry && e.Kind == RaceEventKind.MomentActivated && e.Source == source);
+			|| result.Events.Any(e => e.Racer == entry && e.Kind == RaceEventKind.Skill && e.Source == source);
 	}
 
 	/// How much of one race (seconds on the finish line) learning `key` would be worth, or 0 when the skill neither acted nor upgrades one the entry has.

@@ -148,7 +148,7 @@ public sealed class SkillWorthJob
 		var seen = key is null ? null : new List<RaceMoment>();
 		var ticks = key is null
 			? RaceSimulator.RunInTicks(_pack, setup)
-			: RaceSimulator.RunInTicks(_pack, SkillWorth.With(_pack, setup, key), seen: seen);
+			: RaceSimulator.RunInTicks(_pack, SkillWorth.With(_pack, setup, key), skip: null, seen: seen);
 		RaceResult? race = null;
 		foreach (var tick in ticks)
 		{

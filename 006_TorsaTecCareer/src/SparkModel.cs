@@ -8,7 +8,10 @@ public sealed record CoachSpark(
     IReadOnlyList<Stat>? Stats = null, string? HintFor = null, bool Taught = true,
     int Levels = 0, bool Favourite = false,
     int Permille = -1,
-    GreenOff Off = GreenOff.None)
+    GreenOff Off = GreenOff.None,
+    string? Copy = null,
+    int Stack = 0,
+    int Tenths = -1)
 {
     /// <summary>
     /// A Permille of zero or more wins; otherwise Chance counts as whole percent, so a Chance of 35

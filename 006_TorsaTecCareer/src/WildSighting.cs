@@ -14,6 +14,9 @@ public sealed record WildSighting(
     /// <summary>Where the sighting came from (one of WildSource).</summary>
     public string Source { get; init; }
 
+    /// <summary>How far along its line the wild one is: 0 for a first form.</summary>
+    public int Stage { get; init; }
+
     /// <summary>True from Turn up to (not including) Turn+Stay, as long as it hasn't been chased.</summary>
     public bool StandsOn(int turn) => Chased == 0 && turn >= Turn && turn < Turn + Stay;
 }
