@@ -331,7 +331,8 @@ public static partial class RaceSimulator
 	{
 		// Plan returns a setup with the style forced when one is asked for; null falls back to the
 		// setup as given.
-		var course = RaceGrades(pack, Plan(setup, entry, style) ?? setup, entry);
+		setup = Plan(setup, entry, style) ?? setup;
+		var course = RaceGrades(pack, setup, entry);
 		var running = course.Styles?.For(course.Style ?? setup.Entries[entry].Style);
 		var rules = setup.EffectiveRules;
 		var taken = FiredUpOdds(pack, setup, entry);
