@@ -19,6 +19,8 @@ public partial class MenuScreen : Node
     private int? _hallArg;
     private bool _bagArg;
     private ulong? _seedArg;
+    private int _swapArg = -1, _teamSlotArg = -1, _focusArg = -1;   // -1: not given
+    private double _shotAt, _quitAt = -1;            // a quit time of 0 or below is unset; below 0 quits after the shot
     private bool _settingsArg, _accountArg, _trainerArg, _homePickArg, _pickerArg, _dexArg, _freeArg, _goArg, _teamArg, _teamTabOnly, _friendsArg, _revealArg, _guideArg;
     private string? _settingsRowArg, _tourArg;       // "root"/"sound"/"look" · splash/look/wild/boss/profile
     private bool _tourWhole, _tourRace, _tourBook;   // single-shot extras (the book open, the race mid-run)
@@ -36,6 +38,10 @@ public partial class MenuScreen : Node
     private Control? _pageHolder;
     private MenuCard? _chip;
     private int _tab;
+    private readonly List<MenuPage> _pages = new();  // one a tab, in MenuTabs.All order
+    private bool _atTitle = true;                    // the title shows, not a tab's page
+    private float _bugRoom;                          // the portrait title's width for the bug and the language card
+    private readonly System.Random _rng = new();
     private MenuWipe? _wipe;
     private ColorRect? _fade;
     private ColorRect? _dip;
