@@ -24,7 +24,7 @@ public static class Hd2dVoxel
     public sealed record Rounding(bool Lathe, Texture2D Map);
 
     /// <summary>A tree's crown: its middle and radii in the picture's pixels, and the row its trunk leaves it.</summary>
-    public sealed record Canopy(Vector2 Mid, Vector2 Radii, int Core);
+    public sealed record Canopy(Vector3 Mid, Vector3 Radii, int Core);
 
     /// <summary>The cheap stand-in drawn far off: a box over the body, its depth map and its corners.</summary>
     public sealed record FarBox(Mesh Box, Texture2D Depth, Vector3 Lo, Vector3 Hi);
@@ -81,8 +81,8 @@ public static class Hd2dVoxel
             for (int x = 0; x < w; x++) if (depth[x, y] > 0) across++;
             if (across > (right - left + 1) / 2) { core = y; break; }
         }
-        var leaves = new Canopy(new Vector2((left + right + 1) / 2f, (top + core + 1) / 2f),
-            new Vector2((right - left + 1) / 2f, Math.Max(1, core - top + 1) / 2f), core);
+        var leaves = new Canopy(new Vector3((left + right + 1) / 2f, (top + core + 1) / 2f, 0f),
+            new Vector3((right - left + 1) / 2f, Math.Max(1, core - top + 1) / 2f, (right - left + 1) / 2f), core);
         return Build(image, null, depth, new Rounding(false, DepthMap(depth)), leaves);
     }
 

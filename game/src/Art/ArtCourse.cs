@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using Godot;
+using TorsaTec.Art.Dressing;
+using TorsaTec.Game.Hd2d;
+using TorsaTec.Sim;
+
+namespace TorsaTec.Game.Art;
+
+/// <summary>
+/// The art kit's dressing of a course. Once <see cref="Use"/> turns it on, a course whose theme names a
+/// "dress" is dressed by the kit: its near ground is built by the kit's <see cref="CourseGround"/> from
+/// the course's own stretches instead of the terrain's tiles and props, and its far land takes the dress's
+/// look. Courses without a dress keep the terrain's own build.
+/// </summary>
+public static class ArtCourse
+{
+    /// <summary>The kit's blocks along the course, in world units.</summary>
+    private const float Block = 40f;
+
+    /// <summary>Whether the kit dresses the courses (and draws the runners, see <see cref="ArtRacers"/>).</summary>
+    public static bool On { get; private set; }
+
+    /// <summary>Turns the kit on for the races that follow.</summary>
+    public static void Use() => On = true;
+
+    /// <summary>Whether the kit dresses this course: it is on, and the course's theme names a dress.</summary>
+    public static bool Dresses(Course course) => On && TrackTheme.DressOf(course) != null;
+
+    /// <summary>
+    /// The look the far land wears: the dress's opening look, or, on a course with no dress, the kit's look
+    /// named like the horizon; null when the kit is off or has neither.
+    /// </summary>
+    public static MeadowStyle FarLook(Course course, string horizon)
+        => !On ? null : TrackTheme.DressOf(course)?.Open ?? Looks.Find(horizon);
+
+    /// <summary>
+    /// Dresses the terrain's near ground, a step at a time: the course's stretches are handed to the kit
+    /// between the track's far edge <paramref name="trackZ0"/> and near edge <paramref name="trackZ1"/>,
+    /// out to <paramref name="nearZ"/>, and the ground it builds is added to the terrain block by block.
+    /// </summary>
+    public static IEnumerable<object> Dress(Hd2dTerrain terrain, float trackZ0, float trackZ1, float nearZ)
+    {
+        var land = Land(terrain, trackZ0, trackZ1, nearZ);
+        var look = TrackTheme.DressOf(terrain.Geometry.Course);
+        yield return null;
+        var dressed = new Dressed(Block);
+        new CourseGround(land, Seed(terrain.Geometry.Course.Key), look?.Open).Build(dressed);
+        terrain.TakeOpenGround(dressed);
+        yield return null;
+        foreach (var blocks in new[] { dressed.Ground, dressed.Deep, dressed.Props, dressed.Sets })
+        {
+            foreach (var mesh in blocks.Values.Where(m => m.Triangles > 0))
+                terrain.AddChild(new MeshInstance3D { Mesh = ArtMeshes.ToArrayMesh(mesh, ArtMaterials.For) });
+            yield return null;
+        }
+    }
+
+    /// <summary>The dressing a course gets, as JSON: its look and, stretch by stretch, what the kit is
+    /// asked to lay.</summary>
+    public static string Plan(Hd2dTerrain terrain)
+    {
+        var course = terrain.Geometry.Course;
+        var look = TrackTheme.DressOf(course);
+        var land = Land(terrain, Hd2dTerrain.TrackFarZ, Hd2dTerrain.TrackNearZ, Hd2dTerrain.TrackNearZ + 8f);
+        return JsonSerializer.Serialize(new
+        {
+            course = course.Key,
+            look = look?.Look,
+            under = look?.Under,
+            spans = land.Spans.Select(s => new { x0 = s.X0, x1 = s.X1, kind = s.Kind.ToString(), set = s.Set, style = Looks.NameOf(s.Style) }),
+        });
+    }
+
+    /// <summary>What the course asks of the kit: its ground heights, its extent and its stretches.</summary>
+    private static CourseLand Land(Hd2dTerrain terrain, float trackZ0, float trackZ1, float nearZ)
+    {
+        var g = terrain.Geometry;
+        var spans = new List<Span>();
+        for (int i = 0; i < g.Course.Segments.Length; i++)
+        {
+            var look = i < terrain.Theme.Looks.Length ? terrain.Theme.Looks[i] : null;
+            spans.Add(new Span(g.StartX[i] * Hd2dTerrain.U, g.StartX[i + 1] * Hd2dTerrain.U, KindOf(g.Course.Segments[i].Kind.ToString()),
+                Dirt: false, Built: look?.Set is "interior" or "town", Set: look?.Set, Style: Looks.Find(look?.Dress?.Look)));
+        }
+        return new CourseLand
+        {
+            Height = terrain.HeightAt,
+            X0 = 0f,
+            X1 = g.TotalX * Hd2dTerrain.U,
+            FarZ = Hd2dTerrain.FarZ,
+            NearZ = nearZ,
+            TrackZ0 = trackZ0,
+            TrackZ1 = trackZ1,
+            LaneZ = (trackZ0 + trackZ1) / 2f,
+            Spans = spans,
+        };
+    }
+
+    /// <summary>The kit's kind of stretch for a segment kind, by its name.</summary>
+    private static SpanKind KindOf(string segment) => segment switch
+    {
+        _ when segment.Contains("Swim") || segment.Contains("River") || segment.Contains("Water") => SpanKind.Water,
+        _ when segment.Contains("Climb") => SpanKind.Climb,
+        _ when segment.Contains("Descent") || segment.Contains("Drop") || segment.Contains("Jump") => SpanKind.Drop,
+        _ when segment.Contains("Grass") => SpanKind.TallGrass,
+        _ => SpanKind.Run,
+    };
+
+    /// <summary>A seed from the course key that is the same on every run (string hashes are not).</summary>
+    private static long Seed(string key)
+    {
+        long seed = 17;
+        foreach (char c in key) seed = seed * 31 + c;
+        return seed;
+    }
+}
