@@ -6,6 +6,7 @@ using Godot;
 using TorsaTec.Art.People;
 using TorsaTec.Career;
 using TorsaTec.Sim;
+using RacePlan = TorsaTec.Sim.RacePlan;
 
 namespace TorsaTec.Game;
 
@@ -1332,7 +1333,7 @@ public partial class CareerPaddock : Control
         }
         // The race plan, when it isn't the balanced one.
         var plan = me.Entry.Plan;
-        if (plan != RacePlan.Balanced)
+        if (plan != RacePlan.None)
         {
             var chip = CareerKitLook.PaddockChip(PaddockText.PlanChip + " · " + RaceKit.PlanName(plan),
                 CareerKitLook.PlanWords(Run, plan), CareerKitLook.PlanFoot, F(11));
@@ -1734,7 +1735,7 @@ public partial class CareerPaddock : Control
         var tint = PeopleKit.Rgba(RacerNode.TypeColor(Run.Species.Types[0]));
         // The seed is reduced to fit a long and mixed with a constant, so the same run always
         // draws the same onlookers.
-        var rng = new Art.Rng((long)(Run.Start.Seed % (ulong)long.MaxValue) ^ 39645L);
+        var rng = new TorsaTec.Art.Rng((long)(Run.Start.Seed % (ulong)long.MaxValue) ^ 39645L);
         var people = new List<Person>();
         // The photographer is added only when the book has a folk of that exact name. The second
         // figure is always picked and tinted with the racer's type colour.

@@ -227,7 +227,7 @@ public partial class Hud : CanvasLayer
             row.Setup(info, RacerNode.Palette[info.Index % RacerNode.Palette.Length], names,
                 r.Setup.EffectiveRules.HeldItems && info.Entry.Item is { } k2 ? _view.Pack.GetItem(k2) : null,
                 r.Setup.EffectiveRules.Signatures ? _view.Pack.SignatureFor(info.Species, r.Setup.EffectiveRules.SignatureKinds)?.AtLevel(info.Entry.SignatureLevel) : null,
-                r.Setup.EffectiveRules.RacePlans ? info.Entry.Plan : RacePlan.Standard, r.Setup.EffectiveRules.LatePacing, SignatureLevelsShown(r.Setup));
+                r.Setup.EffectiveRules.RacePlans ? info.Entry.Plan : RacePlan.None, r.Setup.EffectiveRules.LatePacing, SignatureLevelsShown(r.Setup));
             if (_phone) row.Pressed += () => PhoneRowTapped(info.Index);
             else row.Pressed += () => _view.SetFollow(info.Index);
             _standings.AddChild(row);

@@ -235,7 +235,7 @@ public partial class LiveSheet : Control
         var view = View();
         // A pending join code is sent once, the first time the pick face comes up, as a watcher;
         // clearing it keeps later refreshes from sending it again.
-        if (_join != null && view == "pick") { _line.Send(new LiveJoin(_join, watch: true)); _join = null; }
+        if (_join != null && view == "pick") { _line.Send(new LiveJoin(_join, Watch: true)); _join = null; }
         // Race-again waits for the pick face and a pick; the flag clears before Quick so the next
         // refresh cannot queue twice, and the return skips building a face the queue answer will
         // replace.

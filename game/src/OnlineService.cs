@@ -674,11 +674,11 @@ public partial class OnlineService : Node
         Call<CoachLoanReply>("POST", "/coaches/borrow", new CoachBorrowRequest(code), GameText.Get("online.error.borrow"));
 
     /// <summary>What the live mode says about itself now.</summary>
-    public Task<(LiveNow, string)> LiveNow() =>
+    public Task<(LiveNow Value, string Problem)> LiveNow() =>
         Call<LiveNow>("GET", "/live/now", null, GameText.Get("online.error.load-live"));
 
     /// <summary>The live races there are to watch.</summary>
-    public Task<(LiveRaceInfo[], string)> LiveRaceList() =>
+    public Task<(LiveRaceInfo[] Value, string Problem)> LiveRaceList() =>
         Call<LiveRaceInfo[]>("GET", "/live/races", null, GameText.Get("online.error.load-live"));
 
     /// <summary>One live race, to watch.</summary>

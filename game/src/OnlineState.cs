@@ -9,6 +9,7 @@ public enum OnlineState
     SignedOut,
     Working,
     Synced,
+    Held,
     Offline,
     Problem
 }

@@ -151,8 +151,8 @@ public partial class RaceStart : CanvasLayer
         bool shows = Racer >= 0 && Clock >= LineupEnd && Clock < CountFrom - .05;
         if (shows)
         {
-            if (View.StartShot?.Subjects[0] != Racer) View.StartShot = new TorsaTec.Sim.RaceDirector.Shot(0, 1,
-                TorsaTec.Sim.RaceDirector.Kind.Push, [Racer], 45f);
+            if (View.StartShot?.Subjects[0] != Racer) View.StartShot = new RaceDirector.Shot(0, 1,
+                RaceDirector.Kind.Push, [Racer], 45f);
         }
         else View.StartShot = null;
         // Before the lineup steps up: nobody in particular; then each runner as it steps up, then the

@@ -1,4 +1,5 @@
 using Godot;
+using Range = Godot.Range;
 using System.Collections.Generic;
 
 namespace TorsaTec.Game;

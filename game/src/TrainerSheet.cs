@@ -383,7 +383,7 @@ public partial class TrainerSheet : Control
         // A problem of its own - the name in use, or a sign-in that did not go through - not a
         // detail that happened to come back empty: it stays until the state changes.
         bool offline = _onlineNote != null
-            || online?.State is OnlineState.Offline or OnlineState.SignInFailed;
+            || online?.State is OnlineState.Offline or OnlineState.Problem;
         // The local note always wins. Otherwise the service's detail shows only when offline,
         // signed in or serverless. A signed-out player with a server gets no detail line, and a
         // null detail becomes "" so Length is safe.

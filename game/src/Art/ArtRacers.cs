@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using Environment = Godot.Environment;
 
 namespace TorsaTec.Game.Art;
 

@@ -6,6 +6,7 @@ using TorsaTec.Art;
 using TorsaTec.Art.Color;
 using TorsaTec.Art.People;
 using TorsaTec.Sim;
+using Rng = TorsaTec.Art.Rng;
 
 namespace TorsaTec.Game.Hd2d;
 
