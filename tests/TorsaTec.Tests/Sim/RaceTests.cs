@@ -1,3 +1,4 @@
+using TorsaTec.Online;
 using TorsaTec.Sim;
 
 namespace TorsaTec.Tests.Sim;
@@ -19,5 +20,23 @@ public class RaceTests
         var again = RaceSimulator.RunInTicks(Shipped.Pack, FieldBuilder.Build(Shipped.Pack, Shipped.Course, 7, rules: RaceRules.Depth)).Last(r => r != null);
         Assert.Equal(race.Hash(), again.Hash());
         Assert.NotEqual(race.Hash(), RaceSimulator.Run(Shipped.Pack, FieldBuilder.Build(Shipped.Pack, Shipped.Course, 8, rules: RaceRules.Depth)).Hash());
+    }
+
+    [Fact]
+    public void AnEntryReadBackFromTheWireRunsTheSameRace()
+    {
+        var setup = FieldBuilder.Build(Shipped.Pack, Shipped.Course, 21, rules: RaceRules.Depth);
+        var read = setup with { Entries = [.. setup.Entries.Select(e => OnlineJson.Read<RaceEntry>(OnlineJson.Write(e))!)] };
+        Assert.Equal(RaceSimulator.Run(Shipped.Pack, setup).Hash(), RaceSimulator.Run(Shipped.Pack, read).Hash());
+    }
+
+    [Fact]
+    public void FixedPointArithmeticIsExact()
+    {
+        Assert.Equal(Fix.Ratio(1, 4), Fix.Half * Fix.Half);
+        Assert.Equal(-1, (-Fix.Half).Floor);
+        Assert.Equal(Fix.FromInt(9_000_000), Fix.FromInt(3000) * Fix.FromInt(3000));
+        Assert.Equal(Fix.FromInt(3), Fix.FromInt(3000) / Fix.FromInt(1000));
+        Assert.Equal(21845, Fix.Ratio(1, 3).Raw);
     }
 }
