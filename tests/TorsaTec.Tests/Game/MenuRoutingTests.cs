@@ -20,4 +20,14 @@ public class MenuRoutingTests
         Assert.False(MenuScreen.ViewerCommandLine(["--menu-freerace-go", "--seed", "5", "--quit-at", "30"]));
         Assert.True(MenuScreen.ViewerCommandLine(["--menu-freerace-go", "--no-such-flag"]));
     }
+
+    [Fact]
+    public void ATrainersNameTakesLettersOfAnyScriptButNoMarkup()
+    {
+        Assert.True(NameRules.Allowed(" Rowan-2 "));
+        Assert.True(NameRules.Allowed("Élan_K."));
+        Assert.False(NameRules.Allowed("   "));
+        Assert.False(NameRules.Allowed("[b]Rowan"));
+        Assert.False(NameRules.Allowed("{name}"));
+    }
 }
