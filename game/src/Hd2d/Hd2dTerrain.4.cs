@@ -93,6 +93,9 @@ public sealed partial class Hd2dTerrain
 		// Bend lifts each item and each model the same amount and nothing
 		// drifts. Every mesh in the floor, fields and hood cylinders.
 		foreach (var step in BendMeshes()) yield return step;
+		// Once the world is there, its pipelines are warmed through the stage's camera, so the
+		// first frames of the race don't stall compiling them.
+		WhenBuilt(() => { if (IsInsideTree() && GetViewport().GetCamera3D() is { } eye) AddChild(new Hd2dWarmUp { Camera = eye }); });
 	}
 
 	/// <summary>A viewer is only asked of once the world it frames is there: the backdrop
