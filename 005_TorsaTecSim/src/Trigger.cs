@@ -106,6 +106,17 @@ public sealed class Trigger
         Drafting, Drafted, Field, NearOf,
         Bursting, BendLeft, BendRight, Banked,
         LeftHanded, RightHanded,
+        // Read by Career's course and skill checks.
+        AtStart, Bends, Boosts, Charges, Chased, Chasing, ClimbMetres, ConstructionMetres, CornerAgo,
+        Cornering, DirtMetres, DistLeft, DistLong, DistMedium, DistMile, DistSprint, DownhillAndNotDeep,
+        Drafts, Duel, Elevation, Endurance, Entering, FinalStraight, Flight, FlightMetres, Frame, Gap,
+        GapAhead, GapBehind, GateNumber, GateOdd, Hail, HandedLeft, HandedRight, HazardMetres, Held, Hits,
+        InBendLeft, InBendRight, InLastStraight, InfirmaryMetres, IsClimb, IsFlight, IsHazard, IsRun,
+        IsSwim, Lead, LeadDistance, LeftCorner, Mat, Metres, MetresBack, MetresForward, Metric, Middle,
+        Mist, Pack, Passed, Peak, Place, PosPct, Rail, RightCorner, Rivals, River, Round, RunMetres,
+        Section, SectionMetres, SkillTicks, Slipstream, Streak, StrongTailwindMetres, StrongWindMetres,
+        SuiteConstruction, SuiteInfirmary, SuiteMudPuddle, SuiteSilence, SuiteWetSlope, SuiteWindy,
+        SwimMetres, TotalDistance, Trace, Turn, WetSlopeMetres,
     }
 
     /// <summary>
