@@ -565,6 +565,27 @@ public sealed class BigEyesScene : CutawayScene
         return new Vector2I(0, bob);
     }
 
+    /// <summary>The close: the racer under the floodlights of the baked stand, its eyes catching
+    /// at Catch and burning full from Light.</summary>
+    public override void PaintClose(CanvasItem c, float t)
+    {
+        PixelPen pen = Pen(c);
+        c.DrawTexture(_closeStadium, Vector2.Zero);
+        _closeFlashes.Draw(c, t, Vector2.Zero, 0f);
+        int width = _closeCells.X + 2;
+        int height = _closeCells.Y + 2;
+        // The glares sit over the tower lamps Stadium baked for the close, at 0.56 of the scale.
+        float lamps = Mathf.Round(height * 0.36f) - (20f + 30f) * _k * 0.56f;
+        Glare(pen, new Vector2(Mathf.Round(width * 0.18f), lamps), _k * 0.56f, t);
+        Glare(pen, new Vector2(Mathf.Round(width * 0.82f), lamps), _k * 0.56f, t);
+        int frame = SignatureArt.Step(t, 12f);
+        // The racer's feet stand two texels above the close's foot; a flier hovers a little higher.
+        float hover = _kind.Flies ? Mathf.Round(2f * Mathf.Sin(t * 6f)) - 4f : 0f;
+        Vector2 top = new Vector2(Mathf.Round(width / 2f - Sprite.Size.X / 2f), height - 2 - _bottom + hover);
+        Sprite.Draw(c, frame, top, Colors.White);
+        DrawFacets(pen, frame, top, t, t < Catch ? 0f : t < Light ? 0.4f : 1f);
+    }
+
     public override void PaintStage(CanvasItem c, float t)
     {
         PixelPen pen = Pen(c);

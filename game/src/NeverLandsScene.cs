@@ -390,6 +390,23 @@ public sealed class NeverLandsScene : CutawayScene
         return (b, .1f * Mathf.Sin(t * 12) + (g < .68f ? .08f : -.1f), g < .68f ? 7 : 13);
     }
 
+    /// <summary>The close: the dusk valley, the big balloon behind the racer burning from Flare,
+    /// and the racer hovering in front of it as it does on the stage.</summary>
+    public override void PaintClose(CanvasItem c, float t)
+    {
+        PixelPen pen = Pen(c);
+        int w = _v1.X + 2, h = _v1.Y + 2;
+        c.DrawTexture(_sky1, Vector2.Zero);
+        DrawBalloon(c, pen, _big1, _bigLit1, new Vector2(Mathf.Round(w * .68f), Mathf.Round(h * .06f)),
+                    h * .30f, t >= Flare && Burning(0, t), t, 0);
+        (float bob, float rate, float tilt) = Hover(t);
+        int frame = _kind == 0 ? Step(t, 16) : Glide;
+        Vector2 draw = (new Vector2(w * .36f, h * .6f + bob) - Sprite.Bounds(frame).GetCenter()).Floor();
+        // The wing beats at the hover's cycle rate; a glide (rate 0) holds it still.
+        float beat = rate > 0 ? .5f + .5f * Mathf.Sin(t * rate * Mathf.Tau) : 0;
+        DrawRacer(c, pen, frame, draw, beat, 1f, tilt);
+    }
+
     public override void PaintStage(CanvasItem c, float t)
     {
         Vector2I o = _o2;
