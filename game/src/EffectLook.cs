@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Godot;
 using TorsaTec.Sim;
+using RaceEffects = TorsaTec.Sim.RaceEffect;
 
 namespace TorsaTec.Game;
 
