@@ -1,0 +1,35 @@
+using TorsaTec.Design.Courses;
+using TorsaTec.Design.Skins;
+using TorsaTec.Sim;
+
+namespace TorsaTec.Tests.Design;
+
+public class ShippedPackFilesTests
+{
+    /// <summary>The repository's path of a shipped file, found above this source file.</summary>
+    static string Shipped(string rel, [System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        for (var d = new DirectoryInfo(Path.GetDirectoryName(here)!); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
+        throw new FileNotFoundException(rel);
+    }
+
+    [Fact]
+    public void TheTrackPlanReadsWithItsBandsRegionsAndVenues()
+    {
+        var plan = TrackPlan.ReadCatalog(File.ReadAllText(Shipped(TrackPlan.PlanFile)));
+        Assert.Equal(4, plan.TimeBands.Count);
+        Assert.Equal(plan.Regions[0].Key, plan.Venue("brookside")!.Region);
+    }
+
+    [Fact]
+    public void TheSkinBookReadsWithItsLineDeckAndParts()
+    {
+        var deck = Shipped("game/content/pokemon/line-skins/0001.json");
+        var book = SkinBook.FromJson(File.ReadAllText(Shipped("game/content/pokemon/skins.json")),
+            [(Path.GetFileName(deck), File.ReadAllText(deck))]);
+        Assert.Equal(Skin.RareShinySlot, book.Find("meadow-gleam")!.Slot);
+        Assert.NotNull(book.Find("plain"));
+        Assert.Equal("body", SkinParts.FromJson(File.ReadAllText(Shipped("game/content/pokemon/skins/0001.json")))!.Parts[0].Name);
+    }
+}
