@@ -342,10 +342,10 @@ public sealed partial class CareerRun
         // Wild training counts as one more head, so it is averaged in with the partners.
         var heads = partners.Count + (wild ? 1 : 0);
         var conditions = Held.Sum(c => c.Gains);
-        // Partner gains are in hundredths, so training / heads is a percent; the 100 and / 10000
-        // cancel the two percent factors. No partners and no wild gives zero heads and an empty
-        // average.
-        int S(int i) => (int)((baseGains[i] * mood / 100 + conditions) * 100 * (100 + (bond && partners.Count > 0 ? p.BondedPercent(partners.Average(p => (long)p.Bond)) : 0)) * (100 + (heads > 0 ? training / heads : 0)) / 10000);
+        // Partner gains are in hundredths of a percent, so 10000 + training / heads is the
+        // training factor in hundredths; / 1000000 cancels it and the bond's percent. No partners
+        // and no wild gives zero heads and no training or bond factor.
+        int S(int i) => (int)((baseGains[i] * mood / 100 + conditions) * (100L + (bond && partners.Count > 0 ? p.BondedPercent(partners.Average(p => (long)p.Bond)) : 0)) * (10000 + (heads > 0 ? training / heads : 0)) / 1000000);
         return new StatBlock(S(0), S(1), S(2), S(3), S(4));
     }
 }
