@@ -131,7 +131,7 @@ public sealed partial class Hd2dTerrain : Godot.Node3D {
 	private readonly record struct SceneLand(float Verge, float Rise, float RiseAt, float Close, float Hills, float Drop);
 	private readonly record struct Hill(float X, float D, float Rx, float Rd, float H);
 	private readonly record struct BerryTree(int Seg, float X, Texture2D Berry);
-	private readonly record struct Hall(int Seg, float X0, int Piers, float Foot) {
+	internal readonly record struct Hall(int Seg, float X0, int Piers, float Foot) {
 		public float Left => X0 - 10f;
 		/// <summary>
 		/// Piers are 192 units apart, with a 10-unit margin at each end.

@@ -61,7 +61,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private MeshInstance3D _mist;
     private static Shader _weatheredFurnitureShader;
     private const int GateWide = 192;
-    private const int GateTall = 163;
+    internal const int GateTall = 163;
     private const int GateArchHalf = 28;
     private const int GateArchTall = 106;
     private const int GateWindowIn = 14;
@@ -86,7 +86,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private const int HallBay = 192;
     private const int HallPier = 20;
     private const int HallSkirt = 10;
-    private const int HallArcade = 288;
+    internal const int HallArcade = 288;
     private const int HallTall = 312;
     private const int HallRecess = 6;
     private const int HallLightIn = 4;
