@@ -76,3 +76,33 @@ public class CareerRunTests
         Assert.NotEmpty(run.State.Races);
     }
 }
+
+public class CareerRuleTests
+{
+    [Fact]
+    public void AStartOrATurnOutsideTheRulesIsRefused()
+    {
+        CareerRun Begin(params PartnerCard[] deck) => CareerRun.Begin(Shipped.Content, Shipped.Pack, new CareerStart("emberkit", 1, Deck: deck));
+        Assert.Throws<ArgumentException>(() => Begin(new PartnerCard("emberkit")));
+        Assert.Throws<ArgumentException>(() => Begin(new PartnerCard("rillfin"), new PartnerCard("rillfin")));
+        Assert.Throws<ArgumentException>(() => Begin(new PartnerCard("rillfin"), new PartnerCard("mossback"), new PartnerCard("voltwick")));
+        Assert.Throws<ArgumentException>(() => CareerRun.Begin(Shipped.Content, Shipped.Pack, new CareerStart("emberkit", 1, Stars: 9)));
+
+        var run = Begin();
+        Assert.Throws<ArgumentException>(() => run.Play(CareerAction.Race("meadow-final")));
+        run.Play(CareerAction.Rest);
+        Assert.Null(run.RetryOffer);
+        Assert.Throws<InvalidOperationException>(() => run.Retry());
+    }
+
+    [Fact]
+    public void CareerContentWithoutARequiredFileFailsToLoad()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in new[] { "career.json", "partners.json" })
+            File.Copy(Path.Combine(Shipped.Dir, file), Path.Combine(dir, file));
+        Assert.Throws<FileNotFoundException>(() => CareerContent.Load(dir));
+        File.Copy(Path.Combine(Shipped.Dir, "scenario.json"), Path.Combine(dir, "scenario.json"));
+        Assert.Equal(Shipped.Content.Scenario.Races.Length, CareerContent.Load(dir).Scenario.Races.Length);
+    }
+}
