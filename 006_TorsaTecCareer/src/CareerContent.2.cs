@@ -154,7 +154,7 @@ public sealed partial class CareerContent
         return problems;
 
         bool Gold(string skill) => pack.Skills.TryGetValue(skill, out var s) && s.Tier == "gold";
-        bool White(string skill) => pack.Skills.TryGetValue(skill, out var s) && s.Tier == "white";
+        bool White(string skill) => pack.Skills.TryGetValue(skill, out var s) && s.Tier == "normal";
     }
 
     /// <summary>A card's growth, checked against the story it came out of and the line behind it: the chain, the evolution, and a form raised from an earlier form of the same line.</summary>

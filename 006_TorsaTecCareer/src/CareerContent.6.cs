@@ -237,8 +237,10 @@ public static class EventKinds
     public const string Stone = "stone";
     public const string Trade = "trade";
     public const string Friendship = "friendship";
+    /// <summary>An event that replays one already lived.</summary>
+    public const string Rewatch = "rewatch";
 
-    public static readonly string[] All = [Plain, Stone, Trade, Friendship];
+    public static readonly string[] All = [Plain, Stone, Trade, Friendship, Rewatch];
 
     /// <summary>Whether an event of this kind evolves the racer.</summary>
     public static bool Evolves(string? kind) => kind is Stone or Trade or Friendship;

@@ -63,6 +63,7 @@ public sealed partial class CareerRun
         // The partners who bond-trained this turn, and those a race's cheer reached.
         IReadOnlyList<int> bondPartners = ValueList<int>.Empty, cheered = ValueList<int>.Empty;
         int bondMultiplier = 100;   // ×100
+        StatBlock? statBonus = null;
         bool itemUsed = false;
         var itemsWon = new List<ItemCount>();
         ItemCount tmWon = null;
@@ -129,7 +130,7 @@ public sealed partial class CareerRun
                 _trainedWith = chosen.Partners.Select(s => s.Index).ToArray();
                 bonded = chosen.Partners.Count;
                 cheapBonded = chosen.Partners.Count(s => s.BondTraining);
-                if (cheapBonded > 0) { bondPartners = new ValueList<int>(chosen.Bonded.Select(s => s.Index).ToArray()); bondMultiplier = chosen.BondMultiplier; }
+                if (cheapBonded > 0) { bondPartners = new ValueList<int>(chosen.Bonded.Select(s => s.Index).ToArray()); bondMultiplier = chosen.BondMultiplier; statBonus = chosen.BondGains; }
                 hinted = chosen.Partners.Count(s => s.Hint);
                 chase(TurnPart.Action,
                     bonded > 0 ? CareerText.Format("turn.trained-with", ("facility", CareerShown.Shown(facility)), ("partners", Names(chosen.Partners))) :
@@ -365,7 +366,7 @@ public sealed partial class CareerRun
             Balls = balls.Count == 0 ? ValueList<BallCount>.Empty : new(balls),
             Hatch = hatch,
             Visit = visitor,
-            BondPartners = bondPartners, Cheered = cheered, BondMultiplier = bondMultiplier,
+            BondPartners = bondPartners, Cheered = cheered, BondMultiplier = bondMultiplier, StatBonus = statBonus,
             HeldItem = action.Item, ItemUsed = itemUsed,
             ItemsWon = itemsWon.Count == 0 ? ValueList<ItemCount>.Empty : new(itemsWon),
             TmWon = tmWon,

@@ -79,7 +79,7 @@ public sealed record EventRules {
     public bool IsChainStep(string key) => Index.Steps.Contains(key);
 
     /// <summary>Whether an event only replays one already lived: a "rewatch" kind.</summary>
-    public bool IsRewatch(string key) => Find(key)?.Kind == "rewatch";
+    public bool IsRewatch(string key) => Find(key)?.Kind == EventKinds.Rewatch;
 
     /// <summary>How many copies of a condition the racer may hold at once: one.</summary>
     public int DuplicateCap(string condition) => 1;

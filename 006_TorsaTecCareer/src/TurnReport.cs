@@ -58,6 +58,9 @@ public sealed record TurnReport(
     /// <summary>The trainee's own bond weight: 100 is one hit per partner.</summary>
     public int BondMultiplier { get; init; } = 100;
 
+    /// <summary>What bond training added to the gains, when it was on.</summary>
+    public StatBlock? StatBonus { get; init; }
+
     /// <summary>The titles earned this turn, in award order.</summary>
     public IReadOnlyList<CareerTitle> Titles { get; init; } = ValueList<CareerTitle>.Empty;
 
