@@ -7,9 +7,10 @@ namespace TorsaTec.Game;
 /// </summary>
 public readonly record struct CutawayCue(float At, string? Sfx, float Gain)
 {
-    /// <summary>A one-shot landing at <paramref name="at"/>.</summary>
-    public static CutawayCue Sound(float at, string sfx, float gain) => new(at, sfx, gain);
+    /// <summary>A one-shot landing at <paramref name="at"/>, at full gain unless told.</summary>
+    public static CutawayCue Sound(float at, string sfx, float gain = 1f) => new(at, sfx, gain);
 
-    /// <summary>A beat with no sample (<see cref="Sfx"/> is null) landing at <paramref name="at"/>.</summary>
-    public static CutawayCue Cry(float at, float gain) => new(at, null, gain);
+    /// <summary>A beat with no sample (<see cref="Sfx"/> is null) landing at <paramref name="at"/>; with no
+    /// time given it lands as the close opens.</summary>
+    public static CutawayCue Cry(float at = CutawayScene.CloseFrom, float gain = 1f) => new(at, null, gain);
 }

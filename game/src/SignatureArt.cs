@@ -43,7 +43,7 @@ public static class SignatureArt
     }
 
     /// <summary>The frame number at <paramref name="t"/> for an animation running at <paramref name="fps"/>.</summary>
-    public static int Step(float t, float fps) => (int)Mathf.Floor(t * fps);
+    public static int Step(float t, float fps = 12f) => (int)Mathf.Floor(t * fps);
 
     /// <summary><paramref name="a"/> blended toward <paramref name="b"/> by <paramref name="k"/>, clamped to 0..1.</summary>
     public static Color Mix(Color a, Color b, float k) => a.Lerp(b, Mathf.Clamp(k, 0f, 1f));
@@ -286,8 +286,8 @@ public static class SignatureArt
     }
 
     /// <summary>
-    /// Speed lines racing right to left through <see cref="Area"/> at about <c>speed</c> px/s, each between
-    /// <c>shortest</c> and <c>longest</c> px, wrapping round so the rush never ends.
+    /// Speed lines racing right to left through <see cref="Area"/> at about <c>speed</c> px/s, each at
+    /// least <c>height</c> px long and up to <c>span</c> px longer, wrapping round so the rush never ends.
     /// </summary>
     public sealed class Streaks
     {
@@ -295,7 +295,7 @@ public static class SignatureArt
 
         public readonly Rect2 Area;
 
-        public Streaks(int count, Rect2 area, int seed, float speed, Color[] colors, float shortest, float longest)
+        public Streaks(int count, Rect2 area, int seed, float speed, Color[] colors, float height, float span)
         {
             Area = area;
             if (colors == null || colors.Length == 0) colors = [Colors.White];
@@ -303,7 +303,7 @@ public static class SignatureArt
             for (int i = 0; i < _lines.Length; i++)
                 _lines[i] = (SpeedFx.Hash(seed, i * 4) * area.Size.X, Mathf.Floor(SpeedFx.Hash(seed, i * 4 + 1) * area.Size.Y),
                     speed * (0.7f + 0.6f * SpeedFx.Hash(seed, i * 4 + 2)),
-                    Mathf.Round(Mathf.Lerp(shortest, longest, SpeedFx.Hash(seed, i * 4 + 3))), colors[i % colors.Length]);
+                    Mathf.Round(height + span * SpeedFx.Hash(seed, i * 4 + 3)), colors[i % colors.Length]);
         }
 
         /// <summary>
