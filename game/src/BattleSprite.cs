@@ -134,9 +134,26 @@ public sealed class BattleSprite
 	/// <summary>One frame at its corner in the sprite, mirrored unless <paramref name="left"/>,
 	/// optionally white, and cropped to the sprite rows between <paramref name="top"/> and
 	/// <paramref name="bottom"/>.</summary>
-	public void Draw(CanvasItem canvas, int frame, Vector2 at, Color modulate, bool white = false,
-		int top = 0, int bottom = int.MaxValue, bool left = false)
+	/// The scenes' named looks come down to these: <paramref name="flip"/> reads from the other side,
+	/// the white looks (silhouette, flash, sheen, bright, additive, cutout) draw the white silhouette,
+	/// <paramref name="outline"/> draws it one pixel out on every side, and each row limit (above,
+	/// yRest, offcrop, crop) is a bottom.
+	public void Draw(CanvasItem canvas, int frame, Vector2 at, Color? modulate = null, bool white = false,
+		int top = 0, int bottom = int.MaxValue, bool left = false, bool flip = false, bool outline = false,
+		bool silhouette = false, bool flash = false, bool sheen = false, bool bright = false, bool additive = false,
+		bool cutout = false, bool arms = false, int above = int.MaxValue, int yRest = int.MaxValue,
+		int offcrop = int.MaxValue, int crop = int.MaxValue)
 	{
+		var shade = modulate ?? Colors.White;
+		left ^= flip;
+		white |= silhouette || flash || sheen || bright || additive || cutout || outline;
+		bottom = Math.Min(bottom, Math.Min(Math.Min(above, yRest), Math.Min(offcrop, crop)));
+		if (outline)
+		{
+			foreach (var step in new[] { Vector2.Left, Vector2.Right, Vector2.Up, Vector2.Down })
+				Draw(canvas, frame, at + step, shade, true, top, bottom, left);
+			return;
+		}
 		// Any frame number wraps into range. For example, -1 picks the last frame and Count picks
 		// frame 0.
 		frame = Mathf.PosMod(frame, Count);
@@ -163,23 +180,26 @@ public sealed class BattleSprite
 		var region = new Rect2(source.Position - draw, source.Size);
 		if (left)
 		{
-			canvas.DrawTextureRectRegion(texture, new Rect2(at.Floor() + corner, source.Size), region, modulate, false, true);
-			if (motes) _skin!.Particles(canvas, frame, at.Floor() + corner, true, modulate);
+			canvas.DrawTextureRectRegion(texture, new Rect2(at.Floor() + corner, source.Size), region, shade, false, true);
+			if (motes) _skin!.Particles(canvas, frame, at.Floor() + corner, true, shade);
 		}
 		else
 		{
 			// Mirrored: the corner is measured from the sprite's other side.
 			var end = at.Floor() + new Vector2(Size.X - corner.X - source.Size.X, corner.Y);
 			canvas.DrawTextureRectRegion(texture, new Rect2(end, new Vector2(-source.Size.X, source.Size.Y)),
-				region, modulate, false, true);
-			if (motes) _skin!.Particles(canvas, frame, end, false, modulate);
+				region, shade, false, true);
+			if (motes) _skin!.Particles(canvas, frame, end, false, shade);
 		}
 	}
 	/// <summary>Draws a frame turned about a fixed point: the transform is set on the canvas
 	/// and reset on the way out.</summary>
 	public void DrawTurned(CanvasItem canvas, int frame, Vector2 at, Color modulate,
-		float angle, Vector2 pivot, bool white = false)
+		float angle, Vector2 pivot, bool white = false, bool silhouette = false, bool additive = false,
+		bool frontOutline = false, bool horizontal = false)
 	{
+		white |= silhouette || additive || frontOutline;
+		if (horizontal) angle = -angle;
 		// Near-zero angles skip the transform, so the sprite stays pixel-aligned.
 		if (Mathf.Abs(angle) < 0.01f) { Draw(canvas, frame, at, modulate, white); return; }
 		var centre = pivot.Floor();
@@ -193,8 +213,9 @@ public sealed class BattleSprite
 	/// <summary>Draws a mirrored frame inside a clip rectangle given in the same space as
 	/// <paramref name="at"/>.</summary>
 	public void DrawClipped(CanvasItem canvas, int frame, Vector2 at, Color modulate,
-		Rect2 clip, bool white = false)
+		Rect2 clip, bool white = false, bool flash = false, bool frontOutline = false)
 	{
+		white |= flash || frontOutline;
 		frame = Mathf.PosMod(frame, Count);
 		var (source, corner) = _frames[frame];
 		Texture2D? texture;
@@ -288,7 +309,7 @@ public sealed class BattleSprite
 		=> Pixel(Mathf.PosMod(frame, Count), Size.X - 1 - x, y) is { A8: > 0 } c ? c : null;
 
 	/// <summary>The frame's box in the sprite's own orientation.</summary>
-	public Rect2 Bounds(int frame)
+	public Rect2 Bounds(int frame = 0)
 	{
 		var (source, corner) = _frames[Mathf.PosMod(frame, Count)];
 		return new(Size.X - corner.X - source.Size.X, corner.Y, source.Size);
