@@ -29,6 +29,8 @@ public class MeshTests
         Drawable(Made(m => Buildings.Shed(m, Vector3.Zero, 6, 4, 3, 1.5f)));
         foreach (var design in KantoRecipes.Houses)
             Drawable(Made(m => Buildings.TownHouse(m, Vector3.Zero, 7, 5, 5.4f, "roof_blue", design)));
+        Drawable(Made(m => Towers.Lighthouse(m, Vector3.Zero, 22, 0.4f)));
+        Drawable(Made(m => Towers.IndigoLeague(m, Vector3.Zero, 12, 9, 0.4f)));
     }
 
     [Fact]
