@@ -23,7 +23,11 @@ public sealed record FacilityLevel(StatBlock Gains, int Energy);
 /// <param name="SkillPoints">Skill-point cost per use.</param>
 /// <param name="Levels">Level table, indexed by the career's current level.</param>
 public sealed record Facility(string Key, string Name, Stat Stat, int FailStart,
-    int SkillPoints, FacilityLevel[] Levels);
+    int SkillPoints, FacilityLevel[] Levels)
+{
+    /// <summary>The backdrop its training stage shows; null for the plain training stage.</summary>
+    public string? Arena { get; init; }
+}
 
 /// <summary>
 /// How a new career's trainer is created: a base value plus a per-rank amount,

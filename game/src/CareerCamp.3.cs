@@ -301,7 +301,7 @@ public partial class CareerCamp : Control
                 tween.TweenProperty(_night, "color:a", 0f, BeatSeconds * 0.35);
                 tween.TweenCallback(Callable.From(() => Back(report)));
                 break;
-            case ActionKind.Relax:
+            case ActionKind.Picnic:
                 var picnic = CampLayout.Picnic.Select(CampLayout.ToScreen).ToArray();
                 CampSound.Sfx("Confirm", 1, 0, 0.03);
                 GetTree().CreateTimer(BeatSeconds * 0.35, true, false, false).Timeout += () => CampSound.Sfx("DUN_Berry", 1, 0, 0.03);
@@ -317,7 +317,7 @@ public partial class CareerCamp : Control
                 PlayCenter(report);
                 break;
             default:
-                Banner(report.TextWithout(TurnPart.Init), CareerTheme.Accent);
+                Banner(report.TextWithout(TurnPart.Action), CareerTheme.Accent);
                 var done = CreateTween();
                 done.TweenInterval(BeatSeconds);
                 done.TweenCallback(Callable.From(() => Back(report)));
@@ -340,13 +340,13 @@ public partial class CareerCamp : Control
                 Facility = facility.Key,
                 FacilityName = facility.Name,
                 Sub = sub,
-                Stats = Enumerable.Range(0, 5).Select(i => (report.Gains?[i] ?? 0, fi >= 0 ? UpAt(report.StatBonus, i) : HeldBonus(i))).ToArray(),
-                Boost = report.ActiveFriendship,
+                Stats = Enumerable.Range(0, 5).Select(i => (report.Change?[i] ?? 0, fi >= 0 ? UpAt(report.StatBonus, i) : HeldBonus(i))).ToArray(),
+                Boost = report.BondTrainings > 0,
                 Partners = partners,
                 Trainer = _racerSpecies,
                 Chase = _chasing,
                 Hatching = _hatching,
-                HatchSpecies = report.Hatch?.To,
+                HatchSpecies = report.Hatch?.Species,
                 Shiny = _run.Start.Shiny,
                 Tune = (_policy != null, pace),
                 Watch = _watchRaces,

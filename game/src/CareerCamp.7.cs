@@ -387,7 +387,7 @@ public partial class CareerCamp : Control
         _card!.Visible = false; // its card (and the rest under it) stays back until Close
         CampTip.Close(force: true);
         _sheet = new CampRacerSheet { Run = _run!, CanUse = _policy == null,
-            SkillsOn = GuideOn(GuideSwitch.Skills), CatchingOn = GuideOn(GuideSwitch.Catching) };
+            SkillsOn = GuideOn(GuideSwitch.Moves), CatchingOn = GuideOn(GuideSwitch.Catching) };
         Action? then = null;
         // Opening the bag is only queued here; it runs after the sheet has closed.
         _sheet.OpenBag += () => then = () => OpenBag(null);
@@ -469,7 +469,7 @@ public partial class CareerCamp : Control
             .FirstOrDefault();
         // The training option with cards, then the most partners, picks the facility; no match or
         // an index past the spots falls back to the snapshot demo.
-        int i = train == null ? -1 : Array.FindIndex(_content!.Rules.Facilities, f => f.Branch == train.Branch);
+        int i = train == null ? -1 : Array.FindIndex(_content!.Rules.Facilities, f => f.Key == train.Action.Facility);
         var face = i < 0 || i >= _spots.Count ? null : _spots[i].FirstFace; // front row: the headline's
         if (face != null) PointTo(Middle(face), 0.4, () => DemoClick(face, 1.7, () => PlayBagDemo()));
         else PlaySnapshotDemo();

@@ -630,7 +630,7 @@ public partial class CareerCamp : Control
             null, KeywordArgs.Build().Set("n", 15).Set("line", 1)));
         CampTip.Attach(_picnicTile, () => new(GameText.Get("camp.row.picnic").ToUpperInvariant(),
             GameText.Get("camp.row.picnic-sub"), null, new Color("e5559f")));
-        CampTip.Attach(_shopTile, () => GuideOn(GuideSwitch.Skills)
+        CampTip.Attach(_shopTile, () => GuideOn(GuideSwitch.Moves)
             ? ShopTip(false) : null);
         CampTip.Attach(_centerTile, () => new(GameText.Get("camp.dock.center"), null,
             GameText.Get("camp.center.tip"), null, KeywordArgs.Build().Set("n", 5).Set("line", 1)));
@@ -713,5 +713,5 @@ public partial class CareerCamp : Control
     }
 
     /// <summary>Whether the shop place is part of the dock right now.</summary>
-    private bool ShopShown => GuideOn(GuideSwitch.Skills) && !_run.IsOver;
+    private bool ShopShown => GuideOn(GuideSwitch.Moves) && !_run.IsOver;
 }

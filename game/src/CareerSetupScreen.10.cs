@@ -102,7 +102,7 @@ public partial class CareerSetupScreen
         string shot = _shotName ??
                       (_coachPicker != null ? "coaches"
                           : _pickArg is "lure" or "hall" ? _pickArg + "s"
-                          : _mode == Mode.Career ? (_goalsTab ? (_goalsAll ? "goals-all" : "goals")
+                          : _mode == Mode.Deck ? (_goalsTab ? (_goalsAll ? "goals-all" : "goals")
                                 : (_naturesTab ? "natures" : _abilitiesTab ? "abilities" : "deck"))
                           : (_mode == Mode.Racer ? "racers" : "partners") + (_drawer.Visible ? "-filters" : ""));
         string path = $"{_shotDir}/setup-{CareerTheme.Skin.Key}-{shot}.png";
@@ -150,7 +150,7 @@ public partial class CareerSetupScreen
             ShowDrawer(false);
             GetViewport().SetInputAsHandled();
         }
-        else if (_mode != Mode.Career)
+        else if (_mode != Mode.Deck)
         {
             ClosePicker();
             GetViewport().SetInputAsHandled();

@@ -325,7 +325,7 @@ public partial class CareerSetupScreen : Control
             GameText.Get("setup.screen.filters.best-tip"));
         // A null entry stands for Any, so each chip list opens with a no-filter chip.
         foreach (Stat? stat in new Stat?[] { null,
-            Stat.Speed, Stat.Stamina, Stat.Recovery, Stat.Fade, Stat.Gall })
+            Stat.Speed, Stat.Stamina, Stat.Power, Stat.Guts, Stat.Focus })
         {
             string label = stat is Stat s ? CareerScreenWords.StatName((int)s) : GameText.Get("setup.screen.filters.any");
             Color edge = stat is Stat t ? CareerTheme.StatColors[(int)t] : CareerTheme.FrameDark;

@@ -56,9 +56,9 @@ public partial class CareerSetupScreen
 			_naturesTitles.AddChild(CareerSetupNatures.Title(_content, subject));
 			_naturesTitles.AddChild(HeadSub(CareerSetupNatures.Sub(CareerSetupNatures.Choices(_content, subject.Entry).Count)));
 			_naturesBody.AddChild(CareerSetupNatures.For(_content, subjects, _natureShowing,
-				i => { _natureShowing = i; Refresh(); },
+				i => { _natureShowing = i; RefreshAll(); },
 				(id, nature) => {
-					(var racer, var entry) = subjects[id];
+					(var racer, var entry, _, _) = subjects[id];
 					// Changing an existing nature first asks for confirmation, and nothing is set
 					// until that is answered. Otherwise the nature goes to the racer, to slot 0 as
 					// the flute nature, or to a caught subject.
@@ -66,7 +66,7 @@ public partial class CareerSetupScreen
 					else if (racer != null) SetRacerNature(id, nature);
 					else if (id == 0) SetFluteNature(id, nature);
 					else SetCatchNature(id, nature);
-					Refresh();
+					RefreshAll();
 				}));
 		}
 

@@ -195,7 +195,7 @@ public partial class CareerSetupScreen : Control
             OpenPicker(parts[0] == "racer" ? Mode.Racer : Mode.Partner, slot);
         }
         // Search, type, stat and select only apply with a picker open.
-        if (_mode == Mode.None) return;
+        if (_mode == Mode.Deck) return;
         if (_searchArg != null)
         {
             _text = _searchArg;

@@ -49,7 +49,7 @@ public static class GuidebookIndex {
 
     /// <summary>True when every body reads at once: outside progressive mode, outside a guided career, or with From past zero.</summary>
     public static bool AllOpen(GuideProgress p, int finished)
-        => p.Mode != GuideMode.Progressive || !p.InGuidedCareer(finished) || p.From > 0;
+        => p.Mode != GuideMode.Guided || !p.InGuidedCareer(finished) || p.From > 0;
 
     /// <summary>
     /// Every body id that reads this run: all ids when <see cref="AllOpen"/> holds, otherwise the keywords
