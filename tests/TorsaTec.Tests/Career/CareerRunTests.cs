@@ -43,6 +43,7 @@ public class CareerRunTests
         Assert.NotNull(offer);
         var again = CareerRaceDay.Retry(run, day);
         Assert.Equal(day.Report.Turn, again.Report.Turn);
+        Assert.NotEqual(day.Result.Hash(), again.Result.Hash());
         Assert.Single(run.State.Races);
         Assert.Equal(CareerRun.RetryChoice, run.Choices[^1]);
         Assert.Null(run.RetryOffer);
