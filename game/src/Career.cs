@@ -3,6 +3,7 @@ using TorsaTec.Art;
 using TorsaTec.Career;
 using TorsaTec.Sim;
 using System.Linq;
+using static Godot.Control;
 using System.Collections.Generic;
 
 namespace TorsaTec.Game;

@@ -1,4 +1,5 @@
 using Godot;
+using static Godot.Control;
 using System;
 using System.Collections.Generic;
 using TorsaTec.Sim;

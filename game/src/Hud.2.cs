@@ -363,6 +363,15 @@ public partial class Hud : CanvasLayer
         var columns = new HBoxContainer();
         columns.AddThemeConstantOverride("separation", 18);
         rulesColumn.AddChild(columns);
+        // One column of the panel: its heading over its boxes.
+        VBoxContainer Column(string title)
+        {
+            var col = new VBoxContainer();
+            col.AddThemeConstantOverride("separation", 4);
+            columns.AddChild(col);
+            col.AddChild(MakeLabel(title, 16, UiTheme.Legible(UiTheme.Gold, 4.5f), UiTheme.Label));
+            return col;
+        }
         var race = Column(GameText.Get("race.rules.col-race"));
         Fill(race, _duels);
         Fill(race, _latePacing);

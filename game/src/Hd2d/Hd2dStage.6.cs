@@ -6,26 +6,14 @@ namespace TorsaTec.Game.Hd2d;
 
 public sealed partial class Hd2dStage : Node3D
 {
-  private readonly partial struct Grade : IEquatable<Grade>
+  /// <summary>A colour grade: lift and gain per channel, and saturation.</summary>
+  private readonly partial record struct Grade(Vector3 Lift, Vector3 Gain, float Sat)
   {
-    public bool Equals(Grade other)
-    {
-      // Compares through EqualityComparer defaults, so two grades whose saturation is NaN in both
-      // count as equal, unlike the == operator on floats.
-      return EqualityComparer<Vector3>.Default.Equals(rfg, other.rfg)
-          && EqualityComparer<Vector3>.Default.Equals(rfh, other.rfh)
-          && EqualityComparer<float>.Default.Equals(rfi, other.rfi);
-    }
+    /// <summary>This grade with another laid over it: each term multiplied.</summary>
+    public Grade Times(Grade other) => new(Lift * other.Lift, Gain * other.Gain, Sat * other.Sat);
 
-    /// <summary>
-    /// Lets callers write var (lift, gain, sat) = grade; the out order must stay lift, gain, sat.
-    /// </summary>
-    public void Deconstruct(out Vector3 lift, out Vector3 gain, out float sat)
-    {
-      lift = Lift;
-      gain = Gain;
-      sat = Sat;
-    }
+    /// <summary>The way from this grade to <paramref name="to"/>, <paramref name="w"/> of it (0..1).</summary>
+    public Grade Toward(Grade to, float w) => new(Lift.Lerp(to.Lift, w), Gain.Lerp(to.Gain, w), Mathf.Lerp(Sat, to.Sat, w));
   }
 
   private enum Fx
