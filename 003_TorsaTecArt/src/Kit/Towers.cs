@@ -21,7 +21,7 @@ public static class Towers
 
     /// <summary>A lighthouse <paramref name="height"/> tall on a footing sunk <paramref name="sink"/>:
     /// a tapering white tower banded in red, a gallery, the lamp room and its cap.</summary>
-    public static void Lighthouse(ArtMesh m, Vector3 at, float height, float sink)
+    public static void Lighthouse(ArtMesh m, Vector3 at, float height, float sink = 0.3f)
     {
         float r = height * 0.11f, body = height * 0.8f;
         Shapes.Box(m.Surf("footing"), at + Vector3.UnitY * (0.2f - sink) / 2, Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ,
@@ -43,7 +43,7 @@ public static class Towers
     /// <summary>The league hall: a long white block <paramref name="w"/> wide on a footing sunk
     /// <paramref name="sink"/>, a hipped red roof, a row of columns along its front and a domed tower
     /// rising <paramref name="h"/> over its middle.</summary>
-    public static void IndigoLeague(ArtMesh m, Vector3 at, float w, float h, float sink)
+    public static void IndigoLeague(ArtMesh m, Vector3 at, float w, float h, float sink = 0.3f)
     {
         float d = w * 0.5f, wallH = h * 0.4f;
         Vector3 X = Vector3.UnitX, Y = Vector3.UnitY, Z = Vector3.UnitZ;
