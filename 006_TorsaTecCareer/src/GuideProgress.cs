@@ -40,6 +40,18 @@ public sealed record GuideProgress
     public IReadOnlySet<string> Said { get; init; } = new HashSet<string>();
     public bool Quiet { get; init; }
 
+    /// <summary>The progress back from the words it is saved as: ModeText, MetText, From, SaidText and Quiet.</summary>
+    public static GuideProgress Read(string mode, string met, int from, string said, bool quiet) => new()
+    {
+        Mode = mode == ModeName(GuideMode.Guided) ? GuideMode.Guided : mode == ModeName(GuideMode.Skipped) ? GuideMode.Skipped : GuideMode.Asked,
+        Met = new HashSet<string>(met.Split(',', StringSplitOptions.RemoveEmptyEntries)),
+        From = Math.Max(0, from),
+        Said = new HashSet<string>(said.Split(',', StringSplitOptions.RemoveEmptyEntries)),
+        Quiet = quiet,
+    };
+
+    static string ModeName(GuideMode m) => m.ToString().ToLowerInvariant();
+
     /// <summary>
     /// A negative count is clamped to 0, so From is never below 0.
     /// </summary>

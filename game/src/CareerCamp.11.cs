@@ -165,7 +165,7 @@ public partial class CareerCamp : Control
 		ShopJudgement firstNever = shop.Judged.FirstOrDefault(j => j.Never && !j.Item.Learned);
 		if (firstNever != null) { shop.ShowRow(firstNever.Item.Key); await ToSignal(tree.CreateTimer(0.4), SceneTreeTimer.SignalName.Timeout); Shot("shop-never"); shop.ShowRow(shop.Judged[0].Item.Key); await ToSignal(tree.CreateTimer(0.3), SceneTreeTimer.SignalName.Timeout); }
 		// A keyword card from the top five rows, a terrain word if there is one.
-		List<KeywordLink> links = shop.Judged.Take(5).Select(j => shop.RowFor(j.Item.Key)).Where(r => r != null)
+		List<KeywordLink> links = shop.Judged.Take(5).Select(j => shop.RowOf(j.Item.Key)).Where(r => r != null)
 			.SelectMany(r => r.FindChildren("*", "", true, false).OfType<KeywordLink>())
 			.Where(l => l.Id is not "white-skill" and not "gold-skill").ToList();
 		KeywordLink link = links.FirstOrDefault(l => l.Id is "run" or "swim" or "flight") ?? links.FirstOrDefault();
@@ -400,7 +400,7 @@ public partial class CareerCamp : Control
 		}
 		_wildSpot = want;
 		if (want == null) return;
-		int fi = Array.FindIndex(_content.Rules.Facilities, f => f.Id == want.Facility);
+		int fi = Array.FindIndex(_content.Rules.Facilities, f => f.Key == want.Facility);
 		// A facility with no trail on the layout shows no wild mon, though _wildSpot is still set
 		// to it.
 		if (fi < 0 || fi >= CampLayout.Trails.Length) return;

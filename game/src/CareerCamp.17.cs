@@ -497,7 +497,7 @@ public partial class CareerCamp
                 Tops = choices.rewards?.Tops(),
                 TopsLabel = choices.rewards?.TopsLabel ?? "",
                 Speaker = face,
-                Shiny = who.Kind == SpeakerKind.Player && owner._run.Start.Shiny || who.Rival && who.Shiny,
+                Shiny = who.Kind == SpeakerKind.Racer && owner._run.Start.Shiny || who.Rival && who.Shiny,
                 Name0 = face != null && who.Name == face.Name ? GameText.Name(face) : who.Name,
                 Title = offer.Title,
                 Color = who.Rival ? CareerRival.Yellow
@@ -670,7 +670,7 @@ public partial class CareerCamp
                 return;
             }
             tour.bag = owner._bag;
-            var tms = owner._run.Bag.Where(i => i.Pocket == BagPocket.Tm).ToList();
+            var tms = owner._run.Bag.Where(i => i.Pocket == BagPocket.Tms).ToList();
             tour.later = tms.FirstOrDefault(i => !i.Ready);
             tour.ready = tms.FirstOrDefault(i => i.Ready);
             // Without pockets the tour goes straight to TMs. With pockets it visits evolution

@@ -586,11 +586,10 @@ public partial class CareerCamp : Control
             spot.Tapped += () => OnBarTapped(index);
             // A hover while the row is not live is ignored; the discard only makes the conditional
             // a statement.
-            spot.Hovered += over => _ = RowLive ? Hover(over ? index : -1) : true;
+            spot.Hovered += over => { if (RowLive) RowHover(over ? (CampRowChoice)index : null); };
             // Its state, read as a tooltip too (U.33) — the spot carries the
             // same words in the card, where touch has no hover to learn them.
-            CampTip.Attach(spot.LevelLabel, () => GetRow(index) is CampRowChoice.Option o
-                    ? FacilityTip(o.Index) : null);
+            CampTip.Attach(spot.LevelLabel, () => LevelTip(index));
             _spots.Add(spot);
         }
 
@@ -617,10 +616,10 @@ public partial class CareerCamp : Control
         // Back-only pill beside the white power tile (`§12.3.1`)
         _backButton = TileButton(null, CampIcon.Back, ring, false);
         _backButton.Word = GameText.Get("camp.picker.back").ToUpperInvariant();
-        _backButton.Tapped += () => BackToMain(true);
+        _backButton.Tapped += TrainBack;
         _bigButton = TileButton(null, CampIcon.Train, CareerTheme.Accent, true);
         _bigButton.Tapped += BigTap;
-        _bigButton.Hovered += over => _ = RowLive ? Hover(over ? DockMain : (CampRowChoice?)null) : true;
+        _bigButton.Hovered += over => { if (RowLive) RowHover(over ? DockMain : null); };
 
         CampTip.Attach(_raceTile, RaceTip);
         CampTip.Attach(_restTile, () => GuideOn(GuideSwitch.StayActive) ? StayActiveTip() : new(

@@ -175,7 +175,7 @@ public partial class CareerCamp : Control
             // low.
             int failValue = s.Fail;
             spot.FailLink.Context = new KeywordContext(id => id == "fail-chance"
-                ? new KeywordArgs().Set("value", failValue.ToString(System.Globalization.CultureInfo.InvariantCulture), CampRowModel.Tone(failValue) == RoundChance.Low ? Tone.Good : Tone.Bad)
+                ? new KeywordArgs().Set("value", failValue.ToString(System.Globalization.CultureInfo.InvariantCulture), CampRowModel.Tone(failValue) == FailTone.Fine ? Tone.Good : Tone.Bad)
                 : RowWords(id));
             spot.Rainbow = s.Offered && s.Rainbow;
             // Only the single spot with the most points gets the highlight, and only when it is
@@ -415,7 +415,7 @@ public partial class CareerCamp : Control
         ActionKind.Rest => CampRowChoice.Rest,
         ActionKind.Picnic => CampRowChoice.Picnic,
         ActionKind.Center => CampRowChoice.Center,
-        ActionKind.ChooseRace => CampRowChoice.Race,
+        ActionKind.Race => CampRowChoice.Race,
         _ => null,
     };
 }

@@ -176,7 +176,7 @@ public partial class CareerScreen : Control
         for (var i = 0; i < _cards.Count; i++)
         {
             var opt = _preview?.Options.FirstOrDefault(o =>
-                o.Action.Kind == ActionKind.Training && o.Action.Facility == _cards[i].Facility.Key);
+                o.Action.Kind == ActionKind.Train && o.Action.Facility == _cards[i].Facility.Key);
             _cards[i].SetEnabled(opt != null);
             if (opt != null) _cards[i].Bind(_run, opt);
             else _cards[i].Clear(_run.FacilityLevel(i),
@@ -304,7 +304,7 @@ public partial class CareerScreen : Control
         // Without a preview, after the run ends, hovering changes nothing.
         if (_preview == null) return;
         var opt = action == null ? null : _preview.Options.FirstOrDefault(o => o.Action == action);
-        foreach (var c in _cards) c.Hot = opt != null && opt.Action.Kind == ActionKind.Training && c.Facility.Key == opt.Action.Facility;
+        foreach (var c in _cards) c.Hot = opt != null && opt.Action.Kind == ActionKind.Train && c.Facility.Key == opt.Action.Facility;
         _rest.Hot = opt?.Action.Kind == ActionKind.Rest;
         _picnic.Hot = opt?.Action.Kind == ActionKind.Picnic;
         _race.Hot = opt != null && opt.Action.Kind.ToString() == "Race";

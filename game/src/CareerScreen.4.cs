@@ -733,8 +733,8 @@ public partial class CareerScreen
         {
             ActionKind.Train => (CareerCard?)_cards.FirstOrDefault(c => c.Facility.Key == action.Facility),
             ActionKind.Rest => _rest,
-            ActionKind.Holiday => _picnic,
-            _ => _extraCards.FirstOrDefault(x => x.Action == action).Card
+            ActionKind.Picnic => _picnic,
+            _ => _extraCards.FirstOrDefault(x => x.action == action).card
                 ?? (action.Kind.ToString() == "Race" ? _race : null),
         };
         // An unanswered event blocks play: the event is shown instead, and the action is dropped.

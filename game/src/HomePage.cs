@@ -434,7 +434,7 @@ public partial class HomePage : MenuPage
     }
 
     // A signed move on a tray card's tail: a good-toned up chip or an alert-toned down chip.
-    private Control Move(int up) => MenuStyle.Chip(up > 0 ? $"▲ {up}" : $"▼ {-up}", up > 0 ? MenuWords.ToneColor(Tone.Good) : MenuWords.ToneColor(Tone.Alert), Colors.White, T(15), MenuStyle.Data);
+    private Control Move(int up) => MenuStyle.Chip(up > 0 ? $"▲ {up}" : $"▼ {-up}", up > 0 ? MenuWords.ToneColor(Tone.Good) : MenuWords.ToneColor(Tone.Bad), Colors.White, T(15), MenuStyle.Data);
 
     // A read-only gold icon tile for a card's lead-in, on the shared well.
     private static Control Icon(string name) => MenuPage.Well(MenuStyle.IconRect(name, MenuStyle.Accent, 28), 46);

@@ -125,7 +125,7 @@ public partial class MenuScreen : Node
     private LineEdit? _nameField;
     private Label? _nameHint;
 
-    private (string Name, bool Local)? _welcomeBefore;
+    private (string trainer, bool kept)? _welcomeBefore;
 
     public RaceView? Race { get; private set; }                 // the title scene only
     public ContentPack? Pack => Race?.Pack ?? _pack;
@@ -264,7 +264,7 @@ public partial class MenuScreen : Node
             for (int i = 0; i < _pages.Count; i++)
             {
                 // Restores the card that had focus on each page before the menu was left.
-                if (MenuLaunch.LastCards.TryGetValue(MenuTabs.All[i].Token, out var last))
+                if (MenuLaunch.LastCards.TryGetValue(MenuTabs.All[i].Key, out var last))
                 {
                     _pages[i].LastCard = last;
                 }
