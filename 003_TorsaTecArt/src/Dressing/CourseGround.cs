@@ -322,6 +322,9 @@ public sealed class CourseGround
 
     public void Build(Dressed into, float dx = 1, float wide = 3)
     {
+        // The dressing answers for the ground and water it draws, so an OpenGround over it reads them.
+        into.Height = Height;
+        into.Water = WaterLevel;
         _layout = Layout(dx, wide);
         var (zs, xs, coarse, a, b) = _layout.Value;
         // Fine columns in the band around the track, coarse ones beyond it.

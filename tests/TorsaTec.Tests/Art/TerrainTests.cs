@@ -20,11 +20,14 @@ public class TerrainTests
     public void ACourseIsDressedInItsLookAndTheOpenGroundReadsIt()
     {
         var dressed = new Dressed(40);
-        new CourseGround(Land, 5, Looks.Get("kanto.forest")).Build(dressed);
+        var ground = new CourseGround(Land, 5, Looks.Get("kanto.forest"));
+        ground.Build(dressed);
         Assert.True(dressed.GroundTriangles > 0);
         foreach (var m in Meshes(dressed).Where(m => m.Triangles > 0)) MeshTests.Drawable(m);
         var open = new OpenGround(dressed, 0, 80, -30, 12);
         Assert.True(open.Open(10, 0, 0.5f));
+        Assert.Equal(ground.Height(30, -20), open.Height(30, -20));
+        Assert.NotEqual(0f, open.Height(30, -20));
         Assert.False(open.Open(-5, 0, 0.5f));
         Assert.Equal("kanto.forest", Looks.NameOf(Looks.Get("kanto.forest")));
         Assert.Throws<ArgumentException>(() => Looks.Get("kanto.nowhere"));
