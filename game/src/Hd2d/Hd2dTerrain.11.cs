@@ -113,6 +113,14 @@ public sealed partial class Hd2dTerrain : Node3D
         Dictionary<(Hd2dVoxel.Body Body, int Arm),
             List<Transform3D>> blocks = [];
         var materials = new Dictionary<Hd2dVoxel.Body, Material>();
+        // A placement joins its body's group along one 40-unit arm of the course; the material is made once a body.
+        void Add(Hd2dVoxel.Body body, Func<Material> material, float middle, Transform3D place)
+        {
+            var key = (body, Mathf.FloorToInt(middle / 40f));
+            if (!blocks.TryGetValue(key, out var spots)) blocks[key] = spots = [];
+            spots.Add(place);
+            if (!materials.ContainsKey(body)) materials[body] = material();
+        }
 
         var house_pieces = new List<TownPiece>();
         foreach (TownPiece p in town)
@@ -324,6 +332,9 @@ public sealed partial class Hd2dTerrain : Node3D
     /// end of it, two rails across, painted the picture's own way — every rail
     /// one block deep, every post three deep, with a cap along its top.
     /// </summary>
+    /// <summary>Fence bodies by bay count.</summary>
+    static readonly Dictionary<int, Hd2dVoxel.Body> FenceBodies = new();
+
     static Hd2dVoxel.Body FenceBody(int bays)
     {
         if (FenceBodies.TryGetValue(bays, out Hd2dVoxel.Body made)) return made;

@@ -168,7 +168,7 @@ public sealed partial class Hd2dTerrain : Node3D
     /// <paramref name="vary"/>: each placement gets its own variation.
     /// <paramref name="sway"/>: how far it bends in the wind, 0 for a building.
     /// </summary>
-    private static ShaderMaterial PropMaterial(Hd2dVoxel.Body body, bool vary, float sway)
+    private static ShaderMaterial PropMaterial(Hd2dVoxel.Body body, bool vary = false, float sway = 0f)
     {
         var leaves = body.Leaves != null;
         // Shaders are loaded once and shared by every material.
