@@ -87,6 +87,82 @@ public static class SkinPainter
         return painted;
     }
 
+    /// <summary>
+    /// The picture repainted, and its effect map beside it: each shown pixel opaque, its part's index
+    /// plus one in red (0 for none), its place in its part's shading in green, and in blue bit 1 for a
+    /// line and bit 2 for an accent.
+    /// </summary>
+    public static (byte[] Body, byte[] Fx) PaintWithFx(SkinRecipe r, SkinParts parts, SkinPicture p)
+    {
+        var tones = Shades(parts, p.Surface, Count(p));
+        var fx = new byte[p.Width * p.Height * 4];
+        for (int y = 0; y < p.Height; y++)
+            for (int x = 0; x < p.Width; x++)
+            {
+                int o = (y * p.Width + x) * 4;
+                if (p.Normal[o + 3] < 128 || p.Backdrop?[x, y] == true) continue;
+                uint a = Rgb(p.Normal, o), b = Rgb(p.Shiny, o);
+                fx[o + 3] = 255;
+                bool on = parts.PartOf.TryGetValue(Pair(a, b), out int k);
+                if (on)
+                {
+                    fx[o] = (byte)Math.Min(255, k + 1);
+                    fx[o + 1] = (byte)Math.Round(Along(tones[k], SkinColour.Lch(a).L, 1) * 255);
+                }
+                var role = on ? parts.Parts[k].Role : Role(a, b, p.Surface);
+                fx[o + 2] = (byte)((role == "line" ? 1 : 0) | (on && parts.Parts[k].Accent ? 2 : 0));
+            }
+        return (Paint(r, parts, p), fx);
+    }
+
+    /// <summary>
+    /// Where the counted colours land on each palette the recipe walks, by the editor's key for it
+    /// (<c>ramp</c>, <c>ramps/0</c>, <c>parts/body</c>, <c>levels</c>, a nested recipe's under <c>top/</c>
+    /// or <c>bottom/</c>): each place along it with how many pixels land there.
+    /// </summary>
+    public static IReadOnlyDictionary<string, List<(double, int)>> RampUse(SkinRecipe r, SkinParts parts, SkinSurface surface,
+        IReadOnlyDictionary<ulong, int> counts)
+    {
+        var use = new Dictionary<string, List<(double, int)>>();
+        Use(r, parts, Shades(parts, surface, counts), counts, "", use);
+        return use;
+    }
+
+    static void Use(SkinRecipe r, SkinParts parts, (double L, double C, double H, double Lo, double Hi)[] tones,
+        IReadOnlyDictionary<ulong, int> counts, string prefix, Dictionary<string, List<(double, int)>> use)
+    {
+        if (r.Kind == "gradient")
+        {
+            if (r.Top is { } top) Use(top, parts, tones, counts, prefix + "top/", use);
+            if (r.Bottom is { } bottom) Use(bottom, parts, tones, counts, prefix + "bottom/", use);
+            return;
+        }
+        var ranked = parts.Parts.Where(q => q.Role == "colour").OrderByDescending(q => q.Share).ToList();
+        foreach (var (pair, n) in counts)
+        {
+            if (!parts.PartOf.TryGetValue(pair, out int k)) continue;
+            var part = parts.Parts[k];
+            double l = SkinColour.Lch((uint)(pair >> 24)).L, t = Along(tones[k], l, r.Gamma);
+            (string Key, double At)? on = r.Kind switch
+            {
+                "ramps" when part.Role == "neutral" => r.Neutral is null ? null : ("neutral", t),
+                "ramps" when r.Ramps.Length > 0 => ($"ramps/{Math.Max(0, ranked.IndexOf(part)) % r.Ramps.Length}", r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t),
+                "parts" when r.Parts.TryGetValue(part.Name, out var paint) && paint.Ramp is { Length: > 0 } =>
+                    ($"parts/{part.Name}", Math.Clamp(0.5 + (t - 0.5) * paint.Contrast, 0, 1)),
+                "levels" => ("levels", l),
+                "metal" => ("ramp", Math.Clamp(l * r.LightScale + r.LightLift, 0, 1)),
+                _ => null,
+            };
+            if (on is not { } at) continue;
+            if (!use.TryGetValue(prefix + at.Key, out var list)) use[prefix + at.Key] = list = [];
+            list.Add((at.At, n));
+        }
+    }
+
+    /// <summary>Where a lightness sits in its part's shading, 0 at its darkest and 1 at its lightest, through the gamma.</summary>
+    static double Along((double L, double C, double H, double Lo, double Hi) tone, double l, double gamma) =>
+        Math.Pow(tone.Hi - tone.Lo > 1e-6 ? Math.Clamp((l - tone.Lo) / (tone.Hi - tone.Lo), 0, 1) : 0.5, gamma);
+
     /// <summary>A part's new colour for one pixel of <paramref name="source"/>.</summary>
     static uint Colour(SkinRecipe r, SkinParts parts, (double L, double C, double H, double Lo, double Hi)[] tones,
         int k, uint source, uint shiny, SkinPicture p, int x, int y)
@@ -94,9 +170,7 @@ public static class SkinPainter
         var part = parts.Parts[k];
         var tone = tones[k];
         var (l, ch, h) = SkinColour.Lch(source);
-        // Where the pixel sits in its part's lightness, 0 at its darkest and 1 at its lightest.
-        double t = tone.Hi - tone.Lo > 1e-6 ? Math.Clamp((l - tone.Lo) / (tone.Hi - tone.Lo), 0, 1) : 0.5;
-        t = Math.Pow(t, r.Gamma);
+        double t = Along(tone, l, r.Gamma);
         uint c;
         if (part.Role == "line" && r.Line is { } line)
         {

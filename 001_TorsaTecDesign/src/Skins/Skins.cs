@@ -7,7 +7,7 @@ namespace TorsaTec.Design.Skins;
 /// RareShiny and Shiny are separate kinds, as is Shared.
 /// </summary>
 public enum LookKind { Normal, Shiny, RareShiny, Special, Shared }
-public enum SkinSurface { Race, Portrait, Emotion, Battle, Topos }
+public enum SkinSurface { Race, Portrait, Emotion, Battle, Topos, Head, Face, Palette }
 
 public enum SkinFieldType
 {
@@ -16,7 +16,8 @@ public enum SkinFieldType
     /// value to be absent.
     /// </summary>
     Number, OptionalNumber, Colour, OptionalColour, Ramp, OptionalRamp,
-    Steps, Ramps, Levels, Cuts, Bool, Parts, Bands, Recipe, Span, Hue, Amount, Theme
+    Steps, Ramps, Levels, Cuts, Bool, Parts, Bands, Recipe, Span, Hue, Amount, Theme,
+    SmoothSteps, Duration, Toggle, PartOverrides, HueBands, Nested
 }
 
 public enum SkinFlagKind { Unpainted, PartsMerge, ColourBlind, OutlineFades, Flat, Unchanged, Stranded, Warning, Note }

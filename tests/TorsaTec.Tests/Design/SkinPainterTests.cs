@@ -42,4 +42,12 @@ public class SkinPainterTests
         recipe.Strength["race"] = 0;
         Assert.Equal(Picture().Normal, SkinPainter.Paint(recipe, Parts(), Picture()));
     }
+
+    [Fact]
+    public void TheEffectMapNamesEachPixelsPartAndMarksTheAccents()
+    {
+        var (body, fx) = SkinPainter.PaintWithFx(new SkinRecipe(), Parts(), Picture());
+        Assert.Equal(Picture().Normal, body);
+        Assert.Equal(new byte[] { 1, 255, 0, 255, 1, 0, 0, 255, 2, 128, 2, 255 }, fx);
+    }
 }
