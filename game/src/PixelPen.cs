@@ -60,7 +60,7 @@ public readonly partial struct PixelPen
     /// <summary>The runs a piece records. Null draws them instead.</summary>
     public readonly List<(Godot.Rect2 Rect, Godot.Color Color)> Into;
 
-    public PixelPen(Godot.CanvasItem canvas, float texel, Godot.Vector2 corner = default,
+    public PixelPen(Godot.CanvasItem canvas, float texel = 1f, Godot.Vector2 corner = default,
         bool dither = true, Godot.Texture2D sheet = null, Godot.Rect2 sheetDot = default,
         List<(Godot.Rect2 Rect, Godot.Color Color)> into = null)
     {

@@ -44,7 +44,7 @@ public static class PmdFx
     /// Draws one frame centred at <paramref name="at"/>, each source pixel <paramref name="texel"/> times
     /// <paramref name="scale"/> wide; rows reaching past <paramref name="below"/> are cropped. True when the sheet drew.
     /// </summary>
-    public static bool Draw(CanvasItem canvas, string name, int frame, Vector2 at, Color tint,
+    public static bool Draw(CanvasItem canvas, string name, int frame, Vector2 at, Color? tint = null,
         int scale = 1, bool mirror = false, bool upsideDown = false, float texel = 2f, float below = float.PositiveInfinity)
     {
         var (atlas, nFrames, cell) = Sheet(name);
@@ -69,7 +69,7 @@ public static class PmdFx
         // Mirroring and flipping shift the origin to the far edge and use a negative size.
         var dst = new Rect2(origin + new Vector2(mirror ? ext.X : 0, upsideDown ? ext.Y : 0),
             new Vector2(mirror ? -ext.X : ext.X, upsideDown ? -ext.Y : h * ts));
-        canvas.DrawTextureRectRegion(atlas, dst, new Rect2(frame * cell, 0, cell, h), tint);
+        canvas.DrawTextureRectRegion(atlas, dst, new Rect2(frame * cell, 0, cell, h), tint ?? Colors.White);
         return true;
     }
 }

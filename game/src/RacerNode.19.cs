@@ -52,7 +52,7 @@ public partial class RacerNode : Node2D
     }
 
     /// <summary>A signature skill as cast on the track, and how long its look stays on the field.</summary>
-    public sealed class SignatureCast(double at, int tick, SignatureInfo skill, SignatureLooks.Look look, bool full, int use)
+    public sealed class SignatureCast(double at, int tick, SignatureInfo skill, SignatureLooks.Look look, bool full, int use = 1)
     {
         public readonly double At = at;
         public readonly int Tick = tick;
