@@ -374,7 +374,7 @@ public sealed class BattleSprite
 	/// <paramref name="region"/>, per frame, as a box in the sprite's own orientation; null
 	/// per frame without one. patch keeps only the frame's biggest 8-connected piece, so a
 	/// stray pixel doesn't stretch the box.</summary>
-	public Rect2?[] Find(System.Collections.Generic.IReadOnlySet<uint> colors, Rect2I region, bool patch = false)
+	public Rect2?[] Find(System.Collections.Generic.HashSet<uint> colors, Rect2I region, bool patch = false)
 	{
 		var boxes = new Rect2?[Count];
 		var hits = new System.Collections.Generic.HashSet<Vector2I>();
@@ -410,7 +410,7 @@ public sealed class BattleSprite
 	/// <summary>Every 8-connected piece of the given identity colours inside
 	/// <paramref name="region"/>, per frame, as boxes in the sprite's own orientation sorted
 	/// left to right.</summary>
-	public Rect2[][] Patches(System.Collections.Generic.IReadOnlySet<uint> colors, Rect2I region)
+	public Rect2[][] Patches(System.Collections.Generic.HashSet<uint> colors, Rect2I region)
 	{
 		var all = new Rect2[Count][];
 		for (int f = 0; f < Count; f++)
@@ -449,7 +449,7 @@ public sealed class BattleSprite
 
 	/// <summary>Only the pixels of these identity colours survive (the rest go clear): a
 	/// sprite painted down to one body part.</summary>
-	public BattleSprite Only(System.Collections.Generic.IReadOnlySet<uint> colors)
+	public BattleSprite Only(System.Collections.Generic.HashSet<uint> colors)
 	{
 		var pixels = (byte[])_pixels.Clone();
 		for (int i = 0; i + 3 < pixels.Length; i += 4)

@@ -31,7 +31,7 @@ public static class SignatureArt
     /// <summary>
     /// The picture's plain white silhouette: every pixel keeps its alpha and turns white. Null in, null out.
     /// </summary>
-    public static Texture2D White(Texture2D picture)
+    public static Texture2D White(this Texture2D picture)
     {
         if (picture?.GetImage() is not { } image) return null;
         image.Decompress();
