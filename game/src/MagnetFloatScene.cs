@@ -735,4 +735,28 @@ public sealed partial class MagnetFloatScene : CutawayScene
         float ty = t < 2.30f ? 0 : 8 * SignatureArt.EaseOut((t - 2.30f) / 0.20f);
         return new Vector2(Snap(tx + screen.X * SignatureArt.EaseIn((t - ExitFrom) / 0.20f)), Snap(ty));
     }
+
+    /// <summary>
+    /// A radio dish on its mount: the mount up from <paramref name="foot"/>, the bowl opening along
+    /// <paramref name="aim"/> (radians; straight up is -pi/2), its feed arm, and a beacon blinking on a beat of
+    /// its own.
+    /// </summary>
+    private static void DrawDish(PixelPen pen, Vector2 foot, float size, float aim, float t, int seed)
+    {
+        var hub = foot - new Vector2(0, size * 0.45f);
+        pen.Polygon([foot + new Vector2(-size * 0.2f, 0), foot + new Vector2(size * 0.2f, 0), hub + new Vector2(size * 0.06f, 0), hub - new Vector2(size * 0.06f, 0)], Mount);
+        var dir = Vector2.Right.Rotated(aim);
+        var side = dir.Orthogonal();
+        var bowl = new Vector2[9];
+        for (int i = 0; i < bowl.Length; i++)
+        {
+            float a = Mathf.Lerp(-Mathf.Pi / 2, Mathf.Pi / 2, i / 8f);
+            bowl[i] = hub + side * Mathf.Sin(a) * size * 0.5f - dir * Mathf.Cos(a) * size * 0.2f;
+        }
+        pen.Polygon(bowl, Dish);
+        pen.Line(hub - side * size * 0.5f, hub + side * size * 0.5f, DishShade);
+        var feed = hub + dir * size * 0.35f;
+        pen.Line(hub, feed, DishDark);
+        if ((SignatureArt.Step(t, 2f) + seed) % 2 == 0) pen.Dot(feed, Beacon, 2);
+    }
 }

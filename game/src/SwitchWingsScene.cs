@@ -1005,4 +1005,25 @@ public sealed class SwitchWingsScene : CutawayScene
         if (t < Switch || t >= 0.6f) return 0;
         return Bright(0.22f);
     }
+
+    /// <summary>
+    /// A shaft of moonlight down the quad <paramref name="beam"/>, moved by <paramref name="at"/>: a pale wash
+    /// and <paramref name="motes"/> motes drifting down through it.
+    /// </summary>
+    private static void DrawBeam(PixelPen pen, Vector2[] beam, Vector2 at, float t, int motes)
+    {
+        if (beam.Length < 4) return;
+        var moved = new Vector2[beam.Length];
+        for (int i = 0; i < beam.Length; i++) moved[i] = beam[i] + at;
+        pen.Polygon(moved, Moonlight with { A = 0.18f + 0.04f * Mathf.Sin(t * 3f) });
+        for (int i = 0; i < motes; i++)
+        {
+            // Each mote falls the shaft's length in four to six seconds, across it at its own place.
+            float down = Mathf.PosMod(t / (4f + 2f * SpeedFx.Hash(i, 3)) + SpeedFx.Hash(i, 4), 1f);
+            float across = SpeedFx.Hash(i, 5);
+            var top = moved[0].Lerp(moved[1], across);
+            var foot = moved[3].Lerp(moved[2], across);
+            pen.Dot(top.Lerp(foot, down), Moonlight with { A = 0.7f });
+        }
+    }
 }
