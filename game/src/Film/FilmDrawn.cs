@@ -471,6 +471,15 @@ namespace TorsaTec.Game.Film
                 c.DrawLine(at, to, color);
             }
         }
+        /// The push: the picture rushing out from the middle in the piece's colour, under the red wash.
+        void PaintPush(Sketch2D c, FilmPiece p)
+        {
+            if (_t < p.At) return;
+            var a = new Color(p.Color[0]);
+            float k = Mathf.Min(1, (_t - p.At) / 0.12f);
+            Burst(c, _cells / 2, (int)(40 * k), 260f, 17, a.Lightened(0.5f) with { A = k }, 24f);
+            StreaksFor(p.Color[0], a).Draw(c, _t, Vector2.Zero, (int)(70 * _cells.X / 256 * k));
+        }
         void PaintPartner(Sketch2D c, FilmPiece p)
         {
             if (_t < p.At) return;
