@@ -338,7 +338,7 @@ public partial class CampRacerSheet : Control
         (string Text, Grade Grade, System.Func<CampTipText> Tip, Grade? Shown) Length(DistanceClass c)
             => (Hud.DistanceName(c).ToUpperInvariant(), Run.GradeOf(Apts.Of(c)), () => CampExplain.Distance(Run, "", c, Run.GradeOf(Apts.Of(c))), CareerCoachLook.RaisedFrom(Run, Apts.Of(c), Run.GradeOf(Apts.Of(c))));
         Row(GameText.Get("camp.sheet.row.terrain"), CampExplain.TerrainCaption,
-            Terrain("running", Apt.Running), Terrain("swimming", Apt.Swimming), Terrain("flying", Apt.Flying), Terrain("climbing", Apt.Climbing));
+            Terrain("running", Apt.Run), Terrain("swimming", Apt.Swim), Terrain("flying", Apt.Fly), Terrain("climbing", Apt.Climb));
         Row(GameText.Get("camp.sheet.row.distance"), CampExplain.DistanceCaption,
             Length(DistanceClass.Sprint), Length(DistanceClass.Mile), Length(DistanceClass.Medium), Length(DistanceClass.Long));
         var styles = Run.StyleGrades;
@@ -961,13 +961,13 @@ public partial class CampRacerSheet : Control
                 Hazard.Ice => GameText.Get("camp.sheet.ability.hazard-ice"),
                 Hazard.Mud => GameText.Get("camp.sheet.ability.hazard-mud"),
                 Hazard.Sand => GameText.Get("camp.sheet.ability.hazard-sand"),
-                Hazard.Ember => GameText.Get("camp.sheet.ability.hazard-embers"),
-                Hazard.Grass => GameText.Get("camp.sheet.ability.hazard-tall-grass"),
-                Hazard.Toxic => GameText.Get("camp.sheet.ability.hazard-toxic-marsh"),
+                Hazard.Embers => GameText.Get("camp.sheet.ability.hazard-embers"),
+                Hazard.TallGrass => GameText.Get("camp.sheet.ability.hazard-tall-grass"),
+                Hazard.ToxicMarsh => GameText.Get("camp.sheet.ability.hazard-toxic-marsh"),
                 _ => GameText.Get("camp.sheet.ability.hazard-other"),
             },
             AbilityFamily.Durability => GameText.Get("camp.sheet.ability.durability"),
-            AbilityFamily.ItemSetter => GameText.Get("camp.sheet.ability.items"),
+            AbilityFamily.Items => GameText.Get("camp.sheet.ability.items"),
             AbilityFamily.Rhythm => a.Key switch
             {
                 "truant" => GameText.Get("camp.sheet.ability.truant"),
@@ -991,7 +991,7 @@ public partial class CampRacerSheet : Control
         AbilityFamily.Aura => GameText.Get("camp.sheet.family.aura"),
         AbilityFamily.HazardImmunity => GameText.Get("camp.sheet.family.hazard-immunity"),
         AbilityFamily.Durability => GameText.Get("camp.sheet.family.durability"),
-        AbilityFamily.ItemSetter => GameText.Get("camp.sheet.family.items"),
+        AbilityFamily.Items => GameText.Get("camp.sheet.family.items"),
         AbilityFamily.Rhythm => GameText.Get("camp.sheet.family.rhythm"),
         _ => null,
     };

@@ -298,10 +298,10 @@ public partial class CareerCamp : Control
         AddChild(layer);
         _pointer = new CampPointer { Position = new Vector2(640, 520) };
         layer.AddChild(_pointer);
-        Tap(RaceControl, 1.6, () =>
+        DemoClick(RaceControl, 1.6, () =>
         {
             if (_paddock == null && _racePicker is { Rows.Count: > 0 })
-                Tap(_racePicker.Rows[0], 1.6, PlayWatch);
+                DemoClick(_racePicker.Rows[0], 1.6, PlayWatch);
             else PlayWatch();
         });
     }
@@ -425,15 +425,15 @@ public partial class CareerCamp : Control
         AddChild(layer);
         _pointer = new CampPointer { Position = new Vector2(700, 470) };
         layer.AddChild(_pointer);
-        var ab = _run!.Species.Abilities.FirstOrDefault(x => !x.IsHidden);
+        var ab = _run!.Species.Abilities.FirstOrDefault(x => !x.Hidden);
         string stx = Hud.StyleName(_run.BuildStyle).ToUpperInvariant() +
             (_run.StyleGradeOf(_run.BuildStyle) is {} sg ? $" · {sg}" : "");
-        string? skill = _run.State.Skills.Select(CareerGame.SpellName).FirstOrDefault(n => n != null);
+        string? skill = _run.State.Skills.Select(k => CareerCardLook.SkillName(_run.Pack, k)).FirstOrDefault(n => n != null);
         string? partner = _run.Deck.Count > 1 ? _run.Partner(1).Name : null;
         var cards = new List<Func<Control?>>
         {
-            () => ab == null ? null : PaddockRow(string.Empty, ab.Name, Hud.FindDesc(_run.Species, ab.Id), [],
-                tip: AbilityTip.Body(_run, ab),
+            () => ab == null ? null : PaddockRow(string.Empty, ab.Name, CampRacerSheet.AbilityWords(_run, ab), [],
+                tip: CampExplain.Ability(_run, ab),
                 cost: new CampBagRow.Chip(CampGuide.AbilityBadge, AbilityTip.AccentColor(_run, ab))),
             () => new TinyRow("♪", GameText.Get("camp.row.fives"), $"{_run.State.Fives}",
                 CareerTheme.BandLabel, "star", tip: CampGuide.FivesTip(_run.State.Fives)),

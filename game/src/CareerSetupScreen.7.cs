@@ -215,7 +215,7 @@ public partial class CareerSetupScreen : Control
             }
             // Without a given style, the best style is picked, with Stalk as the fallback
             // argument.
-            var run = runs ?? runStyles.Best(RunningStyle.Stalk);
+            var run = runs ?? runStyles.Best(RunningStyle.LateSurger);
             foreach (var st in CareerGridLook.Styles)
             {
                 var g = runStyles.For(st);
@@ -261,7 +261,7 @@ public partial class CareerSetupScreen : Control
         // Coached targets replace the species' own grade per style. The style Apts always map to a
         // style, so Value holds here.
         Grade Of(Apt a) => coached.TryGetValue(a, out var c) ? c.To : own.For(Apts.StyleOf(a).Value);
-        return new StyleGrades(Of(Apt.Frontrunner), Of(Apt.Presser), Of(Apt.Stalking), Of(Apt.Closing));
+        return new StyleGrades(Of(Apt.Front), Of(Apt.Pace), Of(Apt.Late), Of(Apt.End));
     }
 
     internal static string AptWord(Apt a) => Apts.StyleOf(a) is { } s ? PaddockText.StyleShort(s) : a switch
