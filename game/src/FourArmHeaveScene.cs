@@ -501,7 +501,7 @@ public sealed class FourArmHeaveScene : CutawayScene
 			float ring = Mathf.PosMod(t * 2.2f + phase, 1);
 			Vector2 anchor = (home - new Vector2(0, tilt)).Floor();
 			pen.Ring(anchor,
-				new(1 + Close(5) * ring, (1 + Close(5) * ring) * 0.35f),
+				new Vector2(1 + Close(5) * ring, (1 + Close(5) * ring) * 0.35f),
 				SignatureArt.Rgb(200, 210, 224) with { A = 0.8f * (1 - ring) });
 		}
 
@@ -541,7 +541,7 @@ public sealed class FourArmHeaveScene : CutawayScene
 						SignatureArt.Rgb(214, 222, 234));
 			}
 			Vector2 label = pit.Floor();
-			pen.Ring(label, new(Close(8) + Close(40) * hop, (Close(8) + Close(40) * hop) * 0.3f),
+			pen.Ring(label, new Vector2(Close(8) + Close(40) * hop, (Close(8) + Close(40) * hop) * 0.3f),
 				SignatureArt.Rgb(220, 228, 238) with { A = 1 - hop / 0.35f });
 		}
 		_rain1!.Draw(pen, t);

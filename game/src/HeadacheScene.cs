@@ -596,7 +596,7 @@ public sealed class HeadacheScene : CutawayScene
     /// <summary>
     /// Where the burst leaves from: a head over the racer's feet.
     /// </summary>
-    private Vector2 Source => new(118, 124) +
+    private Vector2 Source => new Vector2(118, 124) +
         new Vector2(0, -Sprite.Bounds(0).Size.Y * 0.72f);
 
     /// <summary>

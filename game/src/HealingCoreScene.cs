@@ -82,7 +82,7 @@ public sealed class HealingCoreScene : CutawayScene {
         }
         _look = look;
         int n = Sprite.Count;
-        var keyed = Sprite.Find(CoreKeys, new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y), requireAnchor: true);
+        var keyed = Sprite.Find(CoreKeys, new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y), patch: true);
         // Find returns one rect per frame; frame 0 must hold the core, since it stands in for
         // every frame whose core was not found.
         if (keyed[0] is not { } first) {

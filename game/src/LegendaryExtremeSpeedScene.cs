@@ -744,7 +744,7 @@ public sealed class LegendaryExtremeSpeedScene : CutawayScene
             // The ring stays at the runner's spot before the exit and at body height, while the
             // runner pulls away from it.
             var burst = (new Vector2(o.X + RacerAt, width)).Floor();
-            pen.Ring(burst, new Vector2(10 + 60 * u, 8 + 40 * u), new Color(1, 1, 1, 1 - u), thick: 2);
+            pen.Ring(burst, new Vector2(10 + 60 * u, 8 + 40 * u), new Color(1, 1, 1, 1 - u), width: 2);
             pen.Ring(burst, new Vector2(6 + 40 * u, 5 + 26 * u),
                 new Color(GoldLight.R, GoldLight.G, GoldLight.B, 1 - u));
         }

@@ -200,7 +200,7 @@ public sealed class PlayingHurtScene : CutawayScene
 		if (kind.FacesRight)
 		{
 			// Found tail rects are mirrored so they match Box and At, which are in drawn space.
-			_tail = Array.ConvertAll(_tail, r => r is not { } a ? null
+			_tail = Array.ConvertAll<Rect2?, Rect2?>(_tail, r => r is not { } a ? null
 				: new Rect2(Sprite.Size.X - 1 - a.End.X, a.Position.Y, a.Size));
 		}
 		return true;

@@ -591,8 +591,8 @@ public sealed class SplashOfDestinyScene : CutawayScene
         for (int i = 0; i < Rivals.Length; i++)
         {
             (float lx, float speed) = Rivals[i];
-            Vector2 mid = S(lx + speed * (t - StageFrom), Horizon + 15);
-            Racer(p, mid, SignatureArt.Step(t + i * 0.1f, 10) % 2, t >= 1.30f && t < 2.20f);
+            Vector2 spot = S(lx + speed * (t - StageFrom), Horizon + 15);
+            Racer(p, spot, SignatureArt.Step(t + i * 0.1f, 10) % 2, t >= 1.30f && t < 2.20f);
         }
 
         // A flock of birds that scatters once the fish is through.

@@ -871,7 +871,7 @@ public sealed class SporeCapScene : CutawayScene
             {
                 float fade = Mathf.PosMod(t * 1.6f + SpeedFx.Hash(x, k), 1f);
                 var p = new Vector2(x + (SpeedFx.Hash(x, k + (int)(t * 1.6f + SpeedFx.Hash(x, k))) - 0.5f) * half, y);
-                pen.Ring(p.Floor(), new(1f + 4f * fade, 0.5f + fade), PuddleLit with { A = 0.8f * (1f - fade) });
+                pen.Ring(p.Floor(), new Vector2(1f + 4f * fade, 0.5f + fade), PuddleLit with { A = 0.8f * (1f - fade) });
             }
 
         // The bell swings on its cord from “Go!”, its clapper knocking and rings spreading.
@@ -892,7 +892,7 @@ public sealed class SporeCapScene : CutawayScene
         {
             float ring = (since - k * 0.1f) / 0.45f;
             if (ring is >= 0f and < 1f)
-                pen.Ring(Bell(0, 4), new(7 + 16 * ring, 5 + 12 * ring), BrassLit with { A = 0.8f * (1f - ring) });
+                pen.Ring(Bell(0, 4), new Vector2(7 + 16 * ring, 5 + 12 * ring), BrassLit with { A = 0.8f * (1f - ring) });
         }
 
         // The far rival, behind the racer.

@@ -1001,7 +1001,7 @@ namespace TorsaTec.Game
 					// Each hop's own crest, left where he was that hop.
 					float ago = Mathf.PosMod((t - StageFrom) / 0.3f, 1f), hop = t - ago * 0.3f;
 					(float dx, _) = StageShell(hop);
-					var crest = new Vector2(o.X + dx - (x - Truck(hop)), waterH), bump = new Vector2(6f + (t - hop) * 60f, 1f + (t - hop) * 8f);
+					Vector2 crest = new Vector2(o.X + dx - (x - Truck(hop)), waterH), bump = new Vector2(6f + (t - hop) * 60f, 1f + (t - hop) * 8f);
 					pen.Ring(crest + new Vector2(0f, 1f), bump, new Color(Foam, Mathf.Clamp(1f - (t - hop) / 0.3f, 0f, 1f)));
 					// A little splash at each hop.
 					int wake1 = SignatureArt.Step(t - hop, 20f);

@@ -608,7 +608,7 @@ public sealed class TeleportScene : CutawayScene
         if (fold is > 0.05f and < 0.3f)
         {
             float p = (fold - 0.05f) / 0.25f;
-            pen.Ring(at.Floor(), new(Close(6) + Close(50) * p, Close(2) + Close(8) * p),
+            pen.Ring(at.Floor(), new Vector2(Close(6) + Close(50) * p, Close(2) + Close(8) * p),
                 Lilac with { A = 0.8f * (1 - p) }, Math.Max(1, Close(1)));
         }
     }
@@ -840,7 +840,7 @@ public sealed class TeleportScene : CutawayScene
         var arc = SignatureArt.Mix(Pink, Violet, g) with { A = 0.85f * (1 - g) };
         pen.Ring(centre, size, arc, _look.Mind == Mind.Waves ? 2 : 1);
         if (reach > 30)
-            pen.Ring(from.Floor(), new(reach - 10, (reach - 10) * 0.42f), Lilac with { A = 0.5f * (1 - g) });
+            pen.Ring(from.Floor(), new Vector2(reach - 10, (reach - 10) * 0.42f), Lilac with { A = 0.5f * (1 - g) });
 
         foreach (var leaf in _leaves)
         {

@@ -918,13 +918,13 @@ public sealed class UndergroundScene : CutawayScene
                 {
                     float dir = (i % 2 == 0) ? -1 : 1;
                     float spread = 50 + (i * 9);
-                    Vector2 at = new(hole + (dir * (4f + (spread * .35f * since))), ground - 6f - (spread * since) + (150f * since * since));
-                    if (at.Y >= ground)
+                    Vector2 clod = new(hole + (dir * (4f + (spread * .35f * since))), ground - 6f - (spread * since) + (150f * since * since));
+                    if (clod.Y >= ground)
                     {
                         continue;
                     }
 
-                    _clods.Draw(c, 2 + (i % 4), at.Floor());
+                    _clods.Draw(c, 2 + (i % 4), clod.Floor());
                 }
             }
 
