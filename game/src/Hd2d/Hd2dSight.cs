@@ -23,7 +23,7 @@ public static class Hd2dSight
     private const float Stand = 0.6f;
 
     /// <summary>The camera must move this far before the road is tested again.</summary>
-    private const float Moved = 0.05f;
+    private const float Moved = 0.25f;
 
     /// <summary>
     /// The baked sight grid kept with a course's postcard: its origin and size in blocks, the kept window
@@ -34,7 +34,15 @@ public static class Hd2dSight
 
     private readonly record struct Occluder(Vector3 A, Vector3 B, Vector3 C, float Pad);
 
-    private static readonly Dictionary<int, List<Occluder>> Occluders = new();
+    /// <summary>One bucket's triangles and the highest point among them, so a line passing over the
+    /// whole bucket skips it.</summary>
+    private sealed class Pile
+    {
+        public readonly List<Occluder> Triangles = new();
+        public float Top = float.MinValue;
+    }
+
+    private static readonly Dictionary<int, Pile> Occluders = new();
     private static TrackGeometry _geometry;
     private static Image _image;
     private static ImageTexture _texture;
@@ -76,8 +84,9 @@ float hd2d_in_sight(float x, float lane, float y) {
     {
         float x = Hd2dCurve.Unwarp((a + b + c) / 3f).X;
         int key = Mathf.FloorToInt(x / Bucket);
-        if (!Occluders.TryGetValue(key, out var list)) Occluders[key] = list = new List<Occluder>();
-        list.Add(new Occluder(a, b, c, pad));
+        if (!Occluders.TryGetValue(key, out var bucket)) Occluders[key] = bucket = new Pile();
+        bucket.Triangles.Add(new Occluder(a, b, c, pad));
+        bucket.Top = Mathf.Max(bucket.Top, Mathf.Max(a.Y, Mathf.Max(b.Y, c.Y)));
     }
 
     /// <summary>Hands the sight texture and its span to a material.</summary>
@@ -119,13 +128,30 @@ float hd2d_in_sight(float x, float lane, float y) {
         var dir = way / length;
         for (int k = lo; k <= hi; k++)
         {
-            if (!Occluders.TryGetValue(k, out var list)) continue;
-            foreach (var o in list)
-            {
-                var hit = Geometry3D.RayIntersectsTriangle(eye, dir, o.A, o.B, o.C);
-                if (hit.VariantType != Variant.Type.Nil && eye.DistanceTo(hit.AsVector3()) < length - Mathf.Max(o.Pad, 0.5f)) return true;
-            }
+            if (!Occluders.TryGetValue(k, out var bucket)) continue;
+            // The line's lowest point over this bucket, read along the straight course.
+            float from = Mathf.Clamp((k * Bucket - ex) / (sx - ex + 1e-4f), 0f, 1f), to = Mathf.Clamp(((k + 1) * Bucket - ex) / (sx - ex + 1e-4f), 0f, 1f);
+            if (Mathf.Min(Mathf.Lerp(eye.Y, target.Y, from), Mathf.Lerp(eye.Y, target.Y, to)) > bucket.Top) continue;
+            foreach (var o in bucket.Triangles)
+                if (Crosses(eye, dir, o) is float hit && hit < length - Mathf.Max(o.Pad, 0.5f)) return true;
         }
         return false;
+    }
+
+    /// <summary>How far along the ray the triangle is met (Moller-Trumbore), or null when it is missed.</summary>
+    private static float? Crosses(Vector3 from, Vector3 dir, Occluder o)
+    {
+        Vector3 e1 = o.B - o.A, e2 = o.C - o.A, p = dir.Cross(e2);
+        float det = e1.Dot(p);
+        if (Mathf.Abs(det) < 1e-7f) return null;
+        float inv = 1f / det;
+        Vector3 s = from - o.A;
+        float u = s.Dot(p) * inv;
+        if (u < 0f || u > 1f) return null;
+        Vector3 q = s.Cross(e1);
+        float v = dir.Dot(q) * inv;
+        if (v < 0f || u + v > 1f) return null;
+        float t = e2.Dot(q) * inv;
+        return t > 0f ? t : null;
     }
 }
