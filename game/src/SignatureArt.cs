@@ -127,7 +127,8 @@ public static class SignatureArt
     /// </summary>
     public sealed class Bake
     {
-        private readonly Image _image;
+        /// <summary>The picture's pixels, kept here until <see cref="Texture"/> hands them to the engine.</summary>
+        private readonly Color[] _pixels;
 
         public int Width { get; }
         public int Height { get; }
@@ -136,15 +137,15 @@ public static class SignatureArt
         {
             Width = Math.Max(1, width);
             Height = Math.Max(1, height);
-            _image = Image.CreateEmpty(Width, Height, false, Image.Format.Rgba8);
+            _pixels = new Color[Width * Height];
         }
 
         /// <summary>One pixel; off the picture does nothing.</summary>
         public void Put(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= Width || y >= Height || color.A <= 0f) return;
-            if (color.A < 1f) color = _image.GetPixel(x, y).Blend(color);
-            _image.SetPixel(x, y, color);
+            ref var pixel = ref _pixels[y * Width + x];
+            pixel = color.A < 1f ? pixel.Blend(color) : color;
         }
 
         /// <summary>One row from <paramref name="x0"/> to <paramref name="x1"/>, both included.</summary>
@@ -242,7 +243,17 @@ public static class SignatureArt
         }
 
         /// <summary>The picture as a texture, made fresh on each call.</summary>
-        public ImageTexture Texture() => ImageTexture.CreateFromImage(_image);
+        public ImageTexture Texture()
+        {
+            var data = new byte[_pixels.Length * 4];
+            for (int i = 0; i < _pixels.Length; i++)
+            {
+                var c = _pixels[i];
+                data[4 * i] = (byte)Math.Clamp(c.R8, 0, 255); data[4 * i + 1] = (byte)Math.Clamp(c.G8, 0, 255);
+                data[4 * i + 2] = (byte)Math.Clamp(c.B8, 0, 255); data[4 * i + 3] = (byte)Math.Clamp(c.A8, 0, 255);
+            }
+            return ImageTexture.CreateFromImage(Image.CreateFromData(Width, Height, false, Image.Format.Rgba8, data));
+        }
     }
 
     /// <summary>
