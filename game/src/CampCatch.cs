@@ -325,13 +325,13 @@ public partial class CampCatch : Control
         // moves _t by two, so every timing constant below is in scene seconds.
         _t += delta / P;
         var c = Chase;
-        if (_phase == 0 && _t >= 0.05) { _phase = 1; CampSound.Sfx("EVT_Emote_Exclaim", gain: -4, wait: 0.03); if (!Visitor) Wild.Beat(0, "Hop", "Idle"); }
+        if (_phase == 0 && _t >= 0.05) { _phase = 1; CampSound.Sfx("EVT_Emote_Exclaim", db: -4, gap: 0.03); if (!Visitor) Wild.Beat(0, "Hop", "Idle"); }
         if (_phase == 1 && _t >= ChaseAt && !_off)
         {
             _off = true;
             if (!Asleep) Wild.Beat(CampMon.FacingRow(_wildTo - _wildFrom), "Walk");
             Racer.Beat(CampMon.FacingRow(_racerTo - Home), "Walk");
-            CampSound.Sfx("DUN_Tile_Step", gain: -8, wait: 0.03);
+            CampSound.Sfx("DUN_Tile_Step", db: -8, gap: 0.03);
         }
         // The walk covers scene seconds 0.45 to 1.45 with an ease in and out. A non-visitor moves
         // 15% faster and reaches its mark at about k 0.87, holding there until the end.
@@ -375,7 +375,7 @@ public partial class CampCatch : Control
                 // Arc height is the headroom above the higher end less 120, kept within 30 to 90,
                 // so a high throw stays on screen.
                 _arc = Math.Clamp(Math.Min(_ballFrom.Y, _ballTo.Y) - 120, 30, 90);
-                CampSound.Sfx("DUN_Throw_Spike", gain: -4, wait: 0.03);
+                CampSound.Sfx("DUN_Throw_Spike", db: -4, gap: 0.03);
             }
             else Wild.WalkTo(Racer.Position + new Vector2(Racer.Position.X > Wild.Position.X ? -46 : 46, 6), 0.4 * P, 0, "Hop", "Idle");
         }
@@ -393,7 +393,7 @@ public partial class CampCatch : Control
             {
                 _phase = 4;
                 _ball.Rotation = 0;
-                CampSound.Sfx("DUN_Absorb", gain: -4, wait: 0.03);
+                CampSound.Sfx("DUN_Absorb", db: -4, gap: 0.03);
                 var vanish = ((Node)Wild).CreateTween();
                 vanish.TweenMethod(Callable.From((float v) => Wild.Whiten = v), 0f, 1f, 0.12);
                 vanish.TweenProperty(Wild, "scale", new Vector2(0.1f, 0.1f), 0.16);
@@ -415,7 +415,7 @@ public partial class CampCatch : Control
                 _ball.Rotation = wob >= Wobbles || k >= 0.6 ? 0 : k < 0.2 ? 0.35f : k < 0.4 ? -0.35f : 0.18f;
                 // _wobbled keeps the click to once per wobble, even when frames fall inside the
                 // first 5%.
-                if (wob < Wobbles && k < 0.05 && _wobbled != wob) { _wobbled = wob; CampSound.Sfx("Toggle", pitch: 0.9f, gain: -2, wait: 0.03); }
+                if (wob < Wobbles && k < 0.05 && _wobbled != wob) { _wobbled = wob; CampSound.Sfx("Toggle", pitch: 0.9f, db: -2, gap: 0.03); }
             }
         }
         // Also reached by skipping, which calls ShowResult early.
@@ -482,7 +482,7 @@ public partial class CampCatch : Control
         if (_ball != null) { _ball.Rotation = 0; _ball.Position = _ballGround - _ball.Size / 2; }
         if (c.Caught)
         {
-            CampSound.Sfx("Click", gain: -2, wait: 0.03);
+            CampSound.Sfx("Click", db: -2, gap: 0.03);
             CampSound.Fanfare("JoinTeam", gain: -4);
             var at = _ball != null ? _ballGround : Wild.Position + new Vector2(0, -Wild.Height * 0.6f);
             // Six stars 0.02 s apart; _Draw spreads them 60 degrees apart.
@@ -493,7 +493,7 @@ public partial class CampCatch : Control
         else
         {
             // Pops back out and walks off away from the racer; the ball stays, dimmed.
-            CampSound.Sfx("DUN_Miss", gain: -4, wait: 0.03);
+            CampSound.Sfx("DUN_Miss", db: -4, gap: 0.03);
             Wild.Visible = true;
             Wild.Scale = Vector2.One;
             // Starts fully white, then fades back to normal colour before walking off.
@@ -505,10 +505,10 @@ public partial class CampCatch : Control
             depart.TweenCallback(Callable.From(() => Wild.Beat(CampMon.FacingRow(off - Wild.Position), "Walk")));
             depart.TweenProperty(Wild, "position", off, 0.6 * P);
             depart.Parallel().TweenProperty(Wild, "modulate:a", 0.0f, 0.6 * P);
-            CampSound.Sfx("EVT_Emote_Sweatdrop", gain: -6, wait: 0.03);
+            CampSound.Sfx("EVT_Emote_Sweatdrop", db: -6, gap: 0.03);
         }
         // A beat after the outcome, the find's chime.
-        if (c.Find != null) GetTree().CreateTimer(0.35 * P).Timeout += () => CampSound.Sfx("Item", gain: -4, wait: 0.03);
+        if (c.Find != null) GetTree().CreateTimer(0.35 * P).Timeout += () => CampSound.Sfx("Item", db: -4, gap: 0.03);
     }
 
     public void Close()

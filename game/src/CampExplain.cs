@@ -232,7 +232,7 @@ public static class CampExplain
         // The shop's words, same as the list and the picker.
         string what = CampShop.Describe(k, run.Pack);
         return new CampTipText(GameText.Name(k).ToUpperInvariant(), what, ready,
-            accent: k.Tier == "gold" ? new Color("e8a800") : (Color?)null);
+            Accent: k.Tier == "gold" ? new Color("e8a800") : (Color?)null);
     }
 
     public static CampTipText Condition(ConditionInfo c)
@@ -240,7 +240,7 @@ public static class CampExplain
         string sign = c.Good ? GameText.Get("camp.tip.condition.good") : GameText.Get("camp.tip.condition.bad");
         string effect = c.WearOff > 0 ? sign + " " + GameText.Format("camp.tip.condition.wear-off", Args(("chance", c.WearOff))) : sign;
         return new CampTipText(CareerShown.Shown(c).ToUpperInvariant(), CareerShown.ShownText(c), effect,
-            accent: c.Good ? CareerTheme.Good : CareerTheme.Bad);
+            Accent: c.Good ? CareerTheme.Good : CareerTheme.Bad);
     }
 
     /// <summary>The partner tip's lines in plain words, whole sentences.</summary>
@@ -254,7 +254,7 @@ public static class CampExplain
             GameText.Name(run.Partner(j)).ToUpperInvariant(),
             $"{w.TurnsUp} {w.Adds} {w.Bond}{w.Grows}",
             w.Foot,
-            accent: run.PartnerCard(j).Own ? CareerCardLook.RoleColor(run.PartnerCard(j).Role) : null,
+            Accent: run.PartnerCard(j).Own ? CareerCardLook.RoleColor(run.PartnerCard(j).Role) : null,
             hover: () => CampCards.Sheet(run, j));
     }
 
@@ -333,7 +333,7 @@ public static class CampExplain
             GameText.Format("camp.tip.mood.body", Args((
                     "now", thresholds[(int)m]), ("awful", thresholds[0]), ("great", thresholds[thresholds.Length - 1]))),
             GameText.Get("camp.tip.mood.foot"),
-            accent: CareerTheme.MoodColor(m));
+            Accent: CareerTheme.MoodColor(m));
     }
 
     public static CampTipText Energy(CareerRun run)
@@ -358,7 +358,7 @@ public static class CampExplain
             CareerShown.Shown(r).ToUpperInvariant(),
             GameText.Format("camp.tip.goal.body", Args(("need", r.NeedText))),
             wait == 0 ? GameText.Get("camp.tip.goal.today") : GameText.Format("camp.tip.goal.on-turn", wait, Args(("turn", r.Turn), ("n", wait))),
-            accent: new Color("f2b600"));
+            Accent: new Color("f2b600"));
     }
 
     public static CampTipText Nature(CareerRun run)
@@ -384,7 +384,7 @@ public static class CampExplain
             : GameText.Format("camp.tip.stars.more", Args(("bonus", bonus), ("caps", cap)));
         return new CampTipText(
             GameText.Format("camp.tip.stars.title", Args(("stars", stars), ("max", rules.MaxStars))),
-            boost, GameText.Get("camp.tip.stars.foot"), accent: CareerTheme.Gem);
+            boost, GameText.Get("camp.tip.stars.foot"), Accent: CareerTheme.Gem);
     }
 
     public static CampTipText Ball(CareerRun run, BallCount b)
@@ -409,13 +409,13 @@ public static class CampExplain
         if (i.Kind == "everstone")
             return new CampTipText(name,
                 i.Held ? GameText.Get("camp.tip.item.everstone-held") : GameText.Get("camp.tip.item.everstone"),
-                GameText.Format("camp.tip.item.everstone-foot", Args(("count", i.Count))), accent: accent);
+                GameText.Format("camp.tip.item.everstone-foot", Args(("count", i.Count))), Accent: accent);
         // Names the species this item may still evolve, if any.
         StoneOffer stone = run.Stones.FirstOrDefault(s => s.Item == i.Key);
         string say = stone is not null
             ? GameText.Format("camp.tip.item.stone-now", Args(("from", GameText.SpeciesName(run.Pack, stone.From)), ("to", GameText.SpeciesName(run.Pack, stone.To))))
             : GameText.Get("camp.tip.item.stone-none");
-        return new CampTipText(name, say, GameText.Format("camp.tip.item.stone-foot", Args(("count", i.Count))), accent: accent);
+        return new CampTipText(name, say, GameText.Format("camp.tip.item.stone-foot", Args(("count", i.Count))), Accent: accent);
     }
 
     public static CampTipText Tm(CareerRun run, TmOffer t)
@@ -433,7 +433,7 @@ public static class CampExplain
             }, args);
         return new CampTipText(t.Name.ToUpperInvariant(), $"{GameText.TypeName(t.Type)} · {what} {reason}",
             GameText.Format("camp.tip.tm.foot", Args(("count", t.Count), ("kept", run.Content.HaulRules.Items))),
-            accent: CareerFindLook.Color(t.Item));
+            Accent: CareerFindLook.Color(t.Item));
     }
 
     public static CampTipText Stone(CareerRun run, StoneOffer s)
@@ -443,7 +443,7 @@ public static class CampExplain
         return new CampTipText(
             GameText.Format("camp.tip.stone.title", Args(("name", GameText.Name("item", s.Item, s.Name).ToUpperInvariant()))),
             GameText.Format("camp.tip.stone.body", Args(("from", GameText.SpeciesName(run.Pack, s.From)), ("to", GameText.SpeciesName(run.Pack, s.To)))),
-            jump + count, accent: CareerFindLook.Color(s.Item));
+            jump + count, Accent: CareerFindLook.Color(s.Item));
     }
 
     public static CampTipText Catch(CareerRun run, WildCatch c)
@@ -466,7 +466,7 @@ public static class CampExplain
             name.ToUpperInvariant() + (c.Shiny ? " ★" : ""),
             GameText.Format("camp.tip.catch.body", Args(("level", c.Level), ("where", run.Where(c)), ("turn", c.Turn))) + " " + how,
             (what + " " + GameText.Get("camp.tip.catch.joins")).Trim(),
-            accent: CareerWildLook.Tier(CareerVisitLook.Rarity(run, c), c.Shiny));
+            Accent: CareerWildLook.Tier(CareerVisitLook.Rarity(run, c), c.Shiny));
     }
 
     public static CampTipText Caught(CareerRun run)
@@ -492,7 +492,7 @@ public static class CampExplain
             spoken.Add(GameText.Format("camp.tip.egg.hint", Args(("skill", CareerEggLook.SkillOf(run, e.Egg.Skill, e.SkillName)), ("hint", e.Hint))));
         if (e.Egg.Inherits) spoken.Add(GameText.Format("camp.tip.egg.inherits", Args(("words", CareerEggLook.InheritsWords(run, e.Egg)))));
         return new CampTipText(GameText.Format("camp.tip.egg.title", Args(("name", name))),
-            string.Join(" ", spoken), GameText.Get("camp.tip.egg.foot"), accent: CareerEggLook.Hatched);
+            string.Join(" ", spoken), GameText.Get("camp.tip.egg.foot"), Accent: CareerEggLook.Hatched);
     }
 
     public static CampTipText Notice(CareerRun run, NoticeStatus n)
@@ -500,7 +500,7 @@ public static class CampExplain
         string how = n.Source == "lure" ? GameText.Get("camp.tip.notice.lure") : GameText.Get("camp.tip.notice.rumor");
         return new CampTipText(GameText.Format("camp.tip.notice.title", Args(("tag", CareerLureLook.Tag(n.Source)), ("name", n.Name.ToUpperInvariant()))),
             n.Text + " " + how, GameText.Get("camp.tip.notice.foot"),
-            accent: CareerLureLook.Color(n.Source));
+            Accent: CareerLureLook.Color(n.Source));
     }
 
     public static CampTipText Wild(CareerRun run, WildSpot w)
@@ -561,7 +561,7 @@ public static class CampExplain
             GameText.Format("camp.tip.tier.field", Args(
                     ("strength", tier.Strength), ("low", CareerShown.Shown(low)), ("low-pct", low.Strength),
                     ("high", CareerShown.Shown(top)), ("high-pct", top.Strength))) + " " + payout,
-            entry, accent: tier.Maiden || accent == CareerTheme.Inset ? (Color?)null : accent);
+            entry, Accent: tier.Maiden || accent == CareerTheme.Inset ? (Color?)null : accent);
     }
 
     public static CampTipText Gate(CareerRun run, RaceTier tier, RaceGate gate, RacePreview best)
@@ -570,10 +570,10 @@ public static class CampExplain
             : GameText.Format("camp.tip.gate.pays", Args(("race", CareerShown.Shown(best.Race)), ("fans", best.Reward(1).Fans)));
         if (gate.Kind != "win")
             return new CampTipText(gate.Text.ToUpperInvariant(),
-                GameText.Format("camp.tip.gate.fans", Args(("tier", CareerShown.Shown(tier)), ("need", gate.Need), ("racer", Racer(run)), ("have", gate.Have), ("togo", gate.Need - gate.Have))), pays, accent: CareerTheme.Bad);
+                GameText.Format("camp.tip.gate.fans", Args(("tier", CareerShown.Shown(tier)), ("need", gate.Need), ("racer", Racer(run)), ("have", gate.Have), ("togo", gate.Need - gate.Have))), pays, Accent: CareerTheme.Bad);
         return new CampTipText(gate.Text.ToUpperInvariant(),
             GameText.Format("camp.tip.gate.win", Args(("tier", CareerShown.Shown(tier)), ("racer", Racer(run)))),
-            GameText.Get("camp.tip.gate.win-foot"), accent: CareerTheme.Bad);
+            GameText.Get("camp.tip.gate.win-foot"), Accent: CareerTheme.Bad);
     }
 
     public static CampTipText Year(CalendarRace race, string year) => new(
@@ -621,12 +621,12 @@ public static class CampExplain
         GameText.Format("camp.tip.favourite.foot", Args(("total", r.Total), ("field", r.FieldStrength), ("best", r.TopRival))));
 
     public static CampTipText Turns(Course course) => new(CourseWords.Handed(course), CourseWords.List(course),
-        hover: () => new CourseThumb { Course = course, Width = 2.6f, Pad = 4f, Edge = CareerTheme.FrameDark, CustomMinimumSize = new Vector2(330, 140) });
+        Extra: () => new CourseThumb { Course = course, Width = 2.6f, Pad = 4f, Edge = CareerTheme.FrameDark, CustomMinimumSize = new Vector2(330, 140) });
 
     public static CampTipText Savvy(CareerRun run, FieldSavvy s) => new(
         CareerSavvyLook.ChipText(s),
         GameText.Format("camp.tip.savvy.body", Args(("mean", s.Mean), ("max", 1000), ("low", s.Low), ("high", s.High))), GameText.Get("camp.tip.savvy.foot"),
-        accent: CareerSavvyLook.Color(run.Content.Scenario.Savvy, s));
+        Accent: CareerSavvyLook.Color(run.Content.Scenario.Savvy, s));
 
     /// <summary>The "% mood risk" pill: every race past the streak's threshold runs a
     /// chance to drop the racer's mood, on top of whatever the race itself says.</summary>
@@ -638,7 +638,7 @@ public static class CampExplain
             GameText.Format("camp.tip.mood-risk.body", (long)run.State.RaceStreak,
                     Args(("racer", Racer(run)), ("from", st.From), ("chance", st.MoodDropChance))),
             GameText.Get("camp.tip.mood-risk.foot"),
-            accent: CareerTheme.Warn);
+            Accent: CareerTheme.Warn);
     }
 
     public static Color GradeColor(Grade g) => g switch

@@ -176,7 +176,7 @@ public partial class CampGoalWindow : Control
         row.AddThemeConstantOverride("separation", 12);
         var c = CareerTheme.StatColors[stat];
         // The facility's own color for this stat, its short name read from it on every screen.
-        var tag = CareerTheme.Chip(CareerTheme.StatShort[stat], c, 15, Colors.White, xPad: 8, font: CareerTheme.Display);
+        var tag = CareerTheme.Chip(CareerTheme.StatShort[stat], c, 15, Colors.White, padX: 8, font: CareerTheme.Display);
         tag.CustomMinimumSize = new Vector2(58, 0);
         tag.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(tag);

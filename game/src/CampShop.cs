@@ -444,7 +444,7 @@ public partial class CampShop : Control
             .Set("turn", race.Race.Turn.ToString(Inv))
             .Set("metres", course.Length.ToString(Inv))
             .Set("distance", GameText.Get("race.distance." + course.DistanceClass.ToString().ToLowerInvariant()))
-            .Set("bends", course.Segments.Count(g => g.Bend != 0 && g.Kind is SegmentKind.Straight or SegmentKind.Hazard or SegmentKind.Final).ToString(Inv))
+            .Set("bends", course.Segments.Count(g => g.Bend != 0 && g.Kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final).ToString(Inv))
             .Set("hazards", course.Segments.Count(g => g.Kind == SegmentKind.Hazard).ToString(Inv))
             .Set("final", course.Segments.Where(g => g.Kind == SegmentKind.Final).Sum(g => g.Length).ToString(Inv))
             .Set("weather", GameText.Get("shop.weather." + race.Setup.Weather.ToString().ToLowerInvariant()));
@@ -693,7 +693,7 @@ public partial class CampShop : Control
             chip.SizeFlagsVertical = SizeFlags.ShrinkBegin;
             bits.AddChild(chip);
             KeywordLine said = Line(ShopWords.Markup(GameText.Get(ShopWords.FitKey(line)), ShopWords.FitLinks(line)), CareerTheme.LabelSemi, 17,
-                line.Mark == FitMark.Mistake ? CareerTheme.Readable(CareerTheme.Bad) : CareerTheme.Ink, ShopWords.FitArgs(line, racedAs, GameText.Get));
+                line.Mark == FitMark.Never ? CareerTheme.Readable(CareerTheme.Bad) : CareerTheme.Ink, ShopWords.FitArgs(line, racedAs, GameText.Get));
             said.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             bits.AddChild(said);
             fit.AddChild(bits);
@@ -959,8 +959,8 @@ public partial class CampShop : Control
     static Color MarkColor(FitMark m) => m switch
     {
         FitMark.Good => new Color("1f9a5a"),
-        FitMark.Caution => new Color("d98a00"),
-        FitMark.Mistake => new Color("d33a44"),
+        FitMark.Maybe => new Color("d98a00"),
+        FitMark.Never => new Color("d33a44"),
         _ => new Color("8a94aa"),
     };
 

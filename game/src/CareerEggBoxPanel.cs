@@ -102,7 +102,7 @@ public partial class CareerEggBoxPanel : ColorRect
         var foot = CareerSetupScreen.HBox(12);
         pad.AddChild(foot);
         foot.AddChild(CareerSetupScreen.Spacer());
-        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), primary: true, fontSize: 24);
+        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), main: true, fontSize: 24);
         done.CustomMinimumSize = new Vector2(220, CareerTheme.Tap(64));
         done.TooltipText = GameText.Get("eggbox.done-tip");
         done.Pressed += Close;

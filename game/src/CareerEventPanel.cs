@@ -204,7 +204,7 @@ public partial class CareerEventPanel : CareerMoment
                     Item = o.Item, Kind = "stone",
                     CustomMinimumSize = new(26, 26), SizeFlagsVertical = SizeFlags.ShrinkCenter,
                 });
-            line.AddChild(Rich(OutcomeText(o), 20, CareerTheme.Muted));
+            line.AddChild(Rich(o.Summary, 20, CareerTheme.Muted));
             if (o.Evolves != null && Find(o.Evolves) is { } to)
             {
                 // What that jump is worth, before you choose it: the numbers the
@@ -214,7 +214,7 @@ public partial class CareerEventPanel : CareerMoment
                 // something show their numbers.
                 if (Total(jump) > 0)
                 {
-                    var stretch = JumpRow(jump, completed: false);
+                    var stretch = JumpRow(jump, happened: false);
                     main.AddChild(stretch);
                     jumps.Add(stretch);
                 }
@@ -336,7 +336,7 @@ public partial class CareerEventPanel : CareerMoment
         // An evolution is the turn's story at chip height: the part the jump
         // sentence could not say.
         if (r.Evolution?.Jump is { } jump)
-            _foot.AddChild(JumpRow(jump, completed: true));
+            _foot.AddChild(JumpRow(jump, happened: true));
         if (r.Item != null)
             _foot.AddChild(CareerFindLook.GiftRow(r.Item, r.Outcome.ItemName ?? r.Item, r.Use is { } u ? GameText.Name("species", u.To, u.ToName) : null));
 

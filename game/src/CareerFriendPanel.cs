@@ -130,7 +130,7 @@ public partial class CareerFriendPanel : ColorRect
         row.AddChild(field);
         CodeField = field;
 
-        var go = CareerSetupScreen.MakeButton(GameText.Get("friendslot.borrow"), primary: true, size: 22);
+        var go = CareerSetupScreen.MakeButton(GameText.Get("friendslot.borrow"), main: true, fontSize: 22);
         go.CustomMinimumSize = new Vector2(190, CareerTheme.Tap(64));
         go.TooltipText = GameText.Get("friendslot.borrow-tip");
         go.Disabled = !Online;
@@ -154,7 +154,7 @@ public partial class CareerFriendPanel : ColorRect
         var bottom = CareerSetupScreen.HBox(12);
         col.AddChild(bottom);
         bottom.AddChild(CareerSetupScreen.Spacer());
-        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), primary: false, size: 22);
+        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), main: false, fontSize: 22);
         done.CustomMinimumSize = new Vector2(200, CareerTheme.Tap(64));
         done.Pressed += Close;
         bottom.AddChild(done);
@@ -213,7 +213,7 @@ public partial class CareerFriendPanel : ColorRect
         words.AddChild(CareerTheme.Text(GameText.Format("friendslot.has-facts",
             loan.Stars, facts), CareerTheme.LabelSemi, 16, CareerTheme.Muted));
 
-        var leave = CareerSetupScreen.MakeButton(GameText.Get("friendslot.send-back"), primary: false, size: 18);
+        var leave = CareerSetupScreen.MakeButton(GameText.Get("friendslot.send-back"), main: false, fontSize: 18);
         leave.CustomMinimumSize = new Vector2(170, CareerTheme.Tap(64));
         leave.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         leave.TooltipText = GameText.Format("friendslot.send-back-tip", facts);

@@ -226,7 +226,7 @@ public partial class CareerHallPage : Control
 		var seen = CareerTheme.Text(run, CareerTheme.Label, 15, CareerTheme.Muted);
 		seen.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		seen.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-		seen.HorizontalAlignment = HorizontalAlignment.End;
+		seen.HorizontalAlignment = HorizontalAlignment.Right;
 		chips.AddChild(seen);
 
 		if (!Entry.Completed)
@@ -302,7 +302,7 @@ public partial class CareerHallPage : Control
 		{
 			// Signed in, or in the demo: the code is made when the button is pressed.
 			var button = CareerSetupScreen.MakeButton(GameText.Get("coach.code"),
-				size: 16);
+				fontSize: 16);
 			button.TooltipText = GameText.Format("coach.code-tip",
 				new KeywordArgs().Set("name", GameText.Name(species)));
 			button.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;

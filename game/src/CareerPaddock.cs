@@ -131,7 +131,7 @@ public partial class CareerPaddock : Control
         // style reopens the paddock and keeps the held item and the loadout.
         if (style == _p.Style) return;
         _p = Paddocks.OpenPaddock(Run, RaceKey, style, _p.Item, _p.Moves);
-        CampSound.Sfx("Select", volumeDb: -4.0f);
+        CampSound.Sfx("Select", db: -4.0f);
         Build();
     }
 
@@ -143,7 +143,7 @@ public partial class CareerPaddock : Control
         if (Run.LoadoutProblem(moves) != null || _p.Moves != null && moves.SequenceEqual(_p.Moves))
             return;
         _p = Paddocks.OpenPaddock(Run, RaceKey, _p.Style, _p.Item, moves);
-        CampSound.Sfx("Confirm", volumeDb: -6.0f);
+        CampSound.Sfx("Confirm", db: -6.0f);
         Build();
     }
 
@@ -157,7 +157,7 @@ public partial class CareerPaddock : Control
         // (held when hold is true, not held when false).
         if (herb == null || hold == (_p.Item == herb)) return;
         _p = Paddocks.OpenPaddock(Run, RaceKey, _p.Style, hold ? herb : null, _p.Moves);
-        CampSound.Sfx(hold ? "Confirm" : "Select", volumeDb: -4.0f);
+        CampSound.Sfx(hold ? "Confirm" : "Select", db: -4.0f);
         Build();
     }
 
@@ -540,7 +540,7 @@ public partial class CareerPaddock : Control
         // The scout card may open over nothing or over another scout card, never over the racer
         // sheet.
         if (_modal is not (null or ScoutCard)) return;
-        CampSound.Sfx("Select", volumeDb: -6.0f);
+        CampSound.Sfx("Select", db: -6.0f);
         // An open card is reused, so there is never a second scout card.
         if (_modal is ScoutCard open) { open.ShowRunner(index); return; }
         var card = new ScoutCard { Run = Run, Paddock = _p, Pack = Run.Pack, Index = index };
@@ -576,7 +576,7 @@ public partial class CareerPaddock : Control
     {
         if (_left) return;
         _left = true;
-        CampSound.Sfx("Cancel", volumeDb: -4.0f);
+        CampSound.Sfx("Cancel", db: -4.0f);
         var tweenOut = CreateTween();
         tweenOut.TweenProperty(this, "modulate:a", 0.0f, 0.15);
         // Back is raised first, then the node frees itself.
@@ -770,7 +770,7 @@ public partial class CareerPaddock : Control
         // nothing to show.
         if (tab == _tab || tab == PaddockTab.Moves && !HasMoves) return;
         _tab = tab;
-        CampSound.Sfx("Select", volumeDb: -6.0f);
+        CampSound.Sfx("Select", db: -6.0f);
         Build();
     }
 
@@ -786,7 +786,7 @@ public partial class CareerPaddock : Control
     {
         if (open == _details) return;
         _details = open;
-        CampSound.Sfx("Select", volumeDb: -6.0f);
+        CampSound.Sfx("Select", db: -6.0f);
         Build();
     }
 
@@ -945,8 +945,8 @@ public partial class CareerPaddock : Control
         _ui.AddChild(info);
         var chipSize = F(phone ? 11 : 12);
         var gradeChip = race.Goal
-            ? CareerTheme.Chip(GameText.Format("paddock.screen.goal-chip", new KeywordArgs().Set("need", race.NeedText.ToUpperInvariant())), new Color("f2b600"), chipSize, TalkLook.Ink, padH: (int)P(6))
-            : CareerTheme.Chip(CareerShown.Shown(_p.Race.Tier).ToUpperInvariant(), TalkLook.Ink, chipSize, Colors.White, padH: (int)P(6));
+            ? CareerTheme.Chip(GameText.Format("paddock.screen.goal-chip", new KeywordArgs().Set("need", race.NeedText.ToUpperInvariant())), new Color("f2b600"), chipSize, TalkLook.Ink, padX: (int)P(6))
+            : CareerTheme.Chip(CareerShown.Shown(_p.Race.Tier).ToUpperInvariant(), TalkLook.Ink, chipSize, Colors.White, padX: (int)P(6));
         gradeChip.MouseFilter = MouseFilterEnum.Pass;
         gradeChip.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         info.AddChild(gradeChip);
@@ -1114,7 +1114,7 @@ public partial class CareerPaddock : Control
         var meta = HBox((int)P(6));
         left.AddChild(meta);
         var chipSize = F(phone ? 11 : 12);
-        var level = CareerTheme.Chip(GameText.Format("paddock.screen.level", new KeywordArgs().Set("level", Run.Progress.Level.ToString(Inv))), TalkLook.Ink, chipSize, Colors.White, padH: (int)P(6));
+        var level = CareerTheme.Chip(GameText.Format("paddock.screen.level", new KeywordArgs().Set("level", Run.Progress.Level.ToString(Inv))), TalkLook.Ink, chipSize, Colors.White, padX: (int)P(6));
         level.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         meta.AddChild(level);
         var mood = new PanelContainer { MouseFilter = MouseFilterEnum.Pass, SizeFlagsVertical = SizeFlags.ShrinkCenter };
@@ -1127,7 +1127,7 @@ public partial class CareerPaddock : Control
         meta.AddChild(mood);
         InfoTips.Attach(mood, () => PaddockText.Mood(_p.Race.Mood, Tune.MoodStep));
         Spots["mood"] = mood;
-        if (Run.Start.Shiny) meta.AddChild(CareerTheme.Chip("★", CareerTheme.Gem, chipSize, TalkLook.Ink, padH: (int)P(4)));
+        if (Run.Start.Shiny) meta.AddChild(CareerTheme.Chip("★", CareerTheme.Gem, chipSize, TalkLook.Ink, padX: (int)P(4)));
         var sheet = Plain(GameText.Get("paddock.screen.sheet"), phone ? Math.Max(P(44), CareerTheme.TapFloor) : 36f, F(phone ? 13 : 12), phone ? Math.Max(P(64), CareerTheme.TapFloor) : 0f);
         sheet.Pressed += OpenSheet;
         Spots["sheet"] = sheet;

@@ -164,7 +164,7 @@ public partial class CareerRaceResults : ColorRect
     /// <summary>One highlighted, filled button.</summary>
     private static Button Bright(string text, string tip)
     {
-        var b = CareerSetupScreen.MakeButton(text, primary: true, 19);
+        var b = CareerSetupScreen.MakeButton(text, main: true, 19);
         b.CustomMinimumSize = new Vector2(CareerTheme.OnPhone(220, 240), CareerTheme.Tap(52));
         b.TooltipText = tip;
         b.SizeFlagsVertical = SizeFlags.ShrinkCenter;
@@ -176,7 +176,7 @@ public partial class CareerRaceResults : ColorRect
     private void AskEnd()
     {
         if (_closing || _foot == null || _ask == null) return;
-        CampSound.Sfx("Select", vol: -8, jitter: 0.03);
+        CampSound.Sfx("Select", db: -8, gap: 0.03);
         _foot.Visible = false;
         _ask.Visible = true;
     }
@@ -323,7 +323,7 @@ public partial class CareerRaceResults : ColorRect
     {
         // A stripped view builds no pages or tabs, so there is nothing to switch between.
         if (_pages.Count == 0) return;
-        if (!quiet && page != _shown) CampSound.Sfx("Select", vol: -8, jitter: 0.03);
+        if (!quiet && page != _shown) CampSound.Sfx("Select", db: -8, gap: 0.03);
         _shown = page;
         if (_stack != null)
             _stack.Shown = _pages[page];
@@ -750,7 +750,7 @@ public partial class CareerRaceResults : ColorRect
     private void WatchRaceAgain()
     {
         if (_closing) return;
-        CampSound.Sfx("Select", vol: -8, jitter: 0.03);
+        CampSound.Sfx("Select", db: -8, gap: 0.03);
         WatchAgain?.Invoke();
     }
 }

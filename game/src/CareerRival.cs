@@ -454,7 +454,7 @@ public partial class CareerRival : Control
         }
         // Only the width is replaced. The tap height set above is kept.
         chip.CustomMinimumSize = new(w, chip.CustomMinimumSize.Y);
-        chip.Pressed += () => KeywordCards.OpenCard(chip, MoveCard(m), pinned: true);
+        chip.Pressed += () => KeywordCards.OpenCard(chip, MoveCard(m), stay: true);
         Hover(chip, () => MoveCard(m));
         return chip;
     }
@@ -1031,7 +1031,7 @@ public partial class CareerRival : Control
         chip.CustomMinimumSize = new(w, chip.CustomMinimumSize.Y);
         // The card marks the move against the species of the regular who knows it.
         var regTypes = Run.Pack.GetSpecies(Race.Regulars.First(x => x.Moves.Contains(key)).Species).Types;
-        chip.Pressed += () => KeywordCards.OpenCard(chip, MoveCardFor(m, regTypes), pinned: true);
+        chip.Pressed += () => KeywordCards.OpenCard(chip, MoveCardFor(m, regTypes), stay: true);
         Hover(chip, () => MoveCardFor(m, regTypes));
         return chip;
     }

@@ -454,7 +454,7 @@ public partial class CareerStarterScreen : Control
         _preview.AddChild(CareerSetupScreen.Aptitudes(s, true, pack: _pack,
             grades: _content.GradesFor(_pack)));
         SignatureLook.AddPreview(_preview, _pack, s, _content.Scenario.Rules, width: 360,
-            caption: 15, name: 22, traits: 16,
+            captionSize: 15, nameSize: 22, traits: 16,
             signatureLevel: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
 
         // The facility's stat picks the line colour. For example, a facility training stat 2 is
@@ -903,7 +903,7 @@ public partial class CareerStarterScreen : Control
         // Width 1 lets the preview take the narrow column's width instead of the wide layout's
         // 360.
         SignatureLook.AddPreview(col, _pack, s, _content.Scenario.Rules, width: 1,
-            caption: F(11), name: F(15), traits: F(12),
+            captionSize: F(11), nameSize: F(15), traits: F(12),
             signatureLevel: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
         return scroll;
     }

@@ -195,7 +195,7 @@ public partial class CareerTrainerBag : Control
             ? GameText.Format("bag.trainer.sub-racer", CareerTheme.Args(("racer", GameText.SpeciesName(Pack, Species))))
             : GameText.Get("bag.trainer.sub"), 16, CareerTheme.Muted));
 
-        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), primary: true, size: 22);
+        var done = CareerSetupScreen.MakeButton(GameText.Get("lure.done"), main: true, fontSize: 22);
         done.CustomMinimumSize = new Vector2(170, CareerTheme.Tap(64));
         done.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         done.Pressed += Close;

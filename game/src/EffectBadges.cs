@@ -165,7 +165,7 @@ public partial class EffectBadges : Control
             {
                 GetViewport().SetInputAsHandled();
                 _resting = null;
-                EffectLook.OpenCard(Anchor(hit.Rect), hit.Key, open: true);
+                EffectLook.OpenCard(Anchor(hit.Rect), hit.Key, stay: true);
             }
         // Motion from device -1 is skipped, so emulated mouse motion doesn't start a hover.
         if (e is InputEventMouseMotion && e.Device != -1 && MakeInputLocal(e) is InputEventMouseMotion m)
@@ -186,7 +186,7 @@ public partial class EffectBadges : Control
         if ((_restFor += delta) < KeywordCards.HoverDelay) return;
         // Cleared before opening so a single rest opens the card only once.
         _resting = null;
-        EffectLook.OpenCard(Anchor(hit.Rect), hit.Key, open: false);
+        EffectLook.OpenCard(Anchor(hit.Rect), hit.Key, stay: false);
     }
 
     void FlashName(int i, RacerNode node, Vector2 top, Vector2 size, List<Rect2> placed, int now)

@@ -172,7 +172,7 @@ public partial class KeywordCard : PanelContainer
         // half-filled.
         if (statsKey != null && GameTextMarkup.Complete(statsKey, _args))
             column.AddChild(KeywordLine.Of(statsKey, KeywordLook.LabelSemi, TextSize(17), skin.Muted, _args,
-                data: KeywordLook.Data));
+                valueFont: KeywordLook.Data));
 
         // The plain read: a composed card's About, else the keyword's own line.
         if (_content == null || _content.About != null)
@@ -189,7 +189,7 @@ public partial class KeywordCard : PanelContainer
         if (_content?.Line != null)
         {
             var inline = KeywordLine.Of(_content.Line, KeywordLook.LabelSemi, TextSize(16),
-                _content.About != null ? skin.Muted : skin.Ink, _args, data: KeywordLook.Data);
+                _content.About != null ? skin.Muted : skin.Ink, _args, valueFont: KeywordLook.Data);
             inline.CustomMinimumSize = new Vector2(width - 40, 0);
             column.AddChild(inline);
             foreach (var link in inline.Links)

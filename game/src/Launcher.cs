@@ -271,7 +271,7 @@ public partial class Launcher : Control
         row = MenuStyle.HBox(8);
         pill.AddChild(row);
         row.AddChild(MenuStyle.IconRect(icon, MenuStyle.Accent, 22));
-        name = MenuStyle.Title(word, 16, ink: MenuStyle.Ink);
+        name = MenuStyle.Title(word, 16, color: MenuStyle.Ink);
         name.VerticalAlignment = VerticalAlignment.Center;
         row.AddChild(name);
         pill.Chosen += chosen;
@@ -363,7 +363,7 @@ public partial class Launcher : Control
             p.AddThemeStyleboxOverride("panel", new StyleBoxFlat { BgColor = MenuStyle.AccentFill, AntiAliasing = true }
                 .Also(s => { s.ContentMarginLeft = 24; s.ContentMarginRight = 24; s.ContentMarginTop = 14; s.ContentMarginBottom = 14; })
                 .Also(s => s.CornerRadiusTopLeft = s.CornerRadiusTopRight = MenuStyle.Radius)));
-        head.AddChild(MenuStyle.Title(GameText.Get("menu.news.title"), 28, ink: MenuStyle.OnAccent));
+        head.AddChild(MenuStyle.Title(GameText.Get("menu.news.title"), 28, color: MenuStyle.OnAccent));
         column.AddChild(head);
 
         var scroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, SizeFlagsVertical = Control.SizeFlags.ExpandFill, FollowFocus = false };
@@ -401,7 +401,7 @@ public partial class Launcher : Control
 
         _play = new FreeChip { Stripe = false, Cursor = false, PadX = 20, PadY = 6, Fill = 4, On = true, CustomMinimumSize = new Vector2(0, 76) };
         var playing = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
-        _playWord = MenuStyle.Title(GameText.Get("menu.welcome.play"), 36, ink: MenuStyle.OnAccent);
+        _playWord = MenuStyle.Title(GameText.Get("menu.welcome.play"), 36, color: MenuStyle.OnAccent);
         playing.AddChild(_playWord);
         _play.AddChild(playing);
         _play.Chosen += Play;
@@ -409,7 +409,7 @@ public partial class Launcher : Control
 
         _second = new MenuCard { Stripe = false, Cursor = false, PadX = 12, PadY = 4, CustomMinimumSize = new Vector2(0, 40) };
         var second = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
-        _secondWord = MenuStyle.Title("", 16, ink: MenuStyle.AccentText);
+        _secondWord = MenuStyle.Title("", 16, color: MenuStyle.AccentText);
         second.AddChild(_secondWord);
         _second.AddChild(second);
         _second.Chosen += Second;
@@ -470,7 +470,7 @@ public partial class Launcher : Control
             var content = (VBoxContainer)box.GetChild(0);
             var head = MenuStyle.HBox(10);
             content.AddChild(head);
-            var title = MenuStyle.Title(post.Title, 18, ink: MenuStyle.Ink);
+            var title = MenuStyle.Title(post.Title, 18, color: MenuStyle.Ink);
             title.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             title.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             head.AddChild(title);
@@ -481,7 +481,7 @@ public partial class Launcher : Control
             if (post.Link is { } web)
             {
                 var read = new MenuCard { Stripe = false, Cursor = false, PadX = 10, PadY = 2, CustomMinimumSize = new Vector2(0, 34), SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
-                read.AddChild(MenuStyle.Title(GameText.Get("launcher.read-more"), 14, ink: MenuStyle.AccentText));
+                read.AddChild(MenuStyle.Title(GameText.Get("launcher.read-more"), 14, color: MenuStyle.AccentText));
                 read.Chosen += () => OS.ShellOpen(web);
                 content.AddChild(read);
             }
@@ -507,7 +507,7 @@ public partial class Launcher : Control
 
         var bar = MenuStyle.HBox(10);
         content.AddChild(bar);
-        bar.AddChild(MenuStyle.Title(WhatsNew.VersionText(v.Version), first ? 24 : 20, ink: MenuStyle.Ink));
+        bar.AddChild(MenuStyle.Title(WhatsNew.VersionText(v.Version), first ? 24 : 20, color: MenuStyle.Ink));
         if (unseen)
             bar.AddChild(MenuStyle.Tag(GameText.Get("launcher.new")));
         else if (on)
@@ -527,7 +527,7 @@ public partial class Launcher : Control
         // opened.
         changes.Visible = _opened.Contains(v.Version);
         var toggle = new MenuCard { Stripe = false, Cursor = false, PadX = 10, PadY = 2, CustomMinimumSize = new Vector2(0, 34), SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin };
-        var word = MenuStyle.Title("", 14, ink: MenuStyle.AccentText);
+        var word = MenuStyle.Title("", 14, color: MenuStyle.AccentText);
         toggle.AddChild(word);
         void flip()
         {
@@ -636,7 +636,7 @@ public partial class Launcher : Control
                 On = tongue == GameText.Language,
                 CustomMinimumSize = new Vector2(260, 40)
             };
-            tile.AddChild(MenuStyle.Title(tongue.Name, 16, ink: tongue == GameText.Language ? MenuStyle.OnAccent : MenuStyle.Ink));
+            tile.AddChild(MenuStyle.Title(tongue.Name, 16, color: tongue == GameText.Language ? MenuStyle.OnAccent : MenuStyle.Ink));
             // Copied for the lambda so each tile keeps its own code.
             var code = tongue.Code;
             tile.Chosen += () =>
@@ -682,7 +682,7 @@ public partial class Launcher : Control
         void line(string key, System.Action chosen)
         {
             var tile = new FreeChip { Stripe = false, Cursor = false, PadX = 14, PadY = 4, Fill = 3, CustomMinimumSize = new Vector2(280, 40) };
-            tile.AddChild(MenuStyle.Title(GameText.Get(key), 16, ink: MenuStyle.Ink));
+            tile.AddChild(MenuStyle.Title(GameText.Get(key), 16, color: MenuStyle.Ink));
             tile.Chosen += () =>
             {
                 // Shares the dropdown slot, so picking an item also closes the panel.

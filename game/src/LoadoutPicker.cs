@@ -410,7 +410,7 @@ public partial class LoadoutPicker : VBoxContainer
     private KeywordLine Line(string markup, MoveInfo m, int size, Color ink)
     {
         var line = KeywordLine.Of(markup, KeywordLook.LabelSemi, size, ink,
-            MoveWords.Args(m, MoveWords.OwnType(m, Types)), data: KeywordLook.Data);
+            MoveWords.Args(m, MoveWords.OwnType(m, Types)), valueFont: KeywordLook.Data);
         line.LineGap = 0;
         return line;
     }

@@ -628,11 +628,11 @@ public partial class OnlineService : Node
         Call<CupNow>("GET", "/cup", null, GameText.Get("online.error.load-cup"));
 
     /// <summary>The trainers this one can race as friends.</summary>
-    public Task<(FriendRacer[], string)> FriendRacers() =>
+    public Task<(FriendRacer[] Value, string Problem)> FriendRacers() =>
         Call<FriendRacer[]>("GET", "/friends/racers", null, GameText.Get("online.error.load-racers"));
 
     /// <summary>This trainer's own friend codes, the ones they have given out.</summary>
-    public Task<(FriendCodeInfo[], string)> MyFriendCodes() =>
+    public Task<(FriendCodeInfo[] Value, string Problem)> MyFriendCodes() =>
         Call<FriendCodeInfo[]>("GET", "/friends/codes", null, GameText.Get("online.error.load-codes"));
 
     /// <summary>Gives out a friend code, after sending the trainer card so the code shows it.</summary>
@@ -650,7 +650,7 @@ public partial class OnlineService : Node
     }
 
     /// <summary>The friendly races this trainer has had.</summary>
-    public Task<(FriendRaceInfo[], string)> FriendRaceList() =>
+    public Task<(FriendRaceInfo[] Value, string Problem)> FriendRaceList() =>
         Call<FriendRaceInfo[]>("GET", "/friends/races", null, GameText.Get("online.error.load-friend-races"));
 
     /// <summary>One friendly race, to watch.</summary>

@@ -171,6 +171,9 @@ namespace TorsaTec.Game
 			// Numbers are written in invariant culture so decimal commas never break the
 			// tab-separated columns. Non-finite values are written as "nan".
 			string F(float n) => float.IsFinite(n) ? n.ToString("0.#####", CultureInfo.InvariantCulture) : "nan";
+			float TopAt(Vector3 p) { var u = Hd2dCurve.Unwarp(p); return _stage.Ground(u.X, u.Z); }
+			(float, float) Screen(Vector3 p) => eye.IsPositionBehind(p) ? (float.NaN, float.NaN) : (eye.UnprojectPosition(p).X / view.X, eye.UnprojectPosition(p).Y / view.Y);
+			bool Clear(Vector3 from, Vector3 to) => !_stage.ThroughGrandstand(from, to);
 			// With an empty pack the screen position columns come out as NaN rather than failing.
 			var (sx, sy) = packAt.Count > 0 ? Screen(packAt[0]) : (float.NaN, float.NaN);
 			var (lx, ly) = Screen(leader);
@@ -196,7 +199,7 @@ namespace TorsaTec.Game
 				if (px >= 0 && px <= 1 && !(py >= floorTop)) floorTop = py;
 			}
 			var unwarped = Hd2dCurve.Unwarp(at);
-			int standInside = packAt.Count(w => _stage.Grandstand(w));
+			int standInside = packAt.Count(w => _stage.ThroughGrandstand(w, w));
 			var through = _stage.ThroughGrandstand(at, at);
 			int front = pack.Count(i => _racers[i].Visible);
 			// A change in the global cut counter since the last row marks that row as a cut.
@@ -374,7 +377,7 @@ namespace TorsaTec.Game
 			{
 				// When the steps report false, the method returns with Building still true and
 				// Built not raised.
-				if (!await BuildSteps.Run(this, RaceSteps(courseKey, seed, true))) return;
+				if (!await BuildSteps.Run(this, Boot(seed, courseKey, true))) return;
 				GD.Print($"{courseKey}: race built in {clock.Elapsed.TotalSeconds:0.0} s");
 			}
 			catch (Exception e)

@@ -328,7 +328,7 @@ public partial class RecapView : VBoxContainer
 		label.SizeFlagsVertical = SizeFlags.ShrinkBegin;
 		row.AddChild(label);
 
-		var words = KeywordLine.Of(text, UiTheme.LabelSemi, 15, UiTheme.Ink, args, data: UiTheme.DataMedium);
+		var words = KeywordLine.Of(text, UiTheme.LabelSemi, 15, UiTheme.Ink, args, valueFont: UiTheme.DataMedium);
 		words.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 		row.AddChild(words);
 		return row;
@@ -349,7 +349,7 @@ public partial class RecapView : VBoxContainer
 		stack.AddThemeConstantOverride("separation", 2);
 		card.AddChild(stack);
 		stack.AddChild(UiTheme.Text(title.ToUpperInvariant(), UiTheme.Label, 13, UiTheme.Readable(color)));
-		stack.AddChild(KeywordLine.Of(text, UiTheme.LabelSemi, 16, UiTheme.Ink, args, data: UiTheme.DataMedium));
+		stack.AddChild(KeywordLine.Of(text, UiTheme.LabelSemi, 16, UiTheme.Ink, args, valueFont: UiTheme.DataMedium));
 		return card;
 	}
 

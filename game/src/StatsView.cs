@@ -307,7 +307,7 @@ public partial class StatsView : VBoxContainer
         column.AddChild(indent);
 
         var fact = KeywordLine.Of(FactText(r.Fact), UiTheme.LabelSemi, 15, InkOf(r.Fact.Tone),
-            values(r.Fact.Values, ToneOf(r.Fact.Tone)), data: UiTheme.DataMedium);
+            values(r.Fact.Values, ToneOf(r.Fact.Tone)), valueFont: UiTheme.DataMedium);
         fact.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         indent.AddChild(fact);
 
@@ -365,7 +365,7 @@ public partial class StatsView : VBoxContainer
             v.Stat >= 0 ? KeywordLook.RoleText(StatIds[v.Stat]) : UiTheme.Muted);
         column.AddChild(label);
         var argument = KeywordLine.Of(VerdictText(v), UiTheme.LabelSemi, 16, UiTheme.Ink,
-            values(v.Values, Tone.Plain), data: UiTheme.DataMedium);
+            values(v.Values, Tone.Plain), valueFont: UiTheme.DataMedium);
         argument.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         column.AddChild(argument);
 

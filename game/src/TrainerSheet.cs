@@ -62,7 +62,7 @@ public partial class TrainerSheet : Control
         panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 26, padY: 20));
         center.AddChild(panel);
 
-        _body = MenuStyle.VBox(space: 12);
+        _body = MenuStyle.VBox(sep: 12);
         // The width is the canvas less margins and the safe inset, capped per layout. For example,
         // a 1280 canvas with a safe X of 40 gives Min(1200, 1000) = 1000 on a single-column
         // non-wide sheet.
@@ -500,7 +500,7 @@ public partial class TrainerSheet : Control
         // until the page closes.
         _page = true;
 
-        var header = MenuStyle.HBox(space: 12);
+        var header = MenuStyle.HBox(sep: 12);
         _body.AddChild(header);
         var title = MenuStyle.Title(name, T(30));
         title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
@@ -545,7 +545,7 @@ public partial class TrainerSheet : Control
 
     private void Entry(string what, string who)
     {
-        var entry = MenuStyle.VBox(space: 0);
+        var entry = MenuStyle.VBox(sep: 0);
         entry.AddChild(MenuStyle.Caps(what, T(12)));
         entry.AddChild(MenuStyle.Para(who, T(15), MenuStyle.Ink));
         _body.AddChild(entry);

@@ -102,7 +102,8 @@ public partial class RacerTrial : VBoxContainer
     /// <summary>What the chosen baseline makes the racer, against what it is now.</summary>
     private bool HasDifference => _baseline.Selected == 0
         ? _differsFromSaved
-        : Enum.GetValues<RacerField>().Any(field => _racer.Value(field) != _racer.ImportedValue(field));
+        : Enum.GetValues<RacerField>().Any(f => _racer.Value(f) != _racer.ImportedValue(f));
+
 
     private void UpdateHint()
     {
@@ -293,7 +294,7 @@ public partial class RacerTrial : VBoxContainer
     {
         if (_racer == null || !_watch.HasMeta("course")) return;
         if (_app.Workspace.IsDirty)
-            _app.Toast("The race view reads the saved files: save to watch your version.", warning: false);
+            _app.Toast("The race view reads the saved files: save to watch your version.", bad: false);
         // Arguments after "--" go to the game's own parser instead of the engine.
         var args = new List<string>
         {
@@ -307,7 +308,7 @@ public partial class RacerTrial : VBoxContainer
         };
         // CreateProcess returns a negative value when the process could not be started.
         if (OS.CreateProcess(OS.GetExecutablePath(), args.ToArray()) < 0)
-            _app.Toast("Couldn't open the race view.", warning: true);
+            _app.Toast("Couldn't open the race view.", bad: true);
     }
 
     private enum Baseline { Saved, Imported }
