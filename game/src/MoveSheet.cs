@@ -49,16 +49,18 @@ public sealed class MoveSheet
         if (Sheet?.GetImage() is not { } image) return this;
         image.Decompress();
         image.Convert(Image.Format.Rgba8);
-        var done = new Dictionary<Color, Color>();
-        for (int y = 0; y < image.GetHeight(); y++)
-            for (int x = 0; x < image.GetWidth(); x++)
-            {
-                var c = image.GetPixel(x, y);
-                if (c.A <= 0f) continue;
-                if (!done.TryGetValue(c, out var to)) done[c] = to = map(c);
-                image.SetPixel(x, y, to);
-            }
-        return new MoveSheet(Name, ImageTexture.CreateFromImage(image));
+        var data = image.GetData();
+        var done = new Dictionary<uint, Color>();
+        for (int i = 0; i + 3 < data.Length; i += 4)
+        {
+            if (data[i + 3] == 0) continue;
+            uint key = (uint)data[i] << 24 | (uint)data[i + 1] << 16 | (uint)data[i + 2] << 8 | data[i + 3];
+            if (!done.TryGetValue(key, out var to))
+                done[key] = to = map(Color.Color8(data[i], data[i + 1], data[i + 2], data[i + 3]));
+            data[i] = (byte)Math.Clamp(to.R8, 0, 255); data[i + 1] = (byte)Math.Clamp(to.G8, 0, 255);
+            data[i + 2] = (byte)Math.Clamp(to.B8, 0, 255); data[i + 3] = (byte)Math.Clamp(to.A8, 0, 255);
+        }
+        return new MoveSheet(Name, ImageTexture.CreateFromImage(Image.CreateFromData(image.GetWidth(), image.GetHeight(), false, Image.Format.Rgba8, data)));
     }
 
     /// <summary>
