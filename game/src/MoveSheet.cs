@@ -41,8 +41,8 @@ public sealed class MoveSheet
     }
 
     /// <summary>
-    /// The same sheet with each distinct colour mapped once; clear pixels stay clear. A missing sheet
-    /// stays missing.
+    /// The same sheet with each distinct colour mapped once; each pixel keeps its own alpha, so clear
+    /// pixels stay clear. A missing sheet stays missing.
     /// </summary>
     public MoveSheet Recolored(Func<Color, Color> map)
     {
@@ -58,7 +58,7 @@ public sealed class MoveSheet
             if (!done.TryGetValue(key, out var to))
                 done[key] = to = map(Color.Color8(data[i], data[i + 1], data[i + 2], data[i + 3]));
             data[i] = (byte)Math.Clamp(to.R8, 0, 255); data[i + 1] = (byte)Math.Clamp(to.G8, 0, 255);
-            data[i + 2] = (byte)Math.Clamp(to.B8, 0, 255); data[i + 3] = (byte)Math.Clamp(to.A8, 0, 255);
+            data[i + 2] = (byte)Math.Clamp(to.B8, 0, 255);
         }
         return new MoveSheet(Name, ImageTexture.CreateFromImage(Image.CreateFromData(image.GetWidth(), image.GetHeight(), false, Image.Format.Rgba8, data)));
     }
