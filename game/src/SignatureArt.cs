@@ -22,8 +22,11 @@ public static class SignatureArt
     /// <summary>A flame ramp, white-hot core to dark red tip.</summary>
     public static readonly Color[] Flame = [Colors.White, Yellow, Orange, Rgb(0xC8, 0x38, 0x20), Rgb(0x70, 0x18, 0x18)];
 
-    /// <summary>The shared fire sheet, for the scenes that draw flames from the move art.</summary>
-    public static readonly MoveSheet Fire = new("PRAS-Fire");
+    /// <summary>The shared fire sheet, for the scenes that draw flames from the move art; loaded on first use,
+    /// so the colours here can be read without the engine's loader.</summary>
+    public static MoveSheet Fire => _fire ??= new("PRAS-Fire");
+
+    private static MoveSheet _fire;
 
     /// <summary>An opaque colour from 0..255 channels.</summary>
     public static Color Rgb(int r, int g, int b) => new(r / 255f, g / 255f, b / 255f);
