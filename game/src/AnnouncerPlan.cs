@@ -258,7 +258,7 @@ public static class AnnouncerPlan
             // Only reached when `yours` is at least 0, since `yourRank > 2` needs a viewer's
             // racer.
             var style = race.Racers[yours].Entry.Style;
-            bool late = style is RunningStyle.Late or RunningStyle.End;
+            bool late = style is RunningStyle.LateSurger or RunningStyle.EndCloser;
             bool near = YoursCall(rank, field) == "yours-near";
             if (!late) return near ? "yours-style-front" : "yours-style-off";
             return near ? "yours-style-early" : "yours-style-late";
@@ -274,7 +274,7 @@ public static class AnnouncerPlan
             var wNow = frames[Math.Clamp(tick, 0, frames.Count - 1)].Weather;
             /// The weather is talked about only when it tells on someone in
             /// the first six.
-            if (wNow != Weather.None && !talked.Contains("weather") &&
+            if (wNow != Weather.Clear && !talked.Contains("weather") &&
                 Dispute(tick).Any(i => Feels(race.Racers[i].Species.Types, wNow)))
                 yield return ("weather", new[] { ("weather-ask", None), ("weather-talk-" + wNow.ToString().ToLowerInvariant(), None) });
             if (!talked.Contains("pace") && at >= winT * 0.25)
@@ -319,14 +319,14 @@ public static class AnnouncerPlan
             double t = (double)f.Tick / tps;
             // Events after the winner's time are dropped, except departures, which carry the
             // finishes of the later racers.
-            if (t > winT + 0.01 && f.Kind != RaceEventKind.Departure) continue;
+            if (t > winT + 0.01 && f.Kind != RaceEventKind.Finish) continue;
             int rank = Rank(f.Racer, f.Tick);
             Ev ev = new() { Racer = f.Racer, Rank = rank };
             /// The last quarter of the race.
             bool late = t > winT * 0.75;
             switch (f.Kind)
             {
-                case RaceEventKind.PhantomStart:
+                case RaceEventKind.Temperament:
                     if (!RaceEventReading.JumpedStart(f) || !InFirst(2, ref ev) || t >= 4) continue;
                     Add(t, 45, "jump", who, new[] { ev.Racer }); continue;
                 case RaceEventKind.LeadChange when t > 3:
@@ -345,34 +345,34 @@ public static class AnnouncerPlan
                     Add(t, late ? 92 : 78, late ? "lead-late" : "lead", who, new[] { ev.Racer },
                         0.5, 1.2, null, null,
                         pass ? new Reply("move-chat", [], 30) : null); continue;
-                case RaceEventKind.HitMove when f.Target >= 0 && (InFirst(3, ref ev) || f.Target == yours):
+                case RaceEventKind.Duel when f.Target >= 0 && (InFirst(3, ref ev) || f.Target == yours):
                     /// A hit among the first four, or on the viewer's racer,
                     /// names both racers.
                     Add(t, BigCall, "duel", who, new[] { ev.Racer, f.Target }); continue;
-                case RaceEventKind.Burst when InFirst(5, ref ev):
+                case RaceEventKind.Charge when InFirst(5, ref ev):
                     Add(t, 62, "charge", who, new[] { ev.Racer }, Neck, 2, null, null,
                         /// Past halfway a charge is worth a word from the other voice.
                         t > winT * 0.5 ? new Reply("charge-chat", new[] { ev.Racer }, 32) : null); continue;
-                case RaceEventKind.Sprint when RaceEventReading.IsLastSpurt(f) && InFirst(5, ref ev):
+                case RaceEventKind.Ability when RaceEventReading.IsLastSpurt(f) && InFirst(5, ref ev):
                     Add(t, 62, "charge", who, new[] { ev.Racer }, Neck, 2, null, null,
                         t > winT * 0.5 ? new Reply("charge-chat", new[] { ev.Racer }, 32) : null); continue;
                 case RaceEventKind.Signature when (InFirst(2, ref ev) || ev.Racer == yours) && t > 2:
                     /// The named move reads in the call; the viewer's own gets
                     /// a word back.
-                    Add(t, 58, "signature", who, new[] { ev.Racer }, 0, 2, null, Arg(f, LineArgKind.Sig),
+                    Add(t, 58, "signature", who, new[] { ev.Racer }, 0, 2, null, Arg(f, LineArgKind.Signature),
                         then: ev.Racer == yours ? new Reply("signature-chat", [], 40) : null);
                     continue;
-                case RaceEventKind.Empty when ev.Rank == 0:
+                case RaceEventKind.Exhausted when ev.Rank == 0:
                     /// Running out of stamina at the lead is called every time;
                     /// further back only in the first three, with a word back.
                     Add(t, 60, "empty-lead", who, new[] { ev.Racer }, 0, 3); continue;
-                case RaceEventKind.Empty when InFirst(2, ref ev):
+                case RaceEventKind.Exhausted when InFirst(2, ref ev):
                     Add(t, 40, "empty", who, new[] { ev.Racer }, 0, 3, null, null,
                         new Reply("tired-chat", [], 34)); continue;
                 case RaceEventKind.Move when who == "event.move.all-in" && InFirst(3, ref ev):
                     Add(t, 52, "all-in", who, new[] { ev.Racer }, 0, 2); continue;
                 case RaceEventKind.Move when who == "event.terrain.lay":
-                    string kind = Arg(f, LineArgKind.Kind);
+                    string kind = Arg(f, LineArgKind.TerrainLay);
                     /// What is called is the kind of ground laid, not who laid it.
                     if (kind is null) continue;
                     Add(t, 45, "terrain-" + kind, who, [], 0, 3); continue;
@@ -382,21 +382,21 @@ public static class AnnouncerPlan
                     string moveName = RaceEventReading.UsedMove(f);
                     if (moveName is null) continue;
                     Add(t, 30, "your-move", who, new[] { ev.Racer }, 0, 2, moveName); continue;
-                case RaceEventKind.Weather:
+                case RaceEventKind.WeatherChange:
                     var weather = frames[Math.Clamp(f.Tick, 0, frames.Count - 1)].Weather;
                     Add(t, 55, "weather-" + weather.ToString().ToLowerInvariant(), who, [], 0, 3); continue;
                 case RaceEventKind.Stumble when InFirst(3, ref ev):
                     Add(t, 50, "stumble", who, new[] { ev.Racer }, 0, 2); continue;
-                case RaceEventKind.Puzzle when ev.Rank == 0:
+                case RaceEventKind.Reading when ev.Rank == 0:
                     Add(t, 35, "puzzle", who, new[] { ev.Racer }, 0, 2); continue;
-                case RaceEventKind.Passed when who == "event.box.wait" && InFirst(2, ref ev):
+                case RaceEventKind.Box when who == "event.box.wait" && InFirst(2, ref ev):
                     Add(t, 38, "boxed", who, new[] { ev.Racer }, 0, 2); continue;
-                case RaceEventKind.Passed when who == "event.box.gap" && InFirst(3, ref ev):
+                case RaceEventKind.Box when who == "event.box.gap" && InFirst(3, ref ev):
                     Add(t, 40, "gap", who, new[] { ev.Racer }, 0, 2); continue;
                 case RaceEventKind.Corner when ev.Rank == 0 && who.StartsWith("event.corner.", StringComparison.Ordinal)
                     && who.Contains("rail"):
                     Add(t, 25, "rail", who, new[] { ev.Racer }, 0, 2.5); continue;
-                case RaceEventKind.Berry:
+                case RaceEventKind.Fork:
                     /// Skipping the berry is called for the leader, stopping for
                     /// it in the first three; either keeps the tree itself from
                     /// being called again.
@@ -412,7 +412,7 @@ public static class AnnouncerPlan
                             new Reply("berry-stop-chat", [], 32));
                     }
                     continue;
-                case RaceEventKind.Departure:
+                case RaceEventKind.Finish:
                     break;  /// the finish, below
                 default: continue;
             }
@@ -453,7 +453,7 @@ public static class AnnouncerPlan
         int length = race.Course.Length;
         // Compared against the leader's position, so this is where the finish segment begins. When
         // the last segment is not a finish, it is `int.MaxValue` and "final" is never called.
-        int finalTick = seg.Length > 0 && seg[^1].Kind == SegmentKind.Finish ? length - seg[^1].Length : int.MaxValue;
+        int finalTick = seg.Length > 0 && seg[^1].Kind == SegmentKind.Final ? length - seg[^1].Length : int.MaxValue;
         var areaSeen = new HashSet<int>();
         var areaCalled = new Dictionary<SegmentKind, double>();
         var cleared = new HashSet<int>();
@@ -487,7 +487,7 @@ public static class AnnouncerPlan
                     {
                         case SegmentKind.Swim: Add(t, 34, "swim", "leader into water", [], 0, 2.5); break;
                         case SegmentKind.Fly: Add(t, 34, "fly", "leader airborne", [], 0, 2.5); break;
-                        case SegmentKind.Grass: Add(t, 30, "grass", "long grass", [], 0, 2.5); break;
+                        case SegmentKind.Hazard when seg[seg0].Hazard == Hazard.TallGrass: Add(t, 30, "grass", "long grass", [], 0, 2.5); break;
                         /// A berry tree is not called again when a racer's
                         /// choice at it just was.
                         case SegmentKind.Berry when !fired.Any(b => t - b is >= 0 and < 20):
@@ -806,9 +806,9 @@ public static class AnnouncerPlan
     private static bool Feels(string[] types, Weather w) => w switch
     {
         Weather.Rain      => types.Any(t => t is "water" or "fire"),
-        Weather.HarshSun  => types.Any(t => t is "fire" or "grass" or "water"),
+        Weather.Sun       => types.Any(t => t is "fire" or "grass" or "water"),
         Weather.Sandstorm => !types.Any(t => t is "rock" or "ground" or "steel"),
-        Weather.Hail      => types.Contains("ice"),
+        Weather.Snow      => types.Contains("ice"),
         _                 => false,
     };
 

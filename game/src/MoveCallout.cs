@@ -41,17 +41,17 @@ public partial class MoveCallout : Control
             // _time back into ticks with the same factor.
             double at = ev.Tick / 20d;
             var portrait = SpriteSet.For(rv).Portrait;
-            if (ev.Kind == RaceEventKind.Transform && SignatureCutIns.Find(pack, ev.Source) is { } sig
+            if (ev.Kind == RaceEventKind.Signature && SignatureCutIns.Find(pack, ev.Source) is { } sig
                 && fx.Where(x => x.Source == ev.Source && x.By == ev.Racer && x.Start >= ev.Tick && x.Start <= ev.Tick + 40).ToList() is { Count: > 0 } prop)
             {
                 Add(r, ev, at, GameText.Name(sig), sig.Type, prop, portrait, signature: true);
                 continue;
             }
-            if (ev.Kind != RaceEventKind.MoveUsed || !ev.Source.StartsWith("move:", StringComparison.Ordinal)) continue;
+            if (ev.Kind != RaceEventKind.Move || !ev.Source.StartsWith("move:", StringComparison.Ordinal)) continue;
             if (RaceEventReading.FollowsStrike(ev)) continue; // called in place of the move that missed — the miss already spoke
             // This strips the five-character "move:" prefix checked above to get the move's key.
             if (pack.Moves.FirstOrDefault(m => m.Key == ev.Source[5..]) is not { } move) continue;
-            if (move.Family == MoveFamily.CallHeard && RaceEventReading.Called(ev) is { } calledKey
+            if (move.Family == MoveFamily.Trick && RaceEventReading.Called(ev) is { } calledKey
                 && pack.Moves.FirstOrDefault(m => m.Key == calledKey) is { } calledMove)
             {
                 if (ev.Landed is false)
@@ -114,8 +114,8 @@ public partial class MoveCallout : Control
                 }
                 string outcome = RaceEventReading.Outcome(ev) switch
                 {
-                    MoveOutcome.Miss => GameText.Get("race.callout.missed"),
-                    MoveOutcome.Counter => GameText.Get("race.callout.blocked"),
+                    MoveOutcome.Missed => GameText.Get("race.callout.missed"),
+                    MoveOutcome.Blocked => GameText.Get("race.callout.blocked"),
                     _ => GameText.Get("race.callout.no-effect"),
                 };
                 _calls.Add(new Call(at, at + Brief, ev.Racer, moveName, move.Type, null, "", outcome, portrait, Move: move, Types: rv.Species.Types));
@@ -223,7 +223,7 @@ public partial class MoveCallout : Control
         // maxWidth clips it.
         for (; tier > 16 && UiTheme.Display.GetStringSize(c.Name, fontSize: tier).X > cx; tier -= 2) { }
         DrawString(UiTheme.Display, new Vector2(badge.End.X + TileKit.Gap, at.Y + 25), c.Name,
-            fontSize: tier, modulate: UiTheme.Ink, maxWidth: cx);
+            fontSize: tier, modulate: UiTheme.Ink, width: cx);
         float y = at.Y + 31;
         if (c.Effect is { } e)
         {
@@ -250,7 +250,7 @@ public partial class MoveCallout : Control
             }
             if (c.Target != "")
                 DrawString(HudKit.Small, new Vector2(tag.End.X + 8, y + 12), c.Target,
-                    fontSize: 10, modulate: UiTheme.Muted, maxWidth: right - tag.End.X - (timeW > 60 ? timeW + 14 : 60));
+                    fontSize: 10, modulate: UiTheme.Muted, width: right - tag.End.X - (timeW > 60 ? timeW + 14 : 60));
             DrawString(HudKit.Number, new Vector2(right - timeW, y + 12), time, HorizontalAlignment.Right, timeW, tfs, UiTheme.Ink);
             // What is left of the effect, as a bar along the foot of the band.
             var track = new Rect2(x, at.Y + Height - 11, right - x, 6);
@@ -260,7 +260,7 @@ public partial class MoveCallout : Control
             DrawRect(new Rect2(track.Position, new Vector2(track.Size.X, 2)), new Color(1, 1, 1, .18f));
         }
         else
-            DrawString(UiTheme.Label, new Vector2(x, y + 12), c.Outcome, maxWidth: right - x, fontSize: 12,
+            DrawString(UiTheme.Label, new Vector2(x, y + 12), c.Outcome, width: right - x, fontSize: 12,
                 modulate: c.Hit ? UiTheme.Ink : UiTheme.Muted);
     }
 
@@ -312,10 +312,9 @@ public partial class MoveCallout : Control
         if (!IsVisibleInTree() || _drawn is not { } c || SelfModulate.A < .5f) return;
         // A click on the countdown opens the card of its effect, in place; one anywhere
         // else on the band opens the move's. A cursor resting on a part arms a hover card.
-        bool held = e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }
+        if (e is InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }
             && MakeInputLocal(e) is InputEventMouseButton b
-            && SpotAt(b.Position) is { } @in;
-        if (held)
+            && SpotAt(b.Position) is { } @in)
         {
             // The click is marked handled so it doesn't also reach whatever lies under the band.
             GetViewport().SetInputAsHandled();

@@ -22,7 +22,7 @@ public static class MoveWords
         if (key == "entered")
             // A move that only works on one kind of segment always fires INTO it, so its phrase
             // is a pure function of the segment: no entered clause to keep in step.
-            return m.Segment is SegmentKind.Rocks or SegmentKind.River or SegmentKind.Snow or SegmentKind.Climb or SegmentKind.Hazard
+            return m.Segment is SegmentKind.Swim or SegmentKind.Fly or SegmentKind.Climb or SegmentKind.Hazard
                 ? "moves.when.into-" + m.Segment.ToString().ToLowerInvariant() : Moment;
         // An unknown clause list never throws; it falls back to the generic moment phrase.
         return When.TryGetValue(key, out var phrase) ? "moves.when." + phrase : Moment;
@@ -38,11 +38,11 @@ public static class MoveWords
         // Each family has its lead line, and some families add lines for their extra properties.
         switch (m.Family)
         {
-            case MoveFamily.Gate:
+            case MoveFamily.Dash:
                 // Any gate note other than blink reads as a dash.
                 Earn(m.Note == "blink" ? "blink" : "dash", ref keys);
                 break;
-            case MoveFamily.Finish:
+            case MoveFamily.Finisher:
                 // The wind-up line, when earned, precedes the finisher line, so it reads before
                 // the finish itself.
                 if (m.Note == "winds up")
@@ -78,7 +78,7 @@ public static class MoveWords
                     : m.Note == "smashes cracked rocks" ? "slow-rocks"
                     : m.Note == "blows away" ? "slow-behind" : "slow", ref keys);
                 break;
-            case MoveFamily.Inflict:
+            case MoveFamily.Status:
                 // Any status not listed, including none, reads as confusion.
                 Earn(m.Status switch
                 {
@@ -97,7 +97,7 @@ public static class MoveWords
                 Earn(m.Weather switch { Weather.Rain => "rain", Weather.Sandstorm => "sandstorm",
                     Weather.Snow => "snow", _ => "sun" }, ref keys);
                 break;
-            case MoveFamily.Wind:
+            case MoveFamily.Tailwind:
                 Earn("tailwind", ref keys);
                 break;
             case MoveFamily.Traverse:
@@ -107,10 +107,10 @@ public static class MoveWords
                     ? (m.Note.StartsWith("tunnels", System.StringComparison.Ordinal) ? "dig" : "traverse-hazard")
                     : m.Note == "also climbs waterfalls" ? "waterfall" : "traverse", ref keys);
                 break;
-            case MoveFamily.Trap:
+            case MoveFamily.HazardLay:
                 Earn("trap", ref keys);
                 break;
-            case MoveFamily.Stance:
+            case MoveFamily.Comeback:
                 Earn(m.Note switch { "rage" => "rage", "bide" => "bide", _ => "comeback" }, ref keys);
                 break;
             case MoveFamily.Terrain:
@@ -148,7 +148,7 @@ public static class MoveWords
                     Earn(m.Note == "tri" ? "side-tri" : m.Note == "can freeze" ? "side-freeze"
                         : m.Note == "two ahead" ? "side-flinch" : m.Status == StatusCondition.Burn ? "side-burn" : "side-paralysis", ref keys);
                 break;
-            case MoveFamily.Wild:
+            case MoveFamily.Trick:
                 Earn(m.Note == "copies" ? "mimic" : "metronome", ref keys);
                 break;
             default:
@@ -172,7 +172,7 @@ public static class MoveWords
             return "moves.about." + (m.Stat == "power" ? "boost-power" : "boost-speed");
         if (m.Family == MoveFamily.Guard && m.Note == "endure")
             return "moves.about.endure";
-        if (m.Family == MoveFamily.Trap)
+        if (m.Family == MoveFamily.HazardLay)
             return "moves.about.hazard-lay";
         // Payback wins over Trick when both could match; the family name is lowercased to form the
         // fallback topic.
@@ -206,15 +206,15 @@ public static class MoveWords
         // shows 2.5 seconds when ownType is true, else 2.
         string? secs = m.Family switch
         {
-            MoveFamily.Gate => ownType ? "2.5" : "2",
-            MoveFamily.Finish => m.Note == "winds up" ? "4" : "3",
+            MoveFamily.Dash => ownType ? "2.5" : "2",
+            MoveFamily.Finisher => m.Note == "winds up" ? "4" : "3",
             MoveFamily.Boost => m.Stat == "power" ? "25" : "20",
             MoveFamily.Recover when m.Note == "falls asleep" => "2.5",
             MoveFamily.Slow => m.Note == "binds a swimmer" ? "5" : "4",
             MoveFamily.Guard when m.Note == "endure" => "5",
             MoveFamily.Guard when m.Note is "half as hard" or "evasive" => "20",
-            MoveFamily.Wind => "8",
-            MoveFamily.Stance => m.Note == "rage" ? "2" : m.Note == "bide" ? "3" : "4",
+            MoveFamily.Tailwind => "8",
+            MoveFamily.Comeback => m.Note == "rage" ? "2" : m.Note == "bide" ? "3" : "4",
             MoveFamily.Strike when m.Note == "one-hit" => "2",
             _ => null
         };

@@ -226,7 +226,7 @@ public partial class SignatureCutIns : Control
             DrawRect(badgeRect, dark);
             DrawRect(badgeRect, UiTheme.Gold, false, 2);
             DrawString(UiTheme.Label, new Vector2(badgeRect.Position.X + 5, at.Y + 37), badge,
-                HorizontalAlignment.Left, -1, 13, CareerTheme.LegibleOn(UiTheme.Gold, 4.5f, backing: dark));
+                HorizontalAlignment.Left, -1, 13, CareerTheme.LegibleOn(UiTheme.Gold, 4.5f, false, dark));
             // The badge width is folded into the tag's width so the Racer's name and the effect
             // sticker land after the badge.
             tagSateen += badgeW + 14;

@@ -12,8 +12,8 @@ public static class SignatureWords
         = new(StringComparer.Ordinal)
         {
             ["run"] = SegmentKind.Run,
-            ["swim"] = SegmentKind.Water,
-            ["fly"] = SegmentKind.Flying,
+            ["swim"] = SegmentKind.Swim,
+            ["fly"] = SegmentKind.Fly,
             ["climb"] = SegmentKind.Climb,
             ["hazard"] = SegmentKind.Hazard,
             ["final"] = SegmentKind.Final,

@@ -198,7 +198,7 @@ namespace TorsaTec.Game
 			var speeds = new List<float>();
 			foreach (var f in r.Frames)
 				foreach (var rf in f.Racers)
-					if (rf.Action is RacerAction.Running or RacerAction.Final)
+					if (rf.Action is RacerAction.Run or RacerAction.Burst)
 						speeds.Add((float)rf.Speed.ToDouble());
 			// Sorted so the median and the 99.5th percentile can be read by index; only running
 			// and final-stretch speeds count.
@@ -229,13 +229,13 @@ namespace TorsaTec.Game
 			_held = 0; GateBreak = -1;
 			// When the gates broke: the first frame anyone's moving, which counts as a kick too.
 			for (int f = 0; f < r.Frames.Count && GateBreak < 0; f++)
-				if (r.Frames[f].Racers.Any(rf => rf.Action != RacerAction.StartWait)) GateBreak = f / 20.0;
+				if (r.Frames[f].Racers.Any(rf => rf.Action != RacerAction.Gate)) GateBreak = f / 20.0;
 			if (GateBreak >= 0) _kicks.Add((GateBreak, -1));
 			// Skills firing and who each left slowed in its wake, read off the race so both are there at
 			// every speed and when scrubbing back through.
 			foreach (var n in _view.Racers) { n.SkillUses.Clear(); n.Slowed.Clear(); }
 			foreach (var e in r.Events)
-				if (e.Kind == RaceEventKind.SkillFired && e.Racer >= 0 && e.Source.StartsWith("skill:", StringComparison.Ordinal)
+				if (e.Kind == RaceEventKind.Skill && e.Racer >= 0 && e.Source.StartsWith("skill:", StringComparison.Ordinal)
 					&& _view.Pack.Skills.TryGetValue(e.Source.Substring(6), out var skill))
 				{
 					double at = e.Tick / 20.0;
@@ -247,7 +247,7 @@ namespace TorsaTec.Game
 						var rs = r.Frames[Math.Clamp(e.Tick, 0, r.Frames.Count - 1)].Racers;
 						var us = rs[e.Racer];
 						for (int i = 0; i < rs.Length; i++)
-							if (i != e.Racer && rs[i].Segment == us.Segment && rs[i].OnAlt == us.OnAlt && rs[i].Action != RacerAction.Done
+							if (i != e.Racer && rs[i].Segment == us.Segment && rs[i].OnAlt == us.OnAlt && rs[i].Action != RacerAction.Finished
 								&& Math.Abs(rs[i].Pos.ToDouble() - us.Pos.ToDouble()) <= skill.Range)
 								_view.Racers[i].Slowed.Add((at, at + skill.Seconds));
 					}
@@ -283,7 +283,7 @@ namespace TorsaTec.Game
 			// Passes once the start has settled, up to the finish.
 			_leads.Clear();
 			foreach (var e in r.Events)
-				if (e.Kind == RaceEventKind.RacerPassed && e.Racer >= 0 && e.Tick / 20.0 > GateBreak + 5 && e.Tick / 20.0 < _finish)
+				if (e.Kind == RaceEventKind.LeadChange && e.Racer >= 0 && e.Tick / 20.0 > GateBreak + 5 && e.Tick / 20.0 < _finish)
 					_leads.Add((e.Tick / 20.0, e.Racer));
 		}
 
@@ -310,7 +310,7 @@ namespace TorsaTec.Game
 				follow = r.Placings[0];
 				int best = int.MaxValue;
 				for (int i = 0; i < frame.Racers.Length; i++)
-					if ((frame.Racers[i].Action != RacerAction.Done || t <= r.FinishTimes[i].ToDouble() + 1.5) && frame.Racers[i].Rank < best)
+					if ((frame.Racers[i].Action != RacerAction.Finished || t <= r.FinishTimes[i].ToDouble() + 1.5) && frame.Racers[i].Rank < best)
 						{ follow = i; best = frame.Racers[i].Rank; }
 			}
 			var me = _view.Racers[follow];
@@ -319,7 +319,7 @@ namespace TorsaTec.Game
 			float drive = DriveOf(me.Speed);
 			// Standing in the gate or walking off after the finish, below speed 6, gives no speed
 			// effect.
-			if (frame.Racers[follow].Action is RacerAction.StartWait or RacerAction.Done && me.Speed <= 6) speed = drive = 0;
+			if (frame.Racers[follow].Action is RacerAction.Gate or RacerAction.Finished && me.Speed <= 6) speed = drive = 0;
 			float spurt = me.SpurtAge >= 0 ? Mathf.Min(1, me.SpurtAge / 0.5f) : 0;
 			// Kicks: the followed racer's (and the gate break) at full strength, any other on screen weaker.
 			float kick = 0;
@@ -372,12 +372,12 @@ namespace TorsaTec.Game
 					{
 						// ^(i + 1) walks the skill uses from the newest back; they were added in
 						// event order, so the list is taken as oldest first.
-						float age = (float)(t - n.SkillUses[^(i + 1)].at);
+						float age = (float)(t - n.SkillUses[^(i + 1)].T);
 						if (age < 0) continue;
 						// Going newest first, once one is 1.5 s old every earlier one is older
 						// still.
 						if (age >= 1.5f) break; // older ones are gone too
-						_lines.Tags.Add((n.ScreenTop, n.SkillUses[^(i + 1)].skill, age / 1.5f, layer++, n.Selected));
+						_lines.Tags.Add((n.ScreenTop, n.SkillUses[^(i + 1)].What, age / 1.5f, layer++, n.Selected));
 					}
 				}
 			// The finish: an impact and a shake as the winner crosses, unless the photo finish holds it.
@@ -501,14 +501,14 @@ namespace TorsaTec.Game
 				var me = rf[i];
 				var seg = segments[me.Segment];
 				var kind = me.OnAlt && seg.Fork != null ? seg.Fork.Kind : seg.Kind;
-				if (!early && me.Action is not (RacerAction.StartWait or RacerAction.Stumbling or RacerAction.Done)
-					&& kind is SegmentKind.Straight or SegmentKind.Hill or SegmentKind.ForkIn)
+				if (!early && me.Action is not (RacerAction.Gate or RacerAction.Stumble or RacerAction.Finished)
+					&& kind is SegmentKind.Run or SegmentKind.Final)
 				{
 					double best = _draftRange;
 					for (int j = 0; j < rf.Length; j++)
 					{
 						var o = rf[j];
-						if (j == i || o.Action == RacerAction.Done || o.Segment != me.Segment || o.OnAlt != me.OnAlt) continue;
+						if (j == i || o.Action == RacerAction.Finished || o.Segment != me.Segment || o.OnAlt != me.OnAlt) continue;
 						double ahead = (o.Pos - me.Pos).ToDouble();
 						// A leader has to be more than half a unit ahead, inside the draft range
 						// and within 1.5 lanes; the nearest one wins.
@@ -869,6 +869,21 @@ namespace TorsaTec.Game
 					_placed.Add(box);
 					_skillNames.Add(box);
 					_laid.Add((box, label, skill, age));
+				}
+			}
+
+			/// The laid skill overheads: a dark chip with the skill's colour down its left edge and its
+			/// name, fading over the last third of its time.
+			private void DrawTags()
+			{
+				var font = UiTheme.LabelSemi;
+				foreach (var (box, name, skill, age) in _laid)
+				{
+					float a = age < 2 / 3f ? 1 : (1 - age) * 3;
+					var col = skill.Tier == "gold" ? RacerNode.SkillGold : RacerNode.SkillColor(skill);
+					DrawRect(box, new Color(0.08f, 0.07f, 0.06f, 0.85f * a));
+					DrawRect(new Rect2(box.Position, new Vector2(TagStripe, box.Size.Y)), col with { A = a });
+					DrawString(font, new Vector2(box.Position.X + TagStripe + TagPad, box.End.Y - (TagHeight - TagSize) / 2 - 1), name, fontSize: TagSize, modulate: new Color(1, 1, 1, a));
 				}
 			}
 
