@@ -110,13 +110,13 @@ public partial class CourseMap : Control
 
     public static Color KindColor(Segment s) => s.Kind switch
     {
-        SegmentKind.Linear => new("3b8fd8"),
-        SegmentKind.School => new("bee3f8"),
-        SegmentKind.Goal => new("8d8a86"),
+        SegmentKind.Swim => new("3b8fd8"),
+        SegmentKind.Fly => new("bee3f8"),
+        SegmentKind.Focus => new("8d8a86"),
         SegmentKind.Hazard => TrackRenderer.HazardColor(s.Hazard),
-        SegmentKind.Rough => new("3f9142"),
-        SegmentKind.Straight => new("f6e05e"),
-        SegmentKind.Up => new("d9b77a"),
+        SegmentKind.Berry => new("3f9142"),
+        SegmentKind.Final => new("f6e05e"),
+        SegmentKind.Climb => new("d9b77a"),
         _ => new("caa36a"),
     };
 
@@ -291,7 +291,7 @@ public partial class CourseMap : Control
             var s = course.Segments[_segment[i]];
             var col = KindColor(s);
             // Every other 24 metres darker.
-            if (s.Kind == SegmentKind.School && (int)(i * Step / 24f) % 2 == 1) col = col.Darkened(.3f);
+            if (s.Kind == SegmentKind.Fly && (int)(i * Step / 24f) % 2 == 1) col = col.Darkened(.3f);
             _alongAt = (float)i / (at.Length - 1);
             Stamp(at[i], Fill, col);
         }
@@ -310,7 +310,7 @@ public partial class CourseMap : Control
             // texels of drawn road.
             if (s.Bend != 0) Stamp(at[i] + side * Math.Sign(s.Bend) * 3.4f, .75f, (int)(drawn / 3f) % 2 == 0 ? KerbRed : Colors.White);
             // The fork mark goes on the side away from the kerb, so the two never overlap.
-            if (s.Fork != null) Stamp(at[i] - side * (s.Bend < 0 ? -1 : 1) * 3.4f, .6f, s.Fork.Kind == SegmentKind.School ? Colors.White : new("b794f4"));
+            if (s.Fork != null) Stamp(at[i] - side * (s.Bend < 0 ? -1 : 1) * 3.4f, .6f, s.Fork.Kind == SegmentKind.Fly ? Colors.White : new("b794f4"));
         }
 
         // The start line across the road.

@@ -14,7 +14,7 @@ public static class CourseTurns
     // landmark maps. Plenty of SLoop bends carry none of them, so a road with no
     // fork can still be a chicane and one beside a fork need not.
     public static bool Flat(Segment s) =>
-        s.Kind is SegmentKind.Turn or SegmentKind.Straight or SegmentKind.Jink;
+        s.Kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final;
     /// <summary>
     /// A bend counts only on a flat kind of segment, and only when its Bend is not zero; the sign
     /// gives the sense and the size gives the sharpness.
@@ -28,8 +28,8 @@ public static class CourseTurns
         // The index is bounds-checked here, so callers may pass one before the start or past the
         // end and simply get false.
         return i >= 0 && i < s.Length && Math.Abs(s[i].Bend) >= 4 &&
-            (i > 0 && s[i - 1].Kind == SegmentKind.Loop ||
-             i + 1 < s.Length && s[i + 1].Kind == SegmentKind.Loop);
+            (i > 0 && s[i - 1].Kind == SegmentKind.Climb ||
+             i + 1 < s.Length && s[i + 1].Kind == SegmentKind.Climb);
     }
 
     /// <summary>The turns the course's segments make.</summary>
@@ -43,19 +43,19 @@ public static class CourseTurns
             // Switchbacks joined by loops are one item: a switchback that
             // continues a run from two segments back is not counted again.
             if (SwitchbackAt(c, i) && !(i >= 2 && SwitchbackAt(c, i - 2) &&
-                segs[i - 1].Kind == SegmentKind.Loop))
+                segs[i - 1].Kind == SegmentKind.Climb))
             {
                 // Walk forward to the end of the run.
                 int first = i;
                 // Steps two at a time because a run alternates switchback, loop, switchback. For
                 // segments 3, 5 and 7 sharp with loops at 4 and 6, the run found at 3 ends at 7.
                 while (first + 2 < segs.Length &&
-                    segs[first + 1].Kind == SegmentKind.Loop &&
+                    segs[first + 1].Kind == SegmentKind.Climb &&
                     SwitchbackAt(c, first + 2)) first += 2;
                 // A loop that trails the last switchback belongs to the run, as does one that
                 // leads it below.
-                if (first + 1 < segs.Length && segs[first + 1].Kind == SegmentKind.Loop) first++;
-                int start = i > 0 && segs[i - 1].Kind == SegmentKind.Loop ? i - 1 : i;
+                if (first + 1 < segs.Length && segs[first + 1].Kind == SegmentKind.Climb) first++;
+                int start = i > 0 && segs[i - 1].Kind == SegmentKind.Climb ? i - 1 : i;
                 // Zero bends, such as most loops, are dropped before comparing, so a loop does not
                 // make the run look opposed.
                 bool opposed = Enumerable.Range(start, first - start + 1).Select(k => Math.Sign(segs[k].Bend))

@@ -278,7 +278,7 @@ void fragment() {
         for (var i = 0; i < segments.Length; i++)
         {
             // Strips never lie over water, lava or gaps.
-            if (segments[i].Kind is SegmentKind.Water or SegmentKind.Lava or SegmentKind.Gap) continue;
+            if (segments[i].Kind is SegmentKind.Swim or SegmentKind.Fly || segments[i].Hazard == Hazard.Embers) continue;
             // Touching stretches compare equal exactly because both sides read the same StartX
             // entry.
             if (_ground.Count > 0 && _ground[^1].To == geometry.StartX[i])
@@ -293,7 +293,7 @@ void fragment() {
 
         for (var i = 0; i < segments.Length; i++)
         {
-            if (segments[i].Terrain == Terrain.Normal) continue;
+            if (segments[i].Terrain == Terrain.None) continue;
             // The course's own terrain is in effect for all time and counts as fully spread from
             // its first frame, so its origin matters only before the race starts.
             _spans.Add(new Span(segments[i].Terrain, geometry.StartX[i], geometry.StartX[i + 1], double.NegativeInfinity,
@@ -324,7 +324,7 @@ void fragment() {
         _marks = new TerrainMarks();
         _marks.Layer = this;
         if (Hd2d.Hd2dProjection.Active)
-            _marks.Material = Hd2d.Hd2dProjection.Material();
+            _marks.Material = Hd2d.Hd2dProjection.Material(null);
         AddChild(_marks);
 
         // One row of the ground per lane, drawn among the racers.
@@ -464,7 +464,7 @@ void fragment() {
     }
 
     /// <summary>The ground's height over the track there, ignoring the strips.</summary>
-    public float Ground(float x) => Track.Geometry.SurfaceY(x);
+    public float Ground(float x) => Track.Geometry.GroundY(x);
 
     /// <summary>The vertices of the ground under the sideways ribbons: the patches, dithered in, a ribbon of
     /// quads per cell along the track.</summary>
@@ -482,7 +482,7 @@ void fragment() {
             // else fairy.
             var row = kind switch
             {
-                Terrain.Electric => 0, Terrain.Grass => 1, Terrain.Psychic => 2, _ => 3,
+                Terrain.Electric => 0, Terrain.Grassy => 1, Terrain.Psychic => 2, _ => 3,
             };
             // The half is added so that the shader's int(r * 4) lands on the row: 0.125, 0.375,
             // 0.625 and 0.875 give 0 to 3.
@@ -636,7 +636,7 @@ void fragment() {
     public static (Color Fill, Color Deep, Color Outline, string Mark) Look(TorsaTec.Sim.Terrain kind) => kind switch
     {
         Terrain.Electric => (new Color("f8d030"), new Color("fff7a8"), new Color("5c4300"), "electric"),
-        Terrain.Grass => (new Color("78c850"), new Color("d4f890"), new Color("23571b"), "grass"),
+        Terrain.Grassy => (new Color("78c850"), new Color("d4f890"), new Color("23571b"), "grass"),
         Terrain.Psychic => (new Color("f85888"), new Color("ffc8e4"), new Color("6a2480"), "psychic"),
         _ => (new Color("ee99ac"), new Color("fff2f7"), new Color("a85a78"), "fairy"),
     };

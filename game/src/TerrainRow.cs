@@ -47,8 +47,8 @@ public partial class TerrainRow : Node2D
     /// <summary>The per-pixel drawer for this row, wearing the same projection.</summary>
     PixelPen Pen =>
         PixelCanvas.On
-            ? new PixelPen(this, 2.0f, default, antialiased: true, glyphs: TuftSheet.Of(this).Texture, dot: TuftSheet.Of(this).Dot)
-            : new PixelPen(this, 2.0f, default, antialiased: true);
+            ? new PixelPen(this, 2.0f, default, dither: true, sheet: TuftSheet.Of(this).Texture, sheetDot: TuftSheet.Of(this).Dot)
+            : new PixelPen(this, 2.0f, default, dither: true);
 
     public override void _Draw()
     {
@@ -86,18 +86,18 @@ public partial class TerrainRow : Node2D
                 float cy = Mathf.Round(Layer.Ground(cx) + Lane * 24.0f + (Soft ? 2.0f : 4.0f + droop * 14.0f));
                 switch (p.Kind)
                 {
-                    case Terrain.Jungle:
+                    case Terrain.Electric:
                         // The two hashes are passed as phase then droop, but these methods name
                         // them the other way round.
                         Arc(p, look, cx, cy, t, droop, phase, col);
                         break;
-                    case Terrain.Mint:
+                    case Terrain.Grassy:
                         Tuft(p, look, cx, cy, t, droop, phase, col);
                         break;
-                    case Terrain.Reeds:
+                    case Terrain.Psychic:
                         Mote(p, look, cx, cy, t, droop, phase);
                         break;
-                    case Terrain.Sagebrush:
+                    case Terrain.Misty:
                         Puff(p, look, cx, cy, t, droop, phase);
                         break;
                 }
@@ -107,7 +107,7 @@ public partial class TerrainRow : Node2D
         // The flashes ride over everything.
         foreach (var p in Layer.Pieces)
         {
-            if (p.Kind != Terrain.Jungle)
+            if (p.Kind != Terrain.Electric)
             {
                 continue;
             }
@@ -162,7 +162,7 @@ public partial class TerrainRow : Node2D
                     continue;
                 }
 
-                float top = geom.SurfaceY(a, sway: true) + drop;
+                float top = geom.SurfaceY(a, right: true) + drop;
                 // The weight runs from 0.2 up to 0.5, and stays at 0.2 for the half of each wave
                 // where the sine is negative.
                 float weight = 0.2f + 0.3f * Mathf.Max(0.0f, Mathf.Sin(cell / 160.0f - t * 4.0f + Lane * 0.5f));
@@ -236,6 +236,41 @@ public partial class TerrainRow : Node2D
         DrawPolyline(pts, haze, 7.0f);
         DrawPolyline(pts, star, 5.0f);
         DrawPolyline(pts, dot, 2.0f);
+    }
+
+    /// <summary>
+    /// A lightning strike on the ground at <paramref name="x"/>: a jagged bolt from high above,
+    /// fading over <see cref="TerrainLayer.StrikeSeconds"/>, its shape fixed by cell and strike.
+    /// </summary>
+    void Bolt(TerrainLayer.Piece p, (Color, Color, Color, string) look, float x, float y, float age, int cell, int strike)
+    {
+        float fade = p.Alpha * (1.0f - Mathf.Clamp(age / TerrainLayer.StrikeSeconds, 0.0f, 1.0f));
+        var pts = new Vector2[8];
+        for (int i = 0; i < pts.Length; i++)
+        {
+            float along = i / (float)(pts.Length - 1);
+            // The bolt falls 160 above the ground, each joint kicked sideways by its own hash.
+            float kick = i == 0 || i == pts.Length - 1 ? 0.0f : (TerrainLayer.Hash(cell * 8 + i, strike, 64) - 0.5f) * 18.0f;
+            pts[i] = new Vector2(x + kick, y - 160.0f * (1.0f - along));
+        }
+        var core = new Color(Colors.White, fade);
+        var glow = new Color(look.Item1, fade);
+        var haze = new Color(Halo, 0.5f * fade);
+        if (PixelCanvas.On)
+        {
+            var pen = Pen;
+            for (int i = 1; i < pts.Length; i++)
+            {
+                pen.Line(pts[i - 1], pts[i], haze, 5);
+            }
+            pen.Path(pts, core, glow);
+            pen.Sparkle(pts[^1], 2, glow, core);
+            return;
+        }
+        DrawPolyline(pts, haze, 7.0f);
+        DrawPolyline(pts, glow, 4.0f);
+        DrawPolyline(pts, core, 2.0f);
+        DrawCircle(pts[^1], 6.0f, haze);
     }
 
     /// <summary>
@@ -450,7 +485,7 @@ public partial class TerrainRow : Node2D
         if (PixelCanvas.On)
         {
             // A separate pen with antialiasing off, so the blobs keep hard edges.
-            var pen = new PixelPen(this, 2.0f, default, antialiased: false, glyphs: TuftSheet.Of(this).Texture, dot: TuftSheet.Of(this).Dot);
+            var pen = new PixelPen(this, 2.0f, default, dither: false, sheet: TuftSheet.Of(this).Texture, sheetDot: TuftSheet.Of(this).Dot);
             var body = new[]
             {
                 (new Vector2(cx - 14.0f, cy + 1.0f), new Vector2(9.0f, 7.0f)),
@@ -505,7 +540,7 @@ public partial class TerrainRow : Node2D
         TuftSheet(CanvasItem canvas)
         {
             _tufts = new (Vector2, Vector2, Rect2, Color)[80][];
-            var look = TerrainLayer.Look(Terrain.Mint);
+            var look = TerrainLayer.Look(Terrain.Grassy);
             const float scale = 2.0f;
             var rects = new List<(Rect2, Color)>();
             var cells = new Dictionary<Vector2I, Color>();

@@ -41,7 +41,7 @@ public sealed class TrackGeometry
     public TrackGeometry(Course course)
     {
         // A segment cuts when it is a straight or fork with a nonzero bend whose fork is a glide.
-        bool Cutting(Segment s) => s.Fork is { Kind: SegmentKind.Glide } && s.Bend != 0 && s.Kind is SegmentKind.Straight or SegmentKind.Fork;
+        bool Cutting(Segment s) => s.Fork is { Kind: SegmentKind.Fly } && s.Bend != 0 && s.Kind is SegmentKind.Run or SegmentKind.Hazard;
         Course = course;
         var n = course.Segments.Length;
         for (var i = 0; i < n; i++)
@@ -66,7 +66,7 @@ public sealed class TrackGeometry
             StartX[i + 1] = StartX[i] + m;
             // Display-only: glides fall, climbs rise, downhill runs drop by their mark.
             StartY[i + 1] = StartY[i] + (
-                seg.Kind == SegmentKind.Glide ? m * GlideFall
+                seg.Kind == SegmentKind.Fly ? m * GlideFall
                 : seg.Kind == SegmentKind.Climb ? -m * ClimbRise
                 : Descends(seg) ? m * DownhillFall * 0.8f
                 : 0f);
@@ -75,7 +75,7 @@ public sealed class TrackGeometry
     public float TotalX => StartX[^1];
 
     /// <summary>A segment whose Downhill mark the displayed line follows, by kind alone.</summary>
-    private static bool Descends(Segment seg) => seg.Downhill && seg.Kind is SegmentKind.Straight or SegmentKind.Fork or SegmentKind.Sprint;
+    private static bool Descends(Segment seg) => seg.Downhill && seg.Kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final;
 
     /// <summary>The Downhill segments' displayed fall over their length: eased in over the first
     /// DownhillEase, straight through the middle, eased out over the last.</summary>
@@ -107,7 +107,7 @@ public sealed class TrackGeometry
         var f = (x - StartX[i]) / (StartX[i + 1] - StartX[i]);
         var y = Mathf.Lerp(StartY[i], StartY[i + 1], Descends(seg) ? Descent(f) : f);
         // the main line bulges under a glide fork that isn't part of a flying bolt
-        if (seg.Fork is { Kind: SegmentKind.Glide } && seg.Kind == SegmentKind.Straight && CutAt(i) < 0) y += ForkBulge * Mathf.Sin(Mathf.Pi * f);
+        if (seg.Fork is { Kind: SegmentKind.Fly } && seg.Kind == SegmentKind.Run && CutAt(i) < 0) y += ForkBulge * Mathf.Sin(Mathf.Pi * f);
         return y;
     }
 
@@ -130,11 +130,11 @@ public sealed class TrackGeometry
         switch (seg.Fork.Kind)
         {
             // a straight path beside a climb holds its height and climbs at the very end
-            case SegmentKind.Straight when seg.Kind == SegmentKind.Climb:
+            case SegmentKind.Run when seg.Kind == SegmentKind.Climb:
                 // Example: at t = 0.925 the path is halfway from y0 to y1.
                 y = t < 0.85f ? y0 : Mathf.Lerp(y0, y1, (t - 0.85f) / 0.15f);
                 break;
-            case SegmentKind.Glide when seg.Kind == SegmentKind.Straight:
+            case SegmentKind.Fly when seg.Kind == SegmentKind.Run:
                 y = Mathf.Lerp(y0, y1, t);
                 break;
             default:
@@ -178,7 +178,7 @@ public sealed class TrackGeometry
     {
         var i = SegmentAt(x);
         // Past a glide's start the ground is already the landing height, not the falling line.
-        return Course.Segments[i].Kind == SegmentKind.Glide && x > StartX[i] ? StartY[i + 1] : MainY(x);
+        return Course.Segments[i].Kind == SegmentKind.Fly && x > StartX[i] ? StartY[i + 1] : MainY(x);
     }
 
     /// <summary>The ground's height just to one side of x.</summary>

@@ -259,6 +259,37 @@ public partial class TrackRenderer : Node2D
         }
     }
 
+    /// <summary>
+    /// A cave's rock roof over the band: the walls' own stone filling the back rows and above,
+    /// darkening toward the top.
+    /// </summary>
+    void Ceiling(SegmentLook look, Piece piece, float w, float srcX)
+    {
+        float top = BandTop - Tile * (BackRows + 4);
+        Fill(look.Walls, TileKind.Wall, w, srcX, top, BandTop, new Color(0.55f, 0.5f, 0.5f, 1));
+        DrawPolygon(new[]
+        {
+            new Vector2(0, top), new Vector2(w + 0.5f, top),
+            new Vector2(w + 0.5f, BandTop), new Vector2(0, BandTop),
+        }, new[] { new Color(0, 0, 0, 0.7f), new Color(0, 0, 0, 0.7f), new Color(0, 0, 0, 0.1f), new Color(0, 0, 0, 0.1f) });
+        // the roof's lip, a dark edge just over the band
+        DrawRect(new Rect2(0, BandTop - 6, w + 0.5f, 6), new Color(0, 0, 0, 0.4f));
+    }
+
+    /// <summary>
+    /// Indoors: the walls' panels standing in the back rows, a skirting line along the band's top
+    /// and floorboard seams every tile across the band.
+    /// </summary>
+    void Interior(SegmentLook look, Piece piece, float w, float srcX)
+    {
+        float top = BandTop - Tile * BackRows;
+        Fill(look.Walls, TileKind.Wall, w, srcX, top, BandTop, Colors.White);
+        DrawRect(new Rect2(0, BandTop - 8, w + 0.5f, 8), TimberDark);
+        DrawRect(new Rect2(0, BandTop - 8, w + 0.5f, 2), TimberLight);
+        for (float ix = PosModStep(piece.A, Tile); ix < w; ix += Tile)
+            DrawRect(new Rect2(ix, BandTop, 2, BandBottom - BandTop), new Color(0, 0, 0, 0.12f));
+    }
+
     /// <summary>DrawColoredPolygon needs raw points.</summary>
     void Ellipse(Vector2 c, float rx, float ry, Color color)
     {
@@ -402,7 +433,7 @@ public partial class TrackRenderer : Node2D
                     break;
                 case "puzzle":
                     // a puzzle segment gets its block from the segment pass in _Draw
-                    if (g.Course.Segments[i].Kind != SegmentKind.Puzzle)
+                    if (g.Course.Segments[i].Kind != SegmentKind.Focus)
                         DrawPuzzle(sx + 40, g.StartY[i], look);
                     break;
             }
@@ -743,6 +774,38 @@ public partial class TrackRenderer : Node2D
         }
     }
 
+    /// <summary>Lit windows along an indoor stretch's back wall, one every five tiles.</summary>
+    void Windows(float x0, float x1, SegmentLook look)
+    {
+        var g = Geometry!;
+        for (float x = x0 + Tile * 2; x < x1 - Tile * 2; x += Tile * 5)
+        {
+            float y = g.SurfaceY(x, true) + BandTop - Tile * 2 + 12;
+            DrawRect(new Rect2(x - 4, y - 4, Tile + 8, Tile + 8), look.Walls.WallTone.Darkened(0.4f));
+            DrawRect(new Rect2(x, y, Tile, Tile), new Color("ffe9a8"));
+            DrawRect(new Rect2(x + Tile / 2 - 2, y, 4, Tile), TimberDark);
+            DrawRect(new Rect2(x, y + Tile / 2 - 2, Tile, 4), TimberDark);
+        }
+    }
+
+    /// <summary>Flights of steps up the bank behind the band, one every six tiles.</summary>
+    void Stairs(float x0, float x1, SegmentLook look)
+    {
+        var g = Geometry!;
+        var stone = look.Walls.WallTone;
+        for (float x = x0 + Tile * 2; x < x1 - Tile * 2; x += Tile * 6)
+        {
+            float foot = g.SurfaceY(x, true) + BandTop;
+            // Eight treads, each 12 up and 8 back, narrowing toward the top.
+            for (int k = 0; k < 8; k++)
+            {
+                float y = foot - (k + 1) * 12;
+                DrawRect(new Rect2(x + k * 2, y, Tile * 1.5f - k * 4, 12), stone.Darkened(0.1f + k * 0.03f));
+                DrawRect(new Rect2(x + k * 2, y, Tile * 1.5f - k * 4, 3), stone.Lightened(0.25f));
+            }
+        }
+    }
+
     void Ledges(float x0, float x1)
     {
         var g = Geometry!;
@@ -873,9 +936,9 @@ public partial class TrackRenderer : Node2D
         Hazard.Sand => new Color("e6c97c"),
         Hazard.Ice => new Color("c4ecf7"),
         Hazard.Mud => new Color("72502f"),
-        Hazard.Grass => new Color("3e8e3a"),
-        Hazard.Lava => new Color("b8452b"),
-        Hazard.Poison => new Color("8f5aa9"),
+        Hazard.TallGrass => new Color("3e8e3a"),
+        Hazard.Embers => new Color("b8452b"),
+        Hazard.ToxicMarsh => new Color("8f5aa9"),
         _ => new Color("caa36a"),
     };
 
@@ -906,7 +969,7 @@ public partial class TrackRenderer : Node2D
         {
             // With the 3D props on, no stands are drawn here at all.
             if (Props3d) continue;
-            if (Theme!.Looks[i].Top == "stands" || (FinishStands && g.Course.Segments[i].Kind == SegmentKind.Finish))
+            if (Theme!.Looks[i].Top == "stands" || (FinishStands && g.Course.Segments[i].Kind == SegmentKind.Final))
                 DrawStands(i == 0 ? -RunUp : g.StartX[i], i + 1 == count ? g.TotalX + RunOut : g.StartX[i + 1]);
         }
 
@@ -919,10 +982,10 @@ public partial class TrackRenderer : Node2D
                 DrawRail(g.StartX[i], g.StartX[i + 1], -18);
             if (Bends && seg.Bend != 0)
                 DrawBend(g.StartX[i], g.StartX[i + 1], seg.Bend);
-            if (seg.Kind == SegmentKind.BerryTree
+            if (seg.Kind == SegmentKind.Berry
                 && (!Props3d || (!Hd2d.Hd2dTerrain.SolidBerryTree(seg.Kind) && !Art.ArtCourse.Dresses(g.Course))))
                 DrawBerryTree(g.StartX[i] + 200, g.StartY[i], seg.Label);
-            if (seg.Kind == SegmentKind.Puzzle
+            if (seg.Kind == SegmentKind.Focus
                 && (!Props3d || (!Hd2d.Hd2dTerrain.SolidPuzzle(seg.Kind) && !Art.ArtCourse.Dresses(g.Course))))
                 DrawPuzzle(g.StartX[i] + 40, g.StartY[i], Theme.Looks[i]);
             if (seg.Fork != null)
@@ -1039,6 +1102,41 @@ public partial class TrackRenderer : Node2D
                 pieces.Count > 0 && ya - pieces[^1].YB > Tile / 2));
         }
         return pieces;
+    }
+
+    /// <summary>
+    /// One piece of ground: its rows of tiles sheared from its left height to its right (the back
+    /// and front margins in the walls' stone, the band's rolled cells in wall or floor, ragged
+    /// into the previous look at a seam), the route's edge over it, then its look's set.
+    /// </summary>
+    void DrawPiece(List<Piece> pieces, int[][] types, int p)
+    {
+        var piece = pieces[p];
+        var look = Theme!.Looks[piece.Segment];
+        float w = piece.B - piece.A;
+        // The source maps world-wide at half the drawn size, so seams line up piece to piece.
+        float srcX = Mathf.PosMod(piece.A, Tile) / 2;
+        DrawSetTransformMatrix(new Transform2D(new Vector2(1, (piece.YB - piece.YA) / w), new Vector2(0, 1), new Vector2(piece.A, piece.YA)));
+        for (int r = 0; r < Rows; r++)
+        {
+            float y = BandTop + (r - BackRows) * Tile;
+            int type = types[p][r];
+            var (set, kind, tone) = type switch
+            {
+                1 => (Seam(piece, r, l => l.Secondary) ?? look.Secondary, TileKind.Secondary, Colors.White),
+                2 => (Seam(piece, r, l => l.Floor) ?? look.Floor, TileKind.Floor, Colors.White),
+                _ => (look.Walls, TileKind.Wall, new Color(0.7f, 0.7f, 0.75f, 1)),
+            };
+            var region = set.Region(kind, 7);
+            DrawTextureRectRegion(set.Texture, new Rect2(0, y, w + 0.5f, Tile + 0.5f),
+                new Rect2(region.Position.X + srcX, region.Position.Y, w / 2, Tile / 2), tone);
+        }
+        if (Style == "canopy") DrawCanopy(look, w, srcX, piece.Column);
+        else if (look.Top == "ledge") DrawLedgeFace(look, w, srcX);
+        DrawPieceSet(look, piece, w, srcX);
+        // A piece that drops more than half a tile below the last shows the step's shadow.
+        if (piece.Lower) DrawRect(new Rect2(0, BandTop, 6, BandBottom - BandTop), new Color(0, 0, 0, 0.35f));
+        DrawSetTransformMatrix(Transform2D.Identity);
     }
 
     static int Rows => BackRows + BandRows + FrontRows;
@@ -1183,7 +1281,7 @@ public partial class TrackRenderer : Node2D
     {
         var g = Geometry!;
         float x0 = g.StartX[i], x1 = g.StartX[i + 1];
-        bool surf = seg.Fork.Kind == SegmentKind.Surf;
+        bool surf = seg.Fork.Kind == SegmentKind.Swim;
         var colour = surf ? new Color(1, 1, 1, 0.75f) : new Color("b794f4");
         // a dashed line along the alternative route, with wave crests over a water route
         int n = 0;

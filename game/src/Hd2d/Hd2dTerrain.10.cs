@@ -166,9 +166,9 @@ public sealed partial class Hd2dTerrain
             var kind = g.Course.Segments[i].Kind;
             // Water and hurdle stretches are kept free so a board never stands over those
             // obstacles.
-            if (kind == SegmentKind.Water)
+            if (kind == SegmentKind.Swim)
                 kept.Add(((start + 120f) * U, (start + 280f) * U));
-            if (kind == SegmentKind.Hurdles)
+            if (kind == SegmentKind.Hazard)
                 kept.Add(((start + 40f) * U,
                           (start + 40f + 96f) * U));
         }

@@ -111,7 +111,7 @@ public sealed partial class Hd2dTerrain : Node3D {
 		TrackGeometry geometry = Geometry;
 		int segments = geometry.Course.Segments.Length;
 		for (int i = 0; i < segments; i++) {
-			if (Theme.Looks[i].Top != "stands" && !(TrackRenderer.FinishStands && geometry.Course.Segments[i].Kind == SegmentKind.Finish)) continue;
+			if (Theme.Looks[i].Top != "stands" && !(TrackRenderer.FinishStands && geometry.Course.Segments[i].Kind == SegmentKind.Final)) continue;
 			// The first and last runs are stretched far beyond the course ends so the stands keep
 			// going off either end of the track.
 			float runStart = (i == 0 ? -2000 : geometry.StartX[i]) * U;

@@ -162,7 +162,7 @@ public sealed partial class Hd2dTerrain : Node3D
 
 	/// <summary>Whether a piece of this kind carries solid vents: only with voxel ground on, and not on the start or finish straight.</summary>
 	public static bool SolidVents(SegmentKind kind) =>
-		Hd2d.Hd2dVoxel.On && kind is not (SegmentKind.StartStraight or SegmentKind.FinishStraight);
+		Hd2d.Hd2dVoxel.On && kind is not SegmentKind.Final;
 
 	private List<(Vector3 At, float Rot)> Vents()
 	{

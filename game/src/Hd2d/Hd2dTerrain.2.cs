@@ -576,7 +576,16 @@ public sealed partial class Hd2dTerrain : Node3D
         return Mathf.Lerp(Cross[2].D, Cross[8].D, (Cross[k].X - lo) / (hi - lo));
     }
 
-    public static bool SolidBerryTree(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.BerryTree;
+    public static bool SolidBerryTree(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Berry;
+
+    /// <summary>Whether a town set is built solid (AddTown): in the solid view, on any kind of leg.</summary>
+    public static bool SolidTown(SegmentKind kind) => Hd2dVoxel.On;
+
+    /// <summary>Whether a stairs set is built solid (AddStairs): in the solid view, on the climbs.</summary>
+    public static bool SolidStairs(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Climb;
+
+    /// <summary>Whether a puzzle block is built solid: no solid puzzle is built, so the flat one always draws.</summary>
+    public static bool SolidPuzzle(SegmentKind kind) => false;
 
     static float BerryTreeZ => WallZ - 1.5f;
 

@@ -134,7 +134,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private static float GateFront => WallZ + U / 2;
 
     public static bool SolidGate(SegmentKind kind)
-        => Hd2dVoxel.On && kind is not (SegmentKind.Start or SegmentKind.Climb or SegmentKind.Descent);
+        => Hd2dVoxel.On && kind is not (SegmentKind.Climb or SegmentKind.Fly);
 
     private List<float> Gatehouses()
     {
@@ -232,7 +232,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private static float HallFront => WallZ - U / 2;
 
     public static bool SolidHall(SegmentKind kind)
-        => Hd2dVoxel.On && kind is not (SegmentKind.Start or SegmentKind.Climb or SegmentKind.Descent);
+        => Hd2dVoxel.On && kind is not (SegmentKind.Climb or SegmentKind.Fly);
 
     private List<Hall> Halls()
     {
@@ -249,7 +249,7 @@ public sealed partial class Hd2dTerrain : Node3D
             var h = new Hall(i, x0, piers, 0f);
             float l = h.Left * U, r = h.Right * U;
             if (InStands(l - 0.5f, r + 0.5f)) continue;
-            h.Foot = LowestUnder(l, r, HallFront - 2f, HallFront);
+            h = h with { Foot = LowestUnder(l, r, HallFront - 2f, HallFront) };
             _halls.Add(h);
         }
         return _halls;
@@ -405,7 +405,7 @@ public sealed partial class Hd2dTerrain : Node3D
             // Bridges and piers get a timber rail only when the course carries no art dressing of
             // its own.
             if (Theme.Looks[i].Set is "bridge" or "pier" && !ArtCourse.Dresses(g.Course)) AddRail(x0, x1, NearRailLane, "b98552", _headOn);
-            if (g.Course.Segments[i].Kind == SegmentKind.Finish) AddBunting(x0, x1 + KitBackReach);
+            if (g.Course.Segments[i].Kind == SegmentKind.Final) AddBunting(x0, x1 + KitBackReach);
         }
     }
     /// <summary>A box of five faces, its underside left open, one flat colour over each.</summary>

@@ -136,7 +136,7 @@ public sealed partial class Hd2dTerrain : Node3D
             mat.AlbedoTexture = _flagFrames[flag][Mathf.PosMod(tick + offset, 12)];
     }
 
-    public static bool SolidJump(SegmentKind kind) => Hd2dVoxel.On && kind != SegmentKind.River;
+    public static bool SolidJump(SegmentKind kind) => Hd2dVoxel.On && kind != SegmentKind.Swim;
 
     /// <summary>A trick jump — shelf to shelf over the riverbed. (tile, first tile, after the far tile) and its set.</summary>
     private List<(int I, int First, int TileEnd, int N)> Jumps()
@@ -318,7 +318,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private bool Kerbed(int i)
     {
         var k = Geometry.Course.Segments[i].Kind;
-        return k is not (SegmentKind.Waterfall or SegmentKind.Drop or SegmentKind.Pipe) && !IsLake(i);
+        return k is not (SegmentKind.Swim or SegmentKind.Fly or SegmentKind.Climb) && !IsLake(i);
     }
 
     /// <summary>The cut points inside a run: every whole unit, and every altitude change that falls inside it.</summary>

@@ -54,8 +54,8 @@ public sealed partial class Hd2dTerrain : Node3D
 		var floor = valley ? Theme.Far : look.Floor;
 		var secondary = valley ? null : look.Secondary;
 		var cover = secondary == null ? 0f : look.Cover;
-		var flow = secondary == null ? 0f : kind == SegmentKind.Hatch ? 2.4f : WallFrom;
-		var flag = !valley && cover < 0.8f && kind is not (SegmentKind.Bumps or SegmentKind.Plateau or SegmentKind.Hatch);
+		var flow = secondary == null ? 0f : kind == SegmentKind.Climb ? 2.4f : WallFrom;
+		var flag = !valley && cover < 0.8f && kind is not (SegmentKind.Swim or SegmentKind.Fly or SegmentKind.Climb);
 		// The key holds every input that shapes the material, so segments with equal values share
 		// one material.
 		var path = $"ground/{floor.Name}/{secondary?.Name}/{cover}/{flow}/{flag}";
@@ -72,7 +72,7 @@ public sealed partial class Hd2dTerrain : Node3D
 			mat.SetShaderParameter("worn", Worn(floor.FloorTone));
 			mat.SetShaderParameter("track_v", TrackV);
 		}
-		if (kind == SegmentKind.Hatch && !valley && cover < 0.8f)
+		if (kind == SegmentKind.Climb && !valley && cover < 0.8f)
 			mat.SetShaderParameter("ledges", 1.6f);
 		if (secondary != null)
 		{
@@ -80,8 +80,8 @@ public sealed partial class Hd2dTerrain : Node3D
 			var algae = smooth.R > smooth.B * 1.4f && smooth.R > 0.45f;
 			var mossy = smooth.B > smooth.R * 1.15f;
 			mat.SetShaderParameter("glow", algae ? 0.55f : mossy ? SlopeStones : 0f);
-			mat.SetShaderParameter("glints", mossy ? kind == SegmentKind.Hatch ? 0.20f : 0.04f : 0f);
-			mat.SetShaderParameter("streak", kind == SegmentKind.Hatch ? 6f : 2f);
+			mat.SetShaderParameter("glints", mossy ? kind == SegmentKind.Climb ? 0.20f : 0.04f : 0f);
+			mat.SetShaderParameter("streak", kind == SegmentKind.Climb ? 6f : 2f);
 			if (mossy)
 				mat.SetShaderParameter("tint", new Vector3(0.85f, 0.90f, 0.95f));
 			if (flow > 0f)
@@ -138,7 +138,7 @@ public sealed partial class Hd2dTerrain : Node3D
 		var rock = RockOf(seg);
 		if (steep)
 			return Mat(rock, TileKind.Wall);
-		if (kind == SegmentKind.Hatch)
+		if (kind == SegmentKind.Climb)
 			return band switch
 			{
 				Band.Track => Ground(look, kind, false),
@@ -158,7 +158,7 @@ public sealed partial class Hd2dTerrain : Node3D
 						: Mat(look.Walls.Texture.GetWidth() >= 432 ? look.Walls : Theme.Far, TileKind.Floor),
 			Band.Rim => Mat(look.Walls, TileKind.Wall, 1),
 			Band.BankFace => Mat(look.Walls, TileKind.Wall),
-			Band.Track => Ground(look, kind, kind == SegmentKind.Plateau),
+			Band.Track => Ground(look, kind, kind == SegmentKind.Fly),
 			Band.Lip or Band.NearFace => Mat(rock, TileKind.Wall),
 			Band.Flank => Flank(),
 			_ => Mat(Theme.Far, TileKind.Floor),
@@ -166,7 +166,7 @@ public sealed partial class Hd2dTerrain : Node3D
 	}
 
 	/// <summary>Whether a segment of this kind holds a pond that gets reeds and lily pads.</summary>
-	public static bool SolidPond(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Bumps;
+	public static bool SolidPond(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Swim;
 
 	/// <summary>The depth of the lip band in the cross-section.</summary>
 	private static float PondLipZ => Cross[Array.IndexOf(CrossBands, Band.Lip)].Z;

@@ -219,7 +219,7 @@ public sealed partial class Hd2dTerrain : Node3D
     /// <summary>
     /// Whether a segment of this kind gets solid ruins.
     /// </summary>
-    public static bool SolidRuins(SegmentKind kind) => Hd2dVoxel.On && kind is not (SegmentKind.Straight or SegmentKind.Arc);
+    public static bool SolidRuins(SegmentKind kind) => Hd2dVoxel.On && kind is not (SegmentKind.Run or SegmentKind.Final);
 
     /// <summary>
     /// The pieces, placed by hash of segment and step, so the same course always gets the same ruins.

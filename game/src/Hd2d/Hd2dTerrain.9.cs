@@ -489,7 +489,7 @@ public sealed partial class Hd2dTerrain : Node3D
 		Fence(-78.333336f, start - 1f);
 		for (int i = 0; i < course.Course.Segments.Length; i++)
 		{
-			if (course.Course.Segments[i].Kind is SegmentKind.Finish)
+			if (course.Course.Segments[i].Kind is SegmentKind.Final)
 				Fence(course.StartX[i] * U, end + 120f);
 		}
 	}
@@ -498,7 +498,7 @@ public sealed partial class Hd2dTerrain : Node3D
 
 	/// <summary>Whether the course's own ledges are left out for this kind of leg.</summary>
 	public static bool SkipLedges(SegmentKind kind) =>
-		Hd2dVoxel.On && kind is SegmentKind.Jump;
+		Hd2dVoxel.On && kind is SegmentKind.Fly;
 
 	/// <summary>Builds the solid set pieces once, in the solid view only.</summary>
 	internal void AddSetPieces()

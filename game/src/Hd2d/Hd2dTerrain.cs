@@ -545,7 +545,7 @@ public sealed partial class Hd2dTerrain : Node3D
         for (var i = 0; i < track.Course.Segments.Length; i++)
         {
             // Only descents whose rise in StartY exceeds BerryTreeAt (200) get a stream.
-            if (track.Course.Segments[i].Kind != TorsaTec.Sim.SegmentKind.Descent || track.StartY[i + 1] - track.StartY[i] <= BerryTreeAt)
+            if (track.Course.Segments[i].Kind != TorsaTec.Sim.SegmentKind.Fly || track.StartY[i + 1] - track.StartY[i] <= BerryTreeAt)
             {
                 continue;
             }
