@@ -107,7 +107,7 @@ public partial class RaceView : Node2D
                     // "hybrid" picks the hybrid camera; "side" and any number pick the turntable.
                     // A number also marks the stage as turned, sets the yaw in degrees, and gives
                     // racers the rows for that yaw.
-                    Hd2d.Hd2dStage.UseMode(angle == "hybrid" ? Hd2d.CameraMode.Hybrid : Hd2d.CameraMode.Turntable);
+                    Hd2d.Hd2dStage.UseMode(angle == "hybrid" ? Hd2d.CameraMode.Hybrid : Hd2d.CameraMode.Side);
                     if (angle != "hybrid" && angle != "side") // --angle N: turned N degrees
                     {
                         Hd2d.Hd2dStage.Turned = true;
@@ -488,23 +488,23 @@ public partial class RaceView : Node2D
             DownhillBends && !NoDownhillBends,
             SBendLine && !NoSBendLine));
         if (_field != null)
-            setup = FieldBuilder.Build(_pack, courseKey, seed, rules: setup.Rules, keys: _field);
+            setup = FieldBuilder.Build(_pack, courseKey, seed, rules: setup.Rules, speciesKeys: _field);
         // Only computer racers are changed: they get a neutral nature and the given savvy. Human
         // entries pass through unchanged.
         if (_rivalSavvy is int rivalSavvy)
             setup = setup with
             {
-                Entries = setup.Entries.Select(e => e.Racer.IsHuman ? e : e with
+                Entries = setup.Entries.Select(e => e.Trainer != "" ? e : e with
                 {
-                    Racer = e.Racer with { Nature = Nature.Neutral, Savvy = rivalSavvy }
+                    Nature = "hardy", Savvy = rivalSavvy
                 }).ToArray()
             };
         if (_followNature != null)
             setup = setup with
             {
                 Entries = setup.Entries.Select(e =>
-                    e.Racer.Name.ToLowerInvariant() == _followName && e.Racer.Nature.Name.ToLowerInvariant() != _followNature
-                        ? e with { Racer = e.Racer with { Nature = _pack.Nature(_followNature!) ?? e.Racer.Nature } }
+                    e.Species.ToLowerInvariant() == _followName && e.Nature != _followNature
+                        ? e with { Nature = Natures.IsNature(_followNature!) ? _followNature : e.Nature }
                         : e).ToArray()
             };
         // Tailor runs after the rule-driven changes and before the cosmetic ones, so wear and
@@ -514,16 +514,16 @@ public partial class RaceView : Node2D
             setup = setup with
             {
                 Entries = setup.Entries.Select(e =>
-                    _wear.TryGetValue(e.Racer.Name.ToLowerInvariant(), out string wear)
-                        ? e with { Wear = wear }
+                    _wear.TryGetValue(e.Species.ToLowerInvariant(), out string wear)
+                        ? e with { Skin = wear }
                         : e).ToArray()
             };
         if (_shinies != null)
             setup = setup with
             {
                 Entries = setup.Entries.Select(e =>
-                    _shinies.Contains(e.Racer.Name.ToLowerInvariant())
-                        ? e with { Racer = e.Racer with { Shiny = true } }
+                    _shinies.Contains(e.Species.ToLowerInvariant())
+                        ? e with { Shiny = true }
                         : e).ToArray()
             };
         return setup;

@@ -27,7 +27,7 @@ public partial class RaceView : Node2D
     }
 
     /// <summary>Builds and shows the race for this course and seed, every step at once.</summary>
-    public void StartRace(string courseKey, ulong seed) => BuildSteps.RunAll(RaceSteps(courseKey, seed));
+    public void StartRace(string courseKey, ulong seed) => BuildSteps.RunAll(Boot(seed, courseKey, false));
 
     /// <summary>
     /// The obstacles on this course, when the rules let them slow the race: one per segment that has one,
@@ -90,8 +90,8 @@ public partial class RaceView : Node2D
                         _racers[i].Stuck.Add((From, Until, fo));
                         _racers[i].Hits.Add((From, fo.Obstacle.Kind switch
                         {
-                            TorsaTec.Sim.ObstacleKind.Grass => "grass",
-                            TorsaTec.Sim.ObstacleKind.Water => "water",
+                            TorsaTec.Sim.ObstacleKind.Tree => "grass",
+                            TorsaTec.Sim.ObstacleKind.Whirlpool => "water",
                             _ => "rock",
                         }));
                     }
@@ -101,9 +101,9 @@ public partial class RaceView : Node2D
             var route = _racers[i].Info.Species.Route;
             // Only land and track racers can pass over an obstacle; track racers also skip water,
             // so they never get a pass there.
-            if (route is not (TorsaTec.Sim.RouteType.Land or TorsaTec.Sim.RouteType.Track)) continue;
+            if (route is not (TorsaTec.Sim.RouteType.Air or TorsaTec.Sim.RouteType.Phase)) continue;
             foreach (FieldObstacle o in list)
-                if (route != TorsaTec.Sim.RouteType.Track || o.Obstacle.Kind != TorsaTec.Sim.ObstacleKind.Water)
+                if (route != TorsaTec.Sim.RouteType.Phase || o.Obstacle.Kind != TorsaTec.Sim.ObstacleKind.Whirlpool)
                 {
                     // Finds the first frame where the racer is on this segment, off the alternate
                     // path, and at or past the obstacle's crossing point; positions scale by 10,
@@ -119,7 +119,7 @@ public partial class RaceView : Node2D
                     int lane = Mathf.RoundToInt((float)frames[i2].Racers[i].Lane.ToDouble());
                     // A pass is kept only if the obstacle still stands at that moment and the
                     // racer's lane falls within its lane span, both ends included.
-                    if (o.At(at).Standing && lane >= o.FirstLane && lane <= o.LastLane)
+                    if (o.At(at).MouthOpen && lane >= o.FirstLane && lane <= o.LastLane)
                         _racers[i].Passes.Add((at, o, lane));
                 }
         }
@@ -133,21 +133,21 @@ public partial class RaceView : Node2D
         // Racers who blocked or reversed this move in the same tick.
         foreach (var h in _result.Events)
             if (h.Tick == e.Tick && h.Racer >= 0 && h.Racer != e.Racer && h.Target == e.Racer && h.Landed == false
-                && (h.Kind == RaceEventKind.Blocked || (h.Kind == RaceEventKind.Reversed && h.Source == e.Source)))
-                list.Add((_racers[h.Racer], h.Kind == RaceEventKind.Reversed ? RacerNode.Outcome.Reversed : RacerNode.Outcome.Foiled));
+                && (RaceEventReading.Outcome(h) == MoveOutcome.Blocked || (RaceEventReading.Countered(h) && h.Source == e.Source)))
+                list.Add((_racers[h.Racer], RaceEventReading.Countered(h) ? RacerNode.Outcome.Absorb : RacerNode.Outcome.Protect));
         // A target is added unless it is the mover itself or is already listed as blocking or
         // reversing; Landed being null counts as felt, not as a miss.
         if (e.Target is var at && at >= 0 && at != e.Racer
             && !list.Any(r => r.Item1.Info.Index == e.Target))
-            list.Add((_racers[e.Target], e.Landed != false ? RacerNode.Outcome.Felt
-                : e.Avoided() ? RacerNode.Outcome.Dodged : RacerNode.Outcome.Missed));
+            list.Add((_racers[e.Target], e.Landed != false ? RacerNode.Outcome.Hit
+                : RaceEventReading.Avoided(e) ? RacerNode.Outcome.Block : RacerNode.Outcome.Miss));
         // The copy source is range-checked before indexing the racer list.
-        if (e.CopiedFrom() is { } from && from >= 0 && from < _racers.Count && from != e.Racer)
+        if (RaceEventReading.CopiedFrom(e) is { } from && from >= 0 && from < _racers.Count && from != e.Racer)
             list.Add((_racers[from], RacerNode.Outcome.Copy));
         // Splash hits name only racers other than the mover and its main target, so no one appears
         // twice.
         if (e.Landed == true)
-            foreach (int h in e.HitRacers())
+            foreach (int h in RaceEventReading.HitRacers(e))
                 if (h != e.Racer && h != e.Target)
                     list.Add((_racers[h], RacerNode.Outcome.Hit));
         return list.Select(r => (r.Item1, r.Item2)).ToArray();
@@ -155,7 +155,7 @@ public partial class RaceView : Node2D
 
     // Whether the racer played a move at this tick, read from the race's own log.
     private bool UsedMove(int racer, int tick) => _result.Events.Any(o => o.Tick == tick && o.Racer == racer
-        && o.Source.StartsWith("move:", StringComparison.Ordinal) && o.UsedMove() != null);
+        && o.Source.StartsWith("move:", StringComparison.Ordinal) && RaceEventReading.UsedMove(o) != null);
 
     /// <summary>
     /// Plays the race again from the start; once it has been watched past the podium, with a new camera plan.
@@ -185,9 +185,9 @@ public partial class RaceView : Node2D
         // length.
         for (var i = 0; i < _result.Course.Segments.Length && i < _theme.Looks.Length; i++)
             if (hallByLook && _theme.Looks[i].Set == "interior" && _result.Course.Segments[i].Kind
-                    is not (SegmentKind.Straight or SegmentKind.Curve or SegmentKind.ElevationUp))
+                    is not (SegmentKind.Run or SegmentKind.Climb))
                 set.Add(i);
-            else if (_theme.Looks[i].Top == "stands" || (TrackRenderer.FinishStands && _result.Course.Segments[i].Kind == SegmentKind.Finish))
+            else if (_theme.Looks[i].Top == "stands" || (TrackRenderer.FinishStands && _result.Course.Segments[i].Kind == SegmentKind.Final))
                 set.Add(i);
         return set;
     }

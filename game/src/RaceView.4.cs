@@ -314,7 +314,7 @@ namespace TorsaTec.Game
                     // The lowering applies only to racers on the main path in a segment of kind A.
                     // At full share it is 0.35 world units, which is 8.4 px at 24 px per unit.
                     var ease = ahead > 0f && !fa.Racers[i].OnAlt
-                        && _result.Course.Segments[Math.Clamp(fa.Racers[i].Segment, 0, _result.Course.Segments.Length - 1)].Kind == Sim.SegmentKind.A
+                        && _result.Course.Segments[Math.Clamp(fa.Racers[i].Segment, 0, _result.Course.Segments.Length - 1)].Kind == Sim.SegmentKind.Swim
                             ? new Vector2(0f, ahead * 0.35f / (1f / 24f)) : Vector2.Zero;
                     var sprite = Slot(racer);
                     if (ease != Vector2.Zero && sprite.Visible)

@@ -144,8 +144,8 @@ public partial class RaceView : Node2D
 		var frame = blend < 0.5f ? a : b;
 		var reach = frame.Action switch
 		{
-			RacerAction.Run or RacerAction.Dash or RacerAction.Spurt => 1f,
-			RacerAction.Switchback => SwitchbackNearness,
+			RacerAction.Run or RacerAction.Burst => 1f,
+			RacerAction.Climb => SwitchbackNearness,
 			_ => 0f,
 		};
 		if (reach == 0f) return 0f;

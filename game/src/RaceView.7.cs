@@ -31,13 +31,13 @@ public partial class RaceView : Node2D
     /// <summary>
     /// Each entry pairs a race time with the playback speed to switch to at that time.
     /// </summary>
-    private readonly System.Collections.Generic.Queue<System.ValueTuple<double, float>> _speedAt = new();
+    private readonly System.Collections.Generic.Queue<(double time, float speed)> _speedAt = new();
     private int _rider = -1;
     public string CourseKey = "indigo-grand-prix";
     public ulong Seed = 15;
     public bool TypeDuels = true;
     double _quitAt = -1;
-    private readonly Queue<System.ValueTuple<double, string>> _taps = new();
+    private readonly Queue<(double time, string text)> _taps = new();
     private int _followArg = -1;
     private float _followZoom = 1f;
     private int _playerArg = -1;

@@ -50,7 +50,7 @@ public partial class RaceView : Node2D
 
         _contenders = _result.Contenders();
         int yours = Handover != null ? Handover.Yours
-            : _playerName != null ? _result.Racers.FirstOrDefault(r => r.Name == _playerName)?.Index ?? -1
+            : _playerName != null ? _result.Racers.FirstOrDefault(r => r.Species.Key == _playerName)?.Index ?? -1
             : _playerArg;
         // An index outside the racers, including the -1 from an unknown name, means there is no
         // player racer.
@@ -122,11 +122,11 @@ public partial class RaceView : Node2D
         TerrainRow.Soft = _hd2d;
         TrackRenderer.Props3d = _hd2d;
         _track = new TrackRenderer { Geometry = _geometry, Theme = _theme, ZIndex = 0, Material = _ground, Bends = _result.Setup.EffectiveRules.Corners };
-        Place(_track, () => (_view.Origin, _view.Heading));
+        Place(_track, () => (OnGround(_camera.Position.X, 0f), 0f));
         _ambience = new Ambience { Track = _track };
         _track.AddChild(_ambience);
         // In 3D the plates and ambience follow the same camera tilt as the bands.
-        if (_hd2d && Hd2dProjection.Following() is { } following)
+        if (_hd2d && Hd2dProjection.Following(0f) is { } following)
             foreach (Node child in _track.GetChildren())
                 if (child is TrackPlates or Ambience)
                     ((CanvasItem)child).Material = following;
@@ -134,7 +134,7 @@ public partial class RaceView : Node2D
         {
             RacerNode node = new() { TrackLabels = _track.Plates };
             node.Setup(info);
-            Place(node, () => (_view.LaneOriginAt(node.Anchor.X), _view.LaneHeading));
+            Place(node, () => (node.Position, node.Lane));
             _racers.Add(node);
         }
 
@@ -211,7 +211,7 @@ public partial class RaceView : Node2D
                 if (RaceEventReading.UsedMove(e) != move.Key && !woreLook)
                 {
                     // Only a landed field move files a hazard.
-                    if (move.Family == MoveFamily.Field && e.Landed == true)
+                    if (move.Family == MoveFamily.HazardLay && e.Landed == true)
                     {
                         _racers[e.Racer].Hazards.Add((t, move));
                         if (move.Key == "sticky-web")
@@ -245,7 +245,7 @@ public partial class RaceView : Node2D
         // Statuses derive from the frames: each switch away from running ends its run.
         for (int i = 0; i < _racers.Count; i++)
         {
-            RacerStatus prev = RacerStatus.Running;
+            RacerStatus prev = RacerStatus.None;
             int since = 0;
             // The loop runs one step past the last frame, treating that step as Running, so a
             // status still held at the end of the race is closed at the final frame rather than
@@ -253,9 +253,9 @@ public partial class RaceView : Node2D
             for (int f = 0; f <= _result.Frames.Count; f++)
             {
                 RacerStatus now = f < _result.Frames.Count
-                    ? _result.Frames[f].Racers[i].Status : RacerStatus.Running;
+                    ? _result.Frames[f].Racers[i].Status : RacerStatus.None;
                 if (now == prev) continue;
-                if (prev != RacerStatus.Running)
+                if (prev != RacerStatus.None)
                     _racers[i].Statuses.Add((since / 20.0,
                         f / 20.0, prev));
                 (prev, since) = (now, f);
@@ -265,15 +265,15 @@ public partial class RaceView : Node2D
         // The fired-up spans from the sim's status lines.
         foreach (RaceEvent e in _result.Events)
         {
-            if (e.Kind != RaceEventKind.Status || e.Racer < 0) continue;
+            if (e.Kind != RaceEventKind.FiredUp || e.Racer < 0) continue;
             double t = e.Tick / 20.0;
             var on = _racers[e.Racer].FiredUp;
             // A fired-up span opens with Duration as its end. A later calming line closes only the
             // most recent span, and only when that span is still open, so a calming line with no
             // open span is ignored.
             if (RaceEventReading.IsFiredUp(e)) on.Add((t, Duration));
-            else if (RaceEventReading.IsCalming(e) && on.Count > 0 && on[^1].end >= Duration)
-                on[^1] = (on[^1].start, t);
+            else if (RaceEventReading.IsCalming(e) && on.Count > 0 && on[^1].Until >= Duration)
+                on[^1] = (on[^1].T, t);
         }
 
         // A last spurt lasts until the racer finishes or is derailed.
@@ -284,7 +284,7 @@ public partial class RaceView : Node2D
             // The spurt ends at the first frame where the racer is Finished or Derailed. If
             // neither happens, it runs to the frame count.
             while (end < _result.Frames.Count && _result.Frames[end].Racers[e.Racer].Action
-                is not (RacerAction.Finished or RacerAction.Derailed))
+                is not (RacerAction.Finished or RacerAction.Exhausted))
                 end += 1;
             _racers[e.Racer].Spurts.Add((e.Tick / 20.0, end / 20.0));
         }
@@ -300,18 +300,8 @@ public partial class RaceView : Node2D
         {
             if (_hd2d) continue;
             int row = lane;
-            // The outer row and, while clearing for a pull, the refusing lane are shifted
-            // sideways. All other rows follow the plain view position.
-            Vector2 Shifted() => row switch
-            {
-                _ when row == _outerRow => new Vector2(
-                    OutsiderXOffset((float)_view.Position.X), (float)_view.Position.Y),
-                _ when ClearsForPull && row == RefusingLane =>
-                    new Vector2(-RefusingState * _view.Region.X * PullOutShift, (float)_view.Position.Y),
-                _ => _view.Position,
-            };
             var o = new OverlayRow { Track = _track, Lane = row, ZIndex = 10 + row, Material = _ground };
-            Place(o, () => (_geometry.OriginAt(Shifted().X, Shifted().Y), _view.Heading));
+            Place(o, () => (OnGround(_camera.Position.X, row), row));
         }
 
         foreach (FieldObstacle o in Obstacles())
@@ -319,14 +309,14 @@ public partial class RaceView : Node2D
             int first = o.FirstLane, last = o.LastLane;
             // A bar gets a single prop on lane -1, which sits just above the track. Other
             // obstacles get one prop for each lane from first to last, inclusive.
-            IEnumerable<int> lanes = o.Obstacle.Kind == ObstacleKind.Bar ? [-1] : Enumerable.Range(first, last - first + 1);
+            IEnumerable<int> lanes = o.Obstacle.Kind == ObstacleKind.Boulder ? [-1] : Enumerable.Range(first, last - first + 1);
             foreach (int lane in lanes)
             {
                 var p = new ObstacleProp { Track = _track, Obstacle = o, Lane = lane,
                     ZIndex = lane < 0 ? 1 : 10 + lane };
                 // A bar across the field sits on the middle of the lanes.
                 float at = lane < 0 ? 5.5f : lane;
-                Place(p, () => (_geometry.OriginAt((o.Anchor + o.Obstacle.Travel * (float)_view.Slide).X, at), _view.Heading));
+                Place(p, () => (OnGround(o.X, at), at));
                 _props.Add(p);
             }
             // The placed prop replaces the field tile it stood for.
@@ -336,18 +326,18 @@ public partial class RaceView : Node2D
 
         _terrain = new TerrainLayer { Track = _track };
         _terrain.Setup(_result, _racers);
-        Place(_terrain, () => (_view.Origin, _view.Heading));
+        Place(_terrain, () => (OnGround(_camera.Position.X, 0f), 0f));
         foreach (RacerNode node in _racers)
         {
             // Moves and hits are ordered by priority once, after every pass has added to them, so
             // later passes cannot break the order.
-            node.Moves.Sort((a, b) => PriorityOf(a.Move).CompareTo(PriorityOf(b.Move)));
-            node.Hits.Sort((a, b) => PriorityOf(a.type).CompareTo(PriorityOf(b.type)));
+            node.Moves.Sort((a, b) => a.At.CompareTo(b.At));
+            node.Hits.Sort((a, b) => a.T.CompareTo(b.T));
         }
 
         _trackFront = new TrackFront { Track = _track, ZIndex = FrontOver };
         if (_hd2d) _trackFront.Material = Hd2dProjection.Material(null, false, 12.5f);
-        Place(_trackFront, () => (_view.Origin, _view.Heading));
+        Place(_trackFront, () => (OnGround(_camera.Position.X, 0f), 0f));
 
         _backdrop.Theme = _theme;
         // Playback state is reset so the new race starts at time zero, unpaused, with the camera
@@ -358,7 +348,7 @@ public partial class RaceView : Node2D
         _snapCamera = true;
         _planSeed = seed;
         Replan(_watchArg);
-        _follow = _followName != null ? _result.Racers.FirstOrDefault(r => r.Name == _followName)?.Index ?? -1
+        _follow = _followName != null ? _result.Racers.FirstOrDefault(r => r.Species.Key == _followName)?.Index ?? -1
             : _followArg;
 
         _hud.OnNewRace(_result);

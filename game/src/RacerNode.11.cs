@@ -418,19 +418,19 @@ public partial class RacerNode : Node2D
         RacerAction shown = _action;
         Kick kick = shown switch
         {
-            RacerAction.Surfing => Kick.Splash,
-            RacerAction.Flying => Kick.Wind,
-            RacerAction.Digging => Kick.Grit,
+            RacerAction.Wade => Kick.Splash,
+            RacerAction.Fly => Kick.Wind,
+            RacerAction.Climb => Kick.Grit,
             _ => Kick.Dust,
         };
         // A racer on the run (or in the scene where one is), at speed, on their feet.
         bool legs = _speed > 4 && _sprite.Visible && _under < 0.5f && _phase < 0.5f && _ride < 0.5f &&
-                    shown is not (RacerAction.Idle or RacerAction.Fainted or RacerAction.Sleeping);
+                    shown is not (RacerAction.Gate or RacerAction.Gate or RacerAction.Gate);
         // Walking or standing still: nothing thrown, nothing vaulted, nothing changed shape.
-        bool moving = legs && !(shown == RacerAction.Walking && _speed < 8);
+        bool moving = legs && !(shown == RacerAction.Wade && _speed < 8);
         // Only a plain dust-kicking runner counts as running. Surfing, flying, digging, swimming,
         // hopping and sliding are excluded.
-        _running = moving && kick == Kick.Dust && !_swimming && _hop == 0f && shown != RacerAction.Sliding;
+        _running = moving && kick == Kick.Dust && !_swimming && _hop == 0f && shown != RacerAction.Stumble;
         // Fast and flying or swimming: the wake or the backwash, where a stride would be.
         if (_hop > 0.2f || (_swimming && kick == Kick.Dust))
         {
@@ -441,12 +441,12 @@ public partial class RacerNode : Node2D
         {
             kick = _ground switch
             {
-                Hazard.Grass => Kick.Grass,
+                Hazard.TallGrass => Kick.Grass,
                 Hazard.Mud => Kick.Mud,
                 Hazard.Sand => Kick.Sand,
                 Hazard.Ice => Kick.Ice,
                 Hazard.Embers => Kick.Embers,
-                Hazard.Marsh => Kick.Marsh,
+                Hazard.ToxicMarsh => Kick.Marsh,
                 _ => SpeedFx.Wet > 0.4f && SpeedFx.Snow < 0.3f ? Kick.Splashes : Kick.Dust,
             };
         }
@@ -496,7 +496,7 @@ public partial class RacerNode : Node2D
         }
 
         RacerAction nodding = _action;
-        bool movingForward = nodding is RacerAction.Running or RacerAction.Sprinting || (nodding == RacerAction.Walking && _speed > 8);
+        bool movingForward = nodding is RacerAction.Run or RacerAction.Burst || (nodding == RacerAction.Wade && _speed > 8);
         float nod = movingForward && _hop == 0 && !_swimming ? 0.05f + (0.12f * Mathf.Max(_pace, steps)) : 0;
         // Pulling up leans back at a fixed amount and overrides the forward nod, but only on foot.
         if (PullingUp && _hop == 0 && !_swimming)

@@ -308,7 +308,7 @@ public partial class RacerNode : Node2D
             // the racer's tile from the last frame; the stop then runs from the event tick until
             // the racer leaves that tile or is hazarded.
             int first = Math.Clamp(ev.Tick, 0, frames.Count - 1), tile = frames[first].Racers[ev.Racer].Segment, tick = first;
-            while (tick < frames.Count && frames[tick].Racers[ev.Racer].Segment == tile && frames[tick].Racers[ev.Racer].Action != RacerAction.Hazarded) tick++;
+            while (tick < frames.Count && frames[tick].Racers[ev.Racer].Segment == tile && frames[tick].Racers[ev.Racer].Action != RacerAction.Wade) tick++;
             // Ticks become seconds at 20 per second, so a stop from tick 40 to tick 70 covers 2.0
             // s to 3.5 s; the tile's hazard is kept so mounds and bursts match the ground.
             racers[ev.Racer].Traverses.Add((ev.Tick / 20d, tick / 20d, move, result.Course.Segments[tile].Hazard));
@@ -410,7 +410,7 @@ public partial class RacerNode : Node2D
         Hazard.Snow => (new("f8fcff"), new("c0d8f0"), new("405870"), new("88b0d8")),
         Hazard.Forest => (new("a88878"), new("685048"), new("201010"), new("f88830")),
         Hazard.Mud => (new("a07850"), new("6c4c2c"), new("201408"), new("402c18")),
-        Hazard.Marsh => (new("a888a8"), new("6c5070"), new("201020"), new("a040a0")),
+        Hazard.ToxicMarsh => (new("a888a8"), new("6c5070"), new("201020"), new("a040a0")),
         _ => (new("c89058"), new("8c5c30"), new("301c08"), new("5c3818")), // any other ground
     };
 
@@ -421,7 +421,7 @@ public partial class RacerNode : Node2D
         Hazard.Snow => "snow",
         Hazard.Forest => "ash",
         Hazard.Mud => "mud",
-        Hazard.Marsh => "marsh",
+        Hazard.ToxicMarsh => "marsh",
         _ => "earth",
     };
 
@@ -466,7 +466,7 @@ public partial class RacerNode : Node2D
         Hazard ground = _traverse?.Hazard ?? _ground;
         // While attacking, the mound jitters between x offsets of -2 and +2, flipping 30 times a
         // second.
-        float heat = _action == RacerAction.Attacking ? (int)(_t * 30) % 2 * 4 - 2 : 0f;
+        float heat = _action == RacerAction.Burst ? (int)(_t * 30) % 2 * 4 - 2 : 0f;
         // Below 0.05 the racer has barely started sinking, so the mound is left out rather than
         // drawn almost fully lowered.
         if (_under > 0.05f)

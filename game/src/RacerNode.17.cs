@@ -62,7 +62,7 @@ public partial class RacerNode : Node2D
                     {
                         // Touching: neither racer dismounted, on the same segment and path,
                         // close along the course and less than half a lane apart.
-                        bool now = racers[i].Action != RacerAction.Dismounted && racers[j].Action != RacerAction.Dismounted
+                        bool now = racers[i].Action != RacerAction.Stumble && racers[j].Action != RacerAction.Stumble
                             && racers[i].Segment == racers[j].Segment && racers[i].OnAlt == racers[j].OnAlt
                             && Math.Abs((racers[i].Pos - racers[j].Pos).ToDouble()) < 0.75
                             && Math.Abs((racers[i].Lane - racers[j].Lane).ToDouble()) < 0.5;

@@ -145,7 +145,7 @@ public partial class RacerNode : Node2D
                 case Trigger.Var.Mud:
                     return Ground(me) == Hazard.Mud ? 1 : 0;
                 case Trigger.Var.Grass:
-                    return Ground(me) == Hazard.Grass ? 1 : 0;
+                    return Ground(me) == Hazard.TallGrass ? 1 : 0;
                 case Trigger.Var.Gravel:
                     return Ground(me) == Hazard.Gravel ? 1 : 0;
                 case Trigger.Var.Ice:

@@ -19,7 +19,7 @@ public partial class RacerNode : Node2D
         // time; only position and lane are blended.
         var f = blend < 0.5f ? a : b;
         _action = f.Action;
-        _tired = _action == RacerAction.Tired;
+        _tired = _action == RacerAction.Exhausted;
         // A tired racer still swims, flies or climbs wherever the ground asks for it.
         if (_tired)
         {
@@ -27,9 +27,9 @@ public partial class RacerNode : Node2D
             var fork = f.OnAlt ? seg.Fork : null;
             _action = (fork?.Kind ?? seg.Kind) switch
             {
-                SegmentKind.Water => RacerAction.Swim,
-                SegmentKind.Gap => RacerAction.Fly,
-                SegmentKind.Hill => RacerAction.Climb,
+                SegmentKind.Swim => RacerAction.Swim,
+                SegmentKind.Fly => RacerAction.Fly,
+                SegmentKind.Climb => RacerAction.Climb,
                 _ => _action,
             };
         }
@@ -39,9 +39,9 @@ public partial class RacerNode : Node2D
         // The alternate route never carries the main segment's hazard.
         _ground = f.OnAlt ? Hazard.None : g.Course.Segments[f.Segment].Hazard;
         // A stunned racer keeps swimming only while it stays in the water.
-        if (_action != RacerAction.Stunned)
+        if (_action != RacerAction.Stumble)
             _swimming = _action == RacerAction.Swim;
-        else if (f.OnAlt || g.Course.Segments[f.Segment].Kind != SegmentKind.Water)
+        else if (f.OnAlt || g.Course.Segments[f.Segment].Kind != SegmentKind.Swim)
             _swimming = false;
         _t = playSeconds;
         _speed = (float)f.Speed.ToDouble();
@@ -59,7 +59,7 @@ public partial class RacerNode : Node2D
         foreach (var (on, off, obstacle) in Stuck)
             if (_t >= on && _t < off)
             {
-                _action = RacerAction.Stunned;
+                _action = RacerAction.Stumble;
                 if (obstacle.Obstacle.Kind == ObstacleKind.Boulder && obstacle.At(_t).TagIn
                     && Position.X < obstacle.X + 34f + 38f + TagMargin)
                     down = _t - on;
@@ -110,7 +110,7 @@ public partial class RacerNode : Node2D
             var up = pitch < -0.3f && grade < 0f ? 1 : pitch > 0.3f && grade > 0f ? -1 : 0;
             _facing = Sloped(Mathf.PosMod(2 - (OwnTurn ?? Turn), 8), up, Back);
         }
-        if (_action == RacerAction.Idle)
+        if (_action == RacerAction.Gate)
             _facing = Mathf.PosMod(2 - Turn, 8);
         if (down >= 0)
         {
@@ -119,13 +119,13 @@ public partial class RacerNode : Node2D
             _facing = Mathf.PosMod(-(int)(down * 10) - Info.Index, 8);
             _action = RacerAction.Swim;
         }
-        if (_action == RacerAction.Play && _speed < 3f)
+        if (_action == RacerAction.Finished && _speed < 3f)
             _facing = 0;
         // The shadow is hidden only for a racer flying on the alternate route.
         _shadow = _action != RacerAction.Fly || !f.OnAlt;
         _shadowDy = _action == RacerAction.Fly && !f.OnAlt
             ? g.GroundY(Position.X) + z * 24f - Position.Y : 0f;
-        _ghost = f.OnAlt && Info.Species.Route == RouteType.Ocean;
+        _ghost = f.OnAlt && Info.Species.Route == RouteType.Phase;
         Modulate = _ghost ? new Color(1, 1, 1, TrailSeconds) : Colors.White;
         _sprite.Modulate = Colors.White.Lerp(PhaseColor, _phase);
         _aura.Modulate = new Color(1, 1, 1, 1 - _phase);
@@ -329,7 +329,7 @@ public partial class RacerNode : Node2D
         float lift = 0, lean = 0;
         switch (_action)
         {
-            case RacerAction.Idle:
+            case RacerAction.Gate:
                 order = ["Idle", "Walk"];
                 clock += Waited;
                 break;
@@ -341,16 +341,16 @@ public partial class RacerNode : Node2D
                 lift = Flier ? -1.5f * Mathf.Sin((float)_t * 2 + Info.Index) : 0f;
                 break;
             case RacerAction.Climb: speed = 0.9f; break;
-            case RacerAction.Take: order = ["Eat", "Charge", "Idle"]; break;
-            case RacerAction.Stunned: order = ["Trip", "Hurt", "Idle"]; break;
-            case RacerAction.Dash: speed = 2.6f; break;
-            case RacerAction.Play when _speed >= 3f: speed = 1.2f; break;
-            case RacerAction.Play:
+            case RacerAction.Eat: order = ["Eat", "Charge", "Idle"]; break;
+            case RacerAction.Stumble: order = ["Trip", "Hurt", "Idle"]; break;
+            case RacerAction.Burst: speed = 2.6f; break;
+            case RacerAction.Finished when _speed >= 3f: speed = 1.2f; break;
+            case RacerAction.Finished:
                 // The winner poses, the rest of the podium hops, everyone else idles.
                 order = _rank == 0 ? ["Pose", "Hop", "Idle"] : _rank < 3 ? ["Hop", "Idle"] : ["Idle", "Walk"];
                 clock = CheerClock();
                 break;
-            case RacerAction.Tired: speed = WaveSeconds; break;
+            case RacerAction.Exhausted: speed = WaveSeconds; break;
             default:
                 // The gait speeds up in three bands by running speed.
                 speed = _speed < StepRate ? 1.2f : _speed < 15.5f ? 1.8f : DuelSeconds;
@@ -365,17 +365,17 @@ public partial class RacerNode : Node2D
             speed *= 1.4f;
         // Statuses take over the gait while the racer isn't celebrating.
         double? hold = null;
-        if (_status == RacerStatus.Yawning && _action != RacerAction.Play)
+        if (_status == RacerStatus.Drowsy && _action != RacerAction.Finished)
             (speed, order) = (1f, new[] { "Sleep", "Idle" });
-        else if (_status == RacerStatus.Swoon && _action != RacerAction.Play)
+        else if (_status == RacerStatus.Sleep && _action != RacerAction.Finished)
             (order, hold) = (new[] { "Hurt", "Idle" }, 0);
-        else if (_status == RacerStatus.Burned && _action == RacerAction.Stunned)
+        else if (_status == RacerStatus.Burn && _action == RacerAction.Stumble)
             (order, hold, lean) = (new[] { "Hurt", "Idle" }, 0, (int)(_t * 30) % 2 * 2 - 1);
-        else if (_status == RacerStatus.Vertigo)
+        else if (_status == RacerStatus.Confused)
             lean = Mathf.Round(3 * Mathf.Sin(_statusAge * 5));
         // A recent hit or move overrides the gait with its pose, held at the event's age, except
         // while flying or celebrating.
-        if (_action is not (RacerAction.Fly or RacerAction.Play))
+        if (_action is not (RacerAction.Fly or RacerAction.Finished))
             if (_hitType != null && _hitAge < 0.35f)
                 (order, hold) = (new[] { "Hurt", "Idle" }, _hitAge);
             else if (_move != null && _moveAge < 0.35f)

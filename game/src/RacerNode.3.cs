@@ -12,7 +12,7 @@ public partial class RacerNode : Node2D
     {
         // Only a ground racer mid-jump on the Hop animation inside a glide stretch gets a glide
         // pose; any other case returns null and the normal frame stands.
-        if (_glide is not { } glide || _action != RacerAction.Jumping || Flier || TraverseKey == "bounce"
+        if (_glide is not { } glide || _action != RacerAction.Fly || Flier || TraverseKey == "bounce"
             || !ReferenceEquals(anim, _sprites["Hop"]))
         {
             return null;
@@ -94,13 +94,13 @@ public partial class RacerNode : Node2D
         bool Gliding(int f)
         {
             RacerFrame r = frames[f].Racers[Info.Index];
-            if (r.Action == RacerAction.Falling)
+            if (r.Action == RacerAction.Stumble)
             {
                 return false;
             }
             // When on an alternate path, the fork's kind decides, not the main segment's.
             ForkPath fk = r.OnAlt ? segs[r.Segment].Fork : null;
-            return (fk?.Kind ?? segs[r.Segment].Kind) == SegmentKind.Skyway;
+            return (fk?.Kind ?? segs[r.Segment].Kind) == SegmentKind.Fly;
         }
         // A run only continues while the racer stays on the same segment and the same path.
         // Stepping to a new segment or path starts a new glide even if both are skyway.
@@ -227,7 +227,7 @@ public partial class RacerNode : Node2D
             _fx.DrawCircle(pt, 5, new Color("90cdf4"));
             _fx.DrawColoredPolygon([pt + new Vector2(-5, 0), pt + new Vector2(0, -10), pt + new Vector2(5, 0)], new Color("90cdf4"));
         }
-        if (_action == RacerAction.Digging && _item is null) // grabbing a berry
+        if (_action == RacerAction.Climb && _item is null) // grabbing a berry
         {
             Texture2D berry = GameContent.Texture("tiles/items/Berry_Oran.png");
             if (berry is not null)
@@ -254,7 +254,7 @@ public partial class RacerNode : Node2D
     private void DrawTrail()
     {
         // While airborne, wind streaks replace the plain streak trail when wind is blowing.
-        if (_action == RacerAction.Jumping || _hop > 0)
+        if (_action == RacerAction.Fly || _hop > 0)
         {
             if (_wind > 0)
             {
@@ -276,8 +276,8 @@ public partial class RacerNode : Node2D
         {
             return;
         }
-        bool slot = _action == RacerAction.Slotting;
-        bool splash = _action is RacerAction.Trampolining or RacerAction.Springing or RacerAction.Diving or RacerAction.Coiling;
+        bool slot = _action == RacerAction.Climb;
+        bool splash = _action is RacerAction.Climb or RacerAction.Climb or RacerAction.Swim or RacerAction.Climb;
         if (!(slot || splash) || _speed < 6)
         {
             return;
@@ -302,7 +302,7 @@ public partial class RacerNode : Node2D
         {
             CircleBatch.Shared.Flush(_fx);
         }
-        if (_action == RacerAction.Diving)
+        if (_action == RacerAction.Swim)
         {
             for (int i = 0; i < 3; i++)
             {

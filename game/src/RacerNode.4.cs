@@ -462,7 +462,7 @@ public partial class RacerNode : Node2D {
   }
 
   Color StatusFlash() {
-    if (_status == RacerStatus.Paralysis && _action == RacerAction.Stunned) {
+    if (_status == RacerStatus.Paralysis && _action == RacerAction.Stumble) {
       return Flash(StatusColor(_status), (float)(_t % 0.2), 0.4f, 2.5f);
     }
     if (_status == RacerStatus.Frozen) {
@@ -491,7 +491,7 @@ public partial class RacerNode : Node2D {
       case RacerStatus.Sleep:
       case RacerStatus.Drowsy:
         return new Color("90b8f8");
-      case RacerStatus.Confusion:
+      case RacerStatus.Confused:
         return TypeColor("psychic");
       case RacerStatus.Frozen:
         return TypeColor("ice");

@@ -26,9 +26,9 @@ public partial class RacerNode : Node2D
         if (!front)
         {
             // Static discharge: the sparks crackling around head and legs.
-            if (_status == RacerStatus.Shaken)
+            if (_status == RacerStatus.Paralysis)
             {
-                bool high = _action == RacerAction.Ghost;
+                bool high = _action == RacerAction.Fly;
                 // Churn is a whole number that changes 14 times per unit of time when high (8
                 // otherwise), and it seeds Noise so sparks jump rather than slide.
                 int churn = (int)(stepT * (high ? 14 : 8));
@@ -48,23 +48,23 @@ public partial class RacerNode : Node2D
         // The front layer: everything that stays in front of his body, legs included.
         switch (_status)
         {
-            case RacerStatus.Drifting:
-            case RacerStatus.Dreaming:
+            case RacerStatus.Sleep:
+            case RacerStatus.Drowsy:
             {
-                int symbols = _status == RacerStatus.Drifting ? 2 : 1;
+                int symbols = _status == RacerStatus.Sleep ? 2 : 1;
                 for (int i = 0; i < symbols; i++)
                 {
                     // The symbols are spread evenly around the cycle: with two, one is half a
                     // cycle behind the other.
                     float rise = Mathf.PosMod(age * 0.7f + (float)i / symbols, 1);
-                    float glyph = _status == RacerStatus.Drifting ? 3.5f + rise * 4 : 3.5f + rise * 2.5f;
+                    float glyph = _status == RacerStatus.Sleep ? 3.5f + rise * 4 : 3.5f + rise * 2.5f;
                     var mouth = at + new Vector2(6 + rise * 24, -4 - rise * 20);
                     // Fades in over the first sixth of the rise and out over the last quarter; it
                     // is 0 at both ends.
                     float fade = alpha * Mathf.Min(1, rise * 6) * Mathf.Min(1, (1 - rise) * 4);
                     // A rising 'z' from the sprite sheet when there is one, drawn by hand otherwise.
                     if (PixelCanvas.On && PmdFx.Draw(canvas,
-                        "Sleep_Z", _status == RacerStatus.Drifting && rise > 0.5f ? 1 : 0,
+                        "Sleep_Z", _status == RacerStatus.Sleep && rise > 0.5f ? 1 : 0,
                         mouth.Round(), new Color(1, 1, 1, fade), 1, center: false)) continue;
                     var points = new[]
                     {
@@ -77,7 +77,7 @@ public partial class RacerNode : Node2D
                 break;
             }
             // Bubbles rising from his head.
-            case RacerStatus.Shielded:
+            case RacerStatus.Poison:
             {
                 for (int i = 0; i < 4; i++)
                 {
@@ -112,7 +112,7 @@ public partial class RacerNode : Node2D
                 }
                 break;
             }
-            case RacerStatus.Ailing:
+            case RacerStatus.Burn:
                 if (PixelCanvas.On && PmdFx.Frames("Ember") > 1)
                 {
                     // Two embers above his head, the second one mirrored.
@@ -149,7 +149,7 @@ public partial class RacerNode : Node2D
                 }
                 break;
             // Clad in ice - a translucent block of colour and texture around where he is drawn.
-            case RacerStatus.Twilling:
+            case RacerStatus.Frozen:
             {
                 float w = size * 1.8f;
                 float h = bodyHeight + 8;
@@ -209,7 +209,7 @@ public partial class RacerNode : Node2D
                 }
                 break;
             }
-            case RacerStatus.Shaken:
+            case RacerStatus.Paralysis:
                 // A bolt striking down over his head, flashing on and off.
                 if (Mathf.PosMod(stepT * DuelSeconds, 1) >= 0.4f) break;
                 DrawBolt(canvas, at + new Vector2(-8 + 16 * Noise((int)(stepT * 2.5f)), -26),
@@ -217,7 +217,7 @@ public partial class RacerNode : Node2D
                          new Color(color, alpha), new Color(border, alpha));
                 break;
             // Three electric orbs circling his head, each with a tail and a fiery tip.
-            case RacerStatus.Flicking:
+            case RacerStatus.Confused:
             {
                 float orbit = Mathf.Clamp(size * 0.8f, 12, 20);
                 var core = TypeColor("electric");
@@ -480,7 +480,7 @@ public partial class RacerNode : Node2D
     float PantLevel()
     {
         // No panting before finishing, without a place, or while in any action other than Done.
-        if (FinishedAt < 0 || Place <= 0 || _action != RacerAction.Done) return 0;
+        if (FinishedAt < 0 || Place <= 0 || _action != RacerAction.Finished) return 0;
         // Panting starts 0.8 s after he finishes and runs for PantSeconds, fading linearly. A
         // spent racer pants fully; otherwise first and second place pant at 0.55 and the rest at
         // 0.8.
@@ -488,7 +488,7 @@ public partial class RacerNode : Node2D
         if (from < 0 || from >= PantSeconds) return 0;
         return (1 - from / PantSeconds) * (Spent ? 1f : Place < 3 ? 0.55f : 0.8f);
     }
-    bool PullingUp => _action == RacerAction.Done && FinishedAt >= 0 && _t - FinishedAt > 0.25
+    bool PullingUp => _action == RacerAction.Finished && FinishedAt >= 0 && _t - FinishedAt > 0.25
         && _speed > 2f && _speed < RideHeight;
 
     // Gives him the ghost shader, with a second sprite drawing his outline over his front legs.

@@ -232,7 +232,7 @@ public partial class RacerNode : Node2D
     }
 
     /// <summary>Air Balloon: lifts the racer with a gentle bob while held.</summary>
-    float BalloonLift => _balloon && _action is not (RacerAction.Swim or RacerAction.Stroll) && !_swimming
+    float BalloonLift => _balloon && _action is not (RacerAction.Swim or RacerAction.Wade) && !_swimming
         ? 6f + Mathf.Round(Mathf.Sin((float)_t * 3 + Info.Index)) : 0;
     /// <summary>
     /// The balloon trails further behind the faster the racer goes, up to 6 more pixels at speed
@@ -294,7 +294,7 @@ public partial class RacerNode : Node2D
         foreach (double at in Shocks)
             if (_t >= at && _t - at < 1.1f) _shock = (float)(_t - at);
         // Shocks can still show at the goal, but hold and break-free marks cannot.
-        if (_action == RacerAction.Goal) return;
+        if (_action == RacerAction.Finished) return;
         foreach (var (from, to) in Boxed)
             if (_t >= from && _t < to + 0.25)
             {
@@ -341,7 +341,7 @@ public partial class RacerNode : Node2D
             for (int f = b + 1; f <= end; f++)
             {
                 var me = r.Frames[f].Racers[i];
-                if (me.Action == RacerAction.Goal) break;
+                if (me.Action == RacerAction.Finished) break;
                 // Breaking free needs both being ahead of the blocker and a lane shift of at least
                 // 0.6 away from the lane held at the hold's end; only the first such frame is
                 // marked.
@@ -371,7 +371,7 @@ public partial class RacerNode : Node2D
                 var mine = now[i];
                 // Only a racer past three quarters of the course, ranked in the top three on the
                 // previous frame and at least 8 s past its last shock can be shocked.
-                if (mine.Action == RacerAction.Goal || mine.Pos.ToDouble() < ssLen || was[i].Rank > 2 || f - shockCd[i] < 8 * tps) continue;
+                if (mine.Action == RacerAction.Finished || mine.Pos.ToDouble() < ssLen || was[i].Rank > 2 || f - shockCd[i] < 8 * tps) continue;
                 for (int j = 0; j < N; j++)
                 {
                     // j must have been behind on the previous frame, be ahead now, and run on the
@@ -382,7 +382,7 @@ public partial class RacerNode : Node2D
                     // The pass must still hold 2 s later (or at the last frame): if j has
                     // finished, i must not have finished or must have finished later; otherwise j
                     // must still be ahead.
-                    if (!(later[j].Action == RacerAction.Goal ? later[i].Action != RacerAction.Goal || r.FinishTimes[j] < r.FinishTimes[i] : later[j].Pos > later[i].Pos)) continue;
+                    if (!(later[j].Action == RacerAction.Finished ? later[i].Action != RacerAction.Finished || r.FinishTimes[j] < r.FinishTimes[i] : later[j].Pos > later[i].Pos)) continue;
                     racers[i].Shocks.Add(f / (double)tps); shockCd[i] = f; break;
                 }
             }
@@ -401,18 +401,18 @@ public partial class RacerNode : Node2D
     static int BlockerOf(RaceResult r, RacerFrame[] now, int i)
     {
         var mine = now[i];
-        if (mine.Action is RacerAction.Goal or RacerAction.Stop) return -1;
+        if (mine.Action is RacerAction.Finished or RacerAction.Exhausted) return -1;
         var seg = r.Course.Segments[mine.Segment];
         var kind = mine.OnAlt && seg.Fork is not null ? seg.Fork.Kind : seg.Kind;
         // Holds are only looked for on these segment kinds; on a fork, the fork's own kind is
         // used.
-        if (kind is not (SegmentKind.Line or SegmentKind.Long or SegmentKind.OnAlt)) return -1;
+        if (kind is not (SegmentKind.Run or SegmentKind.Final)) return -1;
         // Only a racer less than 2 ahead counts, and the nearest one wins.
         int who = -1; double best = 2;                                   // within the gap's own length
         for (int j = 0; j < now.Length; j++)
         {
             var b = now[j];
-            if (j == i || b.Action == RacerAction.Goal || b.Segment != mine.Segment || b.OnAlt != mine.OnAlt) continue;
+            if (j == i || b.Action == RacerAction.Finished || b.Segment != mine.Segment || b.OnAlt != mine.OnAlt) continue;
             double d = (b.Pos - mine.Pos).ToDouble();
             // A blocker must be ahead, within one lane, and slower than this racer by more than
             // 0.02; an equal-speed racer in front never counts as blocking.

@@ -475,7 +475,7 @@ namespace TorsaTec.Game
             // glint shows, is over.
             var resting = Info.Entry.Shiny && _t >= 3;
             _pxUnder.Visible = SpurtMoving || _duel is { Item4: true } || _balloon || resting || _wakeLayer != null && (TraverseKey is "surf" or "waterfall" or "fly" or "bounce");
-            _pxFront.Visible = resting || _status != RacerStatus.Healthy
+            _pxFront.Visible = resting || _status != RacerStatus.None
                                || _item != null || _hazard != null
                                || _submerged > 0f && !Digging
                                || _skinParticles?.Showing == true || _wind > 0f;
@@ -525,7 +525,7 @@ namespace TorsaTec.Game
 
         /// <summary>How far the bubble is raised so it clears a status or the held item.</summary>
         private float EmoteRaise =>
-            Mathf.Max(_status != RacerStatus.Healthy ? 26f : 0f, ItemTop - 6f);
+            Mathf.Max(_status != RacerStatus.None ? 26f : 0f, ItemTop - 6f);
 
         /// <summary>The top of the bubble while a plan shows, or of the marks above the head.</summary>
         private float PlanTop => Mathf.Max(_plan >= 0f ? EmoteRaise + EmoteTop : 0, MarkTop);

@@ -620,7 +620,7 @@ public partial class RacerNode : Node2D
 
     internal (Vector2, float) Way => (_heading, _drift);
 
-    private bool Flier => Info.Species.Route == RouteType.Flying;
+    private bool Flier => Info.Species.Route == RouteType.Air;
 
     /// <summary>
     /// Layers are added in draw order: trails, aura, body sprite, front layer, flare layer, then
