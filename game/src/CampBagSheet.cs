@@ -366,16 +366,16 @@ public partial class CampBagSheet : Control
             BagWhen.Now => i.Tm is not null
                 ? GameText.Format("camp.bag.row.tm-now", args)
                 : GameText.Format("camp.bag.row.evolves", args),
-            BagWhen.Everstone => GameText.Format(i.Level > Run.State.Level
+            BagWhen.Evolution => GameText.Format(i.Level > Run.State.Level
                 ? "camp.bag.row.everstone" : "camp.bag.row.everstone-next", args),
-            BagWhen.Holding => GameText.Get("camp.bag.row.everstone-held"),
+            BagWhen.Held => GameText.Get("camp.bag.row.everstone-held"),
             BagWhen.Race => GameText.Get("camp.bag.row.race"),
             BagWhen.Catch => GameText.Get("camp.bag.row.catch"),
             _ when i.Via is not null => GameText.Format(i.Tm is not null ? "camp.bag.row.tm-via" : "camp.bag.row.via", args),
             _ when i.Tm is { } tm => GameText.Format(tm.Block switch
             {
-                TmBlock.KnownAlready => "camp.bag.row.tm-knows",
-                TmBlock.NoEmptySlot => "camp.bag.row.tm-no-moves",
+                TmBlock.Knows => "camp.bag.row.tm-knows",
+                TmBlock.NoMoves => "camp.bag.row.tm-no-moves",
                 _ => "camp.bag.row.tm-cant",
             }, args),
             _ when i.Kind == "everstone" => GameText.Get("camp.bag.row.no-evolution"),
@@ -521,16 +521,16 @@ public partial class CampBagSheet : Control
         return i.When switch
         {
             BagWhen.Now => GameText.Get("camp.bag.when.now"),
-            BagWhen.Everstone => GameText.Format(i.Level > Run.State.Level
+            BagWhen.Evolution => GameText.Format(i.Level > Run.State.Level
                 ? "camp.bag.when.everstone" : "camp.bag.when.everstone-next", args),
-            BagWhen.Holding => GameText.Format("camp.bag.when.everstone-held", args),
+            BagWhen.Held => GameText.Format("camp.bag.when.everstone-held", args),
             BagWhen.Race => GameText.Get("camp.bag.when.race"),
             BagWhen.Catch => GameText.Get("camp.bag.when.catch"),
             _ when i.Via is not null => GameText.Format(i.Tm is not null ? "camp.bag.when.tm-via" : "camp.bag.when.stone-via", args),
             _ when i.Tm is { } tm => GameText.Format(tm.Block switch
             {
-                TmBlock.KnownAlready => "camp.bag.when.tm-knows",
-                TmBlock.NoEmptySlot => "camp.bag.when.tm-no-moves",
+                TmBlock.Knows => "camp.bag.when.tm-knows",
+                TmBlock.NoMoves => "camp.bag.when.tm-no-moves",
                 _ => "camp.bag.when.tm-cant",
             }, args),
             _ when i.Kind == "everstone" => GameText.Format("camp.bag.when.no-evolution", args),

@@ -179,12 +179,12 @@ namespace TorsaTec.Game
       var pack = Run.Pack;
       switch (f.Kind)
       {
-        case HookKind.Rematch or HookKind.Rivalry:
+        case HookKind.Rematch or HookKind.RivalNext:
           // The portrait is the rival on the current turn, not the one named in the fact; no rival
           // or unknown species gives no picture.
           if (Run.RivalOn(Run.State.Turn) is not { } rival || pack.FindSpecies(rival.Species) is not { } rs) return null;
           return CareerArt.Portrait(rs, rival.Shiny);
-        case HookKind.Encounter or HookKind.Caught:
+        case HookKind.Wild or HookKind.Rumor:
           if (pack.FindSpecies(f.Key) is not { } es) return null;
           return CareerArt.Portrait(es);
         case HookKind.Rainbow:
@@ -204,10 +204,10 @@ namespace TorsaTec.Game
       {
         // A missing rival name becomes an empty string rather than null in the text.
         case HookKind.Rematch: return GameText.Format("hook.rematch", new KeywordArgs().Set("rival", f.Rival ?? ""));
-        case HookKind.Encounter: return GameText.Format("hook.wild", new KeywordArgs().Set("species", SpeciesName(f)));
+        case HookKind.Wild: return GameText.Format("hook.wild", new KeywordArgs().Set("species", SpeciesName(f)));
         case HookKind.Rainbow: return GameText.Format("hook.rainbow", new KeywordArgs().Set("facility", f.Name));
-        case HookKind.Rivalry: return GameText.Format("hook.rival", new KeywordArgs().Set("rival", f.Rival ?? ""));
-        case HookKind.Caught: return GameText.Format("hook.rumor", new KeywordArgs().Set("species", SpeciesName(f)));
+        case HookKind.RivalNext: return GameText.Format("hook.rival", new KeywordArgs().Set("rival", f.Rival ?? ""));
+        case HookKind.Rumor: return GameText.Format("hook.rumor", new KeywordArgs().Set("species", SpeciesName(f)));
         default: return GameText.Format("hook.race", new KeywordArgs().Set("race", f.Name));
       }
     }
@@ -218,17 +218,17 @@ namespace TorsaTec.Game
       {
         case HookKind.Rematch:
           return GameText.Format("hook.rematch-sub", new KeywordArgs().Set("race", f.Name).Set("course", CourseName(f)));
-        case HookKind.Encounter:
+        case HookKind.Wild:
           return GameText.Format("hook.wild-sub", new KeywordArgs().Set("facility", f.Where));
         case HookKind.Rainbow:
           // Times is stored in hundredths, so 150 reads as "1.50"; invariant culture keeps the dot
           // on every locale.
           return GameText.Format("hook.rainbow-sub", new KeywordArgs().Set("times", (f.Times / 100.0).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)));
         // The singular form when exactly one turn is left.
-        case HookKind.Rivalry:
+        case HookKind.RivalNext:
           return GameText.Format(f.Turns == 1 ? "hook.rival-sub-one" : "hook.rival-sub",
             new KeywordArgs().Set("race", f.Name).Set("turns", f.Turns.ToString(System.Globalization.CultureInfo.InvariantCulture)));
-        case HookKind.Caught:
+        case HookKind.Rumor:
           return GameText.Format("hook.rumor-sub", new KeywordArgs().Set("facility", f.Where).Set("window", f.Window ?? ""));
         default:
           return GameText.Format("hook.race-sub", new KeywordArgs().Set("course", CourseName(f)));

@@ -13,7 +13,7 @@ public partial class CareerCamp : Control
 	// Walk something here until it is under the mouse, settle, then cut to its click.
 	void ClickAfter(Control c, double wait, System.Action then)
 	{
-		PointTo(Middle(c), 0.7, () => DemoPause(0.25, () => { ClickAt(Middle(c)); DemoPause(wait, then); }));
+		PointTo(Middle(c), 0.7, () => DemoAfter(0.25, () => { ClickAt(Middle(c)); DemoAfter(wait, then); }));
 	}
 
 	// Same pointing walk onto any control, with an optional nudge, then a wait before the
@@ -21,7 +21,7 @@ public partial class CareerCamp : Control
 	void Travel(Control c, double wait, System.Action then, Vector2 nudge = default)
 	{
 		if (c is null || !IsInstanceValid(c)) { then(); return; }
-		PointTo(Middle(c) + nudge, 0.6, () => DemoPause(wait, then));
+		PointTo(Middle(c) + nudge, 0.6, () => DemoAfter(wait, then));
 	}
 
 	void FinishDemo()
@@ -296,19 +296,19 @@ public partial class CareerCamp : Control
 				switch (l.Kind)
 				{
 					case CoachLessonKind.Skill:
-						chips.Add(new($"{AptWord(l.Key)} {l.From} → {l.To}", CareerCoachLook.Pink, false, SparkColor.Skill));
+						chips.Add(new($"{AptWord(l.Key)} {l.From} → {l.To}", CareerCoachLook.Pink, false, SparkColor.Pink));
 						break;
 					case CoachLessonKind.Hint:
-						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.White, false, SparkColor.Hint));
+						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.White, false, SparkColor.White));
 						break;
 					case CoachLessonKind.Tutor:
-						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.Green, false, SparkColor.Tutor));
+						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.Green, false, SparkColor.Green));
 						break;
 					case CoachLessonKind.Stats:
 						// First throws if a Stats line has no nonzero stat; only that stat's gain
 						// goes on the chip.
 						int i = Enumerable.Range(0, 5).First(x => l.StatBlock[x] != 0);
-						chips.Add(new(StatGain(l.StatBlock[i], i), CareerTheme.StatColors[i], false, SparkColor.Stats));
+						chips.Add(new(StatGain(l.StatBlock[i], i), CareerTheme.StatColors[i], false, SparkColor.Blue));
 						break;
 					default:
 						// Keys that match no scenario race show the raw key instead.
@@ -316,7 +316,7 @@ public partial class CareerCamp : Control
 						string shown = race is null ? null : CareerShown.Shown(race);
 						string place = shown ?? l.Key;
 						string gains = string.Join(" ", Enumerable.Range(0, 5).Where(x => l.StatBlock[x] != 0).Select(x => StatGain(l.StatBlock[x], x)));
-						chips.Add(new($"{place.ToUpperInvariant()} {gains}", CareerSparkLook.White, false, SparkColor.Hint));
+						chips.Add(new($"{place.ToUpperInvariant()} {gains}", CareerSparkLook.White, false, SparkColor.White));
 						break;
 				}
 			}

@@ -208,7 +208,7 @@ public partial class CareerCamp : Control
                 var meet = _preview?.Options
                     .Where(x => x.Action.Kind == ActionKind.Train && x.BondMultiplier > 100)
                     .MaxBy(x => x.BondMultiplier);
-                int on = meet == null ? -1 : Array.FindIndex(lay, f => f.Key == meet.Facility);
+                int on = meet == null ? -1 : Array.FindIndex(lay, f => f.Key == meet.Action.Facility);
                 var spot = on < 0 ? null : meet.Bonded.FirstOrDefault();
                 if (spot == null || on >= _spots.Count) break;
                 values["partner"] = SpeciesOrNull(spot.Species) is { } met
@@ -498,9 +498,9 @@ public partial class CareerCamp : Control
 
     private void GuidePaddock(CareerPaddock paddock)
     {
-        paddock.MovesOn = GuideOn(GuideSwitch.Tips);
-        paddock.ItemsOn = GuideOn(GuideSwitch.Traditions);
-        paddock.SkillsOn = GuideOn(GuideSwitch.SkillBonds);
-        paddock.CatchingOn = GuideOn(GuideSwitch.CatchingParty);
+        paddock.MovesOn = GuideOn(GuideSwitch.Moves);
+        paddock.ItemsOn = GuideOn(GuideSwitch.Items);
+        paddock.SkillsOn = GuideOn(GuideSwitch.Shop);
+        paddock.CatchingOn = GuideOn(GuideSwitch.Catching);
     }
 }

@@ -387,7 +387,7 @@ public partial class CareerCamp : Control
         _card!.Visible = false; // its card (and the rest under it) stays back until Close
         CampTip.Close(force: true);
         _sheet = new CampRacerSheet { Run = _run!, CanUse = _policy == null,
-            SkillsOn = GuideOn(GuideSwitch.Moves), CatchingOn = GuideOn(GuideSwitch.Catching) };
+            SkillsOn = GuideOn(GuideSwitch.Shop), CatchingOn = GuideOn(GuideSwitch.Catching) };
         Action? then = null;
         // Opening the bag is only queued here; it runs after the sheet has closed.
         _sheet.OpenBag += () => then = () => OpenBag(null);

@@ -127,14 +127,14 @@ public partial class CareerCamp : Control
     {
         DemoPointer();
         // With nothing to pick, the demo ends here rather than clicking into a direct race entry.
-        if (!RacesToPick) { DemoDone(); return; }
+        if (!RacesToPick) { FinishDemo(); return; }
         Shot("races-tag");
         DemoClick(RaceControl, 0.9, () =>
         {
             CampRacePicker picker = _racePicker;
             // If the click did not open a picker, the demo ends instead of pressing a pick on a
             // null sheet.
-            if (picker == null) { DemoDone(); return; }
+            if (picker == null) { FinishDemo(); return; }
             Shot("races");
             DemoPress(DemoPick(picker, "map0"), () => DemoPicked(picker));
         });
@@ -629,7 +629,7 @@ public partial class CareerCamp : Control
             null, KeywordArgs.Build().Set("n", 15).Set("line", 1)));
         CampTip.Attach(_picnicTile, () => new(GameText.Get("camp.row.picnic").ToUpperInvariant(),
             GameText.Get("camp.row.picnic-sub"), null, new Color("e5559f")));
-        CampTip.Attach(_shopTile, () => GuideOn(GuideSwitch.Moves)
+        CampTip.Attach(_shopTile, () => GuideOn(GuideSwitch.Shop)
             ? ShopTip(false) : null);
         CampTip.Attach(_centerTile, () => new(GameText.Get("camp.dock.center"), null,
             GameText.Get("camp.center.tip"), null, KeywordArgs.Build().Set("n", 5).Set("line", 1)));
@@ -712,5 +712,5 @@ public partial class CareerCamp : Control
     }
 
     /// <summary>Whether the shop place is part of the dock right now.</summary>
-    private bool ShopShown => GuideOn(GuideSwitch.Moves) && !_run.IsOver;
+    private bool ShopShown => GuideOn(GuideSwitch.Shop) && !_run.IsOver;
 }

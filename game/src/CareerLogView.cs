@@ -194,13 +194,13 @@ public partial class CareerLogView : ScrollContainer
     if (sp is null) return Face(null, CareerTheme.FrameMid);
     // A stable speaker shows its partner only when the index is inside the deck. An index out of
     // range falls through and is treated like a speaker found by species key.
-    if (sp.Kind == SpeakerKind.Stable && sp.Partner >= 0 && sp.Partner < run.Deck.Count)
+    if (sp.Kind == SpeakerKind.Partner && sp.Partner >= 0 && sp.Partner < run.Deck.Count)
       return Face(run.Partner(sp.Partner), CareerTheme.StatColors[(int)run.PartnerSpecialty(sp.Partner).Stat]);
     Species? species = Find(run, sp.Species);
     if (sp.Rival && species is not null) return Face(species, CareerRival.Yellow, sp.Shiny);
     // A wild speaker wears the run's starting shiny flag, not a flag of its own. A species that is
     // not found gets a plain frame and no art.
-    return Face(species, species is null ? CareerTheme.FrameMid : CareerTheme.TypeColor(species.Types[0]), sp.Kind == SpeakerKind.Wild && run.Start.Shiny);
+    return Face(species, species is null ? CareerTheme.FrameMid : CareerTheme.TypeColor(species.Types[0]), sp.Kind == SpeakerKind.Racer && run.Start.Shiny);
   }
   static Control WildFace(CareerRun run, ChaseReport c) => Face(Find(run, c.Species), CareerWildLook.Tier(c.Rarity, c.Shiny), c.Shiny, !c.Caught);
   /// <summary>A find's own item mark.</summary>
@@ -217,9 +217,9 @@ public partial class CareerLogView : ScrollContainer
     if (stats.Length > 0) seen.Add(stats);
     // Only "knows" lessons are listed, each as key from▶to. A key that Apts cannot parse is shown
     // raw.
-    foreach (CoachVisitLine l in v.Lines.Where(l => l.Landed.Kind == CoachLessonKind.Knows))
+    foreach (CoachVisitLine l in v.Lines.Where(l => l.Landed.Kind == CoachLessonKind.Aptitude))
       seen.Add(C(CareerTheme.Readable(CareerCoachLook.Pink), $"{(Apts.Parse(l.Landed.Key) is { } k ? Apts.Name(k) : null) ?? l.Landed.Key} {l.Landed.From}▶{l.Landed.To}"));
-    int hints = v.Lines.Count(l => l.Landed.Kind == CoachLessonKind.Hint);
+    int hints = v.Lines.Count(l => l.Landed.Kind == CoachLessonKind.Skill);
     if (hints > 0) seen.Add(C(CareerTheme.Muted, GameText.Format("log.hints", hints)));
     return "[b]" + C(CareerTheme.Readable(CareerCoachLook.Pink), GameText.Get("log.coaches-visited")) + "[/b] " + (seen.Count == 0 ? C(CareerTheme.Muted, GameText.Get("log.nothing-landed")) : string.Join("  ", seen));
   }
@@ -242,8 +242,8 @@ public partial class CareerLogView : ScrollContainer
 
   static string C(Color c, string s) => $"[color=#{c.ToHtml(false)}]{s}[/color]";
 
-  static string MoodText(Mood m) => GameText.Format("log.mood", CareerTheme.Args(new("mood", Hud.MoodName(m).ToLowerInvariant())));
-  static string Lv(int level) => GameText.Format("log.level", CareerTheme.Args(new("level", level.ToString(CultureInfo.InvariantCulture))));
+  static string MoodText(Mood m) => GameText.Format("log.mood", CareerTheme.Args(("mood", Hud.MoodName(m).ToLowerInvariant())));
+  static string Lv(int level) => GameText.Format("log.level", CareerTheme.Args(("level", level.ToString(CultureInfo.InvariantCulture))));
   /// <summary>Count then noun, spaced non-breaking so a number never lands alone at a line's end.</summary>
   static string Change(int n, string what) => CareerTheme.Signed(n).Replace("–", "–\u2060") + "\u00A0" + what;
   /// <summary>
@@ -261,7 +261,7 @@ public partial class CareerLogView : ScrollContainer
     if (WildSource.IsPromise(c.Source))
       return "[b]" + C(CareerTheme.Readable(CareerLureLook.Color(c.Source)), CareerLureLook.Tag(c.Source)) + "[/b] "
         + ChaseText(run, c with { Source = null });
-    var named = CareerTheme.Args(new("name", SpeciesName(run, c.Species)));
+    var named = CareerTheme.Args(("name", SpeciesName(run, c.Species)));
     if (!c.Caught) return "[b]" + C(CareerTheme.Readable(CareerTheme.Warn), GameText.Format("log.broke-free", named)) + "[/b]";
     if (c.How == "friend") return "[b]" + C(CareerTheme.GoodText, c.Shiny ? GameText.Format("log.came-along-shiny", named) : GameText.Format("log.came-along", named)) + "[/b]  " + C(CareerTheme.Muted, Lv(c.Level));
     // A catch in a special ball names it beside the level; the plain poké ball says nothing.
@@ -275,7 +275,7 @@ public partial class CareerLogView : ScrollContainer
     // A visit's head names where it came from; the rest says how it was met and at what level.
     string head = "[b]" + C(CareerTheme.Readable(CareerVisitLook.Color(v)),
       WildSource.Name(v.Source).ToUpperInvariant()) + "[/b] ";
-    var named = CareerTheme.Args(new("name", SpeciesName(run, v.Species)));
+    var named = CareerTheme.Args(("name", SpeciesName(run, v.Species)));
     string lv = C(CareerTheme.Muted, Lv(v.Level));
     string body = v.How switch
     {
@@ -291,8 +291,8 @@ public partial class CareerLogView : ScrollContainer
   }
 
   static string HatchText(CareerRun run, EggHatch h) =>
-    "[b]" + C(CareerTheme.Readable(CareerEggLook.Hatched), h.Shiny ? GameText.Format("log.hatched-shiny", CareerTheme.Args(new("name", SpeciesName(run, h.Species)))) : GameText.Format("log.hatched", CareerTheme.Args(new("name", SpeciesName(run, h.Species))))) + "[/b]"
-    + (h.SkillName is not null ? "  " + C(CareerTheme.Muted, GameText.Format("log.hint-skill", CareerTheme.Args(new("skill", run.Pack.Skills.TryGetValue(h.Skill ?? "", out SkillInfo skill) ? GameText.Name(skill) : h.SkillName)))) : "");
+    "[b]" + C(CareerTheme.Readable(CareerEggLook.Hatched), h.Shiny ? GameText.Format("log.hatched-shiny", CareerTheme.Args(("name", SpeciesName(run, h.Species)))) : GameText.Format("log.hatched", CareerTheme.Args(("name", SpeciesName(run, h.Species))))) + "[/b]"
+    + (h.SkillName is not null ? "  " + C(CareerTheme.Muted, GameText.Format("log.hint-skill", CareerTheme.Args(("skill", run.Pack.Skills.TryGetValue(h.Skill ?? "", out SkillInfo skill) ? GameText.Name(skill) : h.SkillName)))) : "");
 
   static string AnswerText(CareerRun run, EventResult a)
   {
@@ -308,14 +308,14 @@ public partial class CareerLogView : ScrollContainer
     if (o.Bond != 0) parts.Add(Change(o.Bond, GameText.Get("log.what.bond")));
     if (o.BondAll != 0) parts.Add(Change(o.BondAll, GameText.Get("log.what.bond-all")));
     if (o.Hint != 0 && o.HintSkill is not null)
-      parts.Add(GameText.Format("log.hint-skill", CareerTheme.Args(new("skill", run.Pack.Skills.TryGetValue(o.HintSkill, out var sk) ? GameText.Name(sk) : o.HintSkill))));
+      parts.Add(GameText.Format("log.hint-skill", CareerTheme.Args(("skill", run.Pack.Skills.TryGetValue(o.HintSkill, out var sk) ? GameText.Name(sk) : o.HintSkill))));
     EventRules rules = run.Content.Events;
-    foreach (string k in a.Added) parts.Add(C(rules.Condition(k)?.Good == true ? CareerTheme.GoodText : CareerTheme.BadText, GameText.Format("log.got", CareerTheme.Args(new("condition", rules.ConditionName(k))))));
-    foreach (string k in a.Cured) parts.Add(C(CareerTheme.GoodText, GameText.Format("log.cured", CareerTheme.Args(new("condition", rules.ConditionName(k))))));
+    foreach (string k in a.Added) parts.Add(C(rules.Condition(k)?.Good == true ? CareerTheme.GoodText : CareerTheme.BadText, GameText.Format("log.got", CareerTheme.Args(("condition", rules.ConditionName(k))))));
+    foreach (string k in a.Cured) parts.Add(C(CareerTheme.GoodText, GameText.Format("log.cured", CareerTheme.Args(("condition", rules.ConditionName(k))))));
     // The item the answer put in the bag, named in its rarity's colour.
     if (a.Item is not null)
       parts.Add(C(CareerTheme.Readable(CareerFindLook.Color(a.Item)),
-                  GameText.Format("log.into-bag", CareerTheme.Args(new("item", a.Outcome.ItemName ?? a.Item)))));
+                  GameText.Format("log.into-bag", CareerTheme.Args(("item", a.Outcome.ItemName ?? a.Item)))));
     return "[b]" + a.Title + "[/b] " + C(CareerTheme.Muted, "· " + a.Label) + (parts.Count > 0 ? "  " + string.Join("  ", parts) : "");
   }
 
@@ -324,11 +324,11 @@ public partial class CareerLogView : ScrollContainer
     // The stone name is looked up before the early returns, because both the cancelled line and
     // the evolved line use it.
     string? stone = e.Item is null ? null : run.Content.WildRules.FindRule.Name(e.Item);
-    if (e.Everstone) return "[b]" + GameText.Format("log.evo.everstone", CareerTheme.Args(new("racer", SpeciesName(run, e.From)))) + "[/b]  " + C(CareerTheme.Muted, GameText.Get("log.evo.no-more"));
-    if (e.Cancelled) return "[b]" + GameText.Format("log.evo.stopped", CareerTheme.Args(new("racer", SpeciesName(run, e.From)))) + "[/b]" + (stone is not null ? "  " + C(CareerTheme.Muted, GameText.Format("log.evo.kept", CareerTheme.Args(new("stone", stone)))) : "");
+    if (e.Everstone) return "[b]" + GameText.Format("log.evo.everstone", CareerTheme.Args(("racer", SpeciesName(run, e.From)))) + "[/b]  " + C(CareerTheme.Muted, GameText.Get("log.evo.no-more"));
+    if (e.Cancelled) return "[b]" + GameText.Format("log.evo.stopped", CareerTheme.Args(("racer", SpeciesName(run, e.From)))) + "[/b]" + (stone is not null ? "  " + C(CareerTheme.Muted, GameText.Format("log.evo.kept", CareerTheme.Args(("stone", stone)))) : "");
     // With no jump, the stat total is 0 and the stats note is left out.
     int n = e.Jump is { } jump ? CareerMoment.Total(jump) : 0;
-    return "[b]" + C(CareerTheme.Readable(CareerTheme.Accent), GameText.Format("log.evo.evolved", CareerTheme.Args(new("to", SpeciesName(run, e.To))))) + "[/b]"
-      + (stone is not null ? "  " + C(CareerTheme.Readable(CareerFindLook.Color(e.Item)), stone) : "") + (n != 0 ? "  " + C(CareerTheme.GoodText, GameText.Format("log.evo.stats", CareerTheme.Args(new("n", CareerTheme.Signed(n))))) : "");
+    return "[b]" + C(CareerTheme.Readable(CareerTheme.Accent), GameText.Format("log.evo.evolved", CareerTheme.Args(("to", SpeciesName(run, e.To))))) + "[/b]"
+      + (stone is not null ? "  " + C(CareerTheme.Readable(CareerFindLook.Color(e.Item)), stone) : "") + (n != 0 ? "  " + C(CareerTheme.GoodText, GameText.Format("log.evo.stats", CareerTheme.Args(("n", CareerTheme.Signed(n))))) : "");
   }
 }
