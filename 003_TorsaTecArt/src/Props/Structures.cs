@@ -229,13 +229,14 @@ public static class Fences
     }
 
     /// <summary>A trimmed hedge — domed clumps along a line, built with the berry-bush
-    /// builder.</summary>
-    public static void Hedge(Surface leaves, float x0, float x1, float z, Func<float,float> ground, Rng rng, float r=0.5f)
+    /// builder; <paramref name="miss"/> is the share of clumps left out, for a gappy hedgerow.</summary>
+    public static void Hedge(Surface leaves, float x0, float x1, float z, Func<float,float> ground, Rng rng, float r=0.5f, float miss=0f)
     {
         // Clumps are 1.25 r apart and stay inside the span with a 0.8 r start and 0.5 r end
         // margin; no clump is made if the span is shorter than 1.3 r.
         for (float x=x0+r*0.8f; x<=x1-r*0.5f; x+=r*1.25f)
-        { float rr = r*(float)rng.Uniform(0.9,1.12);
+        { if (miss > 0 && rng.Uniform(0,1) < miss) continue;
+          float rr = r*(float)rng.Uniform(0.9,1.12);
           // Sunk 0.1 below ground so uneven ground leaves no gap under the clumps.
           Bushes.Berry(leaves, rng, new Vector3(x+(float)rng.Normal(0,0.05), ground(x)-0.1f, z+(float)rng.Normal(0,0.06)), rr, 16, false); }
     }

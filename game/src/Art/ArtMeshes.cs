@@ -10,7 +10,7 @@ namespace TorsaTec.Game.Art;
 /// carried over as they are, triangle winding reversed, and the per-vertex tone,
 /// material and wind read back as a vertex colour for the shader.</summary>
 public static class ArtMeshes {
-    public static ArrayMesh ToArrayMesh(ArtMesh m, Func<string, Material?> material, Func<string, bool>? only = null) {
+    public static ArrayMesh ToArrayMesh(this ArtMesh m, Func<string, Material?> material, Func<string, bool>? only = null) {
         var mesh = new ArrayMesh();
         foreach (var s in m.Surfaces) {
             // Surfaces with no indices are skipped, so the surface numbers in the mesh can differ

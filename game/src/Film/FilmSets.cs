@@ -54,7 +54,7 @@ public sealed partial class FilmSets : Node3D
 	public static readonly Godot.Vector3 FarFire = new(60, 0, -80f);
 	private static readonly Vector3 LogCap = new(3.75f, 0.42f, 0.08f);
 
-	public static Godot.Vector3 Origin(string space, string season)
+	public static Godot.Vector3 Origin(string space, string season = null)
 	{
 		// Any space other than camp is looked up unchanged; a camp with no season uses summer, and
 		// an unknown key returns the world origin.
@@ -260,7 +260,7 @@ public sealed partial class FilmSets : Node3D
 		TorsaTec.Art.Geometry.Shapes.Box(m.Surf("stone_red"), new(4.4f, 0.25f, -3.4f), Vector3.UnitX,
 			Vector3.UnitY, Vector3.UnitZ, 0.28f, 0.25f, 0.28f, tone: 0.5f);
 		TorsaTec.Art.Geometry.Shapes.Icosphere(m.Surf("hedge"), new(4.4f, 0.95f, -3.4f), 0.55f,
-			0.55f, 0, 1, 1.1f, 0, null, low: true);
+			0.55f, 0, 1, 1.1f, 0, null, flat: true);
 		// A chest of drawers by the other wall, and a picture above it.
 		Cube(trim, new(-5, 0, -3.3f), new(-4.2f, 1.1f, -1.7f));
 		foreach (float y in new[] { 0.35f, 0.75f })
@@ -298,7 +298,7 @@ public sealed partial class FilmSets : Node3D
 		{
 			float a = 0.4f + i * MathF.Tau / 3;
 			var dir = new Vector3(MathF.Cos(a), 0, MathF.Sin(a));
-			Log(m, new(fire.X, 0.32f, fire.Z) + dir * 0.08f, new(fire.X, 0.08f, fire.Z) + dir * 0.62f, 0.09f);
+			Log(m, new Vector3(fire.X, 0.32f, fire.Z) + dir * 0.08f, new Vector3(fire.X, 0.08f, fire.Z) + dir * 0.62f, 0.09f);
 		}
 		TorsaTec.Art.Geometry.Shapes.Disc(m.Surf("ember"), new(fire.X, 0.06f, fire.Z), Vector3.UnitY, 0.5f, 10);
 	}
@@ -524,7 +524,7 @@ public sealed partial class FilmSets : Node3D
 		// yaw 0 points the brim along -Z; forward, side and up form the cap's frame.
 		var fwd = new Vector3(-MathF.Sin(yaw), 0, -MathF.Cos(yaw));
 		var along = new Vector3(MathF.Cos(yaw), 0, -MathF.Sin(yaw));
-		TorsaTec.Art.Geometry.Shapes.Icosphere(red, at, 0.3f * size, 0.55f, 0, 1, 0.75f, 0, null, low: true);
+		TorsaTec.Art.Geometry.Shapes.Icosphere(red, at, 0.3f * size, 0.55f, 0, 1, 0.75f, 0, null, flat: true);
 		// The band, the brim in front of it, and the white badge, so the silhouette reads as a cap.
 		TorsaTec.Art.Geometry.Shapes.Box(red, at + over * (0.01f * size), along, over, fwd, 0.32f * size, 0.01f * size, 0.3f * size);
 		TorsaTec.Art.Geometry.Shapes.Box(red, at + (over * 0.01f + fwd * 0.42f) * size, along, over, fwd, 0.24f * size, 0.015f * size, 0.16f * size);
@@ -865,7 +865,7 @@ public sealed partial class FilmSets : Node3D
 				var at = place(a, lane + rng.Uniform(-0.8f, 0.8f), p.Up);
 				Rocks.Rock(m.Surf("stone_ice"), p.Seed * 100 + (int)a, rng.Uniform(0.5, 1.2f), 0.28f,
 					at: V(at - origin), sink: 0.2f,
-					span: rng.Uniform(1f, 1.6f));
+					stretch: rng.Uniform(1f, 1.6f));
 			}
 		Add(m, origin);
 	}
@@ -956,7 +956,7 @@ public sealed partial class FilmSets : Node3D
 			TorsaTec.Art.Geometry.Shapes.Tube(m.Surf("wall_white"), new[] { gate, gate + new Vector3(0, 46f * s, 0) }, new[] { 4.5f * s, 3.6f * s }, 8);
 			TorsaTec.Art.Geometry.Shapes.Tube(m.Surf("roof_red"), new[] { gate + new Vector3(0, 46f * s, 0), gate + new Vector3(0, 60f * s, 0) }, new[] { 5f * s, 0.2f * s }, 8);
 		}
-		TorsaTec.Art.Geometry.Shapes.Icosphere(m.Surf("roof_blue"), new Vector3(0, top + 30f * s, 0) + across * (22f * s), 16f * s, 0.6f, 0, 1, 0.8f, 0, null, low: true);
+		TorsaTec.Art.Geometry.Shapes.Icosphere(m.Surf("roof_blue"), new Vector3(0, top + 30f * s, 0) + across * (22f * s), 16f * s, 0.6f, 0, 1, 0.8f, 0, null, flat: true);
 		Add(m, at, shadows: false);
 	}
 

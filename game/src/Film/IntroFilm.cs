@@ -352,7 +352,7 @@ public partial class IntroFilm : Godot.Node
             swing = Mathf.RadToDeg(Mathf.Atan2(lead.X, lead.Z)) - 35f + ahead;
         }
         _stage.Film(eye, at, lens, view, straight, world.Roll, bokeh, sway,
-            sunTurn: swing, reach: reach);
+            sunTurn: swing, radius: reach);
         Camera3D camera = _stage.FilmCamera;
         ArtMaterials.View(camera);
         Hd2dTerrain.Roar(world.Roar is float rr ? rr + holdAt : -100);
@@ -404,7 +404,7 @@ public partial class IntroFilm : Godot.Node
             side = _split.Camera;
         } else _split.Off();
         _fx.Streak(camera, world.Fx?.Streak is { Length: 2 } read
-            ? (float)((holdAt - read[0]) / (read[1] - read[0])) : -1, except: side);
+            ? (float)((holdAt - read[0]) / (read[1] - read[0])) : -1, split: side);
         _fx.Sparks(world.Fx?.Sparks is { Length: 3 } m
             ? Place(world, m[0], m[1], m[2]) : null);
         bool binocular = fire && side != null;
@@ -697,7 +697,7 @@ public partial class IntroFilm : Godot.Node
         }
         _clock += step;
         while (_presses.Count > 0 && _clock >= _presses.Peek())
-            { _presses.Dequeue(); _skip.Press(demo: false); }
+            { _presses.Dequeue(); _skip.Press(); }
         return _clock;
     }
 
