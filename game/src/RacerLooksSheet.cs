@@ -60,7 +60,7 @@ public partial class RacerLooksSheet : Control
         AddChild(wide ? frame : MenuSheet.PointsLayer(_s, frame));
         var safe = MenuSheet.KeepSafe(frame, this, _s);
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        var card = MenuStyle.Card(fill: 1, margin: wide ? 22 : 14, gap: wide ? 18 : 14, padded: true);
+        var card = MenuStyle.Card(alpha: 1, padX: wide ? 22 : 14, padY: wide ? 18 : 14);
         panel.AddThemeStyleboxOverride("panel", card);
         frame.AddChild(panel);
 
@@ -301,7 +301,7 @@ public partial class RacerLooksSheet : Control
     /// looks get the accent colour and everything else the light one.
     /// </summary>
     private static Color Ink(RacerLook look, bool picked) => picked ? MenuStyle.OnAccent
-        : look.Kind == LookKind.Tera ? MenuStyle.AccentText : MenuStyle.Light;
+        : look.Kind == LookKind.Special ? MenuStyle.AccentText : MenuStyle.Light;
 
     private void Marks()
     {
@@ -381,7 +381,7 @@ public partial class RacerLooksSheet : Control
         cover.AddChild(corner);
         _stage.AddChild(cover);
         // Shiny and Rare share the gold chip and the "luck" kind label.
-        var lucky = look.Kind is LookKind.Shiny or LookKind.Rare;
+        var lucky = look.Kind is LookKind.Shiny or LookKind.RareShiny;
         corner.AddChild(lucky
             ? MenuStyle.Chip(Kind(look), new Color("f2b51e"), new Color("1f2a44"), 12)
             : MenuStyle.Tag(Kind(look)));
@@ -456,7 +456,7 @@ public partial class RacerLooksSheet : Control
                     .Set("names", GameText.List(whose, true))
                     .Set("odds", rules.ShinyOdds.ToString())), 15, MenuStyle.Ink));
         }
-        else if (look.Kind == LookKind.Rare)
+        else if (look.Kind == LookKind.RareShiny)
         {
             _detail.AddChild(Wrapped(
                 GameText.Format("looks.rare.how", new KeywordArgs()
@@ -509,16 +509,16 @@ public partial class RacerLooksSheet : Control
     {
         LookKind.Normal => GameText.Get("looks.normal"),
         LookKind.Shiny => GameText.Get("looks.shiny"),
-        LookKind.Rare => GameText.Get("looks.rare-short"),
-        LookKind.Tera => new string('★', look.Tier),
+        LookKind.RareShiny => GameText.Get("looks.rare-short"),
+        LookKind.Special => new string('★', look.Tier),
         _ => GameText.Name(look.Skin, look.Progress?.Variant),
     };
 
     private static string Kind(RacerLook look) => look.Kind switch
     {
         LookKind.Normal => GameText.Get("looks.kind.normal"),
-        LookKind.Shiny or LookKind.Rare => GameText.Get("looks.kind.luck"),
-        LookKind.Tera => GameText.Format("looks.kind.special",
+        LookKind.Shiny or LookKind.RareShiny => GameText.Get("looks.kind.luck"),
+        LookKind.Special => GameText.Format("looks.kind.special",
             new KeywordArgs().Set("n", look.Tier.ToString())),
         _ => GameText.Get("looks.kind.shared"),
     };

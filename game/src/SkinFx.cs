@@ -57,27 +57,25 @@ public sealed class SkinFx
 		_ghost = EffectOf("ghost");
 		_glitch = EffectOf("glitch");
 
-		_cycleParts = _cycle == null ? 0 : Mask(_cycle.Parts);
-		_auroraParts = _aurora == null ? 0 : Mask(_aurora.Parts);
+		_cycleParts = _cycle == null ? 0 : Mask(_cycle.From);
+		_auroraParts = _aurora == null ? 0 : Mask(_aurora.From);
 		float wave = (float)(_cycle?.Wave ?? 0);
-		// A wave below 0.01 counts as unset, and the skin's own wave gives the band scale instead.
-		_cycleScale = wave >= 0.01f ? ColourSpar.BandScale(wave) : ColourSpar.BandScale(Skin.Wave);
+		// A wave below 0.01 counts as unset, and the shader's own band scale (0.5) stands instead;
+		// a wave runs ten bands to one, so the default wave of 0.05 gives that same 0.5.
+		_cycleScale = wave >= 0.01f ? wave * 10f : 0.5f;
 		var ramp = _cycle?.Ramp;
 		// A ramp with fewer than two colours has nothing to blend, so the table stays empty and
 		// LoopTable is never called with it.
 		_cycleTable = ramp?.Length >= 2 ? LoopTable(ramp) : [];
 
 		_turn = new Dictionary<string, int>();
-		// An effect kind's slot in SkinEffect.Order is its turn in the shader's layering loop. A
-		// kind not in Order gets -1 from Turn and never plays.
-		for (int slot = 0; slot < SkinEffect.Order.Length; slot++)
+		// An effect kind's slot in SkinEffect.Blends is its turn in the shader's layering loop. A
+		// kind not in Blends gets -1 from Turn and never plays.
+		for (int slot = 0; slot < SkinEffect.Blends.Length; slot++)
 		{
-			_turn[SkinEffect.Order[slot]] = slot;
+			_turn[SkinEffect.Blends[slot]] = slot;
 		}
 
-		// Effects kept here are body effects or ones with no backdrop text. Effects still holds
-		// every non-body effect, so this filter leaves it unchanged.
-		Particles = [.. Particles.Where(e => e.Body || e.BackdropText == null)];
 	}
 
 	public bool Reacts => Effects.Any(e => e.Changes);

@@ -48,7 +48,7 @@ public static class SkinPalettes
 	}
 }
 public sealed record SkinPart(int Index, string Name, string Role, double Share, double Shift, double Chroma, bool Accent,
-	(double Light, double Dark, double Range, double Yoffset, double YoffsetRange)? Race);
+	(double L, double C, double H, double Lo, double Hi)? Race);
 // A bit mask the size of a picture: one bit a pixel, row by row, the low bit of each byte first. A point outside the picture reads as unset.
 public sealed class Backdrop(int width, int height, byte[] bits)
 {

@@ -90,7 +90,7 @@ public partial class CourseCheckPanel : VBoxContainer
         {
             // Reading from disk can throw on a bad file; that is treated as having no saved
             // version.
-            return CourseBook.Find(_app.Workspace.Snapshot(fromDisk: true), key)?.Json;
+            return CourseBook.Find(_app.Workspace.Snapshot(saved: true), key)?.Json;
         }
         catch (Exception)
         {
@@ -140,10 +140,10 @@ public partial class CourseCheckPanel : VBoxContainer
         Progress progress = new(() => Interlocked.Increment(ref _done));
         // Both workspaces are snapshot here, on the main thread, so the worker never reads the
         // live workspace while it is being edited.
-        ContentWorkspace now = _app.Workspace.Snapshot(fromDisk: false);
+        ContentWorkspace now = _app.Workspace.Snapshot(saved: false);
         // The saved course is only raced when it differs from the edited one; otherwise a single
         // run covers both.
-        ContentWorkspace? saved = Unsaved(key) ? _app.Workspace.Snapshot(fromDisk: true) : null;
+        ContentWorkspace? saved = Unsaved(key) ? _app.Workspace.Snapshot(saved: true) : null;
         _cancel = new CancellationTokenSource();
         CancellationToken token = _cancel.Token;
         _done = 0;
@@ -171,7 +171,7 @@ public partial class CourseCheckPanel : VBoxContainer
                 {
                     TrackInfo track = CourseBook.Find(ws, key)
                         ?? throw new InvalidOperationException($"There is no course '{key}'.");
-                    return TrackCheck.Run(WorkspaceContent.Pack(ws, includeSaves: true), track,
+                    return TrackCheck.Run(WorkspaceContent.Pack(ws, regionCourses: true), track,
                         TrackPlan.Catalog(ws), RaceRules.Playtest, races,
                         TrackCheck.LeaderTarget(ws), null, progress, token);
                 }
@@ -298,15 +298,16 @@ public partial class CourseCheckPanel : VBoxContainer
         // Only the three largest shares are listed, biggest first.
         Row("Where the time goes", r => string.Join(", ",
             r.Share.OrderByDescending(kv => kv.Value).Take(3).Select(kv => $"{kv.Key.ToString().ToLowerInvariant()} {100 * kv.Value:0}%")));
-        Row("Most wins", r => string.Join(", ", r.TopWinners.Select(w => $"{w.Name} {w.Wins}")));
+        Row("Most wins", r => string.Join(", ", r.TopWinners.Select(w => $"{w.Horse} {w.Wins}")));
         _results.AddChild(grid);
     }
 
     private static string StyleName(RunningStyle s) => s switch
     {
-        RunningStyle.Front => "Front runners",
-        RunningStyle.Gap => "Pace chasers",
-        RunningStyle.Pace => "Late surgers",
+        RunningStyle.FrontRunner => "Front runners",
+        RunningStyle.PaceChaser => "Pace chasers",
+        RunningStyle.LateSurger => "Late surgers",
+
         _ => "End closers",
     };
 

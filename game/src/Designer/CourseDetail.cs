@@ -30,7 +30,7 @@ public partial class CourseDetail : ScrollContainer {
     readonly Dictionary<RuleSet, Dictionary<string, FieldEditor>> _editors = new();
     readonly Button _addAfter, _copy, _earlier, _later, _deleteSection, _addObstacle, _removeObstacle, _addFork, _removeFork;
     readonly Control _empty;
-    readonly Control _content;
+    readonly VBoxContainer _content;
 
     public CourseProfile Profile { get; }
     public CourseFromAbove Above { get; }
@@ -76,9 +76,9 @@ public partial class CourseDetail : ScrollContainer {
         var hint = DesignerTheme.Text("Pick a course from the table to see and change it.",
             DesignerTheme.Semi, 17, DesignerTheme.Muted);
         hint.HorizontalAlignment = HorizontalAlignment.Center;
-        _empty = new VBoxContainer {
-            Children = { DesignerTheme.Gap(0, 120), hint }
-        };
+        var empty = new VBoxContainer();
+        empty.AddChild(DesignerTheme.Gap(0, 120)); empty.AddChild(hint);
+        _empty = empty;
         _body.AddChild(_empty);
 
         _content = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill, Visible = false };
@@ -155,9 +155,9 @@ public partial class CourseDetail : ScrollContainer {
         // The first child of a titled card is always its heading (see Card), so it is reused as
         // the title of the picked section.
         _sectionTitle = (Label)section.GetChild(0);
-        // Points fields are left out of the section editors; only the remaining field kinds get an
-        // editor here.
-        AddEditors(section, CourseSets.Sections, CourseSets.Sections.Fields.Where(f => f.Kind != FieldKind.Points));
+        // Hidden fields (the obstacle and the other path) are left out of the section editors;
+        // they have their own boxes below.
+        AddEditors(section, CourseSets.Sections, CourseSets.Sections.Fields.Where(f => f.Group != "Hidden"));
         _obstacleBox = SubBox(section, "Obstacle", out _obstacleNote);
         AddEditors(_obstacleBox, CourseSets.Obstacles, CourseSets.Obstacles.Fields);
         var obstacleButtons = DesignerTheme.Flow(8);
@@ -229,7 +229,8 @@ public partial class CourseDetail : ScrollContainer {
         // Weather, so they share one dictionary instead of replacing it.
         if (!_editors.TryGetValue(set, out var dict)) _editors[set] = dict = new();
         // Hidden fields get no editor, so EditorFor returns null for them.
-        foreach (var f in fields.Where(f => f.Kind != FieldKind.Hidden)) {
+        foreach (var f in fields.Where(f => f.Group != "Hidden")) {
+
             var e = FieldEditor.For(f, set);
             e.Committed += v => Commit(set, f, v);
             // A later field with the same name replaces the earlier entry in the dictionary,
@@ -267,7 +268,7 @@ public partial class CourseDetail : ScrollContainer {
         // Picks whichever section the transformation returns: the new one after an add or copy, or
         // the new position after a move. The index is read from the returned key, not worked out
         // here.
-        Section = CourseBook.SplitSectionKey(made).Section;
+        Section = CourseBook.SplitSectionKey(made).Index;
         if (toast is not null) App.Toast(toast);
         Refresh();
     }
@@ -311,11 +312,11 @@ public partial class CourseDetail : ScrollContainer {
     /// Maps a course theme to a segment kind. Unknown and null themes fall back to Flat.
     /// </summary>
     static SegmentKind CourseKind(string? theme) => theme switch {
-        "water" or "swim" => SegmentKind.Water,
+        "water" or "swim" => SegmentKind.Swim,
         "climb" or "mountain" => SegmentKind.Climb,
-        "sky" or "fly" => SegmentKind.Sky,
-        "rough" => SegmentKind.Rough,
-        _ => SegmentKind.Flat
+        "sky" or "fly" => SegmentKind.Fly,
+        "rough" => SegmentKind.Hazard,
+        _ => SegmentKind.Run
     };
 
     void ShowEditors(RuleSet set, RuleEntry e) {
@@ -354,11 +355,12 @@ public partial class CourseDetail : ScrollContainer {
             h.GetChild<Label>(2).Text = CourseBook.SectionName(s, i);
             // For a rough section the hazard stands in for the kind, since "rough" alone says less
             // than what makes it rough.
-            var details = new List<string> { s.Kind == SegmentKind.Rough ? RacerDetail.Humanize(s.Hazard.ToString()).ToLowerInvariant() : s.Kind.ToString().ToLowerInvariant(), $"{s.Length} m" };
+            var details = new List<string> { s.Kind == SegmentKind.Hazard ? RacerDetail.Humanize(s.Hazard.ToString()).ToLowerInvariant() : s.Kind.ToString().ToLowerInvariant(), $"{s.Length} m" };
             // A positive bend is shown as a plain number and a negative one as its size plus
             // "right". For example, -30 reads "bend 30 right".
             if (s.Bend != 0) details.Add(s.Bend > 0 ? $"bend {s.Bend}" : $"bend {-s.Bend} right");
-            if (s.Terrain != Terrain.Flat) details.Add(s.Terrain.ToString().ToLowerInvariant());
+            if (s.Terrain != Terrain.None)
+ details.Add(s.Terrain.ToString().ToLowerInvariant());
             if (s.Obstacle is not null) details.Add($"▲ {s.Obstacle.Kind.ToString().ToLowerInvariant()}");
             if (s.Fork is not null) details.Add($"⌥ {s.Fork.Kind.ToString().ToLowerInvariant()} path");
             h.GetChild<Label>(3).Text = string.Join(" · ", details);

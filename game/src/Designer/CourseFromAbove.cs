@@ -163,7 +163,7 @@ public partial class CourseFromAbove : Control
             {
                 // Far side forward, near side backward, then back to the first point, so the
                 // outline closes around the section.
-                var hull = _far[a..(b + 1)].Concat(_near[a..(b + 1)].Reverse()).Append(_far[a]).ToArray();
+                var hull = _far[a..(b + 1)].Concat(Enumerable.Reverse(_near[a..(b + 1)])).Append(_far[a]).ToArray();
                 DrawPolyline(hull, DesignerTheme.Accent, 2.5f, true);
             }
         }
@@ -173,7 +173,8 @@ public partial class CourseFromAbove : Control
                 // so Flight must return at least four points.
                 var q = (pts[0] + pts[1]) / 2; var r = (pts[2] + pts[3]) / 2;
                 DrawDashedLine(q, r, Edge, 5, 10, true, true);                              // shadow under the line
-                DrawDashedLine(q, r, CourseMap.KindColor(new Segment(SegmentKind.Route, 1, Hazard.None, null, "")), 3, 10, true, true);
+                DrawDashedLine(q, r, CourseMap.KindColor(new Segment(SegmentKind.Fly, 1,
+ Hazard.None, null, "")), 3, 10, true, true);
         }
         DrawLine(_far[0], _near[0], Edge, 5, true);                              // the gate, start, in front
         DrawLine(_far[0], _near[0], Colors.White, 2.5f, true);

@@ -39,18 +39,18 @@ public partial class CourseProfile : Control
     /// <summary>The colour an obstacle is drawn in.</summary>
     public static Color ObstacleColor(ObstacleKind k) => k switch
     {
-        ObstacleKind.Hurdle => new Color("2f7d32"),
-        ObstacleKind.Wall => new Color("6d6a66"),
-        ObstacleKind.Pond => new Color("1f6fb8"),
+        ObstacleKind.Tree => new Color("2f7d32"),
+        ObstacleKind.Boulder => new Color("6d6a66"),
+        ObstacleKind.Whirlpool => new Color("1f6fb8"),
         _ => new Color("8a5a35"),
     };
 
     public static Color TerrainColor(Terrain t) => t switch
     {
-        Terrain.Mud => new Color("f2c81d"),
-        Terrain.Grass => new Color("4fb34f"),
-        Terrain.Shrub => new Color("e2509c"),
-        Terrain.Flowers => new Color("f39ac6"),
+        Terrain.Electric => new Color("f2c81d"),
+        Terrain.Grassy => new Color("4fb34f"),
+        Terrain.Psychic => new Color("e2509c"),
+        Terrain.Misty => new Color("f39ac6"),
         _ => Colors.Transparent,
     };
 
@@ -118,7 +118,7 @@ public partial class CourseProfile : Control
             var polygon = roofline.Concat(new[] { new Vector2(x + w, Top + Bar), new Vector2(x, Top + Bar) }).ToArray();
             DrawColoredPolygon(polygon, ink);
 
-            if (s.Kind == SegmentKind.Finish)
+            if (s.Kind == SegmentKind.Final)
             {
                 // Chequered squares at the end of the section.
                 float stride = 17f / 3;
@@ -127,7 +127,7 @@ public partial class CourseProfile : Control
                         DrawRect(new Rect2(x + w - stride * (2 - col), Top + row * stride,
                             stride, stride), (row + col) % 2 == 0 ? Colors.White : DesignerTheme.Ink);
             }
-            if (s.Terrain != Terrain.Bare)
+            if (s.Terrain != Terrain.None)
                 DrawRect(new Rect2(x, Top + Bar + 2, w, 5), TerrainColor(s.Terrain));
 
             var hit = s.Obstacle;
@@ -257,13 +257,14 @@ public partial class CourseProfile : Control
     /// <summary>One plain-English line for the tooltip.</summary>
     public static string Describe(Segment s, int i)
     {
-        string kind = s.Kind == SegmentKind.Obscured
+        string kind = s.Kind == SegmentKind.Hazard
+
             ? RacerDetail.Humanize(s.Hazard.ToString()).ToLowerInvariant() + " hazard"
             : s.Kind.ToString().ToLowerInvariant();
         var bits = new List<string> { kind, $"{s.Length} m" };
         if (s.Bend != 0)
             bits.Add(s.Bend > 0 ? $"bend {s.Bend}" : $"bend {-s.Bend} right");
-        if (s.Terrain != Terrain.Bare)
+        if (s.Terrain != Terrain.None)
             bits.Add(s.Terrain.ToString().ToLowerInvariant() + " terrain");
         if (s.Obstacle is { } o)
             bits.Add($"{(o.Label.Length > 0 ? o.Label : o.Kind.ToString().ToLowerInvariant())} at {o.At} m");

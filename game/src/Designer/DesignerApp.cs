@@ -396,7 +396,7 @@ public partial class DesignerApp : Control
                 // A check that throws becomes one Blocking issue instead of an exception on a pool
                 // thread. Issues is still replaced and _checking still cleared, so checks keep
                 // running.
-                found = new[] { new Issue(Severity.Blocking, "Designer", "", "Content check", x.Message) };
+                found = new[] { new Issue(Severity.Error, "Designer", "", "Content check", x.Message) };
             }
             // Issues, IssuesChanged and the bar are touched only on the main loop. The lambda runs
             // on a pool thread, so nothing in the tree is changed until this deferred call.

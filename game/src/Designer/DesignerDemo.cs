@@ -138,7 +138,7 @@ public partial class DesignerDemo : Node
         await Caption("Stats save as a shift on the import, so re-imports keep them");
         await ScrollTo(detail, detail.CardFor("Race stats"));
         await ZoomTo(detail.CardFor("Race stats"), 1.9f);
-        var spin = detail.StatRowFor(RacerField.HpDrain).Spin;
+        var spin = detail.StatRowFor(RacerField.Stamina).Spin;
         // Points at the spin box's upper-right arrow. Each click raises the value by one step.
         var arrow = new Vector2(spin.Size.X - 8f, spin.Size.Y * 0.25f);
         for (var i = 0; i < 8; i++)

@@ -28,7 +28,7 @@ public static class DesignerTheme
 
     public static Color GradeColor(Grade g) => g switch
     {
-        Grade.SS => new("e0a100"),
+
         Grade.S => new("e2484f"),
         Grade.A => new("f08a1c"),
         Grade.B => new("2fae6b"),
@@ -140,7 +140,8 @@ public static class DesignerTheme
         return s;
     }
 
-    public static Label Text(string text, Font font, int size, Color? color = null)
+    public static Label Text(string text, Font font, int size = 14, Color? color = null)
+
     {
         var label = new Label
         {

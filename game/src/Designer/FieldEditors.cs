@@ -108,7 +108,7 @@ public partial class TextEditor : FieldEditor
         _edit = new LineEdit { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
             SelectAllOnFocus = false,
             // A text the game formats has the racer's name at {0}.
-            PlaceholderText = f.Kind == FieldKind.Formatted ? "{0} ..." : "" };
+            PlaceholderText = f.Kind == FieldKind.Line ? "{0} ..." : "" };
         _edit.TextSubmitted += _ => Done();
         _edit.FocusExited += Done;
         _edit.TextChanged += _ => Preview();
@@ -139,7 +139,7 @@ public partial class TextEditor : FieldEditor
     /// racer, a holder of the ability for a reaction, a stand-in name otherwise.</summary>
     private void Preview()
     {
-        if (Field.Kind != FieldKind.Formatted || Entry == null) { SetNote(Field.Hint); return; }
+        if (Field.Kind != FieldKind.Line || Entry == null) { SetNote(Field.Hint); return; }
         string t = _edit.Text;
         if (t.Length == 0) { SetNote(Field.Hint); return; }
         // Only sets that have a species field can name a racer from the entry. Reactions fall back

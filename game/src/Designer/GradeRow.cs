@@ -73,14 +73,14 @@ namespace TorsaTec.Game.Designer
 
 				// The selected fill wins over the imported outline when both fall on one grade,
 				// and the tooltip then adds "(as imported)".
-				var box = on ? DesignerTheme.Box(c, 5, radius: 2)
-					: mark ? DesignerTheme.Box(DesignerTheme.Panel, 5, radius: 2, border: c, borderW: 2)
-					: DesignerTheme.Box(DesignerTheme.Well, 5, radius: 2);
+				var box = on ? DesignerTheme.Box(c, radius: 2, padX: 5)
+					: mark ? DesignerTheme.Box(DesignerTheme.Panel, radius: 2, padX: 5, border: c, borderWidth: 2)
+					: DesignerTheme.Box(DesignerTheme.Well, radius: 2, padX: 5);
 				b.AddThemeStyleboxOverride("normal", box);
 				// Hovering an unselected button previews the outline; hovering the selected one
 				// keeps its look so it does not flicker.
-				b.AddThemeStyleboxOverride("hover", on ? box : DesignerTheme.Box(DesignerTheme.Panel, 5, radius: 2, border: c, borderW: 2));
-				b.AddThemeStyleboxOverride("pressed", DesignerTheme.Box(c, 5, radius: 2));
+				b.AddThemeStyleboxOverride("hover", on ? box : DesignerTheme.Box(DesignerTheme.Panel, radius: 2, padX: 5, border: c, borderWidth: 2));
+				b.AddThemeStyleboxOverride("pressed", DesignerTheme.Box(c, radius: 2, padX: 5));
 
 				var ink = on ? DesignerTheme.TextOn(c) : mark ? c.Darkened(0.2f) : DesignerTheme.Muted;
 				b.AddThemeColorOverride("font_color", ink);

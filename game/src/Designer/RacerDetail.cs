@@ -432,17 +432,17 @@ public partial class RacerDetail : ScrollContainer
         string when = x.On switch
         {
             ReactionTrigger.Always => "Always",
-            ReactionTrigger.Start => "At the gate",
-            ReactionTrigger.RivalBehind => "When a rival runs up behind it",
-            ReactionTrigger.MoveHit => x.Match.Length > 0 ? "When a " + x.Match + " move hits it" : "When a move hits it",
-            ReactionTrigger.MoveHitByType => "When a " + Cap(x.Type) + " move hits it",
-            ReactionTrigger.MoveHitSuper => "When a super-effective move hits it",
+            ReactionTrigger.Gate => "At the gate",
+            ReactionTrigger.Contact => "When a rival runs up behind it",
+            ReactionTrigger.HitByMove => x.Match.Length > 0 ? "When a " + x.Match + " move hits it" : "When a move hits it",
+            ReactionTrigger.HitByType => "When a " + Cap(x.Type) + " move hits it",
+            ReactionTrigger.HitSuper => "When a super-effective move hits it",
             ReactionTrigger.Intimidated => "When Intimidate reaches it",
-            ReactionTrigger.EachSecondNearRival => "When a rival passes it",
-            ReactionTrigger.EachSecondOvertake => "When it passes a rival",
-            ReactionTrigger.EachSecondStumbling => "When it stumbles",
-            ReactionTrigger.EachSecondWeather => "Each second in " + Humanize(x.Weather.ToString()).ToLowerInvariant(),
-            ReactionTrigger.EachSecond => "Each second",
+            ReactionTrigger.Overtaken => "When a rival passes it",
+            ReactionTrigger.Overtaking => "When it passes a rival",
+            ReactionTrigger.Stumble => "When it stumbles",
+            ReactionTrigger.InWeather => "Each second in " + Humanize(x.Weather.ToString()).ToLowerInvariant(),
+            ReactionTrigger.Tick => "Each second",
             _ => Humanize(x.On.ToString()),
         };
         var parts = new List<string> { Humanize(x.Effect.ToString()).ToLowerInvariant() };
@@ -450,8 +450,8 @@ public partial class RacerDetail : ScrollContainer
         if (x.Status != StatusCondition.None) parts.Add(x.Status.ToString().ToLowerInvariant());
         // Weather and type are already named in the trigger text for their own triggers, so they
         // are left out of the parts there to avoid saying them twice.
-        if (x.Weather != Weather.Clear && x.On != ReactionTrigger.EachSecondWeather) parts.Add(Humanize(x.Weather.ToString()).ToLowerInvariant());
-        if (x.Type.Length > 0 && x.On != ReactionTrigger.MoveHitByType) parts.Add(Cap(x.Type));
+        if (x.Weather != Weather.Clear && x.On != ReactionTrigger.InWeather) parts.Add(Humanize(x.Weather.ToString()).ToLowerInvariant());
+        if (x.Type.Length > 0 && x.On != ReactionTrigger.HitByType) parts.Add(Cap(x.Type));
         if (x.Seconds > 0) parts.Add($"for {x.Seconds} s");
         if (x.Range > 0) parts.Add($"within {x.Range} m");
         // A chance of 100 or more is shown as certain, with no chance text.

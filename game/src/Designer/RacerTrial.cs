@@ -169,11 +169,11 @@ public partial class RacerTrial : VBoxContainer
             string error = null;
             try
             {
-                var has = WorkspaceContent.Pack(now, aiming: true);
+                var has = WorkspaceContent.Pack(now, regionCourses: true);
                 // Without saved files the baseline is the current content with only this racer put
                 // back to its imported values, so every rival is the same on both sides.
                 var hadBefore = saved != null
-                    ? WorkspaceContent.Pack(saved, aiming: true)
+                    ? WorkspaceContent.Pack(saved, regionCourses: true)
                     : WorkspaceContent.WithRacer(has, racer.Imported);
                 // Scope 0 means every course; scope n picks DistanceClass n - 1, so the option
                 // list must keep that order.

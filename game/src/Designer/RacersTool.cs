@@ -52,8 +52,8 @@ public partial class RacersTool : DesignerTool
     private static readonly RacerField?[] ColField =
     [
         null, null,
-        RacerField.FieldRun, RacerField.FieldSwim, RacerField.FieldFly, RacerField.FieldClimb,
-        RacerField.CouseSprint, RacerField.CouseMile, RacerField.CouseMedium, RacerField.CouseLong,
+        RacerField.Run, RacerField.Swim, RacerField.Fly, RacerField.Climb,
+        RacerField.Sprint, RacerField.Mile, RacerField.Medium, RacerField.Long,
         RacerField.Route,
         RacerField.Speed, RacerField.Stamina, RacerField.Power, RacerField.Guts, RacerField.Focus,
         null, null,

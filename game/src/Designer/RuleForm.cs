@@ -166,10 +166,10 @@ public partial class RuleForm : ScrollContainer
         }
 
         // The fields, each in its family's group, grouped into a card apiece.
-        foreach (var group in set.Fields.Where(f => f.Kind != FieldKind.Virtual).Select(f => f.Group).Distinct().Where(g => g != "Hidden"))
+        foreach (var group in set.Fields.Where(f => f.Kind != FieldKind.Key).Select(f => f.Group).Distinct().Where(g => g != "Hidden"))
         {
             var card = Card(group);
-            foreach (var f in set.Fields.Where(f => f.Group == group && f.Kind != FieldKind.Virtual))
+            foreach (var f in set.Fields.Where(f => f.Group == group && f.Kind != FieldKind.Key))
             {
                 var editor = FieldEditor.For(f, set);
                 // Entry is read when the edit lands, not when the editor is built, so an editor
@@ -227,7 +227,7 @@ public partial class RuleForm : ScrollContainer
         }
         // Chips come only from Select and Tags fields in the About group; empty, "none" and
         // "clear" values say nothing and get no chip.
-        foreach (var f in _set.Fields.Where(f => f.Kind is FieldKind.Select or FieldKind.Tags && f.Group == "About"))
+        foreach (var f in _set.Fields.Where(f => f.Kind is FieldKind.Choice or FieldKind.Ref && f.Group == "About"))
         {
             var value = e.Get(f)?.ToString();
             if (string.IsNullOrEmpty(value) || value is "none" or "clear")
@@ -237,7 +237,7 @@ public partial class RuleForm : ScrollContainer
             // A field referring to types takes that type's colour, and the value "gold" the gold
             // colour; everything else uses ink.
             var color = f.RefTo == "type" ? DesignerTheme.TypeColor(value) : value == "gold" ? DesignerTheme.Gold : DesignerTheme.Ink;
-            var text = f.Kind == FieldKind.Tags ? RuleRefs.Name(App.Workspace, f.RefTo, value) : FieldEditor.Humanize(value);
+            var text = f.Kind == FieldKind.Ref ? RuleRefs.Name(App.Workspace, f.RefTo, value) : FieldEditor.Humanize(value);
             _chips.AddChild(DesignerTheme.Chip(text.ToUpperInvariant(), color, 12, null, 7));
         }
         _chips.Visible = _chips.GetChildCount() > 0;

@@ -154,8 +154,8 @@ public partial class RuleTrial : VBoxContainer
             string? error = null;
             try
             {
-                var pack = WorkspaceContent.Pack(now, includeDesigned: true);
-                var baseline = WorkspaceContent.Pack(saved, includeDesigned: true);
+                var pack = WorkspaceContent.Pack(now, regionCourses: true);
+                var baseline = WorkspaceContent.Pack(saved, regionCourses: true);
                 var courses = pack.Courses
                     .Where(c => scope == 0 || (int)c.DistanceClass == scope - 1)
                     .Select(c => c.Key)

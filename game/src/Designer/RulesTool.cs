@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Godot;
+using Path = System.IO.Path;
 using TorsaTec.Design;
 using TorsaTec.Design.Rules;
 
@@ -81,8 +82,8 @@ public partial class RulesTool : DesignerTool
                     ButtonGroup = group,
                     FocusMode = Control.FocusModeEnum.None
                 };
-                tab.AddThemeStyleboxOverride("pressed", DesignerTheme.Box(DesignerTheme.Ink, 6, 10, 4, border: 1));
-                tab.AddThemeStyleboxOverride("hover_pressed", DesignerTheme.Box(DesignerTheme.Ink, 6, 10, 4, border: 1));
+                tab.AddThemeStyleboxOverride("pressed", DesignerTheme.Box(DesignerTheme.Ink, 6, 10, 4, borderWidth: 1));
+                tab.AddThemeStyleboxOverride("hover_pressed", DesignerTheme.Box(DesignerTheme.Ink, 6, 10, 4, borderWidth: 1));
                 tab.Pressed += () => ShowSet(set);
                 _tabs[set] = tab;
                 header.AddChild(tab);
@@ -306,21 +307,21 @@ public partial class RulesTool : DesignerTool
             _tree.SetColumnTitle(column, f.Column);
             _tree.SetColumnTitleTooltipText(column, $"{f.Label}: {f.Hint}");
             // References and conditions get the room, the rest the width they need.
-            bool wide = f.Kind is FieldKind.Refs or FieldKind.Code;
+            bool wide = f.Kind is FieldKind.RefList or FieldKind.Condition;
             _tree.SetColumnExpand(column, wide);
             _tree.SetColumnExpandRatio(column, wide ? 2 : 1);
             _tree.SetColumnClipContent(column, true);
             // Wide enough that each head fits across, so no clipped column reads as lost.
             _tree.SetColumnCustomMinimumWidth(column, f.Kind switch
             {
-                FieldKind.Number => 48,
+                FieldKind.Int => 48,
                 FieldKind.Bool => 54,
-                FieldKind.Code => 160,
-                FieldKind.Refs => 140,
+                FieldKind.Condition => 160,
+                FieldKind.RefList => 140,
                 FieldKind.Choice => Math.Clamp(16 + 8 * (f.Choices ?? Array.Empty<string>())
                                                               .Select(x => FieldEditor.Humanize(x).Length)
                                                               .DefaultIfEmpty(10).Max(), 80, 136),
-                FieldKind.Maths => Numeric(f) ? 56 : 76,
+                FieldKind.Info => Numeric(f) ? 56 : 76,
                 _ => 80
             });
             _tree.SetColumnTitleAlignment(column,
@@ -333,7 +334,7 @@ public partial class RulesTool : DesignerTool
         _tree.SetColumnTitleTooltipText(warning, "Problems from the content check");
 
         // The filter box works on the first choice or reference column.
-        _filterField = _columns.FirstOrDefault(f => f.Kind is FieldKind.Choice or FieldKind.List);
+        _filterField = _columns.FirstOrDefault(f => f.Kind is FieldKind.Choice or FieldKind.Ref);
         _filter.Clear();
         _filterValues.Clear();
         _filter.Visible = _filterField != null;
@@ -354,7 +355,7 @@ public partial class RulesTool : DesignerTool
             foreach (string v in _entries.Select(e => e.Get(_filterField!)?.ToString() ?? "").Distinct().OrderBy(v => v))
             {
                 _filter.AddItem(v.Length == 0 ? "None"
-                    : _filterField.Kind == FieldKind.List
+                    : _filterField.Kind == FieldKind.Ref
                         ? RuleRefs.Name(App.Workspace, _filterField.RefTo, v)
                         : FieldEditor.Humanize(v));
                 _filterValues.Add(v);
@@ -500,7 +501,7 @@ public partial class RulesTool : DesignerTool
                 || e.Values["species"] is JsonArray forms && forms.Any(k => (k?.ToString() ?? "").Contains(text))
                 || e.Values.Any(kv => kv.Value is JsonValue j && j.TryGetValue<string>(out string? v)
                                       && v.Equals(text, StringComparison.OrdinalIgnoreCase))
-                || _columns.Any(f => f.Kind == FieldKind.Maths
+                || _columns.Any(f => f.Kind == FieldKind.Info
                                      && string.Equals(_set.ValueOf(App.Workspace, e, f)?.ToString(), text,
                                                       StringComparison.OrdinalIgnoreCase)));
         }
@@ -604,10 +605,10 @@ public partial class RulesTool : DesignerTool
         JsonNode? raw = _set.ValueOf(App.Workspace, e, f);
         switch (f.Kind)
         {
-            case FieldKind.Maths:
+            case FieldKind.Info:
                 return raw is JsonValue c && c.TryGetValue(out string? s) ? FieldEditor.Humanize(s)
                        : raw?.ToString() ?? "";
-            case FieldKind.Number:
+            case FieldKind.Int:
                 return raw?.ToString() ?? "";
             case FieldKind.Bool:
                 return raw is JsonValue b && b.TryGetValue(out bool on) && on ? "✓" : "";
@@ -620,12 +621,12 @@ public partial class RulesTool : DesignerTool
                 return f.Name == "weather" && raw.ToString() == "clear"
                     ? ""
                     : FieldEditor.Humanize(raw.ToString());
-            case FieldKind.List:
+            case FieldKind.Ref:
                 string p = raw?.ToString() ?? "";
                 return p.Length > 0 ? RuleRefs.Name(App.Workspace, f.RefTo!, p) : "";
-            case FieldKind.Refs:
+            case FieldKind.RefList:
                 return string.Join(", ", e.List(f.Name).Select(r => RuleRefs.Name(App.Workspace, f.RefTo!, r)));
-            case FieldKind.Range or FieldKind.Table:
+            case FieldKind.Range or FieldKind.Odds:
                 return raw == null ? "" : RuleSet.Show(f, raw);
             default:
                 return raw?.ToString() ?? "";
@@ -635,8 +636,8 @@ public partial class RulesTool : DesignerTool
     /// <summary>
     /// Maths fields named "name" or "type" are treated as text even though they are computed.
     /// </summary>
-    private bool Numeric(RuleField f) => f.Kind == FieldKind.Number
-        || (f.Kind == FieldKind.Maths && f.Name is not ("name" or "type"));
+    private bool Numeric(RuleField f) => f.Kind == FieldKind.Int
+        || (f.Kind == FieldKind.Info && f.Name is not ("name" or "type"));
 
     /// <summary>A column's value as a number for sorting; anything that is no number sorts lowest.</summary>
     private double Number(RuleEntry e, RuleField f)
@@ -657,19 +658,19 @@ public partial class RulesTool : DesignerTool
             item.SetText(column, Cell(e, f));
             // Computed fields are never shown as unset, since they have a value whether or not the
             // entry stores one.
-            bool unset = !f.Required && f.Kind != FieldKind.Maths && !e.Has(f);
+            bool unset = !f.Required && f.Kind != FieldKind.Info && !e.Has(f);
             item.SetCustomColor(column,
-                f.Kind == FieldKind.List && f.RefTo == "type" && e.Str(f.Name).Length > 0
+                f.Kind == FieldKind.Ref && f.RefTo == "type" && e.Str(f.Name).Length > 0
                     ? DesignerTheme.TypeColor(e.Str(f.Name)).Darkened(0.15f)
                     : unset ? DesignerTheme.Muted : DesignerTheme.Ink);
             // Conditions are long; mono lets the eye match them across rows.
-            if (f.Kind == FieldKind.Code)
+            if (f.Kind == FieldKind.Condition)
             {
                 item.SetCustomFont(column, DesignerTheme.Mono);
             }
             item.SetTooltipText(column, $"{f.Label}: {RuleSet.Show(f, _set.ValueOf(App.Workspace, e, f))}"
                 + (unset ? " (default)" : "")
-                + (f.Kind == FieldKind.Code
+                + (f.Kind == FieldKind.Condition
                    ? Condition.Describe(e.Str(f.Name)) is { } words ? "\n" + words : "" : ""));
         }
         int warning = _columns.Count + 1;

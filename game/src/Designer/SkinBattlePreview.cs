@@ -23,7 +23,7 @@ public partial class SkinBattlePreview : Control
 
     public void Show(Species species, Skin skin)
     {
-        _sprite = BattleSprite.Load(species.Id, playerSide: false, skin);
+        _sprite = BattleSprite.Load(species.Id, skin: skin);
         QueueRedraw();
     }
 

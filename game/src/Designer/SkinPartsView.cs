@@ -676,7 +676,7 @@ public partial class SkinPartsView : VBoxContainer
 		var missing = SkinPartsAcross.Missing(_partsOf, _allCounts);
 		_across.Text = missing.Count == 0
 			? "Every part shows on every picture."
-			: string.Join("\n", missing.Select(m => m.Part.Name + ": not on the " + string.Join(" or ", m.Without.Select(x => x.ToLowerInvariant())))) +
+			: string.Join("\n", missing.Select(m => m.Part.Name + ": not on the " + string.Join(" or ", m.Missing.Select(x => x.ToLowerInvariant())))) +
 				"\nA part can be hidden on a picture (a tail behind the body). If it's there but in another part, pick it on that picture above and move it.";
 	}
 

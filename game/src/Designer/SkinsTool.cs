@@ -1,4 +1,5 @@
 using Godot;
+using Path = System.IO.Path;
 using TorsaTec.Art;
 using TorsaTec.Design;
 using TorsaTec.Design.Jsonc;
