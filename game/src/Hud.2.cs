@@ -121,7 +121,7 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = _phone ? new Vector2(40, 0) : Slim(30),
             IconAlignment = HorizontalAlignment.Center,
         };
-        _restart.Pressed += () => Restart();
+        _restart.Pressed += () => _view.Restart();
         row.AddChild(Thumb(_restart));
 
         // THE PAUSE, after RESTART on both bars.
@@ -132,7 +132,7 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = _phone ? new Vector2(48, 0) : Slim(36),
             IconAlignment = HorizontalAlignment.Center,
         };
-        _pause.Pressed += () => Paused = !Paused;
+        _pause.Pressed += () => _view.TogglePause();
         row.AddChild(Thumb(_pause));
 
         // THE SPEED STEP's TEXT is the CURRENT SPEED, so a player reads which speed is on
@@ -144,7 +144,7 @@ public partial class Hud : CanvasLayer
             SizeSpeedStep();
             // The step cycles 1→2→4→8 and wraps; any speed outside those four, as read from _span,
             // steps back to 1.
-            _speedStep.Pressed += () => Speed = _span switch { 1 => 2, 2 => 4, 4 => 8, _ => 1 };
+            _speedStep.Pressed += () => _view.SetSpeed(_view.PlaybackSpeed switch { 1 => 2, 2 => 4, 4 => 8, _ => 1 });
             row.AddChild(_speedStep);
             ShowSpeed();
         }
@@ -175,7 +175,7 @@ public partial class Hud : CanvasLayer
 
             // Each pass has its own s, so every button sets the speed it shows rather than the
             // last one in the loop.
-            b.Pressed += () => Speed = s;
+            b.Pressed += () => _view.SetSpeed(s);
             TouchTargets.Grow(b);
             _speedButtons.Add(b);
             speedBar.AddChild(b);
@@ -229,7 +229,7 @@ public partial class Hud : CanvasLayer
             TooltipText = GameText.Get("race.hud.run-tip"),
             Visible = dev,
         };
-        run.Pressed += () => Start();
+        run.Pressed += () => _view.StartRace(_view.CourseKey, _view.Seed);
         setupRow.AddChild(run);
 
         var dice = new Button
@@ -239,7 +239,7 @@ public partial class Hud : CanvasLayer
             CustomMinimumSize = _phone ? new Vector2(40, 0) : Slim(30),
             IconAlignment = HorizontalAlignment.Center,
         };
-        dice.Pressed += () => Start(PickSeed());
+        dice.Pressed += () => _view.NewRace();
         setupRow.AddChild(Thumb(dice));
 
         // The separator follows the dev flag, so a player's setup row shows no divider before the
@@ -255,11 +255,11 @@ public partial class Hud : CanvasLayer
         };
         // Opening the rules pauses the race so a rule is never changed under a running race;
         // closing them does not resume it.
-        _rules.Toggled += on => { _rulesPanel.Visible = on; if (on) PauseRace(); };
+        _rules.Toggled += on => { _rulesPanel.Visible = on; if (on && !_view.Paused) _view.TogglePause(); };
         setupRow.AddChild(_rules);
 
         _camera = new Button { Icon = UiTheme.Icon("camera") };
-        _camera.Pressed += () => { _view.ToggleCamera(); OnCameraChanged(); };
+        _camera.Pressed += () => { _view.CycleCamera(); OnCameraChanged(); };
         // Thumb sets ExpandIcon only for icon-only buttons, so passing iconOnly false keeps the
         // angle's text readable beside the icon.
         setupRow.AddChild(Thumb(_camera, iconOnly: false)); // its TEXT is the current angle, read once: Thumb re-seats an icon-only button, never a named one
@@ -274,7 +274,7 @@ public partial class Hud : CanvasLayer
             Visible = false,
             Text = _phone ? "" : GameText.Get("race.hud.follow").ToUpperInvariant(),
         };
-        _followYours.Toggled += on => _view.FollowYours = on;
+        _followYours.Toggled += on => _view.Follow = on ? _view.Yours : -1;
         // The follow button carries text on a desk, so it is sized like the camera button rather
         // than given a fixed width.
         if (!_phone) _followYours.CustomMinimumSize = Slim(0); // ditto: width rides the text
@@ -427,8 +427,8 @@ public partial class Hud : CanvasLayer
         // With a handover the results panel leaves through the handover's own action and text;
         // without one it offers a new race instead.
         _results = _view.Handover is { } to
-            ? new ResultsPanel(() => _view.RunAgain(), to.Leave, to.LeaveText)
-            : new ResultsPanel(() => _view.RunAgain(), () => _view.NewRace());
+            ? new ResultsPanel(() => _view.Restart(), to.Leave, to.LeaveText)
+            : new ResultsPanel(() => _view.Restart(), () => _view.NewRace());
         if (_phone) _results.FitPhone(_text, _tap);
         // The field's changes and the training point follow the handover, if there is one.
         _results.Changes = _view.Handover?.Changes;

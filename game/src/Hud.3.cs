@@ -248,20 +248,20 @@ public partial class Hud : CanvasLayer
         // The board order is kept between frames and only resettled by adjacent swaps, so ties
         // keep their previous order instead of jumping; it is rebuilt only when the racer count
         // changes, with exhausted unfinished racers first sent to the back.
-        if (_board.Length != rs.Length) _board = [.. Enumerable.Range(0, rs.Length).OrderBy(i => (byte)(rs[i].Finished == -1 && rs[i].OutOfStamina ? 1 : 0))];
+        if (_board.Length != rs.Length) _board = [.. Enumerable.Range(0, rs.Length).OrderBy(i => (byte)(rs[i].Action == RacerAction.Exhausted ? 1 : 0))];
         for (bool moved = true; moved;)
         {
             moved = false;
             for (int j = 1; j < _board.Length; j++)
             {
                 int a = _board[j - 1], b = _board[j];
-                var ra = rs[a]; bool wa = ra.Finished == -1 && ra.OutOfStamina;
-                var rb = rs[b]; bool wb = rb.Finished == -1 && rb.OutOfStamina;
+                var ra = rs[a]; bool wa = ra.Action == RacerAction.Exhausted;
+                var rb = rs[b]; bool wb = rb.Action == RacerAction.Exhausted;
                 // Unfinished racers that are out of stamina always sort behind everyone else;
                 // among them the later exhaustion ranks higher. Unfinished racers otherwise go by
                 // FinishOrder, and finished racers go by Finished ascending, so a lower Finished
                 // value ranks ahead.
-                if (wa == wb ? ra.Finished == -1 ? wa ? rs[a].StaminaExhaustedAt > rs[b].StaminaExhaustedAt : rs[a].FinishOrder < rs[b].FinishOrder : ra.Finished > rb.Finished : wb) (_board[j], _board[j - 1]) = (a, b); else continue;
+                if (wa == wb ? ra.Rank > rb.Rank : wb) (_board[j], _board[j - 1]) = (a, b); else continue;
                 moved = true;
             }
         }
@@ -292,33 +292,33 @@ public partial class Hud : CanvasLayer
     public void PushEvent(RaceEvent e, Frame frame)
     {
         // A mid-pack move by an unmarked racer would drown the feed unless it is super effective
-        if (e.Kind == RaceEventKind.Goal && frame.Racers[e.Racer].Rank >= 4 && e.Racer != _view.Marked && !RaceEventReading.SuperEffective(e)) return;
+        if (e.Kind == RaceEventKind.Move && frame.Racers[e.Racer].Rank >= 4 && e.Racer != _view.Marked && !RaceEventReading.SuperEffective(e)) return;
         // Signature reveals only for racers whose signature is shown
-        if (e.Kind == RaceEventKind.Reveal && !_view.ShowsSignature(e.Racer)) return;
+        if (e.Kind == RaceEventKind.Signature && !_view.ShowsSignature(e.Racer)) return;
         var (text, color) = e.Kind switch
         {
-            RaceEventKind.Lead => (GameText.Get("race.feed.lead"), UiTheme.Gold),
+            RaceEventKind.LeadChange => (GameText.Get("race.feed.lead"), UiTheme.Gold),
             RaceEventKind.Finish => (GameText.Get("race.feed.finish"), UiTheme.Good),
-            RaceEventKind.Struggle => (GameText.Get("race.feed.stumble"), UiTheme.Bad),
-            RaceEventKind.OutOfStamina => (GameText.Get("race.feed.tired"), UiTheme.Bad),
-            RaceEventKind.Weather => (GameText.Get("race.feed.weather"), new Color("90cdf4")),
-            RaceEventKind.Blocked => (GameText.Get("race.feed.route"), new Color("b794f4")),
-            RaceEventKind.Goal => (GameText.Get("race.feed.move"), MoveColor(e.Source)),
-            RaceEventKind.Focus => (GameText.Get("race.feed.fired-up"), UiTheme.Warn),
+            RaceEventKind.Stumble => (GameText.Get("race.feed.stumble"), UiTheme.Bad),
+            RaceEventKind.Exhausted => (GameText.Get("race.feed.tired"), UiTheme.Bad),
+            RaceEventKind.WeatherChange => (GameText.Get("race.feed.weather"), new Color("90cdf4")),
+            RaceEventKind.Fork => (GameText.Get("race.feed.route"), new Color("b794f4")),
+            RaceEventKind.Move => (GameText.Get("race.feed.move"), MoveColor(e.Source)),
+            RaceEventKind.FiredUp => (GameText.Get("race.feed.fired-up"), UiTheme.Warn),
             RaceEventKind.Item => (GameText.Get("race.feed.item"), new Color("76e4f7")),
             RaceEventKind.Ability => (GameText.Get("race.feed.ability"), new Color("f6e05e")),
             RaceEventKind.Corner => (GameText.Get("race.feed.corner"), new Color("9ae6b4")),
             RaceEventKind.Duel => (GameText.Get("race.feed.duel"), new Color("fc8181")),
-            RaceEventKind.Field => (GameText.Get("race.feed.field"), new Color("b794f4")),
-            RaceEventKind.Reveal => (GameText.Get("race.feed.skill"), new Color("f687b3")),
+            RaceEventKind.Obstacle => (GameText.Get("race.feed.field"), new Color("b794f4")),
+            RaceEventKind.Signature => (GameText.Get("race.feed.skill"), new Color("f687b3")),
             RaceEventKind.Plan => (GameText.Get("race.feed.plan"), UiTheme.Gold),
             RaceEventKind.Terrain => (GameText.Get("race.feed.terrain"), new Color("81e6d9")),
-            RaceEventKind.Speed => (GameText.Get("race.feed.focus"), new Color("f6e05e")),
-            RaceEventKind.Trigger => (GameText.Get("race.feed.skill"), new Color("fefcbf")),
-            RaceEventKind.Pass => (GameText.Get("race.feed.pass"), new Color("bee3f8")),
-            RaceEventKind.Read => (GameText.Get("race.feed.read"), new Color("d6bcfa")),
-            RaceEventKind.Cover => (GameText.Get("race.feed.cover"), new Color("fbb6ce")),
-            RaceEventKind.Nature => (GameText.Get("race.feed.nature"), new Color("c6f6d5")),
+            RaceEventKind.Focus => (GameText.Get("race.feed.focus"), new Color("f6e05e")),
+            RaceEventKind.Skill => (GameText.Get("race.feed.skill"), new Color("fefcbf")),
+            RaceEventKind.Racecraft => (GameText.Get("race.feed.pass"), new Color("bee3f8")),
+            RaceEventKind.Reading => (GameText.Get("race.feed.read"), new Color("d6bcfa")),
+            RaceEventKind.Defending => (GameText.Get("race.feed.cover"), new Color("fbb6ce")),
+            RaceEventKind.Temperament => (GameText.Get("race.feed.nature"), new Color("c6f6d5")),
             RaceEventKind.Box => (GameText.Get("race.feed.box"), new Color("fefcbf")),
             _ => ("", UiTheme.FrameLight)
         };

@@ -113,7 +113,7 @@ public partial class Hud : CanvasLayer
     // Mini standings
     const int MiniRows = 4;
     const float ColumnGap = 8f;
-    (float, float, float, float) _safe;
+    (float Left, float Top, float Right, float Bottom) _safe;
     YouCard _you;
     Label _toGo;
     Button _allButton;

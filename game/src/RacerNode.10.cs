@@ -461,7 +461,7 @@ public partial class RacerNode : Node2D
         // counted.
         for (int i = SkillUses.Count - 1; i >= 0 && count < 2; i--)
         {
-            double age = time - SkillUses[i].At;
+            double age = time - SkillUses[i].T;
             if (age < 0) continue;
             if (age >= SkillTagSeconds) break;
             count++;
@@ -487,10 +487,10 @@ public partial class RacerNode : Node2D
         // ends the search, again relying on time order.
         for (int i = SkillUses.Count - 1; i >= 0; i--)
         {
-            float age = (float)(_t - SkillUses[i].At);
+            float age = (float)(_t - SkillUses[i].T);
             if (age < 0) continue;
             if (age >= 0.45f) break;
-            var s = SkillUses[i].Skill;
+            var s = SkillUses[i].What;
             return Flash(s.Tier == "gold" ? SkillGold : SkillColor(s),
                 age, 0.45f, SpeedFx.Reduced ? 0 : 3);
         }

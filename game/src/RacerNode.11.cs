@@ -447,7 +447,7 @@ public partial class RacerNode : Node2D
                 Hazard.Ice => Kick.Ice,
                 Hazard.Embers => Kick.Embers,
                 Hazard.ToxicMarsh => Kick.Marsh,
-                _ => SpeedFx.Wet > 0.4f && SpeedFx.Snow < 0.3f ? Kick.Splashes : Kick.Dust,
+                _ => SpeedFx.Wet > 0.4f && SpeedFx.Snow < 0.3f ? Kick.Puddle : Kick.Dust,
             };
         }
 
@@ -465,7 +465,7 @@ public partial class RacerNode : Node2D
             {
                 Kick.Splash => new Color("e8f6ff"),
                 Kick.Wind => Colors.White,
-                _ => SpeedFx.Snow > 0.4f ? new Color("f4f8ff") : (_look?.Dust ?? new Color("d8c8a0")).Lerp(new Color("f4ecd8"), 0.45f),
+                _ => SpeedFx.Snow > 0.4f ? new Color("f4f8ff") : (_look?.Floor.FloorTone ?? new Color("d8c8a0")).Lerp(new Color("f4ecd8"), 0.45f),
             };
             // The position, lane, foot height and screen heading are stored with the stride, so it
             // stays where it was thrown instead of following the racer.

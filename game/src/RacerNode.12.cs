@@ -407,8 +407,8 @@ public partial class RacerNode : Node2D
     private static (Color Base, Color Hi, Color Lo, Color Ring) Soil(Hazard h) => h switch
     {
         Hazard.Sand => (new("f8e0a0"), new("d8b060"), new("604010"), new("a07830")),
-        Hazard.Snow => (new("f8fcff"), new("c0d8f0"), new("405870"), new("88b0d8")),
-        Hazard.Forest => (new("a88878"), new("685048"), new("201010"), new("f88830")),
+        Hazard.Ice => (new("f8fcff"), new("c0d8f0"), new("405870"), new("88b0d8")),
+        Hazard.Embers => (new("a88878"), new("685048"), new("201010"), new("f88830")),
         Hazard.Mud => (new("a07850"), new("6c4c2c"), new("201408"), new("402c18")),
         Hazard.ToxicMarsh => (new("a888a8"), new("6c5070"), new("201020"), new("a040a0")),
         _ => (new("c89058"), new("8c5c30"), new("301c08"), new("5c3818")), // any other ground
@@ -418,8 +418,8 @@ public partial class RacerNode : Node2D
     private static string SoilName(Hazard h) => h switch
     {
         Hazard.Sand => "sand",
-        Hazard.Snow => "snow",
-        Hazard.Forest => "ash",
+        Hazard.Ice => "snow",
+        Hazard.Embers => "ash",
         Hazard.Mud => "mud",
         Hazard.ToxicMarsh => "marsh",
         _ => "earth",

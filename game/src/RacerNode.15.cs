@@ -65,7 +65,7 @@ public partial class RacerNode : Node2D
 
 	private double _cheerAt = -1;
 
-	public readonly List<(double T, RacerNode A, Color Collar, bool One)> Duels = new();
+	public readonly List<(double At, RacerNode A, Color Collar, bool Clash)> Duels = new();
 
 	/// <summary>
 	/// FinishedAt and Place start at -1, outside any real race time or finishing place, so code
@@ -110,7 +110,7 @@ public partial class RacerNode : Node2D
 	private Vector2 _motion = Vector2.Right;
 	private Vector2 _screenMotion = Vector2.Right;
 
-	public readonly List<(double A, double B, MoveInfo What, Hazard Ground)> Traverses = new();
+	public readonly List<(double Start, double End, MoveInfo Move, Hazard Hazard)> Traverses = new();
 
 	public readonly List<double> Overtakes = new();
 

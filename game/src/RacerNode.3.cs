@@ -277,12 +277,12 @@ public partial class RacerNode : Node2D
             return;
         }
         bool slot = _action == RacerAction.Climb;
-        bool splash = _action is RacerAction.Climb or RacerAction.Climb or RacerAction.Swim or RacerAction.Climb;
+        bool splash = _action is RacerAction.Climb or RacerAction.Swim;
         if (!(slot || splash) || _speed < 6)
         {
             return;
         }
-        Color sheen = slot ? Colors.White : _look.Dust;
+        Color sheen = slot ? Colors.White : _look.Floor.FloorTone;
         int n = 3;
         for (int i = 0; i < n; i++)
         {
@@ -382,7 +382,7 @@ public partial class RacerNode : Node2D
         Color deep = SpurtTint.Darkened(0.7f);
         Color bright = Colors.White.Lerp(SpurtTint, 0.45f);
         Vector2 wind = -_motion;
-        Color puff = (_swimming || _look is null ? Colors.White : _look.Dust).Lerp(Colors.White, 0.5f);
+        Color puff = (_swimming || _look is null ? Colors.White : _look.Floor.FloorTone).Lerp(Colors.White, 0.5f);
         for (int i = 0; i < 6; i++)
         {
             // Puffs start 0.06 apart in life and run 1.4 times faster than the spurt, so every
@@ -471,14 +471,14 @@ public partial class RacerNode : Node2D
         "torrent" => (TypeColor("water"), Mote.Bubble),
         "swarm" => (TypeColor("bug"), Mote.Spark),
         "sturdy" => (TypeColor("steel"), Mote.Shield),
-        _ when a.Family == AbilityFamily.Weather => a.Weather switch
+        _ when a.Family == AbilityFamily.WeatherSetter => a.Weather switch
         {
             Weather.Rain => (TypeColor("water"), Mote.Swirl),
             Weather.Sun => (TypeColor("fire"), Mote.Swirl),
             Weather.Snow => (TypeColor("ice"), Mote.Swirl),
             _ => (TypeColor("ground"), Mote.Swirl),
         },
-        _ when a.Family == AbilityFamily.Stats => (new Color("e83c3c"), Mote.Anger),
+        _ when a.Family == AbilityFamily.Momentum => (new Color("e83c3c"), Mote.Anger),
         _ => (Colors.White, Mote.Spark),
     };
     /// <summary>One colour per type; unknown types get the normal type's colour.</summary>

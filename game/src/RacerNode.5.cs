@@ -442,10 +442,10 @@ public partial class RacerNode : Node2D
         int step = (int)(cs / 0.5f);
         float u = cs - step * 0.5f;
         if (u > 0.35f) return;
-        var mine = Shield.Centre;
+        var mine = Shield.Center;
         // The foe's shield centre is moved into his own frame by the offset between the two node
         // positions.
-        var theirs = foe.Position - Position + foe.Shield.Centre;
+        var theirs = foe.Position - Position + foe.Shield.Center;
         var midpoint = (mine + theirs) / 2;
         float range = Mathf.Clamp(Mathf.Max(16, _footY - _headY) * 0.5f, 14, 34);
         // The radius is half the distance between the shields plus half the body height (kept

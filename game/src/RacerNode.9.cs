@@ -443,7 +443,7 @@ public partial class RacerNode : Node2D
             // Throws beyond the number of targets wrap round and reuse them.
             var (rival, onCard) = cast.Targets[g % cast.Targets.Count];
             var (delay, duration) = cast.Throw(g);
-            var anchor = rival.Position - Position + rival.Shield.Offset;   // where the card sits now
+            var anchor = rival.Position - Position + rival.Shield.Center;   // where the card sits now
             if (!onCard) anchor += rival.ShieldEdge(hand - anchor);   // off the card, towards the hand
             // Local is 0..1 during the flight. Before its delay a throw draws nothing.
             float local = (a - delay) / duration;
@@ -519,7 +519,7 @@ public partial class RacerNode : Node2D
         var center = CastFrame(h, body).Offset;
         var motif = cast.Look.Motif;
         var color = TypeColor(cast.Skill.Type);
-        var target = rival.Position - Position + rival.Shield.Offset;
+        var target = rival.Position - Position + rival.Shield.Center;
         for (int i = 0; i < 4; i++)   // a taller, lazier procession
         {
             // Four copies, each 0.06 s behind the last, each cross to the target in 0.35 s.

@@ -237,7 +237,7 @@ public partial class RacerNode : Node2D
     private const float SplashSeconds = 0.6f;
     private const float DigBurstSeconds = 0.6f;
     private const float GustSeconds = 0.45f;
-    private (double, double, MoveInfo, Hazard)? _traverse;
+    private (double Start, double End, MoveInfo Move, Hazard Hazard)? _traverse;
     private float _traverseAge;
     private float _traverseLeft;
     private float _under;
@@ -263,7 +263,7 @@ public partial class RacerNode : Node2D
     private static bool OwnLook(AbilityInfo ability)
     {
         return ability.Key is "blaze" or "overgrow" or "torrent" or "swarm" or "sturdy"
-            || ability.Family is AbilityFamily.TypeBoost or AbilityFamily.Endurance;
+            || ability.Family is AbilityFamily.Comeback or AbilityFamily.Durability;
     }
 
     /// <summary>
@@ -280,66 +280,66 @@ public partial class RacerNode : Node2D
         {
             return AbilityKind.Own;
         }
-        if (ability.Family == AbilityFamily.Pickup
-            || Has(r => r.Effect is ReactionEffect.FindItem or ReactionEffect.Berry))
+        if (ability.Family == AbilityFamily.Items
+            || Has(r => r.Effect is ReactionEffect.Harvest or ReactionEffect.BerryEarly))
         {
             return AbilityKind.Items;
         }
         // Only speed effects fired by overtaking or being overtaken count here; any other speed
         // reaction falls through to Rush further down.
-        if (Has(r => (r.On is ReactionTrigger.Overtake or ReactionTrigger.Overtaken)
-            && r.Effect == ReactionEffect.Speed))
+        if (Has(r => (r.On is ReactionTrigger.Overtaking or ReactionTrigger.Overtaken)
+            && r.Effect == ReactionEffect.SpeedUp))
         {
             return AbilityKind.Pass;
         }
         if (Has(r => r.On == ReactionTrigger.Contact
-            || r.Effect is ReactionEffect.Burn or ReactionEffect.Paralyze or ReactionEffect.Poison))
+            || r.Effect is ReactionEffect.RivalStatus))
         {
             return AbilityKind.Contact;
         }
-        if (ability.Family == AbilityFamily.Intimidate
-            || Has(r => r.Effect == ReactionEffect.SlowField))
+        if (ability.Family == AbilityFamily.Aura
+            || Has(r => r.Effect == ReactionEffect.RivalsSlow))
         {
             return AbilityKind.Aura;
         }
-        if (ability.Family is AbilityFamily.Weather or AbilityFamily.Terrain
-            || Has(r => r.Effect is ReactionEffect.Terrain or ReactionEffect.Weather))
+        if (ability.Family is AbilityFamily.WeatherRider or AbilityFamily.WeatherSetter
+            || Has(r => r.Effect is ReactionEffect.WeatherSpeed or ReactionEffect.SegmentSpeed))
         {
             return AbilityKind.Terrain;
         }
         // Stamina counts as healing only when it is a positive one-off gain; a stamina effect with
         // a duration goes to Rush, and any other stamina effect goes to Guard.
         if (Has(r => r.Effect is ReactionEffect.Heal or ReactionEffect.Cure
-            || (r.Effect == ReactionEffect.Stamina && r.Amount > 0 && r.Seconds == 0)))
+            || (r.Effect == ReactionEffect.Heal && r.Amount > 0 && r.Seconds == 0)))
         {
             return AbilityKind.Heal;
         }
-        if (Has(r => r.Effect == ReactionEffect.Rage || r.On == ReactionTrigger.LowHealth))
+        if (Has(r => r.Effect == ReactionEffect.StatusSpeed || r.On == ReactionTrigger.Stumble))
         {
             return AbilityKind.Pinch;
         }
-        if (ability.Family is AbilityFamily.Speed or AbilityFamily.Momentum
-            || Has(r => r.Effect == ReactionEffect.Speed
-                || (r.Effect == ReactionEffect.Stamina && r.Seconds > 0)))
+        if (ability.Family is AbilityFamily.Rhythm or AbilityFamily.Momentum
+            || Has(r => r.Effect == ReactionEffect.SpeedUp
+                || (r.Effect == ReactionEffect.Heal && r.Seconds > 0)))
         {
             return AbilityKind.Rush;
         }
-        if (Has(r => r.Effect is ReactionEffect.Attack or ReactionEffect.SpecialAttack
-            or ReactionEffect.Critical or ReactionEffect.Pierce))
+        if (Has(r => r.Effect is ReactionEffect.BoostMoves or ReactionEffect.NeverMiss
+            or ReactionEffect.BypassGuard or ReactionEffect.IgnoreAbilities))
         {
             return AbilityKind.Power;
         }
         // Immunity to these named conditions reads as focus; immunity to anything else reaches the
         // Guard test below.
-        if (Has(r => r.Effect is ReactionEffect.Accuracy or ReactionEffect.Evasion
+        if (Has(r => r.Effect is ReactionEffect.Accuracy or ReactionEffect.Dodge
             || (r.Effect == ReactionEffect.Immune
                 && r.Match is "intimidate" or "flinch" or "confusion" or "sleep" or "firedUp")))
         {
             return AbilityKind.Focus;
         }
-        if (ability.Family == AbilityFamily.Guard
-            || Has(r => r.Effect is ReactionEffect.Stamina or ReactionEffect.Immune
-                or ReactionEffect.Shield or ReactionEffect.Defense))
+        if (ability.Family == AbilityFamily.HazardImmunity
+            || Has(r => r.Effect is ReactionEffect.Heal or ReactionEffect.Immune
+                or ReactionEffect.Resist or ReactionEffect.Absorb))
         {
             return AbilityKind.Guard;
         }
