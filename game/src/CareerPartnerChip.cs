@@ -109,7 +109,7 @@ public partial class CareerPartnerChip : Control
             var font = CareerTheme.Label;
             int size = Math.Max(Big ? 12 : 10, TextFloor);
             float gap = Big ? 4 : 2;
-            float jcx() => parts.Sum(p => font.GetStringSize(p.s, size: size).X) + gap * (parts.Count - 1);
+            float jcx() => parts.Sum(p => font.GetStringSize(p.s, fontSize: size).X) + gap * (parts.Count - 1);
             // When both tags are wider than the portrait, the "-stat" tag (added second) is
             // dropped. jcx is re-measured afterwards so centring uses only what is left.
             if (jcx() > Face - 2 && parts.Count == 2) parts.RemoveAt(1);
@@ -124,8 +124,8 @@ public partial class CareerPartnerChip : Control
             float y = strip.Position.Y + (pw + font.GetAscent(size) - font.GetDescent(size)) / 2;
             foreach (var (s, c) in parts)
             {
-                DrawString(font, new Vector2(x, y), s, size: size, modulate: c);
-                x += font.GetStringSize(s, size: size).X + gap;
+                DrawString(font, new Vector2(x, y), s, fontSize: size, modulate: c);
+                x += font.GetStringSize(s, fontSize: size).X + gap;
             }
         }
         // Stays 0 unless a pennant is drawn. The ! badge uses it to move below the pennant.
@@ -136,7 +136,7 @@ public partial class CareerPartnerChip : Control
             var nameFont = CareerTheme.Display;
             int nameSize = Math.Max(Big ? 13 : 10, TextFloor);
             string roleWord = CareerCardLook.RoleText(Role);
-            float nameW = nameFont.GetStringSize(roleWord, size: nameSize).X;
+            float nameW = nameFont.GetStringSize(roleWord, fontSize: nameSize).X;
             // The pennant needs a big chip and a word that fits. Anything else falls back to the
             // folded corner.
             if (Big && nameW <= Face - 2)
@@ -151,7 +151,7 @@ public partial class CareerPartnerChip : Control
                 strip.CornerRadiusBottomRight = 6;
                 DrawStyleBox(strip, new Rect2(2, 2, sw, stripH));
                 DrawString(nameFont, new Vector2(2 + (sw - nameW) / 2, 2 + (stripH + nameFont.GetAscent(nameSize) - nameFont.GetDescent(nameSize)) / 2),
-                    roleWord, size: nameSize, modulate: CareerCardLook.RoleInk);
+                    roleWord, fontSize: nameSize, modulate: CareerCardLook.RoleInk);
             }
             else
             {

@@ -63,7 +63,7 @@ public partial class CareerRaceScreen : Node
         {
             Handover = new RaceHandover(day.Setup, _s.Look, GameText.Get("career.results.continue"),
                 Leave, day.Result, 0,
-                Changes: Changes, TrainAt: TrainAt, Finals: finals),
+                Changes: Changes, TrainAt: TrainAt, Occasion: finals),
             //A race the bot plays opens straight on the replay; a watched one keeps the handover.
             Opening = _s.Policy is not null ? false : null,
         };

@@ -39,7 +39,7 @@ public static class PhoneScreen
     /// Phone floors in content pixels. They are off when the visible content's shorter side, in
     /// points, reaches the phone size. Otherwise they give the text floor rounded and the tap
     /// floor rounded up.
-    public static (bool Floored, int TextY, int TapY) Floors(Node node)
+    public static (bool Phone, int Text, int Tap) Floors(Node node)
     {
         var upp = PointsPerPixel(node);
         var visible = node.GetViewport().GetVisibleRect().Size;
@@ -54,7 +54,7 @@ public static class PhoneScreen
     /// Whether to tell desktop controls: a key name on an object and a chord in the footer. They
     /// are never told on a touch device, nor on a window floored as a phone.
     public static bool KeysShown => !TouchDevice.Touch
-        && (Engine.GetMainLoop() is not SceneTree { Root: { } root } || !root.IsInsideTree() || !Floors(root).Floored);
+        && (Engine.GetMainLoop() is not SceneTree { Root: { } root } || !root.IsInsideTree() || !Floors(root).Phone);
 
     /// A safe area's four insets in points.
     public static (float Left, float Top, float Right, float Bottom) SafeArea(Node node)

@@ -53,7 +53,7 @@ public sealed partial class RaceDirector
     }
 
     /// <summary>Whether a weather is bad — rain or a storm, not sunshine.</summary>
-    internal static bool Bad(Weather w) => w is Weather.Rain or Weather.Sleet or Weather.Thunderstorm;
+    internal static bool Bad(Weather w) => w is Weather.Rain or Weather.Sandstorm or Weather.Snow;
 
     /// <summary>
     /// The kind a segment reads as on this cut — the segment itself, unless the cut takes the

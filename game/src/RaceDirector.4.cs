@@ -138,8 +138,8 @@ public sealed partial class RaceDirector
             for (var u = from; u <= to; u += 0.25)
             {
                 var f = nju(u);
-                var running = RaceDirector.ehz(f)
-                    .Where(i => f.Racers[i].Action != RacerAction.Rested)
+                var running = RaceDirector.Order(f)
+                    .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
                 if (running.Count < 2
                     || leader >= 0 && running[0] != leader) return -1;
@@ -159,14 +159,14 @@ public sealed partial class RaceDirector
         internal int FrontOn(double t, SegmentKind on)
         {
             var f = nju(t);
-            var front = RaceDirector.ehz(f)
-                .FirstOrDefault(i => f.Racers[i].Action != RacerAction.Rested, -1);
+            var front = RaceDirector.Order(f)
+                .FirstOrDefault(i => f.Racers[i].Action != RacerAction.Eat, -1);
             if (front < 0) return -1;
             var who = f.Racers[front];
             // The segment index is clamped so that a racer reported past either end still maps to
             // a real segment.
             var sg = segs[Math.Clamp((int)who.Segment, 0, segs.Length - 1)];
-            return RaceDirector.ehy(sg, who.OnAlt) == on ? front : -1;
+            return RaceDirector.Fork(sg, who.OnAlt) == on ? front : -1;
         }
 
         internal bool TryFliers(double t, Kind k, int[] was, double left)
@@ -200,20 +200,20 @@ public sealed partial class RaceDirector
                 || yours >= 0 && nko(t, Kind.Fliers)) return false;
             for (var u = t; u <= end - 1; u += 0.25)
             {
-                if (FrontOn(u, SegmentKind.Sky) < 0) return false;
+                if (FrontOn(u, SegmentKind.Fly) < 0) return false;
                 var f = nju(u);
-                var running = RaceDirector.ehz(f)
-                    .Where(i => f.Racers[i].Action != RacerAction.Rested)
+                var running = RaceDirector.Order(f)
+                    .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
                 // Any sample where the framed field takes both paths rules the flight out.
-                if (BothPaths(Framed(new(u, u, Kind.Grass, Array.Empty<int>()),
+                if (BothPaths(Framed(new(u, u, Kind.Pack, Array.Empty<int>()),
                     running, f, race.Course), f))
                     return false;
             }
             // An empty framing is tried first, then the sky front runner; the first one hidden for
             // at most 0.25 seconds is used.
             foreach (var body in new[] { Array.Empty<int>(),
-                new[] { FrontOn(t, SegmentKind.Sky) } })
+                new[] { FrontOn(t, SegmentKind.Fly) } })
             {
                 if (FramedHidden(race, new(t, end, Kind.Fliers, body))
                     > 0.25) continue;
@@ -246,7 +246,7 @@ public sealed partial class RaceDirector
         internal bool TrySwimmers(double t, Kind k, double h)
         {
             if (!swimmers || h < 4) return false;
-            var rusher = FrontOn(t, SegmentKind.Surface);
+            var rusher = FrontOn(t, SegmentKind.Swim);
             if (rusher < 0) return false;
             var there = Math.Clamp((int)nju(t).Racers[rusher].Segment,
                 0, segs.Length - 1);
@@ -257,10 +257,10 @@ public sealed partial class RaceDirector
             bool alone = true;
             for (var u = t; u <= t + h; u += 0.25)
             {
-                if (FrontOn(u, SegmentKind.Surface) < 0) return false;
+                if (FrontOn(u, SegmentKind.Swim) < 0) return false;
                 var f = nju(u);
-                var running = RaceDirector.ehz(f)
-                    .Where(i => f.Racers[i].Action != RacerAction.Rested)
+                var running = RaceDirector.Order(f)
+                    .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
                 var took = Framed(new(u, u, Kind.Swimmers, Array.Empty<int>()),
                     running, f, race.Course, yours);
@@ -302,7 +302,7 @@ public sealed partial class RaceDirector
             if (nextSweep >= sweeps.Count || t < sweeps[nextSweep].Item1)
                 return false;
             var (s, w, gate, e) = sweeps[nextSweep];
-            if (!RaceDirector.eic(kind)) return false;
+            if (!RaceDirector.Covered(kind)) return false;
             // When the current shot is younger than 2 or 3 seconds it is turned into the bend in
             // place, keeping its start, instead of cutting.
             var left = t - start < (between ? 3 : 2);
@@ -379,8 +379,8 @@ public sealed partial class RaceDirector
                 || x.Kind == Kind.Push && t > x.T - 0.25
                     && t < x.T) return false;
             if (side
-                ? x.Kind != Kind.Push || kind is not (Kind.Grass or Kind.Shuffle)
-                : kind is not (Kind.Duel or Kind.Indoor)
+                ? x.Kind != Kind.Push || kind is not (Kind.Pack or Kind.Leaders)
+                : kind is not (Kind.Duel or Kind.Rail)
                     && (kind != Kind.Overview || x.Kind != Kind.Push))
                 return false;
             if (t - start < (side ? 4 : between ? 3 : 2))

@@ -345,8 +345,8 @@ public partial class SettingRow : PanelContainer
         // Left and right repeat while held; a slider moves by 10 per press, so from 40 a right
         // press gives 50, and a choice moves by 1. Change clamps the result, so holding past
         // either end stops there.
-        if (e.IsActionPressed("ui_left", echo: true)) { AcceptEvent(); Change(Get() - step); }
-        else if (e.IsActionPressed("ui_right", echo: true)) { AcceptEvent(); Change(Get() + step); }
+        if (e.IsActionPressed("ui_left", allowEcho: true)) { AcceptEvent(); Change(Get() - step); }
+        else if (e.IsActionPressed("ui_right", allowEcho: true)) { AcceptEvent(); Change(Get() + step); }
         else if (e.IsActionPressed("ui_accept"))
         {
             // accept does not echo

@@ -47,7 +47,7 @@ public partial class TrialRaceScreen : Node
                     () => TrialLaunch.Back(this, race.Card),
                     result,
                     race.Yours,
-                    card: race.Card
+                    Occasion: race.Card
                 ),
             });
         });

@@ -12,7 +12,7 @@ namespace TorsaTec.Game.Hd2d;
 
 public sealed partial class Hd2dTerrain : Node3D
 {
-    public float? SeaLevel => Theme.Horizon == "sea" ? _profile.Min(p => p.height) - 0.8f : null;
+    public float? SeaLevel => Theme.Horizon == "sea" ? _profile.Min(p => p.Y) - 0.8f : null;
 
     void AddBerryTrees(Node3D into)
     {
@@ -246,7 +246,7 @@ public sealed partial class Hd2dTerrain : Node3D
     }
     static void AddPokemonFans(List<(Texture2D, float)> list, RandomNumberGenerator rng, int count)
     {
-        var sprites = GameContent.LoadPack(vivid: false).Species
+        var sprites = GameContent.LoadPack().Species
             .Where(s => s.Shape != "fish").Select(s => s.Sprite).ToList();
         // Tries are capped at six per wanted fan, so sprites without an idle or walk frame, or too
         // small, cannot loop forever; fewer fans than asked may result.
@@ -456,6 +456,30 @@ public sealed partial class Hd2dTerrain : Node3D
         return mat;
     }
 
+    // The course's cross-section, far to near: each point's depth, its height over the profile,
+    // and whether a drop's sink reaches it (the track and its two walls). CrossBands names the
+    // span from each point to the next.
+    static readonly (float Z, float DY, bool Live)[] Cross =
+    {
+        (-30f, 1.5f, false),    // the back of the stands
+        (-6f, 1.2f, false),
+        (-2.4f, RailHeight, false),
+        (BankLimit, RailHeight, false),
+        (StandsWallLimit, 0f, true),
+        (EdgeZ, 0f, true),      // the track's far edge
+        (13f, 0f, true),        // the track's near edge, past the near rail
+        (13.3f, 0f, true),
+        (13.6f, -0.1f, false),  // the flank, by the lawn
+        (16f, -0.2f, false),
+        (20f, -3f, false),
+        (30f, -4f, false),      // the foot, where the kerb meets the grass
+    };
+    static readonly Band[] CrossBands =
+    {
+        Band.Plateau, Band.Apron, Band.Rim, Band.BankFace, Band.WallIn, Band.Track,
+        Band.WallOut, Band.Lip, Band.Verge, Band.NearFace, Band.Flank,
+    };
+
     public static float FarZ => Cross[0].Z;          // the back of the stands
     public static float FlankZ => Cross[8].Z;        // the inside, by the lawn
     public static float TrackFarZ => Cross[5].Z;
@@ -466,14 +490,14 @@ public sealed partial class Hd2dTerrain : Node3D
     public static float NearFall(float depth)
     {
         float z = FlankZ + depth;
-        float top = Cross[8].Height;
+        float top = Cross[8].DY;
         // Walks the cross-section from point 8 towards the foot; depths beyond the last point
         // clamp to the foot's height, and a depth before point 9 clamps to the flank's height.
         for (int i = 8; i + 1 < Cross.Length; i++)
             if (z <= Cross[i + 1].Z)
-                return top - Mathf.Lerp(Cross[i].Height, Cross[i + 1].Height,
+                return top - Mathf.Lerp(Cross[i].DY, Cross[i + 1].DY,
                     Mathf.Clamp((z - Cross[i].Z) / (Cross[i + 1].Z - Cross[i].Z), 0f, 1f));
-        return top - Cross[^1].Height;
+        return top - Cross[^1].DY;
     }
     DungeonTileset RockOf(int seg) =>
         // The intro film's courses take their walls segment by segment.

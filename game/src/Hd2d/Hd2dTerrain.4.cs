@@ -111,7 +111,7 @@ public sealed partial class Hd2dTerrain
 	}
 
 	private bool IsLake(int seg) =>
-		Geometry.Course.Segments[seg].Kind == SimSegKind.Water
+		Geometry.Course.Segments[seg].Kind == SimSegKind.Swim
 		|| Theme.Looks[seg].Secondary != null
 			&& Theme.Looks[seg].Cover >= 0.8f
 			&& Geometry.Course.Segments[seg].Kind != SimSegKind.Climb;
@@ -119,7 +119,7 @@ public sealed partial class Hd2dTerrain
 	float GroundPx(float x, int seg)
 	{
 		var g = Geometry;
-		if (g.Course.Segments[seg].Kind != SimSegKind.Drop)
+		if (g.Course.Segments[seg].Kind != SimSegKind.Fly)
 			return g.MainY(Mathf.Clamp(x, 0f, g.TotalX));
 
 		// The lower lane dips, and the gap widens with it.
@@ -297,7 +297,7 @@ public sealed partial class Hd2dTerrain
 				}
 
 			bool stripe = CrossBands[ci] == Band.Track && !steep && !a.Drop
-				&& kind is not (SimSegKind.Drop or SimSegKind.Climb);
+				&& kind is not (SimSegKind.Fly or SimSegKind.Climb);
 			if (stripe)
 			{
 				// Lane markings: alternating tones a metre wide across
@@ -380,7 +380,7 @@ public sealed partial class Hd2dTerrain
 		bool NearDrop(float x)
 		{
 			for (int i = 0; i < g.Course.Segments.Length; i++)
-				if (g.Course.Segments[i].Kind == SimSegKind.Drop
+				if (g.Course.Segments[i].Kind == SimSegKind.Fly
 					&& x > g.StartX[i] * U - 3f
 					&& x < g.StartX[i] * U + SwimNear)
 					return true;
@@ -475,7 +475,7 @@ public sealed partial class Hd2dTerrain
 		// Over each drop, growth scattered across both banks, clear of
 		// its last stretch.
 		for (int s = 0; s < g.Course.Segments.Length; s++)
-			if (g.Course.Segments[s].Kind == SimSegKind.Drop)
+			if (g.Course.Segments[s].Kind == SimSegKind.Fly)
 				for (int i = (int)((g.StartX[s + 1] - g.StartX[s]) * U * 1.2f); i-- > 0;)
 				{
 					x = rnd.RandfRange(g.StartX[s] * U + 3f, g.StartX[s + 1] * U - 4f);

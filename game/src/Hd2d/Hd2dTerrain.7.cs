@@ -106,7 +106,7 @@ public sealed partial class Hd2dTerrain : Node3D
 			// A Track band must exist in CrossBands, or the index runs past the end of the array.
 			while (CrossBands[band] != Band.Track)
 			{
-				v += new Vector2(Cross[band + 1].Z - Cross[band].Z, Cross[band + 1].Y - Cross[band].Y).Length();
+				v += new Vector2(Cross[band + 1].Z - Cross[band].Z, Cross[band + 1].DY - Cross[band].DY).Length();
 				band++;
 			}
 			// The sum is the surface length of every band before the track; the track band's own Z
