@@ -98,6 +98,28 @@ public sealed class DungeonTileset
     private static bool solid(int x, int y, ref Grid m) =>
         x >= 0 && y >= 0 && x < Size && y < Size && !m.clear[x, y];
 
+    /// <summary>The wall's lone block (the cell drawn with no walkable neighbour) cut out on its
+    /// own, clear where the sheet is clear and rimmed dark where it meets the clear; made once.</summary>
+    public Texture2D Lone()
+    {
+        if (_lone != null) return _lone;
+        Image img = Texture.GetImage();
+        img.Decompress();
+        img.Convert(Image.Format.Rgba8);
+        Rect2 cell = Region(TileKind.Wall, Autotile.Shape(0));
+        Image lone = img.GetRegion(new Rect2I((Vector2I)cell.Position, new Vector2I(Size, Size)));
+        var m = new Grid { clear = new bool[Size, Size] };
+        for (int y = 0; y < Size; y++)
+        for (int x = 0; x < Size; x++)
+            m.clear[x, y] = lone.GetPixel(x, y).A < 0.5f;
+        for (int y = 0; y < Size; y++)
+        for (int x = 0; x < Size; x++)
+            // A solid pixel with a clear side is the block's rim.
+            if (!m.clear[x, y] && cornersClear(x, y, ref m) < 4)
+                lone.SetPixel(x, y, lone.GetPixel(x, y).Darkened(0.45f));
+        return _lone = ImageTexture.CreateFromImage(lone);
+    }
+
     private static int cornersClear(int x, int y, ref Grid m) =>
         (solid(x + 1, y, ref m) ? 1 : 0) + (solid(x - 1, y, ref m) ? 1 : 0)
         + (solid(x, y + 1, ref m) ? 1 : 0) + (solid(x, y - 1, ref m) ? 1 : 0);

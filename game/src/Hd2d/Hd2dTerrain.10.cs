@@ -288,7 +288,7 @@ public sealed partial class Hd2dTerrain
         // gate at -3.
         int segment = Geometry.SegmentAt(Mathf.Clamp(x / U, 0f, Geometry.TotalX - 1f));
         float rail = bottom < RailHeight && Theme.Looks[segment].Rails ? RailLimit : LaneLimit;
-        for (float alpha = Facing; alpha > 0f; alpha -= Mathf.DegToRad(1f))
+        for (float alpha = Mathf.DegToRad(30f); alpha > 0f; alpha -= Mathf.DegToRad(1f))
         {
             float sin = Mathf.Sin(alpha), cos = Mathf.Cos(alpha);
             // Rejects an angle when the back corner crosses the stands or bank limit, or when the

@@ -303,6 +303,26 @@ public sealed partial class Hd2dTerrain : Node3D
         return PaintedMesh(faces, image, GeometryInstance3D.ShadowCastingSetting.On, false);
     }
 
+    /// <summary>The images packed into one atlas the same way, with where each one landed.</summary>
+    static (Image Atlas, Rect2I[] Rects) Pack(List<Image> images)
+    {
+        var (width, height, where) = Pack(images.ConvertAll(img => img.GetSize()));
+        var atlas = Image.CreateEmpty(width, Math.Max(1, height), false, Image.Format.Rgba8);
+        var rects = new Rect2I[images.Count];
+        for (int i = 0; i < images.Count; i++)
+        {
+            var img = images[i];
+            if (img.GetFormat() != Image.Format.Rgba8)
+            {
+                img = (Image)img.Duplicate();
+                img.Convert(Image.Format.Rgba8);
+            }
+            rects[i] = new Rect2I(where[i], img.GetSize());
+            atlas.BlitRect(img, new Rect2I(Vector2I.Zero, img.GetSize()), where[i]);
+        }
+        return (atlas, rects);
+    }
+
     /// <summary>Packs the pieces into rows of a sheet 1024 wide, tallest first.</summary>
     static (int Width, int Height, Vector2I[] Where) Pack(List<Vector2I> sizes)
     {

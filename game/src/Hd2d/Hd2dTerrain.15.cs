@@ -18,7 +18,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private readonly List<(int Kind, Aabb Box)> _kitBoxes = new();
     private Scene[] _scenes = System.Array.Empty<Scene>();
     private (float, float)[] _windows = System.Array.Empty<(float, float)>();
-    private readonly List<(float, float, bool, int)> _profile = new();
+    private readonly List<(float X, float Y, bool Drop, int Seg)> _profile = new();
     /// <summary>
     /// Fixed seed, so scenery scatter comes out the same on every build of the same course;
     /// reseeding or sharing this generator with other draws would shift every placement.

@@ -164,7 +164,7 @@ public sealed partial class Hd2dTerrain : Node3D
     {
         // No rise is added within FarReach past either end; it eases up to 50 metres by EndReach.
         // Inside the course both terms are negative, so the rise is zero there.
-        return Smooth(FarReach, EndReach, Mathf.Max(_profile[0].At - x, x - _profile[^1].At)) * 50f;
+        return Smooth(FarReach, EndReach, Mathf.Max(_profile[0].X - x, x - _profile[^1].X)) * 50f;
     }
 
     /// <summary>
@@ -175,26 +175,26 @@ public sealed partial class Hd2dTerrain : Node3D
     /// </summary>
     void AddNearCountry()
     {
-        float surface = Cross[^1].X, drop = Cross[^1].D;
+        float surface = Cross[^1].Z, drop = Cross[^1].DY;
         var seams = new List<(float X, float Z)>();
-        float first = _profile[0].At, last = _profile[^1].At;
+        float first = _profile[0].X, last = _profile[^1].X;
         // Seams run every 8 metres from EndReach before the first profile point, stopping 4 metres
         // short so they do not crowd the first profile seam.
         for (float x = first - EndReach; x < first - 4f; x += 8f)
-            seams.Add((x, _profile[0].Dip + drop));
+            seams.Add((x, _profile[0].Y + drop));
         bool Steep(int a, int b)
         {
             // A step counts as steep when its dip changes by more than 1.2 times its run plus
             // 0.01; such points are kept as seams so the rim's sharp edges are not smoothed away.
-            return a >= 0 && b < _profile.Count && Mathf.Abs(_profile[b].Dip - _profile[a].Dip) >
-                1.2f * Mathf.Abs(_profile[b].At - _profile[a].At) + 0.01f;
+            return a >= 0 && b < _profile.Count && Mathf.Abs(_profile[b].Y - _profile[a].Y) >
+                1.2f * Mathf.Abs(_profile[b].X - _profile[a].X) + 0.01f;
         }
 
         for (int i = 0; i < _profile.Count; i++)
             if (i % 2 == 0 || i == _profile.Count - 1 || Steep(i - 1, i) || Steep(i, i + 1))
-                seams.Add((_profile[i].At, _profile[i].Dip + drop));
+                seams.Add((_profile[i].X, _profile[i].Y + drop));
         for (float x = last + 8f; x < last + EndReach + 4f; x += 8f)
-            seams.Add((x, _profile[^1].Dip + drop));
+            seams.Add((x, _profile[^1].Y + drop));
         int rows = NearRows.Length + 2;
         var unrolled = new Vector3[seams.Count, rows];
         var past = new float[seams.Count, rows];
@@ -303,9 +303,9 @@ public sealed partial class Hd2dTerrain : Node3D
     /// </summary>
     float NearY(float x, float d)
     {
-        float edge = Cross[^1].X;
+        float edge = Cross[^1].Z;
         Vector3 at = Hd2dCurve.Warp(new Vector3(x, 0f, edge + d));
-        float mean = _profileMean + Cross[^1].D - 3f;
+        float mean = _profileMean + Cross[^1].DY - 3f;
         // The edge is averaged over seven samples spread across a quarter of d, so the ground
         // smooths more the further out it is; at d = 40 the samples span 10 metres.
         float spread = 0.25f * d;
@@ -327,11 +327,11 @@ public sealed partial class Hd2dTerrain : Node3D
     /// </summary>
     public float CountryY(float x, float z)
     {
-        float first = _profile[0].At, last = _profile[^1].At;
+        float first = _profile[0].X, last = _profile[^1].X;
         // Past EndReach the country no longer changes along x, so heights are clamped rather than
         // extrapolated.
         x = Mathf.Clamp(x, first - EndReach, last + EndReach);
-        float edge = Cross[^1].X;
+        float edge = Cross[^1].Z;
 
         if (z >= edge)
             return NearY(x, Mathf.Min(z - edge, NearRows[^1])) + EndRise(x);
@@ -342,7 +342,7 @@ public sealed partial class Hd2dTerrain : Node3D
 
         // and the nearest landform, flattening as it runs out like the far edges do
         var end = x < first ? _profile[0] : _profile[^1];
-        float past = Mathf.Abs(x - end.At);
+        float past = Mathf.Abs(x - end.X);
         // Shelve goes from 0 at the end to 1 at 40 metres out, moving each landform from its
         // course shape to the plain slope.
         float shelve = Smooth(0f, 40f, past);
@@ -351,16 +351,16 @@ public sealed partial class Hd2dTerrain : Node3D
             var near = Cross[i];
             var far = Cross[i + 1];
 
-            if (z < near.X || z > far.X || far.X - near.X < 0.0001f)
+            if (z < near.Z || z > far.Z || far.Z - near.Z < 0.0001f)
                 continue;
-            float t = (z - near.X) / (far.X - near.X);
-            float edgeValue = end.Dip + Mathf.Lerp(near.D - (near.Kerb && end.Kerb ? 0.35f : 0f),
-                far.D - (far.Kerb && end.Kerb ? 0.35f : 0f), t);
-            float landSlope = end.Dip + Mathf.Lerp(Slope(i), Slope(i + 1), t);
+            float t = (z - near.Z) / (far.Z - near.Z);
+            float edgeValue = end.Y + Mathf.Lerp(near.DY - (near.Live && end.Drop ? 0.35f : 0f),
+                far.DY - (far.Live && end.Drop ? 0.35f : 0f), t);
+            float landSlope = end.Y + Mathf.Lerp(Slope(i), Slope(i + 1), t);
             return edgeValue + shelve * (landSlope - edgeValue) + EndRise(x);
         }
 
-        return end.Dip + Slope(1) + EndRise(x);
+        return end.Y + Slope(1) + EndRise(x);
     }
 
     /// <summary>
@@ -369,7 +369,7 @@ public sealed partial class Hd2dTerrain : Node3D
     /// </summary>
     bool OnCourse(float xa, float xb, Vector3 p00, Vector3 p10, Vector3 p01, Vector3 p11)
     {
-        float first = _profile[0].At, last = _profile[^1].At;
+        float first = _profile[0].X, last = _profile[^1].X;
         // Only a bent course can fold back over itself, and a quad lying wholly between the ends
         // is never culled.
         if (!Hd2dCurve.Bent || xa > first && xa < last && xb > first && xb < last)
@@ -457,12 +457,12 @@ public sealed partial class Hd2dTerrain : Node3D
     /// </summary>
     void AddFarEnd(SurfaceTool st, int dir)
     {
-        float innerBack = _profile[0].At - FarReach, outerBack = _profile[^1].At + FarReach;
+        float innerBack = _profile[0].X - FarReach, outerBack = _profile[^1].X + FarReach;
         // The +1 end starts at a seam an even number of metres past innerBack, which keeps it on
         // the same 2-metre grid as the -1 end.
         float landBack = dir < 0 ? innerBack : innerBack + Mathf.CeilToInt((outerBack - innerBack) / 2f) * 2;
         var seamsX = new List<float> { landBack };
-        float firstLine = dir < 0 ? _profile[0].At : _profile[^1].At;
+        float firstLine = dir < 0 ? _profile[0].X : _profile[^1].X;
         for (float back = 168f; back < 601f; back += 8f)
             seamsX.Add(firstLine + dir * back);
         // Seams for the -1 end are reversed so x always increases across the mesh, which keeps the
@@ -509,7 +509,7 @@ public sealed partial class Hd2dTerrain : Node3D
             }
     }
 
-    void AddEnd(SurfaceTool st, (float At, float Dip, bool Kerb, int Led) end, int dir)
+    void AddEnd(SurfaceTool st, (float X, float Y, bool Drop, int Seg) end, int dir)
     {
         var lines = new List<float>();
         // Seams are 2 metres apart for the first 160 metres, where the fold eases the surface, and
@@ -521,14 +521,14 @@ public sealed partial class Hd2dTerrain : Node3D
         var pos = new Vector3[segments + 1, columns];
         for (int i = 0; i <= segments; i++)
         {
-            float back = lines[i], x = end.At + dir * back;
+            float back = lines[i], x = end.X + dir * back;
             float fold = Smooth(0f, 40f, back);
             for (int j = 0; j < columns; j++)
             {
                 var c = Cross[j + 1];
-                float d = end.Dip + c.D - (c.Kerb && end.Kerb ? 0.35f : 0f); // same surface as the straights
-                d += fold * (end.Dip + Slope(j + 1) - d); // eased toward the plain slope further out
-                pos[i, j] = Hd2dCurve.Warp(new Vector3(x, d + EndRise(x), c.X));
+                float d = end.Y + c.DY - (c.Live && end.Drop ? 0.35f : 0f); // same surface as the straights
+                d += fold * (end.Y + Slope(j + 1) - d); // eased toward the plain slope further out
+                pos[i, j] = Hd2dCurve.Warp(new Vector3(x, d + EndRise(x), c.Z));
             }
         }
 
@@ -539,7 +539,7 @@ public sealed partial class Hd2dTerrain : Node3D
                 var p10 = pos[i + 1, j];
                 var p01 = pos[i, j + 1];
                 var p11 = pos[i + 1, j + 1];
-                if (OnCourse(end.At + dir * lines[i], end.At + dir * lines[i + 1], p00, p10, p01, p11))
+                if (OnCourse(end.X + dir * lines[i], end.X + dir * lines[i + 1], p00, p10, p01, p11))
                     continue;
                 var normal = (p11 - p00).Cross(p10 - p01);
 
@@ -561,7 +561,7 @@ public sealed partial class Hd2dTerrain : Node3D
                 V(p01, lines[i]);
                 // A strip whose outer cross-section column lies at or behind BehindZ is given
                 // width 0; nearer strips get KerbWidth.
-                float nearSide = Cross[j + 2].X <= BehindZ ? 0f : KerbWidth;
+                float nearSide = Cross[j + 2].Z <= BehindZ ? 0f : KerbWidth;
                 Hd2dSight.AddTriangle(p00, p10, p11, nearSide);
                 Hd2dSight.AddTriangle(p00, p11, p01, nearSide);
             }
@@ -569,11 +569,11 @@ public sealed partial class Hd2dTerrain : Node3D
 
     static float Slope(int k)
     {
-        float lo = Cross[2].X, hi = Cross[8].X;
+        float lo = Cross[2].Z, hi = Cross[8].Z;
         // Columns outside Cross[2] and Cross[8] keep their own depth; between them the depth is
         // interpolated in a straight line, giving the plain slope the ends ease toward.
-        if (Cross[k].X <= lo || Cross[k].X >= hi) return Cross[k].D;
-        return Mathf.Lerp(Cross[2].D, Cross[8].D, (Cross[k].X - lo) / (hi - lo));
+        if (Cross[k].Z <= lo || Cross[k].Z >= hi) return Cross[k].DY;
+        return Mathf.Lerp(Cross[2].DY, Cross[8].DY, (Cross[k].Z - lo) / (hi - lo));
     }
 
     public static bool SolidBerryTree(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Berry;

@@ -300,9 +300,9 @@ public sealed partial class Hd2dTerrain : Node3D
             var look = Theme.Looks[segment];
             // Chooses the style by course key prefix first. Only courses outside those prefixes
             // use the look's "interior" set to get panels, and everything else gets earth.
-            var style = track.Course.Key.StartsWith("cycling-road") ? TorsaTec.Art.Props.Banking.Style.Girder
-                : track.Course.Key.StartsWith("power-plant") || look.Set == "interior" ? TorsaTec.Art.Props.Banking.Style.Panel
-                : TorsaTec.Art.Props.Banking.Style.Earth;
+            var style = track.Course.Key.StartsWith("cycling-road") ? TorsaTec.Art.Props.Banking.Style.Road
+                : track.Course.Key.StartsWith("power-plant") || look.Set == "interior" ? TorsaTec.Art.Props.Banking.Style.Metal
+                : TorsaTec.Art.Props.Banking.Style.Concrete;
             var deck = look.Set is "bridge" or "pier";
             // The wall goes on the side the track banks toward at the stretch's midpoint: near
             // when BankAt is above zero, far otherwise.
