@@ -162,7 +162,7 @@ public sealed partial class Hd2dStage
     private Rig RigOf(Vector2 centre, float zoom, Vector2 view, float yaw, float tilt, float near, float lens)
     {
         var look = World(centre, 5.5f);
-        var rotation = new Vector3(-Mathf.DegToRad(tilt), (Turned ? -Heading(centre.X * U) : 0) - Mathf.DegToRad(yaw), 0);
+        var rotation = new Vector3(-Mathf.DegToRad(tilt), (Turned ? Heading(centre.X * U) : 0) - Mathf.DegToRad(yaw), 0);
         float distance = view.Y / Mathf.Max(zoom, 0.01f) * U / 2 / Mathf.Tan(Mathf.DegToRad(lens / 2)) / Mathf.Max(near, 0.01f);
         return Oriented(look, new Basis(Quaternion.FromEuler(rotation)), distance, lens);
     }
