@@ -75,7 +75,6 @@ public sealed class SkinFx
 		{
 			_turn[SkinEffect.Blends[slot]] = slot;
 		}
-
 	}
 
 	public bool Reacts => Effects.Any(e => e.Changes);

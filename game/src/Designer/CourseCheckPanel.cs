@@ -44,6 +44,41 @@ public partial class CourseCheckPanel : VBoxContainer
     /// <summary>Which content version the shown result is for.</summary>
     private int _checkedVersion = -1;
 
+    public CourseCheckPanel(DesignerApp app)
+    {
+        _app = app;
+        AddThemeConstantOverride("separation", 8);
+        var row = new HBoxContainer();
+        row.AddThemeConstantOverride("separation", 8);
+        AddChild(row);
+        _races = new OptionButton { FocusMode = FocusModeEnum.None, TooltipText = "How many races of each kind" };
+        foreach (int n in RaceCounts)
+        {
+            _races.AddItem($"{n} races");
+        }
+        _races.Select(1);
+        _races.ItemSelected += _ => UpdateHint();
+        row.AddChild(_races);
+        _run = new Button { Text = "Run the track check", FocusMode = FocusModeEnum.None };
+        _run.Pressed += Toggle;
+        row.AddChild(_run);
+        _watch = new Button { Text = "Watch a race", FocusMode = FocusModeEnum.None };
+        _watch.Pressed += Watch;
+        row.AddChild(_watch);
+        _progress = new ProgressBar { Visible = false, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 8) };
+        AddChild(_progress);
+        _hint = DesignerTheme.Wrap("", DesignerTheme.Medium, 14, DesignerTheme.Soft);
+        AddChild(_hint);
+        _resultBox = new VBoxContainer { Visible = false };
+        _resultBox.AddThemeConstantOverride("separation", 6);
+        AddChild(_resultBox);
+        _verdict = DesignerTheme.Wrap("", DesignerTheme.Semi, 16, DesignerTheme.Ink);
+        _resultBox.AddChild(_verdict);
+        _results = new VBoxContainer();
+        _results.AddThemeConstantOverride("separation", 4);
+        _resultBox.AddChild(_results);
+    }
+
     public void SetCourse(TrackInfo t)
     {
         // The same course can come in again as a new TrackInfo after an edit; the result is kept
@@ -307,7 +342,6 @@ public partial class CourseCheckPanel : VBoxContainer
         RunningStyle.FrontRunner => "Front runners",
         RunningStyle.PaceChaser => "Pace chasers",
         RunningStyle.LateSurger => "Late surgers",
-
         _ => "End closers",
     };
 

@@ -230,7 +230,6 @@ public partial class CourseDetail : ScrollContainer {
         if (!_editors.TryGetValue(set, out var dict)) _editors[set] = dict = new();
         // Hidden fields get no editor, so EditorFor returns null for them.
         foreach (var f in fields.Where(f => f.Group != "Hidden")) {
-
             var e = FieldEditor.For(f, set);
             e.Committed += v => Commit(set, f, v);
             // A later field with the same name replaces the earlier entry in the dictionary,
@@ -299,6 +298,72 @@ public partial class CourseDetail : ScrollContainer {
         Refresh();
     }
 
+    /// <summary>The content check's problems with the open course, under its name.</summary>
+    public void ShowIssues() {
+        foreach (var node in _issues.GetChildren()) { _issues.RemoveChild(node); node.QueueFree(); }
+        if (Track is null) return;
+        foreach (var issue in _tool.IssuesFor(Track)) {
+            var error = issue.Severity == TorsaTec.Design.Severity.Error;
+            _issues.AddChild(DesignerTheme.Wrap((error ? "✗ " : "⚠ ") + issue.Message, DesignerTheme.Semi, 14, error ? DesignerTheme.Bad : DesignerTheme.Warn));
+        }
+    }
+
+    /// <summary>Shows the open course as the workspace has it now: the header, the shape, the
+    /// picked section and its obstacle and other path, the course's fields, the check and where
+    /// it is used.</summary>
+    public void Refresh() {
+        if (Track is null) return;
+        // An edit may have changed the course, so it is read again; a course gone from the files closes.
+        if (CourseBook.Find(App.Workspace, Track.Course.Key) is not { } t) { Clear(); return; }
+        Track = t;
+        var c = t.Course;
+        Section = Math.Clamp(Section, 0, Math.Max(0, c.Segments.Length - 1));
+        _title.Text = c.Name;
+        _subtitle.Text = $"{c.Key} · {System.IO.Path.GetFileName(t.File)}";
+        foreach (var node in _chips.GetChildren()) { _chips.RemoveChild(node); node.QueueFree(); }
+        _chips.AddChild(DesignerTheme.Chip(t.Distance.ToString().ToUpperInvariant(), DesignerTheme.Band));
+        _chips.AddChild(DesignerTheme.Chip(c.Theme.ToUpperInvariant(), CourseMap.KindColor(new Segment(CourseKind(c.Theme), 1))));
+        if (t.IsRegion) _chips.AddChild(DesignerTheme.Chip(t.Region.ToUpperInvariant(), DesignerTheme.Band));
+        _summary.Text = c.Description;
+        ShowIssues();
+
+        _estimate.Text = $"{c.Length} m in {c.Segments.Length} sections; a winning time of about {TrackCheck.Clock(TrackCheck.EstimatedSeconds(c))}.";
+        Profile.Show(c, Section);
+        var layout = new CourseLayout(c);
+        var crossings = CourseCrossings.Find(layout, CourseCrossings.Bridges(App.Workspace, c.Key));
+        Above.Show(layout, crossings, Section);
+        foreach (var node in _crossingLines.GetChildren()) { _crossingLines.RemoveChild(node); node.QueueFree(); }
+        foreach (var x in crossings.Where(x => !x.Allowed))
+            _crossingLines.AddChild(DesignerTheme.Wrap($"✗ Section {x.ASection + 1} runs over section {x.BSection + 1}.", DesignerTheme.Semi, 14, DesignerTheme.Bad));
+        ShowRows(c);
+
+        var s = c.Segments.Length > 0 ? c.Segments[Section] : null;
+        _sectionTitle.Text = s is null ? "SECTION" : $"{Section + 1}. {CourseBook.SectionName(s, Section)}".ToUpperInvariant();
+        if (CourseSets.Sections.Find(App.Workspace, SectionKey!) is { } se) ShowEditors(CourseSets.Sections, se);
+        if (CourseSets.Courses.Find(App.Workspace, c.Key) is { } ce) ShowEditors(CourseSets.Courses, ce);
+        var obstacle = s?.Obstacle is not null ? CourseSets.Obstacles.Find(App.Workspace, SectionKey!) : null;
+        if (obstacle is not null) ShowEditors(CourseSets.Obstacles, obstacle);
+        foreach (var ed in _editors[CourseSets.Obstacles].Values) ed.Visible = obstacle is not null;
+        _obstacleNote.Text = obstacle is null ? "None: the way is clear." : "Only racers with the field move for it get past without slowing.";
+        _addObstacle.Visible = obstacle is null;
+        _removeObstacle.Visible = obstacle is not null;
+        var fork = s?.Fork is not null ? CourseSets.Forks.Find(App.Workspace, SectionKey!) : null;
+        if (fork is not null) ShowEditors(CourseSets.Forks, fork);
+        foreach (var ed in _editors[CourseSets.Forks].Values) ed.Visible = fork is not null;
+        _forkNote.Text = fork is null ? "None: everyone takes this section." : "The racers it suits take this way instead.";
+        _addFork.Visible = fork is null;
+        _removeFork.Visible = fork is not null;
+        _earlier.Disabled = Section == 0;
+        _later.Disabled = Section >= c.Segments.Length - 2;
+        _deleteSection.Disabled = c.Segments.Length <= 1;
+
+        Check.SetCourse(t);
+        foreach (var node in _usedBy.GetChildren().Skip(1)) { _usedBy.RemoveChild(node); node.QueueFree(); }
+        var users = CourseBook.Users(App.Workspace, t).ToList();
+        if (users.Count == 0) users.Add("Nothing names it yet.");
+        foreach (var u in users) _usedBy.AddChild(DesignerTheme.Wrap(u, DesignerTheme.Medium, 14, DesignerTheme.Ink));
+    }
+
     /// <summary>Picks one section of the route.</summary>
     public void Pick(int section) {
         if (Track is null) return;
@@ -359,8 +424,7 @@ public partial class CourseDetail : ScrollContainer {
             // A positive bend is shown as a plain number and a negative one as its size plus
             // "right". For example, -30 reads "bend 30 right".
             if (s.Bend != 0) details.Add(s.Bend > 0 ? $"bend {s.Bend}" : $"bend {-s.Bend} right");
-            if (s.Terrain != Terrain.None)
- details.Add(s.Terrain.ToString().ToLowerInvariant());
+            if (s.Terrain != Terrain.None) details.Add(s.Terrain.ToString().ToLowerInvariant());
             if (s.Obstacle is not null) details.Add($"▲ {s.Obstacle.Kind.ToString().ToLowerInvariant()}");
             if (s.Fork is not null) details.Add($"⌥ {s.Fork.Kind.ToString().ToLowerInvariant()} path");
             h.GetChild<Label>(3).Text = string.Join(" · ", details);

@@ -173,8 +173,7 @@ public partial class CourseFromAbove : Control
                 // so Flight must return at least four points.
                 var q = (pts[0] + pts[1]) / 2; var r = (pts[2] + pts[3]) / 2;
                 DrawDashedLine(q, r, Edge, 5, 10, true, true);                              // shadow under the line
-                DrawDashedLine(q, r, CourseMap.KindColor(new Segment(SegmentKind.Fly, 1,
- Hazard.None, null, "")), 3, 10, true, true);
+                DrawDashedLine(q, r, CourseMap.KindColor(new Segment(SegmentKind.Fly, 1, Hazard.None, null, "")), 3, 10, true, true);
         }
         DrawLine(_far[0], _near[0], Edge, 5, true);                              // the gate, start, in front
         DrawLine(_far[0], _near[0], Colors.White, 2.5f, true);

@@ -258,7 +258,6 @@ public partial class CourseProfile : Control
     public static string Describe(Segment s, int i)
     {
         string kind = s.Kind == SegmentKind.Hazard
-
             ? RacerDetail.Humanize(s.Hazard.ToString()).ToLowerInvariant() + " hazard"
             : s.Kind.ToString().ToLowerInvariant();
         var bits = new List<string> { kind, $"{s.Length} m" };

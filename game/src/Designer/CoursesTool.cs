@@ -381,6 +381,22 @@ public partial class CoursesTool : DesignerTool
         App.Issues.Where(i => (i.Area == "Courses" && i.File == t.File) ||
                               (i.Area == "Track plan" && (i.Where == t.Course.Name || i.Where == t.Course.Key)));
 
+    /// One row's cells, with the badge from the content check.
+    void Fill(TreeItem item, TrackInfo t)
+    {
+        item.SetText((int)Col.Course, t.Course.Name);
+        item.SetTooltipText((int)Col.Course, $"{t.Course.Name} ({t.Course.Key})");
+        item.SetText((int)Col.Venue, VenueName(t));
+        item.SetText((int)Col.Dist, t.Distance.ToString());
+        item.SetText((int)Col.Ground, t.Course.Theme);
+        item.SetText((int)Col.Metres, t.Course.Length.ToString());
+        item.SetText((int)Col.Time, TrackCheck.Clock(TrackCheck.EstimatedSeconds(t.Course)));
+        var problems = IssuesFor(t).ToList();
+        item.SetText((int)Col.Issues, problems.Count == 0 ? "" : "●");
+        item.SetCustomColor((int)Col.Issues, problems.Any(i => i.Severity == Severity.Error) ? DesignerTheme.Bad : DesignerTheme.Warn);
+        item.SetTooltipText((int)Col.Issues, string.Join("\n", problems.Select(i => i.Message)));
+    }
+
     void Pick(TreeItem item)
     {
         item.Select((int)Col.Course);

@@ -152,6 +152,28 @@ public partial class DesignerApp : Control
         return button;
     }
 
+    // The bar along the top: the name, undo and redo, the unsaved count, the toast line, and
+    // discard and save.
+    private Control BuildTopBar()
+    {
+        var panel = new PanelContainer();
+        panel.AddThemeStyleboxOverride("panel", DesignerTheme.Box(DesignerTheme.Panel, 0, 14, 8));
+        var row = new HBoxContainer();
+        row.AddThemeConstantOverride("separation", 8);
+        panel.AddChild(row);
+        row.AddChild(DesignerTheme.Text("DESIGNER", DesignerTheme.Display, 22));
+        row.AddChild(_undo = Small("Undo", () => { if (Workspace.Undo()) Toast($"Undid: {Workspace.RedoLabel}"); }));
+        row.AddChild(_redo = Small("Redo", () => { if (Workspace.Redo()) Toast($"Redid: {Workspace.UndoLabel}"); }));
+        row.AddChild(_unsaved = DesignerTheme.Text("", DesignerTheme.Semi, 14, DesignerTheme.Muted));
+        _unsaved.MouseFilter = MouseFilterEnum.Pass;
+        row.AddChild(_toast = DesignerTheme.Text("", DesignerTheme.Medium, 14, DesignerTheme.Soft));
+        _toast.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        _toast.HorizontalAlignment = HorizontalAlignment.Right;
+        row.AddChild(_discard = Small("Discard", ConfirmDiscard));
+        row.AddChild(_save = Small("Save", () => Save()));
+        return panel;
+    }
+
     private Control BuildNav()
     {
         var panel = new PanelContainer { CustomMinimumSize = new Vector2(196, 0) };
@@ -393,7 +415,7 @@ public partial class DesignerApp : Control
             }
             catch (System.Exception x)
             {
-                // A check that throws becomes one Blocking issue instead of an exception on a pool
+                // A check that throws becomes one Error issue instead of an exception on a pool
                 // thread. Issues is still replaced and _checking still cleared, so checks keep
                 // running.
                 found = new[] { new Issue(Severity.Error, "Designer", "", "Content check", x.Message) };

@@ -28,7 +28,6 @@ public static class DesignerTheme
 
     public static Color GradeColor(Grade g) => g switch
     {
-
         Grade.S => new("e2484f"),
         Grade.A => new("f08a1c"),
         Grade.B => new("2fae6b"),
@@ -96,6 +95,23 @@ public static class DesignerTheme
         return Fonts[file] = font;
     }
 
+    /// <summary>The one theme every tool draws in, built once: the body font and ink, and flat
+    /// boxes for buttons, inputs and popups.</summary>
+    public static Theme Build()
+    {
+        if (_theme != null) return _theme;
+        _theme = new Theme { DefaultFont = Medium, DefaultFontSize = 15 };
+        foreach (var type in new[] { "Label", "Button", "LineEdit", "OptionButton", "CheckBox", "Tree", "ItemList", "PopupMenu" })
+            _theme.SetColor("font_color", type, Ink);
+        _theme.SetStylebox("normal", "Button", Box(Well, 6, 10, 5, Line));
+        _theme.SetStylebox("hover", "Button", Box(Band, 6, 10, 5, Line));
+        _theme.SetStylebox("pressed", "Button", Box(Line, 6, 10, 5, Accent));
+        _theme.SetStylebox("normal", "LineEdit", Box(Well, 6, 8, 4, Line));
+        _theme.SetStylebox("focus", "LineEdit", Box(Well, 6, 8, 4, Accent));
+        _theme.SetStylebox("panel", "PopupMenu", Box(Panel, 8, 8, 6, Line));
+        return _theme;
+    }
+
     public static Font Display => Load("Kanit-BlackItalic.ttf");   // brand headings
     public static Font Bold => Load("Kanit-Bold.ttf");            // headings, buttons
     public static Font Semi => Load("Kanit-SemiBold.ttf");
@@ -141,7 +157,6 @@ public static class DesignerTheme
     }
 
     public static Label Text(string text, Font font, int size = 14, Color? color = null)
-
     {
         var label = new Label
         {

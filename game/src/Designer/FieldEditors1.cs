@@ -260,6 +260,15 @@ public partial class ConditionEditor : FieldEditor
 
     private void _popupClosed() => _words.Hide();
 
+    /// <summary>Says the typed condition back in words under the box, or that it doesn't read.</summary>
+    private void Explain()
+    {
+        var text = _edit.Text.Trim();
+        if (text.Length == 0) { SetNote(Field.Hint); return; }
+        if (Condition.Describe(text) is { } words) SetNote(words, DesignerTheme.Soft);
+        else SetNote("✗ It doesn't read as a condition (see the words list).", DesignerTheme.Bad);
+    }
+
     private void Done()
     {
         // Comparing against the last shown value keeps focus loss and Enter from both committing

@@ -318,6 +318,37 @@ public partial class PeopleTool : DesignerTool
             : part;
     }
 
+    /// <summary>
+    /// Shows the kind in every pose, in the posture and team picked, and an open part over its
+    /// first frame; while a stroke is in progress (<paramref name="drawing"/>) the canvas's
+    /// unsaved rows stand in the book.
+    /// </summary>
+    private void ShowPerson(bool drawing = false)
+    {
+        var book = (drawing ? _canvas.Preview() : null) ?? _book;
+        var folk = Model();
+        if (book == null || folk == null) return;
+        TorsaTec.Art.Color.Rgba? team = Team is { } t ? new((byte)t.R8, (byte)t.G8, (byte)t.B8) : null;
+        var person = PeoplePainter.Dress(book, folk, new TorsaTec.Art.Rng(_seed), team) with
+            { Posture = Standing ? PeopleBook.Standing : PeopleBook.Seated };
+        var face = new System.Collections.Generic.Dictionary<string, string>();
+        var poses = book.PosesOf(folk).Where(book.Poses.ContainsKey).Select(name => book.Poses[name])
+            .Select(p => (Enumerable.Range(0, p.Frames.Length).Select(f => PeoplePainter.Frame(book, person, p.Name, face, f)).ToArray(), p.Fps, p.Name))
+            .ToList();
+        _strip.Show(poses);
+        _title.Text = _part ?? folk.Name;
+        if (_part != null)
+        {
+            _canvas.Underlay = poses.Count > 0 && poses[0].Item1.Length > 0 ? poses[0].Item1[0] : null;
+            _canvas.Palette = person.Palette;
+            _canvas.QueueRedraw();
+            _note.Text = PartNote(book, folk);
+            return;
+        }
+        _note.Text = $"{folk.Name}: {folk.Parts.Length} parts, in {poses.Count} poses."
+            + (team is null ? "" : $" The team colour goes on the {string.Join(", ", (folk.Team ?? book.TeamRoles).Select(RoleName))}.");
+    }
+
     private Folk? Model()
     {
         if (_book == null) return null;

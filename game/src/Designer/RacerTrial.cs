@@ -50,6 +50,46 @@ public partial class RacerTrial : VBoxContainer
     private int _savedCheckVersion = -1;
     private string _savedCheckKey;
 
+    public RacerTrial(DesignerApp app, RacerDetail detail)
+    {
+        _app = app;
+        _detail = detail;
+        AddThemeConstantOverride("separation", 8);
+        var row = new HBoxContainer();
+        row.AddThemeConstantOverride("separation", 8);
+        AddChild(row);
+        // Item 0 is every course; item n is DistanceClass n - 1, as Start reads it.
+        _scope = new OptionButton { FocusMode = FocusModeEnum.None };
+        _scope.AddItem("All courses");
+        foreach (var d in Enum.GetValues<DistanceClass>()) _scope.AddItem(d.ToString());
+        _scope.ItemSelected += OnOptionSelected;
+        row.AddChild(_scope);
+        // The items follow Baseline's order.
+        _baseline = new OptionButton { FocusMode = FocusModeEnum.None };
+        _baseline.AddItem("Against the saved files");
+        _baseline.AddItem("Against the imported values");
+        _baseline.ItemSelected += OnOptionSelected;
+        row.AddChild(_baseline);
+        _run = new Button { Text = "Run 240 races", FocusMode = FocusModeEnum.None };
+        _run.Pressed += OnRunPressed;
+        row.AddChild(_run);
+        _progress = new ProgressBar { Visible = false, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 8) };
+        AddChild(_progress);
+        _hint = DesignerTheme.Wrap("", DesignerTheme.Medium, 14, DesignerTheme.Soft);
+        AddChild(_hint);
+        _resultBox = new VBoxContainer { Visible = false };
+        _resultBox.AddThemeConstantOverride("separation", 6);
+        AddChild(_resultBox);
+        _verdict = DesignerTheme.Wrap("", DesignerTheme.Semi, 16, DesignerTheme.Ink);
+        _resultBox.AddChild(_verdict);
+        _results = new VBoxContainer();
+        _results.AddThemeConstantOverride("separation", 4);
+        _resultBox.AddChild(_results);
+        _watch = new Button { Text = "Watch a race", FocusMode = FocusModeEnum.None, Visible = false };
+        _watch.Pressed += Watch;
+        _resultBox.AddChild(_watch);
+    }
+
     private sealed class Progress(Action<int> report) : IProgress<int>
     {
         public void Report(int value) => report(value);

@@ -200,6 +200,18 @@ public partial class RuleForm : ScrollContainer
         _usedBy = Card("Where it's used");
     }
 
+    /// <summary>The content check's problems with the open entry, listed under its name.</summary>
+    public void ShowIssues()
+    {
+        if (_issues == null || Entry == null) return;
+        foreach (var node in _issues.GetChildren()) { _issues.RemoveChild(node); node.QueueFree(); }
+        foreach (var issue in _tool.IssuesFor(Entry))
+        {
+            var error = issue.Severity == TorsaTec.Design.Severity.Error;
+            _issues.AddChild(DesignerTheme.Wrap((error ? "✗ " : "⚠ ") + issue.Message, DesignerTheme.Semi, 14, error ? DesignerTheme.Bad : DesignerTheme.Warn));
+        }
+    }
+
     private static string TrialNote(RuleSet set) => set.Key switch
     {
         "skills" => "Race the edit: the same races before and after it, with one racer in each field holding this skill.",

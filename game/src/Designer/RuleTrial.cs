@@ -46,6 +46,36 @@ public partial class RuleTrial : VBoxContainer
 
     private int _trialVersion;
 
+    public RuleTrial(DesignerApp app, RulesTool tool)
+    {
+        _app = app;
+        _tool = tool;
+        AddThemeConstantOverride("separation", 8);
+        var row = new HBoxContainer();
+        row.AddThemeConstantOverride("separation", 8);
+        AddChild(row);
+        // Item 0 is every course; item n is DistanceClass n - 1, as Start reads it.
+        _scope = new OptionButton { FocusMode = Control.FocusModeEnum.None };
+        _scope.AddItem("All distances");
+        foreach (var d in Enum.GetValues<DistanceClass>()) _scope.AddItem(d.ToString());
+        row.AddChild(_scope);
+        _run = new Button { Text = $"Run {240} races", FocusMode = Control.FocusModeEnum.None };
+        _run.Pressed += OnRunPressed;
+        row.AddChild(_run);
+        _progress = new ProgressBar { Visible = false, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 8) };
+        AddChild(_progress);
+        _hint = DesignerTheme.Wrap("", DesignerTheme.Medium, 14, DesignerTheme.Soft);
+        AddChild(_hint);
+        _resultBox = new VBoxContainer { Visible = false };
+        _resultBox.AddThemeConstantOverride("separation", 6);
+        AddChild(_resultBox);
+        _verdict = DesignerTheme.Wrap("", DesignerTheme.Semi, 16, DesignerTheme.Ink);
+        _resultBox.AddChild(_verdict);
+        _results = new VBoxContainer();
+        _results.AddThemeConstantOverride("separation", 4);
+        _resultBox.AddChild(_results);
+    }
+
     /// Point the panel at an entry. When the rule set and entry stay the
     /// same, the last result is kept; otherwise a running trial is stopped
     /// and the result is hidden.

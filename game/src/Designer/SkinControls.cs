@@ -23,7 +23,6 @@ public static class SkinControls
     /// JSON literals round to the slider's precision. Whole numbers are written as integers, so
     /// a `step: 10` doesn't become `10.000000002`.
     public static JsonNode Number(double v, double step = 1)
-
     {
         // Decimal places follow the step: a step of 0.1 gives 1, 0.05 gives 2 and 0.001 gives 3,
         // capped at 6. The small epsilon keeps 0.1 from reaching 2 through floating-point error in
