@@ -211,7 +211,7 @@ public partial class RaceView : Node2D
 			float steer, facing;
 			if (stand.HasValue)
 			{
-				var toEye = _stage.Eye.GlobalPosition - Hd2dStage.World(racer.Position, racer.Lane);
+				var toEye = _stage.FilmCamera.GlobalPosition - Hd2dStage.World(racer.Position, racer.Lane);
 				facing = Mathf.RadToDeg(Mathf.AngleDifference(heading, Mathf.Atan2(toEye.X, toEye.Z)));
 				steer = _steerMost * 0.35f * corner - facing;
 			}

@@ -160,7 +160,7 @@ namespace TorsaTec.Game
 				_cameraCheck.WriteLine("t\tkind\tstart\tcut\tx\ty\tz\tfx\tfy\tfz\tfov\tover\tahead\tsx\tsy\tlx\tly\tin\tn\thid\tstand\tlabel\tbend\td\twho\tfield\topen\tcx\tcz\tstands\tinstand\tunseen");
 			}
 
-			var eye = _stage.Eye;
+			var eye = _stage.FilmCamera;
 			var at = eye.GlobalPosition;
 			var fwd = -eye.GlobalBasis.Z.Normalized();
 			float ground = TopAt(at);

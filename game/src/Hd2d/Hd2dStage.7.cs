@@ -40,8 +40,6 @@ public sealed partial class Hd2dStage
     public static bool Hybrid => Mode == CameraMode.Hybrid;
     public static bool BigMoon { get; private set; }
 
-    public Camera3D Eye => _camera;
-
     private Camera3D _camera;
     private Hd2dTerrain _terrain;
     private Hd2dFxPaint _paint;
