@@ -156,6 +156,15 @@ public partial class PixelCanvas : Node2D
         Align(Vector2.Zero);
     }
 
+    /// <summary>Lines the target's texels up with <paramref name="corner"/>: the reach's corner,
+    /// snapped to that grid, is where the layers render from and the blit stands.</summary>
+    public void Align(Vector2 corner)
+    {
+        var at = ((_reach.Position - corner) / _texel).Floor() * _texel + corner;
+        _root.Position = -at / _texel;
+        _show.Position = at;
+    }
+
     /// <summary>
     /// Settles the target on entering the tree, gives it back when the canvas is deleted,
     /// and keeps the clipping cell's visibility in step with the canvas.

@@ -117,7 +117,7 @@ public partial class RaceStart : CanvasLayer
         Clock = SharedClock is { } lap ? Math.Max(Clock, lap() + GoAt) : Clock + delta;
         Cues(was, Clock);
         if (Clock < GoAt) Aim();
-        _title.UpdateFrame(Clock, _weather);
+        _title.UpdateFrame(Clock, _weather, PhoneScreen.SafeArea(_title).Left);
         _board.QueueRedraw();
         if (Clock > GoAt + GoSeconds + .5) { Visible = false; SetProcess(false); }
     }

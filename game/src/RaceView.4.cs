@@ -46,7 +46,7 @@ namespace TorsaTec.Game
             // Only racers still running, or finished but riding, are framed. Rank 0 sorts last as
             // 255.
             var order = Enumerable.Range(0, _racers.Count)
-                .Where(i => !fa.Racers[i].Finished || fa.Racers[i].Riding)
+                .Where(i => fa.Racers[i].Action != Sim.RacerAction.Finished || fa.Racers[i].Speed.ToDouble() > 0)
                 .OrderBy(i => fa.Racers[i].Rank == 0 ? (byte)255 : fa.Racers[i].Rank)
                 .ToList();
             // If nobody is left, the winner is framed, so subjects[0] always exists. This needs
@@ -63,7 +63,7 @@ namespace TorsaTec.Game
                 spot = _spotlight;
                 _onScreenIn = null;
             }
-            else if (_stage != null && Hd2dStage.Mode == Hd2dMode.HeadOn && _follow < 0)
+            else if (_stage != null && Hd2dStage.Mode == CameraMode.Dynamic && _follow < 0)
             {
                 var (shot, found) = DirectorShot();
                 spot = shot;
@@ -240,7 +240,7 @@ namespace TorsaTec.Game
 
                 // Without a director's shot the yaw eases between head-on and
                 // turned, depending on how near the field is to the finish.
-                if (spot == null && (Hd2dStage.Hybrid || Hd2dStage.Mode == Hd2dMode.HeadOn))
+                if (spot == null && (Hd2dStage.Hybrid || Hd2dStage.Mode == CameraMode.Dynamic))
                 {
                     // cam is the world x at the right edge of the screen.
                     float cam = _racers[subjects[0]].Position.X + 0.5f * vp.Size.X / viewZoom;

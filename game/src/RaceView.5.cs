@@ -161,7 +161,7 @@ public partial class RaceView : Node2D
 	private void ClearFaces(RaceDirector.Shot shot, RaceDirector.Shot from, float ease, List<int> pack)
 	{
 		Vector3 Middle(List<int> racers, double time) =>
-			racers.Aggregate(Vector3.Zero, (sum, r) => sum + At(r, time, 0f)) / racers.Count;
+			racers.Aggregate(Vector3.Zero, (sum, r) => sum + RacerWorldAt(r, time, 0f)) / racers.Count;
 
 		if (_stage == null)
 			return;
@@ -186,7 +186,7 @@ public partial class RaceView : Node2D
 			// end itself, so anything that blocks it later in the shot is found now.
 			for (var t = _time; ; t = Math.Min(t + ClearStep, shot.End))
 			{
-				moments.Add(new Hd2dStage.Moment(Middle(pack, t) - middle, pack.Select(r => (At(r, t, 0f), At(r, t, Body(r)))).ToList()));
+				moments.Add(new Hd2dStage.Moment(Middle(pack, t) - middle, pack.Select(r => (RacerWorldAt(r, t, 0f), RacerWorldAt(r, t, Body(r)))).ToList()));
 
 				if (t >= shot.End)
 					break;
@@ -494,6 +494,16 @@ public partial class RaceView : Node2D
 
 		GD.Print($"look moments: {written.Count} written to {path}");
 		tree.Quit(0);
+
+		// When the leader first reaches a distance, and how far the leader is at a time, from the frames.
+		static double TimeAt(double metres, RaceResult r, double tps, double winner)
+		{
+			for (var f = 0; f < r.Frames.Count; f++)
+				if (r.Frames[f].Racers.Max(x => x.Pos.ToDouble()) >= metres) return f / tps;
+			return winner;
+		}
+		static double MetresAt(double time, RaceResult r, double tps, double winner) =>
+			r.Frames[Math.Clamp((int)(Math.Min(time, winner) * tps), 0, r.Frames.Count - 1)].Racers.Max(x => x.Pos.ToDouble());
 	}
 
 	/// <summary>Writes the dressing plan of each chosen course, then quits.</summary>
@@ -559,7 +569,7 @@ public partial class RaceView : Node2D
 			_facingCheck.WriteLine("t\tkind\tstand\tracer\taction\trow\tway\tflat\tsx\tsy\tlabel\tbend\tseg");
 		}
 
-		var eye = _stage.Eye;
+		var eye = _stage.FilmCamera;
 		var basis = eye.GlobalBasis;
 		var right = new Vector3(basis.X.X, 0, basis.X.Z).Normalized();
 		var ahead = new Vector3(-basis.Z.X, 0, -basis.Z.Z).Normalized();

@@ -95,7 +95,7 @@ public partial class RaceView : Node2D
             ArtCourse.Use(); // the field's own cast and palette: runner cells and markings per course
             int runners = _result.Racers.Length;
             // Team colors are taken for indexes 1 through the field size, with duplicates removed.
-            Hd2dTerrain.Teams = Enumerable.Range(1, runners).Select(i => GameMetrics.TeamColor(i, runners)).Distinct().ToArray();
+            Hd2dTerrain.Teams = Enumerable.Range(1, runners).Select(i => GateColors.Of(i, runners).Bg).Distinct().ToArray();
             _stage = new Hd2dStage
             {
                 Geometry = _geometry,

@@ -76,7 +76,7 @@ public partial class RacerNode : Node2D
                 other = axis.Orthogonal() * (fine ? 0.3f : 0.5f);
                 frond = [leaf + axis, leaf + other, leaf - axis, leaf - other];
                 hue = fine ? new Color(1f, 1f, 1f, alpha) : glow;
-                canvas.DrawPrimitive(frond, [hue, hue, hue, hue], null, null);
+                canvas.DrawPrimitive(frond, new[] { hue, hue, hue, hue }, null, null);
                 canvas.DrawPolyline([frond[0], frond[1], frond[2], frond[3], frond[0]], shade, 1.5f, false);
                 break;
             case Trail.Frost or Trail.Glitter: // icy motes and reflections swirling up
@@ -298,7 +298,7 @@ public partial class RacerNode : Node2D
         {
             // Only traverse events from a move source with a real racer index count; the prefix is
             // stripped to look the move up in the content pack.
-            if (ev.Kind != RaceEventKind.Traverse || ev.Racer < 0 || !ev.Source.StartsWith("move:", StringComparison.Ordinal)) continue;
+            if (ev.Kind != RaceEventKind.Move || ev.Racer < 0 || !ev.Source.StartsWith("move:", StringComparison.Ordinal)) continue;
             MoveInfo move = pack.GetMove(ev.Source["move:".Length..]);
             // Only the six traverse moves get a stop, and only when the event reads as actually
             // using that move, so a move named in the source but not used is skipped.

@@ -60,7 +60,7 @@ public partial class RacerNode : Node2D
             if (_t >= on && _t < off)
             {
                 _action = RacerAction.Stumble;
-                if (obstacle.Obstacle.Kind == ObstacleKind.Boulder && obstacle.At(_t).TagIn
+                if (obstacle.Obstacle.Kind == ObstacleKind.Boulder && obstacle.At(_t).Attached != ""
                     && Position.X < obstacle.X + 34f + 38f + TagMargin)
                     down = _t - on;
             }
@@ -379,7 +379,7 @@ public partial class RacerNode : Node2D
             if (_hitType != null && _hitAge < 0.35f)
                 (order, hold) = (new[] { "Hurt", "Idle" }, _hitAge);
             else if (_move != null && _moveAge < 0.35f)
-                (order, hold) = (_move.Move.Family == MoveFamily.Physical ? new[] { "Hop", "Charge" } : new[] { "Charge", "Idle" },
+                (order, hold) = (_move.Move.Family == MoveFamily.Strike ? new[] { "Hop", "Charge" } : new[] { "Charge", "Idle" },
                     _moveAge);
         // A flier hopping an obstacle uses its flight animation above everything else and rises by
         // the hop.

@@ -35,7 +35,7 @@ public partial class RacerNode : Node2D
     {
         /// <summary>
         /// Own is the default value of AbilityKind. It is a different thing from the nested enum
-        /// named Own, so write Own.Boost or AbilityKind.Own in full to make clear which is meant.
+        /// named Own, so write Own.Rows or AbilityKind.Own in full to make clear which is meant.
         /// </summary>
         Own,
         Rush,
@@ -89,10 +89,10 @@ public partial class RacerNode : Node2D
     private enum Own
     {
         /// <summary>
-        /// Boost is the default value of Own.
+        /// Rows is the default value of Own.
         /// </summary>
-        Boost,
-        Self,
+        Rows,
+        Thrown,
         Spent,
         Back,
     }

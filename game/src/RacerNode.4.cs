@@ -226,7 +226,7 @@ public partial class RacerNode : Node2D {
       }
       var from = mid + new Vector2(r * 0.8f, 0);
       var to = target.Position - Position + target.Shield.Center;
-      if (outcome is Outcome.Immune or Outcome.Protect) {
+      if (outcome is Outcome.Absorb or Outcome.Protect) {
         // Immune and Protect outcomes stop the projectile on the target's shield edge nearest the
         // caster, not at its centre.
         to += target.ShieldEdge(from - to);

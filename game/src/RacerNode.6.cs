@@ -43,8 +43,8 @@ public partial class RacerNode : Node2D
             string item = e.Source["item:".Length..];
             // Balloon use events shorten the balloon's time instead of adding an item burst.
             if (item != "air-balloon") node.ItemMoments.Add((at, item));
-            else if (node.Balloons.Count > 0 && node.Balloons[^1].To > at)
-                node.Balloons[^1] = (node.Balloons[^1].From, at);   // spent early: it leaves sooner
+            else if (node.Balloons.Count > 0 && node.Balloons[^1].Until > at)
+                node.Balloons[^1] = (node.Balloons[^1].T, at);   // spent early: it leaves sooner
         }
         // Icons are built here ahead of time so the outlined textures are already cached when the
         // race plays.

@@ -503,7 +503,7 @@ namespace TorsaTec.Game
         public static void AddPlans(RaceResult result, IReadOnlyList<RacerNode> racers)
         {
             foreach (var e in result.Events)
-                if (e.Kind == RaceEventKind.SignaturePlanned && e.Racer >= 0)
+                if (e.Kind == RaceEventKind.Plan && e.Racer >= 0)
                     racers[e.Racer].Plans.Add(e.Tick / 20d);
         }
 

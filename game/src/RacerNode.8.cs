@@ -70,8 +70,8 @@ public partial class RacerNode : Node2D
 
         // The rim is drawn at 60% opacity.
         var rim = new Color(tip == null ? ShinyRim : tip.Value.Darkened(.2f), .6f);
-        foreach (var v in art.Shadow) canvas.DrawRect(new Rect2(at + v, Vector2.One), rim);
-        foreach (var (v, color) in art.Pixel) canvas.DrawRect(new Rect2(at + v, Vector2.One), color);
+        foreach (var v in art.Dots) canvas.DrawRect(new Rect2(at + v, Vector2.One), rim);
+        foreach (var (v, color) in art.Art) canvas.DrawRect(new Rect2(at + v, Vector2.One), color);
     }
 
     // How far a twinkle reaches over a blink: rising to its most mid-way, then back down.
@@ -182,7 +182,7 @@ public partial class RacerNode : Node2D
 
         // Everything's in: count the hits.
         foreach (var r2 in racers) foreach (var c in r2.Casts) for (int k = 0; k < c.Targets.Count; k++)
-                if (c.Targets[k].Hit) { var (arc, wind) = c.Throw(k); c.Targets[k].Target.Hits.Add((c.At + arc + wind, c.Skill.Type)); }
+                if (c.Targets[k].Visible) { var (arc, wind) = c.Throw(k); c.Targets[k].Victim.Hits.Add((c.At + arc + wind, c.Skill.Type)); }
 
         // Passives and abilities last, once every cast is known.
         LearnPassives(r, pack, racers, full);
@@ -405,7 +405,7 @@ public partial class RacerNode : Node2D
                 DrawFlow(canvas, front, motif, skill, p, o, scale, height, Info.Index * 31, 0, false);
                 if (mine != Own.Rows) continue;
 
-                DrawExtra(canvas, front, skill.Look.Motif.Extra == Serde.GodotEnums.SignatureExtra.Shift ? motif : skill.Look.Motif, skill, p, o, scale, height);
+                DrawExtra(canvas, front, skill.Look.Motif.Extra == SignatureMotifs.Extra.Afterimage ? motif : skill.Look.Motif, skill, p, o, scale, height);
                 if (skill.Look.Is("push")) DrawShove(canvas, front, skill, p, o, scale, height);
                 // A sun burst goes behind the racer, on the back pass.
                 if (skill.Look.Is("weather") && skill.Skill.Brings == "sun" && !front) DrawRays(canvas, skill, p, o * .8f, scale, height, .85f);

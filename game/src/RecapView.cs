@@ -87,7 +87,7 @@ public partial class RecapView : VBoxContainer
 		// finds it not yet done.
 		_awaited = false;
 		var task = Background.RunInTicks(owner,
-			RaceRecap.ForInTicks(pack, result, entry, count: 12, bodies: false),
+			RaceRecap.ForInTicks(pack, result, entry, maxReplays: 12),
 			// Awaited earns the longer budget. Handed across, already done, gets the short one.
 			() => _awaited ? 20 : 8);
 		// Only one recap is kept, so a different race or entry replaces it, and asking again for
@@ -343,7 +343,7 @@ public partial class RecapView : VBoxContainer
 			MouseFilter = MouseFilterEnum.Ignore,
 		};
 		card.AddThemeStyleboxOverride("panel", UiTheme.Box(
-			new Color(UiTheme.Inset, 0.85f), UiTheme.Inset, color, border: 5, pad: 8));
+			new Color(UiTheme.Inset, 0.85f), UiTheme.Inset, color, padX: 8, padY: 8));
 
 		var stack = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
 		stack.AddThemeConstantOverride("separation", 2);
@@ -389,7 +389,7 @@ public partial class MomentCard : PanelContainer
 		// Lit cards become fully opaque with a gold frame; unlit ones stay at 0.85 opacity,
 		// matching the notes below.
 		AddThemeStyleboxOverride("panel", UiTheme.Box(
-			new Color(UiTheme.Inset, lit ? 1f : 0.85f), UiTheme.Inset, lit ? UiTheme.Gold : UiTheme.FrameMid, border: 6, pad: 8));
+			new Color(UiTheme.Inset, lit ? 1f : 0.85f), UiTheme.Inset, lit ? UiTheme.Gold : UiTheme.FrameMid, padX: 8, padY: 8));
 		if (Play is not null) Play.Modulate = lit ? UiTheme.Gold : UiTheme.Muted;
 	}
 

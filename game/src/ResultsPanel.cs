@@ -384,9 +384,9 @@ public partial class ResultsPanel : PanelContainer
     /// </summary>
     public static string StyleKeyword(RunningStyle s) => s switch
     {
-        RunningStyle.Nige => "front-runner",
-        RunningStyle.Senkou => "pace-chaser",
-        RunningStyle.Sasi => "late-surger",
+        RunningStyle.FrontRunner => "front-runner",
+        RunningStyle.PaceChaser => "pace-chaser",
+        RunningStyle.LateSurger => "late-surger",
         _ => "end-closer",
     };
 
