@@ -24,9 +24,9 @@ public partial class CareerCamp : Control
         var pages = new List<ChanseyPage>
         {
             new(GameText.Get("guide.moves.slots"), "Happy", () => Around(
-                Picker()?.SlotRows.ToArray() ?? System.Array.Empty<Control>()), keywordNames: names),
+                Picker()?.SlotRows.ToArray() ?? System.Array.Empty<Control>()), Values: names),
             new(GameText.Get("guide.moves.lines"), "Normal", () => Around(
-                Picker()?.SlotRows.FirstOrDefault()), keywordNames: names),
+                Picker()?.SlotRows.FirstOrDefault()), Values: names),
         };
         // Shared by every call of the page's target lambda, so the list is scrolled to its first
         // row only the first time, not on each refresh.
@@ -68,10 +68,10 @@ public partial class CareerCamp : Control
                 // Only the visible slice of the list is highlighted; when the list is wholly
                 // scrolled away the page gets no target.
                 return clip is { } drawn && drawn.Intersects(shut) ? drawn.Intersection(shut) : null;
-            }, keywordNames: names));
+            }, Values: names));
         }
         pages.Add(new(GameText.Get("guide.moves.course"), "Joyous",
-            () => Around(PageFor("tab-course")), keywordNames: names));
+            () => Around(PageFor("tab-course")), Values: names));
         // The busy flag is captured now so closing the guide puts back the value it had before the
         // guide opened.
         var busy = _busy;

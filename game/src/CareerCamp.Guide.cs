@@ -59,3 +59,9 @@ public static class CareerKeyTips
             ("facility", GameText.Name("facility", facility, facility)))),
         null, CareerLureLook.Color(source));
 }
+
+partial class CareerCamp
+{
+    /// <summary>The paddock open over the camp, or null.</summary>
+    CareerPaddock Paddock => _paddock;
+}
