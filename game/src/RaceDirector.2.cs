@@ -121,7 +121,7 @@ public sealed partial class RaceDirector
         {
             Frame f = race.Frames[Math.Clamp((int)(t * 20), 0, race.Frames.Count - 1)];
             List<int> running = Enumerable.Range(0, f.Racers.Length)
-                .Where(i => f.Racers[i].Action != RacerAction.Fainted)
+                .Where(i => f.Racers[i].Action != RacerAction.Finished)
                 .OrderBy(i => f.Racers[i].Rank)
                 .ToList();
             // A frame with every runner fainted still counts as a sample but never as hidden.
@@ -166,7 +166,7 @@ public sealed partial class RaceDirector
         {
             Obstacle? obstacle = segments[s].Obstacle;
             // Pit obstacles never become props.
-            if (obstacle is not null && obstacle.Kind != ObstacleKind.Pit)
+            if (obstacle is not null && obstacle.Kind != ObstacleKind.Whirlpool)
             {
                 var changes = new List<(double, bool, int)>();
                 foreach (RaceEvent e in race.Events)
@@ -297,8 +297,8 @@ public sealed partial class RaceDirector
             return false;
         }
         // && binds tighter than ||, so either neighbouring turn is enough.
-        return i > 0 && segments[i - 1].Kind == SegmentKind.Turn
-            || i + 1 < segments.Length && segments[i + 1].Kind == SegmentKind.Turn;
+        return i > 0 && segments[i - 1].Bend != 0
+            || i + 1 < segments.Length && segments[i + 1].Bend != 0;
     }
 
     public static double StandHeight => 108 * Math.Tan(Math.Atan(22 / 108d) + PitchAdd * Math.PI / 180);
@@ -328,7 +328,7 @@ public sealed partial class RaceDirector
         }
         if (skies && vistas != null)
         {
-            extras.AddRange(Vistas(race, vistas)
+            extras.AddRange(VistaSpans(race, vistas)
                 .Where(v => SkyFits(race, extras, v))
                 .Select(v => new Extra(v.Item1, Kind.Sky, [], v.Item2))
                 .ToList());
@@ -384,7 +384,7 @@ public sealed partial class RaceDirector
     public static Kind? StandIn(Kind kind, IReadOnlySet<Kind> forbidden)
     {
         bool onSubject = kind is Kind.Duel or Kind.Push or Kind.Yours or Kind.Ahead or Kind.Chasers;
-        Kind first = onSubject ? Kind.Follow : Kind.Wide;
+        Kind first = onSubject ? Kind.Push : Kind.Overview;
         // Replacements are tried in this order. When all are barred the result is null and the
         // shot is left as it is.
         foreach (Kind candidate in new[] { first, Kind.Pack, Kind.Leaders, Kind.Overview, Kind.Profile })

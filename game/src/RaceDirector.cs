@@ -328,13 +328,13 @@ public sealed partial class RaceDirector
         var winner = race.Placings[0];
         foreach (var e in race.Events)
         {
-            if (e.Racer != winner || e.Kind is not (RaceEventKind.Boost or RaceEventKind.Dash or RaceEventKind.Spurt))
+            if (e.Racer != winner || e.Kind is not (RaceEventKind.Move or RaceEventKind.Charge or RaceEventKind.Ability))
                 continue;
             // The tick and the segment are clamped so events outside the recorded frames or
             // segments still resolve.
             var at = race.Frames[Math.Clamp(e.Tick, 0, race.Frames.Count - 1)].Racers[winner];
-            if (at.Action != RacerAction.Stunned &&
-                race.Course.Segments[Math.Clamp((int)at.Segment, 0, race.Course.Segments.Length - 1)].Kind == SegmentKind.Straight)
+            if (at.Action != RacerAction.Stumble &&
+                race.Course.Segments[Math.Clamp((int)at.Segment, 0, race.Course.Segments.Length - 1)].Kind == SegmentKind.Run)
                 yield return e;
         }
     }
@@ -345,9 +345,9 @@ public sealed partial class RaceDirector
     {
         foreach (var e in race.Events)
         {
-            if (e.Kind != RaceEventKind.Passed || e.Racer < 0 || RaceEventReading.RanInto(e)) continue;
+            if (e.Kind != RaceEventKind.Obstacle || e.Racer < 0 || RaceEventReading.RanInto(e)) continue;
             var at = race.Frames[Math.Clamp(e.Tick, 0, race.Frames.Count - 1)].Racers[e.Racer];
-            if (at.Rank <= 1 && at.Action != RacerAction.Stunned)
+            if (at.Rank <= 1 && at.Action != RacerAction.Stumble)
                 yield return (e.Tick / 20.0, e.Racer);
         }
     }
