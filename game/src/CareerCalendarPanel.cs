@@ -77,7 +77,7 @@ public partial class CareerCalendarPanel : CareerMoment
     /// <summary>
     ///     A tap stop's height: the theme's floor on a phone, 48 elsewhere.
     /// </summary>
-    private static int TapHeight => CareerTheme.Phone ? (int)Math.Ceiling(CareerTheme.TapFloor) : 48;
+    private static int TapHeight => CareerTheme.Phone ? (int)Math.Ceiling((double)CareerTheme.TapFloor) : 48;
 
     protected override float Width => Math.Min(GetViewportRect().Size.X - 32, CareerTheme.OnPhone<float>(1240f, 1520f));
 

@@ -17,7 +17,7 @@ public static class CareerCoachLook {
 
 	// Pink over cream washes entry text and row icons out. Take the same step
 	// we take toward ink for green and amber
-	public static Color Pink => Skin.Light ? new Color("d0247c") : new Color("ff4fa3");
+	public static Color Pink => CareerTheme.Skin.Light ? new Color("d0247c") : new Color("ff4fa3");
 
 	/// <summary>
 	/// First letter kept as stored, remainder lowercased; an empty or one-character name would fail
@@ -67,7 +67,7 @@ public static class CareerCoachLook {
 		var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
 		row.AddThemeConstantOverride("separation", 4);
 		box.AddChild(row);
-		var label = Text(text, Label, size, ink); label.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+		var label = Text(text, CareerTheme.Label, size, ink); label.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(label);
 		// A coached aptitude carries the chip's letter: the grade it lands at
 		if (grade != null) {
@@ -89,7 +89,7 @@ public static class CareerCoachLook {
 		var word = AptName(a).ToUpperInvariant();
 		// The track plate under dark ink. The gold or silver this used reads as
 		// yellow type on cream. The printed grade keeps the league colours
-		return Chip(word, Skin.Light ? Inset.Darkened(0.06f) : FrameMid, Ink, stars, size,
+		return Chip(word, CareerTheme.Skin.Light ? Inset.Darkened(0.06f) : FrameMid, Ink, stars, size,
 			grade is Grade rank ? CareerSetupScreen.GradeColor(rank) : null, grade?.ToString());
 	}
 
@@ -144,7 +144,7 @@ public static class CareerCoachLook {
 		var start = Text(from.ToString(), Display, Math.Max(10, size - 6), Muted);
 		start.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(start);
-		var arrow = Text("▶", Label, Math.Max(8, size - 12), Pink);
+		var arrow = Text("▶", CareerTheme.Label, Math.Max(8, size - 12), Pink);
 		arrow.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(arrow);
 		row.AddChild(Text(to.ToString(), Display, size, PaddockText.GradeInk(to)));
@@ -162,7 +162,7 @@ public static class CareerCoachLook {
 		// An empty row is hidden rather than left as a bare label, and nothing below runs.
 		row.Visible = shown.Count > 0;
 		if (shown.Count == 0) return;
-		var mark = Text(GameText.Get("coach.row.coached"), Label, 15, Readable(Pink));
+		var mark = Text(GameText.Get("coach.row.coached"), CareerTheme.Label, 15, Readable(Pink));
 		mark.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(mark);
 		// Pills go in a flow container with ExpandFill so many raises wrap onto new lines instead
@@ -178,7 +178,7 @@ public static class CareerCoachLook {
 			var inner = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
 			inner.AddThemeConstantOverride("separation", 5);
 			pill.AddChild(inner);
-			var apt = Text(AptName(one.Aptitude).ToUpperInvariant(), Label, 14, Ink);
+			var apt = Text(AptName(one.Aptitude).ToUpperInvariant(), CareerTheme.Label, 14, Ink);
 			apt.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 			inner.AddChild(apt);
 			inner.AddChild(Raised(one.From, one.To, 20));
@@ -210,7 +210,7 @@ public static class CareerCoachLook {
 		if (!content.Coaches.On || CoachPicks.Lessons(content, h, pack) is not { } t) return null;
 		var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Pass };
 		row.AddThemeConstantOverride("separation", 6);
-		var tag = Text(GameText.Get("coach.teaches"), Label, 15, Readable(Pink));
+		var tag = Text(GameText.Get("coach.teaches"), CareerTheme.Label, 15, Readable(Pink));
 		tag.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(tag);
 		row.AddChild(StatChip(t.Stat, t.StatStars));
@@ -229,7 +229,7 @@ public static class CareerCoachLook {
 			// No sublines: the rows clip titles at one line
 			var lead = Text(GameText.Format("coach.hall.with", Args(
 				("names", GameText.List(h.CoachList.Select(c => Name(pack, c.Species).ToUpperInvariant()).ToList(), false)))),
-				Label, 14, Muted);
+				CareerTheme.Label, 14, Muted);
 			lead.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 			lead.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 			// Coach names clip at one line instead of wrapping, and the full list with each

@@ -71,7 +71,7 @@ public partial class CareerTeachChoices : HFlowContainer
         VBoxContainer body = new() { MouseFilter = MouseFilterEnum.Ignore };
         body.AddThemeConstantOverride("separation", 8);
         popup.AddChild(body);
-        body.AddChild(Text(GameText.Get("coach.favourite.pick"), Label, 14, Muted));
+        body.AddChild(Text(GameText.Get("coach.favourite.pick"), CareerTheme.Label, 14, Muted));
         // There are at most three columns, and the rows round up. Seven favourites give three
         // columns and three rows. Count is never zero here, because the picker only opens with two
         // or more favourites.
@@ -133,7 +133,7 @@ public partial class CareerTeachChoices : HFlowContainer
         var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Alignment = BoxContainer.AlignmentMode.Center };
         row.AddThemeConstantOverride("separation", 6);
         _favourite.AddChild(row);
-        Label word = Text(GameText.Get("coach.favourite"), Label, 14, Muted);
+        Label word = Text(GameText.Get("coach.favourite"), CareerTheme.Label, 14, Muted);
         word.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(word);
         string current = Selected.Favourite;
@@ -142,7 +142,7 @@ public partial class CareerTeachChoices : HFlowContainer
         row.AddChild(CareerSparkLook.WhiteChip(name.ToUpperInvariant(), 3, 14, true));
         if (Editable && _favourites.Count > 1)
         {
-            Label caret = Text("▾", Label, 14, Muted);
+            Label caret = Text("▾", CareerTheme.Label, 14, Muted);
             caret.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             row.AddChild(caret);
         }
@@ -160,7 +160,7 @@ public partial class CareerTeachChoices : HFlowContainer
         var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Alignment = BoxContainer.AlignmentMode.Center };
         row.AddThemeConstantOverride("separation", 5);
         toggle.AddChild(row);
-        Label label = Text(text, Label, 15, Ink);
+        Label label = Text(text, CareerTheme.Label, 15, Ink);
         label.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(label);
         if (grade != null)
