@@ -702,4 +702,40 @@ public sealed partial class Hd2dTerrain
         _boards.Clear();
         _blocks.Clear();
     }
+
+    // The furniture's paints.
+    private static readonly Color Navy = new("1c2c5c");
+    private static readonly Color Gold = new("e8b830");
+    private static readonly Color Wood = new("8a5a35");
+    private static readonly Color PostGrey = new("a0a8b0");
+    private static readonly Color LogPost = new("6b4a2b");
+    private static readonly Color FinishRed = new("c53030");
+    private static readonly Color BoardBack = new("2d3748");
+
+    // The faces made once and shared, by what they show.
+    private static readonly Dictionary<int, Image> Plates = new();
+    private static readonly Dictionary<string, Image> Banners = new();
+    private static readonly Dictionary<(Image, Color), Image> Backs = new();
+    private static readonly Dictionary<(int, Color, Color), Image> ChevronFaces = new();
+    private static readonly Dictionary<string, Image> NameBoards = new();
+    private static readonly Dictionary<Color, (byte, byte, byte, byte)> StoredColours = new();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TrackGeometry, (float X, Image Board)[]> NameBoardPlaces = new();
+
+    // The distance plates' 3x5 digits, row by row, 1 for a lit pixel.
+    private static readonly string[] Digits =
+    {
+        "111101101101111", "010110010010111", "111001111100111", "111001111001111", "101101111001001",
+        "111100111001111", "111100111101111", "111001001001001", "111101111101111", "111101111001111",
+    };
+
+    // The finish gate's span along the run, its banner's width about the line, which the bunting
+    // and the stands leave clear.
+    private (float, float)? FinishGateGap
+    {
+        get
+        {
+            float x = Geometry.TotalX * U, half = Banner("FINISH", FinishRed).GetWidth() * U / 2f;
+            return (x - half, x + half);
+        }
+    }
 }

@@ -472,4 +472,18 @@ public sealed partial class Hd2dTerrain : Node3D
         _hedge = made;
         return made;
     }
+
+    // The fences' and the town's paints.
+    private static readonly Color FenceLine = new("3b2414");
+    private static readonly Color FenceDark = new("6b4423");
+    private static readonly Color FenceWood = new("8a5a35");
+    private static readonly Color FenceLit = new("b98552");
+    private static readonly Color FenceShine = new("d6a36a");
+    private static readonly Color FenceCap = new("e8c08a");
+    private static readonly Color TownLine = new("2d1b0e");
+    private static readonly Color TownBrick = new("b5533c");
+    private static readonly Color[] TownRoofs = { new("d0453a"), new("3f6fc4"), new("4f9a4a"), new("c98a2c"), new("7a4fa0") };
+
+    // A town picture from the objects sheet, by name.
+    private static Texture2D TownPicture(string name) => GD.Load<Texture2D>($"res://content/tiles/objects/{name}.png");
 }

@@ -490,4 +490,11 @@ public sealed partial class Hd2dTerrain : Node3D
 		}
 		return null;
 	}
+
+	// The venues' own turn styles; any other venue takes the plain red and white.
+	private static readonly Dictionary<string, TurnStyle> TurnStyles = new();
+	private static readonly TurnStyle PlainTurns = new(new Color("e53e3e"), Colors.White, new Color("1c2c5c"), new Color("f6e05e"));
+
+	// The rows a wild creature may face or glance along its picture sheet.
+	private static readonly int[] Facings = { 0, 1, 2, 3 };
 }

@@ -618,4 +618,40 @@ public sealed partial class Hd2dTerrain : Node3D
         }
         return _berryTrees;
     }
+
+    // Vertices at or behind the track's far edge are the far side's; past the foot of the near
+    // face, the near side's.
+    static float BehindZ => TrackFarZ;
+    static float NearSightZ => FootZ;
+
+    // How far out the near country's rows lie past the foot, and the far land's rows past FarZ.
+    static readonly float[] NearRows = { 0f, 2f, 5f, 10f, 20f, 40f, 80f, 140f, 250f, 400f, 700f };
+    static readonly float[] FarRows = { 0f, 4f, 10f, 20f, 40f, 70f, 110f, 160f, FarBack, 400f, 650f, 1000f };
+
+    // The ground's height at the foot of the near face.
+    float EdgeY(float x) => HeightAt(x, FootZ);
+
+    // Fractal value noise over (x, z), about 0 to 1: each octave twice the detail at half the weight.
+    static float Fbm(float x, float z, int octaves)
+    {
+        float sum = 0f, weight = 0.5f, total = 0f;
+        for (int o = 0; o < octaves; o++)
+        {
+            int ix = Mathf.FloorToInt(x), iz = Mathf.FloorToInt(z);
+            float fx = x - ix, fz = z - iz;
+            fx = fx * fx * (3f - 2f * fx);
+            fz = fz * fz * (3f - 2f * fz);
+            float a = Mathf.Lerp(TerrainLayer.Hash(ix, iz, 90 + o), TerrainLayer.Hash(ix + 1, iz, 90 + o), fx);
+            float b = Mathf.Lerp(TerrainLayer.Hash(ix, iz + 1, 90 + o), TerrainLayer.Hash(ix + 1, iz + 1, 90 + o), fx);
+            sum += weight * Mathf.Lerp(a, b, fz);
+            total += weight;
+            x *= 2f;
+            z *= 2f;
+            weight *= 0.5f;
+        }
+        return sum / total;
+    }
+
+    // A stable value in [0, 1) for a number and a salt.
+    static float Hash(int a, int salt) => TerrainLayer.Hash(a, 0, salt);
 }

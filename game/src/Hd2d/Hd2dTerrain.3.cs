@@ -507,4 +507,14 @@ public sealed partial class Hd2dTerrain : Node3D
                 : Theme.Looks[seg].Walls
             : _rock;
     public override void _Ready() { if (!InSteps) BuildSteps.RunAll(Build()); }
+
+    // Who fills the stands: "trainers", "pokemon" or "mixed".
+    public static string Crowd = "mixed";
+    // The racing teams' colours, whose supporters take most of the banked seats; none, no supporters.
+    public static Color[] Teams = System.Array.Empty<Color>();
+    // The pictures drawn once and kept: each strip's frames, rows and rates; the crowds by seed and
+    // state; the supporters by posture, team and count.
+    static readonly Dictionary<Texture2D, (int Frames, int Rows, float, float)> CrowdStrips = new();
+    static readonly Dictionary<string, (List<(Texture2D Picture, float Height)> list, ulong resume)> KeptCrowds = new();
+    static readonly Dictionary<string, List<(Texture2D Picture, float Height)>> KeptSupporters = new();
 }

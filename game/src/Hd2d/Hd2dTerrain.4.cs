@@ -756,4 +756,18 @@ public sealed partial class Hd2dTerrain
 		if (Theme.Weather == "Fog") density += 0.3f;
 		return Mathf.Min(1f, density);
 	}
+
+	// The growth the country allows: the trees it grows, their size, whether trees stand
+	// freely, how often a lone tree or rock stands where they don't, and the stones' tone.
+	private (Texture2D[] Flora, float EraSize, bool AllowTrees, float Chance, Color Green) Flora()
+	{
+		var trees = new[] { GD.Load<Texture2D>("res://content/tiles/objects/Tree_Town.png") };
+		var stone = Theme.Walls.WallTone;
+		return Theme.Horizon switch
+		{
+			"dunes" or "volcano" => (trees, 0.8f, false, 0.02f, stone),
+			"peaks" or "snowfield" => (trees, 1.2f, true, 0.06f, stone),
+			_ => (trees, 1f, true, 0.04f, stone),
+		};
+	}
 }

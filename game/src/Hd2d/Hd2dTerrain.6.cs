@@ -524,7 +524,7 @@ public sealed partial class Hd2dTerrain : Node3D
         // The bush set is built on the first call from the theme then in force, and it is not
         // rebuilt afterwards.
         _bushes ??= new(Array.ConvertAll(Theme.Looks, l => l.Walls.Lone())) { Theme.Far.Lone(), Theme.Walls.Lone() };
-        bool tree = ((Resource)tex).ResourcePath.Contains("Tree_Town") || Pines.ContainsValue(tex) || Array.IndexOf(Flora().Species, tex) >= 0;
+        bool tree = ((Resource)tex).ResourcePath.Contains("Tree_Town") || Pines.ContainsValue(tex) || Array.IndexOf(Flora().Flora, tex) >= 0;
         bool flower = Tufts.ContainsValue(tex) || Flowers.ContainsValue(tex);
         bool bush = _bushes.Contains(tex);
         bool rock = Rocks.ContainsValue(tex) || Cacti.ContainsValue(tex);
@@ -538,4 +538,8 @@ public sealed partial class Hd2dTerrain : Node3D
 
     private static Shader TileShader => _tileShader ??= GD.Load<Shader>("res://shaders/hd2d_tile.gdshader");
     private static Shader GroundShader => _groundShader ??= GD.Load<Shader>("res://shaders/hd2d_ground.gdshader");
+
+    // The flags' and the pennants' colours.
+    private static readonly Color[] FlagColours = { new("e53e3e"), new("3182ce"), new("ecc94b"), new("38a169") };
+    private static readonly Color[] PennantColours = { new("e53e3e"), new("f6e05e"), new("3182ce"), new("f7fafc"), new("38a169") };
 }

@@ -490,4 +490,12 @@ public sealed partial class Hd2dTerrain : Node3D
             }
         return pic.Body();
     }
+
+    // The kinds of picture the country's own painters made and kept, by name; a picture found
+    // here takes its kind's solid shape.
+    static readonly Dictionary<string, Texture2D> Pines = new();
+    static readonly Dictionary<string, Texture2D> Rocks = new();
+    static readonly Dictionary<string, Texture2D> Cacti = new();
+    static readonly Dictionary<string, Texture2D> Flowers = new();
+    static readonly Dictionary<string, Texture2D> Tufts = new();
 }

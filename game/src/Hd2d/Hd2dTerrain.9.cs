@@ -715,4 +715,72 @@ public sealed partial class Hd2dTerrain : Node3D
 		// The texture is only uploaded when some fade actually changed.
 		if (changed) _fadeTexture.Update(_fadeImage);
 	}
+
+	// The stairs' and ladders' timber, as the flat track draws it.
+	private static readonly Color Timber = new("8a5a35");
+	private static readonly Color TimberDark = new("4f321f");
+	private static readonly Color TimberLight = new("b98552");
+
+	// Whether the country is green: the theme's walls are.
+	private bool GreenLand => Green(Theme.Walls.WallTone);
+
+	// Adds a board facing the camera where it stands: its foot on the spot, sunk by its picture's
+	// empty foot, size tall and as wide as its picture; batched by picture when the build flushes.
+	// Boards under the stands are left out outside the stands' own pass.
+	void Billboard(Texture2D tex, Vector3 at, float size, bool fromWall = false, bool flip = false, bool lively = false)
+	{
+		if (tex == null || UnderStands(at)) return;
+		float wide = size * tex.GetWidth() / tex.GetHeight();
+		var where = new Vector3(at.X, at.Y + size / 2f - size * Sink(tex), at.Z);
+		var key = (tex, fromWall, lively);
+		if (!_billboards.TryGetValue(key, out var spots)) _billboards[key] = spots = new List<Transform3D>();
+		spots.Add(new Transform3D(Basis.Identity.Scaled(new Vector3(flip ? -wide : wide, size, 1f)), where));
+	}
+
+	// Every board added so far, one batch per picture; boards by the wall cast shadows.
+	void FlushBillboards()
+	{
+		foreach (var ((tex, fromWall, lively), spots) in _billboards) Batch(tex, spots, fromWall, lively);
+		_billboards.Clear();
+	}
+
+	// The share of a picture's height below its lowest solid row, so its visible foot stands on the ground.
+	static readonly Dictionary<Texture2D, float> Sinks = new();
+	static float Sink(Texture2D tex)
+	{
+		if (Sinks.TryGetValue(tex, out float sink)) return sink;
+		var img = tex.GetImage();
+		if (img.IsCompressed()) img.Decompress();
+		int h = img.GetHeight(), w = img.GetWidth(), empty = 0;
+		for (int y = h - 1; y >= 0; y--)
+		{
+			bool any = false;
+			for (int x = 0; x < w && !any; x++) any = img.GetPixel(x, y).A > 0.5f;
+			if (any) break;
+			empty++;
+		}
+		return Sinks[tex] = (float)empty / h;
+	}
+
+	// A boulder picture in a tone, one of four shapes, or flat as a slab; drawn once and kept.
+	static readonly Dictionary<(Color, int, bool), Texture2D> Boulders = new();
+	static Texture2D Boulder(Color tone, int kind, bool flat = false)
+	{
+		if (Boulders.TryGetValue((tone, kind, flat), out var made)) return made;
+		int w = flat ? 20 : 16, h = flat ? 8 : 12;
+		var img = Image.CreateEmpty(w, h, false, Image.Format.Rgba8);
+		float cx = (w - 1) / 2f, cy = h - 1, rx = w / 2f - 0.5f, ry = h - 0.5f;
+		for (int y = 0; y < h; y++)
+			for (int x = 0; x < w; x++)
+			{
+				// A dome over its foot, its outline bumped by the kind.
+				float dx = (x - cx) / rx, dy = (y - cy) / ry;
+				float bump = 0.08f * Mathf.Sin((x + kind * 3) * 1.3f);
+				float d = dx * dx + dy * dy;
+				if (d > 1f + bump) continue;
+				var c = d > 0.8f + bump ? tone.Darkened(0.55f) : dx + dy < -0.6f ? tone.Lightened(0.25f) : dx > 0.3f ? tone.Darkened(0.2f) : tone;
+				img.SetPixel(x, y, new Color(c, 1f));
+			}
+		return Boulders[(tone, kind, flat)] = ImageTexture.CreateFromImage(img);
+	}
 }

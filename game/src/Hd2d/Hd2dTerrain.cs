@@ -599,4 +599,10 @@ public sealed partial class Hd2dTerrain : Node3D
             Billboard(tex, at, size, false, false, false);
         }
     }
+
+    // Whether the ground is layered into landforms, whose cliffs then stand steeper.
+    private bool Layered => Land.Any;
+
+    // Whether the kit builds the course's furniture: with the kit's dressing on.
+    private static bool KitFurniture => Art.ArtCourse.On;
 }
