@@ -433,7 +433,7 @@ public partial class CareerCamp : Control
         ShowGuideLine(tip, page, then, false);
     }
 
-    private static Rect2? Around(Control[] targets)
+    private static Rect2? Around(params Control[] targets)
     {
         Rect2? union = null;
         foreach (var target in targets)
