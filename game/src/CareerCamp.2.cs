@@ -368,7 +368,7 @@ public partial class CareerCamp : Control
 	{
 		// standby box (top left) - the date, the camp life
 		var box = Window(16, 8);
-		box.Position = new Vector2(14 - EdgeGap + Safe.X, 12 + Safe.Y);
+		box.Position = new Vector2(14 - EdgeGap + Safe.L, 12 + Safe.T);
 		_hud.AddChild(box);
 		_dateWindow = box;
 		var col = VBox(CareerTheme.OnPhone(1, 3));

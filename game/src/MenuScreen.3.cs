@@ -302,7 +302,7 @@ public partial class MenuScreen : Node
         // The newest hall entry's species, by its name in the game.
         var entry = collection?.Hall.LastOrDefault();
         string star = null;
-        if (entry != null && Pack.AllSpecies.FirstOrDefault(s => s.Key == entry.Racer.Species) is { } species)
+        if (entry != null && Pack.AllSpecies.FirstOrDefault(s => s.Key == entry.Species) is { } species)
             star = GameText.Name(species);
         // First throws when the pack has no "chansey" species, so the tour depends on it being
         // there.
@@ -339,7 +339,7 @@ public partial class MenuScreen : Node
         var e = RailPt(8f);
         // r and b are read by this code as offsets from the right and bottom edges, so each gets
         // the margin e added to its inset.
-        float l = area.L + e, t = area.T + e, r = area.R + e, b = area.B + e;
+        float l = area.Left + e, t = area.Top + e, r = area.Right + e, b = area.Bottom + e;
         float g = RailPt(RailWidth), body = l + g + RailPt(10f), chip = PageScale.H(64), bandTop = RailPt(8f);
         var saved = CareerFiles.ReadCollection();
         _chip = TrainerChip(TrainerRank.Standing(Content, saved));
