@@ -215,10 +215,10 @@ public sealed partial class Hd2dTerrain : Node3D
 			int h = rise[i, j], i1 = i;
 			while (i1 + 1 < n && rise[i1 + 1, j] == h && !done[i1 + 1, j]) i1++;
 			int j1 = j;
-			while (j1 + 1 < n && Eq(j1 + 1)) j1++;
+			while (j1 + 1 < n && RowFree(rise, done, i, i1, h, j1 + 1)) j1++;
 			// Claims the whole block so its cells are not emitted again.
 			for (int y = j; y <= j1; y++) for (int x = i; x <= i1; x++) done[x, y] = true;
-			Emit(Pt(i, j, h), Pt(i1 + 1, j, h), Pt(i1 + 1, j1 + 1, h), Pt(i, j1 + 1, h), Vector3.Up);
+			AddQuad(to, GridVertex(x0, z0, i, j, h), GridVertex(x0, z0, i1 + 1, j, h), GridVertex(x0, z0, i1 + 1, j1 + 1, h), GridVertex(x0, z0, i, j1 + 1, h), Vector3.Up);
 		}
 		(int di, int dj)[] sides = [(1, 0), (-1, 0), (0, 1), (0, -1)];
 		foreach (var (di, dj) in sides)
@@ -230,11 +230,11 @@ public sealed partial class Hd2dTerrain : Node3D
 			for (int t = 0; t < n;)
 			{
 				int i = alongJ ? s : t, j = alongJ ? t : s;
-				int h = At(i, j), h2 = At(i + di, j + dj);
+				int h = RiseOf(rise, n, i, j), h2 = RiseOf(rise, n, i + di, j + dj);
 				// Only a drop to a lower neighbour gets a wall; equal or rising steps are skipped
 				// here and walled from the other side.
 				if (h <= h2) { t++; continue; }
-				int k = Kind(i, j);
+				int k = FaceSide(n, di, dj, i, j);
 				// The longest run with the same heights and kind either side.
 				int t2 = t;
 				// Merges neighbouring cells into one wall while both heights and the kind match,
@@ -242,7 +242,7 @@ public sealed partial class Hd2dTerrain : Node3D
 				while (t2 + 1 < n)
 				{
 					int ni = alongJ ? s : t2 + 1, nj = alongJ ? t2 + 1 : s;
-					if (At(ni, nj) != h || At(ni + di, nj + dj) != h2 || Kind(ni, nj) != k) break;
+					if (RiseOf(rise, n, ni, nj) != h || RiseOf(rise, n, ni + di, nj + dj) != h2 || FaceSide(n, di, dj, ni, nj) != k) break;
 					t2 = t2 + 1;
 				}
 				// The wall lies on the far cell boundary when facing the positive way, the near
@@ -250,10 +250,10 @@ public sealed partial class Hd2dTerrain : Node3D
 				int edge = alongJ
 					? di > 0 ? s + 1 : s
 					: dj > 0 ? s + 1 : s;
-				var (a0, a1) = EdgeOf(t);
-				var (b0, b1) = EdgeOf(t2 + 1);
+				var (a0, a1) = EdgeCell(alongJ, edge, t);
+				var (b0, b1) = EdgeCell(alongJ, edge, t2 + 1);
 				float col = n + k + 0.5f;
-				Emit(Wall(a0, a1, h2), Wall(b0, b1, h2), Wall(b0, b1, h), Wall(a0, a1, h), n2);
+				AddQuad(to, WallVertex(x0, z0, a0, a1, h2, col), WallVertex(x0, z0, b0, b1, h2, col), WallVertex(x0, z0, b0, b1, h, col), WallVertex(x0, z0, a0, a1, h, col), n2);
 				t = t2 + 1;
 			}
 		}
@@ -497,4 +497,35 @@ public sealed partial class Hd2dTerrain : Node3D
 
 	// The rows a wild creature may face or glance along its picture sheet.
 	private static readonly int[] Facings = { 0, 1, 2, 3 };
+
+	// A vent's crater: a VentWide-square field of heights in grid steps, a ring of rock about a
+	// VentHole-wide mouth, and its picture, the tops at each cell's own pixel and, past the field,
+	// one column of wall colour for each side a wall faces (FaceSide), a row a step.
+	private (int[,] Rise, Image Picture) VentPicture()
+	{
+		const int n = VentWide;
+		var rise = new int[n, n];
+		int tallest = 0;
+		for (int j = 0; j < n; j++)
+			for (int i = 0; i < n; i++)
+			{
+				float r = new Vector2(i + 0.5f - n / 2f, j + 0.5f - n / 2f).Length();
+				// The mouth sits one step up; the ring peaks five steps up at a third of the way out.
+				int h = r < VentHole / 2f ? 1 : r > n / 2f - 1 ? 0 : Mathf.RoundToInt(5f * (1f - Mathf.Abs(r - 13f) / 7f));
+				rise[i, j] = Mathf.Max(0, h);
+				tallest = Mathf.Max(tallest, rise[i, j]);
+			}
+		var rock = _rock?.WallTone ?? new Color("6b5e55");
+		var picture = Image.CreateEmpty(n + 3, Mathf.Max(n, tallest + 1), false, Image.Format.Rgba8);
+		for (int j = 0; j < n; j++)
+			for (int i = 0; i < n; i++)
+			{
+				float r = new Vector2(i + 0.5f - n / 2f, j + 0.5f - n / 2f).Length();
+				picture.SetPixel(i, j, r < VentHole / 2f ? new Color("2a2320") : rock.Lightened(0.06f * rise[i, j]));
+			}
+		for (int t = 0; t < picture.GetHeight(); t++)
+			for (int side = 0; side < 3; side++)
+				picture.SetPixel(n + side, t, rock.Darkened(0.15f + 0.12f * side));
+		return (rise, picture);
+	}
 }

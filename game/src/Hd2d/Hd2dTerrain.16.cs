@@ -145,4 +145,8 @@ public sealed partial class Hd2dTerrain : Godot.Node3D {
 		public int Count;
 		public PondMeshData(int n) { At = new Vector3[n]; Normal = new Vector3[n]; Uv = new Vector2[n]; Up = new Vector2[n]; }
 	}
+
+	// Whether a pixel lies inside the glyph; outside its box counts as open.
+	static bool InGlyph(bool[,] glyph, int w, int h, int x, int y) =>
+		x >= 0 && y >= 0 && x < w && y < h && glyph[x, y];
 }

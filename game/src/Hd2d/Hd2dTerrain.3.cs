@@ -517,4 +517,28 @@ public sealed partial class Hd2dTerrain : Node3D
     static readonly Dictionary<Texture2D, (int Frames, int Rows, float, float)> CrowdStrips = new();
     static readonly Dictionary<string, (List<(Texture2D Picture, float Height)> list, ulong resume)> KeptCrowds = new();
     static readonly Dictionary<string, List<(Texture2D Picture, float Height)>> KeptSupporters = new();
+
+    // Paints a small figure into an image, and rims it in the line colour wherever an empty pixel
+    // touches a painted one.
+    static void Outline(Godot.Image image, Godot.Color[,] paint, int w, int h, Godot.Color line)
+    {
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++)
+            {
+                if (paint[x, y].A > 0f) { image.SetPixel(x, y, paint[x, y]); continue; }
+                bool touches = false;
+                for (int dy = -1; dy <= 1 && !touches; dy++)
+                    for (int dx = -1; dx <= 1 && !touches; dx++)
+                        touches = x + dx >= 0 && y + dy >= 0 && x + dx < w && y + dy < h && paint[x + dx, y + dy].A > 0f;
+                if (touches) image.SetPixel(x, y, line);
+            }
+    }
+
+    // Where berries may hang on a canopy: the quarter faced, and the spot across and up it in
+    // model pixels about the canopy's centre.
+    static readonly (int Quarter, float Across, float Up)[] BerrySpots =
+    {
+        (0, -6f, 2f), (0, 5f, -4f), (1, -3f, 6f), (1, 7f, -2f),
+        (2, 4f, 3f), (2, -7f, -5f), (3, 0f, -1f), (3, 6f, 5f),
+    };
 }

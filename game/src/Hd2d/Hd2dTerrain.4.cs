@@ -162,6 +162,11 @@ public sealed partial class Hd2dTerrain
 		for (float x = g.TotalX + RailBefore; x < g.TotalX + 3000f; x += RailBefore)
 			ewy(x, n - 1);
 
+		// One sample of the profile: the ground under track x in world units, up positive, on
+		// segment s; a glide's samples take the drop's sink across the live bands.
+		void ewy(float x, int s) =>
+			_profile.Add((x * U, -GroundPx(x, s) * U, g.Course.Segments[s].Kind == SimSegKind.Fly, s));
+
 		float mean = 0f;
 		foreach (var s in _profile) mean += s.Y;
 		// An empty profile would make this a division by zero; the loops above always add at least

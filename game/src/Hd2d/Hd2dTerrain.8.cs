@@ -498,4 +498,35 @@ public sealed partial class Hd2dTerrain : Node3D
     static readonly Dictionary<string, Texture2D> Cacti = new();
     static readonly Dictionary<string, Texture2D> Flowers = new();
     static readonly Dictionary<string, Texture2D> Tufts = new();
+
+    // The ruins' outline, and their columns and drums made once by height, wholeness and stone.
+    static readonly Color RuinLine = new("2d2a26");
+    static readonly Dictionary<(int, bool, Color), Hd2dVoxel.Body> RuinColumns = new();
+    static readonly Dictionary<Color, Hd2dVoxel.Body> RuinDrums = new();
+
+    // One of six carved glyphs, 8 by 10, as the pixels cut: strokes of a made-up script.
+    static IEnumerable<(int X, int Y)> RuinGlyph(int kind)
+    {
+        for (int y = 0; y < 10; y++)
+            for (int x = 0; x < 8; x++)
+            {
+                bool cut = kind switch
+                {
+                    0 => x == 1 || y == 0 || y == 9,
+                    1 => x == 3 || x == 4 || y == 4,
+                    2 => x == y * 7 / 9 || y == 9,
+                    3 => (x == 0 || x == 7) && y < 8 || y == 8,
+                    4 => y == 1 || y == 5 || x == 6 && y < 6,
+                    _ => x == 1 || x == 6 || y == 0 && x > 1 && x < 6,
+                };
+                if (cut) yield return (x, y);
+            }
+    }
+
+    // The tent picture from the objects sheet.
+    static bool IsTent(Texture2D tex) => tex.ResourcePath.EndsWith("Tent.png");
+
+    // The tent's solid body, turned like a lathe from its picture, made once; and its material.
+    static Hd2dVoxel.Body TentBody() => _tentBody ??= Hd2dVoxel.Of(TownPicture("Tent"), Hd2dVoxel.Shape.Lathe, 0f);
+    private ShaderMaterial TentMaterial() => _tentMaterial ??= PropMaterial(TownPicture("Tent"), TentBody());
 }

@@ -783,4 +783,21 @@ public sealed partial class Hd2dTerrain : Node3D
 			}
 		return Boulders[(tone, kind, flat)] = ImageTexture.CreateFromImage(img);
 	}
+
+	// A grass tuft picture in the ground's tone: blades fanning up from a dark foot, made once a tone.
+	static readonly Dictionary<Color, Texture2D> TuftsByTone = new();
+	static Texture2D Tuft(Color tone)
+	{
+		if (TuftsByTone.TryGetValue(tone, out var made)) return made;
+		const int w = 12, h = 10;
+		var img = Image.CreateEmpty(w, h, false, Image.Format.Rgba8);
+		var blade = tone.Lightened(0.1f);
+		foreach (var (foot, lean, tall) in new[] { (3, -2, 7), (5, -1, 9), (6, 1, 10), (8, 2, 8), (10, 1, 6) })
+			for (int y = 0; y < tall; y++)
+			{
+				int x = foot + lean * y / tall;
+				if (x >= 0 && x < w) img.SetPixel(x, h - 1 - y, y < 2 ? tone.Darkened(0.4f) : y > tall - 3 ? blade.Lightened(0.2f) : blade);
+			}
+		return TuftsByTone[tone] = ImageTexture.CreateFromImage(img);
+	}
 }
