@@ -130,7 +130,7 @@ public sealed partial class Hd2dStage
             ({ } l, _) => RigFor(l, ref screen),
             _ => RigFor(own, ref screen),
         };
-        var (offset, pull, kept) = FitPack(rig, pick, PullLimit, ref screen);
+        var (offset, pull, kept) = FitPack(rig, pick, (right ?? own).PullLimit, ref screen);
         _pullBack = Mathf.Lerp(_pullBack, pull, Mathf.Clamp(pan, 0, 1));
         _camera.Rotation = rig.Rotation;
         _camera.Fov = rig.Lens;
