@@ -173,6 +173,29 @@ public partial class RacerNode : Node2D
         }
     }
 
+    /// <summary>Each skill as it plays: the flare when it fires, the rush while a speed skill lasts, the crosses of a heal.</summary>
+    void DrawSkills(CanvasItem canvas)
+    {
+        if (!SpeedFx.Enabled) return;
+        float body = _sprites.BodyHeight * 2f;
+        foreach (var (at, s) in SkillUses)
+        {
+            float age = (float)(_t - at);
+            if (age < 0 || age >= Math.Max(1f, s.Seconds)) continue;
+            Color c = s.Tier == "gold" ? SkillGold : SkillColor(s);
+            int seed = (int)(at * 60) * 31 + Info.Index;
+            if (age < 1f) DrawSkillFlare(canvas, age, c, s.Tier == "gold", body, 1f, new Vector2(0, _footY), seed, StatColour(s), s.Seconds == 0, s.Kind == "debuff");
+            if (s.Kind is "speed" or "accel" && age < s.Seconds) DrawSkillRush(canvas, age, s.Seconds, c, s.Kind == "accel", body, 1f, -_motion.Normalized());
+            if (s.Kind == "recovery" && age < 1f) DrawSkillHeal(canvas, age, c, body, 1f, seed);
+        }
+    }
+
+    /// <summary>A signature's heal, as the crosses a healing skill rises in, over its 1.4 s.</summary>
+    void DrawHeal(CanvasItem canvas, bool front, SignatureCast cast, float a, float h, float body)
+    {
+        if (front) DrawSkillHeal(canvas, a / 1.4f, TypeColor(cast.Skill.Type), body, 1f, cast.Tick);
+    }
+
     /// <summary>Rising crosses for a healing skill, or the recovery effect where pixel art has one.</summary>
     void DrawSkillHeal(CanvasItem canvas, float p, Color c, float body, float u, int seed)
     {

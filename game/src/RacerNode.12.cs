@@ -137,6 +137,20 @@ public partial class RacerNode : Node2D
         }
     }
 
+    /// <summary>The strides and type motes thrown behind the racer, each drawn where it was thrown.</summary>
+    private void DrawKicks(CanvasItem canvas)
+    {
+        foreach (var s in _strides)
+        {
+            var back = -s.Dir.Normalized();
+            DrawGround(canvas, s.Kind, s.P - Position + new Vector2(0, s.V), back, new Vector2(-back.Y, back.X),
+                (float)((_t - s.T) / TrailSeconds), s.Off, (int)(s.T * 60) * 31 + Info.Index, 1f);
+        }
+        foreach (var m in _motes)
+            DrawMote(canvas, TrailOf(m.Effect), TypeColor(m.Effect), m.P - Position + new Vector2(0, m.V), -m.O.Normalized(),
+                Mathf.Min(1f, (float)((_t - m.T) / m.Age)), m.Off, m.K, 1f);
+    }
+
     /// <summary>Kicks whose particles ride the shared batched pass.</summary>
     private static bool Batched(Kick kick) => kick is Kick.Mud or >= Kick.Grass and <= Kick.Ice;
 

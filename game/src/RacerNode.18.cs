@@ -24,7 +24,7 @@ public partial class RacerNode : Node2D
                 // is the one in front, so the same gap test counts followers instead of leaders.
                 RacerFrame back = drafted ? f[j] : f[i], front = drafted ? f[i] : f[j];
                 if (back.Segment != front.Segment || back.OnAlt != front.OnAlt) continue;
-                if (Kind(back) is not (SegmentKind.Track or SegmentKind.Bridge or SegmentKind.Tunnel)) continue;
+                if (Kind(back) is not (SegmentKind.Run or SegmentKind.Fly or SegmentKind.Final)) continue;
                 double gap = (front.Pos - back.Pos).ToDouble();
                 // A gap of 0.5 or less counts as side by side, not slipstreaming; lanes must also
                 // be less than 1.5 apart.
@@ -54,7 +54,7 @@ public partial class RacerNode : Node2D
             {
                 // Corners only count on the main running segments and never on the alternate path;
                 // when corners are switched off this gives 0.
-                if (!_corners || me.OnAlt || Kind(me) is not (SegmentKind.Track or SegmentKind.Bridge or SegmentKind.Tunnel)) return 0;
+                if (!_corners || me.OnAlt || Kind(me) is not (SegmentKind.Run or SegmentKind.Fly or SegmentKind.Final)) return 0;
                 return Math.Abs(_r.Course.Segments[(int)me.Segment].Bend);
             }
 
@@ -62,25 +62,25 @@ public partial class RacerNode : Node2D
             {
                 case Trigger.Var.Start:
                     return t == 0 ? 1 : 0;
-                case Trigger.Var.Third:
+                case Trigger.Var.Phase:
                     // Splits the course into thirds by total length: with a total of 300,
                     // positions below 100 give 0, below 200 give 1, and the rest give 2.
                     return pos * 3d < _total ? 0 : pos * 3d < _total * 2d ? 1 : 2;
                 case Trigger.Var.Progress:
                     // Clamped so a position past the finish or below zero still reads as 0 to 100.
                     return (int)Math.Clamp(Math.Floor(pos * 100d / _total), 0d, 100d);
-                case Trigger.Var.OnTrack:
-                    return Kind(me) == SegmentKind.Track ? 1 : 0;
-                case Trigger.Var.OnHill:
-                    return Kind(me) == SegmentKind.Hill ? 1 : 0;
-                case Trigger.Var.OnHurdle:
-                    return Kind(me) == SegmentKind.Hurdle ? 1 : 0;
-                case Trigger.Var.OnWater:
-                    return Kind(me) == SegmentKind.Water ? 1 : 0;
-                case Trigger.Var.OnBridge:
-                    return Kind(me) == SegmentKind.Bridge ? 1 : 0;
-                case Trigger.Var.OnTunnel:
-                    return Kind(me) == SegmentKind.Tunnel ? 1 : 0;
+                case Trigger.Var.Run:
+                    return Kind(me) == SegmentKind.Run ? 1 : 0;
+                case Trigger.Var.Climb:
+                    return Kind(me) == SegmentKind.Climb ? 1 : 0;
+                case Trigger.Var.Hazard:
+                    return Kind(me) == SegmentKind.Hazard ? 1 : 0;
+                case Trigger.Var.Swim:
+                    return Kind(me) == SegmentKind.Swim ? 1 : 0;
+                case Trigger.Var.Fly:
+                    return Kind(me) == SegmentKind.Fly ? 1 : 0;
+                case Trigger.Var.Final:
+                    return Kind(me) == SegmentKind.Final ? 1 : 0;
                 case Trigger.Var.Chased:
                     // A chaser is anyone up to 3 behind on the same segment and path who is moving
                     // faster.
@@ -88,27 +88,27 @@ public partial class RacerNode : Node2D
                 case Trigger.Var.Blocked:
                     // Blocking needs a slower racer up to 2.5 ahead and in almost the same lane.
                     return Near((o, gap) => gap > 0d && gap < 2.5 && Math.Abs((o.Lane - me.Lane).ToDouble()) < 1d && o.Speed < me.Speed) > 0 ? 1 : 0;
-                case Trigger.Var.Nearby:
+                case Trigger.Var.Near:
                     return Near((_, gap) => Math.Abs(gap) <= 3d);
-                case Trigger.Var.Gained:
+                case Trigger.Var.Overtaking:
                     // Compares the rank with the rank one second (Tps ticks) earlier; a lower rank
                     // number is a better place, and the first second never fires.
                     return t < Tps || me.Rank >= _r.Frames[t - Tps].Racers[i].Rank ? 0 : 1;
-                case Trigger.Var.Lost:
+                case Trigger.Var.Overtaken:
                     return t < Tps || me.Rank <= _r.Frames[t - Tps].Racers[i].Rank ? 0 : 1;
-                case Trigger.Var.Touched:
+                case Trigger.Var.BumpedHard:
                 case Trigger.Var.Bumped:
                     // Fires for the Tps ticks up to and including the contact tick, so a touch at
                     // tick 100 stays visible through tick 100 + Tps - 1.
                     return _touchTicks[i].Exists(x => x <= t && x > t - Tps) ? 1 : 0;
                 case Trigger.Var.Stamina:
                     return me.StaminaPercent;
-                case Trigger.Var.Corner:
+                case Trigger.Var.Bend:
                     return Corner();
-                case Trigger.Var.RightBend:
+                case Trigger.Var.BendRight:
                     // Bend sign gives direction: positive is right, negative is left.
                     return Corner() <= 0 || _r.Course.Segments[(int)me.Segment].Bend <= 0 ? 0 : 1;
-                case Trigger.Var.LeftBend:
+                case Trigger.Var.BendLeft:
                     return Corner() <= 0 || _r.Course.Segments[(int)me.Segment].Bend >= 0 ? 0 : 1;
                 case Trigger.Var.Banked:
                     return Corner() <= 0 || !_r.Course.Segments[(int)me.Segment].Banked ? 0 : 1;
@@ -116,7 +116,7 @@ public partial class RacerNode : Node2D
                     return _handed < 0 ? 1 : 0;
                 case Trigger.Var.RightHanded:
                     return _handed > 0 ? 1 : 0;
-                case Trigger.Var.RailDistance:
+                case Trigger.Var.Lane:
                 {
                     double lane = me.Lane.ToDouble();
                     // Rails with a direction of zero or more count lanes from the far side, so
@@ -134,20 +134,20 @@ public partial class RacerNode : Node2D
                     return frame.Weather == Weather.Clear ? 1 : 0;
                 case Trigger.Var.Rain:
                     return frame.Weather == Weather.Rain ? 1 : 0;
-                case Trigger.Var.Wind:
-                    return frame.Weather == Weather.Wind ? 1 : 0;
-                case Trigger.Var.Fog:
-                    return frame.Weather == Weather.Fog ? 1 : 0;
+                case Trigger.Var.Sun:
+                    return frame.Weather == Weather.Sun ? 1 : 0;
+                case Trigger.Var.Sandstorm:
+                    return frame.Weather == Weather.Sandstorm ? 1 : 0;
                 case Trigger.Var.Snow:
                     return frame.Weather == Weather.Snow ? 1 : 0;
-                case Trigger.Var.Puddle:
-                    return Ground(me) == Hazard.Puddle ? 1 : 0;
+                case Trigger.Var.ToxicMarsh:
+                    return Ground(me) == Hazard.ToxicMarsh ? 1 : 0;
                 case Trigger.Var.Mud:
                     return Ground(me) == Hazard.Mud ? 1 : 0;
-                case Trigger.Var.Grass:
+                case Trigger.Var.TallGrass:
                     return Ground(me) == Hazard.TallGrass ? 1 : 0;
-                case Trigger.Var.Gravel:
-                    return Ground(me) == Hazard.Gravel ? 1 : 0;
+                case Trigger.Var.Embers:
+                    return Ground(me) == Hazard.Embers ? 1 : 0;
                 case Trigger.Var.Ice:
                     return Ground(me) == Hazard.Ice ? 1 : 0;
                 case Trigger.Var.Sand:
@@ -156,7 +156,7 @@ public partial class RacerNode : Node2D
                     return me.OnAlt || !_r.Course.Segments[(int)me.Segment].Downhill ? 0 : 1;
                 case Trigger.Var.Drafting:
                     return Slips(f, i, false) > 0 ? 1 : 0;
-                case Trigger.Var.Drafters:
+                case Trigger.Var.Drafted:
                     return Slips(f, i, true);
                 default:
                     return 0;
