@@ -38,7 +38,7 @@ public sealed partial class Hd2dTerrain : Node3D {
     }
 
     /// <summary>Open water on either side of the track, clear of what is already placed — or, where a lake may be made, a dry spot off the course within the track's depth, flagged as a new lake.</summary>
-    private (Vector3 at, bool lake)? Water(RandomNumberGenerator rng, float x0, float x1, float f, bool lake, System.Collections.Generic.List<Vector3> taken) {
+    private (Vector3 Series, bool Ducks)? Water(RandomNumberGenerator rng, float x0, float x1, float f, bool lake, System.Collections.Generic.List<Vector3> taken) {
         float X(int tries) => Mathf.Lerp(x0, x1, Mathf.Clamp(f + rng.RandfRange(-.12f, .12f) * (1f + tries / 6f), .04f, .96f));
         bool Crowded(float x, float z) => taken.Any(t => new Vector2(t.X - x, t.Z - z).Length() < 1.5f);
         for (int tries = 0; _open != null && tries < 30; tries++) {

@@ -775,4 +775,53 @@ public sealed partial class Hd2dTerrain
 			_ => (trees, 1f, true, 0.04f, stone),
 		};
 	}
+
+	// The landforms the stretches' dressing asks for, landed on the course and settled on the
+	// ground as it stands before them; none where no stretch asks.
+	void PlanLand()
+	{
+		var g = Geometry;
+		var all = new List<TorsaTec.Art.Dressing.Landform>();
+		for (int i = 0; i < g.Course.Segments.Length && i < Theme.Looks.Length; i++)
+			if (Theme.Looks[i].Dress is { } dress)
+				all.AddRange(dress.LandOnCourse(g.StartX[i] * U, TrackFarZ));
+		Land = all.Count == 0 ? TorsaTec.Art.Dressing.Landforms.None : new TorsaTec.Art.Dressing.Landforms(all).Settle(HeightAt);
+	}
+
+	// The hills behind the far bank on a hilly horizon, filed by HillCell-wide cell of x; none
+	// elsewhere. A fixed seed keeps them the same every build.
+	void PlanBackdrop()
+	{
+		_hills = null;
+		if (Theme.Horizon is not ("hills" or "peaks")) return;
+		_hills = new Dictionary<int, List<Hill>>();
+		var rng = new RandomNumberGenerator { Seed = 29 };
+		float from = _profile[0].X - EndReach, to = _profile[^1].X + EndReach;
+		float tall = Theme.Horizon == "peaks" ? 14f : 6f;
+		for (float x = from; x < to; x += rng.RandfRange(10f, 30f))
+		{
+			var hill = new Hill(x, rng.RandfRange(8f, 30f), rng.RandfRange(8f, 20f), rng.RandfRange(5f, 12f), tall * rng.RandfRange(0.4f, 1f));
+			// Filed under every cell its reach touches, so a lookup needs only its own cell.
+			for (int c = Mathf.FloorToInt((x - hill.Rx) / HillCell); c <= Mathf.FloorToInt((x + hill.Rx) / HillCell); c++)
+			{
+				if (!_hills.TryGetValue(c, out var list)) _hills[c] = list = new List<Hill>();
+				list.Add(hill);
+			}
+		}
+	}
+
+	// The cross-section's height back behind the track, raised by the hills whose reach covers
+	// the point: each a smooth dome over its ellipse.
+	float Backdrop(float x, float back, float cross)
+	{
+		if (!_hills.TryGetValue(Mathf.FloorToInt(x / HillCell), out var near)) return cross;
+		float lift = 0f;
+		foreach (var hill in near)
+		{
+			float dx = (x - hill.X) / hill.Rx, dd = (back - hill.D) / hill.Rd;
+			float r = dx * dx + dd * dd;
+			if (r < 1f) lift = Mathf.Max(lift, hill.H * (1f - r) * (1f - r));
+		}
+		return cross + lift;
+	}
 }

@@ -132,7 +132,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private const int PondUnderPlate = 29;
     private List<PondReed> _pondReeds;
     private List<(float, float, int)> _pondPads;
-    private List<(float, float, int)> _pondKept;
+    private List<(float Left, float Right, int Under)> _pondKept;
     private const float WidestNameBoard = 14f;
     private const float SolidReach = 20f;
     private const float SolidBlock = 12f;
