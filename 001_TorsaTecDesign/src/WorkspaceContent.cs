@@ -23,6 +23,11 @@ public static class WorkspaceContent
             Opt("skills.json"), Opt("aptitudes.json"));
     }
 
+    /// <summary>The same pack with one racer put back as <paramref name="racer"/> (matched by key),
+    /// every other racer as it was.</summary>
+    public static ContentPack WithRacer(ContentPack pack, Species racer) =>
+        pack.WithSpecies(pack.Species.Select(s => s.Key == racer.Key ? racer : s).ToList());
+
     /// <summary>The career from <see cref="ContentWorkspace.CareerDir"/>, with the tracks and the
     /// region courses beside it in the pack.</summary>
     public static CareerContent Career(ContentWorkspace ws)

@@ -117,6 +117,8 @@ public sealed class ContentPack
     public ContentPack WithTuning(RaceTuning tuning) => Copy(Courses, tuning, Aptitudes);
     /// <summary>The same pack, with `courses`.</summary>
     public ContentPack WithCourses(IEnumerable<Course> courses) => Copy(courses.ToList(), Tuning, Aptitudes);
+    /// <summary>The same pack, playing with `species`.</summary>
+    public ContentPack WithSpecies(IReadOnlyList<Species> species) => Copy(Courses, Tuning, Aptitudes, species: species);
     /// <summary>The same pack, with `aptitudes`.</summary>
     public ContentPack WithAptitudes(IReadOnlyDictionary<string, AptitudeInfo> aptitudes) => Copy(Courses, Tuning, aptitudes);
     /// <summary>
