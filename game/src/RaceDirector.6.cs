@@ -105,6 +105,15 @@ public sealed partial class RaceDirector
         return look with { Yaw = yaw, Pitch = s.Pitch ?? PitchOf(s.Kind, yaw) };
     }
 
+    /// <summary>The shot a shot eases out of at time t and how far the ease has come: the one before
+    /// it in the plan, over its first half second, when both frame the same runners; else a cut.</summary>
+    public (Shot, float) EaseInto(Shot shot, double t)
+    {
+        var i = _shots.IndexOf(shot);
+        if (i <= 0 || t - shot.Start >= 0.5 || !_shots[i - 1].Subjects.SequenceEqual(shot.Subjects)) return (null, 1f);
+        return (_shots[i - 1], (float)Math.Clamp((t - shot.Start) / 0.5, 0, 1));
+    }
+
     /// <summary>
     /// Which of the running racers (best rank first) a shot frames: its subjects where it names
     /// them, the first three for the leaders and the finish, the three behind the leader for the
