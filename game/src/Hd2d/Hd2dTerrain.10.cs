@@ -738,4 +738,53 @@ public sealed partial class Hd2dTerrain
             return (x - half, x + half);
         }
     }
+
+    // The kit's own furniture, where the kit dresses the course: each piece goes into one kit mesh
+    // in course coordinates, and its box is kept. Each says whether the kit built the piece.
+    private bool KitPost(Transform3D at, Vector3 foot, float top, Color colour, int size)
+    {
+        if (!KitFurniture) return false;
+        var spot = Hd2dCurve.Unwarp(at * foot);
+        float ground = HeightAt(spot.X, spot.Z), side = size * U;
+        TorsaTec.Art.Props.Furniture.Post(_kitFurniture, Turns.Logs ? "wood" : "paint", spot.X, spot.Z, ground - KerbTurning, at.Origin.Y + top, side);
+        _kitBoxes.Add((0, new Aabb(new Vector3(spot.X - side, ground, spot.Z - side), new Vector3(2f * side, at.Origin.Y + top - ground, 2f * side))));
+        return true;
+    }
+
+    private bool KitSignpost(float x)
+    {
+        if (!KitFurniture) return false;
+        const float width = 1.4f, height = 1.6f;
+        if (!Free(x - width / 2f, x + width / 2f)) return true;
+        var sign = new TorsaTec.Art.Geometry.ArtMesh();
+        TorsaTec.Art.Props.Furniture.Signpost(sign, width, height, 0.2f);
+        float ground = HeightAt(x, PostZ);
+        _kitFurniture.Merge(sign, new System.Numerics.Vector3(x, ground, PostZ));
+        _kitBoxes.Add((1, new Aabb(new Vector3(x - width / 2f, ground, PostZ - 0.2f), new Vector3(width, height, 0.4f))));
+        return true;
+    }
+
+    private bool KitFinishGate(float x, Image banner, Color colour)
+    {
+        if (!KitFurniture || !TorsaTec.Art.Kit.FinishGates.Has(Geometry.Course.Key)) return false;
+        var gate = new TorsaTec.Art.Geometry.ArtMesh();
+        if (TorsaTec.Art.Kit.FinishGates.Build(gate, Geometry.Course.Key, TrackNearZ - TrackFarZ, banner.GetWidth() * U, banner.GetHeight() * U) is null) return false;
+        float mid = (TrackFarZ + TrackNearZ) / 2f;
+        _kitFurniture.Merge(gate, new System.Numerics.Vector3(x, HeightAt(x, mid), mid), Mathf.Pi / 2f);
+        Take(x - KerbTurning, x + KerbTurning);
+        return true;
+    }
+
+    // The kit mesh, once every piece is in, as one node.
+    private void AddKitFurniture()
+    {
+        if (_kitFurniture.Triangles == 0) return;
+        var node = new MeshInstance3D
+        {
+            Mesh = TorsaTec.Game.Art.ArtMeshes.ToArrayMesh(_kitFurniture, TorsaTec.Game.Art.ArtMaterials.For),
+            Name = "KitFurniture",
+        };
+        node.AddToGroup("hd2d_level");
+        AddChild(node);
+    }
 }

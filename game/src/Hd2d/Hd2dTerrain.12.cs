@@ -138,4 +138,15 @@ public sealed partial class Hd2dTerrain : Node3D {
 		}
 		return false;
 	}
+
+	// A rail from the kit along a stretch, where the kit dresses the course; says whether it did.
+	private bool KitRail(float x0, float x1, float z, Node3D into)
+	{
+		if (!KitFurniture) return false;
+		var rail = new TorsaTec.Art.Geometry.ArtMesh();
+		TorsaTec.Art.Props.Furniture.Rail(rail, x0 * U, x1 * U, z, x => HeightAt(x, z));
+		var node = new MeshInstance3D { Mesh = TorsaTec.Game.Art.ArtMeshes.ToArrayMesh(rail, TorsaTec.Game.Art.ArtMaterials.For), Name = "KitRail" };
+		(into ?? this).AddChild(node);
+		return true;
+	}
 }

@@ -528,4 +528,19 @@ public sealed partial class Hd2dTerrain : Node3D
 				picture.SetPixel(n + side, t, rock.Darkened(0.15f + 0.12f * side));
 		return (rise, picture);
 	}
+
+	// A grandstand from the kit for a bay of the stands, where the kit dresses the course, with the
+	// stock stand's tiers and roof; says whether it did.
+	private bool KitStands(float x0, float x1)
+	{
+		if (!KitFurniture) return false;
+		var stand = new TorsaTec.Art.Geometry.ArtMesh();
+		var pillars = new List<float>();
+		for (float p = x0 + PillarEvery / 2f; p < x1; p += PillarEvery) pillars.Add(p);
+		TorsaTec.Art.Props.Furniture.Grandstand(stand, x0, x1,
+			new TorsaTec.Art.Props.Furniture.Stand(StandFront, TierDepth, TierRise, WallTop, Tiers, RoofFront, StandRoofTop, PillarEvery),
+			x => HeightAt(x, 0f), x => HeightAt(x, FarZ), pillars);
+		AddChild(new MeshInstance3D { Mesh = TorsaTec.Game.Art.ArtMeshes.ToArrayMesh(stand, TorsaTec.Game.Art.ArtMaterials.For), Name = "KitStands" });
+		return true;
+	}
 }

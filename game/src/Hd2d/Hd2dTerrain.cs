@@ -605,4 +605,23 @@ public sealed partial class Hd2dTerrain : Node3D
 
     // Whether the kit builds the course's furniture: with the kit's dressing on.
     private static bool KitFurniture => Art.ArtCourse.On;
+
+    // A copse tree from the kit's far trees, where the kit dresses the course; the trees go into
+    // one mesh added once the copses are all placed. Says whether the kit placed one.
+    private bool KitCopseTree(Vector3 at, float size)
+    {
+        if (!KitFurniture || Art.ArtCourse.FarLook(Geometry.Course, Theme.Horizon) is not { } look) return false;
+        _kitTrees ??= new TorsaTec.Art.Dressing.FarTrees(look, 7);
+        _kitCopses ??= new TorsaTec.Art.Geometry.ArtMesh();
+        int k = Mathf.FloorToInt(at.X * 7f + at.Z * 13f);
+        var tree = Theme.Horizon is "peaks" or "snowfield" ? _kitTrees.Conifer(k, TorsaTec.Art.Dressing.FarTrees.Near) : _kitTrees.Broadleaf(k, TorsaTec.Art.Dressing.FarTrees.Near);
+        _kitCopses.Merge(tree, new System.Numerics.Vector3(at.X, at.Y, at.Z), k * 0.7f, size / 5.5f);
+        return true;
+    }
+
+    private void AddKitCopses()
+    {
+        if (_kitCopses is null || _kitCopses.Triangles == 0) return;
+        AddKitFar(_kitCopses, "ArtCopses");
+    }
 }
