@@ -542,4 +542,38 @@ public sealed partial class Hd2dTerrain : Node3D
     // The flags' and the pennants' colours.
     private static readonly Color[] FlagColours = { new("e53e3e"), new("3182ce"), new("ecc94b"), new("38a169") };
     private static readonly Color[] PennantColours = { new("e53e3e"), new("f6e05e"), new("3182ce"), new("f7fafc"), new("38a169") };
+
+    // Each tile's atlas of faces, made once, by set, kind, shape and whether variants join it.
+    static readonly Dictionary<string, (ImageTexture Atlas, int Variants, bool Grained)> Atlases = new();
+
+    /// <summary>A jump's ramp over the run-up: a timber wedge across the track from RampBack to
+    /// RampFront, its deck falling straight from n units over the floor at its first tile to the
+    /// floor at its far end, with its front and both ends boarded.</summary>
+    private void Ramp(Node3D into, int first, int tileEnd, int n)
+    {
+        float x0 = first * U, x1 = tileEnd * U;
+        float floor = HeightAt(x1, 0f) + U, top = floor + n * U;
+        var faces = new List<(Vector3, Vector3, Vector2)>();
+        const int steps = 8;
+        float Deck(float f) => Mathf.Lerp(top, floor, f);
+        for (int k = 0; k < steps; k++)
+        {
+            float fa = (float)k / steps, fb = (float)(k + 1) / steps;
+            float xa = Mathf.Lerp(x0, x1, fa), xb = Mathf.Lerp(x0, x1, fb);
+            var up = new Vector3(-(Deck(fb) - Deck(fa)), xb - xa, 0f).Normalized();
+            // The deck, one board a step, and the boarded front under it.
+            AddQuad(faces, (new Vector3(xa, Deck(fa), RampBack), new Vector2(k % 2, 0)), (new Vector3(xb, Deck(fb), RampBack), new Vector2(k % 2, 0)),
+                (new Vector3(xb, Deck(fb), RampFront), new Vector2(k % 2, 0)), (new Vector3(xa, Deck(fa), RampFront), new Vector2(k % 2, 0)), up);
+            AddQuad(faces, (new Vector3(xa, HeightAt(xa, RampFront) - U, RampFront), new Vector2(2, 0)), (new Vector3(xb, HeightAt(xb, RampFront) - U, RampFront), new Vector2(2, 0)),
+                (new Vector3(xb, Deck(fb), RampFront), new Vector2(2, 0)), (new Vector3(xa, Deck(fa), RampFront), new Vector2(2, 0)), Vector3.Back);
+        }
+        // The high end's face.
+        AddQuad(faces, (new Vector3(x0, HeightAt(x0, RampBack) - U, RampBack), new Vector2(2, 0)), (new Vector3(x0, HeightAt(x0, RampFront) - U, RampFront), new Vector2(2, 0)),
+            (new Vector3(x0, top, RampFront), new Vector2(2, 0)), (new Vector3(x0, top, RampBack), new Vector2(2, 0)), Vector3.Left);
+        var planks = Image.CreateEmpty(3, 1, false, Image.Format.Rgba8);
+        planks.SetPixel(0, 0, new Color("b98552"));
+        planks.SetPixel(1, 0, new Color("8a5a35"));
+        planks.SetPixel(2, 0, new Color("4f321f"));
+        into.AddChild(PaintedMesh(faces, ImageTexture.CreateFromImage(planks), GeometryInstance3D.ShadowCastingSetting.On));
+    }
 }

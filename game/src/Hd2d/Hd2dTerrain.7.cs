@@ -580,4 +580,63 @@ public sealed partial class Hd2dTerrain : Node3D
 		}
 		return pic;
 	}
+
+	// The reeds' greens: the near bank's lighter than the far one's.
+	private static readonly Color PondReedNear = new("6fa23a");
+	private static readonly Color PondReedFar = new("4f7f2e");
+
+	/// <summary>A cattail's picture, five pixels wide: a blade up the middle carrying a brown
+	/// head over its top third, with a bare spike above it.</summary>
+	private static RuinPicture PondCattailPicture(int tall)
+	{
+		var pic = new RuinPicture(5, tall);
+		var stalk = PondBlade(tall, PondReedNear);
+		var head = new Color("7a4a26");
+		for (var r = 0; r < tall; r++)
+		{
+			var top = (float) (tall - 1 - r) / (tall - 1);
+			bool inHead = top >= 0.6f && top < 0.9f;
+			for (var col = 0; col < 5; col++)
+			{
+				if (inHead && col >= 1 && col <= 3)
+				{
+					var c = col == 1 ? head.Lightened(0.15f) : col == 3 ? head.Darkened(0.2f) : head;
+					RuinPicture.Put(pic.Front, 5, col, r, c, col != 2);
+					RuinPicture.Put(pic.Side, 5, col, r, head.Darkened(0.1f), false);
+					pic.Depth[col, r] = 2;
+				}
+				else if (col >= 1 && col <= 3 && stalk.Solid(col - 1, r))
+				{
+					int at = (r * 3 + col - 1) * 4;
+					var c = new Color(stalk.Front[at] / 255f, stalk.Front[at + 1] / 255f, stalk.Front[at + 2] / 255f);
+					RuinPicture.Put(pic.Front, 5, col, r, c, false);
+					RuinPicture.Put(pic.Side, 5, col, r, c.Darkened(0.08f), false);
+					pic.Depth[col, r] = 1;
+				}
+			}
+		}
+		return pic;
+	}
+
+	/// <summary>One of the six lily pad frames, painted into the atlas at its origin: a round pad
+	/// with a notch turned by the frame, rimmed darker; returns which of its 24 by 24 pixels are pad.</summary>
+	private static bool[,] PondPadPicture(Image atlas, Vector2I origin, int frame)
+	{
+		var pad = new bool[PondPadWide, PondPadWide];
+		var green = new Color("3f8f3a");
+		float c = (PondPadWide - 1) / 2f, radius = PondPadWide / 2f - 1f;
+		float notch = frame * Mathf.Tau / PondPadKinds;
+		for (int y = 0; y < PondPadWide; y++)
+			for (int x = 0; x < PondPadWide; x++)
+			{
+				var d = new Vector2(x - c, y - c);
+				if (d.Length() > radius) continue;
+				// The notch is a wedge cut from the rim toward the middle.
+				if (d.Length() > 2f && Mathf.Abs(Mathf.AngleDifference(d.Angle(), notch)) < 0.3f) continue;
+				pad[x, y] = true;
+				bool rim = d.Length() > radius - PondPadRim;
+				atlas.SetPixel(origin.X + x, origin.Y + y, rim ? green.Darkened(0.3f) : (x + y) % 5 == 0 ? green.Lightened(0.12f) : green);
+			}
+		return pad;
+	}
 }

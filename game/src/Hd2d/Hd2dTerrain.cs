@@ -106,7 +106,7 @@ public sealed partial class Hd2dTerrain : Node3D
     private const int ChevronLong = 24;
     private const int ChevronHalf = 45;
     private const int ChevronArm = 9;
-    private List<System.ValueTuple<int, int, int, int>> _jumps;
+    private List<(int I, int First, int TileEnd, int N)> _jumps;
     private const float KerbWidth = 0.75f;
     private const float KerbRise = 0.22f;
     private const float KerbLip = 0.06f;
