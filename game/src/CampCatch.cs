@@ -483,7 +483,7 @@ public partial class CampCatch : Control
         if (c.Caught)
         {
             CampSound.Sfx("Click", db: -2, gap: 0.03);
-            CampSound.Fanfare("JoinTeam", gain: -4);
+            CampSound.Fanfare("JoinTeam", db: -4);
             var at = _ball != null ? _ballGround : Wild.Position + new Vector2(0, -Wild.Height * 0.6f);
             // Six stars 0.02 s apart; _Draw spreads them 60 degrees apart.
             for (var i = 0; i < 6; i++) _stars.Add((at, (float)_t + i * 0.02f));

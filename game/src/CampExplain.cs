@@ -181,9 +181,9 @@ public static class CampExplain
         StyleTuning tuning = run.Pack.Tuning.Styles.For(s);
         string what = s switch
         {
-            RunningStyle.Nige => GameText.Get("camp.tip.style.front-runner"),
-            RunningStyle.Senko => GameText.Get("camp.tip.style.pace-chaser"),
-            RunningStyle.Sasi => GameText.Get("camp.tip.style.late-surger"),
+            RunningStyle.FrontRunner => GameText.Get("camp.tip.style.front-runner"),
+            RunningStyle.PaceChaser => GameText.Get("camp.tip.style.pace-chaser"),
+            RunningStyle.LateSurger => GameText.Get("camp.tip.style.late-surger"),
             _ => GameText.Get("camp.tip.style.end-closer"),
         };
         string numbers =
@@ -255,7 +255,7 @@ public static class CampExplain
             $"{w.TurnsUp} {w.Adds} {w.Bond}{w.Grows}",
             w.Foot,
             Accent: run.PartnerCard(j).Own ? CareerCardLook.RoleColor(run.PartnerCard(j).Role) : null,
-            hover: () => CampCards.Sheet(run, j));
+            Extra: () => CampCards.Sheet(run, j));
     }
 
     public static PartnerWords PartnerLines(CareerRun run, int j)
@@ -427,8 +427,8 @@ public static class CampExplain
             : GameText.Format(t.Block switch
             {
                 TmBlock.None => "camp.tip.tm.can",
-                TmBlock.AlreadyKnows => "camp.tip.tm.knows",
-                TmBlock.NoSpace => "camp.tip.tm.no-moves",
+                TmBlock.Knows => "camp.tip.tm.knows",
+                TmBlock.NoMoves => "camp.tip.tm.no-moves",
                 _ => "camp.tip.tm.cant",
             }, args);
         return new CampTipText(t.Name.ToUpperInvariant(), $"{GameText.TypeName(t.Type)} · {what} {reason}",

@@ -63,7 +63,7 @@ public static class CareerCoachLook {
 		// px and the box drew its label over the next chip, which anchors on
 		// its own rect
 		var box = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsVertical = SizeFlags.ShrinkCenter };
-		box.AddThemeStyleboxOverride("panel", Box(fill, stroke: null, 7));
+		box.AddThemeStyleboxOverride("panel", Box(fill, outline: null, 7));
 		var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
 		row.AddThemeConstantOverride("separation", 4);
 		box.AddChild(row);

@@ -153,7 +153,7 @@ public partial class CareerHallPage : Control
 		score.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 		row.AddChild(score);
 		var grade = CareerTheme.Text(Entry.Grade, CareerTheme.Display, 44,
-			CareerTheme.LegibleOnCard(CareerTheme.Skin.First, minContrast: 3f));
+			CareerTheme.LegibleOnCard(CareerTheme.Skin.First, ratio: 3f));
 		grade.HorizontalAlignment = HorizontalAlignment.Center;
 		score.AddChild(grade);
 		var points = CareerTheme.Text(GameText.Format("career.screen.score", new KeywordArgs().Set("score", Entry.Score.ToString("N0", Inv))), CareerTheme.Data, 16);

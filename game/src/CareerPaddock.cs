@@ -451,7 +451,7 @@ public partial class CareerPaddock : Control
         InfoTips.Attach(body, () =>
         {
             var tip = CampExplain.Ability(Run, ability);
-            tip.Body = words;
+            tip = tip with { Body = words };
             return Tip.From(tip, null);
         });
         Spots["ability"] = body;
@@ -503,7 +503,7 @@ public partial class CareerPaddock : Control
             tune.Temperament);
         return new Tip(GameText.Format("paddock.screen.nature-title", new KeywordArgs().Set("nature", GameText.NatureName(r.Entry.Nature))),
             string.Join("\n", lines),
-            Note: (r.Racer ? "" : GameText.Get("paddock.screen.nature-rival") + " ") + RaceTemperament.Weight);
+            Foot: (r.Racer ? "" : GameText.Get("paddock.screen.nature-rival") + " ") + RaceTemperament.Weight);
     }
 
     // --- the sheet, the scout card and leaving ------------------------------
@@ -511,9 +511,9 @@ public partial class CareerPaddock : Control
     /// <summary>The style's own colour.</summary>
     public static Color StyleColor(RunningStyle s) => new(s switch
     {
-        RunningStyle.Front => "e2484f",
-        RunningStyle.Pace => "f08a1c",
-        RunningStyle.Late => "2f7cf6",
+        RunningStyle.FrontRunner => "e2484f",
+        RunningStyle.PaceChaser => "f08a1c",
+        RunningStyle.LateSurger => "2f7cf6",
         _ => "8b5cf6",
     });
 
@@ -669,7 +669,7 @@ public partial class CareerPaddock : Control
         var here = SignatureLook.Here(sig, _p.Course);
         // The signature is held back only when the course gives a verdict and that verdict is that
         // it does not work.
-        var held = here is { Works: false };
+        var held = here is { Fires: false };
         var row = HBox(8);
         row.AddChild(CareerTheme.Text(GameText.Get("signature.short"), CareerTheme.Label, captionSize,
             CareerTheme.Readable(SignatureLook.Gold)));
@@ -690,14 +690,14 @@ public partial class CareerPaddock : Control
             line.AutowrapMode = TextServer.AutowrapMode.WordSmart;
             stack.AddChild(line);
             if (here is { } h)
-                stack.AddChild(CareerTheme.Text(h.Words, CareerTheme.LabelSemi, wordsSize,
-                    h.Works ? CareerTheme.GoodText : CareerTheme.BadText));
+                stack.AddChild(CareerTheme.Text(h.Label, CareerTheme.LabelSemi, wordsSize,
+                    h.Fires ? CareerTheme.GoodText : CareerTheme.BadText));
             body = stack;
         }
         else
         {
             // `held` implies `here` has a value, so the `!` cannot meet null here.
-            var words = CareerTheme.Text(held ? here!.Value.Words : SignatureLook.Line(sig, rules),
+            var words = CareerTheme.Text(held ? here!.Value.Label : SignatureLook.Line(sig, rules),
                 CareerTheme.LabelSemi, wordsSize, held ? CareerTheme.BadText : CareerTheme.Muted);
             words.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             words.ClipText = true;
@@ -707,7 +707,7 @@ public partial class CareerPaddock : Control
         body.MouseFilter = MouseFilterEnum.Pass;
         // The tip prefers the course's extra words, and falls back to its main words, or null when
         // the course says nothing.
-        var also = here is { Also: { } a } ? a : here?.Words;
+        var also = here is { Why: { } a } ? a : here?.Label;
         InfoTips.Attach(body, () => Tip.From(SignatureLook.Tip(sig, rules, Run.Pack, also, leveled), null));
         Spots["signature"] = body;
         return body;
@@ -731,10 +731,10 @@ public partial class CareerPaddock : Control
             SizeFlagsVertical = SizeFlags.ShrinkCenter,
         };
         chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(TalkLook.Paper, TalkLook.KeyRim,
-            (int)P(6), 1, pad: (int)P(6)));
+            (int)P(6), 1, radius: (int)P(6)));
         var row = HBox((int)P(6));
         chip.AddChild(row);
-        var held = here is { Works: false };
+        var held = here is { Fires: false };
         if (held)
             row.AddChild(new WarnSign
             {
@@ -750,7 +750,7 @@ public partial class CareerPaddock : Control
             badge.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             row.AddChild(badge);
         }
-        var also = here is { Also: { } a } ? a : here?.Words;
+        var also = here is { Why: { } a } ? a : here?.Label;
         InfoTips.Attach(chip, () => Tip.From(SignatureLook.Tip(sig, rules, Run.Pack, also, leveled), null));
         Spots["signature-chip"] = chip;
         return chip;
@@ -1119,7 +1119,7 @@ public partial class CareerPaddock : Control
         meta.AddChild(level);
         var mood = new PanelContainer { MouseFilter = MouseFilterEnum.Pass, SizeFlagsVertical = SizeFlags.ShrinkCenter };
         mood.AddThemeStyleboxOverride("panel", CareerTheme.Box(TalkLook.Paper, TalkLook.KeyRim,
-            (int)P(6), 1, pad: (int)P(6)));
+            (int)P(6), 1, radius: (int)P(6)));
         var moodBox = HBox((int)P(5));
         mood.AddChild(moodBox);
         moodBox.AddChild(new Dot { Color = CareerTheme.MoodColor(_p.Race.Mood), CustomMinimumSize = new Vector2(P(9), P(9)), SizeFlagsVertical = SizeFlags.ShrinkCenter });

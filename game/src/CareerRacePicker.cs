@@ -128,8 +128,8 @@ public partial class CareerRacePicker : CareerMoment
         var body = Box(true, 12);
         pad.AddChild(body);
         var num = number > 0
-            ? CareerTheme.Chip(number.ToString(), CareerTheme.Accent, 17, CareerTheme.OnAccent, data: CareerTheme.Data)
-            : CareerTheme.Chip("", CareerTheme.Inset, 17, CareerTheme.Muted, data: CareerTheme.Data);
+            ? CareerTheme.Chip(number.ToString(), CareerTheme.Accent, 17, CareerTheme.OnAccent, font: CareerTheme.Data)
+            : CareerTheme.Chip("", CareerTheme.Inset, 17, CareerTheme.Muted, font: CareerTheme.Data);
         num.CustomMinimumSize = new Vector2(34, 0);
         num.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         body.AddChild(num);

@@ -93,7 +93,7 @@ public partial class CareerRaceResults : ColorRect
             CustomMinimumSize = new Vector2(CareerTheme.OnPhone(880, 1180), 0),
         };
         win.AddThemeStyleboxOverride("panel", CareerTheme.Window(
-            horizontal: CareerTheme.OnPhone(26, 22), vertical: CareerTheme.OnPhone(18, 12), shadow: true));
+            padX: CareerTheme.OnPhone(26, 22), padY: CareerTheme.OnPhone(18, 12)));
         dim.AddChild(win);
         _window = win;
 
@@ -211,7 +211,7 @@ public partial class CareerRaceResults : ColorRect
     {
         var ink = on ? CareerTheme.Ink : CareerTheme.WindowFill;
         CareerPaddock.Outline(b, ink, on ? ink : CareerTheme.Muted, 10,
-            CareerTheme.OnPhone(14, 18), dim: !on, shadow: CareerTheme.Skin.Light ? TalkLook.Lip : CareerTheme.FrameDark);
+            CareerTheme.OnPhone(14, 18), lipColor: CareerTheme.Skin.Light ? TalkLook.Lip : CareerTheme.FrameDark);
     }
 
     public void Close()
@@ -508,7 +508,7 @@ public partial class CareerRaceResults : ColorRect
 
         var portrait = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsVertical = SizeFlags.ShrinkCenter };
         portrait.AddThemeStyleboxOverride("panel",
-            CareerTheme.Box(CareerTheme.Inset, Day.Placing <= 3 ? accent : CareerTheme.FrameMid, 3, 3, inset: 10));
+            CareerTheme.Box(CareerTheme.Inset, Day.Placing <= 3 ? accent : CareerTheme.FrameMid, 3, 3, radius: 10));
         portrait.AddChild(new TextureRect {
             Texture = CareerArt.Portrait(who, Run.Start.Shiny),
             ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize,

@@ -6,6 +6,7 @@ using Godot;
 using Pd = TorsaTec.Sim;
 using static TorsaTec.Game.GameText;
 using static TorsaTec.Game.MenuStyle;
+using Key = Godot.Key;
 
 namespace TorsaTec.Game;
 
@@ -45,6 +46,7 @@ public partial class CareerRival : Control
     Color InkOn => CareerTheme.Ink;
     bool _left;
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    static string Get(string key) => GameText.Get(key);
 
     /// <summary>Ready to race, and why. Two things on it, then the button.</summary>
     void Calm(Control ui)
@@ -132,7 +134,7 @@ public partial class CareerRival : Control
         };
         back.AddThemeFontOverride("font", CareerTheme.Label);
         back.AddThemeFontSizeOverride("font_size", CareerTheme.Size(22));
-        CareerPaddock.Outline(back, TalkLook.Paper, TalkLook.Slate, radius: 12, padX: 16, outside: true);
+        CareerPaddock.Outline(back, TalkLook.Paper, TalkLook.Slate, radius: 12, margin: 16, lip: true);
         back.Pressed += () => Leave(false);
         ui.AddChild(back); BackButton = back;
 
@@ -145,9 +147,9 @@ public partial class CareerRival : Control
         };
         go.AddThemeFontOverride("font", CareerTheme.Display);
         go.AddThemeFontSizeOverride("font_size", CareerTheme.Size(32));
-        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill, shadow: 4));
-        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark, shadow: 4));
-        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), shadow: 4));
+        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill));
+        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark));
+        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f)));
         go.AddThemeColorOverride("font_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_hover_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_pressed_color", CareerTheme.OnAccent);
@@ -192,7 +194,7 @@ public partial class CareerRival : Control
             MouseDefaultCursorShape = CursorShape.PointingHand,
             SizeFlagsVertical = SizeFlags.ShrinkCenter
         };
-        CareerPaddock.Outline(b, TalkLook.Paper, TalkLook.Slate, radius: 10, padX: 14, outside: true);
+        CareerPaddock.Outline(b, TalkLook.Paper, TalkLook.Slate, radius: 10, margin: 14, lip: true);
         var row = HBox(8);
         row.Alignment = BoxContainer.AlignmentMode.Center;
         row.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
@@ -303,7 +305,7 @@ public partial class CareerRival : Control
         var back = new Button { Text = Get("rival.back").ToUpperInvariant(), CustomMinimumSize = new(120, CareerTheme.Tap(44)), FocusMode = FocusModeEnum.None };
         back.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         back.Pressed += () => Leave(false);
-        CareerPaddock.Outline(back, TalkLook.Paper, TalkLook.Slate, radius: 10, padX: 12, outside: true);
+        CareerPaddock.Outline(back, TalkLook.Paper, TalkLook.Slate, radius: 10, margin: 12, lip: true);
         row.AddChild(back);
     }
 
@@ -733,9 +735,9 @@ public partial class CareerRival : Control
         };
         go.AddThemeFontOverride("font", CareerTheme.Display);
         go.AddThemeFontSizeOverride("font_size", 30);
-        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill, shadow: 4));
-        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark, shadow: 4));
-        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), shadow: 4));
+        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill));
+        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark));
+        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f)));
         go.AddThemeColorOverride("font_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_hover_color", CareerTheme.OnAccent);
         go.Pressed += () => Leave(true);
@@ -952,7 +954,7 @@ public partial class CareerRival : Control
         log.AddChild(doing);
         var mark = CareerTheme.Readable(Teal);
         doing.AddChild(new RegularIcon { Growth = r.Growth, Color = mark, CustomMinimumSize = new(16, 16), SizeFlagsVertical = SizeFlags.ShrinkCenter });
-        string did = r.Growth switch { Career.RegularGrowth.Guts => Get("rival.regulars.tougher"), Career.RegularGrowth.Focus => Get("rival.regulars.faster"), _ => Get("rival.regulars.tricks") };
+        string did = r.Growth switch { Career.RegularGrowth.Tougher => Get("rival.regulars.tougher"), Career.RegularGrowth.Faster => Get("rival.regulars.faster"), _ => Get("rival.regulars.tricks") };
         doing.AddChild(CareerTheme.Text(did, CareerTheme.Display, 17, mark));
         var sign = HBox(6);
         sign.MouseFilter = MouseFilterEnum.Pass;

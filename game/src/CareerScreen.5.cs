@@ -180,7 +180,7 @@ public partial class CareerScreen : Control
         // The name reads as a tag the operator already knows, so it takes the
         // warm UPPERCASE face and the quiet border: it is an ID, not a result.
         var tag = CareerTheme.Chip(GameText.NatureName(nature.Key).ToUpperInvariant(),
-            CareerTheme.Inset, 15, CareerTheme.Ink, pad: 8);
+            CareerTheme.Inset, 15, CareerTheme.Ink, padX: 8);
         tag.SizeFlagsVertical = 0;
         _natureRow.AddChild(tag);
 

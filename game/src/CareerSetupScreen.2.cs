@@ -362,7 +362,7 @@ public partial class CareerSetupScreen
         : CareerSetup.BestStat(s);
 
     // Small builders the rest of the screen and its panels share.
-    internal static VBoxContainer VBox(int separation)
+    internal static VBoxContainer VBox(int separation = 4)
     {
         var c = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         c.AddThemeConstantOverride("separation", separation);

@@ -119,7 +119,7 @@ public partial class CareerSetupScreen
         }
     }
 
-    private void ShowTab(bool goals, bool natures, bool looks = false,
+    private void ShowTab(bool goals = false, bool natures = false, bool looks = false,
         bool abilities = false, bool trainer = false)
     {
         // When nothing changes the call returns early, so the deck is not rebuilt for a tap on the

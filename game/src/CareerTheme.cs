@@ -76,7 +76,7 @@ public static class CareerTheme
     public static int Size(int size) => Math.Max(UiTheme.Sized(size), TextFloor);
 
     /// A tap target height, lifted to the tap floor.
-    public static int Tap(int height) => Math.Max(height, TapFloor);
+    public static int Tap(int height = 0) => Math.Max(height, TapFloor);
 
     /// Info glyph size floor: 24 points' worth of the tap floor on a phone, else 0.
     public static int InfoFloor =>

@@ -215,7 +215,7 @@ public partial class CareerTrainerBag : Control
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         box.AddThemeStyleboxOverride("panel", CareerTheme.Box(
             CareerTheme.Skin.Light ? new Color(CareerTheme.Inset, 0.55f) : new Color(CareerTheme.Inset, 0.60f),
-            content: 12, pad: 8, radius: 10));
+            padX: 12, padY: 8, radius: 10));
         var row = HBox(12);
         box.AddChild(row);
 

@@ -141,7 +141,7 @@ public static class CareerVisitLook
         // Pass lets hover reach the row for its tooltip, while the children below are set to
         // Ignore so they don't take the mouse from it.
         var row = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Pass };
-        row.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset, band, rounded: 12, inset: 6, padH: 10));
+        row.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset, band, radius: 12, padX: 10, padY: 6));
         // The row's hover shows the full seen text, including any level mark that Story would
         // strip.
         row.TooltipText = v.Text;
@@ -163,7 +163,7 @@ public static class CareerVisitLook
         top.AddThemeConstantOverride("separation", 10);
         col.AddChild(top);
         // A crowd visit gets its own shorter chip key; every other source uses the stripe label.
-        var badge = CareerTheme.Chip(v.Source == "crowd" ? GameText.Get("visit.chip.crowd") : Label(v), band, size: 14, fg: CareerTheme.TextOn(band), padH: 8);
+        var badge = CareerTheme.Chip(v.Source == "crowd" ? GameText.Get("visit.chip.crowd") : Label(v), band, size: 14, ink: CareerTheme.TextOn(band), padX: 8);
         badge.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         top.AddChild(badge);
         var asks = v.How == "join";

@@ -58,14 +58,14 @@ public partial class CareerChasePanel : CareerMoment
         col.AddChild(head);
         var chip = CareerTheme.Chip(
             c.Shiny ? GameText.Get("lure.word.shiny") : rarity.ToUpperInvariant(),
-            tier, 16, CareerTheme.TextOn(tier), margin: 10);
+            tier, 16, CareerTheme.TextOn(tier), padX: 10);
         chip.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         head.AddChild(chip);
         if (WildSource.IsPromise(c.Source))
         {
             var route = CareerLureLook.Color(c.Source);
             var tag = CareerTheme.Chip(
-                CareerLureLook.Tag(c.Source), route, 16, CareerTheme.TextOn(route), margin: 10);
+                CareerLureLook.Tag(c.Source), route, 16, CareerTheme.TextOn(route), padX: 10);
             tag.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             head.AddChild(tag);
         }
@@ -108,7 +108,7 @@ public partial class CareerChasePanel : CareerMoment
         var top = Box(true, 8);
         stripe.AddChild(top);
         top.AddChild(CareerTheme.Text(GameText.Get("wild.chase.cap"), CareerTheme.Label, 16, CareerTheme.Muted));
-        top.AddChild(CareerTheme.Chip(CareerTheme.StatNames[stat], accent, 15, Colors.White, margin: 8));
+        top.AddChild(CareerTheme.Chip(CareerTheme.StatNames[stat], accent, 15, Colors.White, padX: 8));
         var place = CareerTheme.Text(
             c.Beside
                 ? GameText.Get("wild.chase.beside")
