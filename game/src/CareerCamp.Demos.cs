@@ -95,3 +95,40 @@ partial class CareerCamp
         FinishDemo();
     }
 }
+
+partial class CareerCamp
+{
+    /// <summary>A spot of the race picker, by the name the picker files it under.</summary>
+    static Control DemoPick(CampRacePicker picker, string spot) => picker.Spots.GetValueOrDefault(spot);
+
+    /// <summary>The pointer walks to the control and holds the button down on it, lit as pressed;
+    /// then goes on. A missing control goes straight on.</summary>
+    void DemoPress(Control c, Action then)
+    {
+        if (c == null || !GodotObject.IsInstanceValid(c)) { then(); return; }
+        PointTo(Middle(c), 0.6, () =>
+        {
+            _pointer!.Click();
+            var p = OnWindow(Middle(c));
+            Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = p, GlobalPosition = p });
+            DemoAfter(0.4, then);
+        });
+    }
+
+    /// <summary>The held button let go over the control.</summary>
+    void DemoUnpress(Control c)
+    {
+        if (c == null || !GodotObject.IsInstanceValid(c)) return;
+        var p = OnWindow(Middle(c));
+        Input.ParseInputEvent(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = p, GlobalPosition = p });
+    }
+
+    /// <summary>The races demo's pick, lit: its shot, then the press let go so the pick opens its race;
+    /// a last shot and the demo ends.</summary>
+    void DemoPicked(CampRacePicker picker)
+    {
+        Shot("races-picked");
+        DemoUnpress(DemoPick(picker, "map0"));
+        DemoAfter(1.6, () => DemoShot("races-opened"));
+    }
+}
