@@ -299,7 +299,7 @@ namespace TorsaTec.Game
                     // of the screen.
                     bool shows = !float.IsNaN(seen.X) && seen.X > -vp.Size.X && seen.X < 2 * vp.Size.X && seen.Y > -vp.Size.Y && seen.Y < 2 * vp.Size.Y;
                     sprite.Visible = shows;
-                    if (shows) sprite.Transform = _stage.Affine(at, height);
+                    if (shows) sprite.Transform = _stage.Affine(at, height).TranslatedLocal(-at);
                 }
 
                 LeanRacers(fa, fb, alpha);
