@@ -824,4 +824,137 @@ public sealed partial class Hd2dTerrain
 		}
 		return cross + lift;
 	}
+
+	// ══════════════════════════════════════════════════════════════
+	//  COUNTRY, DECOR AND THE BAKED POSTCARD
+	// ══════════════════════════════════════════════════════════════
+
+	// The country past the rim: below the near side, and on past both ends of the course.
+	void AddCliffs()
+	{
+		AddNearCountry();
+		AddEnds();
+	}
+
+	// The far land behind the course, out from the far bank to the horizon, blending from the
+	// profile's edge to the horizon's own height.
+	void AddHorizon()
+	{
+		float mean = 0f;
+		foreach (var s in _profile) mean += s.Y;
+		float far = _profileMean + Theme.Horizon switch
+		{
+			"peaks" => 30f,
+			"hills" => 12f,
+			"snowfield" => 16f,
+			"sea" => -0.8f,
+			_ => 6f,
+		};
+		AddFarLand(_profile[0].X - EndReach, _profile[^1].X + EndReach, mean, far);
+	}
+
+	// The scatter that dresses the course's own ground: the climbs' and the switchbacks' slopes,
+	// and the villages and fences at its ends.
+	void AddDecor()
+	{
+		AddClimbDecor();
+		AddSlopeDecor();
+		AddVenue();
+	}
+
+	// Bends every mesh built here onto the curved course, forty a step, leaving out what is
+	// under skip (a postcard's scenery, bent when it was baked). The ground is also handed to
+	// the sight test. Nothing is bent while the course lies straight.
+	IEnumerable<object> BendMeshes(Node skip = null)
+	{
+		if (!Hd2dCurve.Bent || !Bends) yield break;
+		int done = 0;
+		foreach (var node in FindChildren("*", "MeshInstance3D", true, false))
+		{
+			if (node is not MeshInstance3D mesh || mesh.Mesh is null || (skip != null && skip.IsAncestorOf(mesh))) continue;
+			var group = Transform3D.Identity;
+			for (var up = mesh.GetParent(); up != null && up != this; up = up.GetParent())
+				if (up is Node3D n) group = n.Transform * group;
+			bool ground = mesh == _ground;
+			Bend(mesh, group, ground, ground);
+			if (++done % 40 == 0) yield return null;
+		}
+	}
+
+	// The key a postcard of this course must carry: the scenery code, the course, its look and
+	// the switches that shape what is built.
+	public static string KeyFor(TorsaTec.Sim.Course course, TrackTheme theme, bool bends)
+	{
+		var key = SceneryInputs.AddTo(new TorsaTec.Art.Dressing.SceneryKey());
+		key.Part("course").Add(course.Key).Add(course.Segments.Length);
+		foreach (var s in course.Segments) key.Add(s.Kind.ToString()).Add(s.Length).Add(s.Bend).Add(s.Downhill);
+		key.Part("theme").Add(theme.Horizon).Add(theme.Time).Add(theme.Venue).Add(theme.Fx);
+		foreach (var l in theme.Looks) key.Add(l.Set).Add(l.Top).Add(l.Floor?.Name).Add(l.Walls?.Name).Add(l.Cover);
+		key.Part("view").Add(bends).Add(Crowd).Add(ArtCourse.On).Add(Hd2dVoxel.On);
+		return key.ToString();
+	}
+
+	string BakeKey() => KeyFor(Geometry.Course, Theme, Bends);
+
+	// A postcard of this course: refused without a root; else its open ground is taken back.
+	bool TakeBaked(BakedScenery.Loaded pre)
+	{
+		if (pre.Root is null) return false;
+		if (pre.OpenGround() is { } grid)
+			_open = new TorsaTec.Art.Dressing.OpenGround(grid, HeightAt, (x, z) => null);
+		return true;
+	}
+
+	// The course built on a postcard: the floor, the trackside and the wild built live, the
+	// postcard's trees and props placed as they were baked.
+	IEnumerable<object> BuildOnBaked(BakedScenery.Loaded pre)
+	{
+		BuildMesh();
+		yield return null;
+		AddChild(pre.Root);
+		AddTrackside();
+		AddWild();
+		yield return null;
+		foreach (var step in BendMeshes(pre.Root)) yield return step;
+	}
+
+	// What a postcard keeps: every built node but the floor, the furniture, the head-on rail and
+	// the wild (built live on loading), moved under one root; and its open ground.
+	internal (Node3D Root, Godot.Collections.Dictionary Side) TakeForBake()
+	{
+		var root = new Node3D { Name = "Scenery" };
+		foreach (var child in GetChildren())
+		{
+			if (child is not Node3D node || node == _ground || node == _furniture || node == _headOn || node == _wildRoot) continue;
+			RemoveChild(node);
+			root.AddChild(node);
+		}
+		var side = new Godot.Collections.Dictionary { ["spinners"] = new Godot.Collections.Array() };
+		if (_open is not null)
+		{
+			var g = _open.Saved;
+			side["open"] = new Godot.Collections.Dictionary
+			{
+				["x0"] = g.X0, ["z0"] = g.Z0, ["nx"] = g.Nx, ["nz"] = g.Nz, ["top"] = g.Top, ["crown"] = g.Crown,
+			};
+		}
+		return (root, side);
+	}
+
+	// A line on what was built: meshes, their triangles, and the batched boards.
+	string SceneryCheck()
+	{
+		int meshes = 0, boards = 0;
+		long triangles = 0;
+		foreach (var node in FindChildren("*", "", true, false))
+		{
+			if (node is MeshInstance3D { Mesh: { } m })
+			{
+				meshes++;
+				triangles += m.GetFaces().Length / 3;
+			}
+			else if (node is MultiMeshInstance3D { Multimesh: { } mm }) boards += mm.InstanceCount;
+		}
+		return $"{meshes} meshes, {triangles} triangles, {boards} boards";
+	}
 }
