@@ -272,14 +272,16 @@ public sealed partial class RaceDirector
                 if (b.kind == wasKind && b.start == wasStart && b.nextMine < mine.Count && mine[b.nextMine].Item1 + 1 < t) b.nextMine++;
             }
             while (b.next < moments.Count && moments[b.next].Item1 + 0.5 < t) b.next++;
-            if (b.next < moments.Count && moments[b.next].Item1 - 1 <= t && due
+            // A moment cuts in when the shot under way is done or is one that may sit under another cut.
+            if (b.next < moments.Count && moments[b.next].Item1 - 1 <= t && (due || Covered(b.kind))
                 && (moments[b.next].Item3 == Kind.Push ? moments[b.next].Item1 - b.lastPush >= 20 : moments[b.next].Item1 - b.lastDuel >= 12)
                 && b.TryMoment(t, false)) continue;
             if (b.TryExtra(t, false) || b.TryExtra(t, true)) continue;
             if (!due) continue;
             if (b.TrySwimmers(t, b.kind, 5)) continue;
             if (b.TryFliers(t, b.kind, b.subjects, Math.Min(10, finishCut - t))) continue;
-            if (b.TryYours(t, homes[home % homes.Length])) continue;
+            // The player's own shot comes back no sooner than fifteen seconds after the last one.
+            if (b.kind != Kind.Yours && t - b.ownEnd >= 15 && b.TryYours(t, homes[home % homes.Length])) continue;
             if (b.LeaderOver(t, Math.Min(finishCut, t + 5)) is var lead and >= 0 && b.kind != Kind.Front && finishCut - t < 20)
             {
                 b.CutTo(t, Kind.Front, new[] { lead }, Math.Min(6, finishCut - t));
