@@ -404,7 +404,7 @@ public partial class CareerScreen : Control
             var click = new InputEventMouseButton
             {
                 Position = press, GlobalPosition = press, ButtonIndex = MouseButton.Left,
-                Pressed = down, ButtonMask = down ? MouseButtonMask.Left : MouseButtonMask.None
+                Pressed = down, ButtonMask = down ? MouseButtonMask.Left : 0
             };
             vp.PushInput(click, true);
         }

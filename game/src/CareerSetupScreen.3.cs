@@ -186,7 +186,7 @@ public partial class CareerSetupScreen
         if (_collection is null || RacerEntry is not { } cm) return list;
         // Index 0 is always the racer; deck entries follow at index + 1, the layout PickNature
         // expects.
-        list.Add(new NatureSubject(Sp(_racer), cm, RacerNature ?? cm.Nature, Player: true));
+        list.Add(new NatureSubject(Sp(_racer), cm, RacerNature ?? cm.Nature, Racer: true));
         foreach (var pick in _deck)
         {
             var pm = _collection.Best(pick.Species);
@@ -235,7 +235,7 @@ public partial class CareerSetupScreen
         var owned = all.Where(l => l.Owned).ToArray();
         // The progress line counts every look except event looks, while the tab count above
         // includes owned event looks.
-        var left = all.Where(l => l.Kind != LookKind.Event).ToArray();
+        var left = all.Where(l => l.Kind != LookKind.Shared).ToArray();
         _looksCount.Text = owned.Length.ToString(CultureInfo.InvariantCulture);
         if (!_looksTab) return;
         _looksTitle.Text = GameText.Format("looks.setup.title",
@@ -343,8 +343,8 @@ public partial class CareerSetupScreen
 
     private static string LookShort(RacerLook look) => look.Kind switch
     {
-        LookKind.Rare => GameText.Get("looks.rare-short"),
-        LookKind.Tier => new string('★', look.Tier),
+        LookKind.RareShiny => GameText.Get("looks.rare-short"),
+        LookKind.Special => new string('★', look.Tier),
         _ => LookName(look),
     };
 
