@@ -787,4 +787,50 @@ public sealed partial class Hd2dTerrain
         node.AddToGroup("hd2d_level");
         AddChild(node);
     }
+
+    // A post's box into the furniture mesh: six faces placed by its transform, every vertex on
+    // its colour's swatch, the piece's index riding in UV2 for its fade.
+    private static void EmitBlock(Faces mesh, PostBox block, Vector2 uv)
+    {
+        var half = block.Size / 2f;
+        var piece = new Vector2(block.Piece, 0f);
+        foreach (var n in new[] { Vector3.Right, Vector3.Left, Vector3.Up, Vector3.Down, Vector3.Back, Vector3.Forward })
+        {
+            // Two axes across the face, so its four corners go round it.
+            var a = n.X != 0 ? Vector3.Up : Vector3.Right;
+            var b = n.Cross(a);
+            Vector3 Corner(float s, float t) => block.Place * (block.Centre + (n + a * s + b * t) * half);
+            var normal = (block.Place.Basis * n).Normalized();
+            var (c0, c1, c2, c3) = (Corner(-1, -1), Corner(1, -1), Corner(1, 1), Corner(-1, 1));
+            foreach (var v in new[] { c0, c1, c2, c0, c2, c3 }) mesh.Add(v, normal, uv, piece);
+        }
+    }
+
+    // A board into the furniture mesh: its front picture facing the track, its back picture
+    // mirrored behind it, its depth in texels between, standing up from its spot; the piece's
+    // index rides in UV2.
+    private static void EmitBoard(Faces mesh, Board board, Vector2 front, Vector2 back, Vector2 atlasSize)
+    {
+        int w = board.Front.GetWidth(), h = board.Front.GetHeight();
+        float hw = w * board.Texel / 2f, tall = h * board.Texel, deep = board.Depth * board.Texel;
+        var piece = new Vector2(board.Piece, 0f);
+        void Quad(Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector2 u0, Vector2 u1, Vector2 u2, Vector2 u3, Vector3 n)
+        {
+            var normal = (board.Place.Basis * n).Normalized();
+            var (a, b, c, d) = (board.Place * p0, board.Place * p1, board.Place * p2, board.Place * p3);
+            mesh.Add(a, normal, u0 / atlasSize, piece); mesh.Add(b, normal, u1 / atlasSize, piece); mesh.Add(c, normal, u2 / atlasSize, piece);
+            mesh.Add(a, normal, u0 / atlasSize, piece); mesh.Add(c, normal, u2 / atlasSize, piece); mesh.Add(d, normal, u3 / atlasSize, piece);
+        }
+        // Front, at z 0: left edge at the picture's left, bottom at its bottom row.
+        Quad(new(-hw, 0, 0), new(hw, 0, 0), new(hw, tall, 0), new(-hw, tall, 0),
+            front + new Vector2(0, h), front + new Vector2(w, h), front + new Vector2(w, 0), front, Vector3.Back);
+        // Back, mirrored so it reads the right way round from behind.
+        Quad(new(hw, 0, -deep), new(-hw, 0, -deep), new(-hw, tall, -deep), new(hw, tall, -deep),
+            back + new Vector2(0, h), back + new Vector2(w, h), back + new Vector2(w, 0), back, Vector3.Forward);
+        // The edges, in the back's paint at its middle.
+        var edge = back + new Vector2(w / 2f, h / 2f);
+        Quad(new(-hw, tall, 0), new(hw, tall, 0), new(hw, tall, -deep), new(-hw, tall, -deep), edge, edge, edge, edge, Vector3.Up);
+        Quad(new(-hw, 0, -deep), new(-hw, 0, 0), new(-hw, tall, 0), new(-hw, tall, -deep), edge, edge, edge, edge, Vector3.Left);
+        Quad(new(hw, 0, 0), new(hw, 0, -deep), new(hw, tall, -deep), new(hw, tall, 0), edge, edge, edge, edge, Vector3.Right);
+    }
 }

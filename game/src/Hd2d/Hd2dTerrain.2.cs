@@ -584,8 +584,8 @@ public sealed partial class Hd2dTerrain : Node3D
     /// <summary>Whether a stairs set is built solid (AddStairs): in the solid view, on the climbs.</summary>
     public static bool SolidStairs(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Climb;
 
-    /// <summary>Whether a puzzle block is built solid: no solid puzzle is built, so the flat one always draws.</summary>
-    public static bool SolidPuzzle(SegmentKind kind) => false;
+    /// <summary>Whether a puzzle leg's block is built solid (AddTablets): in the solid view.</summary>
+    public static bool SolidPuzzle(SegmentKind kind) => Hd2dVoxel.On && kind == SegmentKind.Focus;
 
     static float BerryTreeZ => WallZ - 1.5f;
 

@@ -800,4 +800,159 @@ public sealed partial class Hd2dTerrain : Node3D
 			}
 		return TuftsByTone[tone] = ImageTexture.CreateFromImage(img);
 	}
+
+	// The ladders' bodies, by rows and rounded slope, made once.
+	static readonly Dictionary<(int, int), Hd2dVoxel.Body> LadderBodies = new();
+
+	// The spots clear of every ruin's footprint, with the spot's own half size as margin.
+	List<Transform3D> OffRuins(List<Transform3D> spots)
+	{
+		var ruins = Ruins();
+		if (ruins.Count == 0) return spots;
+		return spots.FindAll(spot =>
+		{
+			var o = spot.Origin;
+			float half = spot.Basis.X.Length() / 2;
+			foreach (var r in ruins)
+				if (Mathf.Abs(o.X - r.X) < r.HalfX + half && Mathf.Abs(o.Z - r.Z) < r.HalfZ + half) return false;
+			return true;
+		});
+	}
+
+	// ── stairs: a flight up the bank every few sections along a stairs set's climbs ──
+
+	private List<(float X0, float X1)> _flights;
+
+	// Where the flights stand: a Section-texel-wide flight every eight units of each solid stairs
+	// leg, clear of its ends.
+	List<(float X0, float X1)> Flights()
+	{
+		if (_flights != null) return _flights;
+		_flights = new();
+		var g = Geometry;
+		for (int i = 0; i < g.Course.Segments.Length; i++)
+		{
+			if (Theme.Looks[i].Set != "stairs" || !SolidStairs(g.Course.Segments[i].Kind)) continue;
+			float from = g.StartX[i] * U + 3f, to = g.StartX[i + 1] * U - 3f;
+			for (float x = from; x + Section * U * 2 < to; x += 8f)
+				_flights.Add((x, x + Section * U * 2));
+		}
+		return _flights;
+	}
+
+	// The flights as solid steps of stone from the track's edge up the bank's face: treads
+	// Tread texels deep, lit noses, dark risers, shaded ends.
+	void AddStairs(Node3D into)
+	{
+		var flights = Flights();
+		if (flights.Count == 0) return;
+		var stone = _rock.WallTone;
+		var paint = Image.CreateEmpty(5, 1, false, Image.Format.Rgba8);
+		paint.SetPixel(0, 0, stone * TreadShade);
+		paint.SetPixel(1, 0, (stone * NoseShade).Clamp());
+		paint.SetPixel(2, 0, stone * RiserShade);
+		paint.SetPixel(3, 0, stone * EndShade);
+		paint.SetPixel(4, 0, stone * CreaseShade);
+		var faces = new List<(Vector3, Vector3, Vector2)>();
+		foreach (var (x0, x1) in flights)
+		{
+			float mid = (x0 + x1) / 2f;
+			float foot = HeightAt(mid, WallZ + KerbTurning), top = HeightAt(mid, WallZ - 1f);
+			int steps = Mathf.Max(1, Mathf.CeilToInt((top - foot) / (RungTall * U * 2)));
+			float rise = (top - foot) / steps, run = Tread * U;
+			for (int k = 0; k < steps; k++)
+			{
+				float y0 = foot + k * rise, y1 = y0 + rise;
+				float zf = WallZ + KerbTurning - k * run, zb = zf - run;
+				AddQuad(faces, (new Vector3(x0, y1, zf), new Vector2(0.5f, 0.5f)), (new Vector3(x1, y1, zf), new Vector2(0.5f, 0.5f)),
+					(new Vector3(x1, y1, zb), new Vector2(0.5f, 0.5f)), (new Vector3(x0, y1, zb), new Vector2(0.5f, 0.5f)), Vector3.Up);
+				AddQuad(faces, (new Vector3(x0, y0, zf), new Vector2(2.5f, 0.5f)), (new Vector3(x1, y0, zf), new Vector2(2.5f, 0.5f)),
+					(new Vector3(x1, y1, zf), new Vector2(1.5f, 0.5f)), (new Vector3(x0, y1, zf), new Vector2(1.5f, 0.5f)), Vector3.Back);
+				foreach (float x in new[] { x0, x1 })
+					AddQuad(faces, (new Vector3(x, foot, zf), new Vector2(3.5f, 0.5f)), (new Vector3(x, foot, zb), new Vector2(3.5f, 0.5f)),
+						(new Vector3(x, y1, zb), new Vector2(3.5f, 0.5f)), (new Vector3(x, y1, zf), new Vector2(3.5f, 0.5f)), x == x0 ? Vector3.Left : Vector3.Right);
+			}
+		}
+		into.AddChild(PaintedMesh(faces, ImageTexture.CreateFromImage(paint), GeometryInstance3D.ShadowCastingSetting.On));
+	}
+
+	// The spots clear of every flight, a unit either side along the run, and in front of the bank.
+	List<Transform3D> OnStairs(List<Transform3D> spots)
+	{
+		var flights = Flights();
+		if (flights.Count == 0) return spots;
+		return spots.FindAll(spot =>
+		{
+			var o = spot.Origin;
+			if (o.Z < WallZ - 1.5f) return true;
+			foreach (var (x0, x1) in flights)
+				if (o.X > x0 - 1f && o.X < x1 + 1f) return false;
+			return true;
+		});
+	}
+
+	// ── tablets: the puzzle legs' block, solid, its mark glowing ──
+
+	// The puzzle legs' tablets: leg, and the block's span along the run, from TabletLeft2d to
+	// TabletRight past the leg's start as the flat track places the puzzle block.
+	List<(int, float, float)> Tablets()
+	{
+		if (_tablets != null) return _tablets;
+		_tablets = new();
+		var g = Geometry;
+		for (int i = 0; i < g.Course.Segments.Length; i++)
+			if (g.Course.Segments[i].Kind == SegmentKind.Focus && SolidPuzzle(g.Course.Segments[i].Kind))
+				_tablets.Add((i, (g.StartX[i] + TabletLeft2d) * U, (g.StartX[i] + TabletRight) * U));
+		return _tablets;
+	}
+
+	// Each tablet a stone block TabletDeep texels deep against the bank, its face carrying a
+	// glowing question mark.
+	void AddTablets(Node3D into)
+	{
+		var tablets = Tablets();
+		if (tablets.Count == 0) return;
+		const int face = 48;
+		var picture = Image.CreateEmpty(face + 1, face, false, Image.Format.Rgba8);
+		var stone = _rock.WallTone;
+		picture.Fill(stone);
+		// The mark, a 3x5 "?" at eight texels a pixel, lit.
+		const string mark = "111001011000010";
+		var glow = new Color("faf089").Lerp(stone, TabletWallGlow);
+		for (int gy = 0; gy < 5; gy++)
+			for (int gx = 0; gx < 3; gx++)
+				if (mark[gy * 3 + gx] == '1')
+					for (int y = 0; y < 6; y++)
+						for (int x = 0; x < 6; x++)
+							picture.SetPixel(15 + gx * 6 + x, TabletGlyphY - 10 + gy * 6 + y, glow);
+		for (int y = 0; y < face; y++) picture.SetPixel(face, y, stone.Darkened(0.3f));
+		var faces = new List<(Vector3, Vector3, Vector2)>();
+		foreach (var (_, x0, x1) in tablets)
+		{
+			float foot = HeightAt((x0 + x1) / 2f, WallZ) - TabletSink * U;
+			float top = foot + TabletTall * TabletTexel * U, zf = WallZ + TabletDeep * U, zb = WallZ;
+			var side = new Vector2(face + 0.5f, face / 2f);
+			AddQuad(faces, (new Vector3(x0, foot, zf), new Vector2(0, face)), (new Vector3(x1, foot, zf), new Vector2(face, face)),
+				(new Vector3(x1, top, zf), new Vector2(face, 0)), (new Vector3(x0, top, zf), new Vector2(0, 0)), Vector3.Back);
+			AddQuad(faces, (new Vector3(x0, top, zf), side), (new Vector3(x1, top, zf), side), (new Vector3(x1, top, zb), side), (new Vector3(x0, top, zb), side), Vector3.Up);
+			foreach (float x in new[] { x0, x1 })
+				AddQuad(faces, (new Vector3(x, foot, zf), side), (new Vector3(x, foot, zb), side), (new Vector3(x, top, zb), side), (new Vector3(x, top, zf), side), x == x0 ? Vector3.Left : Vector3.Right);
+		}
+		into.AddChild(PaintedMesh(faces, ImageTexture.CreateFromImage(picture), GeometryInstance3D.ShadowCastingSetting.On));
+	}
+
+	// The spots clear of every tablet, half a unit either side, in front of the bank.
+	List<Transform3D> OffTablets(List<Transform3D> spots)
+	{
+		var tablets = Tablets();
+		if (tablets.Count == 0) return spots;
+		return spots.FindAll(spot =>
+		{
+			var o = spot.Origin;
+			if (o.Z < WallZ - 0.5f) return true;
+			foreach (var (_, x0, x1) in tablets)
+				if (o.X > x0 - 0.5f && o.X < x1 + 0.5f) return false;
+			return true;
+		});
+	}
 }
