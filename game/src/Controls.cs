@@ -127,7 +127,7 @@ public static class Controls {
 	/// Key.None never matches, so unbound controls never clash with each other.
 	/// </summary>
 	static bool Same(Key a, Key b) => a != Key.None && (a == b || (IsEnter(a) && IsEnter(b)));
-	static bool IsEnter(Key k) => k is Key.Enter or Key.Kpenter;
+	static bool IsEnter(Key k) => k is Key.Enter or Key.KpEnter;
 
 	static void Put(Control c, Key key, JoyButton pad) { Now[c.Id] = (key, pad); Apply(c); }
 
@@ -157,7 +157,7 @@ public static class Controls {
 			InputMap.ActionAddEvent(c.Action, new InputEventKey { Keycode = k, Device = -1 });
 			// Keypad Enter is bound along with Enter, to match Same treating the two keys as one.
 			if (k == Key.Enter)
-				InputMap.ActionAddEvent(c.Action, new InputEventKey { Keycode = Key.Kpenter, Device = -1 });
+				InputMap.ActionAddEvent(c.Action, new InputEventKey { Keycode = Key.KpEnter, Device = -1 });
 		}
 		// A pad value of -1 means unbound, and no joypad event is added for it.
 		if (pad != (JoyButton)(-1))
@@ -173,7 +173,7 @@ public static class Controls {
 		Key.Left => "←",
 		Key.Right => "→",
 		Key.Escape => GameText.Get("controls.key.esc"),
-		Key.Enter or Key.Kpenter => GameText.Get("controls.key.enter"),
+		Key.Enter or Key.KpEnter => GameText.Get("controls.key.enter"),
 		Key.Space => GameText.Get("controls.key.space"),
 		Key.Backspace => GameText.Get("controls.key.backspace"),
 		Key.Tab => GameText.Get("controls.key.tab"),

@@ -343,7 +343,7 @@ public sealed class KeywordArgs
     /// <summary>"+3" with Tone set to positive, "–3" with Tone set to negative, "+0" plain. A stamina change
     /// takes its suffix ("+4/s") from the caller, not from here.</summary>
     public KeywordArgs Change(string name, int n, string suffix = "") =>
-        Set(name, (n >= 0 ? "+" : "–") + Math.Abs(n) + suffix, n > 0 ? Tone.Positive : n < 0 ? Tone.Negative : Tone.Plain);
+        Set(name, (n >= 0 ? "+" : "–") + Math.Abs(n) + suffix, n > 0 ? Tone.Good : n < 0 ? Tone.Bad : Tone.Plain);
 
     public KeywordArgs Num(string key)
     {

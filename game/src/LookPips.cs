@@ -27,7 +27,7 @@ public partial class LookPips : Control
   public LookPips(IReadOnlyList<RacerLook> looks, float dot = 9f)
   {
     _dot = dot;
-    _owned[0] = looks.Any(l => l.Kind == LookKind.Vanilla && l.Owned);
+    _owned[0] = looks.Any(l => l.Kind == LookKind.Normal && l.Owned);
     _owned[1] = looks.Any(l => l.Kind == LookKind.Team && l.Owned);
     // A tier slot lights if any owned look has that tier, whatever its kind; duplicates just
     // repeat the same true.

@@ -271,7 +271,7 @@ public partial class StandingRow : Button
             (signature is not null
                 ? GameText.Format("race.row.tip.signature", new KeywordArgs().Set("name", GameText.Name(signature), Tone.Plain)) + "\n"
                 : "") +
-            (plan != RacePlan.Base
+            (plan != RacePlan.None
                 ? GameText.Format("race.row.tip.plan", new KeywordArgs().Set("plan", Hud.PlanName(plan), Tone.Plain)) + "\n"
                 : "") +
             GameText.Get("race.row.follow");
@@ -545,13 +545,13 @@ public partial class StandingRow : Button
     internal static string StatusText(RacerStatus s, RacerAction a) => s switch
     {
         RacerStatus.Poison => GameText.Get("race.row.status.poisoned"),
-        RacerStatus.BadPoison => GameText.Get("race.row.status.burned"),
-        RacerStatus.Paralyze => a == RacerAction.Stumble
+        RacerStatus.Burn => GameText.Get("race.row.status.burned"),
+        RacerStatus.Paralysis => a == RacerAction.Stumble
             ? GameText.Get("race.row.status.cant-move")
             : GameText.Get("race.row.status.paralyzed"),
         RacerStatus.Sleep => GameText.Get("race.row.status.asleep"),
-        RacerStatus.Disable => GameText.Get("race.row.status.drowsy"),
-        RacerStatus.Freeze => GameText.Get("race.row.status.frozen"),
+        RacerStatus.Drowsy => GameText.Get("race.row.status.drowsy"),
+        RacerStatus.Frozen => GameText.Get("race.row.status.frozen"),
         _ => GameText.Get("race.row.status.confused"),
     };
 

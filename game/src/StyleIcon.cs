@@ -28,9 +28,9 @@ public partial class StyleIcon : Control
     /// </summary>
     public static int Bar(RunningStyle s) => s switch
     {
-        RunningStyle.Escape => 0,
-        RunningStyle.Lead => 1,
-        RunningStyle.Chaser => 2,
+        RunningStyle.FrontRunner => 0,
+        RunningStyle.PaceChaser => 1,
+        RunningStyle.LateSurger => 2,
         _ => 3, // Closer
     };
 

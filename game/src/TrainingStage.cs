@@ -937,7 +937,7 @@ public partial class TrainingStage : Control
             var x = imageTopLeft.X - shown - Mathf.Ceil((imageTopLeft.X - shown - view.Position.X) / size.X) * size.X;
             while (x < view.End.X)
             {
-                DrawTextureRect(_ground, new Rect2(new Vector2(x, imageTopLeft.Y), size));
+                DrawTextureRect(_ground, new Rect2(new Vector2(x, imageTopLeft.Y), size), false);
                 x += size.X;
             }
             var air = StagePixels.Pen(this, StagePixels.Corner);
@@ -953,7 +953,7 @@ public partial class TrainingStage : Control
                 StagePixels.Streak(air, new Vector2(lx, ly), 120, 3, new Color(1, 1, 1, 0.35f * _run));
             }
         }
-        else DrawTextureRect(_ground, new Rect2(imageTopLeft, size));
+        else DrawTextureRect(_ground, new Rect2(imageTopLeft, size), false);
 
         if (Stage.Falls)
         {

@@ -104,11 +104,11 @@ public static class RaceLines
             case LineArgKind.Ordinal:
                 return int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)
                     ? words.Ordinal(n) : null;
-            case LineArgKind.Start:
+            case LineArgKind.Weather:
                 return words.Text("event.word.weather." + v.ToLowerInvariant());
             case LineArgKind.Hazard:
                 return words.Text("event.word.hazard." + v.ToLowerInvariant());
-            case LineArgKind.Shape:
+            case LineArgKind.Obstacle:
                 return words.Text("event.word.obstacle." + v.ToLowerInvariant());
             case LineArgKind.Terrain:
                 // Terrain falls back to the pack's name when the game text has none, so it never
@@ -124,9 +124,9 @@ public static class RaceLines
                     return words.Text("coach.inherited-name") is { } tmpl ? tmpl.Replace("{name}", wears) : skill.Name;
                 }
                 return Content(ContentKeys.Key("skill", v, "name"), RaceText.ContentName(arg, pack), words);
-            case LineArgKind.Lay:
+            case LineArgKind.TerrainLay:
                 return Content(ContentKeys.Key("terrain", v, "lay"), RaceText.ContentName(arg, pack), words);
-            case LineArgKind.Zone:
+            case LineArgKind.TerrainZone:
                 return Content(ContentKeys.Key("terrain", v, "zone"), RaceText.ContentName(arg, pack), words);
             case LineArgKind.Label:
                 return Label(v, course, words);
