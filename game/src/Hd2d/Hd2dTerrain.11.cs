@@ -267,6 +267,21 @@ public sealed partial class Hd2dTerrain : Node3D
         var (width, height, where) = Pack(sizes);
         byte[] data = new byte[width * height * 4];
         var faces = new List<(Vector3 Position, Vector3 Face, Vector2 Uv)>();
+        // Paints w pixels by rows of the rect at `at`, from (x, y), in one colour.
+        void Fill(Vector2I at, int x, int y, int w, int rows, Color c)
+        {
+            var stored = Stored(c);
+            for (int yy = Math.Max(0, y); yy < y + rows; yy++)
+                for (int xx = Math.Max(0, x); xx < x + w; xx++)
+                    Put(data, width, at.X + xx, at.Y + yy, stored);
+        }
+        // Paints the whole rect at `at` pixel by pixel, column and row, in the colour asked.
+        void Sides(Vector2I at, Vector2I size, Func<int, int, Color> colour)
+        {
+            for (int y = 0; y < size.Y; y++)
+                for (int c = 0; c < size.X; c++)
+                    Put(data, width, at.X + c, at.Y + y, Stored(colour(c, y)));
+        }
         int h = 0;
         while (h < houses.Count)
         {
@@ -277,11 +292,11 @@ public sealed partial class Hd2dTerrain : Node3D
             Vector2I side = where[4 * h + 2];
             Vector2I sign = where[4 * h + 3];
             PaintFront(s, (wx, y, w, top, c) => Fill(front, wx, y, w, top, c));
-            Sides(end, sizes[4 * h + 1], (c, _) => s.Wall);
+            Sides(end, sizes[4 * h + 1], (c, _) => TownWall);
             Sides(side, sizes[4 * h + 2], (c, y) =>
                 y >= s.T - (c % 10 == 0 ? 2 : 6) ? TownLine
-                : y >= s.T - 8 ? s.Roof.Lightened(0.3f)
-                : s.Roof.Darkened(0.25f));
+                : y >= s.T - 8 ? p.Roof.Lightened(0.3f)
+                : p.Roof.Darkened(0.25f));
             if (p.Mart)
                 Sides(sign, sizes[4 * h + 3], (c, _) =>
                 {
@@ -486,4 +501,65 @@ public sealed partial class Hd2dTerrain : Node3D
 
     // A town picture from the objects sheet, by name.
     private static Texture2D TownPicture(string name) => GD.Load<Texture2D>($"res://content/tiles/objects/{name}.png");
+
+    // The houses' plaster, door and glass.
+    private static readonly Color TownWall = new("e8dcc0");
+    private static readonly Color TownDoor = new("7a4a26");
+    private static readonly Color TownGlass = new("8fc1e3");
+
+    // A house's front, W by E, rows counted from the top: the plaster, a line along its foot and
+    // its top, and its openings (the door, then the windows), each rimmed in the line colour.
+    static void PaintFront(HouseShape s, Action<int, int, int, int, Color> fill)
+    {
+        fill(0, 0, s.W, s.E, TownWall);
+        fill(0, 0, s.W, 2, TownLine);
+        fill(0, s.E - 2, s.W, 2, TownLine);
+        for (int k = 0; k < s.Openings.Count; k++)
+        {
+            var (x0, y0, x1, y1, rim) = s.Openings[k];
+            // Openings are given from the foot up; the sheet's rows run down from the top.
+            int top = s.E - y1, rows = y1 - y0;
+            fill(x0 - rim, top - rim, x1 - x0 + 2 * rim, rows + 2 * rim, TownLine);
+            fill(x0, top, x1 - x0, rows, k == 0 ? TownDoor : TownGlass);
+        }
+    }
+
+    // A house's solid: its front and back walls from the front picture, its ends from the blank
+    // strip, a gabled roof from the roof sheet, and its plate over the door; standing on the
+    // ground at the town's front line, unbent (the build bends it with the rest).
+    void HouseFaces(List<(Vector3 Position, Vector3 Face, Vector2 Uv)> faces, TownPiece p, HouseShape s,
+        Vector2I front, Vector2I end, Vector2I side, Vector2I sign)
+    {
+        float x0 = p.X0 * U, x1 = x0 + s.W * U;
+        float zf = TownFront, zb = TownFront - Mathf.Max(s.D, 24) * U;
+        float y = HeightAt((x0 + x1) / 2f, zf), eave = y + s.E * U, ridge = y + s.T * U, zm = (zf + zb) / 2f;
+        void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector2 ua, Vector2 ub, Vector2 uc, Vector2 ud, Vector3 n)
+        {
+            foreach (var (v, uv) in new[] { (a, ua), (b, ub), (c, uc), (a, ua), (c, uc), (d, ud) }) faces.Add((v, n, uv));
+        }
+        var f = (Vector2)front;
+        Quad(new(x0, y, zf), new(x1, y, zf), new(x1, eave, zf), new(x0, eave, zf),
+            f + new Vector2(0, s.E), f + new Vector2(s.W, s.E), f + new Vector2(s.W, 0), f, Vector3.Back);
+        Quad(new(x1, y, zb), new(x0, y, zb), new(x0, eave, zb), new(x1, eave, zb),
+            f + new Vector2(0, s.E), f + new Vector2(s.W, s.E), f + new Vector2(s.W, 0), f, Vector3.Forward);
+        var e = (Vector2)end + new Vector2(1.5f, 0);
+        foreach (float x in new[] { x0, x1 })
+        {
+            var n = x == x0 ? Vector3.Left : Vector3.Right;
+            Quad(new(x, y, zb), new(x, y, zf), new(x, eave, zf), new(x, eave, zb), e + new Vector2(0, s.E), e + new Vector2(0, s.E), e, e, n);
+            // The gable, a triangle up to the ridge.
+            Quad(new(x, eave, zb), new(x, eave, zf), new(x, ridge, zm), new(x, ridge, zm), e, e, e, e, n);
+        }
+        var r = (Vector2)side;
+        float rows = Mathf.Max(s.Slope, s.End);
+        Quad(new(x0, eave, zf), new(x1, eave, zf), new(x1, ridge, zm), new(x0, ridge, zm),
+            r + new Vector2(0, rows), r + new Vector2(PondUnderPlate, rows), r + new Vector2(PondUnderPlate, 0), r, new Vector3(0, 1, 1).Normalized());
+        Quad(new(x1, eave, zb), new(x0, eave, zb), new(x0, ridge, zm), new(x1, ridge, zm),
+            r + new Vector2(0, rows), r + new Vector2(PondUnderPlate, rows), r + new Vector2(PondUnderPlate, 0), r, new Vector3(0, 1, -1).Normalized());
+        // The plate, standing just proud of the front over the door.
+        var g = (Vector2)sign;
+        float pw = (p.Mart ? 68 : 16) * U, ph = (p.Mart ? 16 : 24) * U, px = x0 + (s.Door + 12) * U - pw / 2f, py = y + 42 * U;
+        Quad(new(px, py, zf + U), new(px + pw, py, zf + U), new(px + pw, py + ph, zf + U), new(px, py + ph, zf + U),
+            g + new Vector2(0, ph / U), g + new Vector2(pw / U, ph / U), g + new Vector2(pw / U, 0), g, Vector3.Back);
+    }
 }
