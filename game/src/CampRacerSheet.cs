@@ -13,6 +13,9 @@ namespace TorsaTec.Game;
 /// </summary>
 public partial class CampRacerSheet : Control
 {
+    /// <summary>The sheet's own buttons, Back first.</summary>
+    public Control Actions { get; private set; }
+
     public required CareerRun Run;
 
     /// <summary>The Back button's word.</summary>
@@ -247,6 +250,7 @@ public partial class CampRacerSheet : Control
         keyRow.Visible = !CareerTheme.Phone;
         keys.AddChild(keyRow);
         row.AddChild(keys);
+        Actions = keys;
         return row;
     }
 

@@ -23,7 +23,7 @@ namespace TorsaTec.Game
 			var card = new VBoxContainer { MouseFilter = MouseFilterEnum.Pass, CustomMinimumSize = new Vector2(120, 0), SizeFlagsVertical = SizeFlags.ShrinkCenter };
 			card.AddThemeConstantOverride("separation", -2);
 			AddChild(card);
-			card.AddChild(CareerTheme.Text(GameText.Get("coach.teaches"), CareerTheme.Label, 15, CareerCoachLook.Pink.Readable()));
+			card.AddChild(CareerTheme.Text(GameText.Get("coach.teaches"), CareerTheme.Label, 15, CareerTheme.Readable(CareerCoachLook.Pink)));
 			card.AddChild(CareerTheme.Text(GameText.Get("coach.as-coach"), CareerTheme.Data, 17));
 			// Editable, Run and Entry must be set before the row enters the tree, since they are
 			// read only here.

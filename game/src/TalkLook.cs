@@ -160,6 +160,9 @@ public static class TalkLook {
         return pc;
     }
 
+    /// <summary>The soft ground behind a speaker's face: the speaker's colour washed into the paper.</summary>
+    public static Color FaceBack(Color speaker) => Paper.Lerp(speaker, 0.35f);
+
     /// <summary>The conversation's still face in a rounded frame: an ink rim,
     /// or a gold rim with a soft gold glow.</summary>
     public static Control Portrait(Texture2D face, Color back, bool gold = false) {
