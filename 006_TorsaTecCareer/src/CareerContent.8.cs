@@ -214,6 +214,16 @@ public sealed partial class CareerContent
         return CareerText.Format("scenario.date", ("month", CareerText.Get(MonthKeys[month])), ("year", YearName(YearOf(turn))));
     }
 
+    /// <summary>The half-month of a turn: the early or late half of its month, two turns to a month.</summary>
+    public string HalfMonth(int turn)
+    {
+        var inYear = (turn - 1) % Math.Max(1, Rules.TurnsPerYear);
+        return CareerText.Format(inYear % 2 == 0 ? "scenario.half.early" : "scenario.half.late", ("month", MonthName(inYear * 12 / Math.Max(1, Rules.TurnsPerYear) + 1)));
+    }
+
+    /// <summary>The name of a month, 1 to 12.</summary>
+    public static string MonthName(int month) => CareerText.Get(MonthKeys[(month - 1) % 12]);
+
     public CareerTitle TitleOf(TitleRecord record)
     {
         var rule = Titles.First(t => t.Key == record.Key);

@@ -113,6 +113,17 @@ public sealed partial class CareerRun
             _learned.Add(Learn(key));
     }
 
+    /// <summary>The move the racer learns at the next learn level above its own; null when none is left.</summary>
+    public NextMove? NextMove
+    {
+        get
+        {
+            var level = LearnsMoves ? Content.MoveRules.Levels.Where(l => l > State.Level).DefaultIfEmpty(0).Min() : 0;
+            if (level == 0 || MoveOrder(Species).FirstOrDefault(k => !LearnedMoves.Contains(k)) is not { } key) return null;
+            return new NextMove(key, Pack.Moves.FirstOrDefault(m => m.Key == key)?.Name ?? key, level);
+        }
+    }
+
     /// <summary>The racer learns a move, equipped when a slot is free.</summary>
     private LearnedMove Learn(string key)
     {
@@ -157,7 +168,7 @@ public sealed partial class CareerRun
         : d.Get(Start.Difficulty) ?? (Start.Difficulty is null ? d.DefaultLevel : null);
 
     /// <summary>The extra pay a race carries at the run's difficulty.</summary>
-    private int PayPercent(CalendarRace race) =>
+    public int PayPercent(CalendarRace race) =>
         Difficulty is { } level && Content.Scenario.Difficulty is { } d ? d.PayFor(level, race) : 0;
 
     /// <summary>The strength a race's field runs at, in percent, at the run's difficulty.</summary>
@@ -167,7 +178,7 @@ public sealed partial class CareerRun
     private int DifficultyLures(CareerResult result) => Difficulty?.Lures ?? 0;
 
     /// <summary>Whether a race is the scenario's finale.</summary>
-    private bool IsFinals(CalendarRace race) => race.Key == Content.Scenario.Finale;
+    public bool IsFinals(CalendarRace race) => race.Key == Content.Scenario.Finale;
 
     #endregion
 

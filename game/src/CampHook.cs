@@ -153,7 +153,7 @@ namespace TorsaTec.Game
       var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
       // A fact that lands on the very next turn gets the highlighted frame.
       panel.AddThemeStyleboxOverride("panel", CareerTheme.Box(
-        CareerTheme.Inset, f.NextTurn ? CareerRival.Yellow : CareerTheme.FrameMid, 14, 8, padding: 12));
+        CareerTheme.Inset, f.NextTurn ? CareerRival.Yellow : CareerTheme.FrameMid, 14, 8, radius: 12));
       var body = Box(true, 16);
       panel.AddChild(body);
       if (Portrait(f) is { } tex)

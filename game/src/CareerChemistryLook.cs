@@ -19,7 +19,7 @@ public static class CareerChemistryLook
     public static Color Color(ChemistryMark m) => m switch
     {
         ChemistryMark.Good => CareerTheme.Readable(CareerTheme.Good),
-        ChemistryMark.Vice => CareerCoachLook.Pink,
+        ChemistryMark.Great => CareerCoachLook.Pink,
         _ => CareerTheme.Muted,
     };
 
@@ -28,7 +28,7 @@ public static class CareerChemistryLook
     private static string MarkWord(ChemistryMark m) => m switch
     {
         ChemistryMark.Good => GameText.Get("flow.coach-visit.chem.good"),
-        ChemistryMark.Vice => GameText.Get("flow.coach-visit.chem.great"),
+        ChemistryMark.Great => GameText.Get("flow.coach-visit.chem.great"),
         _ => GameText.Get("flow.coach-visit.chem.fair"),
     };
 
@@ -87,7 +87,7 @@ public static class CareerChemistryLook
         Color color = Color(c.Mark);
         // A pair with no fit gets a null border colour, so only a real fit is outlined.
         chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset,
-            c.Mark == ChemistryMark.None ? null : color, 7, 1));
+            c.Mark == ChemistryMark.Fair ? null : color, 7, 1));
         var inner = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         inner.AddThemeConstantOverride("separation", 4);
         chip.AddChild(inner);

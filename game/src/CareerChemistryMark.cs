@@ -38,7 +38,7 @@ public partial class CareerChemistryMark : Control
         float outer = Side / 2.0f - ring;
         switch (Mark)
         {
-            case ChemistryMark.None:
+            case ChemistryMark.Fair:
                 // A closed triangle standing on its base.
                 Vector2[] heart = {
                     new(Side / 2.0f, ring),

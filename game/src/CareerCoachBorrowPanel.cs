@@ -66,7 +66,7 @@ public partial class CareerCoachBorrowPanel : ColorRect
       // Wide enough for the code and the borrowed coach's row.
       CustomMinimumSize = new Vector2(760, 0),
     };
-    win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18, modal: true));
+    win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18));
     center.AddChild(win);
 
     VBoxContainer column = CareerSetupScreen.VBox(14);

@@ -236,7 +236,7 @@ public partial class CareerCoachPicker : Control
         if (WhyNot(h) == null)
         {
             var counts = CareerSparkLook.Counts(CoachSparks.Of(Content, Pack,
-                CoachPicks.Card(Content, h, Pack), false, ChemistryMark.None, null, RacerKey), 13);
+                CoachPicks.Card(Content, h, Pack), false, ChemistryMark.Fair, null, RacerKey), 13);
             if (counts != null) lessons.AddChild(counts);
         }
         if (h.CoachList.Count > 0)
@@ -358,7 +358,7 @@ public partial class CareerCoachPicker : Control
         // The same reader the run applies, so the ledger cannot promise a
         // spark the run does not deliver.
         var sparks = CoachSparks.Of(Content, Pack, card, false,
-            marks.Count > 0 ? marks[0].Mark : ChemistryMark.None, null, RacerKey);
+            marks.Count > 0 ? marks[0].Mark : ChemistryMark.Fair, null, RacerKey);
         _preview.AddChild(CareerSetupScreen.Caption(
             h.Teaches == null ? GameText.Get("coach.picker.teaches-once") : GameText.Get("coach.teaches"), 14));
         // A null Teaches means the entry's lessons are not fixed yet, so the player picks them
@@ -411,7 +411,7 @@ public partial class CareerCoachPicker : Control
                 var mChem = marks.Skip(1).FirstOrDefault(c => c.Place == 1 + card.MentorList.ToList().IndexOf(m));
                 if (mChem != null) mlist.AddChild(CareerChemistryLook.Chip(Content, RacerName, mChem, true, 13, false));
                 // The mentor's own spark, as an inline value.
-                var msp = CareerSparkLook.Counts(CoachSparks.Of(Content, Pack, m, true, ChemistryMark.None, null, RacerKey), 12);
+                var msp = CareerSparkLook.Counts(CoachSparks.Of(Content, Pack, m, true, ChemistryMark.Fair, null, RacerKey), 12);
                 if (msp != null) mlist.AddChild(msp);
             }
         }

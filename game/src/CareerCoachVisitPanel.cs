@@ -97,7 +97,7 @@ public partial class CareerCoachVisitPanel : CareerMoment
             stats.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
             summary.AddChild(stats);
         }
-        int steps = Visit.Lines.Count(l => l.Landed.Kind == CoachLessonKind.Step);
+        int steps = Visit.Lines.Count(l => l.Landed.Kind == CoachLessonKind.Aptitude);
         if (steps > 0)
         {
             Label bounty = CareerTheme.Text(GameText.Format("flow.coach-visit.steps", steps), CareerTheme.Data, 20,

@@ -65,7 +65,7 @@ public partial class CareerEndPanel : ColorRect
 
 		var win = new PanelContainer { CustomMinimumSize = new Vector2(width, 0) };
 		win.AddThemeStyleboxOverride(
-			"panel", CareerTheme.Window(26, 14, clip: true));
+			"panel", CareerTheme.Window(26, 14));
 		center.AddChild(win);
 		var col = Box(false, 9);
 		// The narrow phone layout scrolls its middle and keeps the buttons on a footer.

@@ -172,7 +172,7 @@ public partial class CareerFacilityCard : CareerCard {
 		// Zero fail reads good, up to 15 percent warns, anything above is bad.
 		Color fc = o.FailPercent == 0 ? CareerTheme.Good : o.FailPercent <= 15 ? CareerTheme.Warn : CareerTheme.Bad;
 		_fail.AddThemeStyleboxOverride("panel",
-			CareerTheme.Box(CareerTheme.FillFor(fc, Colors.White, 4.55f), border: null, radius: 7, width: 1));
+			CareerTheme.Box(CareerTheme.FillFor(fc, Colors.White, 4.55f), outline: null, radius: 7));
 		foreach (Node c in _fail.GetChildren(false)) c.QueueFree();
 		_fail.AddChild(CareerTheme.Text(GameText.Format("flow.widgets.fail",
 			new KeywordArgs().Set("pct", o.FailPercent.ToString(), Tone.Plain)), CareerTheme.Label, 16, Colors.White));

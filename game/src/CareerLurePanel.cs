@@ -53,7 +53,7 @@ public partial class CareerLurePanel : ColorRect
 		AddChild(center);
 
 		var win = new PanelContainer { CustomMinimumSize = new Vector2(860, 0) };
-		win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18, ornate: true));
+		win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18));
 		center.AddChild(win);
 		var col = CareerSetupScreen.VBox(14);
 		win.AddChild(col);
@@ -230,7 +230,7 @@ public partial class CareerLurePanel : ColorRect
 			// The wild card is stored with a null species, so it matches when Chosen is null;
 			// exactly one card is highlighted at a time.
 			var picked = species == Chosen;
-			card.AddThemeStyleboxOverride("panel", CareerTheme.Box(picked ? new Color(CareerLureLook.Lure, CareerTheme.Skin.Light ? 0.16f : 0.22f) : CareerTheme.Inset, picked ? CareerLureLook.Lure : null, round: CareerTheme.Skin.Radius));
+			card.AddThemeStyleboxOverride("panel", CareerTheme.Box(picked ? new Color(CareerLureLook.Lure, CareerTheme.Skin.Light ? 0.16f : 0.22f) : CareerTheme.Inset, picked ? CareerLureLook.Lure : null, radius: CareerTheme.Skin.Radius));
 			// Featured cards are faded when no lure can be spent; the wild card always stays at
 			// full strength.
 			card.Modulate = species != null && !CanChoose ? new Color(1, 1, 1, 0.55f) : Colors.White;

@@ -51,7 +51,7 @@ public abstract partial class CareerMoment : ColorRect
         // The height is left at 0 so the window grows to fit whatever Build puts in it. Only the
         // width is held at the floor.
         Window = new PanelContainer { CustomMinimumSize = new Vector2(Width, 0) };
-        Window.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18, gilded: true));
+        Window.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18));
         wrap.AddChild(Window);
 
         // The cast holds because Box with horizontal false always creates a VBoxContainer.
@@ -114,7 +114,7 @@ public abstract partial class CareerMoment : ColorRect
             SizeFlagsHorizontal = SizeFlags.ShrinkCenter
         };
         panel.AddThemeStyleboxOverride("panel",
-            CareerTheme.Box(CareerTheme.Inset, frame, 3, 3, false, margin: 10));
+            CareerTheme.Box(CareerTheme.Inset, frame, 3, 3, false, radius: 10));
         // Nearest filtering keeps pixel art sharp when it is scaled up to the square.
         // KeepAspectCentered letterboxes art that is not square.
         panel.AddChild(new TextureRect
@@ -215,7 +215,7 @@ public abstract partial class CareerMoment : ColorRect
     protected static Control GoldChip(string name, int levels)
     {
         var chip = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
-        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerCardLook.Gold, CareerCardLook.GoldDeep, radius: 10, pad: 3));
+        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerCardLook.Gold, CareerCardLook.GoldDeep, radius: 10, padX: 3));
         var box = Box(true, 6);
         chip.AddChild(box);
         box.AddChild(new CareerGoldStar { Fill = CareerCardLook.GoldDeep, CustomMinimumSize = new Vector2(20, 20), SizeFlagsVertical = SizeFlags.ShrinkCenter });
@@ -235,7 +235,7 @@ public abstract partial class CareerMoment : ColorRect
         Color text = ink ?? CareerTheme.TextOn(fill);
         // The fill colour is adjusted against the chosen ink, so a caller's ink still reads on its
         // plate.
-        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.FillFor(fill, text), null, radius: 10, pad: 3));
+        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.FillFor(fill, text), null, radius: 10, padX: 3));
         var column = Box(true, 6);
         chip.AddChild(column);
         // An empty caption is skipped entirely rather than added as a blank label. Otherwise the
@@ -254,7 +254,7 @@ public abstract partial class CareerMoment : ColorRect
     protected static Control OutlineChip(string caption, string value, Godot.Color color)
     {
         var chip = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
-        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset, color, radius: 10, pad: 3));
+        chip.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset, color, radius: 10, padX: 3));
         var box = Box(true, 6);
         chip.AddChild(box);
         // A text drawn in the chip's own colour can disappear against the inset it sits on in another theme,

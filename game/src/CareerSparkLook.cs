@@ -47,9 +47,9 @@ public static class CareerSparkLook
     /// pink, signatures green, all others white.</summary>
     public static SparkColor ColorOf(CoachLessonKind k) => k switch
     {
-        CoachLessonKind.Springs => SparkColor.Blue,
-        CoachLessonKind.Apt => SparkColor.Pink,
-        CoachLessonKind.Surety => SparkColor.Green,
+        CoachLessonKind.Stat => SparkColor.Blue,
+        CoachLessonKind.Aptitude => SparkColor.Pink,
+        CoachLessonKind.Signature => SparkColor.Green,
         _ => SparkColor.White,
     };
 
@@ -62,8 +62,8 @@ public static class CareerSparkLook
     public static string Name(ContentPack pack, CoachSpark s) => s.Kind switch
     {
         SparkKind.Stat => s.StatList.Count > 0 ? CareerCoachLook.StatName(s.StatList[0]) : s.Key,
-        SparkKind.Apt => Apts.Parse(s.Key) is { } a ? CareerCoachLook.AptName(a) : s.Key,
-        SparkKind.Green => pack.Signatures.FirstOrDefault(g => g.Key == s.Key) is { } g
+        SparkKind.Aptitude => Apts.Parse(s.Key) is { } a ? CareerCoachLook.AptName(a) : s.Key,
+        SparkKind.Signature => pack.Signatures.FirstOrDefault(g => g.Key == s.Key) is { } g
             ? GameText.Name(g) : s.Name ?? s.Key,
         SparkKind.Skill => SkillName(pack, s.Key),
         _ => s.Name ?? s.Key,
@@ -97,18 +97,18 @@ public static class CareerSparkLook
                     .Set("start", s.Start.ToString(Inv), Tone.Plain)
                     .Set("stat", name, Tone.Plain)
                     .Set("most", s.Most.ToString(Inv), Tone.Plain));
-            case SparkKind.Apt:
+            case SparkKind.Aptitude:
                 return GameText.Format("coach.spark.tip.apt", kw
                     .Set("stars", GameText.Format("coach.stars", s.Stars), Tone.Plain)
                     .Set("apt", name, Tone.Plain)
                     .Set("cap", content.Coaches.StartRules.Cap.ToString(), Tone.Plain));
-            case SparkKind.Green:
+            case SparkKind.Signature:
                 return s.Off switch
                 {
-                    GreenOff.Gives => GameText.Format("coach.spark.tip.signature-gives",
+                    GreenOff.None => GameText.Format("coach.spark.tip.signature-gives",
                         s.Start, kw.Set("copy", SkillName(pack, s.HintFor ?? s.Key), Tone.Plain)),
                     GreenOff.Mentor => GameText.Format("coach.spark.tip.signature-mentor", kw),
-                    GreenOff.Own => GameText.Format("coach.spark.tip.signature-own", kw),
+                    GreenOff.OwnLine => GameText.Format("coach.spark.tip.signature-own", kw),
                     _ => GameText.Format("coach.spark.tip.signature", kw),
                 };
             case SparkKind.Skill:
@@ -197,7 +197,7 @@ public static class CareerSparkLook
         // Before the signature is taught, the rim is green at 65% alpha and 1 wide. Once taught it
         // is fully opaque and 2 wide.
         StyleBoxFlat box = CareerTheme.Box(CareerTheme.Inset, taught ? Green : Green with { A = 0.65f },
-            7, 1, pad: 6);
+            7, 1, radius: 6);
         box.SetBorderWidthAll(taught ? 2 : 1);
         pill.AddThemeStyleboxOverride("panel", box);
         HBoxContainer row = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
@@ -225,9 +225,9 @@ public static class CareerSparkLook
             SparkKind.Stat => s.StatList.Count > 0
                 ? CareerCoachLook.StatChip(s.StatList[0], s.Stars, size)
                 : WhiteChip(Name(pack, s).ToUpperInvariant(), s.Stars, size, s.Favourite),
-            SparkKind.Apt when Apts.Parse(s.Key) is { } a =>
+            SparkKind.Aptitude when Apts.Parse(s.Key) is { } a =>
                 CareerCoachLook.AptChip(a, s.Stars, size),
-            SparkKind.Green =>
+            SparkKind.Signature =>
                 SignatureChip(Name(pack, s).ToUpperInvariant(), size, s.Stars, s.Taught),
             _ => WhiteChip(Name(pack, s).ToUpperInvariant(), s.Stars, size, s.Favourite),
         };
@@ -265,17 +265,17 @@ public static class CareerSparkLook
                         .Set("start", s.Start.ToString(Inv), Tone.Plain)
                         .Set("chance", Whole(s.Chance), Tone.Plain)));
         if (lessons)
-            foreach (var s in sparks.Where(s => s.Kind == SparkKind.Apt))
+            foreach (var s in sparks.Where(s => s.Kind == SparkKind.Aptitude))
                 Line(SparkColor.Pink, GameText.Get("coach.spark.apt"), [s], 0,
                     GameText.Format("coach.spark.line.apt", new KeywordArgs()
                         .Set("chance", Whole(s.Chance), Tone.Plain)));
-        foreach (var s in sparks.Where(s => s.Kind == SparkKind.Green))
+        foreach (var s in sparks.Where(s => s.Kind == SparkKind.Signature))
             Line(SparkColor.Green, GameText.Get("coach.spark.signature"), [s], 0, s.Off switch
             {
-                GreenOff.Gives => GameText.Format("coach.spark.line.signature", (long)s.Start, new KeywordArgs()
+                GreenOff.None => GameText.Format("coach.spark.line.signature", (long)s.Start, new KeywordArgs()
                     .Set("chance", Whole(s.Chance), Tone.Plain)),
                 GreenOff.Mentor => GameText.Get("coach.spark.line.signature-mentor"),
-                GreenOff.Own => GameText.Get("coach.spark.line.signature-own"),
+                GreenOff.OwnLine => GameText.Get("coach.spark.line.signature-own"),
                 _ => GameText.Get("coach.spark.line.signature-before"),
             });
         var were = sparks.Where(s => s.Kind == SparkKind.Skill).ToList();
@@ -440,7 +440,7 @@ public static class CareerSparkLook
                 SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
             };
             chip.AddThemeStyleboxOverride("panel",
-                CareerTheme.Box(CareerTheme.Inset, CareerCoachLook.Pink, 7, 1, pad: 6));
+                CareerTheme.Box(CareerTheme.Inset, CareerCoachLook.Pink, 7, 1, radius: 6));
             HBoxContainer inner = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
             inner.AddThemeConstantOverride("separation", 3);
             chip.AddChild(inner);
@@ -506,7 +506,7 @@ public static class CareerSparkLook
         Control chip;
         switch (landed.Kind)
         {
-            case CoachLessonKind.Springs:
+            case CoachLessonKind.Stat:
             {
                 // This assumes five stat slots. If every slot is zero, FirstOrDefault returns 0
                 // and the first stat is shown with a gain of 0.
@@ -515,11 +515,11 @@ public static class CareerSparkLook
                     CareerTheme.StatColors[stat], size);
                 break;
             }
-            case CoachLessonKind.Apt:
+            case CoachLessonKind.Aptitude:
             {
                 PanelContainer trick = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
                 trick.AddThemeStyleboxOverride("panel",
-                    CareerTheme.Box(CareerTheme.Inset, CareerCoachLook.Pink, 8, 1, pad: 6));
+                    CareerTheme.Box(CareerTheme.Inset, CareerCoachLook.Pink, 8, 1, radius: 6));
                 HBoxContainer line = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
                 line.AddThemeConstantOverride("separation", 6);
                 trick.AddChild(line);
@@ -532,11 +532,11 @@ public static class CareerSparkLook
                 chip = trick;
                 break;
             }
-            case CoachLessonKind.Home:
+            case CoachLessonKind.Skill:
                 chip = WhiteChip(
                     HintText(SkillName(run.Pack, landed.Key).ToUpperInvariant(), landed.HintLevels), 0, size - 1);
                 break;
-            case CoachLessonKind.Surety:
+            case CoachLessonKind.Signature:
                 chip = SignatureChip(
                     HintText(SkillName(run.Pack, landed.Key).ToUpperInvariant(), landed.HintLevels), size - 1,
                     taught: true);
@@ -544,7 +544,7 @@ public static class CareerSparkLook
             default:
             {
                 PanelContainer put = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
-                StyleBoxFlat pill = CareerTheme.Box(White, WhiteRim, 8, 1, pad: 6);
+                StyleBoxFlat pill = CareerTheme.Box(White, WhiteRim, 8, 1, radius: 6);
                 // The white chip draws a rim only on the light skin, where WhiteRim is set, the
                 // same as in WhiteChip.
                 if (WhiteRim != null) pill.SetBorderWidthAll(1);
