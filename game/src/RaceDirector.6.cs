@@ -246,10 +246,14 @@ public sealed partial class RaceDirector
             d = d, race = race, segs = segs, obstacles = Props(race), yours = yours,
             moments = moments, mine = mine, walls = walls, flights = flights, sweeps = sweeps, dives = dives,
             extras = extras, walled = extras.Select(x => walls.Any(w => Math.Abs(w - x.T) < 5)).ToArray(),
-            skip = again ? Enumerable.Range(0, extras.Count).Where(i => i % 2 == 1 && extras[i].Kind == Kind.Sky).ToHashSet() : new HashSet<int>(),
             gateOpen = gateOpen, runEnd = finishCut, finishCut = finishCut, swimmers = swimmers, fliers = fliers,
             kind = Kind.Gate, hold = gateOpen + 2,
         };
+        // A clear push is skipped where the props hide its racer from straight on and turned alike.
+        for (var i = 0; i < extras.Count; i++)
+            if (extras[i].Kind == Kind.Push && new PropCheck { owner = b, x = extras[i] } is var props
+                && props.Blocks(0f) && props.Blocks(SpotTurned))
+                b.skip.Add(i);
         // The home shots the plan rests on between its moments, turned by the seed.
         var homes = new[] { Kind.Pack, Kind.Leaders, Kind.Overview, Kind.Rail };
         var home = rng.Next(homes.Length) + (again ? 1 : 0);
@@ -282,9 +286,13 @@ public sealed partial class RaceDirector
             if (b.TryFliers(t, b.kind, b.subjects, Math.Min(10, finishCut - t))) continue;
             // The player's own shot comes back no sooner than fifteen seconds after the last one.
             if (b.kind != Kind.Yours && t - b.ownEnd >= 15 && b.TryYours(t, homes[home % homes.Length])) continue;
-            if (b.LeaderOver(t, Math.Min(finishCut, t + 5)) is var lead and >= 0 && b.kind != Kind.Front && finishCut - t < 20)
+            if (b.LeaderOver(t, Math.Min(finishCut, t + 5)) >= 0 && b.kind != Kind.Front && finishCut - t < 20)
             {
-                b.CutTo(t, Kind.Front, new[] { lead }, Math.Min(6, finishCut - t));
+                // The front shot holds the leader and those who stay with him up to the finish cut.
+                var f = b.nju(t);
+                var ranked = Order(f).Where(i => f.Racers[i].Action != RacerAction.Eat).ToArray();
+                var stays = new LeadCheck { from = t, lead = ranked, owner = b };
+                b.CutTo(t, Kind.Front, ranked.Where(stays.Stays).Take(3).ToArray(), Math.Min(6, finishCut - t));
                 continue;
             }
             // Back home: the next of the home shots, and now and then the side profile.
