@@ -132,3 +132,15 @@ partial class CareerCamp
         DemoAfter(1.6, () => DemoShot("races-opened"));
     }
 }
+
+partial class CareerCamp
+{
+    /// <summary>The steady bot takes the camp over from here, at the camp's own pace.</summary>
+    void StartBot()
+    {
+        _demoHold = false;
+        _busy = false;
+        _clock = 0;
+        TourBot("steady", _turnDelay, _raceSpeed, _tourRaceAfter);
+    }
+}
