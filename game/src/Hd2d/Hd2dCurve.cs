@@ -1314,4 +1314,16 @@ public static class Hd2dCurve
         Vector2 Row(int k) => grid[k, i].Lerp(grid[k, i + 1], t);
         float Turn(int k) => Mathf.Lerp(turns[k, i], turns[k, i + 1], t);
     }
+
+    /// <summary>How far a flier keeps from the bank's wall at <paramref name="dz"/> from its face:
+    /// 1.5 at the face, thinning to 0.5 ten units off.</summary>
+    public static float WallRadius(float dz) => Mathf.Lerp(1.5f, 0.5f, Mathf.Clamp(Mathf.Abs(dz) / 10.0f, 0.0f, 1.0f));
+
+    /// <summary>How far a flier keeps from open water <paramref name="dx"/> away: a unit over it,
+    /// half that ten units off.</summary>
+    public static float WaterRadius(float dx) => Mathf.Lerp(1.0f, 0.5f, Mathf.Clamp(Mathf.Abs(dx) / 10.0f, 0.0f, 1.0f));
+
+    /// <summary>The height a flier heading for (x, y, z) must clear there: its own height lifted by
+    /// the bends' rise at that point.</summary>
+    public static float WallClear(float x, float y, float z) => y + Rise(x, z);
 }

@@ -285,4 +285,57 @@ public sealed partial class Hd2dTerrain : Node3D {
         // Reached only if the durations add up to less than the step.
         return 0;
     }
+
+    // ── what a high flier's course keeps clear of ──
+
+    // How far along the course x lies, 0 at the start line and 1 at the finish.
+    private float FracAtX(float x) => x / Mathf.Max(U, Geometry.TotalX * U);
+
+    // The track's far and near edges at the start line.
+    private Vector3 TrackFar => new(0f, HeightAt(0f, TrackFarZ), TrackFarZ);
+    private Vector3 TrackNear => new(0f, HeightAt(0f, TrackNearZ), TrackNearZ);
+
+    // The track's height, mid-lane, at a share of the course.
+    private float TrackYAt(float f) => HeightAt(f * Geometry.TotalX * U, (TrackFarZ + TrackNearZ) / 2f);
+
+    // The course's ends along the run, and the shares it is sampled at and kept clear within.
+    private float? CourseLeft => 0f;
+    private float? CourseRight => Geometry.TotalX * U;
+    private const float CourseStride = 0.05f;
+    private const float CourseCenter = 0.1f;
+
+    // The rail's top at a share of the course.
+    private float CourseYAt(float f) => TrackYAt(f) + RailHeight;
+
+    // The mid-lane point at a share of the course, and how steeply the bends raise it there.
+    private (Vector3, float) ArgsOf(float f)
+    {
+        float x = f * Geometry.TotalX * U, z = (TrackFarZ + TrackNearZ) / 2f;
+        return (new Vector3(x, TrackYAt(f), z), Hd2dCurve.RiseTop(x));
+    }
+
+    // The ground kit's open ground, once dressed: with it the flier needs no slack.
+    private TorsaTec.Art.Dressing.OpenGround CourseArgs => _open;
+
+    // Whether (dx, dy) from the rail lies within span of it, lifted by lift, below floating.
+    private static bool WallTight(float dx, float dy, float lift, float floating, float span)
+        => dy < floating && dx * dx + (dy - lift) * (dy - lift) < span * span;
+
+    // The ladders' tops within a tenth of the course of a share, with their slopes.
+    private IEnumerable<(Vector3, float)> Climbs(float frac)
+    {
+        foreach (var (x, _, slope, top) in Ladders())
+            if (Mathf.Abs(FracAtX(x) - frac) < 0.1f) yield return (new Vector3(x, top, WallZ), slope);
+    }
+
+    private const float ClimbNearX = 1.5f;
+    private const float ClimbGenerous = 2f;
+    private const float ClimbRadius = 1f;
+    private const float HangBelow = 1.2f;
+
+    // Whether a point lies out past the near edge where the course bends back on itself.
+    private bool OnOutsideBend(Vector3 p) => Hd2dCurve.Bent && Hd2dCurve.InSwitchback(p.X) && p.Z > TrackNearZ;
+
+    // The country's height under a point of the slope.
+    private float SlopeTop(float x, float z) => CountryY(x, z);
 }
