@@ -176,7 +176,7 @@ public static class AudioSettings
     public static int EffectsLevel { get; private set; } = 100;
     public static int CriesLevel { get; private set; } = 100;
     public static string MenuMusic { get; private set; } = MenuSound.MenuTracks[0];
-    public static string GuidingLight { get; private set; } = MenuSound.GuidingLightVersions[0].Key;
+    public static string GuidingLight { get; private set; } = MenuSound.GuidingLightVersions[0].Id;
 
     public static bool Muted { get; private set; }
     public static bool LauncherMusic { get; private set; }  // off by default
@@ -201,7 +201,7 @@ public static class AudioSettings
         EffectsLevel = Math.Clamp((int)(double)cfg.GetValue("audio", "effects_level", 100.0), 0, 100);
         CriesLevel = Math.Clamp((int)(double)cfg.GetValue("audio", "cries_level", 100.0), 0, 100);
         MenuMusic = (string)cfg.GetValue("audio", "menu_music", MenuSound.MenuTracks[0]);
-        GuidingLight = (string)cfg.GetValue("audio", "guiding_light", MenuSound.GuidingLightVersions[0].Key);
+        GuidingLight = (string)cfg.GetValue("audio", "guiding_light", MenuSound.GuidingLightVersions[0].Id);
         LauncherMusic = (bool)cfg.GetValue("audio", "launcher_music", false);
         var announcer = (string)cfg.GetValue("audio", "announcer", "off");
         // When announcer_picked is not stored, any announcer other than "off" counts as picked.

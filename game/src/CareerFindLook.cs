@@ -72,7 +72,7 @@ public static class CareerFindLook
         {
             if (f.Energy != 0) effects.Add((GameText.Format("find.effect.energy", CareerTheme.Args(("n", CareerTheme.Signed(f.Energy)))), CareerTheme.GoodText));
             // Only the sign of Mood is shown; its size is not.
-            if (f.Mood != 0) effects.Add((GameText.Get(f.Mood > 0 ? "find.effect.mood-up" : "find.effect.mood-down"), CareerTheme.Readable(CareerTheme.MoodColor(Mood.Excited))));
+            if (f.Mood != 0) effects.Add((GameText.Get(f.Mood > 0 ? "find.effect.mood-up" : "find.effect.mood-down"), CareerTheme.Readable(CareerTheme.MoodColor(Mood.Great))));
             if (f.Friendship != 0) effects.Add((GameText.Format("find.effect.friendship", CareerTheme.Args(("n", CareerTheme.Signed(f.Friendship)))), CareerTheme.Readable(new Color("e8384f"))));
             // A berry with zero energy, mood and friendship still shows one line, so the row never
             // has an empty effects area.

@@ -7,7 +7,7 @@ namespace TorsaTec.Game
 	/// Roster row for a retired racer's coach lessons: a caption card on the left, the lesson
 	/// choices filling the rest.
 	/// </summary>
-	public class CareerTeachesRow : HBoxContainer
+	public partial class CareerTeachesRow : HBoxContainer
 	{
 		public CareerRun Run;
 		public HallEntry Entry;

@@ -29,7 +29,7 @@ internal sealed partial class CircleBatch
         }
 
         var data = new byte[DiscSize * DiscSize * 4];
-        var filled = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(data.AsSpan());
+        var filled = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(new Span<byte>(data));
         // Fill every pixel with white at zero alpha first, so the nearest filtering never blends a
         // dark edge in; the word order depends on byte order so RGBA bytes come out as FF FF FF 00
         // either way.
@@ -112,7 +112,7 @@ internal sealed partial class CircleBatch
         if (inner[0].LengthSquared() > outer[0].LengthSquared()) { (outer, inner) = (inner, outer); }
 
         var data = new byte[DiscSize * DiscSize * 4];
-        var filled = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(data.AsSpan());
+        var filled = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, uint>(new Span<byte>(data));
         filled.Fill(BitConverter.IsLittleEndian ? 0x00FFFFFFu : 0xFFFFFF00u);
         // The transparent pixel value, used to hollow out the inner loop after the outer one has
         // been filled white.

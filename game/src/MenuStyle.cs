@@ -274,7 +274,7 @@ public static class MenuStyle
     public static Control Spacer(float w = 0, float h = 0)
         => new() { CustomMinimumSize = new Vector2(w, h), MouseFilter = Control.MouseFilterEnum.Ignore };
 
-    public static VBoxContainer VBox(int sep)
+    public static VBoxContainer VBox(int sep = 4)
     {
         var b = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
         b.AddThemeConstantOverride("separation", sep);

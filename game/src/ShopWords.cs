@@ -15,11 +15,11 @@ public static class ShopWords
     /// <summary>The message key a shop run's condition wording is kept under (spec §20.8).</summary>
     public static string WhenKey(WhenWord w) => w.Kind switch
     {
-        WhenKind.WeatherStarts => "shop.when.weather." + w.Key,
-        WhenKind.DistanceCategory => "shop.when.distance." + w.Key,
-        WhenKind.Handedness => "shop.when.handed." + w.Key,
-        WhenKind.VenueFeature => "shop.when.venue." + w.Key,
-        WhenKind.CrowdDensity when w.A >= 3 => "shop.when.crowded",
+        WhenKind.Weather => "shop.when.weather." + w.Key,
+        WhenKind.DistanceClass => "shop.when.distance." + w.Key,
+        WhenKind.Handed => "shop.when.handed." + w.Key,
+        WhenKind.Venue => "shop.when.venue." + w.Key,
+        WhenKind.RivalsClose when w.A >= 3 => "shop.when.crowded",
         _ => "shop.when." + Kebab(w.Kind.ToString()),
     };
 
@@ -47,7 +47,7 @@ public static class ShopWords
         FitKind.AnyCourse => "shop.fit.any-course",
         FitKind.Feature => "shop.fit.feature." + l.Need,
         FitKind.NoFeature => "shop.fit.no-feature." + l.Need,
-        FitKind.Elsewhere => "shop.fit.elsewhere." + l.Need,
+        FitKind.FeatureElsewhere => "shop.fit.elsewhere." + l.Need,
         FitKind.Distance => "shop.fit.distance",
         FitKind.OtherDistance => "shop.fit.other-distance",
         FitKind.Weather => "shop.fit.weather",
@@ -68,7 +68,7 @@ public static class ShopWords
     public static KeywordArgs FitArgs(FitLine l, string race, System.Func<string, string> text)
     {
         // A line marked Never colours every binding as a warning; all other marks are plain.
-        var tone = l.Mark == FitMark.Never ? Tone.Warn : Tone.Plain;
+        var tone = l.Mark == FitMark.Never ? Tone.Bad : Tone.Plain;
         var args = new KeywordArgs()
             .Words("race", race, tone)
             .Set("n", l.N.ToString(Inv), tone).Set("m", l.M.ToString(Inv), tone);
@@ -146,7 +146,7 @@ public static class ShopWords
     /// <summary>A card's numbers and words, each under its own message key (spec §18.8, §20.8).</summary>
     public static KeywordArgs WorthArgs(int hundredths, SkillEffectWorth? e, string race, int pct = 0) =>
         new KeywordArgs()
-            .Set("secs", Secs(hundredths / 100d), hundredths > 0 ? Tone.Gain : hundredths < 0 ? Tone.Warn : Tone.Muted)
+            .Set("secs", Secs(hundredths / 100d), hundredths > 0 ? Tone.Good : hundredths < 0 ? Tone.Bad : Tone.Dim)
             .Words("race", race, Tone.Plain)
             .Set("runs", (e?.Runs ?? 3).ToString(Inv)).Set("fired", (e?.FiredRuns ?? 0).ToString(Inv))
             .Set("firings", (e?.Firings ?? 0).ToString(Inv)).Set("each", Secs(e?.Each ?? 0))

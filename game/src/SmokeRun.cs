@@ -483,7 +483,7 @@ public partial class SmokeRun : Node
             seconds = Math.Round(Elapsed, 1),
             failed = failed is null ? null : new { screen = _screen, detail = failed },
             screens = _screens.Select(s => new { s.Name, s.File, s.At }),
-            errors = errors.Select(e => new { e.Screen, e.Text }),
+            errors = errors.Select(e => new { e.Screen, e.Message }),
             warnings,
             beyondCap
         };

@@ -770,7 +770,7 @@ public partial class TrainingStage : Control
         public Color Color; public int Kind; public bool Over;
     }
 
-    internal void Puff(Vector2 feet, int n)
+    internal void Puff(Vector2 feet, int n = 3)
     {
         var at = ToScreen(feet);
         for (var i = 0; i < n; i++) _bits.Add(new Bit { At = at + new Vector2(_rng.RandfRange(-30, 30), _rng.RandfRange(-6, 4)),
@@ -791,7 +791,7 @@ public partial class TrainingStage : Control
         _bits.Add(new Bit { At = at, V = new Vector2(60, -80), Size = 9, Life = 0.6f, Color = new Color("8fd3ff"), Kind = 3, Over = true, Gravity = 600 });
     }
 
-    internal void Burst(Vector2 at, int n, Color color, int kind, bool over)
+    internal void Burst(Vector2 at, int n, Color color, int kind = 0, bool over = false)
     {
         for (var i = 0; i < n; i++)
         {

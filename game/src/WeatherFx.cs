@@ -20,7 +20,7 @@ public readonly record struct WeatherMix(float Rain, float Sun, float Sand, floa
     {
         Weather.Rain => new(1, 0, 0, 0),
         Weather.Sun => new(0, 1, 0, 0),
-        Weather.Sand => new(0, 0, 1, 0),
+        Weather.Sandstorm => new(0, 0, 1, 0),
         Weather.Snow => new(0, 0, 0, 1),
         _ => default,
     };
