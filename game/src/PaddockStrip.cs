@@ -100,9 +100,9 @@ public partial class PaddockStrip : Control
         SegmentKind.Fly => GameText.Get("paddock.kind.fly"),
         SegmentKind.Climb => GameText.Get("paddock.kind.climb"),
         SegmentKind.Hazard => PaddockText.HazardName(s.Hazard),
-        SegmentKind.Heal => GameText.Get("paddock.kind.berry"),
+        SegmentKind.Berry => GameText.Get("paddock.kind.berry"),
         SegmentKind.Focus => GameText.Get("paddock.kind.focus"),
-        SegmentKind.Finish => GameText.Get("paddock.kind.final"),
+        SegmentKind.Final => GameText.Get("paddock.kind.final"),
         _ => GameText.Get("paddock.kind.run"),
     }).ToUpperInvariant();
 }
@@ -136,20 +136,20 @@ public partial class MarkIcon : Control
         col.A = alpha;
         switch (mark)
         {
-            case Career.PaddockMark.SwimWings:
-            case Career.PaddockMark.FlyWings:
+            case Career.PaddockMark.Outsider:
+            case Career.PaddockMark.Third:
                 {
                     var tri = new[] { c + new Vector2(0, -r), c + new Vector2(r * 0.95f, r * 0.75f), c + new Vector2(-r * 0.95f, r * 0.75f) };
-                    if (mark == Career.PaddockMark.FlyWings)
+                    if (mark == Career.PaddockMark.Third)
                         on.DrawColoredPolygon(tri, col);
                     else
                         on.DrawPolyline(new[] { tri[0], tri[1], tri[2], tri[0] }, col, 2.5f, true);
                     break;
                 }
-            case Career.PaddockMark.ClimbScarf:
+            case Career.PaddockMark.Second:
                 on.DrawArc(c, r * 0.85f, 0, Mathf.Tau, 32, col, 3f, true);
                 break;
-            case Career.PaddockMark.Hazard:
+            case Career.PaddockMark.Favourite:
                 on.DrawArc(c, r, 0, Mathf.Tau, 32, col, 2.5f, true);
                 on.DrawArc(c, r * 0.5f, 0, Mathf.Tau, 24, col, 2.5f, true);
                 break;

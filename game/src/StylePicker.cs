@@ -159,13 +159,13 @@ public partial class StylePicker : VBoxContainer
 		? GameText.Get("kw." + StyleKey(c.Style) + ".line")
 		: (c.Places > 0 ? GameText.Get("styles.fit.cost") : (c.Fit switch
 		{
-			StyleFit.Best => GameText.Get("styles.fit.best"),
-			StyleFit.Good => GameText.Get("styles.fit.good"),
+			StyleFit.Fits => GameText.Get("styles.fit.best"),
+			StyleFit.Short => GameText.Get("styles.fit.good"),
 			_ => GameText.Get("styles.fit.focus"),
 		})));
 
 	/// <summary>The figures the warning line fills in: the grade, the focus and the places it costs.</summary>
-	public static KeywordArgs WarningArgs(StyleChoice c) => new KeywordArgs().Set("grade", c.Grade?.ToString() ?? "", Tone.Plain).Set("focus", c.Focus.ToString(Inv) + "%", c.Focus < 100 ? Tone.Negative : c.Focus > 100 ? Tone.Positive : Tone.Plain).Set("places", (c.Places / 10).ToString(Inv) + "." + (c.Places % 10).ToString(Inv), Tone.Bad);
+	public static KeywordArgs WarningArgs(StyleChoice c) => new KeywordArgs().Set("grade", c.Grade?.ToString() ?? "", Tone.Plain).Set("focus", c.Focus.ToString(Inv) + "%", c.Focus < 100 ? Tone.Bad : c.Focus > 100 ? Tone.Good : Tone.Plain).Set("places", (c.Places / 10).ToString(Inv) + "." + (c.Places % 10).ToString(Inv), Tone.Bad);
 	public static string StyleKey(RunningStyle s) => RaceSimulator.StyleKey(s);
 
 	/// <summary>
@@ -173,8 +173,8 @@ public partial class StylePicker : VBoxContainer
 	/// even when the fit would otherwise count as good.
 	/// </summary>
 	public static Tone WarningTone(StyleChoice c) => c.Grade is null ? Tone.Plain
-		: (c.Places > 0 || c.Fit == StyleFit.Hopeless) ? Tone.Bad
-		: c.Fit == StyleFit.EdgeOfWhat ? Tone.Dim : Tone.Good;
+		: (c.Places > 0 || c.Fit == StyleFit.Above) ? Tone.Bad
+		: c.Fit == StyleFit.FarShort ? Tone.Dim : Tone.Good;
 
 	private static string Percent(int perMille) => $"{FiredUp.Percent(perMille).ToString(Inv)}%";
 
