@@ -87,7 +87,7 @@ public partial class CampCoachFlash : Control
         MouseFilter = MouseFilterEnum.Ignore;
 
         // Draw through a pixel canvas when one is available; otherwise this control draws.
-        var canvas = PixelCanvas.Make(this, z: 0, noHeight: true, clip: new Rect2(0, 0, W, H));
+        var canvas = PixelCanvas.Make(this, z: 0, relative: true, reach: new Rect2(0, 0, W, H));
         if (canvas != null)
         {
             _layer = new Node2D();

@@ -47,7 +47,7 @@ public sealed class CampRewards
                 .Set("perk", "").Set("value", ""))
             : GameText.Format("turn.out.stays", new KeywordArgs().Set("partner", Species(partner))
                 .Set("perk", CardEffects.Name(cardStays.Kind))
-                .Set("value", CardEffects.Value(cardStays.Kind, _run.Content.Partners.CardRule.Scale(cardStays.Value))));
+                .Set("value", CardEffects.Value(cardStays.Kind, _run.Content.Partners.CardRule.Scale(cardStays.Value), null)));
     }
 
     // A word in its stat's hue must stay readable on the paper behind it — darken until it is.

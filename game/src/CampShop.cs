@@ -240,7 +240,7 @@ public partial class CampShop : Control
         stack.AddChild(Header());
 
         _context = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
-        _context.AddThemeStyleboxOverride("panel", CareerTheme.Window(12, 6, emboss: true));
+        _context.AddThemeStyleboxOverride("panel", CareerTheme.Window(12, 6));
         // What the next race asks for is the first thing under the header.
         stack.AddChild(_context);
 
@@ -448,7 +448,7 @@ public partial class CampShop : Control
             .Set("hazards", course.Segments.Count(g => g.Kind == SegmentKind.Hazard).ToString(Inv))
             .Set("final", course.Segments.Where(g => g.Kind == SegmentKind.Final).Sum(g => g.Length).ToString(Inv))
             .Set("weather", GameText.Get("shop.weather." + race.Setup.Weather.ToString().ToLowerInvariant()));
-        Label facts = Line(GameText.Get("shop.race.facts"), CareerTheme.LabelSemi, 16, CareerTheme.Muted, args);
+        var facts = Line(GameText.Get("shop.race.facts"), CareerTheme.LabelSemi, 16, CareerTheme.Muted, args);
         facts.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         said.AddChild(facts);
         if (!race.Goal) said.AddChild(CareerTheme.Text(GameText.Get("shop.no-goal"), CareerTheme.LabelSemi, 16, CareerTheme.Readable(CareerTheme.Warn)));

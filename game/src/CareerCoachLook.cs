@@ -136,7 +136,7 @@ public static class CareerCoachLook {
 	}
 
 	// The bottom rung's letter to the top rung's, dimmed into the arrow
-	public static HBoxContainer Raised(Grade from, Grade to, int size) {
+	public static HBoxContainer Raised(Grade from, Grade to, int size = 20) {
 		var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Alignment = BoxContainer.AlignmentMode.Center };
 		row.AddThemeConstantOverride("separation", 1);
 		// The start letter never drops below 10 and the arrow never below 8, so small sizes stay

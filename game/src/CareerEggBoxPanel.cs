@@ -57,7 +57,7 @@ public partial class CareerEggBoxPanel : ColorRect
         {
             CustomMinimumSize = new Vector2(860, 0),
         };
-        win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18, large: true));
+        win.AddThemeStyleboxOverride("panel", CareerTheme.Window(26, 18));
         center.AddChild(win);
 
         var pad = CareerSetupScreen.VBox(14);

@@ -148,7 +148,7 @@ public partial class CareerEventPanel : CareerMoment
         tag.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         row.AddChild(tag);
         _bondBar = new CareerBar { CustomMinimumSize = new(120, 12), SizeFlagsVertical = SizeFlags.ShrinkCenter };
-        _bondBar.Set(trust, b.Max, CareerTheme.BondColor(trust, b.BondTrainingAt, b.Max), unlocked: 0);
+        _bondBar.Set(trust, b.Max, CareerTheme.BondColor(trust, b.BondTrainingAt, b.Max));
         row.AddChild(_bondBar);
         _bondValue = CareerTheme.Text(trust.ToString(), CareerTheme.Data, 16);
         row.AddChild(_bondValue);
@@ -303,7 +303,7 @@ public partial class CareerEventPanel : CareerMoment
         {
             var b = Run.Content.Partners.Bond;
             var trust = Run.State.Bonds[Offer.Speaker.Partner];
-            _bondBar.Set(trust, b.Max, CareerTheme.BondColor(trust, b.BondTrainingAt, b.Max), unlocked: 0);
+            _bondBar.Set(trust, b.Max, CareerTheme.BondColor(trust, b.BondTrainingAt, b.Max));
             _bondValue.Text = trust.ToString();
         }
 

@@ -139,7 +139,7 @@ public partial class CareerHallPage : Control
 		names.AddChild(made);
 		if (species is not null)
 			made.AddChild(CareerTraitsLook.Line(Content, species, Entry.Traits,
-				iconPx: 19, textSize: 15, capped: true));
+				starSize: 19, textSize: 15, ability: true));
 		// Racer and Species differ when the run was raced as one species and the entry kept
 		// another; only then is the raced name shown.
 		if (Entry.Racer != Entry.Species)
@@ -268,7 +268,7 @@ public partial class CareerHallPage : Control
 		// no coach section at all.
 		if (!Content.Coaches.On
 			|| CoachPicks.Lessons(Content, Entry, Pack) is null) return null;
-		var sparked = CoachSparks.Of(Content, Pack, CoachPicks.Card(Content, Entry, Pack, board: true), mark: default);
+		var sparked = CoachSparks.Of(Content, Pack, CoachPicks.Card(Content, Entry, Pack, mentors: true), mark: default);
 		// With no sparks to give, the racer has nothing to offer as a coach and the section is
 		// dropped.
 		if (sparked.Count == 0) return null;

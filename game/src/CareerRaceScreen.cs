@@ -277,7 +277,7 @@ public partial class CareerRaceScreen : Node
         if (!_signatureLooked && _view.Yours >= 0)
         {
             _signatureLooked = true;
-            var cutIn = _view.Result.Events.FirstOrDefault(e => e.Kind == RaceEventKind.SignatureUsed && e.Racer == _view.Yours);
+            var cutIn = _view.Result.Events.FirstOrDefault(e => e.Kind == RaceEventKind.Signature && e.Racer == _view.Yours);
             if (cutIn is not null && SignatureCutIns.Find(_s.Run.Pack, cutIn.Source) is { } info)
                 _signatureFired = (cutIn.Tick / 20.0, info);
         }

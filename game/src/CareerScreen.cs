@@ -281,7 +281,7 @@ public partial class CareerScreen : Godot.Control
 		// An explicit species that isn't featured is dropped with a warning instead of failing the
 		// career.
 		if (lure != null && _content.Lures.FeaturedFor(lure) == null) { Godot.GD.PushWarning($"--lure: '{lure}' isn't a featured Pokemon; no Lure this career."); lure = null; }
-		_run = TorsaTec.Career.CareerRun.Begin(_content, _pack, TorsaTec.Career.CareerNotices.Post(new TorsaTec.Career.CareerStart(species, seed, Partners: deck, Fans: _fansArg, Items: _itemsArg), _content, _pack, null, lure, _rumorArg));
+		_run = TorsaTec.Career.CareerRun.Begin(_content, _pack, TorsaTec.Career.CareerNotices.Post(new TorsaTec.Career.CareerStart(species, seed, Deck: deck, Items: _itemsArg) { Fans = _fansArg }, _content, _pack, null, lure, _rumorArg));
 		_reports.Clear(); _answers.Clear();
 		// Written right away so the menu sees a career to continue even before the first turn is
 		// played.

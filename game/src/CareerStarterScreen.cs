@@ -147,7 +147,7 @@ public partial class CareerStarterScreen : Control
             GetViewport().SizeChanged -= OnViewportResized;
         // The skin is an app setting (see CareerSkins); put back whatever this
         // process was launched with.
-        CareerTheme.Restore();
+        CareerTheme.Restore(default);
     }
 
     void ParseArgs()
@@ -454,8 +454,8 @@ public partial class CareerStarterScreen : Control
         _preview.AddChild(CareerSetupScreen.Aptitudes(s, true, pack: _pack,
             grades: _content.GradesFor(_pack)));
         SignatureLook.AddPreview(_preview, _pack, s, _content.Scenario.Rules, width: 360,
-            captionSize: 15, nameSize: 22, traits: 16,
-            signatureLevel: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
+            captionSize: 15, nameSize: 22, textSize: 16,
+            level: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
 
         // The facility's stat picks the line colour. For example, a facility training stat 2 is
         // drawn in StatColors[2].
@@ -490,11 +490,11 @@ public partial class CareerStarterScreen : Control
         {
             // Cleared progress, same account: the companions stay, the new
             // starter joins them.
-            existing.Add(_selected, EntryOrigin.Starter, _rules.BondLevel, starterTraits: _rules.StarterTraits);
+            existing.Add(_selected, EntryOrigin.Starter, _rules.BondLevel, traits: _rules.StarterTraits);
             // Each common gets its own trait set by position, so Commons and CommonTraits(i) must
             // stay in step.
             for (int i = 0; i < _rules.Commons.Length; i++)
-                existing.Add(_rules.Commons[i], EntryOrigin.Random, _rules.BondLevel, starterTraits: _rules.CommonTraits(i));
+                existing.Add(_rules.Commons[i], EntryOrigin.Random, _rules.BondLevel, traits: _rules.CommonTraits(i));
             CareerFiles.WriteCollection(existing);
             _chosen = existing;
         }
@@ -565,7 +565,7 @@ public partial class CareerStarterScreen : Control
             .Select(e => CareerSetupText.Name(Sp(e.Species), CareerTheme.LabelSemi)).ToArray();
         var args = new KeywordArgs()
             .Set("starter", CareerSetupText.Name(chosen, CareerTheme.LabelSemi))
-            .Set("others", GameText.List(others, andSeparated: false));
+            .Set("others", GameText.List(others, or: false));
         // With no companions the singular sentence is used. Otherwise the count picks the plural
         // form.
         var beside = CareerTheme.Text(others.Length == 0
@@ -804,7 +804,7 @@ public partial class CareerStarterScreen : Control
             var pair = CareerSetupScreen.HBox((int)P(4));
             commons.AddChild(pair);
             // A fixed portrait size, so the bar stays compact.
-            pair.AddChild(CareerSetupScreen.PortraitFrame(s, 1, CareerTheme.TypeColor(s.Types[0]), portrait: (int)P(24)));
+            pair.AddChild(CareerSetupScreen.PortraitFrame(s, 1, CareerTheme.TypeColor(s.Types[0]), side: (int)P(24)));
             var name = CareerTheme.Text(CareerSetupText.Name(s, CareerTheme.LabelSemi), CareerTheme.LabelSemi, F(12));
             name.SizeFlagsVertical = SizeFlags.ShrinkCenter;
             pair.AddChild(name);
@@ -903,8 +903,8 @@ public partial class CareerStarterScreen : Control
         // Width 1 lets the preview take the narrow column's width instead of the wide layout's
         // 360.
         SignatureLook.AddPreview(col, _pack, s, _content.Scenario.Rules, width: 1,
-            captionSize: F(11), nameSize: F(15), traits: F(12),
-            signatureLevel: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
+            captionSize: F(11), nameSize: F(15), textSize: F(12),
+            level: sim.SignatureLevelsOn ? sim.SignatureLevel : null);
         return scroll;
     }
 

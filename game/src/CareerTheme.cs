@@ -246,7 +246,7 @@ public static class CareerTheme
         : LegibleOn(c, ratio, false, Skin.WindowFill, Skin.Inset, Skin.FrameMid);
 
     /// A colour as text on a card, read only against the window fill and inset faces.
-    public static Color LegibleOnCard(Color c, float ratio) =>
+    public static Color LegibleOnCard(Color c, float ratio = 3f) =>
         LegibleOn(c, ratio, darken: Skin.Light, Skin.WindowFill, Skin.Inset);
 
     /// <summary>
@@ -403,7 +403,7 @@ public static class CareerTheme
 
     /// Shrinks the label's font size one pixel at a time until its text fits
     /// `width`, no lower than the floored `min`.
-    public static void Fit(Label label, float width, int max, int min)
+    public static void Fit(Label label, float width, int max, int min = 12)
     {
         // Reads the font already on the label, so set it before calling this.
         Font font = label.GetThemeFont("font");

@@ -17,6 +17,9 @@ namespace TorsaTec.Game;
 /// </summary>
 public partial class LiveSheet : Control
 {
+    /// <summary>The fill insets a seat's chips take: the plain one and the accent one.</summary>
+    enum GameState { Easy = 3, Idle = 4 }
+
     /// <summary>The sheet closes for a change of picks, or (the host) of the course:</summary>
     public event Action ChangePicks;
     public event Action ChangeCourse;
@@ -60,7 +63,7 @@ public partial class LiveSheet : Control
         string fake = null, string join = null)
     {
         _menu = menu; _again = again; _repick = repick; _fake = fake; _join = join;
-        _pack = GameContent.LoadPack(withSpecies: true);
+        _pack = GameContent.LoadPack();
         // A fake face never opens a line, so every _line use below tolerates null.
         _line = fake == null ? LiveLine.Get() : null;
         // A fake face with an empty hall borrows the sample hall so it still has a racer to show.
@@ -114,7 +117,7 @@ public partial class LiveSheet : Control
         sheet.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(sheet);
         var card = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(scale: 1, pad: 22, radius: 18, lifted: true));
+        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(1, padX: 22));
         sheet.AddChild(card);
 
         float max = _s.Canvas.X - 40;

@@ -28,7 +28,7 @@ public partial class LookPips : Control
   {
     _dot = dot;
     _owned[0] = looks.Any(l => l.Kind == LookKind.Normal && l.Owned);
-    _owned[1] = looks.Any(l => l.Kind == LookKind.Team && l.Owned);
+    _owned[1] = looks.Any(l => l.Kind == LookKind.Shared && l.Owned);
     // A tier slot lights if any owned look has that tier, whatever its kind; duplicates just
     // repeat the same true.
     for (int t = 1; t <= 3; t++)

@@ -177,7 +177,7 @@ public partial class OnlineService : Node
     public override void _Notification(int what)
     {
         // Saves go up when the window is closing or the app loses focus.
-        if (!Launcher.Asked && what is NotificationWMCloseRequest or NotificationApplicationFocusOut) PushChanged();
+        if (!Launcher.Asked && (long)what is NotificationWMCloseRequest or NotificationApplicationFocusOut) PushChanged();
     }
 
     /// <summary>True while the menu is showing and not being left, the only time a pulled save is put straight into use.</summary>

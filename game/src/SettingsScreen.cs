@@ -260,7 +260,7 @@ public partial class SettingRow : PanelContainer
         if (Slider)
         {
             // The bar is built from the current value; Refresh keeps it in step afterwards.
-            _bar = (MenuBar)MenuStyle.Bar(Get(), accent: MenuStyle.Accent, width: p ? 200 * s : 260, height: p ? 12 * s : 12);
+            _bar = (MenuBar)MenuStyle.Bar(Get(), 100, MenuStyle.Accent, width: p ? 200 * s : 260, height: p ? 12 * s : 12);
             // The bar passes mouse presses on to the row, which turns them into a value.
             _bar.MouseFilter = Control.MouseFilterEnum.Pass;
             _chips.AddChild(_bar);
