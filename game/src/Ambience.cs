@@ -86,7 +86,7 @@ public partial class Ambience : Node2D
             // a hashed height above the ground for the motes of this cell
             float high = ground + -24f - 48f + Hash(i, 2) * 9f * 48f;
             float f = Hash(i, 3);
-            if (kind != null && kind.Kind == SegmentKind.Flat && kind.Hazard == Hazard.Lava)
+            if (kind != null && kind.Kind == SegmentKind.Hazard && kind.Hazard == Hazard.Embers)
             {
                 for (int p = 0; p < 4; p++)
                     Ember(i * Spot + Hash(i, 20 + p) * Spot,

@@ -52,13 +52,13 @@ public partial class BagPick : PanelContainer
     private void Restyle()
     {
         var normal = _selected
-            ? CareerTheme.Box(CareerTheme.Inset, CareerTheme.Accent, 12, 6, padX: 10)
+            ? CareerTheme.Box(CareerTheme.Inset, CareerTheme.Accent, 12, 6, radius: 10)
             : CareerTheme.Box(
                 CareerTheme.Skin.Light ? new Color(CareerTheme.Inset, 0.35f) : new Color(CareerTheme.Inset, 0.45f),
                 _hot ? CareerTheme.Accent : null,
                 12,
                 6,
-                padX: 10
+                radius: 10
             );
         // Border width carries the state: 3 when selected, 2 on hover, 0 otherwise, so a hover
         // border never shows over a selected slot.

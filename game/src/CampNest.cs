@@ -169,7 +169,7 @@ public partial class CampNest : Control
             if (art != null)
             {
                 CareerEggArt.Draw(this, art, Look.Cell,
-                    new Vector2(-art.Cell.X, -(art.Pad + art.Egg.Y) * 2), 2, _crack);
+                    new Vector2(-art.Cell.X, -(art.Pad + art.Egg.Y) * 2), 2, _crack, false);
                 DrawSetTransform(Vector2.Zero);
                 return;
             }

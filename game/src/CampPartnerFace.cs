@@ -34,7 +34,7 @@ public partial class CampPartnerFace : Control
                     DrawCenter = false,
                     ShadowColor = new(CareerCardLook.Gold, 0.75f),
                     ShadowSize = 5
-                }.SetCornerRadiusAll(6),
+                }.Also(s => s.SetCornerRadiusAll(6)),
                 rect);
         DrawStyleBox(
             new StyleBoxFlat
@@ -42,8 +42,8 @@ public partial class CampPartnerFace : Control
                 BgColor = CareerTheme.Inset,
                 BorderColor = GoldFrame ? CareerCardLook.Gold : Frame,
                 AntiAliasing = true
-            }.SetBorderWidthAll(GoldFrame ? 3 : 2)
-             .SetCornerRadiusAll(5),
+            }.Also(s => s.SetBorderWidthAll(GoldFrame ? 3 : 2))
+             .Also(s => s.SetCornerRadiusAll(5)),
             rect);
         if (Portrait != null)
         {
@@ -69,8 +69,8 @@ public partial class CampPartnerFace : Control
                     DrawCenter = false,
                     BorderColor = CareerCardLook.GoldDeep,
                     AntiAliasing = true
-                }.SetBorderWidthAll(1)
-                 .SetCornerRadiusAll(5),
+                }.Also(s => s.SetBorderWidthAll(1))
+                 .Also(s => s.SetCornerRadiusAll(5)),
                 rect);
             DrawStyleBox(
                 new StyleBoxFlat
@@ -78,8 +78,8 @@ public partial class CampPartnerFace : Control
                     DrawCenter = false,
                     BorderColor = new Color(1f, 0.97f, 0.8f, 0.9f),
                     AntiAliasing = true
-                }.SetBorderWidthAll(1)
-                 .SetCornerRadiusAll(3),
+                }.Also(s => s.SetBorderWidthAll(1))
+                 .Also(s => s.SetCornerRadiusAll(3)),
                 rect.Grow(-3));
         }
         if (StoryGold)

@@ -59,7 +59,7 @@ public partial class CampRacePicker : Control
         foreach (var o in Preview.Races)
         {
             var race = o.Race;
-            var row = new CampRaceRow { Open = true, Edge = CareerRacePicker.TierColors(race.Tier).Edge };
+            var row = new CampRaceRow { Open = true, Edge = CareerRacePicker.TierColors(race.Tier).fill };
             Fill(row, $"{i}", race.Race, race.Tier, race.Course, race.Venue, race.Aptitude, race.Distance, race.Reward(1),
                 race.FanBonus, race, null, best); var action = o.Action;
             // Lighting a row makes it the only hot one and previews its action.

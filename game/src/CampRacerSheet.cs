@@ -332,7 +332,7 @@ public partial class CampRacerSheet : Control
                 line.AddChild(kind);
                 // A raised cell draws the step from the earlier grade to the current one; a plain
                 // cell prints just the grade letter.
-                if (shown.HasValue) line.AddChild(CareerCoachLook.Raised(shown.GetValueOrDefault(), grade));
+                if (shown.HasValue) line.AddChild(CareerCoachLook.Raised(shown.GetValueOrDefault(), grade, 26));
                 else line.AddChild(CareerTheme.Text(grade.ToString(), CareerTheme.Display, 26, PaddockText.GradeInk(grade)));
                 grid.AddChild(cell);
             }
@@ -725,7 +725,7 @@ public partial class CampRacerSheet : Control
                 if (landed.Count == 0) trail.AddChild(Small(GameText.Get("camp.sheet.coach-none-yet"), CareerTheme.LabelSemi));
                 // The first landed spark sits beside the label, and later ones flow on into the
                 // wider lessons line.
-                for (int k = 0; k < landed.Count; k++) (k == 0 ? trail : teaches).AddChild(CareerSparkLook.Landed(Run, landed[k]));
+                for (int k = 0; k < landed.Count; k++) (k == 0 ? trail : (Container)teaches).AddChild(CareerSparkLook.Landed(Run, landed[k]));
             }
             CampTip.Attach(cell, () => new(name, chem != null ? CareerChemistryLook.Tip(Run.Content, racer, chem, m.Mentor) : CareerCoachLook.Words(m.Card.Teaches),
                 GameText.Format("coach.spark.chances", CampExplain.Args(("racer", racer))),

@@ -125,7 +125,7 @@ public partial class CareerCalendarTile : PanelContainer
       note.AddThemeConstantOverride("v_separation", 2);
       if (slot.Race.Own != null)
       {
-         note.AddChild(Calendar.Info(CareerOwnGoalLook.Chip(run, slot.Race, filled: true, 13, 7), GameText.Format("calendar.tile.own-tip", new KeywordArgs().Set("why", CareerOwnGoalLook.Why(run, slot.Race)).Set("need", slot.Race.NeedText))));
+         note.AddChild(Calendar.Info(CareerOwnGoalLook.Chip(run, slot.Race, need: true, 13, 7), GameText.Format("calendar.tile.own-tip", new KeywordArgs().Set("why", CareerOwnGoalLook.Why(run, slot.Race)).Set("need", slot.Race.NeedText))));
       }
       else if (slot.Race.Goal)
       {

@@ -282,7 +282,7 @@ public static class CareerCardLook
     }
 
     /// Glossary markup flattened to words: a tooltip's own surface reads `[[term]]` alone (00-design.md#the-glossary), where the `RichTextLabel` the trumps name it with colour.
-    public static string Plain(string markup) => GameTextMarkup.Fill(markup, term: GameText.Term);
+    public static string Plain(string markup) => GameTextMarkup.Fill(markup, null, GameText.Term);
 
     /// The card's state as a second sticker beside the first, the same look (`TagChip`), `TagLine` and ours riding as extra tooltip lines.
     public static Control TagChip(CardView c, CareerContent content, int size = 15)

@@ -189,7 +189,7 @@ public static class CareerDifficultyLook
         if (CareerGuide.FinishedFor(run) is { } goal && CareerGuide.Now.InGuidedCareer(goal)
             && !CareerGuide.Now.Met.Contains("race")) { return null; }
         // With no retries left the line switches to the "used" wording and is muted.
-        bool ready = run.RetriesLeft > 0;
+        bool ready = run.Content.Scenario.Difficulty.Retries > run.Choices.Count(CareerRun.IsRetry);
         var line = KeywordLine.Of(GameText.Get(ready ? "career.retry.ready" : "career.retry.used"),
                                   CareerTheme.Label, CareerTheme.Size(15),
                                   ready ? CareerTheme.Readable(CareerTheme.Accent) : CareerTheme.Muted);

@@ -571,7 +571,7 @@ public partial class CareerEndPanel : ColorRect
 			.Select(m => (Move: m, Look: looks.FirstOrDefault(l => l.Skin?.Key == m.After.Skin.Key)))
 			.Where(t => t.Look != null)
 			.OrderByDescending(t => t.Move.New)
-			.ThenBy(t => t.Look.Kind != LookKind.Promised)
+			.ThenBy(t => t.Look.Kind != LookKind.Special)
 			.ThenByDescending(t => (double)t.Move.After.Have / t.Move.After.Need)
 			.Take(4)
 			.ToList();

@@ -76,15 +76,15 @@ public static class CareerFiles
             GameContent.ReadText("res://content/career/wild.json"),
             tracks,
             courseNames.Select(n => GameContent.ReadText(race + "/courses/" + n)).ToArray(),
-            partnerCards: Godot.FileAccess.FileExists("res://content/career/partner-cards.json")
+            cardsJson: Godot.FileAccess.FileExists("res://content/career/partner-cards.json")
                 ? GameContent.ReadText("res://content/career/partner-cards.json") : null,
-            titles: Godot.FileAccess.FileExists("res://content/career/titles.json")
+            titlesJson: Godot.FileAccess.FileExists("res://content/career/titles.json")
                 ? GameContent.ReadText("res://content/career/titles.json") : null,
-            coaches: Godot.FileAccess.FileExists("res://content/career/coaches.json")
+            coachesJson: Godot.FileAccess.FileExists("res://content/career/coaches.json")
                 ? GameContent.ReadText("res://content/career/coaches.json") : null,
-            partnerCards6: Optional("partner-cards-v6.json"),
-            partnerCards9: Optional("partner-cards-v9.json"),
-            locationDetails: scenarios);
+            cardsV6Json: Optional("partner-cards-v6.json"),
+            cardsV9Json: Optional("partner-cards-v9.json"),
+            regionScenarioJsons: scenarios);
     }
 
     /// <summary>A content file that may not be in the pck - null where it's absent.</summary>

@@ -26,7 +26,7 @@ public partial class CareerGoalsPanel : CareerMoment {
   protected override void Build(VBoxContainer col) {
     ZIndex = 10;
     col.AddThemeConstantOverride("separation", CareerTheme.OnPhone(10, 8));
-    var goals = Run.Goals;
+    var goals = Run.Content.Scenario.Goals.ToList();
     // Counts the player's own goals; at zero the header shows only the plain race count.
     int own = goals.Count(g => g.Own != null);
     var header = Box(true, 14);
@@ -133,7 +133,7 @@ public partial class CareerGoalsPanel : CareerMoment {
     shell.AddThemeStyleboxOverride("panel", box);
     // A goal that lapsed without a record is dimmed; one that was run shows
     // its result instead.
-    var ran = Run.RanGoal(g);
+    var ran = Run.State.Races.LastOrDefault(r => r.Turn == g.Turn && r.Key == g.Key);
     // A goal with no recorded run is dimmed once the run has ended or its turn has passed; a goal
     // still ahead keeps full strength.
     if (ran == null && (Run.IsOver || g.Turn < Run.State.Turn))

@@ -270,7 +270,7 @@ public partial class CareerHallScreen : Control
         var sv = CareerSetupScreen.VBox(0);
         score.AddChild(sv);
         // The grade, in a colour legible on the card it sits on.
-        var grade = CareerTheme.Text(h.Grade, CareerTheme.Display, 52, CareerTheme.LegibleOnCard(CareerTheme.Skin.First));
+        var grade = CareerTheme.Text(h.Grade, CareerTheme.Display, 52, CareerTheme.LegibleOnCard(CareerTheme.Skin.First, 3f));
         grade.HorizontalAlignment = HorizontalAlignment.Center;
         sv.AddChild(grade);
         var pts = CareerTheme.Text(GameText.Format("career.screen.score", new KeywordArgs().Set("score", h.Score.ToString("N0", Inv))), CareerTheme.Data, 18);

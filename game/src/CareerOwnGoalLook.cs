@@ -58,7 +58,7 @@ public static class CareerOwnGoalLook
     {
         var bbcode = GameText.Find(key);
         // Markup is filled into plain words here, since tooltips and chips cannot show the tags.
-        return bbcode == null ? null : GameTextMarkup.Fill(bbcode, gloss: GameText.Term);
+        return bbcode == null ? null : GameTextMarkup.Fill(bbcode, null, GameText.Term);
     }
 
     /// <summary>The badge, laid out: the mark in the colour, dark whichever way

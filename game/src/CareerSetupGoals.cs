@@ -230,7 +230,7 @@ public partial class CareerSetupGoals : VBoxContainer
         var route = Apts.RouteOf(course);
         // The distance chip always shows; the route chip is added only when the course's route
         // aptitude is something other than distance, so no grade shows twice.
-        if (route != Apt.Distance) meta.AddChild(GradeChip(CareerCoachLook.AptName(route), grades.Of(racer, route), null));
+        if (route != Apt.Run) meta.AddChild(GradeChip(CareerCoachLook.AptName(route), grades.Of(racer, route), null));
         // A rival rides only on big races the rival does not sit out; a scenario with no rival
         // rules counts as not sitting out, since the null result is not true.
         var rival = big && scenario.Rival?.SitsOut(g) != true ? RivalMatch.RivalFor(content, pack, racer.Key) : null;

@@ -156,7 +156,7 @@ public static class CareerTitleLook
 
             used += chip;
             shown++;
-            row.AddChild(Chip(CareerShown.Shown(t), content.Title(t.Key)?.ShownTakes(), t.PaidList, 14));
+            row.AddChild(Chip(CareerShown.Shown(t), content.Titles.FirstOrDefault(r => r.Key == t.Key)?.ShownTakes(), t.PaidList, 14));
         }
 
         if (titles.Count > shown)

@@ -93,7 +93,7 @@ public partial class ChanseyBox : PanelContainer
         // reading setting wins.
         _size = System.Math.Max(TalkLook.BodySize, KeywordLook.Floors(this).Item2);
 
-        _tab = TalkLook.Tab(GameText.Get("guide.chansey"), face, Cheek, null);
+        _tab = TalkLook.Tab(GameText.Get("guide.chansey"), face, Cheek, null, null);
         // The tab is top level so it can ride above the box's top edge without being clipped or
         // laid out by the container.
         _tab.TopLevel = true;

@@ -59,7 +59,7 @@ public partial class ChanseyBubble : CanvasLayer
 		// Always keeps the bubble ticking and fading while the tree is paused.
 		ProcessMode = ProcessModeEnum.Always;
 		var body = TalkLook.Body;
-		var wrap = Math.Max(20, KeywordLook.Floors(GetViewport()).deck);
+		var wrap = Math.Max(20, KeywordLook.Floors(GetViewport()).Shown);
 
 		_box = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
 		var sb = new StyleBoxFlat

@@ -46,7 +46,7 @@ public partial class ChargeCallout : Control
 		{
 			// Events pointing outside the racer table are skipped rather than indexing out of
 			// range.
-			if (e.Kind != RaceEventKind.SignatureCharge || e.Racer < 0 || e.Racer >= r.Racers.Length) continue;
+			if (e.Kind != RaceEventKind.Charge || e.Racer < 0 || e.Racer >= r.Racers.Length) continue;
 			var info = r.Racers[e.Racer];
 			var game = GameContent.SpriteFor(info);
 			// Shouting.png when the sprite set has one, else the set's plain portrait.
@@ -111,5 +111,18 @@ public partial class ChargeCallout : Control
 		var x = _spot.Position.X + (1 - k) * 90 - fall * 40;
 		// Rounded to whole pixels so the band doesn't shimmer between subpixel positions.
 		DrawBand(c, new Vector2(x, _spot.Position.Y).Round(), t);
+	}
+
+	/// <summary>The banner: a navy plate with a pink rail and a pointed tip, the racer's art at
+	/// its left and the name beside it.</summary>
+	private void DrawBand(Charge c, Vector2 at, float t)
+	{
+		var w = Mathf.Max(Size.X - at.X, Face + Tip + 120);
+		Vector2[] band = [at, at + new Vector2(w - Tip, 0), at + new Vector2(w, Height / 2), at + new Vector2(w - Tip, Height), at + new Vector2(0, Height)];
+		DrawColoredPolygon(band, Navy);
+		DrawPolyline([.. band, at], Edge, 2);
+		DrawRect(new Rect2(at, new Vector2(4, Height)), Pink);
+		if (c.Portrait != null) DrawTextureRect(c.Portrait, new Rect2(at + new Vector2(8, (Height - Face) / 2), new Vector2(Face, Face)), false);
+		DrawString(UiTheme.Display, at + new Vector2(Face + 16, Height / 2 + 8), c.Name, width: w - Face - Tip - 24, fontSize: 22, modulate: PinkText);
 	}
 }

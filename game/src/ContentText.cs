@@ -41,7 +41,7 @@ public static class ContentText
         CareerContent? career = File.Exists(Path.Combine(careerDir, "career.json")) ? CareerContent.Load(careerDir) : null;
 
         return Of(
-            ContentPack.Load(dir, requireFamiliesConsistent: false), // the catalogue names yet-to-be-coloured slots too
+            ContentPack.Load(dir), // the catalogue names yet-to-be-coloured slots too
             JsonOrNull("skins.json", ref dir),
             JsonOrNull("tracks.json", ref dir),
             lineSkins,

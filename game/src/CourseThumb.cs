@@ -78,7 +78,7 @@ public partial class CourseThumb : Control{
 			var colour=CourseMap.KindColor(section);
 			var sub=at[i..(last+1)];
 			if(sub.Length>=2)DrawPolyline(sub,colour,w*2-1,true);
-			if(section.Kind==SegmentKind.Cycle)
+			if(section.Kind==SegmentKind.Fly)
 				for(int j=i;j<last;j++)if(((int)(j*Step/24))%2==1)DrawLine(at[j],at[j+1],colour.Darkened(.3f),w*2-1,true);
 			i=p;
 		}
@@ -90,7 +90,7 @@ public partial class CourseThumb : Control{
 			if(section.Bend!=0&&CourseTurns.Flat(section))
 				DrawLine(at[p]+n*Math.Sign(section.Bend)*(w+dash),at[p+1]+n*Math.Sign(section.Bend)*(w+dash),(int)(acc/(dash*3))%2==0?KerbRed:Colors.White,dash*1.3f,true);
 			if(section.Fork is not null)
-				DrawLine(at[p]-n*(section.Bend<0?-1:1)*(w+dash),at[p+1]-n*(section.Bend<0?-1:1)*(w+dash),section.Fork.Kind==SegmentKind.Cycle?Colors.White:new("b794f4"),dash,true);
+				DrawLine(at[p]-n*(section.Bend<0?-1:1)*(w+dash),at[p+1]-n*(section.Bend<0?-1:1)*(w+dash),section.Fork.Kind==SegmentKind.Fly?Colors.White:new("b794f4"),dash,true);
 		}
 		Start(at);
 		Flag(at[^1]);

@@ -100,8 +100,8 @@ public partial class MeetingDot : Control
     }
 }
 
-// A regular's growth mark drawn from nothing but a colour: a SHIELD for Growing, double CHEVRONS for
-// Climbing and a STAR for any other kind.
+// A regular's growth mark drawn from nothing but a colour: a SHIELD for Tougher, double CHEVRONS for
+// Faster and a STAR for any other kind.
 public partial class RegularIcon : Control
 {
     public RegularGrowth Growth;
@@ -117,11 +117,11 @@ public partial class RegularIcon : Control
         Vector2 P(float x, float y) => new(x * k, y * k);
         switch (Growth)
         {
-            case RegularGrowth.Growing:
+            case RegularGrowth.Tougher:
                 DrawColoredPolygon(new[] { P(12, 2.5f), P(20, 5.7f), P(20, 11.5f), P(19, 15),
                     P(16.5f, 18.5f), P(12, 21.5f), P(7.5f, 18.5f), P(5, 15), P(4, 11.5f), P(4, 5.7f) }, Color);
                 break;
-            case RegularGrowth.Climbing:
+            case RegularGrowth.Faster:
                 // Line width scales with k so the chevrons keep their weight at any size.
                 DrawPolyline(new[] { P(4, 6), P(11, 12), P(4, 18) }, Color, 3 * k, true);
                 DrawPolyline(new[] { P(12, 6), P(19, 12), P(12, 18) }, Color, 3 * k, true);

@@ -26,7 +26,7 @@ public sealed class FieldObstacle
     /// span staggered by lane.
     public (float Left, float Right) Extent(int lane) => Obstacle.Kind switch
     {
-        ObstacleKind.TollTube => (X + 34 - 38, X + 34 + 38),
+        ObstacleKind.Whirlpool => (X + 34 - 38, X + 34 + 38),
         _ => (X + 10 + lane % 2 * 10, X + 10 + lane % 2 * 10 + 48),
     };
 

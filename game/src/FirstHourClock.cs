@@ -74,7 +74,7 @@ public partial class FirstHourClock : Node
         Instance = clock;
         ChanseyLine.Shown += clock.OnLine;
 
-        clock._bot = CareerPolicies.Get( "steady" );
+        clock._bot = CareerPolicies.Get( "steady", Seed ?? 0 );
         clock._log = new StreamWriter( dir + "/clock.jsonl", append: false ) { AutoFlush = true };
         // Adding the node is deferred because the tree may be busy setting up when this is called.
         from.GetTree().Root.CallDeferred( Node.MethodName.AddChild, clock );

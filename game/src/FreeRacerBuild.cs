@@ -228,7 +228,7 @@ public partial class FreeRacerBuild : VBoxContainer {
         center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         layer.AddChild(center);
         PanelContainer panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, pad: 20));
+        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, padX: 20));
         center.AddChild(panel);
         VBoxContainer col = MenuStyle.VBox(8);
         panel.AddChild(col);
@@ -361,8 +361,8 @@ public partial class FreeRacerBuild : VBoxContainer {
         MoveFamily.Guard => GameText.Get("free-race.kind.guard"),
         MoveFamily.Weather => GameText.Get("free-race.kind.weather"),
         MoveFamily.Tailwind => GameText.Get("free-race.kind.tailwind"),
-        MoveFamily.FieldMove => GameText.Get("free-race.kind.field-move"),
-        MoveFamily.Hazard => GameText.Get("free-race.kind.hazard"),
+        MoveFamily.Traverse => GameText.Get("free-race.kind.field-move"),
+        MoveFamily.HazardLay => GameText.Get("free-race.kind.hazard"),
         MoveFamily.Comeback => GameText.Get("free-race.kind.comeback"),
         MoveFamily.Terrain => GameText.Get("free-race.kind.terrain"),
         MoveFamily.Strike => GameText.Get("free-race.kind.strike"),

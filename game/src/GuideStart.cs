@@ -262,8 +262,8 @@ public partial class GuideStart : Control
         _clock = 0;
         var (key, mood) = Lines[_page];
 
-        _box.Show(GameText.Get(key), new() { ["trainer"] = Profile.Shown },
-            mood, _page + 1, Lines.Length, finish: !Asking);
+        _box.Show(GameText.Get(key), new Dictionary<string, string> { ["trainer"] = Profile.Shown },
+            mood, _page + 1, Lines.Length, more: !Asking);
         if (mood is "Happy" or "Joyous") _chansey.Play(0, "Hop", "Idle");
 
         // The card comes in once, on the second line: the alpha test keeps it from tweening in
@@ -501,7 +501,7 @@ public partial class GuideStart : Control
         };
         var holder = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
         var style = MenuStyle.ChipBox(go ? MenuStyle.AccentFill : MenuStyle.Inset,
-            contentMargin: 14, cornerRadius: 12);
+            padX: 14, padY: 14, radius: 12);
         style.Skew = Vector2.Zero;
         holder.AddThemeStyleboxOverride("panel", style);
         card.AddChild(holder);

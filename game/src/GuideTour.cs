@@ -354,7 +354,7 @@ public partial class GuideTour : Node
                 else if (At(2, 1.2))
                 {
                     Shot("pause");
-                    GuidebookScreen book = GuidebookScreen.Show();
+                    GuidebookScreen book = GuidebookScreen.Show(null, null);
                     if (book == null)
                     {
                         Fail("the Guidebook didn't open");
@@ -791,7 +791,7 @@ public partial class GuideTour : Node
                 }
                 _raced = true;
                 GD.Print($"Tour: the first race is over at turn {after.TourRun.State.Turn}; the bot takes camp");
-                after.TourBot(Policy, TurnDelay, 2);
+                after.TourBot(Policy, TurnDelay, 2, -1);
                 if (Race)
                 {
                     // The race tour waits 2 s so the bot has started before the process quits.

@@ -137,7 +137,7 @@ public partial class GuidebookToast : CanvasLayer
         _shine = new Shine { MouseFilter = Control.MouseFilterEnum.Ignore }; _card.AddChild(_shine);
 
         // The id is copied before Leave so the book opens at the page the card named.
-        _card.GuiInput += (e) => { if (!Taps.Up(e)) return; _card.AcceptEvent(); string id = First; Leave(); MenuSound.Play("select"); GuidebookScreen.Show(id: id); };
+        _card.GuiInput += (e) => { if (!Taps.Up(e)) return; _card.AcceptEvent(); string id = First; Leave(); MenuSound.Play("select"); GuidebookScreen.Show(null, id); };
         _card.MouseEntered += () => _hovered = true;
         _card.MouseExited += () => _hovered = false;
         _card.Resized += Place;

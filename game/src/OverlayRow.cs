@@ -29,7 +29,7 @@ public partial class OverlayRow : Node2D
                 float to = Mathf.Min(x + 48f, g.StartX[s + 1]);
                 // Slivers under one pixel after clipping at segment edges are skipped.
                 if (to - from < 1f) continue;
-                float ceiling = g.SurfaceY(from, aboveGround: true) + lift;
+                float ceiling = g.SurfaceY(from, right: true) + lift;
                 // The source band is half the drawn width: a full 48 drawn span samples 24 texels,
                 // drawing the region at double scale.
                 Rect2 band = new Rect2(half.Position.X + (from - x) / 2f, half.Position.Y,

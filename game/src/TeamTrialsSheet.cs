@@ -108,7 +108,7 @@ public partial class TeamTrialsSheet : Control
 
 		// Its own panel, so a tap on the dim falls through to close it.
 		_panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-		_panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22, outer: true));
+		_panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22));
 		holder.AddChild(_panel);
 
 		Build(0);
@@ -253,7 +253,7 @@ public partial class TeamTrialsSheet : Control
 				grade.AddChild(MenuStyle.Title(slot.Grade, _s.T(22),
 					Enum.TryParse(slot.Grade, out Grade g) ? PaddockText.GradeInk(g) : MenuStyle.Ink));
 				grade.AddChild(MenuStyle.Caps(slot.Problem != null ? GameText.Get("team-trials.cant-race")
-					: MenuWords.StyleName(TeamRacers.ParseStyle(slot.Style) ?? RunningStyle.End),
+					: MenuWords.StyleName(TeamRacers.ParseStyle(slot.Style) ?? RunningStyle.EndCloser),
 					_s.T(12), slot.Problem != null ? Bad : MenuStyle.Light));
 				words.AddChild(grade);
 			}
@@ -490,7 +490,7 @@ public partial class TeamTrialsSheet : Control
 		holder.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
 		_picker.AddChild(holder);
 		var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-		panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22, outer: true));
+		panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22));
 		holder.AddChild(panel);
 		var avail = _s.Canvas.X - 40;
 		var col = MenuStyle.VBox(10);

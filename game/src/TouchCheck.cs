@@ -884,7 +884,7 @@ public partial class TouchCheck : CanvasLayer
             withSideways && !prompt.Showing, $"with it {withSideways}, after {prompt.Showing}");
 
         // the Guidebook
-        var book = GuidebookScreen.Show();
+        var book = GuidebookScreen.Show(null, null);
         await Frames(3);
         prompt.Check();
         var shownForBook = prompt.Showing;

@@ -174,7 +174,7 @@ public sealed class TrackTheme
         {
             var seg = course.Segments[i];
             // a fork is named by its hazard, every other segment by its kind
-            var lookName = seg.Kind != SegmentKind.Fork ? seg.Kind.ToString().ToLowerInvariant()
+            var lookName = seg.Kind != SegmentKind.Hazard ? seg.Kind.ToString().ToLowerInvariant()
                 : System.Text.Json.JsonNamingPolicy.CamelCase.ConvertName(seg.Hazard.ToString());
             // There are two layer lists. The chain holds only the "run" looks, while the title
             // holds kind-or-hazard looks and then the label entry, so later entries win in Picked.

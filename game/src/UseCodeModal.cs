@@ -13,7 +13,7 @@ public partial class UseCodeModal : OnlineModal
 	protected override void Fill()
 	{
 		Column.AddChild(MenuStyle.Caps(GameText.Get("online.use.title"), 13, MenuStyle.AccentText));
-		Column.AddChild(MenuStyle.Title(GameText.Get("online.use.heading")));
+		Column.AddChild(MenuStyle.Title(GameText.Get("online.use.heading"), 30));
 		Column.AddChild(MenuStyle.Para(GameText.Get("online.use.help")));
 
 		_field = new LineEdit

@@ -22,18 +22,18 @@ public partial class WeatherIcon : Control
 		var w = Colors.White;
 		switch (Weather)
 		{
-			case Weather.Clear: case Weather.Windy:
+			case Weather.Clear: case Weather.Sun:
 				DrawCircle(c, r * 0.36f, w);
 				// Eight rays at 45-degree steps run from 0.5r to 0.72r, leaving a gap around the
 				// 0.36r core.
 				for (int i = 0; i < 8; i++) { var d = Vector2.Right.Rotated(i * Mathf.Tau / 8); DrawLine(c + d * r * .5f, c + d * r * .72f, w, 2.5f, true); }
 				break;
-			case Weather.Overcast:
+			case Weather.Rain:
 				Cloud(c + new Vector2(0, -r * .15f), r, w);
 				// Three rain strokes, 0.3r apart, start below the cloud and lean 3 pixels left.
 				for (int i = -1; i <= 1; i++) DrawLine(c + new Vector2(i * r * .3f, r * .2f), c + new Vector2(i * r * .3f - 3, r * .55f), w, 2.5f, true);
 				break;
-			case Weather.Stormy:
+			case Weather.Snow:
 				// Three lines 60 degrees apart, crossing at the centre, give a six-armed flake.
 				for (int k = 0; k < 3; k++) { var d = Vector2.Right.Rotated(k * Mathf.Pi / 3) * r * .62f; DrawLine(c - d, c + d, w, 2.5f, true); }
 				break;
