@@ -16,8 +16,8 @@ public static partial class RaceSimulator
         Style = grade.Style ?? e.Style, Ability = ab,
         Rng = Rng.Derive(setup.Seed, 100UL + (ulong)i),
         Stats = stats[i],
-        SSpeed = F(stats[i].Speed), SStamina = F(stats[i].Stamina), SPower = F(stats[i].Power),
-        SGuts = F(stats[i].Guts), SFocus = F(stats[i].Focus),
+        SSpeed = F(stats[i].Speed, 1000), SStamina = F(stats[i].Stamina, 1000), SPower = F(stats[i].Power, 1000),
+        SGuts = F(stats[i].Guts, 1000), SFocus = F(stats[i].Focus, 1000),
         WeightClass = Math.Clamp(Log2(Math.Max(1, sp.WeightHg)) - 8, -8, 6),
         Lane = lanes[i], TargetLane = lanes[i], StumbleShield = ab.Key == "sturdy",
         Action = RacerAction.Gate
@@ -29,15 +29,15 @@ public static partial class RaceSimulator
         // A missing savvy counts as 1000, and values outside 0..1000 are clamped, so Rookie = 1000
         // - Savvy always lies in 0..1000.
         r.Savvy = Math.Clamp(e.Savvy ?? 1000, 0, 1000);
-        r.Rookie = F(1000 - r.Savvy);
+        r.Rookie = F(1000 - r.Savvy, 1000);
       }
       // A racer with no raced nature gets an empty key rather than null.
       r.NatureKey = RacedNature(e, _rules) ?? "";
       (r.Temper, r.StyleGrade, r.Wits) = Judging(e, _rules, _tune, stats[i].Focus, grade);
       // The scaled wits copy must follow Judging, which is what sets Wits.
-      r.SWits = F(r.Wits);
-      // Starting stamina is Base plus PerStat times the stamina stat, and StaminaMax starts equal
-      // to it; with Base 500 and PerStat 2, a stamina stat of 300 gives 1100.
+      r.SWits = F(r.Wits, 1000);
+      // Starting stamina is Base plus PerStat times the scaled stamina stat, and StaminaMax starts
+      // equal to it; with Base 500 and PerStat 800, a stamina stat of 700 gives 1060.
       r.StaminaMax = r.Stamina = F(_tune.Stamina.Base, 1) + F(_tune.Stamina.PerStat, 1) * r.SStamina;
       // The mood roll draws r.Rng.Next(ChaseLineMetres) and maps 0 to Awful, 1–2 to Bad, 3–6 to
       // Normal, 7–8 to Good and everything from 9 upward to Great, so the spread depends on that
