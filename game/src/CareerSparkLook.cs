@@ -159,7 +159,7 @@ public static class CareerSparkLook
         };
         // The hair's rim keeps the chip from melting into the paper on the light skin.
         StyleBoxFlat box = CareerTheme.Box(White, favourite ? FavouriteRim : WhiteRim, 7, 1,
-            pad: 6);
+            radius: 6);
         // A favourite always gets a 2-wide gold rim. A plain white chip gets a 1-wide rim only on
         // the light skin and none on the dark skin.
         if (favourite) box.SetBorderWidthAll(2);

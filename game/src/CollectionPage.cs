@@ -31,7 +31,7 @@ public partial class CollectionPage : MenuPage
 
     // The save's collection; null on a fresh save.
     private CareerCollection? _collection;
-    private SheetScale _s = null!;
+    private SheetScale _s;
 
     public override void Build()
     {
@@ -164,7 +164,7 @@ public partial class CollectionPage : MenuPage
             if (career != null)
             {
                 seen.Add((career.Racer, career.Shiny));
-                seen.AddRange(career.Partners.Select(p => (p.Species, false)));
+                seen.AddRange(career.Partners.Select(p => (p.Pack, false)));
             }
 
             var fav = Menu.FavouriteSpecies();
@@ -268,7 +268,7 @@ public partial class CollectionPage : MenuPage
             small: true);
 
         // Without a collection the bag counts as empty, so its count reads 0.
-        var items = c != null ? BagFits.Kept(Menu.Content, c) : Array.Empty<KeptItem>();
+        var items = c != null ? BagFits.Kept(Menu.Content, c, null) : Array.Empty<KeptItem>();
         var count = items.Sum(k => k.Count).ToString(CultureInfo.InvariantCulture);
         if (_s.Wide) BagBar(items, count, dim: c == null);
         else Small(
@@ -563,7 +563,7 @@ public partial class CollectionPage : MenuPage
         // The walk plays only while the card has focus.
         tile.FocusEntered += () => walk.ProcessMode = ProcessModeEnum.Inherit;
         tile.FocusExited += () => walk.ProcessMode = ProcessModeEnum.Disabled;
-        var mark = MenuStyle.Chip("♥");
+        var mark = MenuStyle.Chip("♥", MenuStyle.Accent, MenuStyle.OnAccent);
         mark.Position = new Vector2(4, 4);
         mark.TooltipText = GameText.Get("collection.home-mark");
         picture.AddChild(mark);
@@ -572,7 +572,7 @@ public partial class CollectionPage : MenuPage
         var looks = SkinWardrobe.Looks(Menu.Pack, s);
         // Stock and shaded looks never raise the dot. Only other looks that are owned and still in
         // the unseen set do.
-        if (looks.Any(l => l.Kind is not (LookKind.Stock or LookKind.Shaded) && l.Owned && _unseen.Contains(l.Key)))
+        if (looks.Any(l => l.Kind is not (LookKind.Normal or LookKind.Shiny) && l.Owned && _unseen.Contains(l.Key)))
         {
             var dot = new Control
             {

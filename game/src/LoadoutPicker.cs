@@ -126,7 +126,7 @@ public partial class LoadoutPicker : VBoxContainer
 
     /// Opens a move's card at the given anchor.
     public void OpenCard(string key, Control anchor, bool keys = false) =>
-        KeywordCards.OpenCard(anchor, Card(key), movesForm: true, keys: keys);
+        KeywordCards.OpenCard(anchor, Card(key), takeFocus: keys);
 
     private static Color TypeColor(string type) => MenuStyle.TypeColor(type);
 
@@ -244,7 +244,7 @@ public partial class LoadoutPicker : VBoxContainer
         var m = Pack.GetMove(key);
         var box = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
         var style = KeywordLook.Box(new Color(skin.Light ? skin.Inset : skin.FrameMid.Darkened(0.15f), 0.5f),
-            radius: 10, padX: 12, marginY: 5);
+            radius: 10, padX: 12, padY: 5);
         style.SetBorderWidthAll(2);
         style.BorderColor = new Color(skin.Muted, 0.30f);
         box.AddThemeStyleboxOverride("panel", style);
@@ -383,7 +383,7 @@ public partial class LoadoutPicker : VBoxContainer
         Color equipped = skin.Light ? skin.Inset : skin.FrameMid.Darkened(0.15f);
         Color fill = kind == Kind.Slot ? (on ? paper : equipped)
             : skin.Light ? Colors.White : skin.Inset;
-        var style = KeywordLook.Box(fill, radius: 10, padX: 12, marginY: 5);
+        var style = KeywordLook.Box(fill, radius: 10, padX: 12, padY: 5);
         style.SetBorderWidthAll(kind == Kind.Slot ? 3 : 2);
         // An unselected slot's border matches its fill, so only the selected slot shows a visible
         // frame.
@@ -401,7 +401,7 @@ public partial class LoadoutPicker : VBoxContainer
         // ratio for body text.
         var fill = CareerTheme.FillFor(c, ink, 4.5f);
         var box = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, SizeFlagsVertical = SizeFlags.ShrinkCenter };
-        box.AddThemeStyleboxOverride("panel", KeywordLook.Box(fill, radius: 5, padX: 6, marginY: 1));
+        box.AddThemeStyleboxOverride("panel", KeywordLook.Box(fill, radius: 5, padX: 6, padY: 1));
         box.AddChild(Text((GameText.Find("type." + type) ?? MoveWords.TypeName(type)).ToUpperInvariant(), KeywordLook.Label, TextSize(11), ink));
         return box;
     }

@@ -63,7 +63,7 @@ public partial class ObstacleProp : Node2D
         // t is the block's side in units. Every offset and piece size below is scaled from it.
         var t = 48f;
         // The block's foot stands a few pixels below the drawn ground.
-        var box = new Rect2(Obstacle.Extent(Lane).Lo, Ground(Lane) + 6f - t, t, t);
+        var box = new Rect2(Obstacle.Extent(Lane).Left, Ground(Lane) + 6f - t, t, t);
 
         bool pop = PixelCanvas.On;
         if (!up)
@@ -199,7 +199,7 @@ public partial class ObstacleProp : Node2D
             DrawCircle(Vector2.Zero, box.Size.X * 0.45f, new Color(0, 0, 0, 0.3f));
             // The block leans about its foot while pushed; grass bends further than the rest.
             var foot = new Vector2(box.GetCenter().X, box.End.Y - 4f);
-            DrawSetTransform(foot, push * (Obstacle.Obstacle.Kind == ObstacleKind.Grass ? 0.45f : 0.12f), Vector2.One);
+            DrawSetTransform(foot, push * (Obstacle.Obstacle.Kind == ObstacleKind.Tree ? 0.45f : 0.12f), Vector2.One);
             // The rect is placed relative to the foot because the transform origin is the foot, so
             // the lean rotates about that point.
             var drawn = new Rect2(box.Position - foot, box.Size);
@@ -280,7 +280,7 @@ public partial class ObstacleProp : Node2D
     /// the segment's dust colour off any other, each with a darker outline, faded by the push.
     private void DrawDebris(Rect2 box, float push, float since)
     {
-        bool grass = Obstacle.Obstacle.Kind == ObstacleKind.Grass;
+        bool grass = Obstacle.Obstacle.Kind == ObstacleKind.Tree;
         var tone = grass ? RacerNode.TypeColor("grass").Lightened(0.35f) : Track.Theme.Looks[Obstacle.Segment].Dust;
         var core = (grass ? RacerNode.TypeColor("grass") : tone).Darkened(0.7f);
         for (int i = 0; i < 6; i++)

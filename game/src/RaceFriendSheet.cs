@@ -68,7 +68,7 @@ public partial class RaceFriendSheet : Godot.Control
     {
         _menu = menu;
         _fake = fake;
-        _pack = GameContent.LoadPack(demo: true);
+        _pack = GameContent.LoadPack();
         // An empty Hall is swapped for the sample only in fake mode, so the demo always has a
         // racer; a real empty Hall stays empty and shows its line.
         _hall = hall.Count > 0 || fake is null ? hall : SampleHall(_pack);
@@ -113,7 +113,7 @@ public partial class RaceFriendSheet : Godot.Control
         AddChild(center);
 
         var card = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(shadow: 22));
+        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 22));
         center.AddChild(card);
 
         // The screen, less a little air each side: a card that fills the whole screen on a phone
@@ -234,7 +234,7 @@ public partial class RaceFriendSheet : Godot.Control
     /// <summary>What you use this for, then taking you to sign in from here: no other way in.</summary>
     private void SignedOut(VBoxContainer body)
     {
-        body.AddChild(MenuWords.Line(GameText.Get("friends.signed-out"), _s.T(17), MenuStyle.Ink, centered: true));
+        body.AddChild(MenuWords.Line(GameText.Get("friends.signed-out"), _s.T(17), MenuStyle.Ink));
         FreeChip sign = Chip(GameText.Get("friends.sign-in"), true, 54, width: _s.Phone ? 320 : 220);
         sign.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         sign.Chosen += () => _menu.OpenAccount();
@@ -277,7 +277,7 @@ public partial class RaceFriendSheet : Godot.Control
             new KeywordArgs()
                 .Set("grade", racer.Grade, Tone.Plain),
             caps: true,
-            links: [("style", MenuWords.StyleLink(_style, _s.T(13), caps: true))]));
+            slots: [("style", MenuWords.StyleLink(_style, _s.T(13), caps: true))]));
         who.AddChild(words);
         var moves = new GridContainer { Columns = 2, MouseFilter = MouseFilterEnum.Ignore };
         moves.AddThemeConstantOverride("h_separation", 6);
@@ -505,7 +505,7 @@ public partial class RaceFriendSheet : Godot.Control
             // Deferred so the sheet is not freed inside its own field's input handler.
             Callable.From(QueueFree).CallDeferred();
         };
-        _field.TextSubmitted += _ => _ = Race();
+        _field.TextSubmitted += text => _ = Race();
         row.AddChild(_field);
         // No clipboard reads from a browser, so on the web you paste with the keyboard.
         if (!OS.HasFeature("web"))
@@ -745,8 +745,8 @@ public partial class RaceFriendSheet : Godot.Control
         // ability.
         Species species = pack.FindSpecies("charizard") ?? pack.Species[0];
         return [new HallEntry(7, "charmander", species.Key, false, 1, Ability: species.Abilities[0].Key,
-            Grade: "A", Speed: 3420, Power: 3310, Stats: [760, 690, 640, 620, 600], Style: RunningStyle.FrontRunner,
-            Wins: [.. Enumerable.Range(0, 7).Select(i => new HallWin(10 + i, $"race{i}", $"Cup {i}", "G1"))])];
+            Grade: "A", Score: 3420, StatTotal: 3310, Stats: [760, 690, 640, 620, 600], Style: RunningStyle.FrontRunner,
+            BigWins: [.. Enumerable.Range(0, 7).Select(i => new HallWin(10 + i, $"race{i}", $"Cup {i}", "G1"))])];
     }
 
     /// <summary>A save that knows four friends’ races, what it has asked, and what happened with each.</summary>

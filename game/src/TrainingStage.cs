@@ -1015,12 +1015,12 @@ public partial class TrainingStage : Control
                 case 6:  // spark
                     var u = b.V.Normalized() * b.Size * 2;
                     StagePixels.Strokes(pen, new[] { b.At - u, b.At - u * 0.3f + new Vector2(-u.Y, u.X) * 0.35f,
-                        b.At + u * 0.3f - new Vector2(-u.Y, u.X) * 0.35f, b.At + u }, c, 3f, loop: false); break;
+                        b.At + u * 0.3f - new Vector2(-u.Y, u.X) * 0.35f, b.At + u }, c, 3f, closed: false); break;
                 case 7:  // ring
                     var ring = b.Size * (2 - a);
                     pen.Ring(b.At, new Vector2(ring, ring * 0.4f), c, StagePixels.Px(pen, 2 + 4 * a));
                     break;
-                case 8: StagePixels.Chip(pen, b.At, b.Size * 1.7f, b.Size * 1.2f, b.Spin * f, c, outline: true); break;  // rubble
+                case 8: StagePixels.Chip(pen, b.At, b.Size * 1.7f, b.Size * 1.2f, b.Spin * f, c, broken: true); break;  // rubble
             }
         }
     }
