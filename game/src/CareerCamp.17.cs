@@ -9,8 +9,29 @@ namespace TorsaTec.Game;
 
 public partial class CareerCamp
 {
+    /// <summary>What a training session is played with: the camp (gmh), the arguments of the call that
+    /// asked for it, and the screenshot taken once the session has run (gmk, cached as gmi).</summary>
+    private sealed class StageCall
+    {
+        public CareerCamp gmh;
+        public int fi;
+        public Facility facility;
+        public IReadOnlyList<StagePartner> partners;
+        public TurnReport report;
+        public double seconds;
+        public int levelUp, level, month, variant, facilityUp;
+        public bool camp;
+        public Action back;
+        public Action gmi;
+        public void gmk() => gmh.Shot($"t{report.Turn:00}-stage-{facility.Key}");
+    }
+
     private sealed partial class hw
     {
+        /// <summary>The session's call, and the wipe it plays under.</summary>
+        public StageCall gml;
+        public CampWipe wipe;
+
         public void Play()
         {
             // Plays one training scene on top of the camp, hiding the row spots first so they do
@@ -802,7 +823,7 @@ public partial class CareerCamp
 
         public void Retry()
         {
-            owner.cxz(tries + 1);
+            owner.WaitForEvolveButton(tries + 1);
         }
     }
 
