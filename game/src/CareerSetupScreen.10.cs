@@ -471,7 +471,7 @@ public partial class CareerSetupScreen
         Button start = TapButton(GameText.Get("setup.screen.top.start"),
             _saved != null ? GameText.Format("setup.screen.top.start-new-tip", scenarioWords)
                 : GameText.Format("setup.screen.top.start-tip", scenarioWords),
-            fontSize: Fs(20), filled: true);
+            fontSize: Fs(20), main: true);
         start.CustomMinimumSize = new Vector2(Pt(200), Math.Max(Pt(56), TapH));
         start.SizeFlagsVertical = SizeFlags.ShrinkEnd;
         start.Pressed += StartCareer;

@@ -366,7 +366,7 @@ public partial class ArtBench : Node
         {
             // Each front house is centred half its width past x; the step of 8.89 leaves about 1.6
             // between neighbours.
-            Props.Buildings.TownHouse(props, new Vector3(x + 3.6458333f, 0, 6f), 7.2916665f, 4.5f, 5.4166665f, roofs[i % 4], h[i], inset: 0.3f);
+            Props.Buildings.TownHouse(props, new Vector3(x + 3.6458333f, 0, 6f), 7.2916665f, 4.5f, 5.4166665f, roofs[i % 4], h[i], sink: 0.3f);
             x += 8.891666f;
         }
         const float royalW = 8f;
@@ -374,7 +374,7 @@ public partial class ArtBench : Node
             royalW, 4.5f, 3.3f, 2.4374998f, "roof_blue", roofFlat: true, inset: 0.3f);
         x += royalW + 1.6f;
         Props.Buildings.Center(props, new Vector3(x + royalW / 2, 0, 6),
-            royalW, 4.6f, 3.0f, 2.0f, inset: 0.3f);
+            royalW, 4.6f, 3.0f, 2.0f, sink: 0.3f);
         // Keeps the last two picks so KantoRecipes.Pick can avoid repeating a house recipe.
         int last = -1, lastLast = -1;
         float hx = -40f;
@@ -385,7 +385,7 @@ public partial class ArtBench : Node
             float w = (150f + 50f * (float)rng.Next()) / 24f, d = (110f + 40f * (float)rng.Next()) / 24f;
             int m = Kit.KantoRecipes.Pick(hx + w / 2f, last, lastLast); lastLast = last; last = m;
             Props.Buildings.TownHouse(props, new Vector3(hx + w / 2f, 0, -6), w, 4.5f, d,
-                roofs[rng.Int(0, 5)], h[m], inset: 0.3f);
+                roofs[rng.Int(0, 5)], h[m], sink: 0.3f);
             hx += w + 0.8f;
             // The gap after each house runs 2.5..5.83, filled with either a fence or a hedge.
             float gap = (60f + 80f * (float)rng.Next()) / 24f;
@@ -409,15 +409,15 @@ public partial class ArtBench : Node
     private static void BuildKantoGym(Node3D world)
     {
         var props = new ArtMesh();
-        Props.Buildings.Gym(props, new Vector3(-9, 0, -1), 14, 8, 6.2f, inset: 0.3f, roof: "roof_red");
-        Props.Buildings.Gym(props, new Vector3(7.5f, 0, -1), 11.5f, 7, 5.6f, inset: 0.3f, roof: "roof_blue");
+        Props.Buildings.Gym(props, new Vector3(-9, 0, -1), 14, 8, 6.2f, sink: 0.3f, roof: "roof_red");
+        Props.Buildings.Gym(props, new Vector3(7.5f, 0, -1), 11.5f, 7, 5.6f, sink: 0.3f, roof: "roof_blue");
         Props.Buildings.TownHouse(props, new Vector3(19.5f, 0, -1), 7.3f, 4.5f, 5.4f, "roof_green",
-            Kit.KantoRecipes.Houses[0], inset: 0.3f);
+            Kit.KantoRecipes.Houses[0], sink: 0.3f);
         var signs = new (float x, float width)[] { (-1.2f, 2.6f), (15f, 2.2f) };
         foreach (var s in signs)
         {
             var m = new ArtMesh();
-            Props.Furniture.TownSign(m, s.width, 1.9f, inset: 0.3f);
+            Props.Furniture.TownSign(m, s.width, 1.9f, sink: 0.3f);
             props.Merge(m, new Vector3(s.x, 0, 4.5f));
         }
         world.AddChild(new MeshInstance3D { Mesh = ArtMeshes.ToArrayMesh(props, ArtMaterials.For) });
@@ -439,19 +439,19 @@ public partial class ArtBench : Node
         // Each building moves x past its width plus a 1.2 gap, so buildings sit left to right
         // without touching.
         void Next(float w) { x += w + 1.2f; }
-        Props.Buildings.Lab(props, new Vector3(x + 3.5f, 0, z), 7, 4.2f, 3.0f, 1.6f, inset: 0.3f);
+        Props.Buildings.Lab(props, new Vector3(x + 3.5f, 0, z), 7, 4.2f, 3.0f, 1.6f, sink: 0.3f);
         Next(7f);
-        Props.Buildings.Shed(props, new Vector3(x + 3f, 0, z), 6, 4, 3, 1, inset: 0.3f);
+        Props.Buildings.Shed(props, new Vector3(x + 3f, 0, z), 6, 4, 3, 1, sink: 0.3f);
         // The transformer stands 2.6 in front of the shed, so it takes no width of its own.
         Props.Buildings.Transformer(props, new Vector3(x + 3f, 0, z + 2.6f));
         Next(6);
-        Props.Buildings.Gatehouse(props, new Vector3(x + 3f, 0, z), 6, 4.5f, 3, inset: 0.3f);
+        Props.Buildings.Gatehouse(props, new Vector3(x + 3f, 0, z), 6, 4.5f, 3, sink: 0.3f);
         Next(6);
-        Props.Buildings.Hut(props, new Vector3(x + 1.5f, 0, z + 1), 1.5f, rng, inset: 0.3f);
+        Props.Buildings.Hut(props, new Vector3(x + 1.5f, 0, z + 1), 1.5f, rng, sink: 0.3f);
         Next(3);
         Props.Buildings.Tent(props, new Vector3(x + 1.4f, 0, z + 1), 1.4f, rng);
         Next(2.8f);
-        Props.Buildings.Ruin(props, new Vector3(x + 2.5f, 0, z), 5, 3.6f, 2.4f, rng, inset: 0.3f);
+        Props.Buildings.Ruin(props, new Vector3(x + 2.5f, 0, z), 5, 3.6f, 2.4f, rng, sink: 0.3f);
         world.AddChild(new MeshInstance3D { Mesh = ArtMeshes.ToArrayMesh(props, ArtMaterials.For) });
         world.AddChild(new MeshInstance3D
         {
@@ -474,7 +474,7 @@ public partial class ArtBench : Node
             s = props.Surf(sg);
             Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.42f, 0.65f, roofFlat: sg == "stone" ? 0.5f : 0f, center: new Vector3(x + 1.1f, 0, 0.4f), yaw: 0.12f);
             s = props.Surf(sg);
-            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.22f, 0.6f, center: new Vector3(x - 0.8f, 0, 0.6f), yaw: 0.12f);
+            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.22f, 0.6f, at: new Vector3(x - 0.8f, 0, 0.6f), yaw: 0.12f);
             for (int k = 0; k < 5; k++)
                 Props.Rocks.Pebble(props.Surf(sg), rng, new Vector3(x + (float)rng.Uniform(-1f, 1.4), 0, (float)rng.Uniform(0.9, 1.6)), rng.Uniform(0.08, 0.16));
             Props.Rocks.Spire(props.Surf(sg), rng, new Vector3(x + 0.5f, 0, -2.4f), 2.2f, 0.55f);
@@ -709,7 +709,7 @@ public partial class ArtBench : Node
         var roofs = new[] { "roof_red", "roof_blue", "roof_green", "roof_orange" };
         for (int i = 0; i < 11; i++)
             Props.Buildings.House(props, new Vector3(-50 + i * 10, 0, 7),
-                7.2916665f, 4.5f, 2.9791667f, 2.4374998f, roofs[i % 4], inset: 0.3f); // the street of homes between towers
+                7.2916665f, 4.5f, 2.9791667f, 2.4374998f, roofs[i % 4], sink: 0.3f); // the street of homes between towers
         world.AddChild(new MeshInstance3D { Mesh = ArtMeshes.ToArrayMesh(props, ArtMaterials.For) });
         world.AddChild(new MeshInstance3D
         {
