@@ -218,7 +218,7 @@ public sealed partial class CareerContent
     public string HalfMonth(int turn)
     {
         var inYear = (turn - 1) % Math.Max(1, Rules.TurnsPerYear);
-        return CareerText.Format(inYear % 2 == 0 ? "scenario.half.early" : "scenario.half.late", ("month", MonthName(inYear * 12 / Math.Max(1, Rules.TurnsPerYear) + 1)));
+        return CareerText.Format(inYear % 2 == 0 ? "scenario.half.early" : "scenario.half.late", ("month", MonthName(inYear / 2 % 12 + 1)));
     }
 
     /// <summary>The name of a month, 1 to 12.</summary>
