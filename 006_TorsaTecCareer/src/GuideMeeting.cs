@@ -29,12 +29,12 @@ public static class GuideMeetings
     /// </summary>
     public static readonly IReadOnlyList<GuideMeeting> All =
     [
-        new GuideMeeting(Training, "guide-lib.when.training", ["training", "stats", "speed", "stamina", "power", "guts", "focus", "energy", "mood", "partners"], []),
-        new GuideMeeting(Race, "guide-lib.when.race", ["running-style", "race-words"], []),
+        new GuideMeeting(Training, "guide-lib.when.training", ["training", "stats", "speed", "stamina", "power", "guts", "focus", "energy", "mood", "partners"], [GuideSwitch.Tips, GuideSwitch.StayActive]),
+        new GuideMeeting(Race, "guide-lib.when.race", ["running-style", "race-words"], [GuideSwitch.Rival, GuideSwitch.Hints]),
         new GuideMeeting(Catch, "guide-lib.when.catch", ["catch"], [GuideSwitch.Catching]),
         new GuideMeeting(Moves, "guide-lib.when.moves", ["moves"], [GuideSwitch.Moves]),
         new GuideMeeting(Shop, "guide-lib.when.shop", ["kecleon-shop", "skill-points"], [GuideSwitch.Shop]),
-        new GuideMeeting(After, "guide-lib.when.after", ["trainer-rank", "coaches", "eggs", "lures", "items"], [GuideSwitch.Coaches, GuideSwitch.Eggs, GuideSwitch.Lures, GuideSwitch.Items], AfterCareer: true)
+        new GuideMeeting(After, "guide-lib.when.after", ["trainer-rank", "coaches", "eggs", "lures", "items"], [GuideSwitch.Coaches, GuideSwitch.Eggs, GuideSwitch.Lures, GuideSwitch.Items, GuideSwitch.Setup, GuideSwitch.Off], AfterCareer: true)
     ];
 
     public static GuideMeeting? Get(string key) => All.FirstOrDefault(m => m.Key == key);

@@ -102,7 +102,13 @@ public enum GuideSwitch
     Coaches,
     Eggs,
     Lures,
-    Items
+    Items,
+    Tips,
+    StayActive,
+    Rival,
+    Hints,
+    Setup,
+    Off
 }
 
 public enum HookKind

@@ -60,6 +60,32 @@ public static class CampGuide
 {
     /// <summary>The badge on an ability's row.</summary>
     public static string AbilityBadge => GameText.Get("paddock.screen.ability");
+
+    /// <summary>The tip on the row of the five stats' total.</summary>
+    public static CampTipText FivesTip(int total) => new(GameText.Get("camp.row.fives").ToUpperInvariant(),
+        GameText.Format("camp.row.fives-tip", total), null, CareerTheme.BandLabel);
+}
+
+/// <summary>A one-line info row: a glyph, a label, its value and an icon in the row's colour; its tip on hover.</summary>
+public partial class TinyRow : PanelContainer
+{
+    public TinyRow() { }
+
+    public TinyRow(string glyph, string label, string value, Color color, string icon, CampTipText? tip = null)
+    {
+        MouseFilter = MouseFilterEnum.Pass;
+        AddThemeStyleboxOverride("panel", CareerTheme.Window(14, 10));
+        var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        row.AddThemeConstantOverride("separation", 8);
+        AddChild(row);
+        row.AddChild(CareerTheme.Text(glyph, CareerTheme.Display, 22, color));
+        var name = CareerTheme.Text(label.ToUpperInvariant(), CareerTheme.Label, 16);
+        name.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        row.AddChild(name);
+        row.AddChild(CareerTheme.Text(value, CareerTheme.Data, 18, color));
+        row.AddChild(MenuStyle.IconRect(icon, color, 20));
+        if (tip is { } t) CampTip.Attach(this, () => t);
+    }
 }
 
 /// <summary>How an ability is marked in the camp.</summary>

@@ -61,7 +61,7 @@ public partial class CampMon : Node2D
     } }
 
     /// <summary>scale is a whole number — the art lives on one pixel grid, and half would stretch it softly.</summary>
-    public static CampMon Make(Species species, bool shiny, int scale)
+    public static CampMon Make(Species species, bool shiny = false, int scale = 2)
     {
         // The shiny sprite is used only when its AnimData.xml exists; otherwise the plain sprite
         // is drawn.

@@ -224,15 +224,15 @@ public partial class CareerCamp : Control
 			SparkColor color = CareerSparkLook.ColorOf(l.Kind);
 			switch (l.Kind)
 			{
-				case CoachLessonKind.Skill:
+				case CoachLessonKind.Aptitude:
 					camp.Pop(at, $"{AptWord(l.Key)} {l.From}▶{l.To}", CareerTheme.Readable(CareerCoachLook.Pink), CareerTheme.Label, null, color);
 					CampSound.Sfx("_UNK_DUN_Twinkle", 1.2f, -4f, 0.03);
 					break;
-				case CoachLessonKind.Hint:
+				case CoachLessonKind.Skill:
 					camp.Pop(at, l.HintLevels > 1 ? CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels) : GameText.Format("camp.hint-pop", new KeywordArgs().Set("skill", SkillWord(l.Key), Tone.Plain)), WhitePop, CareerTheme.Label, InkOutline, color);
 					CampSound.Sfx("Item", 1.1f, -6f, 0.03);
 					break;
-				case CoachLessonKind.Tutor:
+				case CoachLessonKind.Signature:
 					camp.Pop(at, GameText.Format("camp.hint-pop", new KeywordArgs().Set("skill", SkillWord(l.Key), Tone.Plain)), CareerTheme.Readable(CareerSparkLook.Green), CareerTheme.Label, null, color);
 					CampSound.Sfx("_UNK_DUN_Twinkle", 1.2f, -4f, 0.03);
 					break;
@@ -242,7 +242,7 @@ public partial class CareerCamp : Control
 					int i = Enumerable.Range(0, 5).FirstOrDefault(i => l.StatBlock[i] != 0);
 					StatBlock block = l.StatBlock;
 					string gain = string.Join(" ", Enumerable.Range(0, 5).Where(i => block[i] != 0).Select(i => StatGain(block[i], i)));
-					if (l.Kind == CoachLessonKind.Spiritual)
+					if (l.Kind == CoachLessonKind.Win)
 						camp.Pop(at, gain, WhitePop, null, InkOutline, color);
 					else
 						camp.Pop(at, gain, CareerTheme.StatColors[i], null, null, color);
@@ -295,16 +295,16 @@ public partial class CareerCamp : Control
 				CoachLanded l = line.Landed;
 				switch (l.Kind)
 				{
-					case CoachLessonKind.Skill:
+					case CoachLessonKind.Aptitude:
 						chips.Add(new($"{AptWord(l.Key)} {l.From} → {l.To}", CareerCoachLook.Pink, false, SparkColor.Pink));
 						break;
-					case CoachLessonKind.Hint:
+					case CoachLessonKind.Skill:
 						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.White, false, SparkColor.White));
 						break;
-					case CoachLessonKind.Tutor:
+					case CoachLessonKind.Signature:
 						chips.Add(new(CareerSparkLook.HintText(SkillWord(l.Key), l.HintLevels), CareerSparkLook.Green, false, SparkColor.Green));
 						break;
-					case CoachLessonKind.Stats:
+					case CoachLessonKind.Stat:
 						// First throws if a Stats line has no nonzero stat; only that stat's gain
 						// goes on the chip.
 						int i = Enumerable.Range(0, 5).First(x => l.StatBlock[x] != 0);

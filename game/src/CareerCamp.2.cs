@@ -166,7 +166,7 @@ public partial class CareerCamp : Control
 			GetTree().CallDeferred(SceneTree.MethodName.ChangeSceneToFile, "res://scenes/CareerSetup.tscn");
 			return;
 		}
-		_pack = GameContent.LoadPack(compactNames: false);
+		_pack = GameContent.LoadPack(false);
 		_content = CareerFiles.LoadContent();
 		StartOrContinue();
 		// The play steps run before Build, so the scene is built once on the state they reach.
@@ -278,7 +278,7 @@ public partial class CareerCamp : Control
 			// An unknown or missing difficulty name takes the default level; with no difficulty
 			// rules the value stays null.
 			string diff = dr is null ? null : (dr.Get(_difficultyArg) ?? dr.DefaultLevel).Key;
-			_run = CareerRun.Begin(_content, _pack, CareerNotices.Post(new(Species: species, Seed: seed, UseDefaultDeck: false, Deck: deck, Fans: _fansArg, Items: _itemsArg, Bag: _bagArg, Partner: EggArg(species), Rival: 1, Wild: 0, Slots: _slotsArg, Coaches: CoachesArg(), Difficulty: diff), _content, _pack, Hall: null, lure, _rumorArg));
+			_run = CareerRun.Begin(_content, _pack, CareerNotices.Post(new(Species: species, Seed: seed, Deck: deck, Items: _itemsArg, Bag: _bagArg, Egg: EggArg(species), Slots: _slotsArg) { Fans = _fansArg, Coaches = CoachesArg(), Difficulty = diff }, _content, _pack, collection: null, lure, _rumorArg));
 			// A brand-new career - not one picked back up - starts a fresh log.
 			_reports.Clear();
 			// The new career is saved at once, so a later launch with no options picks it back up.
@@ -309,7 +309,7 @@ public partial class CareerCamp : Control
 		_world.AddChild(new Sprite2D { Texture = tex, Centered = false, Scale = new Vector2(2f, 2f), Position = new Vector2(-8f, 0f) - CampLayout.Margin(tex, CampLayout.CampPicture) * 2f, TextureFilter = TextureFilterEnum.Nearest });
 		_overlay = new CampOverlay();
 		_world.AddChild(_overlay);
-		PixelCanvas.Make(_world, screen: Screen)?.Take(_overlay);
+		PixelCanvas.Make(_world, 0, true, reach: Screen)?.Take(_overlay);
 		_sky = new CampRainbowSky();	// behind the monsters, so a passing one covers it
 		_world.AddChild(_sky);
 		_mons = new Node2D { YSortEnabled = true };
@@ -333,7 +333,7 @@ public partial class CareerCamp : Control
 		AddChild(_fx);
 		_orbs = new CampOrbs();
 		_fx.AddChild(_orbs);
-		PixelCanvas.Make(_fx, screen: Screen)?.Take(_orbs);
+		PixelCanvas.Make(_fx, 0, true, reach: Screen)?.Take(_orbs);
 		CampSound.Music("camp");
 	}
 

@@ -236,7 +236,7 @@ public partial class CareerCamp : Control
 
 		scene.Done += _ =>
 		{
-			var grown = CampMon.Make(to, hasStone: false, facing: 2);
+			var grown = CampMon.Make(to, false, 2);
 			grown.Phase = old.Phase;
 			grown.Position = old.Position;
 			grown.Beat(old.Row, "Idle");

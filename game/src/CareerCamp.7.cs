@@ -34,9 +34,9 @@ public partial class CareerCamp : Control
                     [line], values: values)],
                 () => _busy = busy,
                 true,
-                anchor: () => GodotObject.IsInstanceValid(race) && race.IsVisibleInTree()
+                keep: () => GodotObject.IsInstanceValid(race) && race.IsVisibleInTree()
                     ? race.GetGlobalRect() : null,
-                onNext: () =>
+                onKeep: () =>
                 {
                     // Next presses the race button itself.
                     if (GodotObject.IsInstanceValid(race) && !race.Disabled)
@@ -54,9 +54,7 @@ public partial class CareerCamp : Control
         paddock.OpenMoves();
         Callable.From(() =>
         {
-            if (GodotObject.IsInstanceValid(paddock) &&
-                CareerVoice.Active is CareerVoice { Kind: "game", File: var g })
-                CareerGuide.Show(GameText.Get(g.Key), g.File, g.Side, Mode: CareerGuide.Now.Mode);
+            if (GodotObject.IsInstanceValid(paddock)) MovesGuide();
         }).CallDeferred();
     }
 
@@ -385,7 +383,7 @@ public partial class CareerCamp : Control
     {
         if (_busy || _sheet != null || _bag != null || _raceResults != null) return;
         _card!.Visible = false; // its card (and the rest under it) stays back until Close
-        CampTip.Close(force: true);
+        CampTip.Close(quiet: true);
         _sheet = new CampRacerSheet { Run = _run!, CanUse = _policy == null,
             SkillsOn = GuideOn(GuideSwitch.Shop), CatchingOn = GuideOn(GuideSwitch.Catching) };
         Action? then = null;
@@ -435,8 +433,8 @@ public partial class CareerCamp : Control
             () => ab == null ? null : PaddockRow(string.Empty, ab.Name, CampRacerSheet.AbilityWords(_run, ab), [],
                 tip: CampExplain.Ability(_run, ab),
                 cost: new CampBagRow.Chip(CampGuide.AbilityBadge, AbilityTip.AccentColor(_run, ab))),
-            () => new TinyRow("♪", GameText.Get("camp.row.fives"), $"{_run.State.Fives}",
-                CareerTheme.BandLabel, "star", tip: CampGuide.FivesTip(_run.State.Fives)),
+            () => new TinyRow("♪", GameText.Get("camp.row.fives"), $"{_run.State.StatTotal}",
+                CareerTheme.BandLabel, "star", tip: CampGuide.FivesTip(_run.State.StatTotal)),
         };
         ShowFor(cards, 0, 2.2, () =>
         {

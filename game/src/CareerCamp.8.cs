@@ -625,14 +625,13 @@ public partial class CareerCamp : Control
         CampTip.Attach(_restTile, () => GuideOn(GuideSwitch.StayActive) ? StayActiveTip() : new(
             GameText.Get("camp.row.rest").ToUpperInvariant(),
             GameText.Get("camp.row.rest-sub"),
-            GameText.Get("camp.row.rest-info"),
-            null, KeywordArgs.Build().Set("n", 15).Set("line", 1)));
+            GameText.Format("camp.row.rest-info", CampExplain.Args(("n", 15), ("line", 1)))));
         CampTip.Attach(_picnicTile, () => new(GameText.Get("camp.row.picnic").ToUpperInvariant(),
             GameText.Get("camp.row.picnic-sub"), null, new Color("e5559f")));
         CampTip.Attach(_shopTile, () => GuideOn(GuideSwitch.Shop)
-            ? ShopTip(false) : null);
+            ? ShopTip(false) : default);
         CampTip.Attach(_centerTile, () => new(GameText.Get("camp.dock.center"), null,
-            GameText.Get("camp.center.tip"), null, KeywordArgs.Build().Set("n", 5).Set("line", 1)));
+            GameText.Format("camp.center.tip", CampExplain.Args(("n", 5), ("line", 1)))));
         _evolveChip = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false,
             TextureFilter = TextureFilterEnum.Linear };
         _row.AddChild(_evolveChip);

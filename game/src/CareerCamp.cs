@@ -545,7 +545,7 @@ public partial class CareerCamp : Control {
                     GetTree().Quit(0);
                     return;
                 }
-                DemoClick(chip, 0.6, () => UseBagItem(0));
+                DemoClick(chip, 0.6, () => WaitForEvolveButton(0));
             });
         });
     }

@@ -198,7 +198,7 @@ public partial class CareerSetupScreen : Control
             () => { ShowPhoneTab(PhoneTab.More); ShowTab(goals: true); LightPhoneTabs(); }));
         after.Pages.Add(new ChanseyPage(GameText.Get("guide.tip.setup.start"),
             "Joyous", () => ChanseyLine.At(start), StartCareer,
-            hint: GameText.Get("guide.hint.tap").Replace(
+            Hint: GameText.Get("guide.hint.tap").Replace(
                 "{thing}", GameText.Get("setup.screen.top.start"))));
         AddChild(after);
     }
@@ -248,11 +248,11 @@ public partial class CareerSetupScreen : Control
                     Film.OpeningFilm.Play(this, _slot, !handed);
                 }
                 else
-                    CareerStarterScreen.Open(this, _slot, firstRun: !handed);
+                    CareerStarterScreen.Open(this, _slot, scripted: !handed);
                 return;
             }
         }
-        _pack = GameContent.LoadPack(verify: false);
+        _pack = GameContent.LoadPack(false);
         _content = CareerFiles.LoadContent();
         CareerFindLook.KnowTms(_content, _pack);
         // A collection holding nobody who can race goes back to the starter
@@ -265,7 +265,7 @@ public partial class CareerSetupScreen : Control
                     + " holds nobody who can race; offering the starter pick.");
                 SetProcess(false);
                 SetProcessUnhandledInput(false);
-                CareerStarterScreen.Open(this, _slot, firstRun: false);
+                CareerStarterScreen.Open(this, _slot, scripted: false);
                 return;
             }
             Godot.GD.PushError(CareerFiles.CollectionPath
@@ -488,7 +488,7 @@ public partial class CareerSetupScreen : Control
         if (key == DifficultyShown)
             return;
         _difficulty = key;
-        CampSound.Sfx("Confirm", volume: 1f, pitch: 0f, seconds: 0.03);
+        CampSound.Sfx("Confirm", 1f, 0f, 0.03);
         Remember();
         // The whole UI is rebuilt, not just refreshed, since the difficulty can change what is
         // laid out.

@@ -157,6 +157,8 @@ public static class CareerTheme
     /// Also the bond gauge colour when the gauge is full.
     /// </summary>
     public static readonly Color Gem = new("ffd23f");
+    /// <summary>The colour of a small info row's label band.</summary>
+    public static Color BandLabel => Accent;
 
     /// Named keyword values as KeywordArgs, each in the plain tone.
     public static KeywordArgs Args(params (string name, string text)[] values)
