@@ -23,7 +23,11 @@ public partial class CampMon : Node2D
     public bool GaugeGold;
 
     private SpriteSet _set;
-    private string[] _beat = new[] { "Idle" };
+    private string[] _beat = DefaultBeat;
+    private static readonly string[] DefaultBeat = { "Idle" };
+
+    /// <summary>True until the mon is given its first beat.</summary>
+    public bool Default => _beat == DefaultBeat;
     private int _step;
     private int _times = 1;
     private int _played;

@@ -651,7 +651,7 @@ public partial class CareerCamp : Control
 			await ToSignal(GetTree().CreateTimer(1.5), SceneTreeTimer.SignalName.Timeout);
 
 			// The card is checked again and shows the success.
-			var goal = _run.NextGoal is { } g ? GameGoals.CheckProbably(_run, g) : null;
+			var goal = _run.NextGoal is { } g ? GoalCheck.For(_run) : null;
 			// Clearing the key forces a fresh check even though nothing it depends on changed.
 			_goalKey = null;
 			RefreshGoalCheck();
