@@ -188,6 +188,25 @@ public static class DesignerTheme
         return panel;
     }
 
+    /// <summary>The foot a check or trial panel shows its run in: a progress bar, a hint, and a box
+    /// (hidden until a result) holding the verdict and the result rows, added to <paramref name="into"/>.</summary>
+    public static (ProgressBar Progress, Label Hint, VBoxContainer Box, Label Verdict, VBoxContainer Results) ResultArea(Control into)
+    {
+        var progress = new ProgressBar { Visible = false, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 8) };
+        into.AddChild(progress);
+        var hint = Wrap("", Medium, 14, Soft);
+        into.AddChild(hint);
+        var box = new VBoxContainer { Visible = false };
+        box.AddThemeConstantOverride("separation", 6);
+        into.AddChild(box);
+        var verdict = Wrap("", Semi, 16, Ink);
+        box.AddChild(verdict);
+        var results = new VBoxContainer();
+        results.AddThemeConstantOverride("separation", 4);
+        box.AddChild(results);
+        return (progress, hint, box, verdict, results);
+    }
+
     /// <summary>A wrapping left-aligned label the flow layout may break.</summary>
     public static Label Wrap(string text, Font font, int size, Color? color = null)
     {

@@ -62,18 +62,7 @@ public partial class RuleTrial : VBoxContainer
         _run = new Button { Text = $"Run {240} races", FocusMode = Control.FocusModeEnum.None };
         _run.Pressed += OnRunPressed;
         row.AddChild(_run);
-        _progress = new ProgressBar { Visible = false, ShowPercentage = false, CustomMinimumSize = new Vector2(0, 8) };
-        AddChild(_progress);
-        _hint = DesignerTheme.Wrap("", DesignerTheme.Medium, 14, DesignerTheme.Soft);
-        AddChild(_hint);
-        _resultBox = new VBoxContainer { Visible = false };
-        _resultBox.AddThemeConstantOverride("separation", 6);
-        AddChild(_resultBox);
-        _verdict = DesignerTheme.Wrap("", DesignerTheme.Semi, 16, DesignerTheme.Ink);
-        _resultBox.AddChild(_verdict);
-        _results = new VBoxContainer();
-        _results.AddThemeConstantOverride("separation", 4);
-        _resultBox.AddChild(_results);
+        (_progress, _hint, _resultBox, _verdict, _results) = DesignerTheme.ResultArea(this);
     }
 
     /// Point the panel at an entry. When the rule set and entry stay the
