@@ -112,16 +112,19 @@ public static class Codes
         });
 
         // ---- coaches ----
+        // Without coach rules (CoachRules.On false) no lessons can be taught or borrowed.
+        static IResult CoachesOff() => Reply.Error(503, ErrorCodes.CoachesOff, "Coaches are off here.");
         app.MapPost(Routes.CoachCode, async (HttpContext http) =>
         {
             if (store.Who(http) is not { } a) return Reply.SignedOut();
+            if (!Races.Rules.Content.Coaches.On) return CoachesOff();
             if (await Reply.Body<CoachCodeRequest>(http) is not { } ask) return Reply.Bad();
             if (Races.CollectionOf(store, a) is not { } c) return Reply.Error(400, ErrorCodes.CoachNoCollection, "No collection is saved.");
             if (c.Hall.FirstOrDefault(h => h.Seed == ask.Seed && h.Racer == ask.Racer) is not { } h) return Reply.Error(400, ErrorCodes.CoachNotOwned, "That racer is not in your hall.");
             if (!Enum.TryParse<Stat>(ask.Stat, true, out var stat) || ask.Aptitude is { } key && Apts.Parse(key) is null)
                 return Reply.Error(400, ErrorCodes.CoachLessonsBad, "Those lessons can't be taught.");
-            var lessons = CoachLoans.Picked(Races.Rules.Content, Races.Rules.Pack, h, stat, Apts.Parse(ask.Aptitude), ask.Favourite ?? "");
-            if (!lessons.Valid) return Reply.Error(400, ErrorCodes.CoachLessonsBad, "Those lessons can't be taught.");
+            var lessons = CoachLoans.Picked(Races.Rules.Content, Races.Rules.Pack, h, stat, Apts.Parse(ask.Aptitude), ask.Favourite);
+            if (lessons is not { Valid: true }) return Reply.Error(400, ErrorCodes.CoachLessonsBad, "Those lessons can't be taught.");
             var card = CoachLoans.Wire(CoachLoans.Lent(Races.Rules.Content, Races.Rules.Pack, h, lessons));
             lock (Coaches)
             {
@@ -136,6 +139,7 @@ public static class Codes
         app.MapPost(Routes.CoachBorrow, async (HttpContext http) =>
         {
             if (store.Who(http) is not { } a) return Reply.SignedOut();
+            if (!Races.Rules.Content.Coaches.On) return CoachesOff();
             var ask = await Reply.Body<CoachBorrowRequest>(http);
             if (CoachCodes.Clean(ask?.Code) is not { } clean) return Reply.Error(400, ErrorCodes.CoachCodeForm, "That is not a coach code.");
             if (!Coaches.TryGetValue(clean, out var code) || !store.Accounts.TryGetValue(code.Owner, out var owner))
