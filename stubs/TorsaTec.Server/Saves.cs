@@ -46,7 +46,8 @@ public static class Saves
         {
             if (store.Who(http) is not { } a) return Reply.SignedOut();
             var body = store.SavesOf(a).Values.FirstOrDefault(s => s.Kind == CloudSaves.Collection)?.Body;
-            return Reply.Json(new CollectionReply(body, body is null ? "" : CloudSaves.Hash(body), body is not null, Races.Records(store, a)));
+            // Only what was sent is kept, nothing is settled here: Settled false lets the game push newer local progress.
+            return Reply.Json(new CollectionReply(body, body is null ? "" : CloudSaves.Hash(body), false, Races.Records(store, a)));
         });
 
         app.MapPost(Routes.CareerSeed, (HttpContext http) =>
