@@ -183,15 +183,55 @@ public static class Races
             team.Add(new TeamSlot(slot.Distance, slot.Seed, slot.Start, h.Species, h.Grade, slot.Style ?? CareerAction.StyleKey(h.Style), slot.Moves, h.Shiny));
         }
         Teams[a.Id] = ([.. team], [.. last], DateTimeOffset.UtcNow, points);
+        RunCup(store);
         return Reply.Json(TeamNow(a));
     }
 
     public static TeamRaceReplay? TeamRace(long id) => TeamRuns.TryGetValue(id, out var r) ? r : null;
 
+    /// <summary>The last cup run, unmarked, with the account behind each entry and each place (0 for the field's own racers).</summary>
+    static (CupResult Result, long[] Entries, long[] ByPlace)? _cup;
+    static readonly object CupLock = new();
+
+    /// <summary>Runs the cup as a night is run, at once: one field of each entered team's racer (the one set for the
+    /// cup's distance, else its first) on the cup course.</summary>
+    static void RunCup(Store store)
+    {
+        lock (CupLock)
+        {
+            var course = Pack.GetCourse(QuickCourse);
+            var distance = TeamRacers.Key(course.DistanceClass);
+            var entries = new List<long>();
+            var rows = new List<(RaceEntry, string)>();
+            foreach (var (id, team) in Teams)
+                if (store.Accounts.TryGetValue(id, out var a) && team.Team is { Length: > 0 } slots
+                    && (slots.FirstOrDefault(s => s.Distance == distance) ?? slots[0]) is var slot
+                    && Racer(store, a, slot.Seed, slot.Start) is { } h)
+                {
+                    entries.Add(id);
+                    rows.Add((Row(h, course, slot.Style, slot.Moves), a.Name));
+                }
+            var (setup, result, hash) = Run(course.Key, rows);
+            long Owner(int entry) => entry < entries.Count ? entries[entry] : 0;
+            var standings = result.Placings.Select((e, i) => new CupStanding(i + 1, setup.Entries[e].Trainer, setup.Entries[e].Species)).ToArray();
+            _cup = (new CupResult(Week, course.Key, course.Name, OnlineJson.Write(setup), hash, -1, standings, DateTimeOffset.UtcNow),
+                [.. Enumerable.Range(0, setup.Entries.Length).Select(Owner)], [.. result.Placings.Select(Owner)]);
+        }
+    }
+
     public static CupNow Cup(Account a)
     {
         var course = Pack.GetCourse(QuickCourse);
-        return new CupNow(Week, course.Key, course.Name, DateTimeOffset.UtcNow.Date.AddDays(1), Teams.Count, null,
-            Teams.ContainsKey(a.Id), null!, TeamRacers.Key(course.DistanceClass));
+        CupResult? last = null;
+        int? place = null;
+        if (_cup is { } run)
+        {
+            // The asker's entry and place marked, when the asker raced in it.
+            int yours = Array.IndexOf(run.Entries, a.Id);
+            if (yours >= 0) place = Array.IndexOf(run.ByPlace, a.Id) + 1;
+            last = run.Result with { Yours = yours, Standings = [.. run.Result.Standings.Select((s, i) => s with { You = run.ByPlace[i] == a.Id })] };
+        }
+        return new CupNow(Week, course.Key, course.Name, DateTimeOffset.UtcNow.Date.AddDays(1), Teams.Count, place,
+            Teams.ContainsKey(a.Id), last!, TeamRacers.Key(course.DistanceClass));
     }
 }
