@@ -9,7 +9,8 @@ public static class Accounts
 {
     public static void Map(WebApplication app, Store store)
     {
-        app.MapGet(Routes.Status, () => Reply.Json(new ServerStatus("TorsaTec stand-in", Routes.Version, [], DateTimeOffset.UtcNow)));
+        app.MapGet(Routes.Status, (HttpContext http) =>
+            Reply.Json(new ServerStatus("TorsaTec stand-in", Routes.Version, [], DateTimeOffset.UtcNow, Launcher.Latest, Launcher.Download(http))));
 
         app.MapPost(Routes.Guest, async (HttpContext http) =>
         {

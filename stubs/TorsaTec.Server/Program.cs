@@ -19,4 +19,5 @@ Saves.Map(app, store);
 Codes.Map(app, store);
 Reports.Map(app, store);
 LiveRooms.Map(app, store);
+Launcher.Map(app);
 app.Run();
