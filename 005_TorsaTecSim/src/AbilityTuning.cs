@@ -40,6 +40,12 @@ public sealed class HazardTuning
     public int AirWade { get; init; }
 }
 
+/// <summary>The pace every runner keeps on the track, in percent; tuning.json's "speed".</summary>
+public sealed class SpeedTuning
+{
+    public int Track { get; init; } = 100;
+}
+
 public sealed class WeatherTuning
 {
     /// <summary>

@@ -352,17 +352,17 @@ public static partial class RaceSimulator
             Fix Ratio(Segment s, bool onAlt)
             {
                 Fix rain = _weather == Weather.Rain && r.Ability.Weather == Weather.Rain ? F(115, 100) : Fix.One;
-                if (onAlt) return Grade(s, onAlt) * rain * FeltAt(Fix.One)
+                if (onAlt) return Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
                     * (HazardDrain(F(_tune.Hazard.Drain, 100)) * Rhythm(F(_tune.Abilities.Durability, 100), false, false));
                 return s.Kind switch
                 {
                     SegmentKind.Swim => Grade(s, onAlt) * F(14, 10) * rain * HazardDrain(F(_tune.Hazard.Drain, 100)),
                     SegmentKind.Fly => Grade(s, onAlt) * F(6, 10),
                     SegmentKind.Climb => Grade(s, onAlt) * F(13, 10),
-                    SegmentKind.Hazard => Grade(s, onAlt) * rain * FeltAt(Fix.One)
+                    SegmentKind.Hazard => Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
                         * (Immune(s.Hazard) ? Fix.One : HazardDrain(F(_tune.Hazard.Drain, 100)))
                         * Rhythm(F(_tune.Abilities.Durability, 100), false, false),
-                    _ => Grade(s, onAlt) * rain * FeltAt(Fix.One)
+                    _ => Grade(s, onAlt) * rain * FeltAt(F(_tune.Speed.Track, 100))
                 };
             }
         }

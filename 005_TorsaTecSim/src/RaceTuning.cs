@@ -82,6 +82,7 @@ public sealed class RaceTuning
     public PositionKeepTuning PositionKeep { get; init; } = new();
     public SpurtTuning Spurt { get; init; } = new();
     public HazardTuning Hazard { get; init; } = new();
+    public SpeedTuning Speed { get; init; } = new();
     public WeatherTuning Weather { get; init; } = new();
     public FocusTuning Focus { get; init; } = new();
     public WeightTuning Weight { get; init; } = new();

@@ -23,6 +23,32 @@ public class RaceTests
     }
 
     [Fact]
+    public void ATrackSpeedSetInTuningJsonChangesTheRace()
+    {
+        // The shipped files with a course that swims in its last third, and a tuning.json beside them when a track speed is given.
+        var dir = Directory.CreateTempSubdirectory("torsatec-tuning-").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "courses"));
+        foreach (var file in Directory.GetFiles(Shipped.Dir, "*.json")) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        File.WriteAllText(Path.Combine(dir, "courses", "mill-race.json"), """
+            { "key": "mill-race", "name": "Mill Race", "theme": "meadow", "description": "",
+              "segments": [ { "kind": "run", "length": 1000 }, { "kind": "swim", "length": 200 }, { "kind": "final", "length": 400 } ] }
+            """);
+        ulong Race(int? track)
+        {
+            if (track != null) File.WriteAllText(Path.Combine(dir, "tuning.json"), $"{{ \"speed\": {{ \"track\": {track} }} }}");
+            var pack = ContentPack.Load(dir);
+            return RaceSimulator.Run(pack, FieldBuilder.Build(pack, "mill-race", 7, rules: RaceRules.Depth)).Hash();
+        }
+        try
+        {
+            var plain = Race(null);
+            Assert.Equal(plain, Race(100));
+            Assert.NotEqual(plain, Race(140));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public void AnEntryReadBackFromTheWireRunsTheSameRace()
     {
         var setup = FieldBuilder.Build(Shipped.Pack, Shipped.Course, 21, rules: RaceRules.Depth);
