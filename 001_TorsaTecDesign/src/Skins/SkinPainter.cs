@@ -84,7 +84,39 @@ public static class SkinPainter
                 c = Drawn(r, p, o / 4, c);
                 Put(painted, o, strength >= 1 ? c : Mix(a, c, strength));
             }
+        foreach (var mark in r.Marks) Mark(mark, parts, p, painted);
         return painted;
+    }
+
+    /// <summary>
+    /// Lays one mark on the parts it picks, in every cell: its artwork centred at its place across and
+    /// down the parts' extent there, each pixel drawn bigger on the big faces, over their pixels only.
+    /// </summary>
+    static void Mark(SkinMark mark, SkinParts parts, SkinPicture p, byte[] painted)
+    {
+        var on = SkinPick.Parts(parts, [mark.On]);
+        int scale = SkinPick.Scale(p.Surface);
+        bool On(int x, int y)
+        {
+            int o = (y * p.Width + x) * 4;
+            return p.Normal[o + 3] >= 128 && p.Backdrop?[x, y] != true
+                && parts.PartOf.TryGetValue(Pair(Rgb(p.Normal, o), Rgb(p.Shiny, o)), out int k) && on.Contains(k);
+        }
+        foreach (var cell in p.Cells ?? [(0, 0, p.Width, p.Height)])
+        {
+            int x0 = int.MaxValue, y0 = int.MaxValue, x1 = -1, y1 = -1;
+            for (int y = cell.Y; y < Math.Min(p.Height, cell.Y + cell.H); y++)
+                for (int x = cell.X; x < Math.Min(p.Width, cell.X + cell.W); x++)
+                    if (On(x, y)) { x0 = Math.Min(x0, x); x1 = Math.Max(x1, x); y0 = Math.Min(y0, y); y1 = Math.Max(y1, y); }
+            if (x1 < 0) continue;
+            int left = (int)Math.Floor(x0 + mark.X * (x1 - x0) + 0.5 - mark.Width * scale / 2.0),
+                top = (int)Math.Floor(y0 + mark.Y * (y1 - y0) + 0.5 - mark.Height * scale / 2.0);
+            for (int y = 0; y < mark.Height * scale; y++)
+                for (int x = 0; x < mark.Width * scale; x++)
+                    if (mark.At(x / scale, y / scale) is { } colour && left + x >= x0 && left + x <= x1
+                        && top + y >= y0 && top + y <= y1 && On(left + x, top + y))
+                        Put(painted, ((top + y) * p.Width + left + x) * 4, colour);
+        }
     }
 
     /// <summary>
@@ -142,10 +174,15 @@ public static class SkinPainter
         {
             if (!parts.PartOf.TryGetValue(pair, out int k)) continue;
             var part = parts.Parts[k];
+            if (part.Role == "line" && (r.Line is not null || Outlined(r))) continue;
             double l = SkinColour.Lch((uint)(pair >> 24)).L, t = Along(tones[k], l, r.Gamma);
+            int band = Band(r, tones[k]);
             (string Key, double At)? on = r.Kind switch
             {
                 "ramps" when part.Role == "neutral" => r.Neutral is null ? null : ("neutral", t),
+                "ramps" when part.Accent && r.AccentRamp is { Length: > 0 } => ("accent", t),
+                "ramps" when part.Accent && r.Accent is not null => null,
+                "ramps" when band >= 0 => ($"byHue/{band}", r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t),
                 "ramps" when r.Ramps.Length > 0 => ($"ramps/{Math.Max(0, ranked.IndexOf(part)) % r.Ramps.Length}", r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t),
                 "parts" when r.Parts.TryGetValue(part.Name, out var paint) && paint.Ramp is { Length: > 0 } =>
                     ($"parts/{part.Name}", Math.Clamp(0.5 + (t - 0.5) * paint.Contrast, 0, 1)),
@@ -157,6 +194,29 @@ public static class SkinPainter
             if (!use.TryGetValue(prefix + at.Key, out var list)) use[prefix + at.Key] = list = [];
             list.Add((at.At, n));
         }
+    }
+
+    /// <summary>Whether the kind has an outline of its own to set, so that with none set its line parts keep their drawn colour.</summary>
+    static bool Outlined(SkinRecipe r) => r.Kind is "ramps" or "theme" or "metal";
+
+    /// <summary>The first of the recipe's hue bands a part's tone falls in (a band whose first hue is above its last wraps past 360), or -1.</summary>
+    static int Band(SkinRecipe r, (double L, double C, double H, double Lo, double Hi) tone)
+    {
+        for (int i = 0; i < (r.ByHue?.Length ?? 0); i++)
+        {
+            var b = r.ByHue![i];
+            if (tone.C >= b.MinChroma && (b.Lo <= b.Hi ? tone.H >= b.Lo && tone.H <= b.Hi : tone.H >= b.Lo || tone.H <= b.Hi)) return i;
+        }
+        return -1;
+    }
+
+    /// <summary>An accent part's colour: the accent palette walked by its shading, or the accent colour its shading is moved onto; null with neither.</summary>
+    static uint? Accent(SkinRecipe r, (double L, double C, double H, double Lo, double Hi) tone, double l, double t)
+    {
+        if (r.AccentRamp is { Length: > 0 } ramp) return ramp.Colour(t);
+        if (r.Accent is not { } accent) return null;
+        var (al, ac, ah) = SkinColour.Lch(accent);
+        return SkinColour.FromLch(al + (l - tone.L), ac, ah);
     }
 
     /// <summary>Where a lightness sits in its part's shading, 0 at its darkest and 1 at its lightest, through the gamma.</summary>
@@ -177,15 +237,17 @@ public static class SkinPainter
             var (ll, lc, lh) = SkinColour.Lch(line);
             c = SkinColour.FromLch(ll + (l - tone.L) * r.LineLift, lc, lh);
         }
+        // With no outline colour set, the outline keeps its drawn colour.
+        else if (part.Role == "line" && Outlined(r)) c = source;
         else
             c = r.Kind switch
             {
                 "shiny" => shiny,
                 "parts" => r.Parts.TryGetValue(part.Name, out var paint) ? Paint(paint, l, ch, h, tone, t) : source,
-                "ramps" => Ramps(r, parts, part, t, source),
+                "ramps" => Ramps(r, parts, part, tone, l, t, source),
                 "levels" => r.Levels.Length == 0 ? source : r.Levels[Level(r.Cuts, r.Levels.Length, l)],
                 "metal" => r.Ramp.Length == 0 ? source : r.Ramp.Colour(Math.Clamp(l * r.LightScale + r.LightLift, 0, 1)),
-                "theme" => Theme(r, part, l, ch, h),
+                "theme" => Theme(r, part, tone, l, ch, h, t),
                 "gradient" => (Top(p, x, y) ? r.Top : r.Bottom) is { } half ? Colour(half, parts, tones, k, source, shiny, p, x, y) : source,
                 _ => source,
             };
@@ -216,23 +278,32 @@ public static class SkinPainter
     }
 
     /// <summary>Palettes by size: the biggest colour part walks the first, the next the second, and so on.</summary>
-    static uint Ramps(SkinRecipe r, SkinParts parts, SkinPart part, double t, uint source)
+    static uint Ramps(SkinRecipe r, SkinParts parts, SkinPart part, (double L, double C, double H, double Lo, double Hi) tone,
+        double l, double t, uint source)
     {
         if (part.Role == "neutral") return r.Neutral is { Length: > 0 } n ? n.Colour(t) : source;
+        if (part.Accent && Accent(r, tone, l, t) is { } accent) return accent;
+        // A part inside a hue band walks that band's palette instead.
+        if (Band(r, tone) is >= 0 and var band) return r.ByHue![band].Ramp.Colour(r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t);
         if (r.Ramps.Length == 0) return source;
         var rank = parts.Parts.Where(q => q.Role == "colour").OrderByDescending(q => q.Share).ToList().IndexOf(part);
         var ramp = r.Ramps[Math.Max(0, rank) % r.Ramps.Length];
         return ramp.Colour(r.Span.Lo + (r.Span.Hi - r.Span.Lo) * t);
     }
 
-    /// <summary>Every hue leans toward the recipe's, by less the further it has to go.</summary>
-    static uint Theme(SkinRecipe r, SkinPart part, double l, double ch, double h)
+    /// <summary>
+    /// Every hue leans toward the recipe's, by less the further it has to go; with a pivot, the pivot's
+    /// hue lands on the recipe's and the others spread round it. Accent parts take the accent.
+    /// </summary>
+    static uint Theme(SkinRecipe r, SkinPart part, (double L, double C, double H, double Lo, double Hi) tone,
+        double l, double ch, double h, double t)
     {
         if (part.Role == "neutral")
             return SkinColour.FromLch(l * r.NeutralScale + r.NeutralLift, r.NeutralChroma, r.Hue);
+        if (part.Accent && Accent(r, tone, l, t) is { } accent) return accent;
         double pull = 1 - r.Spread;
         return SkinColour.FromLch(l * r.LightScale + r.LightLift, ch * r.ChromaScale + r.ChromaAdd,
-            h + SkinColour.HueDiff(r.Hue, h) * pull);
+            r.Pivot is { } pivot ? r.Hue + SkinColour.HueDiff(h, pivot) * r.Spread : h + SkinColour.HueDiff(r.Hue, h) * pull);
     }
 
     /// <summary>Which of <paramref name="count"/> levels a lightness falls in: by the cuts, else evenly.</summary>
