@@ -75,7 +75,7 @@ public static class SkinRecipeSpec
     /// Levels and metal also take this field, while gradient does not, because its top and bottom
     /// recipes carry their own fields.
     /// </summary>
-    private static readonly SkinField Backdrop = new("paintBackdrop", "Paint portrait backdrops", SkinFieldType.Bool,
+    private static readonly SkinField Backdrop = new("paintBackdrop", "Paint portrait backdrops", SkinFieldType.Toggle,
         "Recolour the portrait's backdrop too, not just the racer.");
 
     /// <summary>The fields a kind lets you set, in the order a person would read them.</summary>
@@ -83,12 +83,12 @@ public static class SkinRecipeSpec
     {
         "parts" => new SkinField[]
         {
-            new("parts", "Parts", SkinFieldType.Parts, "Each part keeps its colours, takes one new colour (its shades keep their place), or walks a palette."),
+            new("parts", "Parts", SkinFieldType.PartOverrides, "Each part keeps its colours, takes one new colour (its shades keep their place), or walks a palette."),
         },
         "ramps" => new SkinField[]
         {
             new("ramps", "Palettes", SkinFieldType.Ramps, "The biggest colour part takes the first palette, the next part the second, and so on."),
-            new("byHue", "By hue", SkinFieldType.Bands, "Parts whose colour falls in a hue band take that band's palette instead, like leaves and petals."),
+            new("byHue", "By hue", SkinFieldType.HueBands, "Parts whose colour falls in a hue band take that band's palette instead, like leaves and petals."),
             new("accent", "Accents", SkinFieldType.OptionalRamp, "The palette for small bright parts: cheeks, eyes, flames."),
             new("neutral", "Whites and greys", SkinFieldType.OptionalRamp, "The palette for whites, greys and blacks inside the outline."),
             Line, LineLift, Backdrop,
@@ -116,14 +116,14 @@ public static class SkinRecipeSpec
         },
         "metal" => new SkinField[]
         {
-            new("ramp", "Metal", SkinFieldType.Steps, "Dark to light. Each shade takes the step its lightness falls in."),
+            new("ramp", "Metal", SkinFieldType.SmoothSteps, "Dark to light. Each shade takes the step its lightness falls in."),
             new("gamma", "Contrast curve", SkinFieldType.Number, "Below 1 pushes shades to the light steps, above 1 to the dark ones.", 0.3, 2.0, 0.01, 1),
             Line, Backdrop,
         },
         "gradient" => new SkinField[]
         {
-            new("top", "Top", SkinFieldType.Recipe, "The recipe for the top of the body."),
-            new("bottom", "Bottom", SkinFieldType.Recipe, "The recipe for the bottom of the body."),
+            new("top", "Top", SkinFieldType.Nested, "The recipe for the top of the body."),
+            new("bottom", "Bottom", SkinFieldType.Nested, "The recipe for the bottom of the body."),
             new("span", "Blend", SkinFieldType.Span, "Where the top gives way to the bottom, down each frame's body (0 the top, 1 the foot).", 0, 1, 0.01, 0),
         },
         _ => Array.Empty<SkinField>(),
