@@ -42,7 +42,7 @@ public class DesignerRunsTests
         var slow = WorkspaceContent.WithRacer(pack, weak with { Grades = new MovementGrades(Grade.G, Grade.G, Grade.G, Grade.G) });
         Assert.Equal(Grade.G, slow.GetSpecies("emberkit").Grades.Run);
         var t = Trial.Racer(slow, pack, "emberkit", 6, RaceRules.Playtest, ["willow-bend"], null, CancellationToken.None);
-        Assert.True(t.After.AveragePlace <= t.Before.AveragePlace);
+        Assert.True(t.After.AveragePlace < t.Before.AveragePlace);
         Assert.Throws<InvalidOperationException>(() =>
             Trial.Racer(pack, pack, "emberkit", 1, RaceRules.Playtest, [], null, CancellationToken.None));
     }

@@ -12,12 +12,19 @@ public class ForecastTests
         var setup = FieldBuilder.Build(pack, Shipped.Course, 3, Weather.Clear, ["mirelurk"], RaceRules.Depth);
         Assert.Equal((Weather.Rain, 0), RaceSimulator.GateWeather(pack, setup));
 
-        // Focus steadied or muddled by temper, never below one.
-        int focus = RaceSimulator.JudgingFocus(pack, setup, 1);
-        Assert.InRange(focus, 1, RaceSimulator.RaceStats(setup)[1].Focus + 100);
+        // Entry 1 with a nature and a focus of its own.
+        RaceSetup As(string nature, int focus) => setup with
+        {
+            Entries = [.. setup.Entries.Select((e, i) => i == 1 ? e with { Nature = nature, Stats = e.Stats with { Focus = focus } } : e)],
+        };
+        // Focus steadied or muddled by temper, never below one: relaxed leaves it, modest reads 300 more, adamant 120 less.
+        int Judging(string nature, int focus) => RaceSimulator.JudgingFocus(pack, As(nature, focus), 1);
+        Assert.Equal((550, 850, 430, 1), (Judging("relaxed", 550), Judging("modest", 550), Judging("adamant", 550), Judging("adamant", 50)));
 
-        var odds = RaceSimulator.FiredUpOdds(pack, setup, 1);
-        Assert.InRange(odds.Rolled, 1, 1000);
+        // Focus 550 reads halfway between the table's 145 and 133 per mille; a hot temper doubles the roll.
+        var odds = RaceSimulator.FiredUpOdds(pack, As("relaxed", 550), 1);
+        Assert.Equal((139, 139), (odds.PerMille, odds.Rolled));
+        Assert.Equal(278, RaceSimulator.FiredUpOdds(pack, As("naughty", 550), 1).Rolled);
         Assert.Equal(66, odds.From);    // 1600 m / 24, floored
         Assert.Equal(533, odds.To);     // 1600 m * 8 / 24
         // With moves off there is no fired-up roll at all.
