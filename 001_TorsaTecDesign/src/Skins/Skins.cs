@@ -16,7 +16,7 @@ public enum SkinFieldType
     /// value to be absent.
     /// </summary>
     Number, OptionalNumber, Colour, OptionalColour, Ramp, OptionalRamp,
-    Ramps, Levels, Cuts, Span, Hue, Amount, Theme,
+    Steps, Ramps, Levels, Cuts, Bool, Parts, Bands, Recipe, Span, Hue, Amount, Theme,
     SmoothSteps, Duration, Toggle, PartOverrides, HueBands, Nested
 }
 
