@@ -857,7 +857,8 @@ public partial class OnlineService : Node
         switch (move)
         {
             case SyncMove.Nothing:
-                OnlineConfig.SetSynced(file, info.Revision, info.Hash);
+                // Nothing on either side (a new account) leaves nothing to record.
+                if (info != null) OnlineConfig.SetSynced(file, info.Revision, info.Hash);
                 return true;
             case SyncMove.Push:
                 return await Push(file, local.Body, info?.Revision ?? 0, pull);

@@ -39,6 +39,8 @@ public class CloudSyncTests
         Assert.Equal(SyncMove.Pull, CloudSync.Plan(synced, Remote(Longer, 3)));
         Assert.Equal(SyncMove.Push, CloudSync.Plan(synced with { Body = Longer }, Remote(Old, 2)));
         Assert.Equal(SyncMove.Push, CloudSync.Plan(synced, null));
+        // A new account: no save here and none on the server, so there is nothing to record.
+        Assert.Equal(SyncMove.Nothing, CloudSync.Plan(new LocalSave("career", "1", null), null));
     }
 
     [Fact]
