@@ -54,6 +54,11 @@ public partial class AccountModal
                         () => Password(online.SignedIn ? PasswordModal.Step.Make : PasswordModal.Step.SignIn)));
                 if (!online.SignedIn)
                     ways.Insert(0, (GameText.Get("online.account.guest"), true, () => _ = PlayAsGuest()));
+                // A link code moves this account to another machine; typing one in signs in as the account behind it.
+                if (online.SignedIn)
+                    ways.Add((GameText.Get("online.account.link-code"), false, () => _menu.OpenModal(new LinkCodeModal())));
+                else
+                    ways.Add((GameText.Get("online.account.use-code"), false, () => _menu.OpenModal(new UseCodeModal())));
                 if (ways.Count > 0) Row(ways.ToArray());
                 if (online.SignedIn)
                 {
