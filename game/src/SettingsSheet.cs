@@ -211,6 +211,9 @@ public partial class SettingsSheet : Control
         return row;
     }
 
+    /// <summary>The subtitle settings Announcer reads, in the row's order.</summary>
+    private static readonly string[] Subtitles = ["auto", "on", "off"];
+
     private static string[] Words(params string[] keys) => keys.Select(k => GameText.Get("settings." + k)).ToArray();
 
     /// <summary>A tab's rows, made afresh each time the tab shows.</summary>
@@ -233,7 +236,20 @@ public partial class SettingsSheet : Control
                 rows.Add(Slider("effects", () => AudioSettings.EffectsLevel, v => AudioSettings.Set(effects: v)));
                 rows.Add(Slider("cries", () => AudioSettings.CriesLevel, v => AudioSettings.Set(cries: v)));
                 if (Announcer.Languages.Count > 0)
+                {
                     rows.Add(Slider("announcer", () => AudioSettings.AnnouncerLevel, v => AudioSettings.Set(announcerLevel: v)));
+                    // The voice: off, or one of the languages that ship a bank and lines.
+                    var voices = Announcer.Languages.ToList();
+                    rows.Add(Row("announcer-voice", [GameText.Get("settings.off"), .. voices.Select(v => Languages.Find(v)?.Name ?? v)],
+                        () => voices.IndexOf(AudioSettings.AnnouncerVoice) + 1, v => AudioSettings.Set(announcer: v == 0 ? "off" : voices[v - 1])));
+                    rows.Add(Row("subtitles", Words("subtitles.auto", "on", "off"), () => Math.Max(0, Array.IndexOf(Subtitles, AudioSettings.Subtitles)),
+                        v => AudioSettings.Set(subtitles: Subtitles[v])));
+                }
+                rows.Add(Row("menu-music", MenuSound.MenuTracks.Select(t => GameText.Get("settings.menu-music." + t)).ToArray(),
+                    () => Math.Max(0, Array.IndexOf(MenuSound.MenuTracks, AudioSettings.MenuMusic)), v => AudioSettings.Set(menuMusic: MenuSound.MenuTracks[v])));
+                rows.Add(Row("guiding-light", MenuSound.GuidingLightVersions.Select(g => GameText.Get("settings.guiding-light." + g.Id)).ToArray(),
+                    () => Math.Max(0, Array.FindIndex(MenuSound.GuidingLightVersions, g => g.Id == AudioSettings.GuidingLight)),
+                    v => AudioSettings.Set(guidingLight: MenuSound.GuidingLightVersions[v].Id)));
                 break;
             case "display":
                 rows.Add(Row("graphics", Words("graphics.full", "graphics.lighter"), () => GameSettings.Lighter ? 1 : 0, v => GameSettings.SetLighter(v == 1)));
