@@ -21,10 +21,11 @@ public partial class MenuScreen : Node
         // read by the whole game, the menu included
         "--lang", "--mute", "--dev", "--menu-demo", "--smoke", "--touch-check", "--touch-device",
         "--touch-screen", "--safe-area", "--server", "--crash-watch", "--no-pixel-fx", "--guide-tour-clock",
-        "--guide-tour-moves", "--guide-tour-read", "--opening-film",
+        "--guide-tour-moves", "--guide-tour-read", "--opening-film", "--collection", "--new-collection",
+        "--rules-add",
     ];
 
-    /// <summary>The race viewer's flags (RaceView, Hud): with --menu-freerace-go they ride along to the
+    /// <summary>The race viewer's flags (RaceView and its children): with --menu-freerace-go they ride along to the
     /// free race the menu starts.</summary>
     public static readonly HashSet<string> ViewerArgs =
     [
@@ -47,6 +48,7 @@ public partial class MenuScreen : Node
         "--seed", "--shiny", "--shot-list", "--show-cutaways", "--signature-kinds", "--signatures",
         "--skill-triggers", "--skills", "--skin", "--speed", "--speed-at", "--steer", "--struggles",
         "--style-hold", "--tap-at", "--temperament", "--terrains", "--tilt", "--track-style", "--vision",
-        "--watch", "--wear", "--weather-look", "--write-movie",
+        "--watch", "--wear", "--weather-look", "--write-movie", "--no-speed-fx", "--effects", "--cutaways",
+        "--announcer", "--announcer-plan", "--occasion", "--scenery-check", "--live-scenery",
     ];
 }
