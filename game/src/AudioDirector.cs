@@ -89,6 +89,9 @@ public partial class AudioDirector : Node
 
         var events = _result.Events;
         while (_cursor < events.Count && events[_cursor].Tick / TickRate <= time) Play(events[_cursor++]);
+        // The stage's set pieces (a bell, thunder, lava) call their own sounds at their own levels.
+        foreach (var (piece, volume) in SetPieceCues.Take())
+            Voice(_bank.SetPiece(piece), _bank.SetPieceDb + Mathf.LinearToDb(volume));
     }
 
     /// <summary>The course's track from the start, and the event cursor at <paramref name="time"/>.</summary>
@@ -120,15 +123,24 @@ public partial class AudioDirector : Node
         var stream = e.Kind switch
         {
             RaceEventKind.Move => _bank.Move(key, pack?.Moves.FirstOrDefault(m => m.Key == key)?.Family),
-            RaceEventKind.Ability => _bank.Ability(key, null),
+            RaceEventKind.Ability => _bank.Ability(key, pack?.Reactions.GetValueOrDefault(key)?.FirstOrDefault()?.Effect),
             RaceEventKind.Item => _bank.Item(key, pack?.Items.FirstOrDefault(i => i.Key == key)?.Effect),
-            RaceEventKind.Terrain when e.Segment >= 0 && e.Segment < _result.Course.Segments.Length
-                => _bank.Terrain(_result.Course.Segments[e.Segment].Kind) ?? _bank.Kind(e.Kind),
+            RaceEventKind.Terrain => _bank.TerrainField(key),
+            // The weather the change turns to is the line's weather word.
+            RaceEventKind.WeatherChange => e.Line?.Args.FirstOrDefault(a => a.Kind == LineArgKind.Weather) is { Value: { } w }
+                && Enum.TryParse<TorsaTec.Sim.Weather>(w, out var weather) ? _bank.Weather(weather) : null,
             _ => _bank.Kind(e.Kind),
         };
+        Voice(stream, 0f);
+    }
+
+    /// <summary>Plays a one-shot on a free voice, or the one nearest its end.</summary>
+    private void Voice(AudioStream stream, float db)
+    {
         if (stream == null) return;
         var voice = _voices.FirstOrDefault(v => !v.Playing) ?? _voices.OrderBy(v => v.GetPlaybackPosition()).Last();
         voice.Stream = stream;
+        voice.VolumeDb = db;
         voice.Play();
     }
 
