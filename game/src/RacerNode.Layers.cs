@@ -12,8 +12,20 @@ public partial class RacerNode
         internal static readonly Shader Flat = new() { Code = "shader_type canvas_item;\n"
             + "void fragment() { COLOR = vec4(COLOR.rgb, texture(TEXTURE, UV).a * COLOR.a); }" };
 
-        private static readonly Vector2[] Spread;
-        private static readonly (float, Color)[] Rings;
+        // The eight ways a copy of the sprite is pushed out; the aura's edge is their union.
+        private static readonly Vector2[] Spread =
+        [
+            new(1f, 0f), new(-1f, 0f), new(0f, 1f), new(0f, -1f),
+            new(0.7f, 0.7f), new(-0.7f, 0.7f), new(0.7f, -0.7f), new(-0.7f, -0.7f),
+        ];
+        // Reach in pixels and colour, outermost first so each nearer ring lands over the last:
+        // the fired-up red fading out, orange, then a hot yellow edge.
+        private static readonly (float, Color)[] Rings =
+        [
+            (5f, new Color("f85830", 0.35f)),
+            (3f, new Color("ff9a3c", 0.6f)),
+            (1.5f, new Color("ffe08a", 0.85f)),
+        ];
     }
 
     private partial class TrailLayer : Node2D

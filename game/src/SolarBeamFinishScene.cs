@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 
 namespace TorsaTec.Game;
@@ -117,6 +118,24 @@ public sealed class SolarBeamFinishScene : CutawayScene
         // Only reached when no frame has a box, which is always the case while _plants is empty.
         var bounds = Sprite.Bounds(frame);
         return new Rect2(bounds.Position, new Vector2(bounds.Size.X / 2, bounds.Size.Y / 3));
+    }
+
+    /// <summary>
+    /// The species' look, its plant cut out of the sprite with a box per frame, and the beam's rim and
+    /// body in the plant's two middle tones, the darker outside.
+    /// </summary>
+    protected override bool Load()
+    {
+        if (!Looks.TryGetValue(Species, out var look)) return false;
+        _look = look;
+        var plant = Shiny ? look.ShinyPlant : look.Plant;
+        var keys = new HashSet<uint>(plant);
+        _plant = Sprite.Only(keys);
+        _plants = Sprite.Find(keys, new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y), true);
+        var tones = plant.Select(Hex).OrderBy(c => c.Luminance).ToArray();
+        _rim = tones[1];
+        _body = tones[2];
+        return true;
     }
 
     /// <summary>A length in close-view cells, scaled by the racer's texel size.</summary>
