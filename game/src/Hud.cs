@@ -30,6 +30,10 @@ public partial class Hud : CanvasLayer
 
     IReadOnlyList<RaceEffect> _effects = Array.Empty<RaceEffect>();
     bool[] _near = Array.Empty<bool>();
+    /// <summary>
+    /// Parallel arrays start empty instead of null, so code reading their Length before the first
+    /// standings update gets zero rather than throwing.
+    /// </summary>
     int[] _board = Array.Empty<int>();
     int[] _boardRank = Array.Empty<int>();
 
@@ -61,8 +65,8 @@ public partial class Hud : CanvasLayer
     readonly List<(CheckBox shown, CheckBox was)> _ruleSwitches = new();
     readonly List<Button> _speedButtons = new();
     readonly bool _phone;
-    int _tap;
-    int _text;
+    int _tap = -1;
+    int _text = -1;
     float _grow = 1f;
     Vector2 _fitFor;
     AudioControls _audio;
@@ -73,6 +77,16 @@ public partial class Hud : CanvasLayer
     PanelContainer _watchChip;
     HBoxContainer _watchWhat, _watchKey;
     readonly List<(Button thumb, bool named, float scale)> _thumbs = new();
+    /// <summary>
+    /// Playback multipliers, slowest first, so index 0 is normal speed.
+    /// </summary>
+    static readonly float[] Speeds = { 1f, 2f, 4f, 8f };
+    public static readonly Color ShinyGold = new("f6e05e");
+    /// <summary>
+    /// A signature counts as shown only when the view shows it and the cutaway is not taking it; a
+    /// null cutaway yields null, which is not true, so it never blocks.
+    /// </summary>
+    bool SignatureShown(int i) => _view.ShowsSignature(i) && _view.Cutaway?.Takes(i) != true;
     RecapMoment _watching;
     /// <summary>How long the held key has been down, for the hover card.</summary>
     double _heldFor = -1;

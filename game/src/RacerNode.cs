@@ -59,9 +59,9 @@ public partial class RacerNode : Node2D
     private FrontLayer _front;
     private FlareLayer _flareFront;
     private Label _tag;
-    private float _tagLift;
-    private double _tagAt;
-    private float _shadowDy;
+    private float _tagLift;                 // continuous pixels above the racer's top
+    private double _tagAt;                  // when this name tag crossed over
+    private float _shadowDy;                // nameplate drop from height
     private RacerAction _action;
     private int _rank;
     private bool _ghost;
@@ -72,9 +72,13 @@ public partial class RacerNode : Node2D
     public bool Back;
     private float _drift;
     private float _speed;
-    private float _submerged;
-    private float _headY;
-    private float _footY;
+    /// <summary>
+    /// Starts at 1 while every other float here starts at 0, so any code that reads it before
+    /// it is first set gets 1, not 0.
+    /// </summary>
+    private float _submerged = 1f;
+    private float _headY;                   // tallest point
+    private float _footY;                   // ankle placement
     private string _signature;
     private float _signatureAge;
     private bool _signatureStar;
