@@ -8,9 +8,10 @@ namespace TorsaTec.Game;
 
 /// <summary>
 /// The race's sound: the course's music on the <c>Music</c> bus, looping on its measured loop; each race
-/// event's effect from the sound bank on the <c>Sfx</c> bus as the clock passes it; and the weather beds
-/// under the place the camera is over. Nothing here changes the race: a missing file is silence. When the
-/// clock jumps (a seek, a speed step), the events in between are skipped rather than played at once.
+/// event's effect from the sound bank on the <c>Sfx</c> bus as the clock passes it, and the stage's set-piece
+/// cues as they come; and the weather beds under the place the camera is over. Nothing here changes the race:
+/// a missing file is silence. When the clock jumps (a seek, a speed step), the events in between are skipped
+/// rather than played at once.
 /// </summary>
 public partial class AudioDirector : Node
 {
