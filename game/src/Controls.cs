@@ -26,6 +26,13 @@ public static class Controls {
 		new("quit", "quit_race", Where.Race, Key.None, Key.Q, JoyButton.B),
 		new("zone", "neutral_zone", Where.Race, Key.None, Key.E, JoyButton.Y),
 		new("mute", "mute", Where.Anywhere, Key.None, Key.M, JoyButton.Back),
+		new("race-pause", "race_pause", Where.Race, Key.None, Key.Space, JoyButton.X),
+		new("camera", "race_camera", Where.Race, Key.None, Key.C, JoyButton.RightShoulder),
+		new("menu", "menu", Where.Menus, Key.None, Key.Menu, JoyButton.Start),
+		new("up", "ui_up", Where.Menus, Key.None, Key.Up, JoyButton.DpadUp),
+		new("down", "ui_down", Where.Menus, Key.None, Key.Down, JoyButton.DpadDown),
+		new("left", "ui_left", Where.Menus, Key.None, Key.Left, JoyButton.DpadLeft),
+		new("right", "ui_right", Where.Menus, Key.None, Key.Right, JoyButton.DpadRight),
 	};
 
 	static readonly Key[] GameKeys = { Key.A, Key.D, Key.W, Key.S, Key.Q, Key.E, Key.M };
