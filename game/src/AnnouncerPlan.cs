@@ -387,7 +387,7 @@ public static class AnnouncerPlan
                     Add(t, 55, "weather-" + weather.ToString().ToLowerInvariant(), who, [], 0, 3); continue;
                 case RaceEventKind.Stumble when InFirst(3, ref ev):
                     Add(t, 50, "stumble", who, new[] { ev.Racer }, 0, 2); continue;
-                case RaceEventKind.Reading when ev.Rank == 0:
+                case RaceEventKind.Focus when ev.Rank == 0:
                     Add(t, 35, "puzzle", who, new[] { ev.Racer }, 0, 2); continue;
                 case RaceEventKind.Box when who == "event.box.wait" && InFirst(2, ref ev):
                     Add(t, 38, "boxed", who, new[] { ev.Racer }, 0, 2); continue;

@@ -109,7 +109,7 @@ public static class EffectLook
         {
             // Only spurt starts whose racer index falls within Racers are turned into charges. Any
             // other index is skipped so that FinishTimes is never read out of range.
-            if (e.Kind != RaceEventKind.Charge || e.Racer < 0 || e.Racer >= r.Racers.Length)
+            if ((e.Kind != RaceEventKind.Charge && !RaceEventReading.IsLastSpurt(e)) || e.Racer < 0 || e.Racer >= r.Racers.Length)
                 continue;
             // The tick the racer finished on.
             int bar = (int)Math.Ceiling(r.FinishTimes[e.Racer].ToDouble() * 20d);

@@ -448,7 +448,7 @@ public partial class RacerNode : Node2D
         };
         // A racer on the run (or in the scene where one is), at speed, on their feet.
         bool legs = _speed > 4 && _sprite.Visible && _under < 0.5f && _phase < 0.5f && _ride < 0.5f &&
-                    shown is not (RacerAction.Gate or RacerAction.Gate or RacerAction.Gate);
+                    shown is not (RacerAction.Gate or RacerAction.Exhausted or RacerAction.Finished);
         // Walking or standing still: nothing thrown, nothing vaulted, nothing changed shape.
         bool moving = legs && !(shown == RacerAction.Wade && _speed < 8);
         // Only a plain dust-kicking runner counts as running. Surfing, flying, digging, swimming,
