@@ -24,7 +24,7 @@ public partial class RacerNode : Node2D
                 // is the one in front, so the same gap test counts followers instead of leaders.
                 RacerFrame back = drafted ? f[j] : f[i], front = drafted ? f[i] : f[j];
                 if (back.Segment != front.Segment || back.OnAlt != front.OnAlt) continue;
-                if (Kind(back) is not (SegmentKind.Run or SegmentKind.Fly or SegmentKind.Final)) continue;
+                if (Kind(back) is not (SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final)) continue;
                 double gap = (front.Pos - back.Pos).ToDouble();
                 // A gap of 0.5 or less counts as side by side, not slipstreaming; lanes must also
                 // be less than 1.5 apart.
@@ -54,7 +54,7 @@ public partial class RacerNode : Node2D
             {
                 // Corners only count on the main running segments and never on the alternate path;
                 // when corners are switched off this gives 0.
-                if (!_corners || me.OnAlt || Kind(me) is not (SegmentKind.Run or SegmentKind.Fly or SegmentKind.Final)) return 0;
+                if (!_corners || me.OnAlt || Kind(me) is not (SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final)) return 0;
                 return Math.Abs(_r.Course.Segments[(int)me.Segment].Bend);
             }
 

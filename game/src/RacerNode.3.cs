@@ -227,7 +227,7 @@ public partial class RacerNode : Node2D
             _fx.DrawCircle(pt, 5, new Color("90cdf4"));
             _fx.DrawColoredPolygon([pt + new Vector2(-5, 0), pt + new Vector2(0, -10), pt + new Vector2(5, 0)], new Color("90cdf4"));
         }
-        if (_action == RacerAction.Climb && _item is null) // grabbing a berry
+        if (_action == RacerAction.Eat && _item is null) // grabbing a berry
         {
             Texture2D berry = GameContent.Texture("tiles/items/Berry_Oran.png");
             if (berry is not null)

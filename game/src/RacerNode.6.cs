@@ -406,7 +406,7 @@ public partial class RacerNode : Node2D
         var kind = mine.OnAlt && seg.Fork is not null ? seg.Fork.Kind : seg.Kind;
         // Holds are only looked for on these segment kinds; on a fork, the fork's own kind is
         // used.
-        if (kind is not (SegmentKind.Run or SegmentKind.Final)) return -1;
+        if (kind is not (SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final)) return -1;
         // Only a racer less than 2 ahead counts, and the nearest one wins.
         int who = -1; double best = 2;                                   // within the gap's own length
         for (int j = 0; j < now.Length; j++)
