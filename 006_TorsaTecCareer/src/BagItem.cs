@@ -136,7 +136,7 @@ public static class BagFits
             if (FindKinds.Kept(entry.Kind)
                 && collection.Items.GetValueOrDefault(entry.Key) is var have && have > 0)
                 items.Add(new KeptItem(entry.Key, entry.Shown, entry.Kind,
-                    entry.Kind == "tm" ? BagPocket.Tms : BagPocket.Items, have,
+                    entry.Kind == "tm" ? BagPocket.Tms : BagPocket.Evolution, have,
                     species == null ? null : For(content, species, entry.Key)));
         foreach (var ball in content.WildRules.BallList)
             if (!ball.Unlimited && collection.Balls.GetValueOrDefault(ball.Key) is var have && have > 0)

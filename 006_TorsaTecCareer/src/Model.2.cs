@@ -265,8 +265,7 @@ public enum BagPocket
     Evolution,
     Tms,
     Held,
-    Balls,
-    Items
+    Balls
 }
 
 /// <summary>
