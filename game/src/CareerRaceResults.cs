@@ -211,7 +211,7 @@ public partial class CareerRaceResults : ColorRect
     {
         var ink = on ? CareerTheme.Ink : CareerTheme.WindowFill;
         CareerPaddock.Outline(b, ink, on ? ink : CareerTheme.Muted, 10,
-            CareerTheme.OnPhone(14, 18), lipColor: CareerTheme.Skin.Light ? TalkLook.Lip : CareerTheme.FrameDark);
+            CareerTheme.OnPhone(14, 18), !on, lipColor: CareerTheme.Skin.Light ? TalkLook.Lip : CareerTheme.FrameDark);
     }
 
     public void Close()

@@ -147,9 +147,9 @@ public partial class CareerRival : Control
         };
         go.AddThemeFontOverride("font", CareerTheme.Display);
         go.AddThemeFontSizeOverride("font_size", CareerTheme.Size(32));
-        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill));
-        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark));
-        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f)));
+        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill, shadow: 4));
+        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark, shadow: 4));
+        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), shadow: 4));
         go.AddThemeColorOverride("font_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_hover_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_pressed_color", CareerTheme.OnAccent);
@@ -735,9 +735,9 @@ public partial class CareerRival : Control
         };
         go.AddThemeFontOverride("font", CareerTheme.Display);
         go.AddThemeFontSizeOverride("font_size", 30);
-        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill));
-        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark));
-        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f)));
+        go.AddThemeStyleboxOverride("normal", CareerTheme.Box(CareerTheme.AccentFill, shadow: 4));
+        go.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), CareerTheme.FrameDark, shadow: 4));
+        go.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), shadow: 4));
         go.AddThemeColorOverride("font_color", CareerTheme.OnAccent);
         go.AddThemeColorOverride("font_hover_color", CareerTheme.OnAccent);
         go.Pressed += () => Leave(true);

@@ -379,8 +379,9 @@ public static class CareerTheme
     }
 
     /// A capsule box: role fill with an optional 2px outline, the skin radius capped
-    /// at 6 unless overridden, and the skin's skew when `lean` is set.
-    public static StyleBoxFlat Box(Color fill, Color? outline = null, int padX = 8, int padY = 2, bool lean = true, int? radius = null)
+    /// at 6 unless overridden, and the skin's skew when `lean` is set; a `shadow` above 0 casts
+    /// a shadow that many pixels wide, lit from above as the windows are.
+    public static StyleBoxFlat Box(Color fill, Color? outline = null, int padX = 8, int padY = 2, bool lean = true, int? radius = null, int shadow = 0)
     {
         // Capsules use at most a 6 px radius. The 12 and 16 px panel radii would look round on
         // small chips.
@@ -388,6 +389,7 @@ public static class CareerTheme
         if (outline is Color o) { box.BorderColor = o; box.SetBorderWidthAll(2); }
         // A skin with Skew 0 gives no slant even when lean is set.
         if (lean) box.Skew = new Vector2(Skin.Skew, 0);
+        if (shadow > 0) { box.ShadowColor = new Color(0, 0, 0, Skin.Light ? 0.18f : 0.45f); box.ShadowSize = shadow; box.ShadowOffset = new Vector2(0, shadow / 2f); }
         return box;
     }
 

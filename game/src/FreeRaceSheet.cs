@@ -78,7 +78,7 @@ public partial class FreeRaceSheet : Control
         keep.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(keep);
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1, padX: 22));
+        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1, 22, 22, shadow: true));
         keep.AddChild(panel);
 
         Vector2 keepSafe = MenuSheet.KeepSafe(keep, this, _s);

@@ -228,7 +228,7 @@ public partial class FreeRacerBuild : VBoxContainer {
         center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         layer.AddChild(center);
         PanelContainer panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, padX: 20));
+        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 20, 20));
         center.AddChild(panel);
         VBoxContainer col = MenuStyle.VBox(8);
         panel.AddChild(col);

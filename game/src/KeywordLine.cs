@@ -13,6 +13,8 @@ public partial class KeywordLine : Container
     /// <summary>False lays out one unbroken line instead — the account card titles,
     /// whose broken title names nothing.</summary>
     public bool Wrap = true;
+    /// <summary>True sets each line in the middle of the width instead of at its left.</summary>
+    public bool Centered;
     /// <summary>The card's leading.</summary>
     public int LineGap = 2;
 
@@ -214,6 +216,9 @@ public partial class KeywordLine : Container
             if (place)
             {
                 float x = 0f;
+                if (Centered)
+                    for (int k = i; k < j; k++) x += (k > i && _spaceBefore[k] ? _space : 0f) + controls[k].GetCombinedMinimumSize().X;
+                x = Centered ? Mathf.Max(0f, (Size.X - x) / 2f) : 0f;
                 for (int k = i; k < j; k++)
                 {
                     if (k > i && _spaceBefore[k]) x += _space;

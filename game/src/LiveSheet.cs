@@ -63,7 +63,7 @@ public partial class LiveSheet : Control
         string fake = null, string join = null)
     {
         _menu = menu; _again = again; _repick = repick; _fake = fake; _join = join;
-        _pack = GameContent.LoadPack();
+        _pack = GameContent.LoadPack(true);
         // A fake face never opens a line, so every _line use below tolerates null.
         _line = fake == null ? LiveLine.Get() : null;
         // A fake face with an empty hall borrows the sample hall so it still has a racer to show.
@@ -117,7 +117,7 @@ public partial class LiveSheet : Control
         sheet.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(sheet);
         var card = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(1, padX: 22));
+        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(1, 22, 18, true));
         sheet.AddChild(card);
 
         float max = _s.Canvas.X - 40;

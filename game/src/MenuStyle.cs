@@ -138,8 +138,10 @@ public static class MenuStyle
 
     /// Panel stylebox: fill, rounded corners, soft shadow, and one stripe border edge
     /// on the skin's stripe side when `stripe` is set; `alpha` lets a panel sit loose
-    /// over its backdrop.
-    public static StyleBoxFlat Card(float alpha = 1f, int padX = 16, int padY = 12, bool stripe = true)
+    /// over its backdrop. `radius` overrides the skin's corners, `shadow` false casts none, and
+    /// an `outer` stripe lies outside the box instead of inside its margin.
+    public static StyleBoxFlat Card(float alpha = 1f, int padX = 16, int padY = 12, bool stripe = true,
+        int? radius = null, bool shadow = true, bool outer = false)
     {
         var sb = new StyleBoxFlat
         {
@@ -150,7 +152,7 @@ public static class MenuStyle
             ContentMarginTop = padY,
             ContentMarginBottom = padY,
         };
-        sb.SetCornerRadiusAll(Radius);
+        sb.SetCornerRadiusAll(radius ?? Radius);
         // Skins with no stripe side leave the box borderless, even when stripe is true.
         if (stripe && Skin.Stripe is { } edge)
         {
@@ -159,8 +161,10 @@ public static class MenuStyle
             // The stripe is drawn inside the box, so its width is added to that side's content
             // margin to stop content from overlapping it. With the default padX 16 and a 4px
             // stripe on the left, the left margin becomes 20.
-            sb.SetContentMargin(edge, sb.GetContentMargin(edge) + Skin.StripeWidth);
+            if (outer) sb.SetExpandMargin(edge, Skin.StripeWidth);
+            else sb.SetContentMargin(edge, sb.GetContentMargin(edge) + Skin.StripeWidth);
         }
+        if (!shadow) return sb;
         // Light skins get a tinted, wider and lower shadow; dark skins need a stronger black one
         // to show against a dark backdrop.
         sb.ShadowColor = Skin.Light ? new Color(0.12f, 0.16f, 0.27f, 0.22f) : new Color(0, 0, 0, 0.45f);

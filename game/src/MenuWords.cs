@@ -77,6 +77,14 @@ public static class MenuWords
     /// <summary>A name slot's placeholder mark — a private-use character the text never spells itself.</summary>
     static string SlotMark(int slot) => "\uE000" + slot;
 
+    /// <summary>A plain line (the full form below) whose lines are set in the middle of its width when <paramref name="centered"/>.</summary>
+    public static KeywordLine Line(string text, int size, Color? ink, bool centered)
+    {
+        var line = Line(text, size, ink);
+        line.Centered = centered;
+        return line;
+    }
+
     /// <summary>
     /// A sentence with its marked terms as the skin's live keywords: KeywordLine composes the text and the popup
     /// teaches whichever word the pointer rests on. slots fill their named holes in order with the given links, and caps

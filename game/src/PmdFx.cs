@@ -41,11 +41,11 @@ public static class PmdFx
     }
 
     /// <summary>
-    /// Draws one frame centred at <paramref name="at"/>, each source pixel <paramref name="texel"/> times
+    /// Draws one frame centred at <paramref name="at"/> (its top-left corner there when <paramref name="center"/> is false), each source pixel <paramref name="texel"/> times
     /// <paramref name="scale"/> wide; rows reaching past <paramref name="below"/> are cropped. True when the sheet drew.
     /// </summary>
     public static bool Draw(CanvasItem canvas, string name, int frame, Vector2 at, Color? tint = null,
-        int scale = 1, bool mirror = false, bool upsideDown = false, float texel = 2f, float below = float.PositiveInfinity)
+        int scale = 1, bool mirror = false, bool upsideDown = false, float texel = 2f, float below = float.PositiveInfinity, bool center = true)
     {
         var (atlas, nFrames, cell) = Sheet(name);
         if (atlas is null || frame < 0)
@@ -55,7 +55,7 @@ public static class PmdFx
         float ts = texel * Math.Max(1, scale);
         var ext = new Vector2(cell, cell) * ts;
         // Round keeps the drawn origin on whole pixels.
-        var origin = (at - ext / 2f).Round();
+        var origin = (center ? at - ext / 2f : at).Round();
         // Sprites reaching below the cutoff crop their own drawn rows out instead of being covered from above.
         int h = cell;
         if (!upsideDown && origin.Y + ext.Y > below)

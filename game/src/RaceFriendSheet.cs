@@ -68,7 +68,7 @@ public partial class RaceFriendSheet : Godot.Control
     {
         _menu = menu;
         _fake = fake;
-        _pack = GameContent.LoadPack();
+        _pack = GameContent.LoadPack(true);
         // An empty Hall is swapped for the sample only in fake mode, so the demo always has a
         // racer; a real empty Hall stays empty and shows its line.
         _hall = hall.Count > 0 || fake is null ? hall : SampleHall(_pack);
@@ -113,7 +113,7 @@ public partial class RaceFriendSheet : Godot.Control
         AddChild(center);
 
         var card = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 22));
+        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 22, padY: 22));
         center.AddChild(card);
 
         // The screen, less a little air each side: a card that fills the whole screen on a phone
@@ -234,7 +234,7 @@ public partial class RaceFriendSheet : Godot.Control
     /// <summary>What you use this for, then taking you to sign in from here: no other way in.</summary>
     private void SignedOut(VBoxContainer body)
     {
-        body.AddChild(MenuWords.Line(GameText.Get("friends.signed-out"), _s.T(17), MenuStyle.Ink));
+        body.AddChild(MenuWords.Line(GameText.Get("friends.signed-out"), _s.T(17), MenuStyle.Ink, centered: true));
         FreeChip sign = Chip(GameText.Get("friends.sign-in"), true, 54, width: _s.Phone ? 320 : 220);
         sign.SizeFlagsHorizontal = SizeFlags.ShrinkBegin;
         sign.Chosen += () => _menu.OpenAccount();

@@ -331,8 +331,8 @@ public partial class RaceView : Node2D
         {
             // Moves and hits are ordered by priority once, after every pass has added to them, so
             // later passes cannot break the order.
-            node.Moves.Sort((a, b) => a.At.CompareTo(b.At));
-            node.Hits.Sort((a, b) => a.T.CompareTo(b.T));
+            node.Moves.Sort((a, b) => PriorityOf(a.Move).CompareTo(PriorityOf(b.Move)));
+            node.Hits.Sort((a, b) => PriorityOf(a.Type).CompareTo(PriorityOf(b.Type)));
         }
 
         _trackFront = new TrackFront { Track = _track, ZIndex = FrontOver };
@@ -357,4 +357,9 @@ public partial class RaceView : Node2D
                  $"in {_result.WinnerTime}s, hash {_result.Hash():x16}");
         UpdateView(0);
     }
+
+    // A racer draws the last of its moves or hits still showing, so the sort puts the one to show
+    // last: a move that acts over a flavour move (MoveFamily's order), a hit by the type chart's order.
+    private static int PriorityOf(MoveInfo move) => (int)move.Family;
+    private int PriorityOf(string type) => Array.IndexOf(_pack.TypeChart.Types, type);
 }

@@ -65,7 +65,7 @@ public partial class RacerNode : Node2D
                     // A rising 'z' from the sprite sheet when there is one, drawn by hand otherwise.
                     if (PixelCanvas.On && PmdFx.Draw(canvas,
                         "Sleep_Z", _status == RacerStatus.Sleep && rise > 0.5f ? 1 : 0,
-                        mouth.Round(), new Color(1, 1, 1, fade), 1)) continue;
+                        mouth.Round(), new Color(1, 1, 1, fade), 1, center: false)) continue;
                     var points = new[]
                     {
                         mouth + new Vector2(-glyph, -glyph), mouth + new Vector2(glyph, -glyph),
@@ -92,7 +92,7 @@ public partial class RacerNode : Node2D
                     // single statement this if controls.
                     if (!PixelCanvas.On || !PmdFx.Draw(canvas,
                         "Bubbles_Purple", (int)(phase * 4), mark.Round(),
-                        new Color(1, 1, 1, alpha), 1))
+                        new Color(1, 1, 1, alpha), 1, center: false))
                     // Near the top a bubble turns into a ring.
                     if (phase > 0.85f)
                     {
@@ -124,7 +124,7 @@ public partial class RacerNode : Node2D
                         int spark = 1 + (int)(stepT * 12 + i * 4) % (PmdFx.Frames("Ember") - 1);
                         PmdFx.Draw(canvas, "Ember", spark,
                             at + new Vector2(i == 0 ? -8 : 7, i == 0 ? -10 : -14),
-                            new Color(1, 1, 1, alpha), 1, mirror: i == 1);
+                            new Color(1, 1, 1, alpha), 1, mirror: i == 1, center: false);
                     }
                     break;
                 }
@@ -198,7 +198,7 @@ public partial class RacerNode : Node2D
                     float fade = alpha * Mathf.Min(1, (1 - mote) * 3);
                     if (!PixelCanvas.On || !PmdFx.Draw(canvas, "Icy_Wind_Particle",
                         (int)(mote * PmdFx.Frames("Icy_Wind_Particle")), spot,
-                        new Color(1, 1, 1, fade), 1))
+                        new Color(1, 1, 1, fade), 1, center: false))
                     {
                         // A small cross drawn by hand.
                         canvas.DrawRect(new Rect2(spot - new Vector2(3, 1), new Vector2(6, 2)),

@@ -55,7 +55,7 @@ public partial class SidewaysPrompt : CanvasLayer
             MouseFilter = Control.MouseFilterEnum.Ignore,
             CustomMinimumSize = new Vector2(900, 0),
         };
-        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(1f, padX: 56));
+        card.AddThemeStyleboxOverride("panel", MenuStyle.Card(1f, 56, 56, radius: 40));
         sized.AddChild(card);
 
         var stack = new VBoxContainer

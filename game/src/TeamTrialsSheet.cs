@@ -108,7 +108,7 @@ public partial class TeamTrialsSheet : Control
 
 		// Its own panel, so a tap on the dim falls through to close it.
 		_panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-		_panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22));
+		_panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22, outer: true));
 		holder.AddChild(_panel);
 
 		Build(0);
@@ -490,7 +490,7 @@ public partial class TeamTrialsSheet : Control
 		holder.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
 		_picker.AddChild(holder);
 		var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
-		panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22));
+		panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(1.0f, 22, outer: true));
 		holder.AddChild(panel);
 		var avail = _s.Canvas.X - 40;
 		var col = MenuStyle.VBox(10);

@@ -29,7 +29,7 @@ public partial class WhatsNewSheet : Control
 
         var keepOut = MenuSheet.KeepSafe(center, this, scale);
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };          // swallows clicks on the sheet itself
-        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 20));
+        panel.AddThemeStyleboxOverride("panel", MenuStyle.Card(padX: 20, padY: 20, radius: 26));
         center.AddChild(panel);
         var box = MenuStyle.VBox(12);
         // Width example: a 1080-wide canvas with a keep-out of 60 gives 1080 - 40 - 60 = 980, and
