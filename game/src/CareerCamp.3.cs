@@ -333,40 +333,15 @@ public partial class CareerCamp : Control
         var seconds = _policy == null ? 4.2 : Math.Clamp(BeatSeconds * 1.75, 1.2, 4.2);
         var pace = _policy == null ? 1 : Math.Clamp(BeatSeconds / 2.4, 0.45, 1);
         var sub = partners.Count == 0 ? GameText.Get("camp.stage.solo") : GameText.Format("camp.stage.with", new KeywordArgs().Set("names", string.Join(" · ", partners.Select(p => GameText.Name(p.Species).ToUpperInvariant())), Tone.Plain));
-        GetTree().CreateTimer(0.22 * pace, true, false, false).Timeout += () =>
-            GetTree().CurrentScene.AddChild(new CampStage
-            {
-                Background = facility.Arena ?? "TrainingStage",
-                Facility = facility.Key,
-                FacilityName = facility.Name,
-                Sub = sub,
-                Stats = Enumerable.Range(0, 5).Select(i => (report.Change?[i] ?? 0, fi >= 0 ? UpAt(report.StatBonus, i) : HeldBonus(i))).ToArray(),
-                Boost = report.BondTrainings > 0,
-                Partners = partners,
-                Trainer = _racerSpecies,
-                Chase = _chasing,
-                Hatching = _hatching,
-                HatchSpecies = report.Hatch?.Species,
-                Shiny = _run.Start.Shiny,
-                Tune = (_policy != null, pace),
-                Watch = _watchRaces,
-                Seconds = seconds,
-                Status = facility.Key switch
-                {
-                    _ when month > 0 => GameText.Format("camp.stage.month-out", CampExplain.Args(("n", (object)month))),
-            _ when camp => GameText.Get("camp.stage.wait"),
-                    "tower" => report.Failed ? GameText.Get("camp.stage.screen-lost") : GameText.Format("camp.stage.fights-online", CampExplain.Args(("level", level), ("left", _content.Rules.FacilityLevels.Every - _run.State.FacilityUses[fi] % _content.Rules.FacilityLevels.Every))),
-                    "vista" => GameText.Get("camp.stage.more-later"),
-                    _ when report.Failed => GameText.Get("camp.stage.keeps-up"),
-                    _ => GameText.Get("camp.stage.session"),
-                },
-                LevelUp = levelUp,
-                LevelText = GameText.Format("camp.word.level", CampExplain.Args(("level", levelUp), ("plus", report.Level - _content.Levels.LevelFor(_run.State.Exp - report.Exp) > 1 ? "+" : ""))),
-            FacilityUp = facilityUp,
-                FacilityText = $"+{facilityUp}",
-                Variant = variant,
-                Back = back,
-            });
+        // The session plays under a wipe named for the facility; hw.Play puts the TrainingStage in
+        // under it once the wipe covers the camp.
+        var call = new StageCall { gmh = this, fi = fi, facility = facility, partners = partners, report = report,
+            seconds = seconds, levelUp = levelUp, level = level, month = month, variant = variant,
+            facilityUp = facilityUp, camp = camp, back = back };
+        var play = new hw { gml = call, wipe = new CampWipe { Title = CareerShown.Shown(facility).ToUpperInvariant(), Sub = sub,
+            Color = CareerTheme.StatColors[(int)facility.Stat] } };
+        play.wipe.Covered += play.Play;
+        GetTree().CreateTimer(0.22 * pace, true, false, false).Timeout += () => AddChild(play.wipe);
     }
 
     bool BotShops()
