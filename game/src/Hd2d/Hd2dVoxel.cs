@@ -45,8 +45,9 @@ public static class Hd2dVoxel
         public FarBox Far { get; init; }
     }
 
-    /// <summary>A picture given depth by <paramref name="shape"/>, squashed front to back by
-    /// <paramref name="squash"/>; null when nothing of it is opaque.</summary>
+    /// <summary>A picture given depth by <paramref name="shape"/>, a puff squashed front to back by
+    /// <paramref name="squash"/> (a lathe is turned full round, whatever its callers' lift); null when
+    /// nothing of it is opaque.</summary>
     public static Body Of(Texture2D picture, Shape shape, float squash = 1f)
     {
         var image = Pixels(picture);
@@ -115,7 +116,7 @@ public static class Hd2dVoxel
                 float k = shape == Shape.Lathe
                     ? 1f - dx * dx / (half * half)
                     : 1f - dx * dx / (rx * rx) - dy * dy / (ry * ry);
-                float d = 2f * (shape == Shape.Lathe ? half : rx) * Mathf.Sqrt(Mathf.Max(k, 0f)) * squash;
+                float d = 2f * (shape == Shape.Lathe ? half : rx) * Mathf.Sqrt(Mathf.Max(k, 0f)) * (shape == Shape.Lathe ? 1f : squash);
                 depth[x, y] = Math.Max(1, Mathf.RoundToInt(d));
             }
         }
