@@ -49,6 +49,8 @@ public static class Hd2dSight
     private static float _x0;
     private static int _n;
     private static Vector3 _eye = new(float.NaN, 0, 0);
+    /// <summary>The occluders a postcard brought, which this build never handed in as triangles.</summary>
+    private static Grid _grid;
 
     /// <summary>The uniforms and the test every projected shader carries.</summary>
     public const string ShaderPart = """
@@ -67,6 +69,7 @@ float hd2d_in_sight(float x, float lane, float y) {
     {
         _geometry = g;
         Occluders.Clear();
+        _grid = null;
         _eye = new Vector3(float.NaN, 0, 0);
         _x0 = -Reach;
         _n = Math.Clamp(Mathf.CeilToInt(g.TotalX / 24f + 2 * Reach), 1, 16384);
@@ -89,11 +92,80 @@ float hd2d_in_sight(float x, float lane, float y) {
         bucket.Top = Mathf.Max(bucket.Top, Mathf.Max(a.Y, Mathf.Max(b.Y, c.Y)));
     }
 
+    /// <summary>
+    /// The occluders behind the road (those handed in with no pad) as a postcard keeps them: the
+    /// highest of them over each cell of one world unit, x and z, and over each block of
+    /// <see cref="Bucket"/> cells; the kept window is the cells they cover. Null with none.
+    /// </summary>
+    public static Grid Saved()
+    {
+        var kept = new List<Occluder>();
+        foreach (var pile in Occluders.Values) kept.AddRange(pile.Triangles.FindAll(o => o.Pad == 0f));
+        if (kept.Count == 0) return null;
+        float x0 = float.MaxValue, z0 = float.MaxValue, x1 = float.MinValue, z1 = float.MinValue;
+        foreach (var o in kept)
+            foreach (var p in new[] { o.A, o.B, o.C })
+            {
+                x0 = Mathf.Min(x0, p.X); z0 = Mathf.Min(z0, p.Z); x1 = Mathf.Max(x1, p.X); z1 = Mathf.Max(z1, p.Z);
+            }
+        x0 = Mathf.Floor(x0); z0 = Mathf.Floor(z0);
+        int w = (int)(x1 - x0) + 1, h = (int)(z1 - z0) + 1, bw = (w + (int)Bucket - 1) / (int)Bucket, bh = (h + (int)Bucket - 1) / (int)Bucket;
+        var top = new float[w * h];
+        var blockTop = new float[bw * bh];
+        Array.Fill(top, float.MinValue);
+        Array.Fill(blockTop, float.MinValue);
+        void Raise(int cx, int cz, float y)
+        {
+            if (cx < 0 || cz < 0 || cx >= w || cz >= h) return;
+            top[cz * w + cx] = Mathf.Max(top[cz * w + cx], y);
+            int b = cz / (int)Bucket * bw + cx / (int)Bucket;
+            blockTop[b] = Mathf.Max(blockTop[b], y);
+        }
+        foreach (var o in kept)
+        {
+            // Each corner stands in its own cell, and every cell whose middle the triangle covers
+            // (seen from above) takes the triangle's height there.
+            foreach (var p in new[] { o.A, o.B, o.C }) Raise((int)(p.X - x0), (int)(p.Z - z0), p.Y);
+            float d = (o.B.Z - o.C.Z) * (o.A.X - o.C.X) + (o.C.X - o.B.X) * (o.A.Z - o.C.Z);
+            if (Mathf.Abs(d) < 1e-7f) continue;
+            for (int cz = (int)(Mathf.Min(o.A.Z, Mathf.Min(o.B.Z, o.C.Z)) - z0); cz <= (int)(Mathf.Max(o.A.Z, Mathf.Max(o.B.Z, o.C.Z)) - z0); cz++)
+                for (int cx = (int)(Mathf.Min(o.A.X, Mathf.Min(o.B.X, o.C.X)) - x0); cx <= (int)(Mathf.Max(o.A.X, Mathf.Max(o.B.X, o.C.X)) - x0); cx++)
+                {
+                    float px = x0 + cx + 0.5f, pz = z0 + cz + 0.5f;
+                    float a = ((o.B.Z - o.C.Z) * (px - o.C.X) + (o.C.X - o.B.X) * (pz - o.C.Z)) / d;
+                    float b = ((o.C.Z - o.A.Z) * (px - o.C.X) + (o.A.X - o.C.X) * (pz - o.C.Z)) / d;
+                    if (a >= 0f && b >= 0f && a + b <= 1f) Raise(cx, cz, a * o.A.Y + b * o.B.Y + (1f - a - b) * o.C.Y);
+                }
+        }
+        return new Grid(x0, z0, bw, bh, 0, 0, w, h, top, blockTop);
+    }
+
+    /// <summary>A postcard's occluders, tested beside the triangles this build hands in.</summary>
+    public static void Take(Grid grid) => _grid = grid;
+
+    /// <summary>Whether the line from the eye to the road point passes under the postcard's grid, read
+    /// every half unit and the last half unit left out, as the triangles leave it.</summary>
+    private static bool UnderGrid(Vector3 eye, Vector3 dir, float length)
+    {
+        var g = _grid;
+        if (g == null) return false;
+        for (float t = 0f; t < length - 0.5f; t += 0.5f)
+        {
+            var p = eye + dir * t;
+            int cx = Mathf.FloorToInt(p.X - g.X0), cz = Mathf.FloorToInt(p.Z - g.Z0);
+            if (cx < 0 || cz < 0 || cx >= g.Bw * (int)Bucket || cz >= g.Bh * (int)Bucket
+                || p.Y > g.BlockTop[cz / (int)Bucket * g.Bw + cx / (int)Bucket]) continue;
+            int kx = cx - g.KeptX, kz = cz - g.KeptZ;
+            if (kx >= 0 && kz >= 0 && kx < g.KeptW && kz < g.KeptH && p.Y < g.Top[kz * g.KeptW + kx]) return true;
+        }
+        return false;
+    }
+
     /// <summary>Hands the sight texture and its span to a material.</summary>
     public static void Apply(ShaderMaterial m)
     {
         if (_texture != null) m.SetShaderParameter("hd2d_sight", _texture);
-        m.SetShaderParameter("hd2d_sight_span", new Vector4(_x0, 1f, _n, Hd2dCurve.Bent && Occluders.Count > 0 ? 1 : 0));
+        m.SetShaderParameter("hd2d_sight_span", new Vector4(_x0, 1f, _n, Hd2dCurve.Bent && (Occluders.Count > 0 || _grid != null) ? 1 : 0));
     }
 
     /// <summary>
@@ -102,7 +174,7 @@ float hd2d_in_sight(float x, float lane, float y) {
     /// </summary>
     public static void Update(Camera3D camera, Vector2 view, float x)
     {
-        if (_geometry == null || _image == null || !Hd2dCurve.Bent || Occluders.Count == 0) return;
+        if (_geometry == null || _image == null || !Hd2dCurve.Bent || Occluders.Count == 0 && _grid == null) return;
         var eye = camera.GlobalPosition;
         if (eye.DistanceTo(_eye) < Moved) return;
         _eye = eye;
@@ -126,6 +198,7 @@ float hd2d_in_sight(float x, float lane, float y) {
         float length = way.Length();
         if (length < 1e-4f) return false;
         var dir = way / length;
+        if (UnderGrid(eye, dir, length)) return true;
         for (int k = lo; k <= hi; k++)
         {
             if (!Occluders.TryGetValue(k, out var bucket)) continue;

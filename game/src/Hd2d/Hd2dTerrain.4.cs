@@ -888,7 +888,7 @@ public sealed partial class Hd2dTerrain
 		var key = SceneryInputs.AddTo(new TorsaTec.Art.Dressing.SceneryKey());
 		key.Part("course").Add(course.Key).Add(course.Segments.Length);
 		foreach (var s in course.Segments) key.Add(s.Kind.ToString()).Add(s.Length).Add(s.Bend).Add(s.Downhill);
-		key.Part("theme").Add(theme.Horizon).Add(theme.Time).Add(theme.Venue).Add(theme.Fx);
+		key.Part("theme").Add(theme.Horizon).Add(theme.Venue).Add(theme.Fx);
 		foreach (var l in theme.Looks) key.Add(l.Set).Add(l.Top).Add(l.Floor?.Name).Add(l.Walls?.Name).Add(l.Cover);
 		key.Part("view").Add(bends).Add(Crowd).Add(ArtCourse.On).Add(Hd2dVoxel.On);
 		return key.ToString();
@@ -896,12 +896,14 @@ public sealed partial class Hd2dTerrain
 
 	string BakeKey() => KeyFor(Geometry.Course, Theme, Bends);
 
-	// A postcard of this course: refused without a root; else its open ground is taken back.
+	// A postcard of this course: refused without a root; else its open ground and its sight grid
+	// are taken back.
 	bool TakeBaked(BakedScenery.Loaded pre)
 	{
 		if (pre.Root is null) return false;
 		if (pre.OpenGround() is { } grid)
 			_open = new TorsaTec.Art.Dressing.OpenGround(grid, HeightAt, (x, z) => null);
+		if (pre.Sight() is { } sight) Hd2dSight.Take(sight);
 		return true;
 	}
 
@@ -912,14 +914,19 @@ public sealed partial class Hd2dTerrain
 		BuildMesh();
 		yield return null;
 		AddChild(pre.Root);
+		foreach (var (patch, parent) in pre.VisibilityParents()) patch.VisibilityParent = patch.GetPathTo(parent);
 		AddTrackside();
 		AddWild();
 		yield return null;
 		foreach (var step in BendMeshes(pre.Root)) yield return step;
+		// The wheels turn through the curve themselves, so they go in once the bending is done.
+		foreach (var (mesh, at, turns, reach) in pre.Spinners)
+			AddChild(new ArtSpinner { Mesh = mesh, At = at, Turns = turns, Reach = reach });
 	}
 
 	// What a postcard keeps: every built node but the floor, the furniture, the head-on rail and
-	// the wild (built live on loading), moved under one root; and its open ground.
+	// the wild (built live on loading), moved under one root; the patches' visibility parents, the
+	// wheels (scripted, so not packed), the sight grid and the open ground.
 	internal (Node3D Root, Godot.Collections.Dictionary Side) TakeForBake()
 	{
 		var root = new Node3D { Name = "Scenery" };
@@ -929,7 +936,20 @@ public sealed partial class Hd2dTerrain
 			RemoveChild(node);
 			root.AddChild(node);
 		}
-		var side = new Godot.Collections.Dictionary { ["spinners"] = new Godot.Collections.Array() };
+		var parents = new List<string>();
+		foreach (var node in root.FindChildren("*", "GeometryInstance3D", true, false))
+			if (node is GeometryInstance3D patch && !patch.VisibilityParent.IsEmpty && patch.GetNodeOrNull(patch.VisibilityParent) is { } parent)
+				parents.AddRange([root.GetPathTo(patch), root.GetPathTo(parent)]);
+		var spinners = new Godot.Collections.Array();
+		foreach (var spin in GetChildren().OfType<ArtSpinner>())
+			spinners.Add(new Godot.Collections.Dictionary { ["mesh"] = spin.Mesh, ["at"] = spin.At, ["turns"] = spin.Turns, ["reach"] = spin.Reach });
+		var side = new Godot.Collections.Dictionary { ["spinners"] = spinners, ["visibility_parents"] = parents.ToArray() };
+		if (Hd2dSight.Saved() is { } sight)
+			side["sight"] = new Godot.Collections.Dictionary
+			{
+				["x0"] = sight.X0, ["z0"] = sight.Z0, ["bw"] = sight.Bw, ["bh"] = sight.Bh, ["kept_x"] = sight.KeptX,
+				["kept_z"] = sight.KeptZ, ["kept_w"] = sight.KeptW, ["kept_h"] = sight.KeptH, ["top"] = sight.Top, ["block_top"] = sight.BlockTop,
+			};
 		if (_open is not null)
 		{
 			var g = _open.Saved;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using TorsaTec.Game;
 
 namespace TorsaTec.Tests.Game;
@@ -34,5 +35,25 @@ public class ShippedContentTests
                 Assert.NotNull(bank.Seconds(AnnouncerScript.SentenceClip(call, line, 0), def.Lines[line].Sentences[0]));
                 Assert.NotNull(text.Text(script.SubtitleKey(call, line)));
             }
+    }
+
+    [Fact]
+    public void TheSceneryInputsStandInThisTreeAndListEveryFileTheSceneryCodeReaches()
+    {
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+        var inputs = typeof(GameText).Assembly.GetType("TorsaTec.Game.Hd2d.SceneryInputs")!;
+        var repo = Path.GetDirectoryName(Shipped("game"))!;
+        var listed = ((string[])inputs.GetField("Files", Hidden)!.GetValue(null)!).Select(f => f[..f.LastIndexOf(' ')]).ToHashSet();
+        Assert.All(listed, f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
+        // The check's own walk, from its roots over the game's assemblies and debug files beside this test.
+        var reachType = inputs.GetNestedType("Reach", BindingFlags.NonPublic)!;
+        var reach = Activator.CreateInstance(reachType, AppContext.BaseDirectory)!;
+        foreach (var (type, method) in ((string, string)[])inputs.GetField("Roots", Hidden)!.GetValue(null)!)
+            reachType.GetMethod("Root")!.Invoke(reach, [type, method]);
+        reachType.GetMethod("Run")!.Invoke(reach, null);
+        var reached = ((HashSet<string>)reachType.GetField("Documents", Hidden)!.GetValue(reach)!)
+            .Select(d => Path.GetRelativePath(repo, d).Replace('\\', '/'))
+            .Where(r => !r.StartsWith("../") && !r.Contains("/obj/") && !r.Contains("/.godot/") && File.Exists(Path.Combine(repo, r)));
+        Assert.Empty(reached.Where(r => !listed.Contains(r)));
     }
 }
