@@ -75,7 +75,7 @@ public static class FarLand
 
     /// <summary>The far ground on the terrain's grid: its surface in the style's ground (cliff where
     /// steeper than the style allows), rivers laid along their lines, then the country's woods and
-    /// rocks, none by a river.</summary>
+    /// rocks, none by a river, and the lava of a country that runs it.</summary>
     public static Dressed Build(Vector3[,] grid, MeadowStyle style, FarCountry country, long seed,
         Func<float, float, bool>? nearRiver = null, float density = 1, Vector2[][]? rivers = null)
     {
@@ -88,9 +88,20 @@ public static class FarLand
             for (int k = 0; k + 1 < river.Length; k++)
                 Ribbon(d.GroundAt(river[k].X).Surf("water"), river[k], river[k + 1], 3f, d.Height);
         float z0 = grid[0, 0].Z, z1 = grid[0, m - 1].Z;
+        // lava runs down from the back edge to the front, one ribbon each two blocks
+        var lava = new List<float>();
+        for (float x = grid[0, 0].X + Block * (0.5f + (seed & 3) * 0.25f); country.LavaRivers && x < grid[n - 1, 0].X; x += 2 * Block)
+        {
+            lava.Add(x);
+            for (int k = 0; k < 12; k++)
+            {
+                Vector2 At(int i) => new(x + 6 * MathF.Sin(i * 0.9f + seed), z1 + (z0 - z1) * i / 12f);
+                Ribbon(d.GroundAt(x).Surf(CourseGround.Lava), At(k), At(k + 1), 2f, d.Height);
+            }
+        }
         Plant(d, style, country, seed, density, grid[0, 0].X, grid[n - 1, 0].X, MathF.Min(z0, z1), MathF.Max(z0, z1),
             z => MathF.Abs(z - z0) < MathF.Abs(z1 - z0) / 3 ? FarTrees.Near : FarTrees.Far,
-            (x, z) => nearRiver?.Invoke(x, z) == true);
+            (x, z) => nearRiver?.Invoke(x, z) == true || lava.Any(l => MathF.Abs(x - l) < 10));
         return d;
     }
 
@@ -128,6 +139,23 @@ public static class FarLand
                 Face(ms.Surf(mat), q);
             }
         Plant(d, look, country, seed + 1, density * 0.5f, x0, x1, farZ - Depth / 2, farZ, _ => FarTrees.Far, (_, _) => false);
+        // the hamlets on the near band: a few huts or houses each, on ground flat enough to build
+        var rng = new Rng(seed + 2);
+        int hamlets = (int)(relief.Hamlets * (x1 - x0) / 200f);
+        for (int h = 0; h < hamlets; h++)
+        {
+            float hx = x0 + (h + rng.Uniform(0.2, 0.8)) * (x1 - x0) / hamlets, hz = farZ - rng.Uniform(20, 80);
+            for (int k = 0; k < 3; k++)
+            {
+                var at = new Vector3(hx + k * 9 + rng.Uniform(-1, 1), 0, hz + rng.Uniform(-3, 3));
+                at.Y = Height(at.X, at.Z);
+                if (MathF.Abs(Height(at.X + 4, at.Z) - at.Y) > look.CliffSlope * 4 || relief.Snow is { } snow && at.Y > snow) continue;
+                if (rng.Next() < 0.5)
+                    Buildings.Hut(d.BackAt(at.X), at, 2.2f, rng);
+                else
+                    Buildings.House(d.BackAt(at.X), at, 6f, 4.5f, 2.6f, 1.6f, look.HouseRoof ?? "roof_red");
+            }
+        }
         return d;
     }
 
@@ -198,11 +226,16 @@ public static class FarLand
                 double roll = rng.Next();
                 if (skip(at.X, at.Z)) continue;
                 at.Y = d.Height(at.X, at.Z);
+                // nothing is planted below the shore
+                if (at.Y < country.Shore) continue;
                 float slope = MathF.Abs(d.Height(at.X + 1, at.Z) - at.Y) + MathF.Abs(d.Height(at.X, at.Z + 1) - at.Y);
                 if (slope > style.CliffSlope) continue;
-                if (style.Woods && roll < country.Woods * density * 0.1)
+                double woods = country.Woods * density * 0.1;
+                if (style.Woods && roll < woods)
                     d.BackAt(at.X).Merge(trees.Pick(rng.Next(), country.Pines, k++, build(at.Z)), at,
                         rng.Uniform(0, 2 * Math.PI), scale * (1 + country.Lone * (rng.Next() < 0.05 ? 1 : 0)));
+                else if (roll >= woods && roll < woods + country.Bushes * density * 0.1)
+                    Bushes.Berry(d.BackAt(at.X).Surf("hedge"), rng, at, cell * 0.15f, cards: 10, berries: false);
                 else if (roll > 1 - country.Rocks * density * 0.1)
                     Rocks.Rock(d.BackAt(at.X).Surf(style.Rock ?? "stone"), rng.Int(0, 1 << 30), cell * 0.3f, at: at);
             }

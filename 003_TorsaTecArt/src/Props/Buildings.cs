@@ -21,12 +21,16 @@ public static class Buildings
     static readonly Vector3 X = Vector3.UnitX, Y = Vector3.UnitY, Z = Vector3.UnitZ;
 
     /// <summary>
-    /// A house in the Kanto style, or a mart when <paramref name="mart"/> is set.
+    /// A house in the Kanto style, or a mart when <paramref name="mart"/> is set; with
+    /// <paramref name="roofFlat"/> a flat roof stands in place of its roof and chimney.
     /// </summary>
     public static void House(ArtMesh m, Vector3 at, float w, float d,
-        float wallH, float rise, string roof, bool mart, float sink = 0.3f) =>
-        (mart ? KantoRecipes.Mart : KantoRecipes.House)
-            .Build(m, at, w, d, wallH, rise, BuildingStyle.Kanto, sink, roof);
+        float wallH, float rise, string roof, bool mart = false, float sink = 0.3f, bool roofFlat = false)
+    {
+        var recipe = mart ? KantoRecipes.Mart : KantoRecipes.House;
+        if (roofFlat) recipe = new(recipe.Name, [.. recipe.Parts.Where(p => p is not Roof and not Chimney), new FlatRoof()]);
+        recipe.Build(m, at, w, d, wallH, rise, BuildingStyle.Kanto, sink, roof);
+    }
 
     /// <summary>
     /// One house from a <see cref="HouseDesign"/>. The eave height follows the

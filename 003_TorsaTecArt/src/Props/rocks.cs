@@ -23,7 +23,8 @@ public static class Rocks
     /// </summary>
     public static void Rock(Surface s, long seed = 1, float size = 1f, float squash = 0.7f,
                             (int, int)? cuts = null, float moss = 0.5f, int sub = 1,
-                            Vector3 at = default, float sink = 0.12f, float stretch = 1f)
+                            Vector3 at = default, float sink = 0.12f, float stretch = 1f,
+                            float roofFlat = 0f, float? yaw = null)
     {
         var (cutsMin, cutsMax) = cuts ?? (5, 9);
         var rng = new Rng(seed);
@@ -67,15 +68,17 @@ public static class Rocks
         // The bed line is 0.35 of the nominal height above the lowest point. Vertices below it are
         // clamped flat onto it.
         float topY = baseY + size * squash * 0.35f;
-        // one random spin about Y
-        float wr = rng.Uniform(0, 2 * Math.PI);
+        // roofFlat shaves that share of the rock above the bed line flat, as the bed is clamped.
+        float peak = P.Max(p => p.Y), roofY = peak - roofFlat * (peak - topY);
+        // one random spin about Y, or the yaw given
+        float wr = yaw ?? rng.Uniform(0, 2 * Math.PI);
         float cw = MathF.Cos(wr), sw = MathF.Sin(wr);
         for (int i = 0; i < P.Length; i++)
         {
             var p = P[i];
             // After the clamp, the bed sits `sink*size` below at.Y, so the rock looks embedded.
             // Example: size 1, sink 0.12 gives a bed at -0.12.
-            p.Y = MathF.Max(p.Y, topY) - topY - sink * size;               // everything below the bed line flattens into the floor
+            p.Y = Math.Clamp(p.Y, topY, MathF.Max(topY, roofY)) - topY - sink * size;               // everything below the bed line flattens into the floor
             p = new Vector3(p.X * cw + p.Z * sw, p.Y, -p.X * sw + p.Z * cw) + at;
             P[i] = p;
         }

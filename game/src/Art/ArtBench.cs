@@ -190,11 +190,11 @@ public partial class ArtBench : Node
         var rng = new Rng(11);
         Props.Lanterns.Post(props.Surf("wood"), props.Surf("glass"), new Vector3(8.6f, 0, 0.6f), rng, 2.1f, MathF.PI);
         var rs = props.Surf("stone");
-        Props.Rocks.Rock(rs, 3, 0.7f, 0.7f, roofFlat: 0.5f, center: new Vector3(6.4f, 0, 2.2f), yaw: 0.12f);
+        Props.Rocks.Rock(rs, 3, 0.7f, 0.7f, roofFlat: 0.5f, at: new Vector3(6.4f, 0, 2.2f), yaw: 0.12f);
         rs = props.Surf("stone");
-        Props.Rocks.Rock(rs, 8, 0.45f, 0.7f, roofFlat: 0.5f, center: new Vector3(7.3f, 0, 2.9f), yaw: 0.12f);
+        Props.Rocks.Rock(rs, 8, 0.45f, 0.7f, roofFlat: 0.5f, at: new Vector3(7.3f, 0, 2.9f), yaw: 0.12f);
         rs = props.Surf("stone");
-        Props.Rocks.Rock(rs, 5, 0.3f, 0.7f, roofFlat: 0.5f, center: new Vector3(5.7f, 0, 3.1f), yaw: 0.12f);
+        Props.Rocks.Rock(rs, 5, 0.3f, 0.7f, roofFlat: 0.5f, at: new Vector3(5.7f, 0, 3.1f), yaw: 0.12f);
 
         var flowers = new[] { "flowers_w", "flowers_y", "flowers_p" };
         for (int i = 0; i < 900; i++)
@@ -371,7 +371,7 @@ public partial class ArtBench : Node
         }
         const float royalW = 8f;
         Props.Buildings.House(props, new Vector3(x + royalW / 2, 0, 6),
-            royalW, 4.5f, 3.3f, 2.4374998f, "roof_blue", roofFlat: true, inset: 0.3f);
+            royalW, 4.5f, 3.3f, 2.4374998f, "roof_blue", roofFlat: true, sink: 0.3f);
         x += royalW + 1.6f;
         Props.Buildings.Center(props, new Vector3(x + royalW / 2, 0, 6),
             royalW, 4.6f, 3.0f, 2.0f, sink: 0.3f);
@@ -470,9 +470,9 @@ public partial class ArtBench : Node
         {
             var s = props.Surf(sg);
             // Only plain stone gets a flattened top; the other stone kinds keep a rounded shape.
-            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.75f, 0.7f, roofFlat: sg == "stone" ? 0.8f : 0f, center: new Vector3(x, 0, -0.5f), yaw: 0.12f);
+            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.75f, 0.7f, roofFlat: sg == "stone" ? 0.8f : 0f, at: new Vector3(x, 0, -0.5f), yaw: 0.12f);
             s = props.Surf(sg);
-            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.42f, 0.65f, roofFlat: sg == "stone" ? 0.5f : 0f, center: new Vector3(x + 1.1f, 0, 0.4f), yaw: 0.12f);
+            Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.42f, 0.65f, roofFlat: sg == "stone" ? 0.5f : 0f, at: new Vector3(x + 1.1f, 0, 0.4f), yaw: 0.12f);
             s = props.Surf(sg);
             Props.Rocks.Rock(s, rng.Int(0, 1 << 30), 0.22f, 0.6f, at: new Vector3(x - 0.8f, 0, 0.6f), yaw: 0.12f);
             for (int k = 0; k < 5; k++)

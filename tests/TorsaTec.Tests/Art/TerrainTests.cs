@@ -61,4 +61,45 @@ public class TerrainTests
         var isles = FarLand.Islands(0, 400, -80, -1, MeadowStyle.Route1, "course", new FarCountry(), 5);
         Assert.True(isles.GroundTriangles > 0 && isles.Back.Count > 0);
     }
+
+    static bool Shows(IEnumerable<ArtMesh> meshes, string material) =>
+        meshes.SelectMany(m => m.Surfaces).Any(s => s.Material == material && s.Count > 0);
+
+    [Fact]
+    public void TheFarLandHonoursItsBushesShoreLavaAndHamlets()
+    {
+        var grid = Grid();
+        var plain = new FarCountry();
+        Dressed Far(FarCountry country) => FarLand.Build(grid, MeadowStyle.Forest, country, 5);
+        int Planted(Dressed d) => d.Back.Values.Sum(m => m.Triangles);
+        Assert.True(Shows(Far(plain with { Bushes = 3 }).Back.Values, "hedge") && !Shows(Far(plain).Back.Values, "hedge"));
+        Assert.True(Planted(Far(plain)) > 0);
+        Assert.Equal(0, Planted(Far(plain with { Shore = 100 })));
+        Assert.True(Shows(Far(plain with { LavaRivers = true }).Ground.Values, CourseGround.Lava) && !Shows(Far(plain).Ground.Values, CourseGround.Lava));
+        Dressed Back(float hamlets) => FarLand.Back((x, b) => FarLand.LandAt(grid, x, -80 - b), (_, _) => 0f, 0, 400, -80, 5,
+            MeadowStyle.Forest, plain, new FarRelief { Hamlets = hamlets }, 5, 1, out _);
+        Assert.True(Shows(Back(2).Back.Values, "roof_red") && !Shows(Back(0).Back.Values, "roof_red"));
+    }
+
+    [Fact]
+    public void TheMeadowStrewsClearLandAndBuildsThePiecesDecksAndStandsItIsGiven()
+    {
+        var land = new CourseLand
+        {
+            Height = Land.Height, X0 = 0, X1 = 80, FarZ = -30, NearZ = 12, TrackZ0 = -3, TrackZ1 = 3, LaneZ = 1.5f, Spans = Land.Spans,
+            Pieces = [new Piece(PieceKind.Center, 8, 16, 3, Z: -8)], Decks = [new Deck(20, 26, DeckKind.Planks)],
+            Stands = [(42, 52)], Clear = [(40, 80)],
+        };
+        var dressed = new Dressed(40);
+        Meadow.Dress(land, MeadowStyle.Forest, 5, dressed);
+        foreach (var m in Meshes(dressed).Where(m => m.Triangles > 0)) MeshTests.Drawable(m);
+        // The clear half gets nothing strewn; the pieces, deck and stand are built in the sets.
+        Assert.Equal([0], dressed.Props.Where(b => b.Value.Triangles > 0).Select(b => b.Key));
+        Assert.True(Shows([dressed.Sets[0]], "roof_center") && Shows([dressed.Sets[0]], "boards"));
+        Assert.True(dressed.Sets[1].Triangles > 0);
+        Assert.NotEmpty(dressed.Lamps);
+        // Nothing is strewn on the track.
+        var low = dressed.Props[0].Surfaces.Where(s => s.Material is "hedge" or "stone" or "fern" or "flowers_y").SelectMany(s => s.P);
+        Assert.DoesNotContain(low, p => p.Z > -2 && p.Z < 2);
+    }
 }
