@@ -30,10 +30,20 @@ public static class ArtCourse
 
     /// <summary>
     /// The look the far land wears: the dress's opening look, or, on a course with no dress, the kit's look
-    /// named like the horizon; null when the kit is off or has neither.
+    /// for the horizon; null when the kit is off or has neither.
     /// </summary>
     public static MeadowStyle FarLook(Course course, string horizon)
-        => !On ? null : TrackTheme.DressOf(course)?.Open ?? Looks.Find(horizon);
+        => !On ? null : TrackTheme.DressOf(course)?.Open ?? Looks.Find(horizon switch
+        {
+            "hills" => "kanto.route1",
+            "peaks" => "kanto.mountain",
+            "snowfield" => "sinnoh.snowfield",
+            "dunes" => "hoenn.desert",
+            "coast" => "kanto.coast",
+            "sea" => "kanto.beach",
+            "volcano" => "kanto.volcano",
+            _ => null,
+        });
 
     /// <summary>
     /// Dresses the terrain's near ground, a step at a time: the course's stretches are handed to the kit
@@ -47,6 +57,7 @@ public static class ArtCourse
         yield return null;
         var dressed = new Dressed(Block);
         new CourseGround(land, Seed(terrain.Geometry.Course.Key), look?.Open).Build(dressed);
+        Meadow.Dress(land, look?.Open ?? MeadowStyle.Route1, Seed(terrain.Geometry.Course.Key), dressed);
         terrain.TakeOpenGround(dressed);
         yield return null;
         foreach (var blocks in new[] { dressed.Ground, dressed.Deep, dressed.Props, dressed.Sets })
@@ -81,7 +92,7 @@ public static class ArtCourse
         for (int i = 0; i < g.Course.Segments.Length; i++)
         {
             var look = i < terrain.Theme.Looks.Length ? terrain.Theme.Looks[i] : null;
-            spans.Add(new Span(g.StartX[i] * Hd2dTerrain.U, g.StartX[i + 1] * Hd2dTerrain.U, KindOf(g.Course.Segments[i].Kind.ToString()),
+            spans.Add(new Span(g.StartX[i] * Hd2dTerrain.U, g.StartX[i + 1] * Hd2dTerrain.U, KindOf(g.Course.Segments[i]),
                 Dirt: false, Built: look?.Set is "interior" or "town", Set: look?.Set, Style: Looks.Find(look?.Dress?.Look)));
         }
         return new CourseLand
@@ -93,18 +104,19 @@ public static class ArtCourse
             NearZ = nearZ,
             TrackZ0 = trackZ0,
             TrackZ1 = trackZ1,
-            LaneZ = (trackZ0 + trackZ1) / 2f,
+            LaneZ = Hd2dTerrain.LaneZ,
             Spans = spans,
         };
     }
 
-    /// <summary>The kit's kind of stretch for a segment kind, by its name.</summary>
-    private static SpanKind KindOf(string segment) => segment switch
+    /// <summary>The kit's kind of stretch for a segment of the Sim: a swim is water, a glide the drop
+    /// (as the terrain treats it), a tall-grass hazard tall grass.</summary>
+    public static SpanKind KindOf(Segment segment) => segment switch
     {
-        _ when segment.Contains("Swim") || segment.Contains("River") || segment.Contains("Water") => SpanKind.Water,
-        _ when segment.Contains("Climb") => SpanKind.Climb,
-        _ when segment.Contains("Descent") || segment.Contains("Drop") || segment.Contains("Jump") => SpanKind.Drop,
-        _ when segment.Contains("Grass") => SpanKind.TallGrass,
+        { Kind: SegmentKind.Swim } => SpanKind.Water,
+        { Kind: SegmentKind.Climb } => SpanKind.Climb,
+        { Kind: SegmentKind.Fly } => SpanKind.Drop,
+        { Kind: SegmentKind.Hazard, Hazard: Hazard.TallGrass } => SpanKind.TallGrass,
         _ => SpanKind.Run,
     };
 

@@ -1,6 +1,7 @@
 using System.Numerics;
 using TorsaTec.Art.Dressing;
 using TorsaTec.Art.Geometry;
+using TorsaTec.Sim;
 
 namespace TorsaTec.Tests.Art;
 
@@ -101,5 +102,14 @@ public class TerrainTests
         // Nothing is strewn on the track.
         var low = dressed.Props[0].Surfaces.Where(s => s.Material is "hedge" or "stone" or "fern" or "flowers_y").SelectMany(s => s.P);
         Assert.DoesNotContain(low, p => p.Z > -2 && p.Z < 2);
+    }
+
+    [Fact]
+    public void ArtCourseReadsTheSimsSegmentKinds()
+    {
+        Assert.Equal(SpanKind.Drop, TorsaTec.Game.Art.ArtCourse.KindOf(new Segment(SegmentKind.Fly, 100)));
+        Assert.Equal(SpanKind.TallGrass, TorsaTec.Game.Art.ArtCourse.KindOf(new Segment(SegmentKind.Hazard, 100, Hazard.TallGrass)));
+        Assert.Equal(SpanKind.Run, TorsaTec.Game.Art.ArtCourse.KindOf(new Segment(SegmentKind.Hazard, 100, Hazard.Sand)));
+        Assert.Equal(SpanKind.Water, TorsaTec.Game.Art.ArtCourse.KindOf(new Segment(SegmentKind.Swim, 100)));
     }
 }
