@@ -1,4 +1,6 @@
+using TorsaTec.Career;
 using TorsaTec.Game;
+using TorsaTec.Sim;
 
 namespace TorsaTec.Tests.Game;
 
@@ -19,6 +21,15 @@ public class ShippedContentTests
         Assert.Empty(table.Problems());
         Assert.Equal("A, B and C", GameTextMarkup.List(["A", "B", "C"], table.Text("list.and.middle")!, table.Text("list.and.end")!));
         Assert.Equal("{n}nd", table.Form("num.ordinal", "two"));
+    }
+
+    [Fact]
+    public void TheSmokeRunsStarterIsAShippedStarter()
+    {
+        var pack = ContentPack.Load(Shipped("game/content/pokemon"), release: true);
+        var rules = CollectionRules.Load(Shipped("game/content/career")).ForRelease(pack);
+        Assert.True(rules.IsStarter("charmander"));
+        Assert.DoesNotContain(rules.Check(pack, CareerContent.Load(Shipped("game/content/career"))), p => p.Contains("charmander"));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using TorsaTec.Sim;
+using ShippedPack = TorsaTec.Tests.Sim.Shipped;
 
 namespace TorsaTec.Tests.Sim;
 
@@ -21,6 +22,24 @@ public class ShippedCourseTests
         Assert.Equal("intro-film-road", course.Key);
         Assert.Equal(800, course.Length);
         Assert.Equal(SegmentKind.Final, course.Segments[^1].Kind);
+    }
+
+    [Fact]
+    public void TheGradeGridGivesTwoRacersDifferentStyleCosts()
+    {
+        var setup = FieldBuilder.Build(ShippedPack.Pack, ShippedPack.Course, 3, Weather.Clear, ["emberkit", "mossback"], RaceRules.Playtest);
+        var quick = RaceSimulator.StyleCost(ShippedPack.Pack, setup, 0, RunningStyle.FrontRunner);
+        var slow = RaceSimulator.StyleCost(ShippedPack.Pack, setup, 1, RunningStyle.FrontRunner);
+        Assert.Equal((Grade.A, Grade.D), (quick.Grade, slow.Grade));
+        Assert.True(quick.Keep > slow.Keep);
+    }
+
+    [Fact]
+    public void TheSpeciesTheGameNamesAreInThePack()
+    {
+        // The guide, the camp's shop keeper and the smoke run's starter.
+        foreach (var key in new[] { "chansey", "kecleon", "charmander" })
+            Assert.Contains(ShippedPack.Pack.AllSpecies, s => s.Key == key);
     }
 
     [Fact]
