@@ -1,3 +1,5 @@
+using TorsaTec.Art.Color;
+using TorsaTec.Art.People;
 using TorsaTec.Career;
 using TorsaTec.Game;
 using TorsaTec.Sim;
@@ -21,6 +23,20 @@ public class ShippedContentTests
         Assert.Empty(table.Problems());
         Assert.Equal("A, B and C", GameTextMarkup.List(["A", "B", "C"], table.Text("list.and.middle")!, table.Text("list.and.end")!));
         Assert.Equal("{n}nd", table.Form("num.ordinal", "two"));
+        Assert.Empty(GuidebookIndex.Problems(table));
+        // The team trials name a day by its three-letter key.
+        foreach (var day in Enum.GetValues<DayOfWeek>())
+            Assert.NotNull(table.Text("day." + day.ToString()[..3].ToLowerInvariant()));
+    }
+
+    [Fact]
+    public void SupportersWearTheirTeamsColour()
+    {
+        var book = PeopleBook.Parse(File.ReadAllText(Shipped("game/content/" + PeopleBook.JsonFile)),
+            File.ReadAllText(Shipped("game/content/" + PeopleBook.PartsFile)));
+        var team = Rgba.Hex("2f6fd6");
+        var fan = PeoplePainter.Pick(book, new TorsaTec.Art.Rng(3), team, "calm");
+        Assert.Contains(fan.Palette, kv => kv.Key != 'f' && kv.Value == team);
     }
 
     [Fact]

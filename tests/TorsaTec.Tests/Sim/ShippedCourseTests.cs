@@ -35,11 +35,13 @@ public class ShippedCourseTests
     }
 
     [Fact]
-    public void TheSpeciesTheGameNamesAreInThePack()
+    public void TheSpeciesAndItemsTheGameNamesAreInThePack()
     {
-        // The guide, the camp's shop keeper and the smoke run's starter.
+        // The guide, the camp's shop keeper and the smoke run's starter; the recap's item tips.
         foreach (var key in new[] { "chansey", "kecleon", "charmander" })
             Assert.Contains(ShippedPack.Pack.AllSpecies, s => s.Key == key);
+        foreach (var key in new[] { "mental-herb", "heavy-duty-boots", "wise-glasses", "clear-amulet", "lum-berry", "bright-powder" })
+            Assert.Equal(key, ShippedPack.Pack.GetItem(key).Key);
     }
 
     [Fact]
