@@ -766,9 +766,9 @@ public sealed partial class Hd2dTerrain
 
     private bool KitFinishGate(float x, Image banner, Color colour)
     {
-        if (!KitFurniture || !TorsaTec.Art.Kit.FinishGates.Has(Geometry.Course.Key)) return false;
+        if (!KitFurniture || !TorsaTec.Art.Kit.FinishGates.Has(Geometry.Course.Venue)) return false;
         var gate = new TorsaTec.Art.Geometry.ArtMesh();
-        if (TorsaTec.Art.Kit.FinishGates.Build(gate, Geometry.Course.Key, TrackNearZ - TrackFarZ, banner.GetWidth() * U, banner.GetHeight() * U) is null) return false;
+        if (TorsaTec.Art.Kit.FinishGates.Build(gate, Geometry.Course.Venue, TrackNearZ - TrackFarZ, banner.GetWidth() * U, banner.GetHeight() * U) is null) return false;
         float mid = (TrackFarZ + TrackNearZ) / 2f;
         _kitFurniture.Merge(gate, new System.Numerics.Vector3(x, HeightAt(x, mid), mid), Mathf.Pi / 2f);
         Take(x - KerbTurning, x + KerbTurning);

@@ -18,7 +18,7 @@ public class DesignerRunsTests
         var r = TrackCheck.Run(WorkspaceContent.Pack(ws, true), track, TrackPlan.Catalog(ws), RaceRules.Playtest, 3,
             TrackCheck.LeaderTarget(ws), null, new Progress(() => ticks++), CancellationToken.None);
         Assert.Equal(6, ticks);
-        Assert.Equal((60, 90), (r.BandLow, r.BandHigh));
+        Assert.Equal((95, 135), (r.BandLow, r.BandHigh));
         Assert.InRange(r.Median, r.Fastest, r.Slowest);
         Assert.Equal(4, r.CupStyles.Count);
         Assert.Equal(100, r.Styles.Sum(s => s.Wins), 6);

@@ -1,3 +1,4 @@
+using TorsaTec.Design;
 using TorsaTec.Design.Courses;
 using TorsaTec.Design.Skins;
 using TorsaTec.Sim;
@@ -20,6 +21,34 @@ public class ShippedPackFilesTests
         var plan = TrackPlan.ReadCatalog(File.ReadAllText(Shipped(TrackPlan.PlanFile)));
         Assert.Equal(4, plan.TimeBands.Count);
         Assert.Equal(plan.Regions[0].Key, plan.Venue("brookside")!.Region);
+    }
+
+    [Fact]
+    public void EveryShippedCourseWinsInsideItsTimeBand()
+    {
+        using var repo = new RepoCopy();
+        var ws = repo.Workspace();
+        var pack = WorkspaceContent.Pack(ws, true);
+        var tracks = TrackPlan.Tracks(ws);
+        // The title's region holds at least two courses of its own, in its folder.
+        Assert.True(tracks.Count(t => t.Region == "kanto" && !CourseBook.IsPrototype(t) && t.File.Contains("/kanto/")) >= 2);
+        foreach (var track in tracks)
+        {
+            var r = TrackCheck.Run(pack, track, TrackPlan.Catalog(ws), RaceRules.Playtest, 3,
+                TrackCheck.LeaderTarget(ws), null, null, CancellationToken.None);
+            Assert.True(r.InBand, $"{track.Course.Key} won in {r.Median:0.0} s, outside {r.BandLow}-{r.BandHigh}");
+        }
+    }
+
+    [Fact]
+    public void AVenueAddedThroughTheRuleSetsPassesTheContentCheck()
+    {
+        using var repo = new RepoCopy();
+        var ws = repo.Workspace();
+        Assert.DoesNotContain(ContentCheck.Run(ws), i => i.Severity == Severity.Error);
+        var key = CourseSets.Venues.Add(ws, "Quiet Fen");
+        Assert.Equal("kanto", TrackPlan.Catalog(ws).Venue(key)!.Region);
+        Assert.DoesNotContain(ContentCheck.Run(ws), i => i.Severity == Severity.Error);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using TorsaTec.Art.Dressing;
+using TorsaTec.Art.Kit;
 using TorsaTec.Sim;
 using ShippedPack = TorsaTec.Tests.Sim.Shipped;
 
@@ -22,6 +24,21 @@ public class ShippedCourseTests
         Assert.Equal("intro-film-road", course.Key);
         Assert.Equal(800, course.Length);
         Assert.Equal(SegmentKind.Final, course.Segments[^1].Kind);
+        // The intro film turns the kit on: its road's venue has a kit finish gate and its theme a dress.
+        Assert.True(FinishGates.Has(course.Venue));
+        using var themes = JsonDocument.Parse(File.ReadAllText(Shipped("game/content/tiles/themes/film.json")));
+        var dress = themes.RootElement.GetProperty("courses").GetProperty(course.Key).GetProperty("dress");
+        var look = new CourseDress(dress.GetProperty("look").GetString()!, dress.GetProperty("under").GetString()!);
+        Assert.NotNull(look.Open);
+        Assert.NotNull(look.Below);
+    }
+
+    [Fact]
+    public void TheViewersDefaultCourseRacesFromTheTopLevelPack()
+    {
+        var setup = FieldBuilder.Build(ShippedPack.Pack, "indigo-grand-prix", 15, rules: RaceRules.Playtest);
+        var result = RaceSimulator.Run(ShippedPack.Pack, setup);
+        Assert.Equal(FieldBuilder.FieldSize, result.Placings.Length);
     }
 
     [Fact]
@@ -52,5 +69,6 @@ public class ShippedCourseTests
         Assert.Empty(release.Check(pack.AllSpecies));
         Assert.Equal(pack.AllSpecies.Count, pack.Species.Count);
         Assert.True(release.RacesIn("meadowland"));
+        Assert.True(release.RacesIn("kanto"));
     }
 }
