@@ -1066,7 +1066,7 @@ public static partial class ContentCheck
         var facilities = career.Rules.Facilities.Select(f => f.Key).ToHashSet();
         foreach (var (key, special) in career.Partners.Specialties)
         {
-            if (!pack.TypeChart.Types.Contains(key)) add(Severity.Error, "Companions", "game/content/career/partners.json", key, "Has a specialty but isn't a type.");
+            if (!species.ContainsKey(key)) add(Severity.Error, "Companions", "game/content/career/partners.json", key, "Has a specialty but isn't on the roster.");
             if (!facilities.Contains(special)) add(Severity.Error, "Companions", "game/content/career/partners.json", name(key), $"Specialty '{special}' isn't a training facility ({string.Join(", ", facilities)}).");
         }
         foreach (var key in career.Partners.AutoDeck.Where(k => !species.ContainsKey(k)))

@@ -122,13 +122,12 @@ public sealed partial class CareerContent
 
     private CareerContent FromCardsOf() => WithCards(CardsFor(null));
 
-    /// <summary>The facility a species is a partner for: the one its type's specialty names, else the one training its best stat.</summary>
+    /// <summary>The facility a species is a partner for: the one its specialty in partners.json names, else the one training its best stat.</summary>
     public int Specialty(Species species)
     {
-        foreach (var type in species.Types)
-            if (Partners.Specialties?.GetValueOrDefault(type) is { } key
-                && Array.FindIndex(Rules.Facilities, f => f.Key == key) is var i and >= 0)
-                return i;
+        if (Partners.Specialties?.GetValueOrDefault(species.Key) is { } key
+            && Array.FindIndex(Rules.Facilities, f => f.Key == key) is var i and >= 0)
+            return i;
         var best = Enumerable.Range(0, 5).MaxBy(s => species.Stats[s]);
         return Math.Max(0, Array.FindIndex(Rules.Facilities, f => (int)f.Stat == best));
     }

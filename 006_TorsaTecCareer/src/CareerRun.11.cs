@@ -300,6 +300,14 @@ public sealed partial class CareerRun
 {
     /// <summary>The catch odds of a species on the run's balls.</summary>
     private CaptureOdds CaptureOf(string species) => new(Content.Wild.Capture(species), Content.WildRules);
+
+    /// <summary>How far along its evolution line a species is: 0 for a first form.</summary>
+    private int StageOf(string species)
+    {
+        var stage = 0;
+        for (; stage < 8 && Content.Evolutions.Into(species) is { } e; stage++) species = e.From;
+        return stage;
+    }
 }
 
 /// <summary>A species' capture number (1-255) read against a career's balls.</summary>
@@ -330,7 +338,7 @@ public sealed partial class CareerRun
 
 public sealed partial class CareerRun
 {
-    /// <summary>How far a skill's style lies from a build's: 0 on it, 2 a style away, 7 for a key that names no style.</summary>
+    /// <summary>How far a skill's style (the Sim's name, frontRunner …) lies from a build's: 0 on it, 2 a style away, 7 for a key that names no style.</summary>
     private static int StyleGrade(RunningStyle build, string key) =>
-        Apts.Parse(key) is Apt a && Apts.StyleOf(a) is { } style ? Math.Abs((int)style - (int)build) * 2 : 7;
+        Enum.TryParse<RunningStyle>(key, true, out var style) && Enum.IsDefined(style) ? Math.Abs((int)style - (int)build) * 2 : 7;
 }

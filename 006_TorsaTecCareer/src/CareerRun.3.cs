@@ -200,7 +200,7 @@ public sealed partial class CareerRun
         // s counts from seat 1, so species[s + 1] lines up with the entry.
         var rivalView = entries.Skip(1).Select((e, s) => new RivalPreview(species[s + 1].Key, species[s + 1].Name, TotalOf(e.Stats),
             RatingOf(species[s + 1], raced[s + 1], e.Mood ?? Mood.Normal, rivalSkills), e.Style, e.Shiny, e.Savvy)
-        { Item = e.Item, Plan = e.Plan }).ToArray();
+        { Item = e.Item, Plan = e.Plan, Named = Named(s + 1)?.Now.Line.Name, Regular = Named(s + 1) is { Slot: >= 0 } n ? n.Slot : null }).ToArray();
 
         RivalCard? rival4 = null;
         if (w > 0)

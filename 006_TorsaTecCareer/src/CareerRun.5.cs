@@ -295,7 +295,7 @@ public sealed partial class CareerRun
         // 2 + 1 = 3. Max(1, ...) keeps the modulus from being zero when StayMax is below StayMin.
         var stay = rarity.StayMin + (int)(draws.Stay % (ulong)Math.Max(1, rarity.StayMax - rarity.StayMin + 1));
         return (new WildSighting(turn, facility.Key, chosen.Species, entry.Level, chosen.Rarity,
-            draws.Shiny == 0, stay, 0, false) { Source = camp != null ? "camp" : null }, true);
+            draws.Shiny == 0, stay, 0, false) { Source = camp != null ? "camp" : null, Stage = StageOf(chosen.Species) }, true);
     }
 
     // A promised wild whose window covers this turn and that hasn't spawned yet. Its level
@@ -322,7 +322,7 @@ public sealed partial class CareerRun
             var stay = source == "lure" ? Math.Max(1, Content.Lures.Stay)
                 : rarity.StayMin + (int)(d.Stay % (ulong)Math.Max(1, rarity.StayMax - rarity.StayMin + 1));
             return new WildSighting(turn, pick.Facility, pick.Species, level,
-                rarity.Key, d.Shiny == 0, stay, 0, false) { Source = source };
+                rarity.Key, d.Shiny == 0, stay, 0, false) { Source = source, Stage = StageOf(pick.Species) };
         }
         return null;
     }

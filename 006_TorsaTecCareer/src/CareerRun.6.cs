@@ -378,7 +378,7 @@ public sealed partial class CareerRun
                         // "rare".
                         var tier = rule.Rarity ?? Content.WildRules.TierList.LastOrDefault()?.Key ?? "rare";
                         // Spotlight visitors match the racer's level, clamped to 1 to 100.
-                        var found = new WildSighting(State.Turn, facility, known, Math.Clamp(State.Level, 1, 100), tier, d.Shiny == 0, 1, 0, false);
+                        var found = new WildSighting(State.Turn, facility, known, Math.Clamp(State.Level, 1, 100), tier, d.Shiny == 0, 1, 0, false) { Stage = StageOf(known) };
                         return Meet(State.Turn, "spotlight", rule, found, d, rng, now.Key, CareerShown.Shown(now));
                     }
                 }
@@ -420,7 +420,7 @@ public sealed partial class CareerRun
         var eligible = list.Where(e => e.Min <= reach).ToList();
         if (eligible.Count == 0) return null;
         var (entry, level) = PickWild(eligible, d.Tier, d.Species, d.Level, null);
-        return new WildSighting(State.Turn, facility, entry.Species, level, entry.Rarity, d.Shiny == 0, 1, 0, false);
+        return new WildSighting(State.Turn, facility, entry.Species, level, entry.Rarity, d.Shiny == 0, 1, 0, false) { Stage = StageOf(entry.Species) };
     }
 
     /// <summary>What meeting one came to — who they are met, what it left behind, and the words for that.</summary>

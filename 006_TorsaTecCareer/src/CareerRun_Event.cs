@@ -158,9 +158,9 @@ public sealed partial class CareerRun
         // An evolution from the answer itself wins; the one from levelling up through exp is
         // reported only when there was none.
         ev2 ??= evCatch;
-        // The chosen marker is stored on the record and appended to the choices, so a replay runs
-        // this same answer again.
-        State.Events = State.Events.Select(e => e == r ? e with { Chosen = $"{EventPrefix}{r.Key}:{choice}" } : e).ToArray();
+        // The answer and its outcome are stored on the record, which then reads as answered, and the
+        // marker is appended to the choices, so a replay runs this same answer again.
+        State.Events = State.Events.Select(e => e == r ? e with { Choice = choice, Outcome = k } : e).ToArray();
         _choices.Add($"{EventPrefix}{r.Key}:{choice}");
         PartnerEvolution? partner = null;
         if (partnerTo != null || stays)
@@ -242,15 +242,16 @@ public sealed partial class CareerRun
     ShopSkill ShopItem(SkillInfo s)
     {
         var hint = Content.Partners.Hint;
-        int earned = State.SkillHints.GetValueOrDefault(s.Key, 0), price = hint.Discount(earned);
+        int earned = State.SkillHints.GetValueOrDefault(s.Key, 0), off = hint.Discount(earned), price = s.Cost * (100 - off) / 100;
         bool have = State.Skills.Contains(s.Key);
         bool better = have && Pack.Skills.Values.Any(v => v.Upgrades == s.Key);
         // A star skill can't be bought until at least one hint for it has been earned.
         bool star = s.Star && earned == 0;
         var next = s.Upgrades != null && Pack.Skills.TryGetValue(s.Upgrades, out var n) ? n : null;
-        // Buying a skill whose base isn't owned also charges the base's discounted price, since
+        // The price is the list cost less the hint level's discount, in percent. Buying a skill
+        // whose base isn't owned also charges the base's discounted price, since
         // Buy adds the base too.
-        int cost = price + (next is not null && !State.Skills.Contains(next.Key) ? hint.Discount(State.SkillHints.GetValueOrDefault(next.Key, 0)) : 0);
+        int cost = price + (next is not null && !State.Skills.Contains(next.Key) ? next.Cost * (100 - hint.Discount(State.SkillHints.GetValueOrDefault(next.Key, 0))) / 100 : 0);
         bool fits = SkillTriggers.Usable(s, Content.Scenario.Rules);
         string? why = !Content.Scenario.Rules.Skills ? CareerText.Format("skill-shop.no-skills", ("scenario", CareerShown.ShownName(Content.Scenario)))
             : have ? CareerText.Get(better ? "skill-shop.replaced" : "skill-shop.learned")
@@ -258,7 +259,7 @@ public sealed partial class CareerRun
             : !Stocked(s) ? CareerText.Get("skill-shop.not-stocked")
             : !fits ? CareerText.Format(s.When.Contains("dueling") ? "skill-shop.no-duels" : "skill-shop.no-cornering", ("scenario", CareerShown.ShownName(Content.Scenario)))
             : cost > State.SkillPoints ? CareerText.Format("skill-shop.costs", ("price", cost), ("points", State.SkillPoints)) : null;
-        return new ShopSkill(s, s.Cost, earned, price, cost, have, better, fits, why);
+        return new ShopSkill(s, s.Cost, earned, off, cost, have, better, fits, why);
     }
 
     // Who a partner's species is, said the way the rest of the screen says it: the pack's name

@@ -27,7 +27,4 @@ public sealed record EventRecord(
     /// unanswered.
     /// </summary>
     [JsonIgnore] public bool Answered => Choice >= 0;
-
-    /// <summary>The choice the event was answered with, as recorded.</summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public string? Chosen { get; init; }
 }

@@ -13,6 +13,7 @@ public class CareerRunTests
             var race = run.Preview().Options.FirstOrDefault(o => o.Action.Kind == ActionKind.Race);
             if (race is not null) return race.Action;
             run.Play(CareerAction.Rest);
+            if (run.PendingEvent is not null) run.ChooseEvent(0);
         }
     }
 
@@ -27,7 +28,8 @@ public class CareerRunTests
 
         Assert.Equal(1, report.Turn);
         Assert.Equal(2, run.State.Turn);
-        Assert.True(report.Failed || run.State.StatTotal > before);
+        Assert.False(report.Failed);
+        Assert.True(run.State.StatTotal > before);
     }
 
     [Fact]
@@ -70,11 +72,72 @@ public class CareerRunTests
     }
 
     [Fact]
-    public void TheSteadyBotPlaysTheCareerToItsEnd()
+    public void TheSteadyBotPlaysTheCareerToItsEndAndItsHaulGrowsABondAndCountsACup()
     {
-        var run = CareerPolicies.PlayOut(Shipped.Begin(3), CareerPolicies.Get("steady", 3));
+        var collection = new CareerCollection();
+        foreach (var key in new[] { "emberkit", "rillfin" }) collection.Add(key, EntryOrigin.Starter, 1, false, null, 3, false);
+        var start = CareerSetup.Start("emberkit", 3, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
+        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 3));
         Assert.True(run.IsOver);
-        Assert.NotEmpty(run.State.Races);
+        Assert.Equal(Shipped.Content.Scenario.Races.Length, run.State.Races.Length);
+        Assert.NotEmpty(run.State.Skills);
+
+        var haul = collection.Take(run);
+        Assert.Contains(haul.Bonds, b => b.Species == "rillfin" && b.To > b.From);
+        Assert.True(RacingDex.Read(Shipped.Pack, Shipped.Content, DexRules.Load(Shipped.Dir), collection).Won > 0);
+        Assert.NotNull(CoachPicks.Lessons(Shipped.Content, collection.Hall[0], Shipped.Pack));
+        var line = HallOfFame.Line(collection.Hall[0], Shipped.Content, Shipped.Pack);
+        Assert.StartsWith("Emberkit", line);
+        Assert.DoesNotContain("hall-lib.", line);
+    }
+
+    [Fact]
+    public void AnAnsweredEventClearsAndTheNextTurnPlays()
+    {
+        var run = Shipped.Begin(3);
+        while (run.PendingEvent is null) run.Play(CareerAction.Rest);
+        var answer = run.ChooseEvent(0);
+        Assert.Null(run.PendingEvent);
+        Assert.Throws<InvalidOperationException>(() => run.ChooseEvent(0));
+        Assert.Equal(answer.Turn + 1, run.Play(CareerAction.Rest).Turn);
+    }
+
+    [Fact]
+    public void TheShopSellsASkillAtItsListCostWithoutHints()
+    {
+        var run = Shipped.Begin();
+        var policy = CareerPolicies.Get("steady", 7);
+        while (!run.Shop().Any(s => s.CanBuy)) CareerPolicies.PlayTurn(run, policy);
+        var skill = run.Shop().First(s => s.CanBuy);
+        var points = run.State.SkillPoints;
+        Assert.Equal(skill.Skill.Cost, skill.Price);
+        run.Buy(skill.Key);
+        Assert.Equal(points - skill.Skill.Cost, run.State.SkillPoints);
+    }
+
+    [Fact]
+    public void ATurnRetoldReadsAsEnglish()
+    {
+        var run = Shipped.Begin();
+        run.Play(run.Preview().Options.First(o => o.Action.Kind == ActionKind.Train).Action);
+        var told = CareerHistory.Retell(Shipped.Content, Shipped.Pack, run.Save()).Reports[0].Text;
+        Assert.StartsWith("Trained at the ", told);
+    }
+
+    [Fact]
+    public void TheShippedContentHoldsEveryFileTheGameReadsAndEachTurnsItsJobOn()
+    {
+        var source = File.ReadAllText(Path.Combine(Shipped.Dir, "..", "..", "src", "CareerFiles.cs"));
+        var read = System.Text.RegularExpressions.Regex.Matches(source, @"res://content/career/([\w-]+\.json)").Select(m => m.Groups[1].Value).Distinct();
+        foreach (var file in read.Where(f => !f.EndsWith("-v6.json") && !f.EndsWith("-v9.json") && f != "titles.json"))
+            Assert.True(File.Exists(Path.Combine(Shipped.Dir, file)), file);
+        var content = Shipped.Content;
+        Assert.NotEmpty(content.Evolutions.All);
+        Assert.NotNull(content.WildRegion);
+        Assert.True(content.Coaches.On);
+        Assert.NotNull(content.Cards.For("rillfin"));
+        Assert.Empty(content.CheckEvents(Shipped.Pack));
+        Assert.Empty(content.CheckIndividual());
     }
 }
 
@@ -105,5 +168,32 @@ public class CareerRuleTests
         Assert.Throws<FileNotFoundException>(() => CareerContent.Load(dir));
         File.Copy(Path.Combine(Shipped.Dir, "scenario.json"), Path.Combine(dir, "scenario.json"));
         Assert.Equal(Shipped.Content.Scenario.Races.Length, CareerContent.Load(dir).Scenario.Races.Length);
+    }
+}
+
+public class CareerRivalAndSkillTests
+{
+    [Fact]
+    public void APartnerSpecialtyIsKeyedByItsSpecies()
+    {
+        var content = Shipped.Content;
+        var hill = Array.FindIndex(content.Rules.Facilities, f => f.Key == "hill");
+        Assert.Equal(hill, content.Specialty(Shipped.Pack.GetSpecies("mossback")));
+    }
+
+    [Fact]
+    public void AStyleSkillUnderTheSimsStyleNameFitsTheBuild()
+    {
+        var run = Shipped.Begin();
+        Assert.Contains(run.OwnSkills, k => Shipped.Pack.Skills[k].Style is not null);
+    }
+
+    [Fact]
+    public void AWildSightingCarriesItsStageAlongTheEvolutionLine()
+    {
+        var sightings = Enumerable.Range(1, 12).SelectMany(seed =>
+            CareerPolicies.PlayOut(Shipped.Begin((ulong)seed), CareerPolicies.Get("steady", (ulong)seed)).State.Sightings).ToList();
+        Assert.Contains(sightings, w => Shipped.Content.Evolutions.Into(w.Species) is not null);
+        Assert.All(sightings, w => Assert.Equal(Shipped.Content.Evolutions.Into(w.Species) is null ? 0 : 1, w.Stage));
     }
 }
