@@ -197,3 +197,30 @@ public class CareerRivalAndSkillTests
         Assert.All(sightings, w => Assert.Equal(Shipped.Content.Evolutions.Into(w.Species) is null ? 0 : 1, w.Stage));
     }
 }
+
+public class CareerRivalPreviewTests
+{
+    [Fact]
+    public void TheRivalPreviewsMarkTheNamedRivalAndTheRegular()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in Directory.GetFiles(Shipped.Dir, "*.json")) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+        var scenario = File.ReadAllText(Path.Combine(dir, "scenario.json"));
+        var distance = Shipped.Pack.GetCourse("willow-bend").DistanceClass.ToString();
+        File.WriteAllText(Path.Combine(dir, "scenario.json"), scenario.TrimEnd().TrimEnd('}') + $$"""
+            , "bigGoals": ["meadow-debut", "meadow-final"],
+            "rival": { "pool": [{ "name": "Wren", "species": "voltwick" }], "grows": [], "lead": [100], "levels": [{ "turn": 1, "level": 5 }], "odds": "rare",
+              "regulars": [{ "name": "Ash", "species": "cragling", "lead": [100], "distances": ["{{distance}}"] }] } }
+            """);
+        var content = CareerContent.Load(dir);
+        var run = CareerRun.Begin(content, Shipped.Pack, CareerSetup.Start("emberkit", 7, [], pack: Shipped.Pack, content: content));
+        while (run.State.Turn < 6)
+        {
+            run.Play(CareerAction.Rest);
+            if (run.PendingEvent is not null) run.ChooseEvent(0);
+        }
+        var rivals = run.PreviewRace("meadow-debut").Rivals;
+        Assert.Contains(rivals, r => r is { Named: "Wren", Regular: null });
+        Assert.Contains(rivals, r => r is { Named: "Ash", Regular: 0 });
+    }
+}
