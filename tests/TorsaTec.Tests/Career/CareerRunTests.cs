@@ -72,7 +72,7 @@ public class CareerRunTests
     }
 
     [Fact]
-    public void TheSteadyBotPlaysTheCareerToItsEndAndItsHaulGrowsABondAndCountsACup()
+    public void TheSteadyBotPlaysTheCareerToItsEnd()
     {
         var collection = new CareerCollection();
         foreach (var key in new[] { "emberkit", "rillfin" }) collection.Add(key, EntryOrigin.Starter, 1, false, null, 3, false);
