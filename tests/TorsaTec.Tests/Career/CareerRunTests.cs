@@ -76,8 +76,8 @@ public class CareerRunTests
     {
         var collection = new CareerCollection();
         foreach (var key in new[] { "emberkit", "rillfin" }) collection.Add(key, EntryOrigin.Starter, 1, false, null, 3, false);
-        var start = CareerSetup.Start("emberkit", 3, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
-        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 3));
+        var start = CareerSetup.Start("emberkit", 5, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
+        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 5));
         Assert.True(run.IsOver);
         Assert.Equal(Shipped.Content.Scenario.Races.Length, run.State.Races.Length);
         Assert.NotEmpty(run.State.Skills);
