@@ -274,6 +274,8 @@ internal static class SceneryInputs
         @"game/content/tiles/dtef/MtHorn.png 9267164183228ed4",
         @"game/content/tiles/dtef/NorthernDesert1.png adaaf0d8c7864297",
         @"game/content/tiles/dtef/PlainTiles.png b7b99e6da9373ea9",
+        @"game/content/tiles/items/Berry_Oran.png 1ee2d9c10d75d0e4",
+        @"game/content/tiles/items/Berry_Sitrus.png 6331fb7315d71bb1",
         @"game/content/tiles/objects/Fence.png 10710bba02f95311",
         @"game/content/tiles/objects/Hedge.png 80d8a8b67a5c8dc6",
         @"game/content/tiles/objects/House_Normal.png a1835d9874ede937",
@@ -360,12 +362,12 @@ internal static class SceneryInputs
     /// that the check lets through.</summary>
     internal static readonly string[] Settled =
     {
+        "TorsaTec.Art.Dressing.CourseGround._layout",
         "TorsaTec.Game.Art.ArtCourse.<On>k__BackingField",
         "TorsaTec.Game.Hd2d.BakedScenery.Folder",
         "TorsaTec.Game.Hd2d.Hd2dCurve.Banking",
         "TorsaTec.Game.Hd2d.Hd2dCurve.On",
         "TorsaTec.Game.Hd2d.Hd2dTerrain.<ArtClock>k__BackingField",
-        "TorsaTec.Game.Hd2d.Hd2dTerrain.Baking",
         "TorsaTec.Game.Hd2d.Hd2dTerrain.Bends",
         "TorsaTec.Game.Hd2d.Hd2dTerrain.Crowd",
         "TorsaTec.Game.Hd2d.Hd2dTerrain.Geometry",
@@ -373,15 +375,12 @@ internal static class SceneryInputs
         "TorsaTec.Game.Hd2d.Hd2dTerrain.Teams",
         "TorsaTec.Game.Hd2d.Hd2dTerrain.Theme",
         "TorsaTec.Game.Hd2d.Hd2dTerrain._furniture",
-        "TorsaTec.Game.Hd2d.Hd2dTerrain._pieceBoxes",
         "TorsaTec.Game.Hd2d.Hd2dTerrain._wildRoot",
-        "TorsaTec.Game.Hd2d.Hd2dTerrain/WildOne",
         "TorsaTec.Game.TrackRenderer.FinishStands",
         "TorsaTec.Game.TrackRenderer.GroundForced",
         "TorsaTec.Game.TrackRenderer.SetPieces",
         "TorsaTec.Game.TrackRenderer.Style",
         "TorsaTec.Game.TrackRenderer.StyleForced",
-        "TorsaTec.Game.TrackRenderer.Vista",
     };
 
     private sealed class Reach

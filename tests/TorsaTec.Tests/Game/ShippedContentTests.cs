@@ -65,22 +65,46 @@ public class ShippedContentTests
     }
 
     [Fact]
-    public void TheSceneryInputsStandInThisTreeAndListEveryFileTheSceneryCodeReaches()
+    public void TheSceneryInputsStandInThisTreeAndTheSceneryCheckFindsNoProblems()
     {
         const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         var inputs = typeof(GameText).Assembly.GetType("TorsaTec.Game.Hd2d.SceneryInputs")!;
+        T Of<T>(string name) => (T)inputs.GetField(name, Hidden)!.GetValue(null)!;
         var repo = Path.GetDirectoryName(Shipped("game"))!;
-        var listed = ((string[])inputs.GetField("Files", Hidden)!.GetValue(null)!).Select(f => f[..f.LastIndexOf(' ')]).ToHashSet();
+        var listed = Of<string[]>("Files").Select(f => f[..f.LastIndexOf(' ')]).ToHashSet();
         Assert.All(listed, f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
-        // The check's own walk, from its roots over the game's assemblies and debug files beside this test.
+        // Check's own walk and its checks, all but the engine's paths and log, over the game's
+        // assemblies and debug files beside this test.
         var reachType = inputs.GetNestedType("Reach", BindingFlags.NonPublic)!;
         var reach = Activator.CreateInstance(reachType, AppContext.BaseDirectory)!;
-        foreach (var (type, method) in ((string, string)[])inputs.GetField("Roots", Hidden)!.GetValue(null)!)
+        T In<T>(string name) => (T)(reachType.GetField(name, Hidden)?.GetValue(reach) ?? reachType.GetProperty(name, Hidden)!.GetValue(reach)!);
+        foreach (var (type, method) in Of<(string, string)[]>("Roots"))
             reachType.GetMethod("Root")!.Invoke(reach, [type, method]);
         reachType.GetMethod("Run")!.Invoke(reach, null);
-        var reached = ((HashSet<string>)reachType.GetField("Documents", Hidden)!.GetValue(reach)!)
+        var problems = In<HashSet<string>>("Documents")
             .Select(d => Path.GetRelativePath(repo, d).Replace('\\', '/'))
-            .Where(r => !r.StartsWith("../") && !r.Contains("/obj/") && !r.Contains("/.godot/") && File.Exists(Path.Combine(repo, r)));
-        Assert.Empty(reached.Where(r => !listed.Contains(r)));
+            .Where(r => !r.StartsWith("../") && !r.Contains("/obj/") && !r.Contains("/.godot/") && File.Exists(Path.Combine(repo, r)))
+            .Where(r => !listed.Contains(r)).Select(r => "code " + r).ToList();
+        foreach (var named in In<HashSet<string>>("Paths"))
+        {
+            var path = named.StartsWith("res://") ? named : new[] { "res://content/" + named, "res://content/pokemon/" + named }
+                .FirstOrDefault(p => Path.Exists(Path.Combine(repo, "game", p[6..])));
+            if (path == null || Of<string[]>("Live").Any(l => l.StartsWith('=') ? path == l[1..] : path.StartsWith(l))) continue;
+            var file = "game/" + path[6..];
+            if (!(path.EndsWith('/') || Path.GetExtension(path).Length == 0)) { if (!listed.Contains(file)) problems.Add("file " + path); }
+            else if (!Directory.Exists(Path.Combine(repo, file))) problems.Add("folder " + path);
+            else problems.AddRange(Directory.EnumerateFiles(Path.Combine(repo, file), "*", SearchOption.AllDirectories)
+                .Where(f => !f.EndsWith(".import") && !f.EndsWith(".uid") && !f.EndsWith(".md"))
+                .Select(f => Path.GetRelativePath(repo, f).Replace('\\', '/')).Where(f => !listed.Contains(f)).Select(f => "file " + f));
+        }
+        problems.AddRange(Of<string[]>("Stops").Where(s => !In<HashSet<string>>("StopsMet").Contains(s)).Select(s => "stop " + s));
+        problems.AddRange(In<SortedDictionary<string, string>>("ForbiddenMet").Select(f => $"forbidden {f.Key} (by {f.Value})"));
+        problems.AddRange(Of<string[]>("Forbidden").Where(f => !(bool)reachType.GetMethod("Names")!.Invoke(reach, [f])!).Select(f => "forbidden " + f));
+        var settled = Of<string[]>("Settled");
+        foreach (var (field, writer) in (SortedDictionary<string, string>)reachType.GetMethod("SetOutside")!.Invoke(reach, null)!)
+            if (!settled.Contains(field) && !settled.Contains(field[..field.LastIndexOf('.')])) problems.Add($"field {field} (set by {writer})");
+        var read = In<HashSet<string>>("FieldsReadNames");
+        problems.AddRange(settled.Where(f => !read.Contains(f) && !read.Any(r => r.StartsWith(f + "."))).Select(f => "settled " + f));
+        Assert.Empty(problems);
     }
 }
