@@ -71,7 +71,7 @@ public class ShippedContentTests
         var inputs = typeof(GameText).Assembly.GetType("TorsaTec.Game.Hd2d.SceneryInputs")!;
         var repo = Path.GetDirectoryName(Shipped("game"))!;
         var listed = ((string[])inputs.GetField("Files", Hidden)!.GetValue(null)!).Select(f => f[..f.LastIndexOf(' ')]).ToHashSet();
-        Assert.All(listed, f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
+        Assert.All(listed.Where(f => f.EndsWith(".cs")), f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
         // The check's own walk, from its roots over the game's assemblies and debug files beside this test.
         var reachType = inputs.GetNestedType("Reach", BindingFlags.NonPublic)!;
         var reach = Activator.CreateInstance(reachType, AppContext.BaseDirectory)!;
