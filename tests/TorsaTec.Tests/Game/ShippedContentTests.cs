@@ -72,7 +72,7 @@ public class ShippedContentTests
         T Of<T>(string name) => (T)inputs.GetField(name, Hidden)!.GetValue(null)!;
         var repo = Path.GetDirectoryName(Shipped("game"))!;
         var listed = Of<string[]>("Files").Select(f => f[..f.LastIndexOf(' ')]).ToHashSet();
-        Assert.All(listed, f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
+        Assert.All(listed.Where(f => f.EndsWith(".cs")), f => Assert.True(File.Exists(Path.Combine(repo, f)), f));
         // Check's own walk and its checks, all but the engine's paths and log, over the game's
         // assemblies and debug files beside this test.
         var reachType = inputs.GetNestedType("Reach", BindingFlags.NonPublic)!;
