@@ -135,7 +135,9 @@ public class CareerRunTests
         Assert.NotEmpty(content.Evolutions.All);
         Assert.NotNull(content.WildRegion);
         Assert.True(content.Coaches.On);
-        Assert.NotNull(content.Cards.For("rillfin"));
+        // Every species a new collection holds partners with its card's role and effects.
+        var rules = CollectionRules.Load(Shipped.Dir);
+        Assert.All(rules.StarterKeys.Concat(rules.Commons), k => Assert.NotEmpty(content.Card(Shipped.Pack.GetSpecies(k), 2).Effects));
         Assert.Empty(content.CheckEvents(Shipped.Pack));
         Assert.Empty(content.CheckIndividual());
     }
