@@ -25,6 +25,8 @@ public class ShippedContentTests
         Assert.Equal("A, B and C", GameTextMarkup.List(["A", "B", "C"], table.Text("list.and.middle")!, table.Text("list.and.end")!));
         Assert.Equal("{n}nd", table.Form("num.ordinal", "two"));
         Assert.Empty(GuidebookIndex.Problems(table));
+        // The guide is called by its species' shipped name.
+        Assert.Equal(ContentPack.Load(Shipped("game/content/pokemon")).GetSpecies("chansey").Name, table.Text("guide.chansey"));
         // The team trials name a day by its three-letter key.
         foreach (var day in Enum.GetValues<DayOfWeek>())
             Assert.NotNull(table.Text("day." + day.ToString()[..3].ToLowerInvariant()));
