@@ -343,7 +343,7 @@ public partial class RecapView : VBoxContainer
 			MouseFilter = MouseFilterEnum.Ignore,
 		};
 		card.AddThemeStyleboxOverride("panel", UiTheme.Box(
-			new Color(UiTheme.Inset, 0.85f), UiTheme.Inset, color, padX: 8, padY: 8));
+			new Color(UiTheme.Inset, 0.85f), UiTheme.Inset, color, border: 5, padX: 8, padY: 8));
 
 		var stack = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
 		stack.AddThemeConstantOverride("separation", 2);
@@ -389,7 +389,7 @@ public partial class MomentCard : PanelContainer
 		// Lit cards become fully opaque with a gold frame; unlit ones stay at 0.85 opacity,
 		// matching the notes below.
 		AddThemeStyleboxOverride("panel", UiTheme.Box(
-			new Color(UiTheme.Inset, lit ? 1f : 0.85f), UiTheme.Inset, lit ? UiTheme.Gold : UiTheme.FrameMid, padX: 8, padY: 8));
+			new Color(UiTheme.Inset, lit ? 1f : 0.85f), UiTheme.Inset, lit ? UiTheme.Gold : UiTheme.FrameMid, border: 6, padX: 8, padY: 8));
 		if (Play is not null) Play.Modulate = lit ? UiTheme.Gold : UiTheme.Muted;
 	}
 

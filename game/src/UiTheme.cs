@@ -117,7 +117,7 @@ public static class UiTheme
     }
 
     /// <summary>A bezel nine-slice; `top` > `fill` is the recessed-bottom used for tabs/buttons.</summary>
-    public static StyleBox Box(Color fill, Color top, Color? outline = null, int padX = 8, int padY = 3)
+    public static StyleBox Box(Color fill, Color top, Color? outline = null, int padX = 8, int padY = 3, int border = 2)
     {
         // Fill, top and outline are all in the key, so every colour combination is cached as a
         // separate texture. A null outline adds nothing to the key and maps to FrameDark.
@@ -125,7 +125,7 @@ public static class UiTheme
         {
             ".DDDD.", "DTTTTD", "DFFFFD", "DFFFFD", "DSSSSD", ".DDDD.",
         }, new() { ['D'] = outline ?? FrameDark, ['T'] = top, ['F'] = fill, ['S'] = fill.Darkened(0.25f) }, 2, padX, padY);
-        return FlatBox(fill, outline, padX, padY);
+        return FlatBox(fill, outline, padX, padY, border);
     }
 
     /// <summary>Gold corners over bare bg: the keyboard/gamepad focus ring.</summary>
@@ -183,11 +183,11 @@ public static class UiTheme
         return s;
     }
 
-    static StyleBox FlatBox(Color fill, Color? outline, int padX, int padY)
+    static StyleBox FlatBox(Color fill, Color? outline, int padX, int padY, int border)
     {
         // With no outline the border width is 0, and the border colour just mirrors the fill. The
         // radius is capped at 6 so small boxes stay box-shaped.
-        var s = Flat(fill, padX + 2, padY + 1, Mathf.Min(Skin.Radius, 6), outline ?? fill, outline != null ? 2 : 0);
+        var s = Flat(fill, padX + 2, padY + 1, Mathf.Min(Skin.Radius, 6), outline ?? fill, outline != null ? border : 0);
         s.Skew = new Vector2(Skin.Skew, 0);
         return s;
     }
