@@ -84,7 +84,8 @@ public static class ArtCourse
         });
     }
 
-    /// <summary>What the course asks of the kit: its ground heights, its extent and its stretches.</summary>
+    /// <summary>What the course asks of the kit: its ground heights, its extent and its stretches, and
+    /// the stands the terrain builds itself (no tree strewn in them).</summary>
     private static CourseLand Land(Hd2dTerrain terrain, float trackZ0, float trackZ1, float nearZ)
     {
         var g = terrain.Geometry;
@@ -106,6 +107,7 @@ public static class ArtCourse
             TrackZ1 = trackZ1,
             LaneZ = Hd2dTerrain.LaneZ,
             Spans = spans,
+            Placed = terrain.Stands(),
         };
     }
 

@@ -104,7 +104,7 @@ public sealed partial class Hd2dTerrain : Node3D {
 	/// </summary>
 	private bool UnderStands(Vector3 at) => !_standsPass && at.Z < -0.8f && at.Z > StandBack - 1.5f && InStands(at.X - 0.5f, at.X + 0.5f);
 
-	private List<(float, float)> Stands() {
+	internal List<(float, float)> Stands() {
 		// Runs are worked out once and cached; later calls return the same list.
 		if (_stands != null) return _stands;
 		_stands = [];
