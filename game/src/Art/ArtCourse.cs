@@ -84,12 +84,15 @@ public static class ArtCourse
         });
     }
 
-    /// <summary>What the course asks of the kit: its ground heights, its extent and its stretches, and
-    /// the stands the terrain builds itself (no tree strewn in them).</summary>
+    /// <summary>What the course asks of the kit: its ground heights, its extent and its stretches, what the
+    /// stretches' dressing lands on it, and the stands the terrain builds itself (no tree strewn in them).</summary>
     private static CourseLand Land(Hd2dTerrain terrain, float trackZ0, float trackZ1, float nearZ)
     {
         var g = terrain.Geometry;
         var spans = new List<Span>();
+        var dressed = Enumerable.Range(0, System.Math.Min(g.Course.Segments.Length, terrain.Theme.Looks.Length))
+            .Where(i => terrain.Theme.Looks[i].Dress != null)
+            .Select(i => (Dress: terrain.Theme.Looks[i].Dress, X0: g.StartX[i] * Hd2dTerrain.U, X1: g.StartX[i + 1] * Hd2dTerrain.U)).ToList();
         for (int i = 0; i < g.Course.Segments.Length; i++)
         {
             var look = i < terrain.Theme.Looks.Length ? terrain.Theme.Looks[i] : null;
@@ -107,6 +110,11 @@ public static class ArtCourse
             TrackZ1 = trackZ1,
             LaneZ = Hd2dTerrain.LaneZ,
             Spans = spans,
+            Land = terrain.Land,
+            Groups = [.. dressed.SelectMany(d => d.Dress.GroupsOnCourse(d.X0, trackZ0))],
+            Pins = [.. dressed.SelectMany(d => d.Dress.PinsOnCourse(d.X0, trackZ0))],
+            Clear = [.. dressed.SelectMany(d => d.Dress.ClearOnCourse(d.X0))],
+            Decks = [.. dressed.Where(d => d.Dress.Decking != null).Select(d => new Deck(d.X0, d.X1, d.Dress.Decking.Value))],
             Placed = terrain.Stands(),
         };
     }
