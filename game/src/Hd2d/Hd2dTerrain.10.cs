@@ -277,7 +277,7 @@ public sealed partial class Hd2dTerrain
         return new Transform3D(new Basis(Vector3.Up, angle + turn), place);
     }
 
-    /// The angle, stepping down from Facing a degree at a time, at which a piece
+    /// The angle, stepping down from 30 degrees a degree at a time, at which a piece
     /// of the given half width, front and depth stays between the stands or bank
     /// limit and the rail or lane limit; where none fits it is not turned.
     private float Turn(float x, float half, float bottom, float front, float depth)
