@@ -33,6 +33,19 @@ public class ShippedContentTests
     }
 
     [Fact]
+    public void EachGuideMeetingOpensTheCardsItNamesInTheirSections()
+    {
+        var table = GameTextTable.ReadFolder(Shipped("game/content/text"));
+        // In a first guided career, meeting the guide opens the pages the meeting names.
+        foreach (var meeting in GuideMeetings.All)
+        {
+            var open = GuidebookIndex.Open(table, GuideProgress.Begin(0).Meet(meeting.Key), 0, []);
+            Assert.All(meeting.Keywords, id => Assert.Contains(id, open));
+        }
+        Assert.All(GuideMeetings.Keywords, id => Assert.Contains(GuidebookIndex.GroupOf(table.Keywords[id]), GuidebookIndex.Groups));
+    }
+
+    [Fact]
     public void SupportersWearTheirTeamsColour()
     {
         var book = PeopleBook.Parse(File.ReadAllText(Shipped("game/content/" + PeopleBook.JsonFile)),
