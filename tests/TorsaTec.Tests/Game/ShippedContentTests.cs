@@ -46,13 +46,15 @@ public class ShippedContentTests
     }
 
     [Fact]
-    public void SupportersWearTheirTeamsColour()
+    public void SupportersWearTheirTeamsColourAndThePhotographerIsAFolk()
     {
         var book = PeopleBook.Parse(File.ReadAllText(Shipped("game/content/" + PeopleBook.JsonFile)),
             File.ReadAllText(Shipped("game/content/" + PeopleBook.PartsFile)));
         var team = Rgba.Hex("2f6fd6");
         var fan = PeoplePainter.Pick(book, new TorsaTec.Art.Rng(3), team, "calm");
         Assert.Contains(fan.Palette, kv => kv.Key != 'f' && kv.Value == team);
+        // The rail and the paddock stand the folk of this name as their photographers.
+        Assert.Contains(book.Folks, f => f.Name == "Photographer");
     }
 
     [Fact]
