@@ -1,7 +1,9 @@
+using TorsaTec.Career;
 using TorsaTec.Design;
 using TorsaTec.Design.Courses;
 using TorsaTec.Design.Skins;
 using TorsaTec.Sim;
+using ShippedCareer = TorsaTec.Tests.Career.Shipped;
 
 namespace TorsaTec.Tests.Design;
 
@@ -60,5 +62,20 @@ public class ShippedPackFilesTests
         Assert.Equal(Skin.RareShinySlot, book.Find("meadow-gleam")!.Slot);
         Assert.NotNull(book.Find("plain"));
         Assert.Equal("body", SkinParts.FromJson(File.ReadAllText(Shipped("game/content/pokemon/skins/0001.json")))!.Parts[0].Name);
+    }
+
+    [Fact]
+    public void AFinishedCareerEarnsASpecialLookThatCarriesAnEffect()
+    {
+        var book = SkinBook.Load(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Shipped(SkinBook.File))!, "../../..")));
+        var collection = new CareerCollection();
+        collection.Take(CareerPolicies.PlayOut(ShippedCareer.Begin(5), CareerPolicies.Get("steady", 5)));
+        int Dex(string key) => ShippedCareer.Pack.FindSpecies(key)?.Id ?? 0;
+        // As the wardrobe reads it after the career: the earned skin the reveal opens on, and its look.
+        var progress = SkinUnlocks.Read(book.Skins, collection.Hall, Dex);
+        var earned = Assert.Single(progress, p => p.Earned);
+        Assert.NotEmpty(earned.Skin.Effects);
+        var looks = RacerLooks.For([Dex("emberkit")], book, progress, collection.Entries, collection.Hall, Dex);
+        Assert.Contains(looks, l => l is { Kind: LookKind.Special, Owned: true } && l.Skin == earned.Skin);
     }
 }
