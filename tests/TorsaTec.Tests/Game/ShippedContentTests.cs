@@ -33,13 +33,28 @@ public class ShippedContentTests
     }
 
     [Fact]
-    public void SupportersWearTheirTeamsColour()
+    public void EachGuideMeetingOpensTheCardsItNamesInTheirSections()
+    {
+        var table = GameTextTable.ReadFolder(Shipped("game/content/text"));
+        // In a first guided career, meeting the guide opens the pages the meeting names.
+        foreach (var meeting in GuideMeetings.All)
+        {
+            var open = GuidebookIndex.Open(table, GuideProgress.Begin(0).Meet(meeting.Key), 0, []);
+            Assert.All(meeting.Keywords, id => Assert.Contains(id, open));
+        }
+        Assert.All(GuideMeetings.Keywords, id => Assert.Contains(GuidebookIndex.GroupOf(table.Keywords[id]), GuidebookIndex.Groups));
+    }
+
+    [Fact]
+    public void SupportersWearTheirTeamsColourAndThePhotographerIsAFolk()
     {
         var book = PeopleBook.Parse(File.ReadAllText(Shipped("game/content/" + PeopleBook.JsonFile)),
             File.ReadAllText(Shipped("game/content/" + PeopleBook.PartsFile)));
         var team = Rgba.Hex("2f6fd6");
         var fan = PeoplePainter.Pick(book, new TorsaTec.Art.Rng(3), team, "calm");
         Assert.Contains(fan.Palette, kv => kv.Key != 'f' && kv.Value == team);
+        // The rail and the paddock stand the folk of this name as their photographers.
+        Assert.Contains(book.Folks, f => f.Name == "Photographer");
     }
 
     [Fact]
