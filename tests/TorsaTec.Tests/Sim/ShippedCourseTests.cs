@@ -1,6 +1,7 @@
 using System.Text.Json;
 using TorsaTec.Art.Dressing;
 using TorsaTec.Art.Kit;
+using TorsaTec.Career;
 using TorsaTec.Sim;
 using ShippedPack = TorsaTec.Tests.Sim.Shipped;
 
@@ -39,6 +40,21 @@ public class ShippedCourseTests
         var setup = FieldBuilder.Build(ShippedPack.Pack, "indigo-grand-prix", 15, rules: RaceRules.Playtest);
         var result = RaceSimulator.Run(ShippedPack.Pack, setup);
         Assert.Equal(FieldBuilder.FieldSize, result.Placings.Length);
+    }
+
+    [Fact]
+    public void TheShippedCoursesCarryEveryFeatureTheRaceReads()
+    {
+        // The race view's default, the title region's two and the career's: every shipped course is raced.
+        var courses = ContentPack.Load(ShippedPack.Dir, regionCourses: true).Courses;
+        var segments = courses.SelectMany(c => c.Segments).ToList();
+        Assert.Contains(segments, s => s.Fork != null);
+        Assert.Contains(segments, s => s.Obstacle != null);
+        Assert.Contains(segments, s => s.Downhill && s.Bend != 0);
+        Assert.Contains(segments, s => s.Banked && s.Bend != 0);
+        Assert.Contains(segments, s => s.Kind == SegmentKind.Fly);
+        Assert.Contains(segments, s => s.Kind == SegmentKind.Hazard && s.Hazard is not (Hazard.Mud or Hazard.None));
+        Assert.Contains(courses, c => CareerField.AptitudeKind(c) == SegmentKind.Fly);
     }
 
     [Fact]
