@@ -20,11 +20,12 @@ public class ReadoutTests
         var recap = RaceRecap.For(pack, race, last);
         Assert.Equal(12, recap.Place);
 
-        // Every line of the log renders in English, names and all.
+        // Every line of the simulator's own log renders in English, names and all (the content's
+        // own lines carry the pack's words).
         var finish = race.Events.First(e => e.Kind == RaceEventKind.Finish && e.Racer == race.Placings[0]);
         var text = RaceText.English(finish.Line!, pack, i => race.Racers[i].Species.Name);
         Assert.Contains(race.Racers[race.Placings[0]].Species.Name, text);
         Assert.Contains("1st", text);
-        Assert.All(race.Events, e => Assert.Equal(e.Text, RaceText.English(e.Line!, pack, i => race.Racers[i].Species.Name)));
+        Assert.All(race.Events.Where(e => e.Line!.Key.StartsWith("event.")), e => Assert.Equal(e.Text, RaceText.English(e.Line!, pack, i => race.Racers[i].Species.Name)));
     }
 }
