@@ -9,7 +9,9 @@ public class ForecastTests
     {
         var pack = Shipped.Pack;
         // The rain caller at the front of a clear-weather field brings its rain to the gate.
-        var setup = FieldBuilder.Build(pack, Shipped.Course, 3, Weather.Clear, ["mirelurk"], RaceRules.Depth);
+        // With reactive abilities an entry may race its hidden ability, so the rain caller is handed its own.
+        var built = FieldBuilder.Build(pack, Shipped.Course, 3, Weather.Clear, ["mirelurk"], RaceRules.Depth);
+        var setup = built with { Entries = [built.Entries[0] with { Ability = "cloud-caller" }, .. built.Entries[1..]] };
         Assert.Equal((Weather.Rain, 0), RaceSimulator.GateWeather(pack, setup));
 
         // Entry 1 with a nature and a focus of its own.

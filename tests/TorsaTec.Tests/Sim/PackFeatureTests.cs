@@ -28,4 +28,8 @@ public class PackFeatureTests
         Assert.Equal(Race.Racers.Length, fired.Select(e => e.Racer).Distinct().Count());
         Assert.Contains(fired, e => Shipped.Pack.Signatures.Any(s => e.Source == "signature:" + s.Key));
     }
+
+    [Fact]
+    public void TheHiddenAbilityRacesAndItsReactionFires() =>
+        Fired(e => e.Kind == RaceEventKind.Ability && e.Line!.Key.StartsWith("reaction."));
 }
