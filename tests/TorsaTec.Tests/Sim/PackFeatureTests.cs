@@ -32,4 +32,8 @@ public class PackFeatureTests
     [Fact]
     public void TheHiddenAbilityRacesAndItsReactionFires() =>
         Fired(e => e.Kind == RaceEventKind.Ability && e.Line!.Key.StartsWith("reaction."));
+
+    [Fact]
+    public void ACornerSkillFires() =>
+        Fired(e => e.Kind == RaceEventKind.Corner && e.Source.StartsWith("corner:"));
 }
