@@ -36,4 +36,8 @@ public class PackFeatureTests
     [Fact]
     public void ACornerSkillFires() =>
         Fired(e => e.Kind == RaceEventKind.Corner && e.Source.StartsWith("corner:"));
+
+    [Fact]
+    public void TheCoursesTerrainIsCrossed() =>
+        Fired(e => e.Kind == RaceEventKind.Terrain);
 }
