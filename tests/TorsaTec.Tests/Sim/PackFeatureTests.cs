@@ -27,6 +27,14 @@ public class PackFeatureTests
         var fired = Fired(e => e.Kind == RaceEventKind.Signature);
         Assert.Equal(Race.Racers.Length, fired.Select(e => e.Racer).Distinct().Count());
         Assert.Contains(fired, e => Shipped.Pack.Signatures.Any(s => e.Source == "signature:" + s.Key));
+        // The race director's signature card says what each fired one does, in the game's table.
+        var table = GameTextTable.ReadFolder(Path.Combine(Shipped.Dir, "..", "text"));
+        Assert.All(Shipped.Pack.Signatures.Concat(Shipped.Pack.TypeSignatures).Where(s => fired.Any(e => e.Source == "signature:" + s.Key)),
+            s =>
+            {
+                Assert.NotNull(table.Text(SignatureWords.LineKey(s)));
+                Assert.DoesNotContain("{", SignatureWords.Line(s, false, table.Text));
+            });
     }
 
     [Fact]
