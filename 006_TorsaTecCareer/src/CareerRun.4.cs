@@ -21,10 +21,10 @@ public sealed partial class CareerRun
             throw new InvalidOperationException($"Answer the event '{pending.Key}' from turn {pending.Turn} first (ChooseEvent).");
 
         // Only a race needs its key to build the right option list; every other action previews
-        // with an empty key. The chosen action must equal one of these options exactly, so a
-        // caller can't invent gains or a fail percent.
+        // with an empty key. The option the chosen action stands for (style, item and moves cleared)
+        // must be one of these exactly, so a caller can't invent gains or a fail percent.
         var options = Preview(action is { Kind: ActionKind.Race } ? action.RaceKey ?? "" : "");
-        var chosen = options.Options.FirstOrDefault(option => option.Action == action)
+        var chosen = options.Options.FirstOrDefault(option => option.Action == action.Option)
             ?? throw new ArgumentException($"'{action}' isn't an option on turn {State.Turn}.");
         if (action.Item != null && (action.Kind != ActionKind.Race || !CanHold(action.Item)))
             throw new ArgumentException($"'{action}': the racer can't hold '{action.Item}' (the bag has {HeldCount(action.Item)}).");
