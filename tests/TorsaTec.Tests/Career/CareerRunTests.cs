@@ -76,10 +76,11 @@ public class CareerRunTests
     {
         var collection = new CareerCollection();
         foreach (var key in new[] { "emberkit", "rillfin" }) collection.Add(key, EntryOrigin.Starter, 1, false, null, 3, false);
-        var start = CareerSetup.Start("emberkit", 5, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
-        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 5));
+        var start = CareerSetup.Start("emberkit", 1, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
+        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 1));
         Assert.True(run.IsOver);
-        Assert.Equal(Shipped.Content.Scenario.Races.Length, run.State.Races.Length);
+        Assert.Null(run.State.Ended);
+        Assert.All(Shipped.Content.Scenario.Goals, g => Assert.Contains(run.State.Races, r => r.Key == g.Key));
         Assert.NotEmpty(run.State.Skills);
 
         var haul = collection.Take(run);
@@ -87,7 +88,8 @@ public class CareerRunTests
         Assert.True(RacingDex.Read(Shipped.Pack, Shipped.Content, DexRules.Load(Shipped.Dir), collection).Won > 0);
         Assert.NotNull(CoachPicks.Lessons(Shipped.Content, collection.Hall[0], Shipped.Pack));
         var line = HallOfFame.Line(collection.Hall[0], Shipped.Content, Shipped.Pack);
-        Assert.StartsWith("Emberkit", line);
+        // The evolution the career offered at its level was kept.
+        Assert.StartsWith("Cindermane (from Emberkit)", line);
         Assert.DoesNotContain("hall-lib.", line);
     }
 
@@ -129,7 +131,7 @@ public class CareerRunTests
     {
         var source = File.ReadAllText(Path.Combine(Shipped.Dir, "..", "..", "src", "CareerFiles.cs"));
         var read = System.Text.RegularExpressions.Regex.Matches(source, @"res://content/career/([\w-]+\.json)").Select(m => m.Groups[1].Value).Distinct();
-        foreach (var file in read.Where(f => !f.EndsWith("-v6.json") && !f.EndsWith("-v9.json") && f != "titles.json"))
+        foreach (var file in read.Where(f => !f.EndsWith("-v6.json") && !f.EndsWith("-v9.json")))
             Assert.True(File.Exists(Path.Combine(Shipped.Dir, file)), file);
         var content = Shipped.Content;
         Assert.NotEmpty(content.Evolutions.All);
@@ -203,19 +205,9 @@ public class CareerRivalAndSkillTests
 public class CareerRivalPreviewTests
 {
     [Fact]
-    public void TheRivalPreviewsMarkTheNamedRivalAndTheRegular()
+    public void TheRivalAndTheRegularRunTheBigGoalAndTheirPlacingsAreKept()
     {
-        var dir = Directory.CreateTempSubdirectory().FullName;
-        foreach (var file in Directory.GetFiles(Shipped.Dir, "*.json")) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
-        var scenario = File.ReadAllText(Path.Combine(dir, "scenario.json"));
-        var distance = Shipped.Pack.GetCourse("willow-bend").DistanceClass.ToString();
-        File.WriteAllText(Path.Combine(dir, "scenario.json"), scenario.TrimEnd().TrimEnd('}') + $$"""
-            , "bigGoals": ["meadow-debut", "meadow-final"],
-            "rival": { "pool": [{ "name": "Wren", "species": "voltwick" }], "grows": [], "lead": [100], "levels": [{ "turn": 1, "level": 5 }], "odds": "rare",
-              "regulars": [{ "name": "Ash", "species": "cragling", "lead": [100], "distances": ["{{distance}}"] }] } }
-            """);
-        var content = CareerContent.Load(dir);
-        var run = CareerRun.Begin(content, Shipped.Pack, CareerSetup.Start("emberkit", 7, [], pack: Shipped.Pack, content: content));
+        var run = Shipped.Begin();
         while (run.State.Turn < 6)
         {
             run.Play(CareerAction.Rest);
@@ -224,5 +216,10 @@ public class CareerRivalPreviewTests
         var rivals = run.PreviewRace("meadow-debut").Rivals;
         Assert.Contains(rivals, r => r is { Named: "Wren", Regular: null });
         Assert.Contains(rivals, r => r is { Named: "Ash", Regular: 0 });
+
+        var report = run.Play(CareerAction.Race("meadow-debut"));
+        Assert.True(report.RivalPlacing > 0);
+        Assert.Equal(report.RivalPlacing, run.State.Races[0].Rival);
+        Assert.True(report.RegularPlacings[0] > 0);
     }
 }
