@@ -215,7 +215,7 @@ public class CareerRivalPreviewTests
         }
         var rivals = run.PreviewRace("meadow-debut").Rivals;
         Assert.Contains(rivals, r => r is { Named: "Wren", Regular: null });
-        Assert.Contains(rivals, r => r is { Named: "Ash", Regular: 0 });
+        Assert.Contains(rivals, r => r is { Named: "Bramble", Regular: 0 });
 
         var report = run.Play(CareerAction.Race("meadow-debut"));
         Assert.True(report.RivalPlacing > 0);
