@@ -127,8 +127,8 @@ public static class CourseCrossings
                 // Samples are in order along the track. Pairs closer than Neighbours along the
                 // track are skipped, because they belong to the same stretch.
                 if (layout.Along[j] - layout.Along[i] < Neighbours) continue;
-                // Headings are compared by their plain difference, in the same units as MathF.PI.
-                if (MathF.Abs(layout.Heading[j] - layout.Heading[i]) < MathF.PI / 2) continue;
+                // Headings are compared by their difference wrapped into half a turn either way, in the same units as MathF.PI.
+                if (MathF.Abs(MathF.IEEERemainder(layout.Heading[j] - layout.Heading[i], 2 * MathF.PI)) < MathF.PI / 2) continue;
                 float d = Distance(l0[i], r0[i], l0[j], r0[j]);
                 if (best == null || d < best.Value.Distance) best = (d, i, j);
             }
