@@ -7,9 +7,9 @@ public sealed record SkinImage(byte[] Rgba, int Width, int Height)
     {
         // The box is clamped at the left and top only; width and height are cut at the right and
         // bottom edges, so a box starting off the image is not shifted in.
-        int x = Math.Max(0, cell.X), y = Math.Max(0, cell.Y), w = Math.Min(cell.W, Width - cell.X),
-            h = Math.Min(cell.H, Height - cell.Y);
-        // A box wholly off the right or bottom gives a negative size, clamped here to an empty
+        int x = Math.Max(0, cell.X), y = Math.Max(0, cell.Y), w = Math.Max(0, Math.Min(cell.W, Width - cell.X)),
+            h = Math.Max(0, Math.Min(cell.H, Height - cell.Y));
+        // A box wholly off the right or bottom gives a size clamped to zero, and so an empty
         // array.
         byte[] o = new byte[Math.Max(0, w) * Math.Max(0, h) * 4];
         for (int r = 0; r < h; r++)
