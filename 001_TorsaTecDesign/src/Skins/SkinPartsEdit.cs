@@ -53,7 +53,7 @@ public static class SkinPartsEdit
 			sets.Add([]);
 		}
 		if (from >= 0) sets[from].Remove(hex);
-		sets[into].Add(hex);
+		if (!sets[into].Contains(hex)) sets[into].Add(hex);
 		// With no source set only the target is rewritten; other parts keep their saved numbers
 		// exactly.
 		int[] touched = from >= 0 ? [from, into] : [into];
