@@ -809,6 +809,7 @@ public sealed class AfterimageScene : CutawayScene
                 Ghost(c, frame, at + new Vector2(Mathf.Round(X(s)), 0), 0.7f - step * 0.1f, 0.2f + step * 0.12f, step);
         }
         var now = at + new Vector2(Mathf.Round(X(t)), 0);
+        if (t >= Twin && t < TwinEnd) Twins(c, frame, now, t);
         Sprite.Draw(c, frame, now, Colors.White);
         if (t < 3f) Sprite.Draw(c, frame, now, new Color(1, 1, 1, Bright(0.5f)), true);
     }
