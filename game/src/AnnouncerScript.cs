@@ -107,7 +107,7 @@ public sealed class AnnouncerScript
     /// share a sentence with other words.
     /// </summary>
     static readonly System.Text.RegularExpressions.Regex ShoutPattern =
-        new(@"^\s*\{([ab])([!?])\}\s*$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new(@"^\s*\{([ab])\}([!?])\s*$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>Which racers a sentence asks to be named, in order of appearance.</summary>
     public static IReadOnlyList<char> Slots(string sentence) =>
