@@ -246,7 +246,7 @@ public partial class AnnouncerSubtitles : CanvasLayer
         // The 10 matches the row's separation between chip and text, and the extra 2 leaves slack
         // for rounding. The result is rounded up so the card is never a fraction too narrow.
         float show = System.Math.Min(width, System.MathF.Ceiling(edge + chip + 10 + words + 2));
-        _card.CustomMinimumSize = new Vector2(show, row.Size.Y);
+        _card.CustomMinimumSize = new Vector2(show, 0);
         // This uses the same sum as the card width, so wrapping turns on exactly when the card is
         // held at the cap.
         TextServer.AutowrapMode wrap = edge + chip + 10 + words + 2 > width
