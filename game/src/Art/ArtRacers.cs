@@ -120,11 +120,12 @@ public sealed partial class ArtRacers : Node3D
         if (_camera == null) return;
         Vector3 eye = _camera.GlobalPosition;
         _order.Clear();
-        // Sprites that have been freed are skipped entirely, since touching them in Hide would
-        // fail.
+        // Sprites that have been freed are kept out of Hide, since touching them there would
+        // fail; only their bodies' nodes are hidden.
         foreach (Body b in _bodies)
             if (b.Shown && b.Sprite != null && GodotObject.IsInstanceValid(b.Sprite)) _order.Add(b);
             else if (b.Sprite != null && GodotObject.IsInstanceValid(b.Sprite)) Hide(b);
+            else if (b.Visible) b.Node.Visible = b.Visible = false;
         foreach (Body b in _order) b.Z = Z(b.Sprite);
         // Sorted by summed z, then by tree order, to match the canvas's own draw order.
         _order.Sort(DrawnBefore);
