@@ -363,14 +363,15 @@ public partial class Backdrop : Node2D
     {
         float tile = 24 * scale;
         var color = Colors.White.Lerp(haze, Mathf.Min(tint, 0.92f));
-        // Wrapping at 64 tiles keeps the scroll small. Column hashes are derived from the wrapped
-        // index, so the pattern repeats every 64 tiles.
+        // Wrapping at 64 tiles keeps the scroll small. Column heights use the unwrapped index, so
+        // the skyline stays continuous across the wrap.
         float scroll = Mathf.PosMod(CameraPosition.X * parallax, tile * 64f);
+        int wrap = (int)Mathf.Floor(CameraPosition.X * parallax / (tile * 64f)) * 64;
         int first = (int)Mathf.Floor(scroll / tile);
         float offset = scroll - first * tile;
         for (int i = 0; i * tile - offset < size.X + tile; i++)
         {
-            int col = first + i;
+            int col = wrap + first + i;
             float x = i * tile - offset;
             // Truncates 2.5 plus or minus 2.5 to a step count from 0 to 5. Each step lowers the
             // column top by half a tile.
