@@ -268,6 +268,7 @@ public partial class CampDialogue : Control
     void Type(string line, Action then)
     {
         _waitingToClose = false;
+        _auto = null;
         _more.Visible = false;
         _typing?.Kill();
         // The old line is removed right away, not just queued, so it does not sit beside the new
