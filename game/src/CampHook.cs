@@ -110,7 +110,7 @@ namespace TorsaTec.Game
 
       // The card starts slightly shrunk and fully transparent; the parallel tween below brings
       // both back together.
-      win.Scale = new Vector2(0.94f, 0.94f); Modulate = new Color(1, 1, 1, 0);
+      win.Scale = new Vector2(0.94f, 0.94f); win.Modulate = new Color(1, 1, 1, 0);
       var tw = win.CreateTween().SetParallel().SetEase(Tween.EaseType.Out).SetTrans(Tween.TransitionType.Quad);
       tw.TweenProperty(win, "scale", Vector2.One, 0.30);
       tw.TweenProperty(win, "modulate:a", 1.0, 0.18);
