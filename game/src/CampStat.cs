@@ -48,6 +48,7 @@ public partial class CampStat : PanelContainer
     private KeywordLink _link;
     private int _v; // the shown value
     private Tween _roll;
+    private int _to;
 
     public override void _Ready()
     {
@@ -133,6 +134,9 @@ public partial class CampStat : PanelContainer
     /// treatment carries the signal: the frame status.</summary>
     public void Bind(int value, int cap)
     {
+        // A new value stops a running roll, which would otherwise pin its old target; a rebind of
+        // the same value lets it play on.
+        if (_roll != null && _roll.IsValid() && value != _to) { _roll.Kill(); _roll = null; Scale = Vector2.One; Modulate = Colors.White; }
         _v = value;
         // A cap of zero or below becomes 1, so the bar always has a positive cap.
         _max = Math.Max(1, cap);
@@ -160,7 +164,7 @@ public partial class CampStat : PanelContainer
     {
         // Roll animates from `from` up to the value already stored, so Bind must set the target
         // before Roll is called.
-        int to = _v;
+        int to = _to = _v;
         // An equal start or an unbuilt row does nothing: no animation and no sound.
         if (from == to || _value == null) return;
         _roll?.Kill();
