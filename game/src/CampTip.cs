@@ -259,7 +259,10 @@ public partial class CampTipCard : PanelContainer
         // Read the press point before closing. A press on the card swallows it and marks the
         // gesture as the card's; a press elsewhere closes the card and still reaches the scene.
         bool onButton = GetGlobalRect().HasPoint(b.Position);
-        CampTip.Close();
+        // A press on the tip's own control closes the card and must not reopen it.
+        bool onOwner = _target is not null && GodotObject.IsInstanceValid(_target)
+            && _target.GetGlobalRect().HasPoint(b.Position);
+        CampTip.Close(onOwner);
         Shut();
         if (!onButton) return;
         _mine = true;
