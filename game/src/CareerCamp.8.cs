@@ -271,7 +271,7 @@ public partial class CareerCamp : Control
         // The old line's index is remembered so the new line takes the same slot in the holder.
         int at = _retryLine != null && GodotObject.IsInstanceValid(_retryLine)
             ? _retryLine.GetIndex() : -1;
-        _retryLine?.QueueFree();
+        if (_retryLine != null && GodotObject.IsInstanceValid(_retryLine)) _retryLine.QueueFree();
         _retryLine = CareerDifficultyLook.CampLine(_run);
         // When no line is wanted the old one is freed and nothing replaces it.
         if (_retryLine == null) return;
