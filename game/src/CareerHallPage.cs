@@ -349,7 +349,7 @@ public partial class CareerHallPage : Control
 			: await OnlineService.Instance.MakeCoachCode(ask);
 		// The page may have closed while the request was awaited; touching the button after that
 		// would reach a freed node, so nothing more is done.
-		if (!IsInsideTree()) return;
+		if (!GodotObject.IsInstanceValid(this) || !IsInsideTree()) return;
 		button.Disabled = false;
 		// A failed request leaves the button enabled with a failure label, so pressing it again
 		// asks once more; the tooltip carries the error or nothing.
