@@ -419,7 +419,7 @@ public partial class CareerPostcard : Control
         else
             (code, error) = await OnlineService.Instance.MakePartnerCode(species.Key);
         // The card may have left the tree during the wait; then the button is not touched.
-        if (!IsInsideTree()) return;
+        if (!IsInstanceValid(this) || !IsInsideTree()) return;
         button.Disabled = false;
         // A null code means the request failed; the error, or an empty string, goes into the
         // tooltip.
