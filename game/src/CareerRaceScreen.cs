@@ -42,7 +42,9 @@ public partial class CareerRaceScreen : Node
     /// <summary>
     /// The window theme is put back when the screen leaves the tree, whichever way it leaves.
     /// </summary>
-    public override void _ExitTree() => CareerTheme.Restore(default((bool, int, int)));
+    public override void _ExitTree() => CareerTheme.Restore(_window);
+
+    private (bool, int, int) _window;
 
     public bool Finished => _plate is { Finished: true };
     public RaceView View => _view;
@@ -51,7 +53,7 @@ public partial class CareerRaceScreen : Node
 
     public override void _Ready()
     {
-        CareerTheme.UseWindow(this);
+        _window = CareerTheme.UseWindow(this);
         var session = CareerLaunch.TakeRace();
         // With no race handed over there is nothing to show, so the screen goes back to camp. The
         // change is deferred because the scene can't be swapped while it is still readying.
