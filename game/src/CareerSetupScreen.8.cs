@@ -391,8 +391,8 @@ namespace TorsaTec.Game
         // The Inheritance pick, off the box: _egg is the player's pick — unset until they open
         // the box, then the Egg they chose (0 = none), carried only while they own it.
         // Set → honoured; unset → the run picks on its own (CareerSetup.Start).
-        private int? EggPick => _egg is { } id && id != 0 && _collection != null
-            && _collection.Carriable(_pack).Any(e => e.Id == id) ? id : null;
+        private int? EggPick => _egg is { } id && _collection != null
+            && (id == 0 || _collection.Carriable(_pack).Any(e => e.Id == id)) ? id : null;
 
         // The Egg the box shows chosen — the saved character's starter until the player picks
         // one, then theirs (a stale pick of an Egg left home reads as the starter).
