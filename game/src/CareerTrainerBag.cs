@@ -151,13 +151,13 @@ public partial class CareerTrainerBag : Control
         // free the node twice.
         if (_closing) return;
         if (Controls.Back(e) || Controls.Accept(e) || (e is InputEventKey k && k.Pressed && !k.Echo && k.Keycode == Key.B))
-        { Close(); return; }
+        { Close(); GetViewport().SetInputAsHandled(); return; }
         // Only up and down are claimed here; any other input is returned unhandled so others may
         // take it.
         if (Controls.Pressed(e, "up") || Controls.Pressed(e, "down"))
         { _scroll.ScrollVertical += Controls.Pressed(e, "up") ? -80 : 80; }
         else return;
-        // A close returns before this, so only a scroll marks the input handled.
+        // A close marks the input handled itself and returns before this; here a scroll does.
         GetViewport().SetInputAsHandled();
     }
 
