@@ -283,7 +283,7 @@ public partial class ChanseyLine : CanvasLayer
         // The first tap while the text is still typing only completes it; a second tap moves on.
         if (_box.Typing) { _box.Finish(); return; }
         var at = e is InputEventMouseButton mb ? mb.Position : ((InputEventScreenTouch)e).Position;
-        if (Keep?.Invoke() is { } kept && kept.HasPoint(at))
+        if (!_closing && Keep?.Invoke() is { } kept && kept.HasPoint(at))
         {
             // OnKeep is read before closing, and the line closes the same way as moving on before
             // the action runs, so the action always sees the line already on its way out.
