@@ -93,8 +93,9 @@ internal sealed partial class CircleBatch
     /// </summary>
     private static (CanvasTexture Disc, float Reach) RingPicture(int points, float width)
     {
-        // Cached by exact width in radii, so every distinct width/radius ratio pre-renders and
-        // keeps its own 512 by 512 texture for as long as the program runs.
+        // Cached by width in radii rounded to steps of one part in 512, so ratios closer than
+        // that share one 512 by 512 texture and the cache stays bounded.
+        width = Math.Max(1f, MathF.Round(width * DiscSize)) / DiscSize;
         if (RingPictures.TryGetValue((points, width), out var picture)) { return picture; }
         var (unit, normals) = RingOf(points);
         var outer = new Vector2[points];
