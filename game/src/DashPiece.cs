@@ -88,6 +88,7 @@ public sealed class DashPiece : StagePiece
 			// Records gun time; the sway, the racer's drag and the Process branch all measure from
 			// here, and negative means not fired.
 			_goAt = _t;
+			_tapeEnd = _t + Host.Until(0.38);
 			CampSound.Sfx("EVT_Battle_Flash", 1.4f, -6f, 0.03);
 			CampSound.Sfx("DUN_Speed_Up", 1f, -2f, 0.03);
 			Host.Shake(7f);
@@ -163,7 +164,7 @@ public sealed class DashPiece : StagePiece
 				// furthest mate.
 				float pull = _home.TryGetValue(Racer, out var rp) ? Mathf.Max(70f, target + 90 - rp.X) : 0f;
 				// Drag grows linearly from the gun to the tape arrival, then holds; the 0.1 floor
-				// avoids dividing by zero before the tape is scheduled.
+				// avoids dividing by zero.
 				float tug = w == Racer ? (float)System.Math.Min(1, (_t - _goAt) / System.Math.Max(0.1, _tapeEnd - _goAt)) * pull : 0f;
 				if (w == Racer) sprint *= 0.4f;   // the tape holds the breaker still
 				// Offsets scale with run speed clamped to 1, so motion fades in as the field
