@@ -44,6 +44,9 @@ public partial class CourseCheckPanel : VBoxContainer
     /// <summary>Which content version the shown result is for.</summary>
     private int _checkedVersion = -1;
 
+    /// <summary>Which content version the running check started on.</summary>
+    private int _startedVersion = -1;
+
     public CourseCheckPanel(DesignerApp app)
     {
         _app = app;
@@ -182,7 +185,7 @@ public partial class CourseCheckPanel : VBoxContainer
         _run.Text = "Stop";
         // The version is taken when the check starts, so edits made while it runs mark the result
         // as stale.
-        _checkedVersion = _app.Workspace.Version;
+        _startedVersion = _app.Workspace.Version;
 
         // Straight CPU work: keep it off the main thread or the window would sit dead for the duration.
         Task.Run(() =>
@@ -267,6 +270,7 @@ public partial class CourseCheckPanel : VBoxContainer
         {
             return;
         }
+        _checkedVersion = _startedVersion;
         Show(before, after);
         UpdateHint();
     }
