@@ -250,10 +250,10 @@ public partial class CourseFromAbove : Control
     private void Arrow(CourseLayout layout)
     {
         // The arrow sits roughly 14 px past the start, turned into samples; it is clamped to at
-        // least 2 and at most Count - 2 so that at - 1 and at + 1 exist.
+        // least 2 and at most Count - 2 so that at + 1 exists; the sample before is floored at 0.
         int at = Math.Min(layout.Count - 2, Math.Max(2, (int)(14 / Mathf.Max(0.5f, _scale * 2.4f))));
         var tip = (_far[at] + _near[at]) / 2;
-        var fwd = ((_far[at + 1] + _near[at + 1]) / 2 - (_far[at - 1] + _near[at - 1]) / 2).Normalized();
+        var fwd = ((_far[at + 1] + _near[at + 1]) / 2 - (_far[Math.Max(0, at - 1)] + _near[Math.Max(0, at - 1)]) / 2).Normalized();
         // Perpendicular to the direction of travel, giving the arrow its width.
         var side = new Vector2(fwd.Y, -fwd.X);
         var pts = new[] { tip + fwd * 7, tip - fwd * 5 + side * 6, tip - fwd * 5 - side * 6 };
