@@ -91,7 +91,7 @@ public partial class OddsEditor : FieldEditor
         }
         // For example, weights 3 and 1 give a total of 4, so 75% and 25%. Rounding to whole
         // percents means the shown figures may not add to 100.
-        var chances = string.Join(", ", set.Select(kv => $"{FieldEditor.Humanize(kv.Key).ToLowerInvariant()} {100.0 * ((kv.Value?.GetValue<int>() ?? 0) / (double)total):0}%"));
+        var chances = string.Join(", ", set.Select(kv => $"{FieldEditor.Humanize(kv.Key).ToLowerInvariant()} {100.0 * ((kv.Value is JsonValue j && j.TryGetValue<int>(out var w) ? w : 0) / (double)total):0}%"));
         SetNote(total == 100 ? $"Races roll {chances}." : $"Races roll {chances} (the weights add up to {total}).",
             DesignerTheme.Soft);
     }
