@@ -238,8 +238,8 @@ public partial class RacerTrial : VBoxContainer
         // UpdateHint returns early while _cancel is set, so _cancel must be cleared first for the
         // run button and hint to come back.
         UpdateHint();
-        if (error != null) { _hint.Text = "The races couldn't run: " + error; return; }
-        if (result == null) { _hint.Text = "Stopped."; return; }
+        if (error != null) { _hint.Text = "The races couldn't run: " + error; _hint.Visible = true; return; }
+        if (result == null) { _hint.Text = "Stopped."; _hint.Visible = true; return; }
         // A run that finished after the user switched racers is dropped: its numbers belong to the
         // old racer and would be shown under the new one.
         if (racer.Key != _racer?.Key) return;
