@@ -208,11 +208,13 @@ public partial class RuleTrial : VBoxContainer
         UpdateHint();
         if (error != null)
         {
+            _hint.Visible = true;
             _hint.Text = "The races couldn't run: " + error;
             return;
         }
         if (result == null)
         {
+            _hint.Visible = true;
             _hint.Text = "Stopped.";
             return;
         }
