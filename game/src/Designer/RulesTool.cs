@@ -712,7 +712,7 @@ public partial class RulesTool : DesignerTool
             {
                 entries = set.Entries(App.Workspace);
             }
-            catch (FormatException)
+            catch (Exception error) when (error is FormatException or InvalidOperationException)
             {
                 continue;
             }
@@ -796,7 +796,7 @@ public partial class RulesTool : DesignerTool
         {
             return set.Entries(App.Workspace).FirstOrDefault(e => e.Name == where || e.Key == where);
         }
-        catch (FormatException)
+        catch (Exception error) when (error is FormatException or InvalidOperationException)
         {
             return null;
         }
