@@ -476,8 +476,8 @@ public partial class SkinEffectsEditor : VBoxContainer
             chip.Toggled += pressed =>
             {
                 // No "where" means every picture, so an empty list is filled with all of them
-                // before this chip changes it.
-                if (where.Count == 0)
+                // before this chip is unpicked from it.
+                if (where.Count == 0 && !pressed)
                 {
                     where.AddRange(WherePictures.Select(w => w.Key));
                 }
