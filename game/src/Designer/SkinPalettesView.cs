@@ -217,6 +217,8 @@ public partial class SkinPalettesView : HBoxContainer
     {
         var name = SkinPaletteEdit.Name("palette", _book.Palettes.Keys);
         var ramp = SkinRamp.Parse(["#2a1a4a", "#7a4ab0", "#e0a0ff", "#fff4ff"]);
+        // A colour dragged a moment ago lands on its own palette first.
+        if (_writeAt >= 0) WritePending();
         // Picked before the write, so the Show the write leads to selects the new palette.
         _picked = name;
         Write("New palette " + name, t => SkinPaletteEdit.Set(t, name, ramp));
