@@ -164,7 +164,7 @@ public partial class SkinRecipeEditor : VBoxContainer
         }
         // Each slider move writes the value rounded to the field's step. A slider with no value
         // yet starts at the field's default without writing it.
-        var slider = SkinControls.Slider(f.Min, f.Max, f.Step, value ?? f.Default, v => Set(f.Key, SkinControls.Number(v, f.Step)), out var s);
+        var slider = SkinControls.Slider(f.Min, f.Max, f.Step, value ?? f.Default, v => { if (toggle == null || toggle.ButtonPressed) Set(f.Key, SkinControls.Number(v, f.Step)); }, out var s);
         slider.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         line.AddChild(slider);
         // A number that is a hue or a colour's place *is* a colour: show it.
