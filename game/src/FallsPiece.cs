@@ -83,8 +83,8 @@ public sealed class FallsPiece : StagePiece
             foreach (var k in Workers)
             {
                 var kk = k;
+                if (!_swim.TryGetValue(kk, out Vector2 base0)) continue;
                 var kt = kk.CreateTween();
-                Vector2 base0 = _swim[kk];
                 // This tweens the stored swim offset, not Position. It starts from the current
                 // value, so each beat stacks on the last one. At Level 2 each beat lifts 26 px
                 // further.
