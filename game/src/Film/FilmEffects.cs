@@ -491,7 +491,7 @@ public sealed partial class FilmEffects : Node3D
             // or off.
             if (!_streams.TryGetValue(figure, out var held) || held.Kind != kind || held.Size != size)
             {
-                if (_streams.TryGetValue(figure, out var old)) old.Node.QueueFree();
+                if (_streams.TryGetValue(figure, out var old)) { old.Node.QueueFree(); _streams.Remove(figure); }
                 var burst = Stream(kind, size);
                 if (burst == null) continue;
                 AddChild(burst);
