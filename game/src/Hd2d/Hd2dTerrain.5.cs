@@ -421,8 +421,8 @@ public sealed partial class Hd2dTerrain : Node3D
         // Bottom quad is left out; faces go top, +Z, -Z, -X, +X, and each winding sets the
         // direction of the normal computed below.
         int[][] quads = {
-            new[] { 4, 5, 6, 7 }, new[] { 3, 2, 6, 7 }, new[] { 0, 1, 5, 4 },
-            new[] { 0, 3, 7, 4 }, new[] { 1, 2, 6, 5 },
+            new[] { 7, 6, 5, 4 }, new[] { 3, 2, 6, 7 }, new[] { 4, 5, 1, 0 },
+            new[] { 0, 3, 7, 4 }, new[] { 5, 6, 2, 1 },
         };
         foreach (var q in quads)
         {
