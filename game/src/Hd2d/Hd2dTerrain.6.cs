@@ -249,7 +249,7 @@ public sealed partial class Hd2dTerrain : Node3D
             // left the two swap.
             float bankBack = left ? NearEdgeZ - 1f / 200f : BankFootZ;
             float bankNear = left ? BankFootZ : NearEdgeZ - 1f / 200f;
-            if (left) Flat(kerb, a, b, bankBack, -1, 0.75f, WallFrom);
+            if (left) Kerb(kerb, a, b, bankBack, -1);
             else Kerb(kerb, a, b, bankBack, 1);
             // The outer ring only goes down on bands of 2 or more and needs at least 2 units of
             // run after its start.
