@@ -58,7 +58,7 @@ public sealed partial class Hd2dTerrain : Node3D
 		var flag = !valley && cover < 0.8f && kind is not (SegmentKind.Swim or SegmentKind.Fly or SegmentKind.Climb);
 		// The key holds every input that shapes the material, so segments with equal values share
 		// one material.
-		var path = $"ground/{floor.Name}/{secondary?.Name}/{cover}/{flow}/{flag}";
+		var path = $"ground/{floor.Name}/{secondary?.Name}/{cover}/{flow}/{flag}/{kind == SegmentKind.Climb}";
 		if (_materials.TryGetValue(path, out var saved))
 			return saved;
 		var mat = new ShaderMaterial { Shader = GroundShader };
