@@ -87,9 +87,9 @@ public static class Languages
 	/// </summary>
 	public static Language ForLocale(string locale, IEnumerable<Language> offered)
 	{
-		// Both separators are accepted, so "zh_TW" and "zh-Hant-HK" split the same way; the
-		// primary subtag is always parts[0].
-		var parts = locale.Split('_', '-');
+		// Both separators are accepted, so "zh_TW" and "zh-Hant-HK" split the same way, and '.' and
+		// '@' also split off an encoding or modifier suffix; the primary subtag is always parts[0].
+		var parts = locale.Split('_', '-', '.', '@');
 		var primary = parts[0].ToLowerInvariant();
 		// Any later subtag counts, so the script tag and region may come in either order after the
 		// language.
