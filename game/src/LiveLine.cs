@@ -311,8 +311,8 @@ public partial class LiveLine : Node
    public void Retry()
    {
       _wanted = true; _tries = 0;
-      // An open line is left alone; otherwise it connects now without waiting for a pending retry.
-      if (State != LineState.On) Connect();
+      // An open line is left alone; otherwise any pending retry is cancelled and it connects now.
+      if (State != LineState.On) { _retryIn = -1; Connect(); }
    }
 
    public override void _ExitTree()
