@@ -265,6 +265,12 @@ public sealed class NeverGivesUpScene : CutawayScene
         Tiles(bk, bot + 10, bot + 54, 8, 5);
         Walkway(bk, bot + 54, bot + 60);
         Tarmac2(bk, bot + 60, b, bot + 66, 24);
+        // Every column past the first 24 copies the column 24 to its left, so the wall repeats
+        // every 24 pixels.
+        var wallImg = ((Texture2D)bk.Texture()).GetImage();
+        for (int y = 0; y < b; y++)
+            for (int x = 24; x < bk.Width; x++)
+                bk.Put(x, y, wallImg.GetPixel(x % 24, y));
         _wall1 = bk.Texture();
 
         var dk = new Bake(_width2 + 24, _height2);
