@@ -922,7 +922,7 @@ public partial class OnlineService : Node
                 if (!await Push(file, local.Body, local.BaseRevision, AtMenu)) return;
             }
 
-            if (sent || State == OnlineState.Offline) Settled();
+            if (sent) Settled();
         }
         finally
         {
