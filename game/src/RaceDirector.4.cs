@@ -221,7 +221,7 @@ public sealed partial class RaceDirector
                 // The interrupted shot's kind, subjects and end are kept so TurnedFrom can report
                 // what the flight cut away from.
                 flewFor = (k, was, t + left);
-                CutTo(t, Kind.Fliers, body, t0);
+                CutTo(t, Kind.Fliers, body, end - t);
                 return true;
             }
             return false;
