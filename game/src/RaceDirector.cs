@@ -97,7 +97,7 @@ public sealed partial class RaceDirector
             Kind.Pack or Kind.Leaders or Kind.Overview or Kind.Rail or Kind.Bend or Kind.Swimmers or Kind.Sky => true,
             Kind.Yours => LookOf(s[i].Shot).Yaw != 0f || LookOf(taker).Yaw == 0f,
             Kind.Profile or Kind.Climbers or Kind.Wall or Kind.Ahead or Kind.Fliers => LookOf(taker).Yaw == 0f,
-            Kind.Finish => taker.Kind == Kind.Winner && after,
+            Kind.Finish => taker.Kind == Kind.Winner && !after,
             _ => false,
         };
 
