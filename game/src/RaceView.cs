@@ -294,7 +294,7 @@ namespace TorsaTec.Game
 			HookHides();
 			// If the course key isn't in the first pack, the pack is loaded again with the other
 			// flag so the course can be found.
-			if (!_pack.Courses.Any(c => c.Key == CourseKey))
+			if (!_pack.Courses.Any(c => c.Key == (Handover?.Setup.CourseKey ?? CourseKey)))
 				_pack = GameContent.LoadPack(true);
 
 			var backLayer = new CanvasLayer { Layer = -10, Visible = !_hd2d };
