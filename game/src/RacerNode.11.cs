@@ -355,7 +355,7 @@ public partial class RacerNode : Node2D
             .Length();
 
     /// <summary>Where the racer's feet stand and their nose is a step ahead, in screen points.</summary>
-    public (Vector2 Nose, Vector2 Feet) ScreenAcross()
+    public (Vector2 Feet, Vector2 Nose) ScreenAcross()
     {
         Vector2 foot = Position + new Vector2(0, _footY);
         if (SpeedFx.Project is { } project)
