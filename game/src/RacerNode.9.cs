@@ -502,7 +502,7 @@ public partial class RacerNode : Node2D
         float angle = -(1 - shift) * 0.9f + spring;
         var motif = cast.Look.Motif;
         var color = TypeColor(cast.Skill.Type);
-        var eyes = center + Vector2.Down * body * 0.1f;   // up where the antennae come from
+        var eyes = center + Vector2.Up * body * 0.1f;   // up where the antennae come from
         for (int side = -1; side <= 1; side += 2)   // each post slides in from its own direction, a beat apiece
         {
             // Mirroring in X makes the left post the reflection of the right.
