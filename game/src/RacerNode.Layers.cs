@@ -195,7 +195,7 @@ public partial class RacerNode
             // the string on whole pixels.
             float sway = Mathf.Round(2f * Mathf.Sin((float)racer._t * 5f + racer.Info.Index));
             DrawPolyline([knot, knot.Lerp(hand, 0.5f) + new Vector2(sway, 0f), hand], new Color("f0f0f0"), 2f);
-            DrawTextureRect(BalloonTexture(), new Rect2(at - new Vector2(11f, 11f), new Vector2(SpoutHeight, 26f)), false);
+            DrawTextureRect(BalloonTexture(), new Rect2(at - new Vector2(11f, 11f), new Vector2(22f, 26f)), false);
         }
     }
 
