@@ -160,7 +160,12 @@ public static class RecapWords
         // When an alternative exists for a stat hint, the item named is taken from after the first
         // colon of HelpsAlt, while {stat} below still uses the primary key; e.g. HelpsAlt
         // "item:band" names "band".
-        var item = ItemName(pack, m.HelpsAlt is { } w && kind == "stat" ? w[(w.IndexOf(':') + 1)..] : key);
+        var item = m.HelpsAlt is { } w && kind == "stat" ? ItemName(pack, w[(w.IndexOf(':') + 1)..]) : kind switch
+        {
+            "move" => pack.Moves.FirstOrDefault(x => x.Key == key) is { } mv ? GameText.Name(mv) : key,
+            "skill" => pack.Skills.TryGetValue(key, out var s) ? Clean(GameText.Name(s)) : key,
+            _ => ItemName(pack, key),
+        };
         var line = (m.HelpsVerb, kind) switch
         {
             ("keep", "move") => GameText.Get("recap.helps.keep-move"),
