@@ -174,7 +174,7 @@ public partial class ResultsPanel : PanelContainer
         KeywordLook.Use(UiTheme.Skin);
         // The Hall reopens this on every lap change: build into empty columns,
         // never on top of the old build.
-        foreach (var child in _left.GetChildren()) { _left.RemoveChild(child); child.QueueFree(); }
+        foreach (var child in _left.GetChildren()) { if (child != _all) { _left.RemoveChild(child); child.QueueFree(); } }
         foreach (var child in _right.GetChildren())
         {
             // The tab row is kept and reused across races; it gets detached below along with the
