@@ -319,9 +319,10 @@ public partial class SettingRow : PanelContainer
     private void Change(int value)
     {
         // A slider runs from 0 to 100; choices run from 0 to the last index. With no choices that
-        // is -1, and clamping to 0 then returns early, because Math.Clamp throws only when min
+        // is -1, and the change returns early before clamping, because Math.Clamp throws when min
         // exceeds max.
         int last = Slider ? 100 : Choices.Length - 1;
+        if (last < 0) return;
         value = Math.Clamp(value, 0, last);
         // Nothing plays or is saved when the clamped value is already current, so pressing at
         // either end stays silent.
