@@ -316,7 +316,7 @@ public sealed class SkinFx
 		var material = new ShaderMaterial { Shader = BodyShader };
 		// A cycle that names no parts on this sprite sets none of its parameters, so cycle_parts
 		// keeps its shader default of 0 and the cycle layer is skipped.
-		if (_cycle != null && _cycleParts != 0)
+		if (_cycle != null && _cycleParts != 0 && _cycleTable.Length > 0)
 		{
 			// The table texture is built on the first call and reused by every later material made
 			// from this object.
