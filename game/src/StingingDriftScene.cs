@@ -269,7 +269,7 @@ public sealed class StingingDriftScene : CutawayScene
 				float phase = k / (float)segs;
 				near.Add(strand[k]);
 				// Orbs up the strand, as far as the charge reaches.
-				if (charge <= 0f || phase > charge * StageFrom) continue;
+				if (charge <= 0f || phase > charge) continue;
 				// One orb in three is dim at any moment, the pattern stepping at 14 per second.
 				bool lit = (SignatureArt.Step(t, 14f) + k + i) % 3 != 0;
 				pen.Box(new Rect2(strand[k] - new Vector2(s > 1.5f ? 1 : 0, 0),
