@@ -722,7 +722,7 @@ public partial class TrackRenderer : Node2D
             float y = BankLine(x + w / 2) + 6;
             // a dune is a mound of its own: it crowns off its own boundary, not the track's
             var crest = new List<Vector2> { new(x, y) };
-            var slip = new List<Vector2>();
+            var slip = new List<Vector2> { new(x + 0.62f * w, y - h) };
             // The peak is at t = 0.62: a sine rise up to it, then a cosine fall down to the foot.
             for (int k = 0; k <= 16; k++)
             {
@@ -732,11 +732,12 @@ public partial class TrackRenderer : Node2D
                     ? Mathf.Sin(t / 0.62f * Mathf.Pi / 2)
                     : Mathf.Cos((t - 0.62f) / (1 - 0.62f) * Mathf.Pi / 2));
                 var at = new Vector2(x + t * w, top);
-                // The point at t = 0.62 is added to both lists, so the two polygons share their
-                // peak vertex.
+                // The peak at t = 0.62 is added to both lists outside this loop, so the two
+                // polygons share their peak vertex.
                 if (t <= 0.62f) crest.Add(at);
                 if (t >= 0.62f) slip.Add(at);
             }
+            crest.Add(new Vector2(x + 0.62f * w, y - h));
             crest.Add(new Vector2(x + 0.62f * w, y));
             slip.Add(new Vector2(x + w, y));
             slip.Add(new Vector2(x + 0.62f * w, y));
