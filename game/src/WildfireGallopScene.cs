@@ -340,7 +340,7 @@ namespace TorsaTec.Game
                         var kit = SignatureArt.Mix(Crowd[rnd.Next(Crowd.Length)], Shade, 0.45f - row * 0.04f);
                         var face = SignatureArt.Mix(Skin[rnd.Next(Skin.Length)], Shade, 0.40f - row * 0.04f);
                         d.Put(x, y, face); d.Put(x, y + 1, kit); d.Put(x, y + 2, kit);
-                        if (rnd.NextDouble() < 0.12 && t == 0) waving.Add((new Vector2I(x - x0, y - 1), SignatureArt.Mix(Skin[rnd.Next(Skin.Length)], Shade, 0.3f)));
+                        if (rnd.NextDouble() < 0.12) { var tint = SignatureArt.Mix(Skin[rnd.Next(Skin.Length)], Shade, 0.3f); if (t == 0) waving.Add((new Vector2I(x - x0, y - 1), tint)); }
                     }
                 }
                 for (int x = x0 + 18; x < x0 + StandTile; x += 52) for (int y = 20; y < 52; y++) { d.Put(x, y, Column); d.Put(x + 1, y, CreamDark); }
