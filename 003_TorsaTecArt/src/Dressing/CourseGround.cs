@@ -689,7 +689,7 @@ public sealed class CourseGround
             var reach = (ld.TrackZ1 - ld.TrackZ0) * .2f;
             // Full strength within a fifth of the track width either side of the middle, fading
             // out over the next 2.5.
-            var strip = 1 - Smooth((MathF.Abs(z - mid) - reach) / 2.5f + 1);
+            var strip = 1 - Smooth((MathF.Abs(z - mid) - reach) / 2.5f);
             var ground = Noise3.At(new Vector3(x, 5, z), 2.2f, _seed + 3) + (Noise3.At(new Vector3(x, 9, z), .7f, _seed + 4) - .5f) * .4f;
             wet = Math.Clamp((strip * .75f + ground - .8f) / .2f, 0, 1);
         }
