@@ -29,7 +29,7 @@ public sealed class FarTrees
         _conifers = Spans(
             (k, b) => style switch
             {
-                { Firs: false, Tiered: false } => b == 2 ? FarLand.Speck(k, true, "leaves") : FarLand.Pine(k, b == 0),
+                { Firs: false, Tiered: false } => b == 2 ? FarLand.Speck(k, true, leaves) : FarLand.Pine(k, b == 0),
                 { Firs: false } => FarLand.Tiered(
                     k, b, style.ConiferLeaves, style.Snow, style.ConiferWidth / style.ConiferHeight),
                 _ => FarLand.Fir(k, b, style.FirSnow, style.FirLeaves),
