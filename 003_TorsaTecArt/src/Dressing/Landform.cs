@@ -42,8 +42,8 @@ public sealed class Landforms
                 for (var i = 1; i < f.Line.Count; i++)
                     if (f.Line[i].X <= f.Line[i - 1].X)
                         throw new ArgumentException($"A {f.Kind}'s points must run along the course");
-            // Reach divides by Size, so a pond or scree needs both sizes above zero.
-            if (f.Kind is LandKind.Pond or LandKind.Scree && (f.Size.X <= 0 || f.Size.Y <= 0))
+            // Reach divides by Size, so a pond, dip or scree needs both sizes above zero.
+            if (f.Kind is LandKind.Pond or LandKind.Dip or LandKind.Scree && (f.Size.X <= 0 || f.Size.Y <= 0))
                 throw new ArgumentException($"A {f.Kind} needs a size");
         }
 
