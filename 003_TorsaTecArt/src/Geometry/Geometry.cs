@@ -184,11 +184,11 @@ public static class Shapes
         rng ??= new Rng(0);
         var p = v.Select(x => c + x * r * new Vector3(1, squash, 1) * (1 + rng.Uniform(-jitter, jitter))).ToList();
         foreach (var (a, b, ci) in f)
-            if (flat) Facet(s, new[] { p[a], p[ci], p[b] }, tone,
+            if (flat) Facet(s, new[] { p[a], p[b], p[ci] }, tone,
                 smooth: x => Norm(x - c), k: .6f, mat: mat);
             else { int ia = s.AddVert(p[a], Norm(p[a] - c), default, tone, mat: mat),
-                       ib = s.AddVert(p[ci], Norm(p[ci] - c), default, tone, mat: mat),
-                       ic = s.AddVert(p[b], Norm(p[b] - c), default, tone, mat: mat); s.Tri(ia, ib, ic); }
+                       ib = s.AddVert(p[b], Norm(p[b] - c), default, tone, mat: mat),
+                       ic = s.AddVert(p[ci], Norm(p[ci] - c), default, tone, mat: mat); s.Tri(ia, ib, ic); }
         return p;
     }
 
