@@ -323,7 +323,7 @@ public static class Furniture
         Surface steel = m.Surf("metal");
         // The pillars stand 0.1 behind the roof's front edge, so they sit under the roof rather
         // than at its fascia.
-        float pillarZ = st.RoofFront + 0.1f;
+        float pillarZ = st.RoofFront - 0.1f;
         foreach (float px in pillars)
         {
             // Each pillar stands on the floor of whichever tier lies under the roof's front edge,
