@@ -24,8 +24,8 @@ public static class Furnishings
           { var c = new Vector3(cx, at.Y, at.Z + side*0.97f);
             Shapes.Box(wood, c+Y*0.45f, X,Y,Z, 0.22f, 0.04f, 0.22f, 0.5f);
             Shapes.Box(wood, c+Y*0.9f+Z*(side*0.2f), X,Y,Z, 0.22f,0.45f,0.04f,0.45f);
-            foreach (int k in new[] { -1, 1 })
-                Shapes.Beam(wood, c+new Vector3(k*0.17f,0,-side*0.17f), c+new Vector3(k*0.17f,0.42f,-side*0.17f), 0.05f,0.05f,0.4f,Z,null,0.04f); }
+            foreach (int k in new[] { -1, 1 }) foreach (int e in new[] { -1, 1 })
+                Shapes.Beam(wood, c+new Vector3(k*0.17f,0,e*0.17f), c+new Vector3(k*0.17f,0.42f,e*0.17f), 0.05f,0.05f,0.4f,Z,null,0.04f); }
         }
         // a branched brass candelabra every 2.5 units of table, three candles each.
         // Candle tops are what the caller lights — they stay in its coordinates, so the
