@@ -140,9 +140,9 @@ public static class SignatureLevels
         {
             var p = path[i].ToLowerInvariant();
             if (p.Length > 0 && char.IsDigit(p[0])) continue; // the level
-            // A part right after "weather" is dropped unless it is the last one, so
+            // A part right after "weather" is dropped unless it is the last non-level one, so
             // "weather-rain-speed" resolves to weather-speed.
-            if (i > 0 && cleaned.Count > 0 && cleaned[^1] == "weather" && i < path.Count - 1) continue; // the tag
+            if (i > 0 && cleaned.Count > 0 && cleaned[^1] == "weather" && HasLaterPart(path, i)) continue; // the tag
             cleaned.Add(p);
         }
         return string.Join("-", cleaned) switch
@@ -170,6 +170,13 @@ public static class SignatureLevels
             "always-grab-taste" => SignatureField.GrabTaste, "always-grab-seek" => SignatureField.GrabSeek,
             _ => null,
         };
+    }
+
+    private static bool HasLaterPart(IReadOnlyList<string> path, int i)
+    {
+        for (int j = i + 1; j < path.Count; j++)
+            if (!(path[j].Length > 0 && char.IsDigit(path[j][0]))) return true;
+        return false;
     }
 
     /// <summary>Falls back to the move's own numbers: hold seconds, jump metres and reach metres, where the
