@@ -128,7 +128,7 @@ public sealed partial class CareerContent
 
         // Overshare: a gold or a white on too many cards.
         string[] skillCards = pack.Skills.Values.Where(s => s.Tier != "twilight" && s.Key != Partners.SpecialSkill && !s.Star).Select(s => s.Key).ToArray();
-        string[] whites = pack.Skills.Values.Where(s => s.Tier == "gold").Select(s => s.Key).ToArray();
+        string[] whites = pack.Skills.Values.Where(s => White(s.Key)).Select(s => s.Key).ToArray();
         var count = Cards.Sheets.Values.SelectMany(c => c.Gold).GroupBy(s => s).ToDictionary(g => g.Key, g => g.Count());
         if (skillCards.Length > 0 && count.Count > 0)
         {
