@@ -52,7 +52,7 @@ public static class CareerHauls
             : CareerResearch.Completes(run.Content, collection, pokemon);
 
         var gains = taken is not null ? taken.Bonds ?? [] : CareerBonds.Growth(collection, run, result);
-        var stepped = TrainerRank.Gain(collection, run);
+        var stepped = taken?.Rank ?? TrainerRank.Gain(collection, run);
         return new CareerHaul(start.Seed, start.Species, pokemon, egg, result.Bag, result.Friends,
             taken is not null, takenAway, result.Hatched is not null && !hatched)
         {
