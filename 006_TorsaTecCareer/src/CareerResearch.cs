@@ -20,8 +20,8 @@ public static class CareerResearch
         // Paid keys come from every haul, so a task stays paid even after its parts stop holding.
         var done = Done(collection);
         var held = collection.Species.ToHashSet();
-        // Every shiny entry counts here, including repeats of one species.
-        int shiny = collection.Entries.Count(e => e.Shiny);
+        // Each shiny species counts once here, however many entries it has.
+        int shiny = collection.Entries.Where(e => e.Shiny).Select(e => e.Species).Distinct().Count();
         return [.. content.Research.Select(t =>
         {
             var (have, need) = Progress(content, t, held, shiny);
@@ -39,7 +39,7 @@ public static class CareerResearch
         // The joining catches are listed once so the species and shiny passes read the same
         // sequence.
         var held = collection.Species.Concat(now.Select(p => p.Species)).ToHashSet();
-        // Unlike Board, shinies here are distinct species across held entries and joining catches,
+        // As in Board, shinies here are distinct species, across held entries and joining catches,
         // so two shinies of one species count as one.
         int shiny = collection.Entries.Where(e => e.Shiny).Select(e => e.Species)
             .Concat(now.Where(p => p.Shiny).Select(p => p.Species)).Distinct().Count();
