@@ -449,8 +449,9 @@ public sealed partial class CareerRun
         {
             var was = State.Stats[x];
             // An intended value of 4 means the stat jumps straight to the new species' cap. Any
-            // other value is held to that cap, and the gain is measured from the current stat.
-            var now = Math.Min(intended[x] == 4 ? caps[x] : intended[x], caps[x]);
+            // other value is added to the current stat and held to that cap. As in Evolve, the
+            // stat never drops, and the gain is measured from the current stat.
+            var now = Math.Max(was, Math.Min(intended[x] == 4 ? caps[x] : was + intended[x], caps[x]));
             return now - was;
         }
         return new(Gain(0), Gain(1), Gain(2), Gain(3), Gain(4));
