@@ -503,7 +503,7 @@ public sealed partial class CareerRun
         {
             "join" => CareerText.Get("turn.visit.join"),
             "event" or "egg" => null,
-            "shiny" => CareerText.Format("turn.catch.shiny", ("name", with), (BallKind, Prize("turn.ball", ball!.Key, ball.Name, 1))),
+            "shiny" => CareerText.Format("turn.catch.shiny", ("name", with), (BallKind, Prize("turn.ball", ball?.Key, ball?.Name, 1))),
             "friend" => CareerText.Format("turn.catch.friend", ("name", with)),
             _ when ball is null => CareerText.Get("turn.catch.no-ball"),
             _ when caught => CareerText.Format("turn.catch.caught" + asleep, ("name", with), (BallKind, Prize("turn.ball", ball.Key, ball.Name, 1)), ("chance", chance)),
