@@ -8,7 +8,7 @@ namespace TorsaTec.Career;
 public sealed record RaceVenue(Course Course, TrackVenue? Venue, string Ground, DistanceClass Distance)
 {
     /// <summary>
-    /// Where the race is held, in words: the course name alone, or, when the course name starts with the
+    /// Where the race is held, in words: the course name alone, or, when the course name does not contain the
     /// venue's name, the course and venue together.
     /// </summary>
     public string Where
@@ -16,9 +16,9 @@ public sealed record RaceVenue(Course Course, TrackVenue? Venue, string Ground, 
         get
         {
             var v = Venue;
-            // Without a venue, or when the course name does not start with the venue name, only
+            // Without a venue, or when the course name already contains the venue name, only
             // the course name is shown.
-            if (v is null || !Course.Name.StartsWith(v.Name, StringComparison.OrdinalIgnoreCase))
+            if (v is null || Course.Name.Contains(v.Name, StringComparison.OrdinalIgnoreCase))
                 return Course.Name;
             var what = CareerText.Format("tracks.where", ("course", Course.Name), ("venue", v.Name));
             return what;
