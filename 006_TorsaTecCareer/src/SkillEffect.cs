@@ -133,7 +133,7 @@ public static class SkillEffect
                 if (s.Drain != 100)
                 {
                     // The stamina used while the skill was active, scaled by its drain.
-                    giveback += Used(without, entry, tick, Math.Min(ev, se.Tick)) * (100 - s.Drain) / s.Drain;
+                    giveback += Used(without, entry, tick, Math.Min(ev, se.Tick)) * (100 - s.Drain) / 100.0;
                 }
                 return new(firings.Count, se.Worth(giveback), 0, at);
         }
