@@ -267,10 +267,10 @@ public sealed class SteadyPolicy : ICareerPolicy
                 return false;
             }
         }
-        // Staying needs at least the evolved growth plus GrowthEdge percent. With GrowthEdge 3, a
-        // weighted staying growth of 102 against an evolved 100 is not enough, since 10200 <
+        // Evolving needs at least the staying growth plus GrowthEdge percent. With GrowthEdge 3, a
+        // weighted evolved growth of 102 against a staying 100 is not enough, since 10200 <
         // 10300.
-        if (Weighted(growthIfStaying) * 100L < Weighted(growthIfEvolving) * (100 + GrowthEdge))
+        if (Weighted(growthIfEvolving) * 100L >= Weighted(growthIfStaying) * (100 + GrowthEdge))
         {
             return false;
         }

@@ -76,8 +76,8 @@ public class CareerRunTests
     {
         var collection = new CareerCollection();
         foreach (var key in new[] { "emberkit", "rillfin" }) collection.Add(key, EntryOrigin.Starter, 1, false, null, 3, false);
-        var start = CareerSetup.Start("emberkit", 1, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
-        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 1));
+        var start = CareerSetup.Start("emberkit", 2, [new PartnerCard("rillfin", 1)], collection, "player", Shipped.Pack, 0, Shipped.Content);
+        var run = CareerPolicies.PlayOut(CareerRun.Begin(Shipped.Content, Shipped.Pack, start), CareerPolicies.Get("steady", 2));
         Assert.True(run.IsOver);
         Assert.Null(run.State.Ended);
         Assert.All(Shipped.Content.Scenario.Goals, g => Assert.Contains(run.State.Races, r => r.Key == g.Key));
@@ -88,8 +88,8 @@ public class CareerRunTests
         Assert.True(RacingDex.Read(Shipped.Pack, Shipped.Content, DexRules.Load(Shipped.Dir), collection).Won > 0);
         Assert.NotNull(CoachPicks.Lessons(Shipped.Content, collection.Hall[0], Shipped.Pack));
         var line = HallOfFame.Line(collection.Hall[0], Shipped.Content, Shipped.Pack);
-        // The evolution the career offered at its level was kept.
-        Assert.StartsWith("Cindermane (from Emberkit)", line);
+        // The evolution offered at its level grows no better than staying by GrowthEdge, so she stays.
+        Assert.StartsWith("Emberkit ", line);
         Assert.DoesNotContain("hall-lib.", line);
     }
 
