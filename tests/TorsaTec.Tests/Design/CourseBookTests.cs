@@ -24,4 +24,15 @@ public class CourseBookTests
         Assert.Equal(before, ws.Read(track.File));
         Assert.Throws<InvalidOperationException>(() => CourseBook.DeleteSection(ws, CourseBook.SectionKey("willow-bend", count - 1)));
     }
+
+    [Fact]
+    public void TheClosestApproachOfACourseThatTurnsPastAFullCircleIsWhereItCrosses()
+    {
+        var course = new Course("loop", "Loop", "", "", [new Segment(SegmentKind.Run, 100),
+            new Segment(SegmentKind.Run, 150, Bend: 4), new Segment(SegmentKind.Run, 150, Bend: 4),
+            new Segment(SegmentKind.Run, 150, Bend: 4), new Segment(SegmentKind.Final, 100)]);
+        var layout = new CourseLayout(course);
+        var (_, a, b) = CourseCrossings.Closest(layout)!.Value;
+        Assert.True(MathF.Cos(layout.Heading[b] - layout.Heading[a]) <= 0.001f);
+    }
 }
