@@ -44,4 +44,12 @@ public class SkinSweepTests
         Assert.Contains("1 pixel keeps its own colour", stranded.Text);
         Assert.DoesNotContain(tile.Flags, f => f.Kind == SkinFlagKind.Unchanged);
     }
+
+    [Fact]
+    public void ABoxPastTheRightEdgeCropsToAnEmptyImage()
+    {
+        var empty = new SkinImage(new byte[4 * 4 * 4], 4, 4).Crop((6, 1, 2, 2));
+        Assert.Equal(0, empty.Width);
+        Assert.Empty(empty.Rgba);
+    }
 }
