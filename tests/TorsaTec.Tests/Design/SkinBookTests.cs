@@ -21,4 +21,18 @@ public class SkinBookTests
         Assert.NotNull(book.Find("meadow-gleam"));
         Assert.Throws<FormatException>(() => SkinPaletteEdit.Set(text, "Dawn!", SkinRamp.Parse(["#000000"])));
     }
+
+    [Fact]
+    public void APairMovedIntoTheSecondPartHoldingItIsListedThereOnce()
+    {
+        const string baked = """
+            { "parts": [
+                { "name": "body", "role": "colour", "share": 0.5, "shift": 0.0, "chroma": 0.0, "accent": false, "race": null },
+                { "name": "cheek", "role": "colour", "share": 0.5, "shift": 0.0, "chroma": 0.0, "accent": false, "race": null } ],
+              "pairs": [ "c02020c02020e06060e06060", "c02020c02020" ] }
+            """;
+        var moved = System.Text.Json.Nodes.JsonNode.Parse(SkinPartsEdit.Move(baked, SkinPainter.Pair(0xc02020, 0xc02020), "cheek",
+            new Dictionary<ulong, int>()))!["pairs"]!.AsArray().Select(p => (string)p!);
+        Assert.Equal(["e06060e06060", "c02020c02020"], moved);
+    }
 }
