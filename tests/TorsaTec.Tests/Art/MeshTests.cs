@@ -195,4 +195,22 @@ public class MeshTests
         public bool Equals(Vector3 a, Vector3 b) => Vector3.Distance(a, b) < 1e-4f;
         public int GetHashCode(Vector3 v) => 0;
     }
+
+    [Fact]
+    public void AnIcosphereFacesOutwardFlatOrSmooth()
+    {
+        foreach (bool flat in new[] { true, false })
+        {
+            var s = new Surface("stone");
+            var c = new Vector3(2, 1, -3);
+            Shapes.Icosphere(s, c, 1.5f, flat: flat);
+            for (int t = 0; t < s.Idx.Count; t += 3)
+            {
+                Vector3 a = s.P[s.Idx[t]], b = s.P[s.Idx[t + 1]], d = s.P[s.Idx[t + 2]];
+                var facing = Vector3.Cross(b - a, d - a);
+                Assert.True(Vector3.Dot(facing, (a + b + d) / 3 - c) > 0, $"flat {flat}, triangle {t / 3}");
+                Assert.True(Vector3.Dot(facing, s.N[s.Idx[t]]) > 0, $"flat {flat}, normal {t / 3}");
+            }
+        }
+    }
 }
