@@ -28,4 +28,11 @@ public class ReadoutTests
         Assert.Contains("1st", text);
         Assert.All(race.Events.Where(e => e.Line!.Key.StartsWith("event.")), e => Assert.Equal(e.Text, RaceText.English(e.Line!, pack, i => race.Racers[i].Species.Name)));
     }
+
+    [Fact]
+    public void AWeatherFieldIsReadWithItsTagAndLevelAroundIt()
+    {
+        Assert.Equal(SignatureField.WeatherSpeed, SignatureLevels.FieldOf(["weather", "rain", "speed"]));
+        Assert.Equal(SignatureField.WeatherSpeed, SignatureLevels.FieldOf(["weather", "rain", "speed", "3"]));
+    }
 }
