@@ -127,6 +127,16 @@ public class CareerRunTests
     }
 
     [Fact]
+    public void AnEvolutionsPreviewedJumpNeverTakesAStatAway()
+    {
+        var run = Shipped.Begin();
+        run.Play(run.Preview().Options.First(o => o.Action.Kind == ActionKind.Train).Action);
+        var jump = run.EvolutionJump(run.Species, Shipped.Pack.GetSpecies("cindermane"));
+        // The shipped evolutions jump no stat, so evolving a trained racer adds nothing.
+        Assert.All(Enumerable.Range(0, 5), i => Assert.Equal(0, jump[i]));
+    }
+
+    [Fact]
     public void TheShippedContentHoldsEveryFileTheGameReadsAndEachTurnsItsJobOn()
     {
         var source = File.ReadAllText(Path.Combine(Shipped.Dir, "..", "..", "src", "CareerFiles.cs"));
