@@ -137,6 +137,15 @@ public class CareerRunTests
     }
 
     [Fact]
+    public void ARaceNamesItsVenueBesideACourseNameThatLacksIt()
+    {
+        var run = Shipped.Begin();
+        var venue = run.PreviewRace(ToFirstRace(run).RaceKey!).Venue;
+        Assert.Equal("Willow Bend at Brookside", venue.Where);
+        Assert.Equal("Brookside Willow Bend", Shipped.Content.Venue(venue.Course with { Name = "Brookside Willow Bend" }).Where);
+    }
+
+    [Fact]
     public void TheShippedContentHoldsEveryFileTheGameReadsAndEachTurnsItsJobOn()
     {
         var source = File.ReadAllText(Path.Combine(Shipped.Dir, "..", "..", "src", "CareerFiles.cs"));
