@@ -254,7 +254,7 @@ public partial class CareerCoachBorrowPanel : ColorRect
       (back, refused) = await OnlineService.Instance.BorrowCoach(code);
 
     // The panel may have closed while the server thought.
-    if (!this.IsInsideTree()) return;
+    if (!GodotObject.IsInstanceValid(this) || !this.IsInsideTree()) return;
     this._asking = false;
     this.BorrowButton.Disabled = false;
     // A refusal comes back with its own words; otherwise the general failure is said.
