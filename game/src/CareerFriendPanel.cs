@@ -255,7 +255,7 @@ public partial class CareerFriendPanel : ColorRect
         else (r, error) = await OnlineService.Instance.BorrowPartner(code);
         // The await can finish after the panel was freed; touching its controls then would hit
         // disposed nodes.
-        if (!IsInsideTree()) return;   // they left while we asked: nothing to say on
+        if (!IsInstanceValid(this) || !IsInsideTree()) return;   // they left while we asked: nothing to say on
 
         _asking = false;
         BorrowButton.Disabled = false;
