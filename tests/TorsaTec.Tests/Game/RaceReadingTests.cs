@@ -69,6 +69,19 @@ public class RaceReadingTests
     }
 
     [Fact]
+    public void ASlotAloneWithItsMarkIsShoutedAsTheRacersName()
+    {
+        var race = DepthRace(3);
+        int tick = race.Frames.Count / 3;
+        int leader = Array.FindIndex(race.Frames[tick].Racers, r => r.Rank == 0);
+        race = race with { Events = [.. race.Events.Where(e => e.Kind != RaceEventKind.Focus), new RaceEvent(tick, RaceEventKind.Focus, leader, "")] };
+        // "{a}!" as the shipped script writes a shout: the mark after the braces.
+        var script = AnnouncerScript.Parse("""{ "calls": { "puzzle": { "lines": [["{a}!", "Read it at a glance."]] } } }""");
+        var call = AnnouncerPlan.Make(race, AnnouncerBank.Estimated(script), -1, 1).First(c => c.Call == "puzzle");
+        Assert.Equal(AnnouncerScript.ShoutClip("her", "calm", race.Racers[leader].Species.Key), call.Clips[0]);
+    }
+
+    [Fact]
     public void ARacerOnAHazardStretchDraftsAndIsBlockedByTheSlowerRacerJustAhead()
     {
         var race = DepthRace(3);
