@@ -255,12 +255,14 @@ public partial class CourseCheckPanel : VBoxContainer
         UpdateHint();
         if (error is not null)
         {
+            _hint.Visible = true;
             _hint.Text = "The check couldn't run: " + error;
             return;
         }
         // No error and no report for your version means the run was cancelled.
         if (after is null)
         {
+            _hint.Visible = true;
             _hint.Text = "Stopped.";
             return;
         }
