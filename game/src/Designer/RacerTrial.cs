@@ -186,7 +186,7 @@ public partial class RacerTrial : VBoxContainer
         _progress.MaxValue = _total;
         _progress.Visible = true;
         _hint.Visible = true;
-        _trialVersion = _app.Workspace.Version;
+        var version = _app.Workspace.Version;
         _run.Text = "Stop";
         _hint.Text = $"Racing {racer.Species.Name}…";
         // The worker reports from a background thread; the count is only swapped in here and read
@@ -217,7 +217,7 @@ public partial class RacerTrial : VBoxContainer
             // Results go back through CallDeferred because Godot nodes may only be changed on the
             // main thread. A cancelled run arrives with both result and error null and shows
             // "Stopped."
-            Callable.From(() => Finish(racer, result, error)).CallDeferred();
+            Callable.From(() => Finish(racer, result, error, version)).CallDeferred();
         });
     }
 
@@ -226,7 +226,7 @@ public partial class RacerTrial : VBoxContainer
         if (_cancel != null) _progress.Value = Volatile.Read(ref _done);
     }
 
-    private void Finish(Racer racer, TrialResult result, string error)
+    private void Finish(Racer racer, TrialResult result, string error, int version)
     {
         // The screen was rebuilt under the runner (a reload, an import, the mode changing): the
         // runner this belongs to is gone, and pulling the progress bar out of a dead window is what
@@ -244,6 +244,7 @@ public partial class RacerTrial : VBoxContainer
         // old racer and would be shown under the new one.
         if (racer.Key != _racer?.Key) return;
         _last = result;
+        _trialVersion = version;
         ShowResult(racer, result);
         UpdateHint();
     }
