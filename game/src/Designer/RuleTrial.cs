@@ -117,8 +117,8 @@ public partial class RuleTrial : VBoxContainer
     private void UpdateHint()
     {
         if (_entry == null || _cancel != null) return;
-        // The workspace version is recorded at Start, so any edit made since then marks the shown
-        // result as stale.
+        // The workspace version the shown result's run started on is kept, so any edit made since
+        // then marks the shown result as stale.
         var had = Last != null && _app.Workspace.Version != _trialVersion;
         _hint.Visible = Last == null || had;
         _hint.Text = (had ? "The content changed since these races. " : "")
@@ -161,7 +161,7 @@ public partial class RuleTrial : VBoxContainer
         _progress.MaxValue = 240;
         _progress.Visible = true;
         _hint.Visible = true;
-        _trialVersion = _app.Workspace.Version;
+        var version = _app.Workspace.Version;
         _run.Text = "Stop";
         _hint.Text = $"Racing {entry.Name}…";
         // The worker reports counts through Interlocked. _Process reads them with Volatile, so the
@@ -186,7 +186,7 @@ public partial class RuleTrial : VBoxContainer
             {
                 error = ContentCheck.Plain(e);
             }
-            Callable.From(() => Finish(set, entry, result, error)).CallDeferred();
+            Callable.From(() => Finish(set, entry, result, error, version)).CallDeferred();
         });
     }
 
@@ -195,7 +195,7 @@ public partial class RuleTrial : VBoxContainer
         if (_cancel != null) _progress.Value = System.Threading.Volatile.Read(ref _done);
     }
 
-    private void Finish(RuleSet set, RuleEntry entry, EntryTrialResult? result, string? error)
+    private void Finish(RuleSet set, RuleEntry entry, EntryTrialResult? result, string? error, int version)
     {
         // The continuation arrives deferred from a worker thread. The panel may have been freed by
         // then, so nothing here may touch it.
@@ -223,6 +223,7 @@ public partial class RuleTrial : VBoxContainer
         // it ran.
         if (set != _set || entry.Key != _entry?.Key) return; // Re-picked meanwhile.
         Last = result;
+        _trialVersion = version;
         ShowResult(entry, result);
         UpdateHint();
     }
