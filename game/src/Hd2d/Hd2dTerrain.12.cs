@@ -67,7 +67,7 @@ public sealed partial class Hd2dTerrain : Node3D {
 		void Box(Vector3 a, Vector3 p, float w, float h) {
 			Vector3 half = new(0, 0, w / 2), up = new(0, h, 0);
 			Vector3[] corners = [a - half, p - half, p + half, a + half, a - half + up, p - half + up, p + half + up, a + half + up];
-			int[][] faces = [[4, 5, 6, 7], [3, 2, 6, 7], [0, 1, 5, 4], [0, 3, 7, 4], [1, 2, 6, 5]];
+			int[][] faces = [[7, 6, 5, 4], [3, 2, 6, 7], [4, 5, 1, 0], [0, 3, 7, 4], [5, 6, 2, 1]];
 			foreach (int[] f in faces) {
 				Vector3 normal = (corners[f[1]] - corners[f[0]]).Cross(corners[f[2]] - corners[f[0]]).Normalized();
 				// Guards a degenerate face (zero length or width) whose cross product would
