@@ -66,4 +66,16 @@ public class RaceDirectorTests
         var shots = Enumerable.Range(0, 200).Select(i => fast.At(i * 0.5).Item1).Distinct().ToList();
         Assert.All(shots.SkipLast(1), s => Assert.True(s.End - s.Start >= 6, $"{s.Kind} {s.Start}-{s.End}"));
     }
+
+    [Fact]
+    public void AFastPlanKeepsAShortWinnerShotByTakingTimeFromTheFinishBeforeIt()
+    {
+        // The race ends eleven seconds after the winner's shot starts: too short a hold at 8x.
+        var race = EvenRace();
+        race = race with { Frames = [.. race.Frames.Where(f => f.Tick <= 20 * 71)] };
+        var fast = RaceDirector.Watch(race, 5, 0, yours: 4).AtSpeed(8);
+        var shots = Enumerable.Range(0, 200).Select(i => fast.At(i * 0.5).Item1).Distinct().ToList();
+        Assert.Equal([Kind.Finish, Kind.Winner], shots.TakeLast(2).Select(s => s.Kind));
+        Assert.All(shots.TakeLast(2), s => Assert.True(s.End - s.Start >= 12, $"{s.Kind} {s.Start}-{s.End}"));
+    }
 }
