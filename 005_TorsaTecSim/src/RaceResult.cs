@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace TorsaTec.Sim;
 
-/// <summary>Output of <see cref="RaceSim.Run"/> — full dense timelines plus the event log.</summary>
+/// <summary>Output of <see cref="RaceSimulator.Run"/> — full dense timelines plus the event log.</summary>
 public sealed record RaceResult(RaceSetup Setup, Course Course, RacerInfo[] Racers,
     System.Collections.Generic.IReadOnlyList<Frame> Frames,
     System.Collections.Generic.IReadOnlyList<RaceEvent> Events, int[] Placings, Fix[] FinishTimes,
