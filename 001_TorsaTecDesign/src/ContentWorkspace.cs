@@ -80,7 +80,7 @@ public sealed class ContentWorkspace
     /// live copy a run's reads go to disk underneath the designer and its writes land where
     /// nobody asked them to, and its warm caches keep answers the test differs from: where a
     /// race got its stat tables from depended on which run happened first once before this.
-    /// A snapshot saved before runs so the same run means the same thing twice (EDITOR §3.1).
+    /// A snapshot saved before runs so the same run means the same thing twice.
     public ContentWorkspace Snapshot(bool saved = false)
     {
         var copy = new ContentWorkspace(Root);
@@ -227,7 +227,7 @@ public sealed class ContentWorkspace
     public bool IsDirty => Dirty.Count > 0;
 
     /// Dirty files whose disk copy moved since the designer saved — removing one silently
-    /// would undo work someone else just changed (EDITOR §8).
+    /// would undo work someone else just changed.
     public IReadOnlyList<string> ChangedOnDisk() => Dirty
         .Where(rel => _disk.TryGetValue(rel, out var t) && File.Exists(FullPath(rel)) &&
                       File.ReadAllText(FullPath(rel)) != t)

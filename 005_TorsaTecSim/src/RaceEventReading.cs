@@ -8,14 +8,14 @@ namespace TorsaTec.Sim;
 /// translates the answers.
 ///
 /// A recap test pins English phrasing; a test here pins meaning. This is
-/// the address of a `RaceLine` (sim.md §5.4).
+/// the address of a `RaceLine`.
 /// </summary>
 /// <remarks>
 /// A KEY, not <c> { Key: ... }</c>: every predicate re-spells the same
 /// destructure, and when the format string drifts nothing breaks — every
 /// answer quietly goes FALSE and every line falls back to the plain
-/// sentence the payoff exists to enrich (sim.md §4 cat 25, filed bug
-/// 012). Comparing the identifier once is an exhaustive 2×2 — kind and
+/// sentence the payoff exists to enrich.
+/// Comparing the identifier once is an exhaustive 2×2 — kind and
 /// key — that misses nothing (the line's `Source == ""` component check
 /// is kept, but as recency only: no key under
 /// <c> event.spurt.*</c> is component-emitted, and the key compare alone
@@ -69,7 +69,7 @@ public static class RaceEventReading
     /// Did <paramref name="e"/> call a LAST SPURT? — GeminiSpasticForm's
     /// trigger. The one spurt phrase that is not a racer's shout (no LAST
     /// SPURT word of its own), so its line is the sole co-occurrence
-    /// marker (see the filed crossing bug on that component).
+    /// marker.
     /// </returns>
     /// <remarks>
     /// Both the calls surface ("Spurt!"/"Last spurt!") share the key; the
@@ -270,8 +270,7 @@ public static class RaceEventReading
     /// <c>TryMove(n&gt;0)</c> FailMove on a Snore adapter is the SLEEP
     /// repeat (its Snore USE line fires with the wake), and a double
     /// no-move — Astonish/Stomp on the decremented frame — its own key
-    /// too. The still lines now come after their obstacle lines,
-    /// closing the per-racer half of filed bug 018.
+    /// too. The still lines now come after their obstacle lines.
     /// </summary>
     static readonly HashSet<string> NotUsed = new(StringComparer.Ordinal)
     {

@@ -426,7 +426,7 @@ public static partial class RaceSimulator
             }
         }
 
-        /// <summary>Per-ability race speed/drain, for the natures wired in phase 2a.</summary>
+        /// <summary>Per-ability race speed/drain.</summary>
         private void ApplyAbility(Racer r, SegmentKind kind, int phase,
             (Fix Pos, Fix Speed, Fix Movement, int Segment, bool Alt, bool Done)[] snap,
             ref Fix speed, ref Fix drain)

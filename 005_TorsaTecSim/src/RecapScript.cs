@@ -7,19 +7,18 @@ namespace TorsaTec.Sim;
 /// (<see cref="RaceRecapData.Build"/>) are one decision; a value no reader
 /// declares is a value the reader never transports. The names keep the
 /// report's scene-grammar origin; the class outgrew it into the
-/// comprehension layer ("Structured report data" §1).
+/// comprehension layer.
 /// </summary>
 /// <remarks>
 /// Nothing decides meaning here — only which values exist and which
 /// readers carry them, so producers, builder and renderer cannot drift
-/// apart. Rendering stays English (sim.md §8.5): the moment twins'
+/// apart. Rendering stays English: the moment twins'
 /// English form became <see cref="RecapData.MomentText"/>'s line; the
 /// callouts clause (with its YouCheering twin) rides
 /// <see cref="RaceRecapData"/>'s <c>CalloutBy</c> /
-/// <c> CalloutVerb</c>, structured per PrepareLines-FULL (audit
-/// category 19's closure).
+/// <c> CalloutVerb</c>, structured per PrepareLines-FULL.
 ///
-/// One sentence, twice — the duplication rule (sim.md §8.5):
+/// One sentence, twice — the duplication rule:
 /// <see cref="RecapMoment.Text"/> IS the werewolf's low-HP delay line
 /// (<see cref="RecapData.MomentText"/>) and ColdToughness's crit-delay
 /// log (<see cref="ItemEffect.DelayCritPhrase"/>); the tactic layer holds
@@ -34,7 +33,7 @@ public sealed record RecapNote(
 /// ColdToughness's crit delay (Ice Shard/Icicle Spear), the werewolf's
 /// low-HP relief in full or partial (<see cref="WerewolfFormForm"/> — ONE
 /// decision, two fold steps, the `WhyItems.Key` discipline). Realized
-/// facts only (sim.md §8.5): the pawning die is not refunded and
+/// facts only: the pawning die is not refunded and
 /// Focus-Sash-clamped relief is not partial.
 /// </summary>
 public sealed record RecapMoment(

@@ -106,7 +106,7 @@ public static class CareerNotices
         if (region == null || content.WildRules.Chance <= 0) return start;
 
         // Every roll is drawn up front from the one branched stream, so changing how one is decided changes nothing
-        // about the others (§12, §20.3).
+        // about the others.
         var rng = Rng.Derive(start.Seed, NoticeStream);
         // All four seeds are always drawn in this fixed order, even when a seed goes unused.
         // Reordering them or drawing them conditionally would shift every later roll for the same

@@ -6,17 +6,17 @@ using TorsaTec.Sim;
 namespace TorsaTec.Career;
 
 /// <summary>
-/// A career replayed, from its save and choice log (#141). Run is the same one replaying works with, here standing in for the game itself: what it makes
+/// A career replayed, from its save and choice log. Run is the same one replaying works with, here standing in for the game itself: what it makes
 /// of a career is what the game would make.
 /// </summary>
 public static class CareerReplay
 {
-    /// <summary>The case on the journey page and in the verifier where the server has a game but not the rules behind it (#141): which rules those are
+    /// <summary>The case on the journey page and in the verifier where the server has a game but not the rules behind it: which rules those are
     /// is the one thing of Problem we use, to say so instead of saying they're checking this career.</summary>
     public const string MissingRulesProblem = "The server doesn't have the rules this career was played on";
 
     /// <summary>The most stretches a career is thought to be able to span. Two a year is how torsaTec game is meant to be played, so this is a lot of years, and
-    /// bounds the work a check makes of a save. Over it and it isn't replayed in full, it's called into question outright (#141).</summary>
+    /// bounds the work a check makes of a save. Over it and it isn't replayed in full, it's called into question outright.</summary>
     public const int MostStretches = 512;
 
     /// <summary>The wire the play caller looks the others up through: one JSON request in, one JSON reply out.</summary>
@@ -54,7 +54,7 @@ public static class CareerReplay
         return (CareerContent.Load(Path.Combine(contentDir, "career")).ForRelease(pack), pack);
     }
 
-    /// <summary>Picks up a save and lets the run be made on these rules, through the same path a run is resumed (#103). The reply's Save is the run it ends on.
+    /// <summary>Picks up a save and lets the run be made on these rules, through the same path a run is resumed. The reply's Save is the run it ends on.
     /// From begins this try part-way in, at a stretch's first choice, on a save another try carried on from where it fell.</summary>
     public static ReplayReply Run(CareerContent content, ContentPack pack, ReplayRequest request, out CareerRun? run)
     {
@@ -101,7 +101,7 @@ public static class CareerReplay
             over, over ? replayed.Grade() : null, over ? replayed.Score() : null);
     }
 
-    /// <summary>The stretches of rules a career play log names (#141), or null if it hasn't got any.</summary>
+    /// <summary>The stretches of rules a career play log names, or null if it hasn't got any.</summary>
     public static IReadOnlyList<RulesSpan>? PlayedOn(string save)
     {
         // An empty playedOn array counts the same as a missing one, so played[0] below always
@@ -110,7 +110,7 @@ public static class CareerReplay
         catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException) { return null; }
     }
 
-    /// <summary>Checks a save against the rules it has to be replayed on (#141): each stretch of it on its own rules, in order, each starting from the save the
+    /// <summary>Checks a save against the rules it has to be replayed on: each stretch of it on its own rules, in order, each starting from the save the
     /// one before it ended on, the last of them asked whether the whole of it comes out as it was played. Missing rules leave the career unchecked, not wrong.
     /// `rules` is looked up on the server's side of the line, which is what tells missing rules from a wrong career.</summary>
     public static ReplayCheck Check(string save, Func<string, Func<ReplayRequest, ReplayReply>?> rules)

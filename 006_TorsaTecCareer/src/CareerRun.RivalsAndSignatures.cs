@@ -9,14 +9,14 @@ public sealed partial class CareerRun
 {
     #region Rivals
 
-    /// <summary>The rival as standing on a given turn (17 7 10c): form, level and moves all read the turn's step. Null when there's no rival.</summary>
+    /// <summary>The rival as standing on a given turn: form, level and moves all read the turn's step. Null when there's no rival.</summary>
     public RivalNow RivalOn(int turn)
     {
         var line = Rival;
         return line is null || Content.Scenario.Rival == null ? null : NamedOn(line, RivalStream, 0, turn);
     }
 
-    /// <summary>A scenario's regular, as standing (17 7 10c(d)).</summary>
+    /// <summary>A scenario's regular, as standing.</summary>
     public RivalNow RegularOn(int slot, int turn)
     {
         var r = Regulars.FirstOrDefault(x => x.Slot == slot);
@@ -32,13 +32,13 @@ public sealed partial class CareerRun
         var step = rules.StepAt(turn);
         var species = Pack.GetSpecies(line.FormAt(step));
 
-        // Individuals get their own streams (17 7 10b): the rival and each named regular alike.
+        // Individuals get their own streams: the rival and each named regular alike.
         var rng = Rng.Derive(Start.Seed, stream);
         var traits = Content.Individual.Roll(species, rules.Odds, rng);
         // One in 64. This is drawn after the traits, so moving it ahead of Roll would change every
         // rolled trait.
         var shiny = rng.Next(64) == 0;
-        List<RivalMove> moves = []; // 17 7 13f
+        List<RivalMove> moves = [];
         if (!Content.MoveRules.Off && Content.Scenario.Rules.Moves && Pack.Moves.Count > 0)
         {
             var ladder = Content.MoveRules.Levels;
@@ -58,7 +58,7 @@ public sealed partial class CareerRun
         return new RivalNow(line, species.Key, rules.LevelAt(turn), step, traits, shiny, moves);
     }
 
-    /// <summary>The rival's stats on a given turn (17 7 10c), capped by their share of yours when the rules set one.</summary>
+    /// <summary>The rival's stats on a given turn, capped by their share of yours when the rules set one.</summary>
     public StatBlock RivalStats(int turn, RaceTier tier, int? you = null, int scale = 100)
     {
         var rules = Content.Scenario.Rival;
@@ -71,7 +71,7 @@ public sealed partial class CareerRun
         return NamedStats(species, rules.LeadAt(turn), turn, tier, null, most: most, scale: scale);
     }
 
-    /// <summary>The rival's pace as a percentage: 100, plus Pace for every race you finished ahead of them less every race behind, held within PaceMost (17 7 10c).</summary>
+    /// <summary>The rival's pace as a percentage: 100, plus Pace for every race you finished ahead of them less every race behind, held within PaceMost.</summary>
     private int PaceNow()
     {
         var rules = Content.Scenario.Rival;
@@ -82,7 +82,7 @@ public sealed partial class CareerRun
         return 100 + Math.Clamp(rules.Pace * (ahead - behind), -rules.PaceMost, rules.PaceMost);
     }
 
-    /// <summary>The rival for a calendar race: a race that sets RivalOfYou pins their total to that share of yours; any other takes the turn's standing at the current pace (17 7 10c).</summary>
+    /// <summary>The rival for a calendar race: a race that sets RivalOfYou pins their total to that share of yours; any other takes the turn's standing at the current pace.</summary>
     public StatBlock RivalStats(CalendarRace race, RaceTier tier, int you)
     {
         // A RivalOfYou of zero or less means the race pins nothing.
@@ -133,7 +133,7 @@ public sealed partial class CareerRun
             TorsaTec.Sim.CheerPlanner.Suggest(species, course), now.Line.Name, Shiny: now.Shiny,
             Nature: Natures.IsNature(now.Traits.Nature ?? "") ? now.Traits.Nature : null);
 
-        // The moves the level has unlocked, picked for this course from their own list (17 7 13f).
+        // The moves the level has unlocked, picked for this course from their own list.
         if (now.Moves.Count > 0 && Content.Scenario.Rules.Moves)
         {
             var pack = new ContentPack { Species = Pack.Species, AllSpecies = Pack.AllSpecies, TypeChart = Pack.TypeChart, Courses = Pack.Courses, Moves = Pack.Moves,
@@ -146,7 +146,7 @@ public sealed partial class CareerRun
         return (entry, species);
     }
 
-    /// <summary>Today's named runners besides you: the race's regulars, as many as the slots allow once a running rival takes one, with the rival last (17 7 10c(d)).</summary>
+    /// <summary>Today's named runners besides you: the race's regulars, as many as the slots allow once a running rival takes one, with the rival last.</summary>
     private List<NamedRunner> NamedRunners(CalendarRace race, RaceTier tier, Course course, ulong seed, int rivals)
     {
         List<NamedRunner> runners = [];
@@ -176,7 +176,7 @@ public sealed partial class CareerRun
 
     private static int TotalOf(StatBlock s) => s.Speed + s.Stamina + s.Power + s.Guts + s.Focus;
 
-    /// <summary>Every race against the rival, as <c>{ahead, behind}</c> (17 7 10c). Races with no rival placing recorded don't count.</summary>
+    /// <summary>Every race against the rival, as <c>{ahead, behind}</c>. Races with no rival placing recorded don't count.</summary>
     public (int Ahead, int Behind) HeadToHead() => (State.Races.Count(r => r.Rival is int a && r.Placing < a), State.Races.Count(r => r.Rival is int a && r.Placing > a));
 
     /// <summary>
@@ -185,7 +185,7 @@ public sealed partial class CareerRun
     /// </summary>
     public (int Ahead, int Behind) HeadToHead(int slot) => (State.Races.Count(r => r.RegularAt(slot) is var a && a > 0 && r.Placing < a), State.Races.Count(r => r.RegularAt(slot) is var a && a > 0 && r.Placing > a));
 
-    /// <summary>The rival's road (17 7 10c), a year at a time: their form, the turn they grew, and their total at the last goal already run. Empty for a campaign with no rival.</summary>
+    /// <summary>The rival's road, a year at a time: their form, the turn they grew, and their total at the last goal already run. Empty for a campaign with no rival.</summary>
     public IReadOnlyList<RivalYear> RivalRoad(int turn)
     {
         if (Rival is not { } line || Content.Scenario.Rival is not { } rules) return Array.Empty<RivalYear>();
@@ -223,7 +223,7 @@ public sealed partial class CareerRun
         return years;
     }
 
-    /// <summary>The rival joins the box after a race (17 7 13a): logged as a catch and as a visit, with the message to show.</summary>
+    /// <summary>The rival joins the box after a race: logged as a catch and as a visit, with the message to show.</summary>
     private ChaseReport Recruit(RacePreview race)
     {
         var now = RivalOn(State.Turn);
@@ -242,29 +242,29 @@ public sealed partial class CareerRun
             { Traits = now.Traits, Source = "rival", Place = race.Race.Shown() };
     }
 
-    /// <summary>Whether the signature level ladder is on (17 7 20).</summary>
+    /// <summary>Whether the signature level ladder is on.</summary>
     public bool SignatureLevelsOn => !Start.NoSignatureLevels && Content.Scenario.SignatureLevels is not null && Content.Scenario.Rules.Signatures;
 
-    /// <summary>The level a character rolled into — 1 when there's no ladder (17 7 20b).</summary>
+    /// <summary>The level a character rolled into — 1 when there's no ladder.</summary>
     public int SignatureStart => SignatureLevelsOn ? Content.Scenario.SignatureLevels!.StartFor(Start.Traits.Stars) : 1;
 
     /// <summary>What they'd use if the stage began now: where the last check left it, or where the character started when there hasn't been one.</summary>
     public int SignatureLevel => SignatureLevelsOn ? State.SignatureChecks is { Length: > 0 } c ? c[^1].Level : SignatureStart : 1;
 
-    /// <summary>The check that fell on a given turn, or null off one (17 7 21b).</summary>
+    /// <summary>The check that fell on a given turn, or null off one.</summary>
     public SignatureCheck SignatureCheckOn(int turn) => State.SignatureChecks?.FirstOrDefault(c => c.Turn == turn);
 
-    /// <summary>The next fan count that could raise the level (17 7 22c), with the level it would (17 7 21b). Null with the ladder off, with the run over, with all five ranks already on the gauge, or with no checkpoint left.</summary>
+    /// <summary>The next fan count that could raise the level, with the level it would. Null with the ladder off, with the run over, with all five ranks already on the gauge, or with no checkpoint left.</summary>
     public SignatureGoal NextSignatureGoal => SignatureLevelsOn && !IsOver && SignatureLevel < 5
         ? Content.Scenario.SignatureLevels!.Checkpoints.OrderBy(c => c.Turn).Where(c => c.Turn >= State.Turn && SignatureCheckOn(c.Turn) is null).Select(c => new SignatureGoal(c.Turn, Date(c.Turn), c.Fans, State.Fans, Math.Min(5, SignatureLevel + 1))).FirstOrDefault()
         : null;
 
-    /// <summary>The ladder itself, in turn order, for the panel to lay out (17 7 21); empty with the ladder off.</summary>
+    /// <summary>The ladder itself, in turn order, for the panel to lay out; empty with the ladder off.</summary>
     public IReadOnlyList<SignatureCheckpoint> SignatureCheckpoints => SignatureLevelsOn
         ? Content.Scenario.SignatureLevels!.Checkpoints.OrderBy(c => c.Turn).ToArray()
         : Array.Empty<SignatureCheckpoint>();
 
-    /// <summary>The check when a content checkpoint lands on this turn (17 7 15c), made once and kept in the save; null otherwise. Enough fans raise the level by one, up to five.</summary>
+    /// <summary>The check when a content checkpoint lands on this turn, made once and kept in the save; null otherwise. Enough fans raise the level by one, up to five.</summary>
     private SignatureCheck CheckSignature(int turn)
     {
         // At most one check per turn: once one is saved for the turn, later calls return null and
@@ -278,7 +278,7 @@ public sealed partial class CareerRun
         return check;
     }
 
-    /// <summary>Where your signature fired in this race's frames, as your place at that moment (17 7 14); 0 when it never fired.</summary>
+    /// <summary>Where your signature fired in this race's frames, as your place at that moment; 0 when it never fired.</summary>
     internal static int SignatureFiredAt(RaceResult result)
     {
         var fired = result.Events.FirstOrDefault(e => (int)e.Kind == VenueHintsVersion && e.Racer == 0);
@@ -291,10 +291,10 @@ public sealed partial class CareerRun
 
     #endregion
 
-    /// <summary>Whether hints are limited to a build's own skills (17 7 13e).</summary>
+    /// <summary>Whether hints are limited to a build's own skills.</summary>
     public bool SkillGate => !Start.NoSkillGate;
 
-    /// <summary>The normal skills that fit this build (17 7 13e), standing so the step that draws one and the window that tells you about one read the same list.</summary>
+    /// <summary>The normal skills that fit this build, standing so the step that draws one and the window that tells you about one read the same list.</summary>
     public IReadOnlyList<string> OwnSkills => _ownSkills ??= WorkOutOwnSkills();
 
     private string[] WorkOutOwnSkills()
@@ -322,7 +322,7 @@ public sealed partial class CareerRun
         var movement = MovementSkills.OrderBy(s => sp.Grades.For(s.Kind)).ThenBy(m => Array.IndexOf(MovementSkills, m)).First();
         // The movement skill is taken only when its grade is 2 or lower and the pack has it.
         if ((int)sp.Grades.For(movement.Kind) <= 2 && Pack.Skills.TryGetValue(movement.Skill, out var move)) Take(move);
-        // Then the first plain normal hint from the specialty facility's partners (17 7 15c).
+        // Then the first plain normal hint from the specialty facility's partners.
         foreach (var venue in Content.Partners.Hint.For(Rules.Facilities[Content.Specialty(sp)].Key))
         {
             // Only a plain normal hint is considered: no style, distance, weather or handedness,
@@ -335,7 +335,7 @@ public sealed partial class CareerRun
         return own.ToArray();
     }
 
-    /// <summary>Whether a skill's hint means anything yet (17 7 13e): already owned or hinted, one of a build's own or an upgrade of a hinted one, or — with the rule off — any skill that is neither a star nor inherited.</summary>
+    /// <summary>Whether a skill's hint means anything yet: already owned or hinted, one of a build's own or an upgrade of a hinted one, or — with the rule off — any skill that is neither a star nor inherited.</summary>
     public bool Stocked(SkillInfo s)
     {
         // Owned or hinted skills always count, even stars or inherited ones.
@@ -348,7 +348,7 @@ public sealed partial class CareerRun
         return OwnSkills.Contains(s.Key) || Pack.Skills.Values.Any(g => g.Upgrades == s.Key && State.SkillHints.GetValueOrDefault(g.Key) > 0);
     }
 
-    /// <summary>What a hint for <paramref name="skill"/> points at (17 7 22): the skill itself, or once it's owned, the first unowned skill that upgrades it.</summary>
+    /// <summary>What a hint for <paramref name="skill"/> points at: the skill itself, or once it's owned, the first unowned skill that upgrades it.</summary>
     private string HintTarget(string skill)
     {
         // With the gate off, or while the skill is still unowned, the hint stays on the skill

@@ -5,7 +5,7 @@ using TorsaTec.Sim;
 
 namespace TorsaTec.Career;
 
-/// <summary>The training tunables the partner should carry (§3); <c>PartnerRules</c> resolves them to <c>Tuning</c>. <para>
+/// <summary>The training tunables the partner should carry; <c>PartnerRules</c> resolves them to <c>Tuning</c>. <para>
 /// Bond starts at 100.
 /// Training raises it N%% each run of the trainings the partner owns: 20%% for its own, 10%% each for at most one more (in roster order), 5%% for the rest; each card at Bond level adds B%% per session.
 /// A training's canned bond story is read at 80: at that level the partner can be read about once more per run, and the occasion still costs the bond regardless of where it sits.
@@ -19,7 +19,7 @@ namespace TorsaTec.Career;
 /// <param name="BondTrainingAt">training level a canned training's occasion is read at.</param>
 public sealed record BondRules(int Max = 100, int PerSession = 12, int BondTrainingAt = 80);
 
-/// <summary>The every-20-bonds screen (§4), read from <c>rules.json</c>'s partner block. <para>
+/// <summary>The every-20-bonds screen, read from <c>rules.json</c>'s partner block. <para>
 /// Each skill a facility's cards teach is a hint the partner offers at the start of a run with chance percent.
 /// The returned energy is as many as the partner's level, counted from one: that much per head (so a capital is 10 for every head training, never just for the partner's own) plus the bond bonus when the path being trained is the partner's own.
 /// The hints are the skills of any facility card the partner now owns, scarcest facility first, no more than three, and they cost as many skill points as listed for the skill: skill points are written on the team, so this screen shows and takes skill points.

@@ -5,7 +5,7 @@ using TorsaTec.Sim;
 
 namespace TorsaTec.Career;
 
-/// <summary>One rival's arc line (§7.4): the forms along the line, the
+/// <summary>One rival's arc line: the forms along the line, the
 /// distance grades they enter with, their racer grades, how far their
 /// last win edged their runner-up, their course gap and their goals.
 /// <see cref="FormAt"/> clamps the step to the first and last form.</summary>
@@ -23,18 +23,17 @@ public sealed record RivalLine(
     public string FormAt(int step) => Forms[Math.Clamp(step, 0, Forms.Count - 1)];
 }
 
-/// <summary>One move a rival awaits, at the trainer turn it comes due
-/// (§7.4).</summary>
+/// <summary>One move a rival awaits, at the trainer turn it comes due.</summary>
 public sealed record RivalMove(string Key, int Turn);
 
-/// <summary>A rival as the current step finds them (§7.4): their arc line,
+/// <summary>A rival as the current step finds them: their arc line,
 /// the species and level for this step, their traits, whether they are
 /// shiny, and the moves of their arc with the turns they come due.</summary>
 public sealed record RivalNow(
     RivalLine Line, string Species, int Level, int Step,
     Traits Traits, bool Shiny, IReadOnlyList<RivalMove> Moves);
 
-/// <summary>A rival as the roster card shows them (§7.4): their build, the
+/// <summary>A rival as the roster card shows them: their build, the
 /// species name, their stats and total, their moves and newly learned
 /// moves, how far along their arc, and their win-loss.</summary>
 public sealed record RivalCard(

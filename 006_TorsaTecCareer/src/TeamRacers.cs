@@ -2,11 +2,11 @@ using TorsaTec.Sim;
 
 namespace TorsaTec.Career;
 
-/// <summary>The racers offered in the Team row (#51), kept apart from <see cref="CareerMap"/>: one
-/// place owns what a manual pick means and how many distinct horses are offered (#150).</summary>
+/// <summary>The racers offered in the Team row, kept apart from <see cref="CareerMap"/>: one
+/// place owns what a manual pick means and how many distinct horses are offered.</summary>
 public static class TeamRacers
 {
-    /// <summary>Every distance class a course runs at — the Team row's columns, one per class (#150).</summary>
+    /// <summary>Every distance class a course runs at — the Team row's columns, one per class.</summary>
     public static readonly DistanceClass[] Distances = [DistanceClass.Sprint, DistanceClass.Mile, DistanceClass.Medium, DistanceClass.Long];
 
     /// <summary>The lowercase label for a distance class, for the Team-row column headers.</summary>
@@ -44,23 +44,23 @@ public static class TeamRacers
 
     /// <summary>The course a pick of class <paramref name="d"/> is run on, cycling through that class's
     /// courses by day — a pick is a distance, not a place, so a class with two courses still tries
-    /// both (#150). The one policy every surface applies, so "what your team does" and "what it
+    /// both. The one policy every surface applies, so "what your team does" and "what it
     /// scouts" agree on the course, not just the running style.</summary>
     public static Course CourseOn(IReadOnlyList<Course> courses, int day) =>
         courses[((day % courses.Count) + courses.Count) % courses.Count];
 
     /// <summary>How a chosen running style comes out, whatever the build suggested — a race run on the
     /// wrong line would make the pick a lie. The plan is reworked for the kept style, because the
-    /// plan <i>is</i> how a run places (#150).</summary>
+    /// plan <i>is</i> how a run places.</summary>
     public static RaceEntry Entry(RaceEntry build, ulong careerSeed, RunningStyle style) =>
         style == build.Style ? build
             : (build with { Style = style }) is var chosen && true
                 ? chosen with { Plan = PlanPicker.Pick(chosen, Rng.Derive(careerSeed, 900)) }
                 : build;
 
-    /// <summary>The closing-bend convention (#115) for a racer that has none of its own: the same
+    /// <summary>The closing-bend convention for a racer that has none of its own: the same
     /// deduction the sim applies to a named horse, so a Team pick's moves fire where its pace makes
-    /// the run (#150).</summary>
+    /// the run.</summary>
     public static string[] DefaultMoves(ContentPack pack, RaceEntry build, ulong careerSeed, Course course, RaceRules rules) =>
         MovePicker.Pick(pack, pack.GetSpecies(build.Species), course, build with { Cheer = CheerPlanner.Suggest(pack.GetSpecies(build.Species), course) },
             Rng.Derive(careerSeed, 300), rules);

@@ -64,7 +64,7 @@ public sealed record Reward(string What, double Good, double Poor, bool TooFew)
 /// its rail -- a race the guarantee quotes that the curve hasn't been built for. (The old
 /// suggestion-_inclusive_ curves defaulted ahead of it -- a Nige/Senkou/Sasi-only race that
 /// set nearly everyone up to front -- but the suggestion-exclude set and the cup's de-cap
-/// attribute gate close that race; see <c>RandomCup</c>, #149.)</param>
+/// attribute gate close that race; see <c>RandomCup</c>.)</param>
 /// <param name="Rewards">Which racers win which prizes, against what the rest of the field
 /// runs at: each takes a few places off a racer his prize might have gone to, and a band that
 /// hands that trade out too easily is setting those placings up.</param>

@@ -3,12 +3,12 @@ using System.Text.Json;
 
 namespace TorsaTec.Design.Skins;
 
-/// The fitted partition of the g grid (36.12.7.4 step 3), stored per race as
-/// tools/races/<key>/skin/parts.json (06.15.4). Saved data needs no "organs". The race's DESIGNERS colour
-/// toward: each PART (01.1.8.22–23) a named area with a render role, one averaged, accepted tone and - for
+/// The fitted partition of the g grid, stored per race as
+/// tools/races/<key>/skin/parts.json. Saved data needs no "organs". The race's DESIGNERS colour
+/// toward: each PART a named area with a render role, one averaged, accepted tone and - for
 /// its HAIR and LINE roles - the saved tone spread the painter breaks its texture with; each SET OF PARTS
-/// (01.1.8.25–26) a tama that uses the same tones in a different set of places, sharing what is learned
-/// about it with the stage it belongs to (01.1.19.42).
+/// a tama that uses the same tones in a different set of places, sharing what is learned
+/// about it with the stage it belongs to.
 public sealed class SkinParts
 {
 	public SkinParts(IReadOnlyList<SkinPart> parts, IReadOnlyDictionary<ulong, int> partOf,
@@ -23,21 +23,21 @@ public sealed class SkinParts
 	}
 
 	public IReadOnlyList<SkinPart> Parts { get; }
-	// A face's two colours also keep the fitted area covering the rarer of them (02.10.2.10), so a skin
+	// A face's two colours also keep the fitted area covering the rarer of them, so a skin
 	// written for a differently-fitted partition is dropped wholesale (the recipe's player is); a skin also
-	// records the move of its re-fit's merges and splits (06.15.4.2), which likewise presumes OVERLAP.
+	// records the move of its re-fit's merges and splits, which likewise presumes OVERLAP.
 	public IReadOnlyDictionary<ulong, int> PartOf { get; }
-	// Step 2's stage colours, saved with the partition the skins were designed over (06.15.4 step 3); a
+	// Step 2's stage colours, saved with the partition the skins were designed over; a
 	// partition written before the stages joined the bake has none, and a player's arrangements bake without
-	// the backdrop rule (06.15.3.8).
+	// the backdrop rule.
 	public IReadOnlyDictionary<string, Backdrop> Backdrops { get; }
-	/// The fitted shape of each recorded sprite part (06.15.4): a race with none - braixen's mane, only
+	/// The fitted shape of each recorded sprite part: a race with none - braixen's mane, only
 	/// present at some levels and only oftan-like as siblings - picks held parts by their knitting alone.
 	public IReadOnlyDictionary<string, IReadOnlyList<(int Flip, Backdrop Region)>> Regions { get; }
 
-	/// A nudged copy of <paramref name="shiny"/> (06.15.4 step 4): for every RECORDED region this frame's
-	/// size fits, the parts its cells list feel that region by their saved tones (06.15.3.4) - the
-	/// colour-1 cells whose correspondents belong keep it, the rest take the holders' hue (01.1.8.20).
+	/// A nudged copy of <paramref name="shiny"/>: for every RECORDED region this frame's
+	/// size fits, the parts its cells list feel that region by their saved tones - the
+	/// colour-1 cells whose correspondents belong keep it, the rest take the holders' hue.
 	/// No read, no change, shares the input.
 	public byte[] Nudged(string? key, byte[] shiny, int width, int height)
 	{

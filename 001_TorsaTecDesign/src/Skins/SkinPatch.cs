@@ -2,13 +2,13 @@ using System.Text.Json.Nodes;
 
 namespace TorsaTec.Design.Skins;
 
-/// Skin patches (01.1.8.27): document-level JSON merge (RFC 7396) with null removal. Applying a
+/// Skin patches: document-level JSON merge (RFC 7396) with null removal. Applying a
 /// patch never touches the recipe - the entry keeps its theme - and where the patch changes the
-/// outfits, which names the result keeps is the exact NAMING path (06.9, black six, 02.10.2.3).
+/// outfits, which names the result keeps is the exact NAMING path.
 public static class SkinPatch
 {
 	/// RFC 7396 merge-patch of one node. The document is the patch target: whatever the object does
-	/// not name is left alone, like the parts the patch lists (01.1.8.27).
+	/// not name is left alone, like the parts the patch lists.
 	public static JsonNode? Merge(JsonNode? target, JsonNode? patch)
 	{
 		// A non-object patch replaces the target outright; cloning keeps the result from sharing
@@ -26,7 +26,7 @@ public static class SkinPatch
 	/// <summary>The inverse of <see cref="Merge(JsonNode, JsonNode)"/> for our documents: the smallest patch
 	/// that carries <paramref name="from"/> into <paramref name="to"/>, null where nothing needs saying.
 	/// Objects descend so recipe patches stay minimal; everything else follows the skin's own value
-	/// comparison, so "the same colour" here means what the engine calls the same colour (02.10.2.12).</summary>
+	/// comparison, so "the same colour" here means what the engine calls the same colour.</summary>
 	public static JsonObject? Diff(JsonObject from, JsonObject to)
 	{
 		var d = new JsonObject();
