@@ -390,9 +390,9 @@ namespace TorsaTec.Sim
                 if (candidate == _leaderCandidate) _leaderHold++;
                 else { _leaderCandidate = candidate; _leaderHold = 0; }
                 // A new leader is declared only after the same racer has topped the order for
-                // ChaseLineMetres ticks running, so brief swaps at the front raise no event. The
+                // 10 ticks running, so brief swaps at the front raise no event. The
                 // first leader is set silently, since _leader starts below zero.
-                if (_leaderHold == ChaseLineMetres && candidate != _leader && !order[0].Finished)
+                if (_leaderHold == 10 && candidate != _leader && !order[0].Finished)
                 {
                     if (_leader >= 0)
                         AddEvent(RaceEventKind.LeadChange, candidate,
@@ -489,7 +489,7 @@ namespace TorsaTec.Sim
                     : snap[foe].Item2 < r.Lane ? r.Lane - Fix.One
                     : r.Lane + Fix.FromInt(RailDir(r.Segment));
                 // The cover lane must stay within lanes 0 to 11.
-                if (cover < Fix.Zero || cover > F(11, 1)) return;
+                if (cover < Fix.Zero || cover > F(OuterLane, 1)) return;
                 for (int o = 0; o < snap.Length; o++)
                 {
                     if (o == r.Index || o == foe || snap[o].Item6
@@ -615,11 +615,11 @@ namespace TorsaTec.Sim
             private (string, int) CounterCause(Racer r, int c)
             {
                 string key = CounterKeys[c];
-                // The item's counters, 10, 11 and 16, and StrikeReach name their cause directly.
+                // The item's counters, 10, 11 and 16, and 12 name their cause directly.
                 // The rest come from the Causes map, or from an empty source with by set to -1.
                 if (c is 10 or 11 or 16)
                     return ("item:" + r.Item?.Key, r.Index);
-                if (c == StrikeReach) return ("ability:" + r.Ability.Key, r.Index);
+                if (c == 12) return ("ability:" + r.Ability.Key, r.Index);
                 return CauseOf(r, key) ?? ("", -1);
             }
 

@@ -13,11 +13,11 @@ public static partial class RaceSimulator
             bool dense = DownhillOn && seg.Downhill;
             bool legs = SBendsOn && OnSLine(r);
             // Fast path with no scaling, giving the same result as the general path below. For
-            // example, bend 10 with StrikeReach 50 comes to 0.5 - 0.08*SWits + 0.02*max(0,
+            // example, bend 10 comes to 0.12 - 0.08*SWits + 0.02*max(0,
             // WeightClass).
-            if (!banked && !dense && !legs) return F(bend * StrikeReach, 1000) - F(bend * 8, 1000) * r.SWits + F(bend * 2, 1000) * Math.Max(0, r.WeightClass);
+            if (!banked && !dense && !legs) return F(bend * 12, 1000) - F(bend * 8, 1000) * r.SWits + F(bend * 2, 1000) * Math.Max(0, r.WeightClass);
 
-            Fix lose = F(bend * StrikeReach, 1000) - F(bend * 8, 1000) * r.SWits;
+            Fix lose = F(bend * 12, 1000) - F(bend * 8, 1000) * r.SWits;
             Fix weight = F(bend * 2, 1000) * Math.Max(0, r.WeightClass);
             if (banked)
             {
@@ -109,7 +109,7 @@ public static partial class RaceSimulator
 
         /// Whether a lane is within the S-bend band around the middle of the road.
         private bool Middle(Fix lane) =>
-            Fix.Abs(lane - F(OuterLane, 2)) * ChaseLineMetres <= F(_tune.SBend.Band, 1);
+            Fix.Abs(lane - F(OuterLane, 2)) * 10 <= F(_tune.SBend.Band, 1);
 
         /// The berry tuning, and whether berries run in refuel mode.
         private BerryTuning Berry => _tune.Berry;

@@ -388,7 +388,7 @@ public static partial class RaceSimulator
             // One tick is a twentieth of a second; every per-second rate below (acceleration,
             // braking, the 4 m/s² coast-down after finishing) is scaled by this dt, so a racer at
             // 10 m/s moves 0.5 m per tick.
-            Fix dt = F(1, 20);
+            Fix dt = F(1, TicksPerSecond);
             UpdateBumps(snap);
             if (_rules.Skills) TrySkills(snap);
             if (_rules.Moves)

@@ -39,10 +39,10 @@ public static partial class RaceSimulator
       // Starting stamina is Base plus PerStat times the scaled stamina stat, and StaminaMax starts
       // equal to it; with Base 500 and PerStat 800, a stamina stat of 700 gives 1060.
       r.StaminaMax = r.Stamina = F(_tune.Stamina.Base, 1) + F(_tune.Stamina.PerStat, 1) * r.SStamina;
-      // The mood roll draws r.Rng.Next(ChaseLineMetres) and maps 0 to Awful, 1–2 to Bad, 3–6 to
+      // The mood roll draws r.Rng.Next(10) and maps 0 to Awful, 1–2 to Bad, 3–6 to
       // Normal, 7–8 to Good and everything from 9 upward to Great, so the spread depends on that
       // constant: with 10 it is 1/2/4/2/1 in ten.
-      var rolled = r.Rng.Next(ChaseLineMetres) switch
+      var rolled = r.Rng.Next(10) switch
       {
         0 => Mood.Awful,
         < 3 => Mood.Bad,
@@ -309,7 +309,7 @@ public static partial class RaceSimulator
     /// <summary>
     /// Fixed 20-entry buffer of past ranks.
     /// </summary>
-    public readonly int[] RankHistory = new int[20];
+    public readonly int[] RankHistory = new int[TicksPerSecond];
     public Rng SkillRng = new(0UL);
     public Rng ItemRng = new(0UL);
     /// <summary>

@@ -387,7 +387,7 @@ public static partial class RaceSimulator
             AddEvent(RaceEventKind.Item, r.Index, Line(line, Who(r, "racer"), ItemArg(item, "item"), Who(_racers[d.By], "target")), "item:" + item.Key, d.By);
             // Eating takes a taste time; it adds on only while the racer is idle or already tasting.
             if (r.GrabTaste > 0 && (r.EatTicks == 0 || r.Tasting))
-            { r.EatTicks += r.GrabTaste * TicksPerSecond / ChaseLineMetres; r.Tasting = true; }
+            { r.EatTicks += r.GrabTaste * TicksPerSecond / 10; r.Tasting = true; }
             // Set on every pick, eaten or not, with any taste time added.
             r.GrabbedAt = _tick + r.EatTicks;
             return eats;

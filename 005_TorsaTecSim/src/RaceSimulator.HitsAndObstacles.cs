@@ -345,14 +345,14 @@ public static partial class RaceSimulator
             if (_rules.HeldItems && TryLum(t, s)) return;
 
             t.Status = s;
-            // Poison lasts TicksPerSecond seconds, so the tick count is TicksPerSecond squared.
+            // Poison lasts 20 seconds.
             // For Sleep, StatusTicks only clears the status. The actual sleep starts once
             // DrowsyTicks runs out, 60 ticks later.
             var seconds = s switch
             {
                 StatusCondition.Paralysis => 12,
                 StatusCondition.Burn => 15,
-                StatusCondition.Poison => TicksPerSecond,
+                StatusCondition.Poison => 20,
                 StatusCondition.Sleep => 5,
                 StatusCondition.Confusion => 6,
                 _ => 0,
@@ -535,8 +535,8 @@ public static partial class RaceSimulator
                 }
                 else
                 {
-                    // The sleep length is FieldMinStat ticks.
-                    r.SleepTicks = FieldMinStat;
+                    // The sleep length is 30 ticks.
+                    r.SleepTicks = 30;
                     Say(r, Line("event.move.asleep", new[] { Who(r, "racer") }));
                 }
             }
@@ -552,7 +552,7 @@ public static partial class RaceSimulator
             if (r.Status == StatusCondition.Confusion && _tick % TicksPerSecond == 0)
                 r.TargetLane = FromRail(
                     Fix.Clamp(FromRail(r.Lane, RailDir(r.Segment)) + Fix.FromInt(r.MoveRng.Range(-2, 2)),
-                        Fix.Zero, F(11, 1)),
+                        Fix.Zero, F(OuterLane, 1)),
                     RailDir(r.Segment));
         }
 

@@ -30,7 +30,7 @@ public static partial class RaceSimulator
             // The early-berry moment is checked before the item-ability gate, so it still shows
             // when item abilities are off.
             if (ReactAmount(r, ReactionEffect.BerryEarly) > 0)
-                Moment(r, "berry", Line("event.moment.berry-early", Who(r), AbilityArg(r.Ability)), FieldMinStat);
+                Moment(r, "berry", Line("event.moment.berry-early", Who(r), AbilityArg(r.Ability)), 30);
             if (!ItemAbilitiesOn || r.Item == null) return;
             foreach (var f in _racers)
             {
@@ -368,7 +368,7 @@ public static partial class RaceSimulator
                 else
                 {
                     // Max keeps a longer freeze that is already running.
-                    target.FreezeTicks = Math.Max(target.FreezeTicks, ChaseLineMetres);
+                    target.FreezeTicks = Math.Max(target.FreezeTicks, FlinchFor);
                     AddEvent(RaceEventKind.Item, target.Index,
                         Line("event.item.flinch", Who(target)), source: $"item:{user.Item.Key}", target: user.Index);
                 }
@@ -406,7 +406,7 @@ public static partial class RaceSimulator
             else
             {
                 // The look-ahead distance is given in tenths of a metre, so 150 means 15 m.
-                Fix ahead = F(r.Signature.Tenths(SignatureField.JumpMetres, jump.Metres ?? ChaseLineMetres), 10);
+                Fix ahead = F(r.Signature.Tenths(SignatureField.JumpMetres, jump.Metres ?? 10), 10);
                 // The bodies ahead in the same lane on the same run, in order.
                 var ahead_ = new List<(Fix Pos, int Index)>();
                 for (int i = 0; i < snap.Length; i++)
@@ -426,7 +426,7 @@ public static partial class RaceSimulator
                 lane = jump.Lane switch { "in" => snap[landAt].Lane + rail, "out" => snap[landAt].Lane - rail, _ => r.Lane };
             }
             // The spot must be forward, inside the segment, and within lanes 0 to 11.
-            if (pos <= r.Pos || pos > end || lane < Fix.Zero || lane > F(11)) return null;
+            if (pos <= r.Pos || pos > end || lane < Fix.Zero || lane > F(OuterLane)) return null;
             if (_holds && JumpsAHold(r, pos, snap)) return null;
             // A jump can't carry past an obstacle not yet cleared.
             if (_rules.FieldObstacles && seg.Obstacle is { } ob && !r.OnAlt && r.ObstacleDone != r.Segment

@@ -17,7 +17,7 @@ public static partial class RaceSimulator
         }
 
         /// <summary>A lane counted from the rail, mirrored for whichever end of the track the run goes to.</summary>
-        static Fix FromRail(Fix lane, int dir) => dir < 0 ? lane : F(11, 1) - lane;
+        static Fix FromRail(Fix lane, int dir) => dir < 0 ? lane : F(OuterLane, 1) - lane;
 
         /// <summary>The nearest whole lane, rounded on the rail side the run starts from.</summary>
         static int WholeLane(Fix lane, int dir)
@@ -81,7 +81,6 @@ public static partial class RaceSimulator
             // The terrain is read again here, rather than passed in, so the message names the
             // ground the racer is on when the block is reported.
             var ter = TerrainUnderKind(t);
-            var ti = Info(ter);
             var key = s switch
             {
                 StatusCondition.Sleep     => "event.terrain.block-sleep",
@@ -293,7 +292,7 @@ public static partial class RaceSimulator
             (Fix pos, Fix lane, Fix speed, int segment, bool onAlt, bool finished)[] snap)
         {
             // Lanes 0 to 11 inclusive are on the track.
-            if (lane < F(0, 1) || lane > F(11, 1) || HeldBack(r, lane)) return false;
+            if (lane < F(0, 1) || lane > F(OuterLane, 1) || HeldBack(r, lane)) return false;
             // A slipping signature halves the window, and it only counts when signatures are on.
             if (_rules.Signatures && r.Signature is { Slip: true }) scale *= F(1, 2);
             if (r.ClauseGap != Fix.One) scale *= r.ClauseGap;

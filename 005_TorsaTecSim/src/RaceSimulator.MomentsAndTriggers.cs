@@ -29,14 +29,14 @@ public static partial class RaceSimulator
             // The nudge needs the rival within ten units ahead on a running-type segment, the
             // racer settled in its current lane, not holding its lane, and the rival at least one
             // whole lane away.
-            if (r.ChaseLine && ahead <= F(10, 1) && running && r.TargetLane == r.Lane && !HoldsLane(r) && Fix.Abs(lane - r.Lane) >= Fix.One)
+            if (r.ChaseLine && ahead <= F(ChaseLineMetres, 1) && running && r.TargetLane == r.Lane && !HoldsLane(r) && Fix.Abs(lane - r.Lane) >= Fix.One)
             {
                 // The nudge moves exactly one lane toward the rival, never straight to the rival's
                 // lane; for example lane 3 with the rival in lane 5 targets lane 4.
                 Fix nudgeTo = r.Lane + (lane > r.Lane ? Fix.One : -Fix.One);
                 // Lanes run from 0 to 11 inclusive; a nudge outside that range is refused before
                 // any racer is checked.
-                bool clear = nudgeTo >= Fix.Zero && nudgeTo <= F(11, 1);
+                bool clear = nudgeTo >= Fix.Zero && nudgeTo <= F(OuterLane, 1);
                 // Any other live racer on the same path from two units behind to three units
                 // ahead, and less than a lane from the new lane, blocks the nudge; the chaser and
                 // the rival themselves are skipped.
@@ -137,7 +137,7 @@ public static partial class RaceSimulator
                     if (a.Key == "moody") break;
                     // Steps are capped at 2 under late pacing and 4 otherwise; each step count is
                     // its own once-only moment, so the racer gets at most one event per step.
-                    int steps = _rules.LatePacing ? Math.Min(2, second / FieldMinStat) : Math.Min(4, second / TicksPerSecond);
+                    int steps = _rules.LatePacing ? Math.Min(2, second / 30) : Math.Min(4, second / 20);
                     // The first step uses the pace line and every later step uses pace-again.
                     if (steps > 0) MomentOnce(r, "step" + steps, OwnLine(steps == 1 ? "event.moment.pace" : "event.moment.pace-again", r));
                     break;
@@ -182,7 +182,7 @@ public static partial class RaceSimulator
                     "flinch" => "event.moment.immune-flinch",
                     "slow" => "event.moment.immune-slow",
                     _ => "event.moment.immune-safe",
-                }, r), what == "weather" ? 60 : RoomRange, from?.Index ?? -1, from != null ? false : null);
+                }, r), what == "weather" ? 60 : 15, from?.Index ?? -1, from != null ? false : null);
 
         // -- Moves ----------------------------------------------------------------------------
 
@@ -199,7 +199,7 @@ public static partial class RaceSimulator
                 r.Moves = (r.Entry.Equipped ?? r.Entry.Moves ?? [])
                     .Select(k => _pack.Moves.FirstOrDefault(m => m.Key == k))
                     .Where(m => m != null && (m.Needs != "fieldMoves" || _rules.FieldMoves))
-                    .Take(4).Select(m => new MoveSlot { Info = m!, UsesLeft = m!.Uses }).ToArray();
+                    .Take(KitSize).Select(m => new MoveSlot { Info = m!, UsesLeft = m!.Uses }).ToArray();
                 if (_skills) InitSkills(r);
             }
         }
@@ -239,7 +239,7 @@ public static partial class RaceSimulator
             if (roll >= baseThreshold && roll < threshold) r.CostRng = Rng.Derive(_setup.Seed, StyleStream + (ulong)r.Index);
             // The fired-up point falls between 1/24 and 7/24 of the course, while the cool point
             // is 1/24 to 8/24, taken from the same roll.
-            if (roll < threshold) r.FiredUpAt = _total * F(FiredRng(r).Range(1, 8), 24);
+            if (roll < threshold) r.FiredUpAt = _total * F(FiredRng(r).Range(FiredUpFirst, FiredUpLast), 24);
             else if (roll < calm) r.CoolAt = _total * F(1 + roll % 8, 24);
         }
 

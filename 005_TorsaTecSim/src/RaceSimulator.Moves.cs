@@ -268,7 +268,7 @@ public static partial class RaceSimulator {
                         // Lanes are measured from the rail, 0 to 11, and the dash steps one lane
                         // toward the middle. For example, railed 0 becomes 1, 5 becomes 6, and 11
                         // becomes 10.
-                        r.TargetLane = FromRail(Fix.Clamp(railed + (railed > F(5, 1) ? -Fix.One : Fix.One), Fix.Zero, F(11, 1)), RailDir(r.Segment));
+                        r.TargetLane = FromRail(Fix.Clamp(railed + (railed > F(5, 1) ? -Fix.One : Fix.One), Fix.Zero, F(OuterLane, 1)), RailDir(r.Segment));
                         Say(r, Line("event.move.used", Who(r), MoveArg(m)));
                     }
                     break;

@@ -26,9 +26,9 @@ public static partial class RaceSimulator
             if (clearer is not null)
             {
                 ClearObstacle(r.Segment);
-                // A clearing racer is only briefly slowed, to 70% for ChaseLineMetres ticks, while
+                // A clearing racer is only briefly slowed, to 70% for 10 ticks, while
                 // a bump slows it to 30%.
-                r.ObstacleTicks = ChaseLineMetres;
+                r.ObstacleTicks = 10;
                 r.ObstacleMul = F(70, 100);
                 AddEvent(RaceEventKind.Obstacle, r.Index,
                          clearer switch {
@@ -44,7 +44,7 @@ public static partial class RaceSimulator
             r.ObstacleMul = F(30, 100);
             // Wear counts bumps per segment across all racers, so whoever lands the third bump
             // smashes the obstacle and the racers behind go straight through.
-            if (++_obstacleWear[r.Segment] >= 3)
+            if (++_obstacleWear[r.Segment] >= ObstacleToughness)
             {
                 ClearObstacle(r.Segment);
                 AddEvent(RaceEventKind.Obstacle, r.Index, Line("event.obstacle.smash", [Who(r), ObstacleArg(ob)]), rule, segment: r.Segment);
@@ -481,7 +481,7 @@ public static partial class RaceSimulator
                     // The distance is capped to the space left before lane 0 or lane 11 in that
                     // direction, and for "to" to the lane gap, so a foe is never pushed past the
                     // user.
-                    var lanes = Fix.Min(F(push.Lanes, 1), away > 0 ? F(11, 1) - snap[i].Item2 : snap[i].Item2);
+                    var lanes = Fix.Min(F(push.Lanes, 1), away > 0 ? F(OuterLane, 1) - snap[i].Item2 : snap[i].Item2);
                     if (push.Way == "to") lanes = Fix.Min(lanes, Fix.Abs(d));
                     if (lanes <= Fix.Zero) continue;
                     foe.PushLeft = lanes; foe.PushDir = away; foe.PushHold = push.Hold * TicksPerSecond;
@@ -520,8 +520,8 @@ public static partial class RaceSimulator
             r.PushLeft -= step;
             // A stride ends at either track edge, and that ends the shove, after which the hold
             // begins.
-            r.Lane = Fix.Clamp(r.Lane + step * r.PushDir, Fix.Zero, F(11, 1));
-            if (r.Lane == Fix.Zero || r.Lane == F(11, 1))
+            r.Lane = Fix.Clamp(r.Lane + step * r.PushDir, Fix.Zero, F(OuterLane, 1));
+            if (r.Lane == Fix.Zero || r.Lane == F(OuterLane, 1))
             {
                 r.PushLeft = Fix.Zero;
             }

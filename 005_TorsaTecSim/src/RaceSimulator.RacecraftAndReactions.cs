@@ -24,7 +24,7 @@ public static partial class RaceSimulator
             // Base look-ahead is 8 units, scaled per racer. Rookies shorten it, temperament power
             // raises or lowers it by a tuned percent each point, and clause sight multiplies it
             // last.
-            Fix look = F(8, 1) * LookScale(r);
+            Fix look = F(LookAhead, 1) * LookScale(r);
             if (r.Savvy < 1000) look *= Fix.One - (Fix.One - F(_tune.Savvy.Look, 100)) * r.Rookie;
             if (r.Temper.Power != 0) look *= Fix.One + F(r.Temper.Power * _tune.Temperament.Look, 100);
             if (r.ClauseLook != Fix.One) look *= r.ClauseLook;
@@ -84,7 +84,7 @@ public static partial class RaceSimulator
                 // step railward.
                 bool toRail = FromRail(r.Lane, rail) > Fix.Zero
                     && r.Savvy >= _tune.Savvy.Rail
-                    && Room(r, r.Lane, snap) >= F(15, 1)
+                    && Room(r, r.Lane, snap) >= F(RoomRange, 1)
                     && r.Rank <= 2
                     && LaneFree(r, r.Lane + Fix.FromInt(rail), snap, null);
                 if (toRail)
@@ -103,9 +103,9 @@ public static partial class RaceSimulator
         /// </summary>
         private Fix Room(Racer r, Fix lane, (Fix Pos, Fix Lane, Fix Speed, int Segment, bool OnAlt, bool Done)[] snap, Fix? range = default)
         {
-            if (lane < Fix.Zero || lane > F(11, 1)) return F(-1, 1);
+            if (lane < Fix.Zero || lane > F(OuterLane, 1)) return F(-1, 1);
 
-            Fix room = range ?? F(15, 1);
+            Fix room = range ?? F(RoomRange, 1);
             for (int i = 0; i < snap.Length; i++)
             {
                 if (i == r.Index || snap[i].Done || snap[i].Segment != r.Segment || snap[i].OnAlt != r.OnAlt) continue;
@@ -122,7 +122,7 @@ public static partial class RaceSimulator
         /// </summary>
         private static Fix? Sight(Racer r)
         {
-            if (r.ClauseLook != Fix.One) return F(15, 1) * r.ClauseLook;
+            if (r.ClauseLook != Fix.One) return F(RoomRange, 1) * r.ClauseLook;
             return null;
         }
 
@@ -523,7 +523,7 @@ public static partial class RaceSimulator
                 if (bonus > 0)
                     Moment(r, "status",
                         OwnLine("event.moment.status-speed." + r.Status.ToString().ToLowerInvariant(), r, Array.Empty<LineArg>()),
-                        FieldMinStat, -1, null);
+                        30, -1, null);
             }
 
             if (kind is SegmentKind.Run or SegmentKind.Hazard or SegmentKind.Final)
@@ -535,7 +535,7 @@ public static partial class RaceSimulator
                         factor *= Fix.One + F(x.Amount, 100);
                         Moment(r, "weatherSpeed",
                             OwnLine("event.moment.weather-speed." + WeatherKey(_weather), r, Array.Empty<LineArg>()),
-                            FieldMinStat, -1, null);
+                            30, -1, null);
                     }
                 }
             }

@@ -127,8 +127,8 @@ public static partial class RaceSimulator
                 // Gaps are given in metres and turned into ticks, for example 20 metres with 20
                 // ticks per second and a 10 metre chase line gives 40 ticks; integer division
                 // drops any remainder.
-                r.ReactGap = react * TicksPerSecond / ChaseLineMetres;
-                r.ReactSpurt = spurtReact * TicksPerSecond / ChaseLineMetres;
+                r.ReactGap = react * TicksPerSecond / 10;
+                r.ReactSpurt = spurtReact * TicksPerSecond / 10;
                 r.DuelHold = hold;
                 r.DuelCost = duel;
                 r.GrabLanes = grabLanes;
@@ -146,7 +146,7 @@ public static partial class RaceSimulator
                 inside &= r.StumbleTicks == 0 && r.EatTicks == 0 && r.SleepTicks == 0 && r.FreezeTicks == 0;
                 r.ClauseShift = shift; r.ClauseGap = gap; r.ClauseBox = box; r.ClauseLook = look;
                 r.ClauseInside = inside;
-                r.ClauseSlip = slip * TicksPerSecond / ChaseLineMetres;
+                r.ClauseSlip = slip * TicksPerSecond / 10;
                 r.ClauseSpurt = spurt; r.ClauseMargin = margin;
                 // _insideHeld was reset at the top, so after the loop it is true exactly when some
                 // unfinished racer holds the inside this tick.
@@ -297,7 +297,7 @@ public static partial class RaceSimulator
 
         // The ready roll's chance, in percentage points. Pulled out so the
         // shape of its curve can be checked without running a race.
-        internal static int ReadyChance(int wits) => int.Clamp(100 - 9000 / Math.Max(1, wits), TicksPerSecond, 100);
+        internal static int ReadyChance(int wits) => int.Clamp(100 - 9000 / Math.Max(1, wits), 20, 100);
 
         private void InitSkills()
         {
@@ -522,9 +522,9 @@ public static partial class RaceSimulator
         // and anything else the nearest ahead.
         private int StrikeTarget(Racer r, MoveInfo m, AuraFrame[] snap) => m.Note switch
         {
-            "alongside" => Nearest(r, snap, F(-3, 1), F(3, 1)),
+            "alongside" => Nearest(r, snap, F(-AlongsideReach, 1), F(AlongsideReach, 1)),
             "hits everyone" => QuakeReaches(r, snap) is { Count: > 0 } reached ? reached[0].Index : -1,
-            _ => Nearest(r, snap, F(1, 1), F(12, 1)),
+            _ => Nearest(r, snap, F(1, 1), F(StrikeReach, 1)),
         };
     }
 }

@@ -477,9 +477,9 @@ public static partial class RaceSimulator
                         speed *= F(99, 100) + F(2, 100) * Rng.Derive(_setup.Seed,
                             1000UL + (ulong)(r.Index * 1000 + second / 10)).NextFix();
                     else if (_rules.LatePacing)
-                        speed *= Fix.One + F(5, 1000) * Math.Min(2, second / FieldMinStat);   // capped at two steps
+                        speed *= Fix.One + F(5, 1000) * Math.Min(2, second / 30);   // capped at two steps
                     else
-                        speed *= Fix.One + F(5, 1000) * Math.Min(4, second / TicksPerSecond);   // capped at four steps
+                        speed *= Fix.One + F(5, 1000) * Math.Min(4, second / 20);   // capped at four steps
                     break;
                 case AbilityFamily.Comeback:
                     // Comeback: in the final third from seventh back, or once the tank is below 35%;

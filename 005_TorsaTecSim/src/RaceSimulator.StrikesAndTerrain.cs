@@ -9,7 +9,7 @@ public static partial class RaceSimulator
 			List<Racer> reached = [];
 			for (int other = 0; other < snap.Length; other++) {
 				if (other == r.Index || snap[other].Out || snap[other].Segment != r.Segment || snap[other].Alt != r.OnAlt) continue;
-				if (Fix.Abs(snap[other].Pos - r.Pos) > F(5, 1)) continue;
+				if (Fix.Abs(snap[other].Pos - r.Pos) > F(QuakeReach, 1)) continue;
 				var o = _racers[other];
 				if (o.Species.Route == RouteType.Air || o.BalloonUp) continue;
 				reached.Add(o);
@@ -23,7 +23,7 @@ public static partial class RaceSimulator
 			for (int other = 0; other < snap.Length; other++) {
 				if (other == r.Index || snap[other].Out || snap[other].Segment != r.Segment || snap[other].Alt != r.OnAlt) continue;
 				var gap = snap[other].Pos - r.Pos;
-				if (gap >= F(1, 1) && gap <= F(12, 1)) reached.Add(_racers[other]);
+				if (gap >= F(1, 1) && gap <= F(StrikeReach, 1)) reached.Add(_racers[other]);
 			}
 			// Only racers 1 to 12 metres ahead count, and at most the two nearest are kept.
 			return [.. reached.OrderBy(t => snap[t.Index].Pos - r.Pos).ThenBy(t => t.Index).Take(2)];
@@ -64,9 +64,9 @@ public static partial class RaceSimulator
 
 		private void Hurt (Racer r, MoveInfo m, Racer t, Fix eff, Fix stabMul) {
 			var dmg = m.Note switch {
-				"fixed" => F(80, 1500) * eff,
-				"random size" => F(r.MoveRng.Range(TicksPerSecond, 140), 1500) * eff,
-				_ => F(m.Power, 1500) * eff * stabMul,
+				"fixed" => F(80, StrikeDivisor) * eff,
+				"random size" => F(r.MoveRng.Range(20, 140), StrikeDivisor) * eff,
+				_ => F(m.Power, StrikeDivisor) * eff * stabMul,
 			};
 			// Moves that reach several racers deal three quarters of the damage to each.
 			if (m.Note is "hits everyone" or "two ahead") dmg *= F(75, 100);
@@ -128,7 +128,7 @@ public static partial class RaceSimulator
 					// The spot also ends when the partner is more than six metres away, past the
 					// chase line, or when this racer is spent.
 					if (r.SpotTicks == 0 || r.Finished || Fix.Abs(r.Pos - other.Pos) > F(6, 1)
-						|| r.Pos * ChaseLineMetres > _total * 3 || r.Exhausted) r.SpotTicks = 0;
+						|| r.Pos * 10 > _total * 3 || r.Exhausted) r.SpotTicks = 0;
 				}
 				if (r.DuelWith >= 0) {
 					var other = _racers[r.DuelWith];
@@ -182,11 +182,11 @@ public static partial class RaceSimulator
 
 		private bool SpotEligible (Racer r, Fix leaderPos) => !r.Finished && !r.SpotDone && !r.Exhausted && r.SpotTicks == 0
 			&& (r.Style == RunningStyle.FrontRunner || FiredUp(r))
-			&& r.Pos >= F(100, 1) && r.Pos * ChaseLineMetres <= _total * 3 && leaderPos - r.Pos <= F(5, 1);
+			&& r.Pos >= F(100, 1) && r.Pos * 10 <= _total * 3 && leaderPos - r.Pos <= F(5, 1);
 		// A duel only starts in the final stretch, between racers with more than a tenth of
 		// their stamina left or holding on regardless.
 		private bool DuelEligible (Racer r) => !r.Finished && r.DuelWith < 0 && !r.Exhausted
-			&& (r.Stamina * ChaseLineMetres > r.StaminaMax || r.DuelHold) && CurrentKind(r, _course.Segments[r.Segment]) == SegmentKind.Final;
+			&& (r.Stamina * 10 > r.StaminaMax || r.DuelHold) && CurrentKind(r, _course.Segments[r.Segment]) == SegmentKind.Final;
 
 		private void StartSpot (Racer r, Racer with) {
 			r.SpotDone = true;
@@ -232,7 +232,7 @@ public static partial class RaceSimulator
 				bool tripped = r.Signature.Level == 1
 					? r.TripRng.Next(Math.Max(1, stumble.Every)) == 0
 					: r.TripRng.Next((int)Math.Max(10, r.Signature.Tenths(SignatureField.StumbleEvery, stumble.Every))) < 10;
-				if (tripped) { Stumble(r, Tenths(Math.Clamp(stumble.Tenths, 1, FieldMinStat)), "event.stumble.feet"); return; }
+				if (tripped) { Stumble(r, Tenths(Math.Clamp(stumble.Tenths, 1, 30)), "event.stumble.feet"); return; }
 			}
 		}
 

@@ -155,8 +155,8 @@ public static partial class RaceSimulator
 		var length = Fix.FromInt(pack.GetCourse(setup.CourseKey).Length);
 		// The fired-up window runs from a twenty-fourth of the course length to eight
 		// twenty-fourths, both floored to whole metres. Example: 2400 m gives 100 and 800.
-		int floor = (length * F(1, 24)).Floor,
-			max = (length * F(8, 24)).Floor;
+		int floor = (length * F(FiredUpFirst, 24)).Floor,
+			max = (length * F(FiredUpLast, 24)).Floor;
 		if (!rules.Moves || !rules.SkillTriggers)
 			return new FiredUpForecast(0, 0, null, floor, max);
 		var temper = RacedNature(entry0, rules) is { } n ? Natures.Of(n) : default;

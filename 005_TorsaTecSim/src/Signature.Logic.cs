@@ -37,7 +37,7 @@ public static partial class RaceSimulator
                 // fills the charge at once.
                 var percent = WeatherPercent(charge.Weather);
                 r.SigCharge = percent != 0 && charge.Seconds > 0
-                    ? Fix.Min(Fix.One, r.SigCharge + F(100, (long)percent * charge.Seconds * 20))
+                    ? Fix.Min(Fix.One, r.SigCharge + F(100, (long)percent * charge.Seconds * TicksPerSecond))
                     : Fix.One;
             }
 
