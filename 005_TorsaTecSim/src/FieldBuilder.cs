@@ -17,7 +17,7 @@ public static class FieldBuilder
     /// between speed and stamina, and the species' first non-innate ability (else its first one). Moves are
     /// assigned afterwards by <see cref="Build"/> when the pack has any moves.
     /// </summary>
-    public static RaceEntry BuildEntry(Species s, Course course, Rng rng, int classBudget = 3500)
+    public static RaceEntry BuildEntry(Species s, Course course, Rng rng, int classBudget = ClassBudget)
     {
         // The budget varies per entry: if Range is inclusive, the default 3500 lands somewhere in
         // 3400..3600.

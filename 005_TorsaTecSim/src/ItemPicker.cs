@@ -117,7 +117,7 @@ public static class ItemPicker
             ItemEffect.WideLens     => hostile >= 2 ? 13 : 2,
             ItemEffect.BrightPowder => 9,                           // the only evasion item: always useful
             ItemEffect.KingsRock    => hostile >= 2 ? 13 : 2,
-            // A fixed average either way (Document 2), paid in condition: worth
+            // A fixed average either way, paid in condition: worth
             // carrying only where something here actually lets the hit land.
             ItemEffect.ExpertBelt   => hostile >= 2 ? 14 : 3,
             ItemEffect.ShellBell    => moveInfos.Any(m => m.Family is MoveFamily.Finisher or MoveFamily.Drain) ? 13 : 2,

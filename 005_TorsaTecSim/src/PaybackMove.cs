@@ -27,8 +27,8 @@ public static class PaybackMove
     /// <summary>Blow Away: the faster sleep of the two caught in it.</summary>
     public const string Behind = "blows away";
 
-    /// <summary>Pack K4: Sleeper's own horse's sleep, when the sleep is used
-    /// and the two sleeps are free to choose between (Document 2).</summary>
+    /// <summary>Sleeper's own horse's sleep, when the sleep is used
+    /// and the two sleeps are free to choose between.</summary>
     public const string Sleeper = "sleeper";
 
     /// <summary>Reflect's own cost in time.</summary>
@@ -37,16 +37,16 @@ public static class PaybackMove
     /// <summary>Reflect's share of the horse's own speed.</summary>
     public const int ReflectShare = 50;
 
-    /// <summary>A Strike Double Team dodges (Document 1).</summary>
+    /// <summary>A Strike Double Team dodges.</summary>
     public const int EvadeOdds = 3;
 
     /// <summary>Substitutes are a slot, and a remove per hit the decoy takes.</summary>
     public const int DecoyHits = 2;
 
-    /// <summary>The remove one costs (Document 1).</summary>
+    /// <summary>The remove one costs.</summary>
     public const int DecoyCost = 5;
 
-    /// <summary>Counter's return, in sixths of the speed that landed (Document 1).</summary>
+    /// <summary>Counter's return, in sixths of the speed that landed.</summary>
     public const int CounterShare = 6;
 
     /// <summary>Rage's bursts: three times, then the horse stops.</summary>
@@ -58,7 +58,7 @@ public static class PaybackMove
     public const int RageSpeed = 4;
     public const int RageSeconds = 2;
 
-    /// <summary>Bide's charge, paid out in three bursts (Document 1).</summary>
+    /// <summary>Bide's charge, paid out in three bursts.</summary>
     public const int BideSeconds = 3;
 
     /// <summary>
@@ -68,14 +68,14 @@ public static class PaybackMove
     public const int BideSpeed = 3;
     public const int BideHitSpeed = 2;
 
-    /// <summary>Bide's return above three rounds is kept by the three (Document 1).</summary>
+    /// <summary>Bide's return above three rounds is kept by the three.</summary>
     public const int BideMostHits = 3;
 
-    /// <summary>Dream Eater's share of the foe's sleep (Document 2): the foe
+    /// <summary>Dream Eater's share of the foe's sleep: the foe
     /// wakes first as it always does, and the eater gets a sixth back.</summary>
     public const int DreamShare = 12;
 
-    /// <summary>The guard effects, Guards B1: Reflect halves the horse's own speed
+    /// <summary>The guard effects: Reflect halves the horse's own speed
     /// against the next hit; Double Team makes every hit in a time window miss;
     /// Substitutes takes a brief pause, an own effect, for the slot a bench horse
     /// would take anyway, and a remove per hit the decoy takes; Counter returns a

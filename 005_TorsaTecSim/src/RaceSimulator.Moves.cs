@@ -330,7 +330,7 @@ public static partial class RaceSimulator {
                         // A drain takes 5% scaled by power over 75, with power clamped to 1–75.
                         // For example, power 40 gives 5% * 40/75 ≈ 2.67% of the target's max. The
                         // sleeper drain takes a flat 12%.
-                        Fix share = m.Note == "sleeper" ? F(12, 100) : F(5, 100) * F(Math.Clamp(m.Power, 1, 75), 75);
+                        Fix share = m.Note == "sleeper" ? F(PaybackMove.DreamShare, 100) : F(5, 100) * F(Math.Clamp(m.Power, 1, 75), 75);
                         // The amount is capped at what the target has, so her stamina never goes
                         // below zero.
                         Fix stolen = Fix.Min(dt.Stamina, dt.StaminaMax * share * dammul * power);

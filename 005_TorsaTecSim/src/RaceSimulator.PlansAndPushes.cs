@@ -121,7 +121,7 @@ public static partial class RaceSimulator
             {
                 case "half as hard": r.ScreenUntil = _tick + 400; Cause(r, "screened", MoveSource, r.Index); Say(r, Told("event.move.reflect")); break;
                 case "evasive": r.EvasiveUntil = _tick + 400; Cause(r, "evasive", MoveSource, r.Index); Say(r, Told("event.move.double-team")); break;
-                case "decoy": r.Stamina = Fix.Max(Fix.Zero, r.Stamina - r.StaminaMax * F(5, 100)); r.DecoyCharges = 2; Cause(r, "decoy", MoveSource, r.Index); Say(r, Told("event.move.substitute")); break;
+                case "decoy": r.Stamina = Fix.Max(Fix.Zero, r.Stamina - r.StaminaMax * F(PaybackMove.DecoyCost, 100)); r.DecoyCharges = PaybackMove.DecoyHits; Cause(r, "decoy", MoveSource, r.Index); Say(r, Told("event.move.substitute")); break;
                 case "counter": r.CounterArmed = true; Cause(r, "countering", MoveSource, r.Index); Say(r, Told("event.move.counter")); break;
             }
 
@@ -132,7 +132,7 @@ public static partial class RaceSimulator
         {
             if (m.Note == "rage")
             {
-                r.RageLeft = 3; r.RageMove = m;
+                r.RageLeft = PaybackMove.RageBursts; r.RageMove = m;
                 Cause(r, "raging", MoveSource, r.Index);
                 Say(r, Line("event.move.rage", [Who(r), MoveArg(m)]));
             }
@@ -148,21 +148,21 @@ public static partial class RaceSimulator
         {
             // At most three stored hits count: the boost is 3% plus 2% per hit, so 0 hits give 3%
             // and 3 or more give 9%, times 1.25 when the move shares the racer's type.
-            var b = r.Bide!; var hits = Math.Min(r.BideHits, 3);
+            var b = r.Bide!; var hits = Math.Min(r.BideHits, PaybackMove.BideMostHits);
             // Bide is reset before the boost is built, so a hit landing while it resolves cannot
             // add to the bide that is being released.
             r.Bide = null; r.BideUntil = 0; r.BideHits = 0;
             As(b.Key, () =>
             {
                 var same = HasType(r, b.Type) ? F(125, 100) : Fix.One;
-                var pct = F(3 + 2 * hits, 100);
+                var pct = F(PaybackMove.BideSpeed + PaybackMove.BideHitSpeed * hits, 100);
                 r.Effects.Add(Logged(r, new TimedEffect(Fix.One + pct * same, F(130, 100), 60), MoveSource, r.Index));
                 Say(r, Line("event.move.unleash", [Who(r), MoveArg(b)]));
             });
         }
 
         /// <summary>Whether an evasive target slips the user's move — a one-in-three roll.</summary>
-        private bool Evades(Racer t, Racer user) => t.EvasiveUntil > _tick && user.MoveRng.Next(3) == 0;
+        private bool Evades(Racer t, Racer user) => t.EvasiveUntil > _tick && user.MoveRng.Next(PaybackMove.EvadeOdds) == 0;
 
         /// <summary>A decoy takes the hit in its user's place, one charge at a time.</summary>
         private bool TryDecoy(Racer t, Racer user)
@@ -211,7 +211,7 @@ public static partial class RaceSimulator
             As(move.Key, () =>
             {
                 var same = HasType(r, move.Type) ? F(125, 100) : Fix.One;
-                r.Effects.Add(Logged(r, new TimedEffect(Fix.One + F(4, 100) * same, F(120, 100), 40), MoveSource, r.Index));
+                r.Effects.Add(Logged(r, new TimedEffect(Fix.One + F(PaybackMove.RageSpeed, 100) * same, F(120, 100), 40), MoveSource, r.Index));
                 Say(r, Line("event.move.rage-burst", [Who(r)]));
             });
         }

@@ -64,8 +64,8 @@ public static partial class RaceSimulator
 
 		private void Hurt (Racer r, MoveInfo m, Racer t, Fix eff, Fix stabMul) {
 			var dmg = m.Note switch {
-				"fixed" => F(80, StrikeDivisor) * eff,
-				"random size" => F(r.MoveRng.Range(20, 140), StrikeDivisor) * eff,
+				"fixed" => F(StrikeShape.FixedPower, StrikeDivisor) * eff,
+				"random size" => F(r.MoveRng.Range(StrikeShape.RandomLeast, StrikeShape.RandomMost), StrikeDivisor) * eff,
 				_ => F(m.Power, StrikeDivisor) * eff * stabMul,
 			};
 			// Moves that reach several racers deal three quarters of the damage to each.
@@ -82,7 +82,7 @@ public static partial class RaceSimulator
 			// A shield keeps one racer standing, and nobody else's shield comes into it.
 			if (t.StumbleShield) { t.StumbleShield = false; SayStopped(r, m, t, new HitNote(NoteKind.AbilityShield, Terrain.None)); return; }
 			Say(r, Line("event.move.one-hit", Who(r, "racer"), MoveArg(m), Who(t, "target")), t.Index, true);
-			t.Effects.Add(Logged(t, new TimedEffect(F(30, 100), Fix.One, 40, -1), MoveSource, r.Index));
+			t.Effects.Add(Logged(t, new TimedEffect(F(StrikeShape.OneHitSpeed, 100), Fix.One, StrikeShape.OneHitSeconds * TicksPerSecond, -1), MoveSource, r.Index));
 		}
 
 		private void StrikeSide (Racer r, MoveInfo m, Racer t) {

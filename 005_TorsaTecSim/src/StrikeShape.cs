@@ -15,7 +15,7 @@ public static class StrikeShape
     /// <summary>Random: the power is drawn by the horse that throws it.</summary>
     public const string Random = "random size";
 
-    /// <summary>Payday draws from Document 2 rather than the Document 1 baseline
+    /// <summary>Payday draws from its own table rather than the baseline
     /// that goes for every other Fixed move.</summary>
     public const string PayDay = "pay day";
 
@@ -31,10 +31,10 @@ public static class StrikeShape
     /// is the whole field.</summary>
     public const string Everyone = "hits everyone";
 
-    /// <summary>A Fixed move's power (Document 1).</summary>
+    /// <summary>A Fixed move's power.</summary>
     public const int FixedPower = 80;
 
-    /// <summary>A Random move's power is drawn between these bounds (Document 1).</summary>
+    /// <summary>A Random move's power is drawn between these bounds.</summary>
     public const int RandomLeast = 20;
 
     /// <summary>

@@ -7,21 +7,21 @@ namespace TorsaTec.Sim;
 public static class TrickMove
 {
     /// <summary>A Blink that calls another move is awkward and mostly dead, so it is
-    /// never the one it draws (Document 2).</summary>
+    /// never the one it draws.</summary>
     public const string Blink = "blink";
 
     /// <summary>"each equipped copies another in the pack in turn" — the strongest
-    /// of the six in the pack (Document 2, Pack K4). Six moves rather than twelve.</summary>
+    /// of the six in the pack. Six moves rather than twelve.</summary>
     public const string Copies = "copies";
 
-    /// <summary>Document 1: Metronome names one of a twelve-move pack at random. The
+    /// <summary>Metronome names one of a twelve-move pack at random. The
     /// full twelve are out of reach here, so what it draws comes from the pack's own.</summary>
     public const string Random = "random move";
 
-    /// <summary>The extra seconds a call spends reaching for it (Document 1).</summary>
+    /// <summary>The extra seconds a call spends reaching for it.</summary>
     public const int CopyReach = 10;
 
-    /// <summary>Document 1: the called move's own charge is cut to three.</summary>
+    /// <summary>The called move's own charge is cut to three.</summary>
     public const int CopySeconds = 3;
 
     /// <summary>True for the call itself. A Trick's move is trusted without being
@@ -29,7 +29,7 @@ public static class TrickMove
     public static bool IsTrick(MoveInfo m) => m.Family == MoveFamily.Trick;
 
     /// <summary>What a call may name: any data move that deals, sets the pain or
-    /// drains with it, or is a guard or a strike of its own kind (Document 1). Not
+    /// drains with it, or is a guard or a strike of its own kind. Not
     /// a call, not a method, and — by design rather than by omission — not Forecast,
     /// which is a setting rather than a move and has no answer to be read as.</summary>
     public static bool Callable(MoveInfo m)

@@ -255,8 +255,8 @@ public sealed partial class CareerRun
     public SignatureCheck SignatureCheckOn(int turn) => State.SignatureChecks?.FirstOrDefault(c => c.Turn == turn);
 
     /// <summary>The next fan count that could raise the level, with the level it would. Null with the ladder off, with the run over, with all five ranks already on the gauge, or with no checkpoint left.</summary>
-    public SignatureGoal NextSignatureGoal => SignatureLevelsOn && !IsOver && SignatureLevel < 5
-        ? Content.Scenario.SignatureLevels!.Checkpoints.OrderBy(c => c.Turn).Where(c => c.Turn >= State.Turn && SignatureCheckOn(c.Turn) is null).Select(c => new SignatureGoal(c.Turn, Date(c.Turn), c.Fans, State.Fans, Math.Min(5, SignatureLevel + 1))).FirstOrDefault()
+    public SignatureGoal NextSignatureGoal => SignatureLevelsOn && !IsOver && SignatureLevel < SignatureLevels.Max
+        ? Content.Scenario.SignatureLevels!.Checkpoints.OrderBy(c => c.Turn).Where(c => c.Turn >= State.Turn && SignatureCheckOn(c.Turn) is null).Select(c => new SignatureGoal(c.Turn, Date(c.Turn), c.Fans, State.Fans, Math.Min(SignatureLevels.Max, SignatureLevel + 1))).FirstOrDefault()
         : null;
 
     /// <summary>The ladder itself, in turn order, for the panel to lay out; empty with the ladder off.</summary>
@@ -272,7 +272,7 @@ public sealed partial class CareerRun
         if (!SignatureLevelsOn || Content.Scenario.SignatureLevels!.At(turn) is not { } c || SignatureCheckOn(turn) is not null) return null;
         var before = SignatureLevel;
         // Level 5 is the top, so enough fans at 5 still doesn't qualify.
-        var qualified = State.Fans >= c.Fans && before < 5;
+        var qualified = State.Fans >= c.Fans && before < SignatureLevels.Max;
         var check = new SignatureCheck(turn, c.Fans, State.Fans, qualified, qualified ? before + 1 : before);
         State.SignatureChecks = [.. State.SignatureChecks ?? Array.Empty<SignatureCheck>(), check];
         return check;
