@@ -207,7 +207,7 @@ public sealed partial class CareerRun
         foreach (var goal in Content.Scenario.Goals.OrderBy(g => g.Turn))
         {
             // The window is clamped at the previous goal rather than starting before the last race ended.
-            int from = Math.Max(goal.Turn - 6, last);
+            int from = Math.Max(goal.Turn - VenueHintLead, last);
             last = goal.Turn;
             // Only the turn where a goal's window opens gives the hint, and never once the goal's
             // own turn has been reached.

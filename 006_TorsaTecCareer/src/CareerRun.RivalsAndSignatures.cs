@@ -281,7 +281,7 @@ public sealed partial class CareerRun
     /// <summary>Where your signature fired in this race's frames, as your place at that moment; 0 when it never fired.</summary>
     internal static int SignatureFiredAt(RaceResult result)
     {
-        var fired = result.Events.FirstOrDefault(e => (int)e.Kind == VenueHintsVersion && e.Racer == 0);
+        var fired = result.Events.FirstOrDefault(e => e.Kind == RaceEventKind.Signature && e.Racer == 0);
         if (fired is null) return 0;
         // If the event comes before every frame, the first frame is used. Ranks are zero-based,
         // hence the +1.

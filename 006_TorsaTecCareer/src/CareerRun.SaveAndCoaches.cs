@@ -123,7 +123,7 @@ public sealed partial class CareerRun
 
     public string Save() =>
         JsonSerializer.Serialize(
-            new CareerSave(23, Start, _choices.ToArray(), State) { Plans = SavedPlans(), PlayedOn = _playedOn },
+            new CareerSave(SaveVersion, Start, _choices.ToArray(), State) { Plans = SavedPlans(), PlayedOn = _playedOn },
             SaveOptions
         );
 
@@ -285,14 +285,14 @@ public sealed partial class CareerRun
         var rules = CoachRules;
         if (!rules.On)
             throw new ArgumentException("This start has coaches, but the career content has no coaches.json.");
-        if (coaches.Length > 2)
+        if (coaches.Length > CoachRules.Slots)
             throw new ArgumentException($"A career takes at most 2 coaches, not {coaches.Length}.");
 
         for (var i = 0; i < coaches.Length; i++)
         {
             var coach = coaches[i];
             CheckCard(coach, "coach");
-            if (coach.MentorList.Count > 2)
+            if (coach.MentorList.Count > CoachRules.Mentors)
                 throw new ArgumentException($"A coach brings at most 2 mentors, not {coach.MentorList.Count}.");
             foreach (var mentor in coach.MentorList)
             {

@@ -67,8 +67,8 @@ public sealed record CoachCard(
     {
         // An empty spec still splits into one part, which Parse then rejects as a wrong shape.
         string[] coaches = spec.Split('+');
-        if (coaches.Length > 2)
-            throw new ArgumentException($"--coach takes {2} coaches at most, joined with +");
+        if (coaches.Length > CoachRules.Slots)
+            throw new ArgumentException($"--coach takes {CoachRules.Slots} coaches at most, joined with +");
         // The index c numbers the coaches, so the first gets seed 1 and the second seed 2; Same
         // and Is match on seed plus racer, which keeps two coaches of one species apart.
         return coaches.Select((g, c) =>
