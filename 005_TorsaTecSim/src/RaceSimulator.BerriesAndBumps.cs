@@ -74,7 +74,7 @@ public static partial class RaceSimulator
         {
             Segment[] segs = _course.Segments;
             if (s < 0 || s >= segs.Length || segs[s].Bend == 0 || !Flat(segs[s])) return false;
-            return (s > 0 && IsStraightbetweenarc(segs[s - 1], segs[s])) || (s + 1 < segs.Length && IsStraightbetweenarc(segs[s], segs[s + 1]));
+            return (s > 0 && IsSBend(segs[s - 1], segs[s])) || (s + 1 < segs.Length && IsSBend(segs[s], segs[s + 1]));
         }
 
         /// On a half of an S and in the middle of the road.

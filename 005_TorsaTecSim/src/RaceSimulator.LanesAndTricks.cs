@@ -243,7 +243,7 @@ public static partial class RaceSimulator
         internal static bool OnHazard(Hazard h, SegmentKind kind, Segment seg) => kind == SegmentKind.Hazard && seg.Hazard == h;
 
         /// <summary>Two flat segments that bend opposite ways.</summary>
-        internal static bool IsStraightbetweenarc(Segment a, Segment b) => Flat(a) && Flat(b) && a.Bend * b.Bend < 0;
+        internal static bool IsSBend(Segment a, Segment b) => Flat(a) && Flat(b) && a.Bend * b.Bend < 0;
 
         /// <summary>Whether a racer sits nearer one lane than the best lane so far.</summary>
         internal static bool Nearer(int lane, int best, Racer r) =>

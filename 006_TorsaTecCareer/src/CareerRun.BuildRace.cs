@@ -202,17 +202,17 @@ public sealed partial class CareerRun
             RatingOf(species[s + 1], raced[s + 1], e.Mood ?? Mood.Normal, rivalSkills), e.Style, e.Shiny, e.Savvy)
         { Item = e.Item, Plan = e.Plan, Named = Named(s + 1)?.Now.Line.Name, Regular = Named(s + 1) is { Slot: >= 0 } n ? n.Slot : null }).ToArray();
 
-        RivalCard? rival4 = null;
+        RivalCard? rivalCard = null;
         if (w > 0)
         {
             var rr = entries[w];
             var nr = named[^1];
             var (count, fastest) = HeadToHead();
-            rival4 = new RivalCard(nr.Now.Line.Name, rr.Species, nr.Species.Name, nr.Now.Level, rr.Shiny, rr.Stats,
+            rivalCard = new RivalCard(nr.Now.Line.Name, rr.Species, nr.Species.Name, nr.Now.Level, rr.Shiny, rr.Stats,
                 TrainedPressure(rr.Stats), Revealed(rr), Scouted(rr, nr.Now), w - 1,
                 count, fastest);
         }
-        var regulars4 = new List<RegularCard>();
+        var regularCards = new List<RegularCard>();
         for (var si = firstNamed; si <= rivals; si++)
         {
             var n = Named(si);
@@ -223,7 +223,7 @@ public sealed partial class CareerRun
             var grows = Enumerable.Range(0, 5).Where(s => pick.Lean?.GetValueOrDefault(RivalRules.StatKeys[s]) > 0).ToArray();
             var bigTurn = scenario.Rival.Grows.LastOrDefault(t => t > 0 && t < race.Turn);
             var grewSpecies = bigTurn > 0 && bigTurn > race.Turn - Rules.TurnsPerYear && n.Now.Line.FormAt(scenario.Rival.StepAt(bigTurn)) != n.Now.Line.FormAt(scenario.Rival.StepAt(bigTurn - 1));
-            regulars4.Add(new RegularCard(n.Slot, n.Now.Line.Name, e.Species, n.Species.Name, n.Now.Level, e.Shiny, pick.Growth, grows, grewSpecies,
+            regularCards.Add(new RegularCard(n.Slot, n.Now.Line.Name, e.Species, n.Species.Name, n.Now.Level, e.Shiny, pick.Growth, grows, grewSpecies,
                 e.Stats, TrainedPressure(e.Stats), Revealed(e), Scouted(e, n.Now), si - 1, count, fastest));
         }
 
@@ -238,7 +238,7 @@ public sealed partial class CareerRun
             1 + rivalView.Count(r => r.Total > rating),
             TerrainOf(course), DistanceOf(course), State.Mood, nextIsStreakRace ? streak.MoodDropChance : 0, own)
         {
-            Savvy = fieldSavvy, Venue = Content.Venue(course), RaceBonus = DeckEffect("race"), FanBonus = DeckEffect("fans"), StyleGrade = StyleGradeOf(entries[0].Style), Item = entries[0].Item, Plan = entries[0].Plan, FiredUp = FiredUp.Of(Pack, setup, 0), Rival = rival4, Regulars = regulars4, Pay = PayPercent(race)
+            Savvy = fieldSavvy, Venue = Content.Venue(course), RaceBonus = DeckEffect("race"), FanBonus = DeckEffect("fans"), StyleGrade = StyleGradeOf(entries[0].Style), Item = entries[0].Item, Plan = entries[0].Plan, FiredUp = FiredUp.Of(Pack, setup, 0), Rival = rivalCard, Regulars = regularCards, Pay = PayPercent(race)
         };
         var visit = Content.WildRules.Visit;
         if (Content.WildRegion != null)

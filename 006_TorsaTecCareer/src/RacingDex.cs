@@ -150,7 +150,7 @@ public sealed class RacingDex
         if (h.Cups is not null)
         {
             foreach (var c in h.Cups)
-                if (c?.Species is { Length: > 0 } sp)
+                if (c?.Species is { Length: > 0 })
                     yield return (c.Species, new DexCup(c.Race, c.Name, c.Turn,
                         Season(content, c.Turn), h.Career, h.Date));
             yield break;

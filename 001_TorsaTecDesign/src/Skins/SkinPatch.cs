@@ -30,7 +30,7 @@ public static class SkinPatch
 	public static JsonObject? Diff(JsonObject from, JsonObject to)
 	{
 		var d = new JsonObject();
-		foreach (var (key, fromValue) in from)
+		foreach (var (key, _) in from)
 			if (!to.ContainsKey(key)) d[key] = null;
 		foreach (var (key, toValue) in to)
 		{

@@ -12,7 +12,6 @@ public sealed record GymFront(float BayOfWidth = 0.40f, float BayMax = 5.4f, flo
 
     public override void Build(Site s)
     {
-        Vector3 u = Y;
         // The bay takes BayOfWidth of the wall but never exceeds BayMax. A 10-wide wall gives
         // min(4.0, 5.4) = 4.0.
         float bw = MathF.Min(s.W * BayOfWidth, BayMax);

@@ -63,11 +63,11 @@ public static class Treehouses
         {
             float hutR = 1.5f, hutH = 1.7f;
             Shapes.Disc(m.Surf("shade"), ctr + Y * 0.02f, Y, hutR, 10, 0.1f);                // shade on the floor under the hut
-            int HRN = build == 0 ? 16 : 10;                  // build 0 gets more posts
-            for (int a = 0; a < HRN; a++)
+            int hutPosts = build == 0 ? 16 : 10;                  // build 0 gets more posts
+            for (int a = 0; a < hutPosts; a++)
             {
                 // The half-step offset keeps any post from sitting exactly on the +Z doorway axis.
-                float ang = 2 * MathF.PI * (a + 0.5f) / HRN;
+                float ang = 2 * MathF.PI * (a + 0.5f) / hutPosts;
                 float off = ang - MathF.PI / 2;
                 // Wraps the angle from +Z into -π..π and skips posts within 0.45 rad of it. With
                 // 16 posts, the two at ±0.196 rad are dropped. With 10 posts, the two at ±0.314
