@@ -309,7 +309,7 @@ public static partial class RaceSimulator
         /// </summary>
         private Fix RemainingNeed(Racer r)
         {
-            Fix seconds = Fix.Zero;
+            Fix metres = Fix.Zero;
             for (int i = r.Segment; i < _course.Segments.Length; i++)
             {
                 Segment seg = _course.Segments[i];
@@ -321,9 +321,9 @@ public static partial class RaceSimulator
                 // Only the unfinished part of the current segment counts. The clamp keeps
                 // overshoot from adding negative cost.
                 if (i == r.Segment) len = Fix.Max(Fix.Zero, len - r.SegProgress);
-                seconds += len * SegmentDrainRatio(r, seg, alt, r.Segment);
+                metres += len * SegmentDrainRatio(r, seg, alt, r.Segment);
             }
-            return seconds * DrainPerMetre;
+            return metres * DrainPerMetre;
         }
 
         /// <summary>One segment's drain ratio, relative to the runner's current segment.</summary>
