@@ -50,7 +50,7 @@ public static class RaceRecap
         int place = PlaceOf(race, entry);
         // Frames are taken at 20 per time unit, so a finish time of 3.27 gives tick 65 + 1 = 66;
         // the extra tick keeps a moment on the finishing frame itself in the racer's list.
-        int finish = (race.FinishTimes[entry] * 20).Floor + 1;
+        int finish = (race.FinishTimes[entry] * RaceSimulator.TicksPerSecond).Floor + 1;
         var mine = seen.Where(m => m.Key.Entry == entry && m.Tick <= finish && Counts(pack, m)).ToList();
         var picked = Pick(mine, maxReplays);
         // Picks are re-sorted into race order so replayed and its places read by tick, whatever

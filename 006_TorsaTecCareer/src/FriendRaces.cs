@@ -140,7 +140,7 @@ public static class FriendRaces
         if (s <= w) return 0;
         // The first frame at or after the leader's finish gives the trailer's speed, at 20 ticks
         // per second. A leader at 61.23 looks at tick 1225.
-        int tick = (int)Math.Ceiling(w * 20.0);
+        int tick = (int)Math.Ceiling(w * RaceSimulator.TicksPerSecond);
         var f = result.Frames.FirstOrDefault(f => f.Tick >= tick);
         double speed = f is not null && behind < f.Racers.Length ? f.Racers[behind].Speed.ToDouble() : 0;
         // With no usable frame speed, the trailer's average speed over the whole course stands in.
