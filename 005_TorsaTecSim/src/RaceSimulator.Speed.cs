@@ -309,7 +309,7 @@ public static partial class RaceSimulator
         /// </summary>
         private Fix RemainingNeed(Racer r)
         {
-            Fix seconds = Fix.Zero;
+            Fix metres = Fix.Zero;
             for (int i = r.Segment; i < _course.Segments.Length; i++)
             {
                 Segment seg = _course.Segments[i];
@@ -321,9 +321,9 @@ public static partial class RaceSimulator
                 // Only the unfinished part of the current segment counts. The clamp keeps
                 // overshoot from adding negative cost.
                 if (i == r.Segment) len = Fix.Max(Fix.Zero, len - r.SegProgress);
-                seconds += len * SegmentDrainRatio(r, seg, alt, r.Segment);
+                metres += len * SegmentDrainRatio(r, seg, alt, r.Segment);
             }
-            return seconds * DrainPerMetre;
+            return metres * DrainPerMetre;
         }
 
         /// <summary>One segment's drain ratio, relative to the runner's current segment.</summary>
@@ -426,7 +426,7 @@ public static partial class RaceSimulator
             }
         }
 
-        /// <summary>Per-ability race speed/drain, for the natures wired in phase 2a.</summary>
+        /// <summary>Per-ability race speed/drain.</summary>
         private void ApplyAbility(Racer r, SegmentKind kind, int phase,
             (Fix Pos, Fix Speed, Fix Movement, int Segment, bool Alt, bool Done)[] snap,
             ref Fix speed, ref Fix drain)
@@ -477,9 +477,9 @@ public static partial class RaceSimulator
                         speed *= F(99, 100) + F(2, 100) * Rng.Derive(_setup.Seed,
                             1000UL + (ulong)(r.Index * 1000 + second / 10)).NextFix();
                     else if (_rules.LatePacing)
-                        speed *= Fix.One + F(5, 1000) * Math.Min(2, second / FieldMinStat);   // capped at two steps
+                        speed *= Fix.One + F(5, 1000) * Math.Min(2, second / 30);   // capped at two steps
                     else
-                        speed *= Fix.One + F(5, 1000) * Math.Min(4, second / TicksPerSecond);   // capped at four steps
+                        speed *= Fix.One + F(5, 1000) * Math.Min(4, second / 20);   // capped at four steps
                     break;
                 case AbilityFamily.Comeback:
                     // Comeback: in the final third from seventh back, or once the tank is below 35%;

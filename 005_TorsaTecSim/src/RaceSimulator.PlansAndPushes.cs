@@ -26,9 +26,9 @@ public static partial class RaceSimulator
             if (clearer is not null)
             {
                 ClearObstacle(r.Segment);
-                // A clearing racer is only briefly slowed, to 70% for ChaseLineMetres ticks, while
+                // A clearing racer is only briefly slowed, to 70% for 10 ticks, while
                 // a bump slows it to 30%.
-                r.ObstacleTicks = ChaseLineMetres;
+                r.ObstacleTicks = 10;
                 r.ObstacleMul = F(70, 100);
                 AddEvent(RaceEventKind.Obstacle, r.Index,
                          clearer switch {
@@ -44,7 +44,7 @@ public static partial class RaceSimulator
             r.ObstacleMul = F(30, 100);
             // Wear counts bumps per segment across all racers, so whoever lands the third bump
             // smashes the obstacle and the racers behind go straight through.
-            if (++_obstacleWear[r.Segment] >= 3)
+            if (++_obstacleWear[r.Segment] >= ObstacleToughness)
             {
                 ClearObstacle(r.Segment);
                 AddEvent(RaceEventKind.Obstacle, r.Index, Line("event.obstacle.smash", [Who(r), ObstacleArg(ob)]), rule, segment: r.Segment);
@@ -121,7 +121,7 @@ public static partial class RaceSimulator
             {
                 case "half as hard": r.ScreenUntil = _tick + 400; Cause(r, "screened", MoveSource, r.Index); Say(r, Told("event.move.reflect")); break;
                 case "evasive": r.EvasiveUntil = _tick + 400; Cause(r, "evasive", MoveSource, r.Index); Say(r, Told("event.move.double-team")); break;
-                case "decoy": r.Stamina = Fix.Max(Fix.Zero, r.Stamina - r.StaminaMax * F(5, 100)); r.DecoyCharges = 2; Cause(r, "decoy", MoveSource, r.Index); Say(r, Told("event.move.substitute")); break;
+                case "decoy": r.Stamina = Fix.Max(Fix.Zero, r.Stamina - r.StaminaMax * F(PaybackMove.DecoyCost, 100)); r.DecoyCharges = PaybackMove.DecoyHits; Cause(r, "decoy", MoveSource, r.Index); Say(r, Told("event.move.substitute")); break;
                 case "counter": r.CounterArmed = true; Cause(r, "countering", MoveSource, r.Index); Say(r, Told("event.move.counter")); break;
             }
 
@@ -132,7 +132,7 @@ public static partial class RaceSimulator
         {
             if (m.Note == "rage")
             {
-                r.RageLeft = 3; r.RageMove = m;
+                r.RageLeft = PaybackMove.RageBursts; r.RageMove = m;
                 Cause(r, "raging", MoveSource, r.Index);
                 Say(r, Line("event.move.rage", [Who(r), MoveArg(m)]));
             }
@@ -148,21 +148,21 @@ public static partial class RaceSimulator
         {
             // At most three stored hits count: the boost is 3% plus 2% per hit, so 0 hits give 3%
             // and 3 or more give 9%, times 1.25 when the move shares the racer's type.
-            var b = r.Bide!; var hits = Math.Min(r.BideHits, 3);
+            var b = r.Bide!; var hits = Math.Min(r.BideHits, PaybackMove.BideMostHits);
             // Bide is reset before the boost is built, so a hit landing while it resolves cannot
             // add to the bide that is being released.
             r.Bide = null; r.BideUntil = 0; r.BideHits = 0;
             As(b.Key, () =>
             {
                 var same = HasType(r, b.Type) ? F(125, 100) : Fix.One;
-                var pct = F(3 + 2 * hits, 100);
+                var pct = F(PaybackMove.BideSpeed + PaybackMove.BideHitSpeed * hits, 100);
                 r.Effects.Add(Logged(r, new TimedEffect(Fix.One + pct * same, F(130, 100), 60), MoveSource, r.Index));
                 Say(r, Line("event.move.unleash", [Who(r), MoveArg(b)]));
             });
         }
 
         /// <summary>Whether an evasive target slips the user's move — a one-in-three roll.</summary>
-        private bool Evades(Racer t, Racer user) => t.EvasiveUntil > _tick && user.MoveRng.Next(3) == 0;
+        private bool Evades(Racer t, Racer user) => t.EvasiveUntil > _tick && user.MoveRng.Next(PaybackMove.EvadeOdds) == 0;
 
         /// <summary>A decoy takes the hit in its user's place, one charge at a time.</summary>
         private bool TryDecoy(Racer t, Racer user)
@@ -211,7 +211,7 @@ public static partial class RaceSimulator
             As(move.Key, () =>
             {
                 var same = HasType(r, move.Type) ? F(125, 100) : Fix.One;
-                r.Effects.Add(Logged(r, new TimedEffect(Fix.One + F(4, 100) * same, F(120, 100), 40), MoveSource, r.Index));
+                r.Effects.Add(Logged(r, new TimedEffect(Fix.One + F(PaybackMove.RageSpeed, 100) * same, F(120, 100), 40), MoveSource, r.Index));
                 Say(r, Line("event.move.rage-burst", [Who(r)]));
             });
         }
@@ -481,7 +481,7 @@ public static partial class RaceSimulator
                     // The distance is capped to the space left before lane 0 or lane 11 in that
                     // direction, and for "to" to the lane gap, so a foe is never pushed past the
                     // user.
-                    var lanes = Fix.Min(F(push.Lanes, 1), away > 0 ? F(11, 1) - snap[i].Item2 : snap[i].Item2);
+                    var lanes = Fix.Min(F(push.Lanes, 1), away > 0 ? F(OuterLane, 1) - snap[i].Item2 : snap[i].Item2);
                     if (push.Way == "to") lanes = Fix.Min(lanes, Fix.Abs(d));
                     if (lanes <= Fix.Zero) continue;
                     foe.PushLeft = lanes; foe.PushDir = away; foe.PushHold = push.Hold * TicksPerSecond;
@@ -520,8 +520,8 @@ public static partial class RaceSimulator
             r.PushLeft -= step;
             // A stride ends at either track edge, and that ends the shove, after which the hold
             // begins.
-            r.Lane = Fix.Clamp(r.Lane + step * r.PushDir, Fix.Zero, F(11, 1));
-            if (r.Lane == Fix.Zero || r.Lane == F(11, 1))
+            r.Lane = Fix.Clamp(r.Lane + step * r.PushDir, Fix.Zero, F(OuterLane, 1));
+            if (r.Lane == Fix.Zero || r.Lane == F(OuterLane, 1))
             {
                 r.PushLeft = Fix.Zero;
             }
