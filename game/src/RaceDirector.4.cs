@@ -8,7 +8,7 @@ namespace TorsaTec.Game;
 
 public sealed partial class RaceDirector
 {
-    private sealed partial class bkg
+    private sealed partial class Composer
     {
         internal void CutTo(double t, Kind k, int[] s, double h,
             float? yaw = null, float? lens = null, float? pitch = null,
@@ -19,7 +19,7 @@ public sealed partial class RaceDirector
             if (t > start)
                 d._shots.Add(new Shot(start, t, kind, subjects, turned,
                     lensed, pitched, stood));
-            if (nkw()) ownEnd = t;
+            if (ShowsYours()) ownEnd = t;
             // These flags describe the shot being closed, so they must be read before the tuple
             // below overwrites kind.
             between = kind is Kind.Duel or Kind.Push or Kind.Chasers or Kind.Sky;
@@ -37,12 +37,12 @@ public sealed partial class RaceDirector
                 // 12 seconds of the last duel, or when the check fails; the cursor still advances
                 // so the same duel is never offered again.
                 if (side || mt - lastDuel < 12
-                    || !nkm(t, mh, nextMine))
+                    || !MineClear(t, mh, nextMine))
                 {
                     nextMine++;
                     return false;
                 }
-                var (_, yaw, lens, pitch) = nkg(ms, t, mh, false);
+                var (_, yaw, lens, pitch) = DuelLook(ms, t, mh, false);
                 nextMine++;
                 lastDuel = mt;
                 CutTo(t, Kind.Duel, ms, mh, yaw, lens, pitch);
@@ -61,28 +61,28 @@ public sealed partial class RaceDirector
             {
                 var more = mine[n + 1].Item1 + 1.4 - t;
                 if (more > 6 || t + more + 2 > runEnd
-                    || !nkk(t, more)) break;
+                    || !BeforeFinish(t, more)) break;
                 n++;
                 h = Math.Max(h, more);
             }
-            side |= nkn(t, t + h);
-            var (ok, glint, target, held) = nkc(yours, t, h, false, side,
+            side |= SweepMeets(t, t + h);
+            var (ok, pushYaw, pushPitch, held) = PushLook(yours, t, h, false, side,
                 3, true, false);
             // The push is dropped when the framed hold no longer covers the moment's own time.
-            if (!ok || mt > t + held || !nkk(t, held)) return false;
+            if (!ok || mt > t + held || !BeforeFinish(t, held)) return false;
             var first = nextMine + 1;
             while (first <= n && mine[first].Item1 <= t + held) first++;
             nextMine = first;
             lastPush = mt;
-            CutTo(t, Kind.Push, new[] { yours }, held, glint, pitch: target);
+            CutTo(t, Kind.Push, new[] { yours }, held, pushYaw, pitch: pushPitch);
             return true;
         }
 
         internal bool TryYours(double t, Kind home)
         {
-            if (yours < 0 || !nko(t, home)) return false;
-            var (ok, yaw, lens, pitch) = nkq(t, 6,
-                nkn(t, t + 6), true);
+            if (yours < 0 || !LosesYours(t, home)) return false;
+            var (ok, yaw, lens, pitch) = YoursLook(t, 6,
+                SweepMeets(t, t + 6), true);
             if (!ok) return false;
             CutTo(t, Kind.Yours, new[] { yours }, 6, yaw, lens, pitch);
             return true;
@@ -91,20 +91,20 @@ public sealed partial class RaceDirector
         internal bool TryMoment(double t, bool side)
         {
             var (mt, _, k, ms, mh) = moments[next];
-            // Only pushes get framing from nkc; any other kind keeps its own hold with no yaw.
+            // Only pushes get framing from PushLook; any other kind keeps its own hold with no yaw.
             // Duels are reframed just below.
-            var (ok, yaw, _, target) = k != Kind.Push
+            var (ok, yaw, _, held) = k != Kind.Push
                 ? (true, (float?)null, (float?)null, mh)
-                : nkc(ms[0], t, mh, false, side, 2, false, false);
+                : PushLook(ms[0], t, mh, false, side, 2, false, false);
             float? lens2 = null, pitch = null;
             if (k == Kind.Duel)
-                (ok, yaw, lens2, pitch) = nkg(ms, t, mh, side);
+                (ok, yaw, lens2, pitch) = DuelLook(ms, t, mh, side);
             if (!ok) return false;
             next++;
             // Pushes and duels keep separate spacing clocks, 20 and 12 seconds, checked elsewhere
             // against these.
             if (k == Kind.Push) lastPush = mt; else lastDuel = mt;
-            CutTo(t, k, ms, target, yaw, lens2, pitch);
+            CutTo(t, k, ms, held, yaw, lens2, pitch);
             return true;
         }
 
@@ -121,8 +121,8 @@ public sealed partial class RaceDirector
             while (nextWall < walls.Count && walls[nextWall] + 4 < t)
                 nextWall++;
             return nextWall < walls.Count && walls[nextWall] - 0.5 <= t
-                && njy(t, 5) && nkk(t, 5) && nkm(t, 5)
-                && (yours < 0 || !nko(t, Kind.Wall));
+                && AllFree(t, 5) && BeforeFinish(t, 5) && MineClear(t, 5)
+                && (yours < 0 || !LosesYours(t, Kind.Wall));
         }
 
         /// <summary>The racer in front all the way from <paramref name="from"/> to
@@ -137,7 +137,7 @@ public sealed partial class RaceDirector
             // with him; any step that fails gives -1.
             for (var u = from; u <= to; u += 0.25)
             {
-                var f = nju(u);
+                var f = FrameAt(u);
                 var running = RaceDirector.Order(f)
                     .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
@@ -158,7 +158,7 @@ public sealed partial class RaceDirector
         /// under him is <paramref name="on"/>; -1 otherwise.</summary>
         internal int FrontOn(double t, SegmentKind on)
         {
-            var f = nju(t);
+            var f = FrameAt(t);
             var front = RaceDirector.Order(f)
                 .FirstOrDefault(i => f.Racers[i].Action != RacerAction.Eat, -1);
             if (front < 0) return -1;
@@ -196,12 +196,12 @@ public sealed partial class RaceDirector
             }
             // A remainder under 3 seconds is absorbed into the flight rather than left as a stub.
             if (t + left - end < 3) end = t + left;
-            if (!njy(t, end - t) || !nkk(t, end - t) || !nkm(t, end - t)
-                || yours >= 0 && nko(t, Kind.Fliers)) return false;
+            if (!AllFree(t, end - t) || !BeforeFinish(t, end - t) || !MineClear(t, end - t)
+                || yours >= 0 && LosesYours(t, Kind.Fliers)) return false;
             for (var u = t; u <= end - 1; u += 0.25)
             {
                 if (FrontOn(u, SegmentKind.Fly) < 0) return false;
-                var f = nju(u);
+                var f = FrameAt(u);
                 var running = RaceDirector.Order(f)
                     .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
@@ -229,7 +229,7 @@ public sealed partial class RaceDirector
 
         internal void CutToProfile(double t)
         {
-            var h = nkv(Kind.Profile);
+            var h = HomeHold(Kind.Profile);
             if (!TryFliers(t, Kind.Profile, Array.Empty<int>(), h))
                 CutTo(t, Kind.Profile, Array.Empty<int>(), h);
         }
@@ -248,17 +248,17 @@ public sealed partial class RaceDirector
             if (!swimmers || h < 4) return false;
             var rusher = FrontOn(t, SegmentKind.Swim);
             if (rusher < 0) return false;
-            var there = Math.Clamp((int)nju(t).Racers[rusher].Segment,
+            var there = Math.Clamp((int)FrameAt(t).Racers[rusher].Segment,
                 0, segs.Length - 1);
             // Each surface segment gets at most one swimmer shot, tracked in swum.
-            if (swum.Contains(there) || njx(t, h)
+            if (swum.Contains(there) || MomentMeets(t, h)
                 || runEnd - t < h + 4) return false;
             int total = 0, mine = 0;
             bool alone = true;
             for (var u = t; u <= t + h; u += 0.25)
             {
                 if (FrontOn(u, SegmentKind.Swim) < 0) return false;
-                var f = nju(u);
+                var f = FrameAt(u);
                 var running = RaceDirector.Order(f)
                     .Where(i => f.Racers[i].Action != RacerAction.Eat)
                     .ToList();
@@ -309,8 +309,8 @@ public sealed partial class RaceDirector
             if (left && start < s) return false;
             var b = left ? start : t;
             var h = w - b;
-            if (!nkk(b, h) || !nkm(b, 0.5)
-                || njx(b, h + 4) || runEnd - b < h + 4)
+            if (!BeforeFinish(b, h) || !MineClear(b, 0.5)
+                || MomentMeets(b, h + 4) || runEnd - b < h + 4)
                 return false;
             for (var j = next; j < moments.Count
                 && moments[j].Item1 - 1 < w + 3 + 1; j++)
@@ -339,7 +339,7 @@ public sealed partial class RaceDirector
         {
             if (kind != Kind.Bend || t > sweptOver) return false;
             // Returning true keeps the bend.
-            if (!nkm(t, 0)) return true;
+            if (!MineClear(t, 0)) return true;
             for (var j = next; j < moments.Count
                 && moments[j].Item1 - 1 <= sweptOver; j++)
             {
@@ -349,9 +349,9 @@ public sealed partial class RaceDirector
                         ? mt - lastPush < 20
                         : mt - lastDuel < 12) continue;
                 // A later moment ends the hold only once it can actually be framed from t.
-                if (!nkk(t, mh) || !nkm(t, mh, -1)) continue;
+                if (!BeforeFinish(t, mh) || !MineClear(t, mh, -1)) continue;
                 if (mk != Kind.Push
-                    || nkc(ms[0], Math.Max(t, mt - 1),
+                    || PushLook(ms[0], Math.Max(t, mt - 1),
                         mh, false, false, 2, false, false).Item1)
                     return true;
             }
@@ -387,19 +387,19 @@ public sealed partial class RaceDirector
                 return false;
             double hold = x.Kind == Kind.Sky ? 4 : ClearHold;
             double room = side ? 4 : 6;
-            // An inset push fits before the next njx span but not after its 4-second margin; clear
+            // An inset push fits before the next MomentMeets span but not after its 4-second margin; clear
             // then runs to 4.5 seconds after that span ends.
-            var inset = !side && x.Kind == Kind.Push && !njx(t, hold)
-                && njx(t, hold + 4);
-            if ((side ? !njy(t, hold + 3) : njx(t, hold + 4) && !inset)
-                || runEnd - t < hold + 3 + 4 || !nkk(t, hold)
-                || !nkm(t, hold + 1))
+            var inset = !side && x.Kind == Kind.Push && !MomentMeets(t, hold)
+                && MomentMeets(t, hold + 4);
+            if ((side ? !AllFree(t, hold + 3) : MomentMeets(t, hold + 4) && !inset)
+                || runEnd - t < hold + 3 + 4 || !BeforeFinish(t, hold)
+                || !MineClear(t, hold + 1))
                 return false;
             var clear = t + hold + room + 0.5;
             if (inset)
             {
                 clear = t + hold;
-                while (!njw(clear)) clear += 0.25;
+                while (!MomentFree(clear)) clear += 0.25;
                 clear += 4.5;
             }
             for (var j = next; j < moments.Count
@@ -430,11 +430,11 @@ public sealed partial class RaceDirector
             float? yaw = null, pitch = null;
             if (x.Kind == Kind.Push)
             {
-                var (ok, glint, target, hold2) = nkc(x.Subjects[0], t, hold,
+                var (ok, pushYaw, pushPitch, hold2) = PushLook(x.Subjects[0], t, hold,
                     false, side,
                     canWidth ? hold : least, false, true);
                 if (!ok) return false;
-                (yaw, pitch) = (glint, target);
+                (yaw, pitch) = (pushYaw, pushPitch);
                 hold = hold2;
             }
             // This reads the field hold and the field lensed, not the locals, and must run before
@@ -451,7 +451,7 @@ public sealed partial class RaceDirector
 
     private sealed class PropCheck
     {
-        public bkg owner;
+        public Composer owner;
         public Extra x;
         public bool Blocks(float yaw)
             => PropSeconds(owner.race, owner.obstacles, x.Subjects[0], x.T - 1,
@@ -462,12 +462,12 @@ public sealed partial class RaceDirector
     {
         public double from;
         public int[] lead;
-        public bkg owner;
+        public Composer owner;
         public bool Stays(int i, int k)
             => k == 0 || Enumerable.Range(0, (int)Math.Ceiling(
                 (owner.finishCut - from) / 0.25) + 1)
-                .All(j => owner.nju(from + j * 0.25).Racers[lead[0]].Pos.ToDouble()
-                    - owner.nju(from + j * 0.25).Racers[i].Pos.ToDouble()
+                .All(j => owner.FrameAt(from + j * 0.25).Racers[lead[0]].Pos.ToDouble()
+                    - owner.FrameAt(from + j * 0.25).Racers[i].Pos.ToDouble()
                     <= 15);
     }
 

@@ -7,7 +7,7 @@ namespace TorsaTec.Game;
 
 // The pieces of the director that its other files use and no file held: the shot list and its
 // state, the measures of the lens, the looks each kind of shot takes, the framing, and Compose,
-// which walks a race and cuts the plan through the steps of bkg.
+// which walks a race and cuts the plan through the steps of Composer.
 public sealed partial class RaceDirector
 {
     // How deep in front of a runner another one hides him at pitch 12, how far across (head-on)
@@ -241,7 +241,7 @@ public sealed partial class RaceDirector
             }
         }
 
-        var b = new bkg
+        var b = new Composer
         {
             d = d, race = race, segs = segs, obstacles = Props(race), yours = yours,
             moments = moments, mine = mine, walls = walls, flights = flights, sweeps = sweeps, dives = dives,
@@ -289,7 +289,7 @@ public sealed partial class RaceDirector
             if (b.LeaderOver(t, Math.Min(finishCut, t + 5)) >= 0 && b.kind != Kind.Front && finishCut - t < 20)
             {
                 // The front shot holds the leader and those who stay with him up to the finish cut.
-                var f = b.nju(t);
+                var f = b.FrameAt(t);
                 var ranked = Order(f).Where(i => f.Racers[i].Action != RacerAction.Eat).ToArray();
                 var stays = new LeadCheck { from = t, lead = ranked, owner = b };
                 b.CutTo(t, Kind.Front, ranked.Where(stays.Stays).Take(3).ToArray(), Math.Min(6, finishCut - t));
@@ -309,7 +309,7 @@ public sealed partial class RaceDirector
         return d;
     }
 
-    private sealed partial class bkg
+    private sealed partial class Composer
     {
         internal RaceDirector d = null!;
         internal RaceResult race = null!;
@@ -355,14 +355,14 @@ public sealed partial class RaceDirector
         internal double _broke = -1;
 
         // The frame at time t.
-        internal Frame nju(double t) => race.Frames[Math.Clamp((int)(t * 20), 0, race.Frames.Count - 1)];
+        internal Frame FrameAt(double t) => race.Frames[Math.Clamp((int)(t * 20), 0, race.Frames.Count - 1)];
 
         // Whether the shot being closed showed the player's racer.
-        internal bool nkw() => yours >= 0 && (kind == Kind.Yours || subjects.Contains(yours));
+        internal bool ShowsYours() => yours >= 0 && (kind == Kind.Yours || subjects.Contains(yours));
 
         // Whether no moment of the player's own, other than the one at except, falls due from t
         // to t + h.
-        internal bool nkm(double t, double h, int except = -1)
+        internal bool MineClear(double t, double h, int except = -1)
         {
             for (var j = nextMine; j < mine.Count && mine[j].Item1 <= t + h; j++)
                 if (j != except && mine[j].Item1 >= t) return false;
@@ -370,10 +370,10 @@ public sealed partial class RaceDirector
         }
 
         // Whether a shot from t holding h ends before the cut to the finish.
-        internal bool nkk(double t, double h) => t + h <= finishCut;
+        internal bool BeforeFinish(double t, double h) => t + h <= finishCut;
 
         // Whether a story moment's span (a second before it to its hold after) meets t to t + h.
-        internal bool njx(double t, double h)
+        internal bool MomentMeets(double t, double h)
         {
             for (var j = next; j < moments.Count && moments[j].Item1 - 1 < t + h; j++)
                 if (moments[j].Item1 + moments[j].Item5 > t) return true;
@@ -381,25 +381,25 @@ public sealed partial class RaceDirector
         }
 
         // Whether no story moment's span covers t.
-        internal bool njw(double t) => !njx(t, 0);
+        internal bool MomentFree(double t) => !MomentMeets(t, 0);
 
         // Whether t to t + h is free of story moments and of the player's own.
-        internal bool njy(double t, double h) => !njx(t, h) && nkm(t, h);
+        internal bool AllFree(double t, double h) => !MomentMeets(t, h) && MineClear(t, h);
 
         // Whether a bend's sweep meets from to to, so the lens must stand to the side.
-        internal bool nkn(double from, double to) => sweeps.Any(s => s.Item1 < to && s.Item2 > from);
+        internal bool SweepMeets(double from, double to) => sweeps.Any(s => s.Item1 < to && s.Item2 > from);
 
         // Whether a home shot of this kind at t would lose the player's racer.
-        internal bool nko(double t, Kind home)
+        internal bool LosesYours(double t, Kind home)
         {
-            var f = nju(t);
+            var f = FrameAt(t);
             var running = Order(f).Where(i => f.Racers[i].Action != RacerAction.Finished).ToList();
             return !Framed(new(t, t, home, Array.Empty<int>()), running, f, race.Course).Contains(yours);
         }
 
         // The player's own shot: straight on, or turned when straight on hides him (or when it
         // must stand to the side).
-        internal (bool, float?, float?, float?) nkq(double t, double h, bool side, bool turn)
+        internal (bool, float?, float?, float?) YoursLook(double t, double h, bool side, bool turn)
         {
             foreach (var yaw in side ? new[] { SpotTurned } : turn ? new[] { 0f, SpotTurned } : new[] { 0f })
             {
@@ -412,7 +412,7 @@ public sealed partial class RaceDirector
 
         // A push on one racer: the yaw and pitch that keep him in sight of the runners and props,
         // and the hold, shortened down to the least while he is hidden.
-        internal (bool, float?, float?, double) nkc(int racer, double t, double h, bool early, bool side, double least,
+        internal (bool, float?, float?, double) PushLook(int racer, double t, double h, bool early, bool side, double least,
             bool own, bool extra)
         {
             foreach (var yaw in side ? new[] { SpotTurned } : new[] { 0f, SpotTurned })
@@ -431,7 +431,7 @@ public sealed partial class RaceDirector
 
         // A duel: the first of the pair's turns and heights from which neither is hidden for more
         // than a quarter of its hold.
-        internal (bool, float?, float?, float?) nkg(int[] pair, double t, double h, bool side)
+        internal (bool, float?, float?, float?) DuelLook(int[] pair, double t, double h, bool side)
         {
             foreach (var yaw in side ? PairTurns : PairTurns.Prepend(0f))
                 foreach (var pitch in PairHighs)
@@ -441,6 +441,6 @@ public sealed partial class RaceDirector
         }
 
         // How long a home shot of this kind holds.
-        internal double nkv(Kind k) => k == Kind.Profile ? 6 : 5;
+        internal double HomeHold(Kind k) => k == Kind.Profile ? 6 : 5;
     }
 }
