@@ -9,11 +9,11 @@ namespace TorsaTec.Game;
 
 public partial class CareerCamp
 {
-    /// <summary>What a training session is played with: the camp (gmh), the arguments of the call that
-    /// asked for it, and the screenshot taken once the session has run (gmk, cached as gmi).</summary>
+    /// <summary>What a training session is played with: the camp (owner), the arguments of the call that
+    /// asked for it, and the screenshot taken once the session has run (Shot, cached as shot).</summary>
     private sealed class StageCall
     {
-        public CareerCamp gmh;
+        public CareerCamp owner;
         public int fi;
         public Facility facility;
         public IReadOnlyList<StagePartner> partners;
@@ -22,55 +22,55 @@ public partial class CareerCamp
         public int levelUp, level, month, variant, facilityUp;
         public bool camp;
         public Action back;
-        public Action gmi;
-        public void gmk() => gmh.Shot($"t{report.Turn:00}-stage-{facility.Key}");
+        public Action shot;
+        public void Shot() => owner.Shot($"t{report.Turn:00}-stage-{facility.Key}");
     }
 
-    private sealed partial class hw
+    private sealed partial class StagePlay
     {
         /// <summary>The session's call, and the wipe it plays under.</summary>
-        public StageCall gml;
+        public StageCall call;
         public CampWipe wipe;
 
         public void Play()
         {
             // Plays one training scene on top of the camp, hiding the row spots first so they do
             // not show through the stage.
-            var owner = gml.gmh;
+            var owner = call.owner;
             foreach (CampRowSpot sp in owner._spots) sp.ShowMost(false);
             // Out-of-range facility indexes are clamped to the first or last stage layout rather
             // than throwing, so a negative index plays stage 0 and an oversized one plays the last
             // stage.
-            var layout = CampLayout.Stages[Math.Clamp(gml.fi, 0, CampLayout.Stages.Length - 1)];
+            var layout = CampLayout.Stages[Math.Clamp(call.fi, 0, CampLayout.Stages.Length - 1)];
             var stage = new TrainingStage {
                 Stage      = layout,
-                FacilityName = CareerShown.Shown(gml.facility),
+                FacilityName = CareerShown.Shown(call.facility),
                 Racer      = owner._run.Species,
                 Shiny      = owner._run.Start.Shiny,
-                Partners   = gml.partners,
-                Report     = gml.report with { Change = owner.LessJump(gml.report.Change) },
-                Seconds    = gml.seconds,
-                LevelUp    = gml.levelUp,
+                Partners   = call.partners,
+                Report     = call.report with { Change = owner.LessJump(call.report.Change) },
+                Seconds    = call.seconds,
+                LevelUp    = call.levelUp,
                 Wiped      = true,
-                Level      = gml.level,
-                Month      = gml.month >= 0 ? gml.month : Seasons.MonthOf(owner._content, gml.report.Turn),
-                Variant    = gml.variant,
-                FacilityUp = gml.facilityUp,
-                Camp       = gml.camp,
-                Tint       = CareerTheme.StatColors[(int)gml.facility.Stat]
+                Level      = call.level,
+                Month      = call.month >= 0 ? call.month : Seasons.MonthOf(owner._content, call.report.Turn),
+                Variant    = call.variant,
+                FacilityUp = call.facilityUp,
+                Camp       = call.camp,
+                Tint       = CareerTheme.StatColors[(int)call.facility.Stat]
             };
-            stage.Done += gml.back;
+            stage.Done += call.back;
             owner.AddChild(stage);
             // Moves the stage to the wipe's current index, which puts it just below the wipe in
             // draw order so the wipe still covers it.
             owner.MoveChild(stage, wipe.GetIndex());
-            GD.Print($"Stage {gml.facility.Key} {stage.PieceName} turn {gml.report.Turn} month {stage.Month} level {gml.level}{(gml.facilityUp > 0 ? $" up {gml.facilityUp}" : "")}{(gml.camp ? " camp" : "")}");
+            GD.Print($"Stage {call.facility.Key} {stage.PieceName} turn {call.report.Turn} month {stage.Month} level {call.level}{(call.facilityUp > 0 ? $" up {call.facilityUp}" : "")}{(call.camp ? " camp" : "")}");
             // The screenshot timer fires at the earlier of 85% of the scene or the wipe plus 70%
             // of the scene; with 4 seconds, a 0.5 hold and a 0.4 out, that is min(3.4, 3.7) = 3.4
             // seconds.
-            if (owner._shotStage && owner.ShotWanted(gml.report.Turn))
-                owner.GetTree().CreateTimer(Math.Min(gml.seconds * 0.85,
-                        wipe.Hold + wipe.Out + gml.seconds * 0.7), true).Timeout += gml.gmi ??= gml.gmk;
+            if (owner._shotStage && owner.ShotWanted(call.report.Turn))
+                owner.GetTree().CreateTimer(Math.Min(call.seconds * 0.85,
+                        wipe.Hold + wipe.Out + call.seconds * 0.7), true).Timeout += call.shot ??= call.Shot;
         }
     }
 

@@ -333,12 +333,12 @@ public partial class CareerCamp : Control
         var seconds = _policy == null ? 4.2 : Math.Clamp(BeatSeconds * 1.75, 1.2, 4.2);
         var pace = _policy == null ? 1 : Math.Clamp(BeatSeconds / 2.4, 0.45, 1);
         var sub = partners.Count == 0 ? GameText.Get("camp.stage.solo") : GameText.Format("camp.stage.with", new KeywordArgs().Set("names", string.Join(" · ", partners.Select(p => GameText.Name(p.Species).ToUpperInvariant())), Tone.Plain));
-        // The session plays under a wipe named for the facility; hw.Play puts the TrainingStage in
+        // The session plays under a wipe named for the facility; StagePlay.Play puts the TrainingStage in
         // under it once the wipe covers the camp.
-        var call = new StageCall { gmh = this, fi = fi, facility = facility, partners = partners, report = report,
+        var call = new StageCall { owner = this, fi = fi, facility = facility, partners = partners, report = report,
             seconds = seconds, levelUp = levelUp, level = level, month = month, variant = variant,
             facilityUp = facilityUp, camp = camp, back = back };
-        var play = new hw { gml = call, wipe = new CampWipe { Title = CareerShown.Shown(facility).ToUpperInvariant(), Sub = sub,
+        var play = new StagePlay { call = call, wipe = new CampWipe { Title = CareerShown.Shown(facility).ToUpperInvariant(), Sub = sub,
             Color = CareerTheme.StatColors[(int)facility.Stat] } };
         play.wipe.Covered += play.Play;
         GetTree().CreateTimer(0.22 * pace, true, false, false).Timeout += () => AddChild(play.wipe);
