@@ -185,14 +185,14 @@ public sealed class AnnouncerBank
     /// <summary>Spoken length of a sentence; <c>null</c> for a clip not in the bank.</summary>
     public double? Seconds(string clip, string words, double tempo = 1.0) =>
         _seconds == null
-            ? Math.Max(0.35, words.Length / (script_language_cpm(Script.Language) * tempo))
+            ? Math.Max(0.35, words.Length / (CharsPerSecond(Script.Language) * tempo))
             : _seconds.TryGetValue(clip, out var s) ? s : null;
 
     /// <summary>
     /// Characters per second: the listed CJK languages count 8, all others 15, since fewer
     /// characters carry the same speech there.
     /// </summary>
-    static double script_language_cpm(string language) =>
+    static double CharsPerSecond(string language) =>
         language is "ja" or "ko" or "zh-Hans" or "zh-Hant" ? 8.0 : 15.0;
 
     /// <summary>

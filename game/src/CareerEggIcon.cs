@@ -38,11 +38,11 @@ public partial class CareerEggIcon : Control
         // On the dark skin a pale halo goes under the outline so the egg stands out from the
         // background.
         if (!CareerTheme.Skin.Light)
-            DrawPolygon(Dft(1.6f), new[] { new Color(1, 1, 1, 0.75f) });
+            DrawPolygon(EggRing(1.6f), new[] { new Color(1, 1, 1, 0.75f) });
         // Layers are painted back to front: halo, outline, then the shell shrunk by 0.4 so a rim
         // of outline shows.
-        DrawPolygon(Dft(CareerTheme.Skin.Light ? 1.2f : 0.6f), new[] { outline });
-        DrawPolygon(Dft(-0.4f), new[] { CareerEggLook.Shell });
+        DrawPolygon(EggRing(CareerTheme.Skin.Light ? 1.2f : 0.6f), new[] { outline });
+        DrawPolygon(EggRing(-0.4f), new[] { CareerEggLook.Shell });
         foreach (var (dx, dy, size) in new[] { (-0.42f, 0.05f, 0.24f), (0.36f, 0.32f, 0.2f), (0.12f, -0.5f, 0.2f) })
             DrawCircle(c + new Vector2(dx * rx, dy * ry), size * rx, Look.Spots);
         DrawCircle(c + new Vector2(-rx * 0.38f, -ry * 0.55f), Math.Max(1f, rx * 0.14f), new(1, 1, 1, 0.7f));
@@ -60,7 +60,7 @@ public partial class CareerEggIcon : Control
 
         // Drawn parametrically: an ellipse pinched towards the top and nudged down a little, grown or shrunk
         // by `grow`. Tweaked to just about read as an egg shape, at sprite resolution.
-        Vector2[] Dft(float grow)
+        Vector2[] EggRing(float grow)
         {
             var ring = new Vector2[40];
             for (var j = 0; j < ring.Length; j++)

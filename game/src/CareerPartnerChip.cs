@@ -109,16 +109,16 @@ public partial class CareerPartnerChip : Control
             var font = CareerTheme.Label;
             int size = Math.Max(Big ? 12 : 10, TextFloor);
             float gap = Big ? 4 : 2;
-            float jcx() => parts.Sum(p => font.GetStringSize(p.s, fontSize: size).X) + gap * (parts.Count - 1);
+            float PartsWidth() => parts.Sum(p => font.GetStringSize(p.s, fontSize: size).X) + gap * (parts.Count - 1);
             // When both tags are wider than the portrait, the "-stat" tag (added second) is
-            // dropped. jcx is re-measured afterwards so centring uses only what is left.
-            if (jcx() > Face - 2 && parts.Count == 2) parts.RemoveAt(1);
+            // dropped. PartsWidth is re-measured afterwards so centring uses only what is left.
+            if (PartsWidth() > Face - 2 && parts.Count == 2) parts.RemoveAt(1);
             // With a text floor the strip grows with the text. For example, a floor of 16 gives
             // size 16 and a 20 px strip.
             float pw = TextFloor == 0 ? (Big ? 17 : 13) : Math.Max(17, size + 4);
             var strip = new Rect2(2, 2 + Face - pw, Face, pw);
             DrawRect(strip, new Color(0.02f, 0.04f, 0.1f, 0.72f));
-            float x = strip.Position.X + (strip.Size.X - jcx()) / 2;
+            float x = strip.Position.X + (strip.Size.X - PartsWidth()) / 2;
             // Baseline that centres the glyph box vertically in the strip: (height + ascent −
             // descent) / 2.
             float y = strip.Position.Y + (pw + font.GetAscent(size) - font.GetDescent(size)) / 2;

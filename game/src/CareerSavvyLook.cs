@@ -57,7 +57,7 @@ public static class CareerSavvyLook
         // The rail clause is shown only under racecraft and when the weakest runner sits below the
         // rail threshold; it reads "none" if even the strongest is below it.
         string railClause = rules.Racecraft && s.Low < t.Rail
-            ? s.High < t.Rail ? " " + GameText.Format("savvy.tip.rail-none", CareerTheme.Args(("n", dif(t.Rail)))) : " " + GameText.Format("savvy.tip.rail-some", CareerTheme.Args(("n", dif(t.Rail))))
+            ? s.High < t.Rail ? " " + GameText.Format("savvy.tip.rail-none", CareerTheme.Args(("n", Grouped(t.Rail)))) : " " + GameText.Format("savvy.tip.rail-some", CareerTheme.Args(("n", Grouped(t.Rail))))
             : "";
         // A mean of 1000 or more means nothing is lost, so the per-part costs are replaced by one
         // line.
@@ -65,13 +65,13 @@ public static class CareerSavvyLook
             ? GameText.Get("savvy.tip.all-seasoned")
             : GameText.Format("savvy.tip.here", CareerTheme.Args(("parts", GameText.List(parts, false)))) + railClause;
         string head = GameText.Format("savvy.tip.head", CareerTheme.Args(
-            ("chip", ChipText(s)), ("mean", dif(s.Mean)), ("top", dif(1000)),
-            ("low", dif(s.Low)), ("high", dif(s.High))));
+            ("chip", ChipText(s)), ("mean", Grouped(s.Mean)), ("top", Grouped(1000)),
+            ("low", Grouped(s.Low)), ("high", Grouped(s.High))));
         string what = GameText.Format(rules.Racecraft ? "savvy.tip.what-racecraft" : "savvy.tip.what",
-            CareerTheme.Args(("top", dif(1000)), ("here", here)));
+            CareerTheme.Args(("top", Grouped(1000)), ("here", here)));
         SavvyRules horizon = run.Content.Scenario.Savvy;
         string bands = horizon is not null
-            ? string.Join(", ", horizon.Bands.Select(b => GameText.Format("savvy.tip.band-from", CareerTheme.Args(("band", CareerShown.Shown(b)), ("from", dif(b.From))))))
+            ? string.Join(", ", horizon.Bands.Select(b => GameText.Format("savvy.tip.band-from", CareerTheme.Args(("band", CareerShown.Shown(b)), ("from", Grouped(b.From))))))
             : "";
         string grow = bands.Length > 0
             ? GameText.Format("savvy.tip.grow-bands", CareerTheme.Args(("bands", bands)))
@@ -117,5 +117,5 @@ public static class CareerSavvyLook
     }
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    internal static string dif(int n) => n.ToString("#,0", Inv);
+    internal static string Grouped(int n) => n.ToString("#,0", Inv);
 }

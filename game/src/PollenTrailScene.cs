@@ -48,14 +48,14 @@ public sealed class PollenTrailScene : CutawayScene
 		_look = look;
 		Color crown = this.Crown();
 		Color glow = SignatureArt.Mix(crown, PollenYellow, 0.45f);
-		// This is the pollen ramp, dark to gold to pale, blended from the sprite's crown hue. dus
+		// This is the pollen ramp, dark to gold to pale, blended from the sprite's crown hue. PollenShade
 		// and every grain colour index it, so it must be set before the Recolored calls below.
 		_pollen = [SignatureArt.Mix(glow, Night[2], 0.4f), glow,
 			SignatureArt.Mix(glow, Colors.White, 0.4f)];
 		// These recolours map each sheet pixel's luma onto the pollen ramp. Smog is brightened by
 		// ×1.3, and powder is lifted by +0.30 so it sits mostly on the upper half.
-		_smog = SmogSheet.Recolored(c => dus(dur(c) * 1.3f));
-		_powder = PowderSheet.Recolored(c => dus(0.30f + dur(c)));
+		_smog = SmogSheet.Recolored(c => PollenShade(Luma(c) * 1.3f));
+		_powder = PowderSheet.Recolored(c => PollenShade(0.30f + Luma(c)));
 		return true;
 	}
 
@@ -138,10 +138,10 @@ public sealed class PollenTrailScene : CutawayScene
 		3, 11, 1, 9, 15, 7, 13, 5];
 
 	/// <summary>A colour's luma.</summary>
-	internal static float dur(Color c) => 0.30f * c.R + 0.59f * c.G + 0.11f * c.B;
+	internal static float Luma(Color c) => 0.30f * c.R + 0.59f * c.G + 0.11f * c.B;
 
 	/// <summary>A luma mapped onto the pollen ramp in quarter steps: dark → gold → pale.</summary>
-	private Color dus(float k) =>
+	private Color PollenShade(float k) =>
 		k < 0.5f
 			? SignatureArt.Mix(_pollen[0], _pollen[1], Mathf.Round(Mathf.Clamp(k / 0.5f, 0, 1) * 4) / 4)
 			: SignatureArt.Mix(_pollen[1], _pollen[2], Mathf.Round(Mathf.Clamp((k - 0.5f) / 0.5f, 0, 1) * 4) / 4);

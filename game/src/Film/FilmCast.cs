@@ -166,14 +166,14 @@ public sealed partial class FilmCast : Node3D
         // An actor with no keys comes back as "hide", which Show treats as invisible.
         if (key.Count == 0) return (k, 0, 0, 0, "hide", 0, 1, (0, false));
         var b = 0;
-        while (b + 1 < key.Count && eqd(key[b + 1]).t <= k) b++;
-        var (t0, x0, y0, z0, anim, bob0, scale, hit) = eqd(key[b]);
+        while (b + 1 < key.Count && ReadKey(key[b + 1]).t <= k) b++;
+        var (t0, x0, y0, z0, anim, bob0, scale, hit) = ReadKey(key[b]);
         var start = b;
-        while (start > 0 && eqd(key[start - 1]).a == anim) start--;   // an animation is timed from the key where it began
-        var turnAt = eqd(key[start]).t;
+        while (start > 0 && ReadKey(key[start - 1]).a == anim) start--;   // an animation is timed from the key where it began
+        var turnAt = ReadKey(key[start]).t;
         // Past the last key, or exactly on a key, the pose is held unblended.
         if (b + 1 >= key.Count || k <= t0) return (k, x0, y0, z0, anim, bob0, scale, (turnAt, hit));
-        var (t1, x1, y1, z1, _, bob1, _, _) = eqd(key[b + 1]);
+        var (t1, x1, y1, z1, _, bob1, _, _) = ReadKey(key[b + 1]);
         // The floor on the gap keeps two keys with the same time from dividing by zero; u runs 0
         // to 1, so halfway between keys at 2 and 4 with k = 3 gives u = 0.5.
         var u = (float)((k - t0) / Math.Max(1e-6, t1 - t0));
@@ -181,7 +181,7 @@ public sealed partial class FilmCast : Node3D
     }
 
     // One key: [t, x, y, z?, animation?, bob?, scale?, hit?]
-    internal static (double t, float x, float y, float z, string a, float bob, float scale, bool hit) eqd(JsonElement[] e) =>
+    internal static (double t, float x, float y, float z, string a, float bob, float scale, bool hit) ReadKey(JsonElement[] e) =>
         (e[0].GetDouble(), e[1].GetSingle(), e[2].GetSingle(), e.Length > 3 ? e[3].GetSingle() : 0, e.Length > 4 ? e[4].GetString() ?? "Idle" : "Idle",
          e.Length > 5 ? e[5].GetSingle() : 0, e.Length > 6 ? e[6].GetSingle() : 1,
          e.Length > 7 && e[7].GetSingle() > .5f);

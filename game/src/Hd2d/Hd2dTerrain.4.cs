@@ -150,21 +150,21 @@ public sealed partial class Hd2dTerrain
 		// The country runs past both ends, the track's width further
 		// back: something alongside before the sign, and it stays for
 		// some while after the fields fall behind.
-		for (float x = -2000f; x < 0f; x += RailBefore) ewy(x, 0);
+		for (float x = -2000f; x < 0f; x += RailBefore) Sample(x, 0);
 		for (int s = 0; s < n; s++)
 		{
 			float x0 = g.StartX[s], x1 = g.StartX[s + 1];
 			// The field's own meter walk, so its end is sampled exactly:
 			// the last position is the finish, at the platform's height.
-			for (float x = x0; x < x1 - 1f; x += RailBefore) ewy(x, s);
-			ewy(x1, s);
+			for (float x = x0; x < x1 - 1f; x += RailBefore) Sample(x, s);
+			Sample(x1, s);
 		}
 		for (float x = g.TotalX + RailBefore; x < g.TotalX + 3000f; x += RailBefore)
-			ewy(x, n - 1);
+			Sample(x, n - 1);
 
 		// One sample of the profile: the ground under track x in world units, up positive, on
 		// segment s; a glide's samples take the drop's sink across the live bands.
-		void ewy(float x, int s) =>
+		void Sample(float x, int s) =>
 			_profile.Add((x * U, -GroundPx(x, s) * U, g.Course.Segments[s].Kind == SimSegKind.Fly, s));
 
 		float mean = 0f;
