@@ -9,7 +9,7 @@ using Godot;
 
 public partial class RaceView : Godot.Node2D
 {
-    private sealed partial class bnx : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
+    private sealed partial class BootRun : IEnumerable<object>, IEnumerable, IEnumerator<object>, IEnumerator, IDisposable
     {
         /// <summary>Hands out this run itself when it is still fresh on the
         /// thread that made it, else a copy, carrying the course key, the seed
@@ -17,27 +17,27 @@ public partial class RaceView : Godot.Node2D
         [DebuggerHidden]
         IEnumerator<object> IEnumerable<object>.GetEnumerator()
         {
-            bnx run;
+            BootRun run;
             // Only a run still in its fresh state (-2) on the thread that built it may serve as
             // its own enumerator; any other caller gets a copy so two loops never share one
             // position.
-            if (nvi == -2 && nvk == Environment.CurrentManagedThreadId)
+            if (state == -2 && threadId == Environment.CurrentManagedThreadId)
             {
                 // Leaving -2 here makes a second GetEnumerator call on the same run take the copy
                 // branch.
-                nvi = 0;
+                state = 0;
                 run = this;
             }
             else
             {
-                run = new bnx(0);
-                run.nvm = nvm;
+                run = new BootRun(0);
+                run.view = view;
             }
             // Both branches set these afterwards, so the run and a copy start with the same course
             // key, seed and step flag.
-            run.courseKey = nvl;
-            run.seed = nvn;
-            run.inSteps = nvp;
+            run.courseKey = courseKeyArg;
+            run.seed = seedArg;
+            run.inSteps = inStepsArg;
             return run;
         }
 

@@ -12,9 +12,9 @@ public sealed partial class Hd2dStage : Node3D
     {
       // Compares through EqualityComparer defaults, so two grades whose saturation is NaN in both
       // count as equal, unlike the == operator on floats.
-      return EqualityComparer<Vector3>.Default.Equals(rfg, other.rfg)
-          && EqualityComparer<Vector3>.Default.Equals(rfh, other.rfh)
-          && EqualityComparer<float>.Default.Equals(rfi, other.rfi);
+      return EqualityComparer<Vector3>.Default.Equals(Lift, other.Lift)
+          && EqualityComparer<Vector3>.Default.Equals(Gain, other.Gain)
+          && EqualityComparer<float>.Default.Equals(Sat, other.Sat);
     }
 
     /// <summary>
