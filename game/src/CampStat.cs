@@ -51,7 +51,7 @@ public partial class CampStat : PanelContainer
 
     public override void _Ready()
     {
-        // the ROW's whole body is one hit target for the flyin pill (camp deal 3 #7): the
+        // the ROW's whole body is one hit target for the flyin pill: the
         // outer cells and the spacer gap between HP and SPD were dead glass — hovering a
         // row hid the pill when the pointer left the little face Control. The face keeps
         // receiving its own hits first, so nothing it hosts yields.

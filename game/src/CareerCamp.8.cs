@@ -91,7 +91,7 @@ public partial class CareerCamp : Control
     /// subtree with `MouseFilter.Ignore` in it takes no pointer events, so a
     /// pane only gets the scrim's tap. The scrim covers the turn stats (which
     /// sit on top of any HUD) but NOT the date window, which is why turning the
-    /// pen this way left the menu over the sheet (`#33`). The dock is HUD too:
+    /// pen this way left the menu over the sheet. The dock is HUD too:
     /// opening the Pen has to lift it above the window and the strip as well,
     /// or the window slides out from under the sheet while the menu stays put
     /// (`§12.1`).

@@ -6,20 +6,20 @@ using TorsaTec.Art;
 namespace TorsaTec.Game;
 
 /// <summary>
-/// The race-start "spotlight" (masters issue #12): each contestant's card rolls onto the bottom strip
+/// The race-start "spotlight": each contestant's card rolls onto the bottom strip
 /// in starting-post order; the player's racer is picked out; then the count (3, 2, 1, GO).
 /// </summary>
 public partial class RaceStartBoard : Control
 {
     const double CardIn = 0.22;
     const float CardWidth = 100, CardHeight = 150, Gap = 6, StripBottom = 16;
-    // Held-hand cards (masters issue #25): bigger, so fewer fit across.
+    // Held-hand cards: bigger, so fewer fit across.
     const float PhoneCardWidth = 122, PhoneCardHeight = 168;
     internal const float StripTop = 166f;
 
     public RaceStart Start;
 
-    /// <summary>A tap or left click while counting skips it (masters issue #26).</summary>
+    /// <summary>A tap or left click while counting skips it.</summary>
     public override void _GuiInput(InputEvent e)
     {
         if (e is InputEventMouseButton mouse && mouse.Pressed &&
@@ -56,7 +56,7 @@ public partial class RaceStartBoard : Control
     {
         var s = Start;
         int n = s.Runners;
-        // Held hand: bigger cards, fewer across (masters issue #25).
+        // Held hand: bigger cards, fewer across.
         bool phone = PhoneScreen.Floors(this).Phone;
         var (safeLeft, _, safeRight, safeBottom) = PhoneScreen.SafeArea(this);
         float area = Size.X - safeLeft - safeRight;
@@ -75,7 +75,7 @@ public partial class RaceStartBoard : Control
         // Once the slide is complete the strip and its caption are off screen, so nothing is
         // drawn.
         if (exit >= cardHeight + 60) return;          // nothing left to draw
-        // The title card (masters issue #17) captions the strip.
+        // The title card captions the strip.
         float labelIn = Ease((t - 2.4 + 0.1) / CardIn);
         if (labelIn > 0)
             Tag(new Vector2(left, top - 30 + (1 - labelIn) * 40 + exit),
@@ -105,7 +105,7 @@ public partial class RaceStartBoard : Control
         var info = s.View.Result.Racers[i];
         bool you = s.Yours && i == s.Racer;
         int gate = s.Gates[i];
-        // Gate fill and ink come from one colour map (masters issue #3).
+        // Gate fill and ink come from one colour map.
         var (gateFill, gateInk) = GateColors.Print(gate, s.Runners);
 
         DrawRect(r, new Color(UiTheme.WindowFill, 0.94f * alpha));
@@ -139,7 +139,7 @@ public partial class RaceStartBoard : Control
             GameText.Get("race.start.you"), UiTheme.AccentFill, UiTheme.OnAccent, alpha, phone ? 20 : 16);
         else if (i == s.Rival && s.RivalName != "")
         {
-            // The rival is tagged on their card (masters issue #9).
+            // The rival is tagged on their card.
             string tagText = GameText.Format("race.start.rival", new KeywordArgs().Set("name", s.RivalName.ToUpperInvariant(), Tone.Plain));
             int size = phone ? 20 : 16;
             float w = UiTheme.Label.GetStringSize(tagText, fontSize: size).X + 28;
@@ -161,8 +161,8 @@ public partial class RaceStartBoard : Control
         if (inAlpha <= 0 || outAlpha >= 1) return;
         bool phone = PhoneScreen.Floors(this).Phone;
         var info = s.View.Result.Racers[s.Racer];
-        // Sweep in from off-screen left: the game-show "light it up" (masters issue #12).
-        // Left edge in the safe area (masters issue #25).
+        // Sweep in from off-screen left: the game-show "light it up".
+        // Left edge in the safe area.
         float safeLeft = PhoneScreen.SafeArea(this).Left;
         // The panel slides in from the left and then on out to the left. The 520 + safeLeft travel
         // clears its 470 px width from the safe-area edge.
@@ -181,10 +181,10 @@ public partial class RaceStartBoard : Control
         DrawRect(box, UiTheme.FrameMid, false, 2.0f);
 
         float tx = box.End.X + 18;
-        // Every line must fit the card (masters issue #25) — on a phone
+        // Every line must fit the card — on a phone
         // the caption and the style line shrink to the card, not past its right edge.
         float width = r.End.X - tx - 16;
-        // Name in the display face (masters issue #9).
+        // Name in the display face.
         string name = GameText.Name(info.Species).ToUpperInvariant();
         int nameSize = Fit(UiTheme.Display, name, 40, width, 24);
         DrawStringOutline(UiTheme.Display, new Vector2(tx, box.Position.Y + 44), name,
@@ -237,7 +237,7 @@ public partial class RaceStartBoard : Control
         }
     }
 
-    // "Tap to skip" (masters issue #26), with vector chevrons rather than a glyph.
+    // "Tap to skip", with vector chevrons rather than a glyph.
     void DrawSkip(double t)
     {
         float a = Ease((t - 0.6) / 0.3) * 0.85f;
@@ -249,7 +249,7 @@ public partial class RaceStartBoard : Control
         // Chip width adds up the 14 px left pad, the word, a 10 px gap, 18 px of chevrons and a 12
         // px right pad.
         float chipW = 14 + wordW + 10 + 18 + 12;
-        // Top-right corner, inside the safe area (masters issue #25).
+        // Top-right corner, inside the safe area.
         var (_, safeTop, safeRight, _) = PhoneScreen.SafeArea(this);
         var chip = new Rect2(Size.X - safeRight - StripBottom - chipW,
             safeTop + StripBottom, chipW, phone ? 40 : 34);
@@ -269,7 +269,7 @@ public partial class RaceStartBoard : Control
     void Big(string text, Vector2 at, float scale, int size, Color fill, Color outline, float alpha)
     {
         if (alpha <= 0) return;
-        // The display face (masters issue #9).
+        // The display face.
         var font = UiTheme.Display;
         var dims = font.GetStringSize(text, HorizontalAlignment.Left, -1, size);
         // The scale applies about the text centre because the transform is moved to the anchor
@@ -301,7 +301,7 @@ public partial class RaceStartBoard : Control
     }
 
     /// <summary>The largest size at or below the given one (but not below the minimum)
-    /// that fits the width (masters issue #25).</summary>
+    /// that fits the width.</summary>
     static int Fit(Font font, string text, int size, float width, int min = 11)
     {
         while (size > min && font.GetStringSize(text, fontSize: size).X > width) size--;
