@@ -97,7 +97,7 @@ public partial class CareerItemIcon : Control
                 DrawCircle(c, r - 0.5f, fill.Darkened(0.18f));
                 DrawCircle(c, r * 0.84f, fill);
                 // A full turn drawn with 24 segments gives the groove ring on the disc.
-                DrawArc(c, r * 0.58f, 0f, 6.2831855f, 24, fill.Lightened(0.45f), Math.Max(1f, r * 0.1f), true);
+                DrawArc(c, r * 0.58f, 0f, Mathf.Tau, 24, fill.Lightened(0.45f), Math.Max(1f, r * 0.1f), true);
                 DrawCircle(c, r * 0.3f, fill.Lightened(0.3f));
                 DrawCircle(c, r * 0.16f, outline);
                 // Spans 1.05π to 1.45π. With y pointing down, this places the shine on the upper
@@ -112,7 +112,7 @@ public partial class CareerItemIcon : Control
                 {
                     // Offsetting by π/8 puts edges, not points, at the top, bottom and sides.
                     // Alternating reach of 0.92 and 1 gives the cut look.
-                    var angle = 6.2831855f * i / 8f + 0.3926991f;
+                    var angle = Mathf.Tau * i / 8f + 0.3926991f;
                     var reach = i % 2 == 0 ? 0.92f : 1f;
                     gem[i] = c + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * r * reach;
                 }
@@ -138,7 +138,7 @@ public partial class CareerItemIcon : Control
         {
             // The points run clockwise on screen, around the full turn, with no repeated closing
             // point.
-            var angle = 6.2831855f * i / steps;
+            var angle = Mathf.Tau * i / steps;
             points[i] = c + new Vector2(Mathf.Cos(angle) * rx, Mathf.Sin(angle) * ry);
         }
         return points;

@@ -291,7 +291,7 @@ public static class EffectLook
 
     /// <summary>The angle from twelve o'clock, clockwise, as 0..1.</summary>
     private static float Clockwise(float dx, float dy) =>
-        Mathf.PosMod(Mathf.Atan2(dx, -dy) / 6.2831855f, 1f);
+        Mathf.PosMod(Mathf.Atan2(dx, -dy) / Mathf.Tau, 1f);
 
     private static readonly string[] Chevrons = { "X..X...", "XX.XX..", ".XX.XX.", "..XX.XX", ".XX.XX.", "XX.XX..", "X..X..." };
     private static readonly string[] Down = { "..XXX..", "..XXX..", "..XXX..", "XXXXXXX", ".XXXXX.", "..XXX..", "...X..." };

@@ -535,9 +535,9 @@ public sealed class HeavyShellScene : CutawayScene
         var ridge = new SignatureArt.Bake(FellPeriod, o2.Y + FellFoot + 2);
         for (int x = 0; x < FellPeriod; x++)
         {
-            // The 320 divisor equals FellPeriod, so every sine term completes whole cycles and the
+            // The divisor is FellPeriod, so every sine term completes whole cycles and the
             // strip wraps without a seam.
-            float a = x / (float)320 * 6.2831855f;
+            float a = x / (float)FellPeriod * Mathf.Tau;
             int far = o2.Y + 52 - (int)(10 * Mathf.Sin(a + 0.6f) + 5 * Mathf.Sin(a * 3 + 1) + 2 * Mathf.Sin(a * 7));
             int near = o2.Y + 66 - (int)(6 * Mathf.Sin(a * 2 + 2) + 3 * Mathf.Sin(a * 5));
             int mf = far < o2.Y + 48 ? 2 + (SpeedFx.Hash(x / 3, 6) > 0.5f ? 1 : 0) : 0;
@@ -808,7 +808,7 @@ public sealed class HeavyShellScene : CutawayScene
                 pen.Dot((p + new Vector2(0, -1)).Floor(), FossilLit);
         }
         // Rib lines start after the first full turn, so the tight centre has none.
-        for (float a = 6.2831855f; a < 15.079646f; a += 0.45f)
+        for (float a = Mathf.Tau; a < 15.079646f; a += 0.45f)
         {
             float r = (0.8f + a * 0.6f) * scale;
             var inner = fossil + new Vector2((r - 3.5f * scale) * Mathf.Cos(a),
@@ -1199,7 +1199,7 @@ public sealed class HeavyShellScene : CutawayScene
         // On the ground behind the wall.
         behind = true;
         return (new Vector2(Mathf.Round(o.X + LandX() - cam), o.Y + WallTop + 12), s,
-            SignatureArt.Step(t, 7), 3.1415927f, true, false);
+            SignatureArt.Step(t, 7), Mathf.Pi, true, false);
     }
 
     private void DrawRacer(CanvasItem c, PixelPen pen, float t, float cam, float sun)

@@ -252,7 +252,7 @@ public sealed class LeafBladeFlurryScene : CutawayScene
 
     private static void Vine(SignatureArt.Bake b, int x, int y, int length, Random r)
     {
-        float drift = (float)r.NextDouble() * 6.2831855f;
+        float drift = (float)r.NextDouble() * Mathf.Tau;
         for (int i = 0; i < length; i++)
         {
             int vx = x + (int)Mathf.Round(2 * Mathf.Sin(drift + i * 0.08f));

@@ -153,7 +153,7 @@ public sealed class SingScene : CutawayScene
             // Position within the current fold, 0..1. The cosine makes each fold bright at its
             // edges and dark at its middle.
             float fall = (float)Mathf.PosMod(x - x0, fold) / fold;
-            float depth = 0.5f + 0.5f * Mathf.Cos(fall * 6.2831855f);
+            float depth = 0.5f + 0.5f * Mathf.Cos(fall * Mathf.Tau);
             for (int y = Math.Max(0, y0); y < y1; y++)
             {
                 // Adds ±0.08 in a checkerboard to dither between the velvet bands. Clamping to

@@ -795,7 +795,7 @@ public partial class TrainingStage : Control
     {
         for (var i = 0; i < n; i++)
         {
-            var a = _rng.RandfRange(0, 6.2831855f);
+            var a = _rng.RandfRange(0, Mathf.Tau);
             var s = _rng.RandfRange(160, 520);
             var c = kind == 2 && i % 3 == 0 ? CareerTheme.Accent : kind == 2 && i % 3 == 1 ? Colors.White : color.Lightened(_rng.RandfRange(0, 0.4f));
             _bits.Add(new Bit { At = at, V = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * s, Size = _rng.RandfRange(7, 14), Spin = _rng.RandfRange(-8, 8), Life = _rng.RandfRange(0.5f, 0.9f), Color = c, Kind = kind, Over = over, Gravity = kind == 2 ? 600 : 0 });
@@ -827,7 +827,7 @@ public partial class TrainingStage : Control
         var n = 5 + beat * 2;
         for (var i = 0; i < n; i++)
         {
-            var a = _rng.RandfRange(0, 6.2831855f);
+            var a = _rng.RandfRange(0, Mathf.Tau);
             var bit = new Bit { At = at + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 18, Size = _rng.RandfRange(5, 9),
                 Life = _rng.RandfRange(0.45f, 0.8f), Color = color.Lightened(0.15f), Over = true };
             switch (type)

@@ -961,7 +961,7 @@ public sealed class WhiskersScene : CutawayScene
             float s = since2 / 0.30f;
             // The 0.3 s arc does a full turn (2π) while rising to a 22 px peak. At s = 1 the angle
             // is reported as 0.
-            return (front.Lerp(snap, s) - new Vector2(0, 22 * Mathf.Sin(Mathf.Pi * s)), s >= 1 ? 0 : angle * (1 - s) + 6.2831855f * SignatureArt.EaseIn(s), false);
+            return (front.Lerp(snap, s) - new Vector2(0, 22 * Mathf.Sin(Mathf.Pi * s)), s >= 1 ? 0 : angle * (1 - s) + Mathf.Tau * SignatureArt.EaseIn(s), false);
         }
 
         if (since2 < 0.62f)
