@@ -40,8 +40,7 @@ public partial class Launcher : Control
         // The editor, web builds and non-Windows platforms get no self-update.
         if (OS.HasFeature("editor") || OS.HasFeature("web") || OS.GetName() != "Windows")
             return new NoUpdates();
-        var velopack = MakeVelopack();
-        return velopack;
+        return MakeVelopack();
     }
 
     private static IGameUpdates MakeVelopack()
