@@ -184,14 +184,14 @@ public sealed class AfterimageScene : CutawayScene
         {
             var cx = rng.Next(b.Width);
             var cy = rng.Next(y0, y1);
-            var shr = (int)((30 + rng.Next(60)) * scale);
+            var span = (int)((30 + rng.Next(60)) * scale);
             // The tilt lies in [-0.07, 0.03), so streaks mostly rise to the left as t grows.
             var rise = (float)(rng.NextDouble() * 0.10 - 0.07);
             for (int r = 0, rows = 1 + rng.Next(3); r < rows; r++)
             {
                 var ry = cy + r * Math.Max(1, (int)(2f * scale));
                 var rx = cx + rng.Next(-8, 8);
-                var rw = shr - rng.Next(shr / 3 + 1);
+                var rw = span - rng.Next(span / 3 + 1);
                 for (var t = 0; t < rw; t++)
                 {
                     var u = Mathf.Sin(Mathf.Pi * t / rw);
@@ -366,19 +366,19 @@ public sealed class AfterimageScene : CutawayScene
                 hills.Line(new[] { new Vector2(rx + 1, yg - 9), new Vector2(rx + 9, yg - 16) }, Bark);
                 // A fixed seed gives both oaks the same crown and fruit, so the copy one width on
                 // matches and the wrap is seamless.
-                var ocr = new Random(4);
+                var oakRng = new Random(4);
                 for (var cl = 0; cl < 18; cl++)
                 {
-                    var cx = rx - 11 + ocr.Next(0, 24);
-                    var cy = yg - 24 + ocr.Next(0, 12);
-                    var rad = 3 + ocr.Next(0, 3);
+                    var cx = rx - 11 + oakRng.Next(0, 24);
+                    var cy = yg - 24 + oakRng.Next(0, 12);
+                    var rad = 3 + oakRng.Next(0, 3);
                     hills.Oval(cx - rad, cy - rad + 1, cx + rad, cy + rad + 1, LeafDark);
                     hills.Oval(cx - rad, cy - rad, cx + rad - 1, cy + rad - 1, cl % 4 == 0 ? LeafLight : Leaf);
                 }
                 for (var f = 0; f < 16; f++)  // the fruit
                 {
-                    var fx = rx - 10 + ocr.Next(0, 22);
-                    var fy = yg - 25 + ocr.Next(0, 14);
+                    var fx = rx - 10 + oakRng.Next(0, 22);
+                    var fy = yg - 25 + oakRng.Next(0, 14);
                     hills.Put(fx, fy, Fruit); hills.Put(fx + 1, fy, Fruit); hills.Put(fx, fy + 1, FruitDark); hills.Put(fx + 1, fy + 1, Fruit);
                 }
             }
@@ -704,19 +704,19 @@ public sealed class AfterimageScene : CutawayScene
     {
         var o = _o2;
         var pen = Pen(c);
-        var send = Truck(t);
+        var truckX = Truck(t);
         // The sky moves at a tenth of the truck plus a slow drift, wrapped into the 80 extra
         // pixels it was baked with.
-        c.DrawTextureRectRegion(_sky2!, new Rect2(0, 0, _width2, o.Y + 76), new Rect2(Mathf.PosMod(Mathf.Round(send * 0.1f + t * 2), 80), 0, _width2, o.Y + 76));
+        c.DrawTextureRectRegion(_sky2!, new Rect2(0, 0, _width2, o.Y + 76), new Rect2(Mathf.PosMod(Mathf.Round(truckX * 0.1f + t * 2), 80), 0, _width2, o.Y + 76));
         var skyline = o.Y + HillTop;
-        c.DrawTextureRectRegion(_hills2!, new Rect2(0, skyline, _width2, _height2 - skyline), new Rect2(Mathf.PosMod(Mathf.Round(send * 0.45f), _width2), 0, _width2, _height2 - skyline));
+        c.DrawTextureRectRegion(_hills2!, new Rect2(0, skyline, _width2, _height2 - skyline), new Rect2(Mathf.PosMod(Mathf.Round(truckX * 0.45f), _width2), 0, _width2, _height2 - skyline));
 
         // Four small dragonflies behind the bands.
         for (var i = 0; i < 4; i++)
         {
             // Dragonflies wrap over the field's width and start 20 pixels off the left so they
             // enter instead of popping in.
-            var x = Mathf.PosMod(SpeedFx.Hash(i, 51) * 400f + t * (10f + 8f * i) - send * 0.8f, _width2 + HillTop) - 20f;
+            var x = Mathf.PosMod(SpeedFx.Hash(i, 51) * 400f + t * (10f + 8f * i) - truckX * 0.8f, _width2 + HillTop) - 20f;
             var y = o.Y + 46 + 26f * SpeedFx.Hash(i, 52) + Mathf.Round(3 * Mathf.Sin(t * (2 + i) + i));
             DrawDragonfly(c, new Vector2(x, y), i % 2 == 0, t + i * 0.1f, false);
         }
@@ -724,14 +724,14 @@ public sealed class AfterimageScene : CutawayScene
         var seen = -1;
         for (var k = 0; k < Arrive.Length; k++)
             if (t >= Arrive[k]) seen = k;
-        var drift = send - o.X;
+        var drift = truckX - o.X;
         for (var k = 0; k < Tops.Length; k++)
         {
             DrawBand(c, _field, k, drift, t, _width2, _cuts, 1f + k * 0.6f);
             for (var stop = 0; stop <= seen; stop++)
             {
                 if (SpotBand[stop] != k) continue;
-                var p = Spot(stop) + new Vector2(o.X - send, o.Y);
+                var p = Spot(stop) + new Vector2(o.X - truckX, o.Y);
                 var last = stop == Arrive.Length - 1;
                 // Each stop holds her until 0.03 s before the next mound, then leaves an
                 // afterimage; the last holds until the exit.
@@ -757,12 +757,12 @@ public sealed class AfterimageScene : CutawayScene
 
         for (var i = 0; i < Arrive.Length; i++)  // the slashes at each mound
         {
-            var centre = Spot(i) + new Vector2(o.X - send + 28, o.Y + 36);
+            var centre = Spot(i) + new Vector2(o.X - truckX + 28, o.Y + 36);
             Slash(pen, centre, 26, Mathf.DegToRad(i % 2 == 0 ? -160 : 160), Mathf.DegToRad(i % 2 == 0 ? -10 : 10), 3, (t - Arrive[i]) / 0.09f);
             Slash(pen, centre + new Vector2(0, 6), 30, Mathf.DegToRad(i % 2 == 0 ? 170 : -170), Mathf.DegToRad(i % 2 == 0 ? 30 : -30), 2, (t - Arrive[i] - 0.03f) / 0.09f);
             if (i > 0 && t >= Arrive[i] - 0.03f && t < Arrive[i] + 0.03f)  // the cut continuing mound to mound
             {
-                var q = Spot(i - 1) + new Vector2(o.X - send + 28, o.Y + 34);
+                var q = Spot(i - 1) + new Vector2(o.X - truckX + 28, o.Y + 34);
                 pen.Line(q, centre, _blade[^1] with { A = 0.8f }, 2);
                 pen.Line(q + new Vector2(0, 3), centre + new Vector2(0, 3), _light with { A = 0.6f }, 1);
             }

@@ -423,27 +423,27 @@ public sealed class AquaJetWakeScene : CutawayScene
             for (var d = 0; d < 4; d++) p.Put((int)c.X + r.Next(hx * 2) - hx, (int)c.Y + r.Next(hy * 2) - hy, d % 2 == 0 ? SignatureArt.Rgb(255, 246, 250) : PinkShade);
         }
 
-        int wallL = sx(LandEdge), hull = sy(LandTop), wall2 = sy(LandTop + 4);
-        for (var y = hull; y < p.H; y++)
+        int wallL = sx(LandEdge), landY = sy(LandTop), wall2 = sy(LandTop + 4);
+        for (var y = landY; y < p.H; y++)
         {
             var step = 0;
             // Rows from wall2 down extend one size(1) further, giving the wall face a one-pixel
             // lip below the cap.
             while (step < wallL + (y < wall2 ? 0 : size(1)))
             {
-                var submarine = y > landingTop;
+                var belowLanding = y > landingTop;
                 var row = y < wall2 ? 0 : (y - wall2) / size(5) + 1;
                 // The brick stagger shifts by size(7) on each course, so vertical joints
                 // alternate.
                 var ox = (step + row * size(7)) % size(15);
                 var pixel = y < wall2
-                    ? (y == hull ? StoneLit : SignatureArt.Mix(StoneLit, Stone, .4f))
+                    ? (y == landY ? StoneLit : SignatureArt.Mix(StoneLit, Stone, .4f))
                     : (y - wall2) % size(5) == 0 || ox == 0 ? Joint
                     : row % 2 == 0 ? Stone : SignatureArt.Mix(Stone, StoneShade, .5f);
                 if (y < wall2 && step % size(15) == 0) pixel = SignatureArt.Mix(Stone, Joint, .5f);
                 if (step >= wallL - 1 && y >= wall2) pixel = StoneShade;
                 if (y >= wall2 && y < landingTop && y > landingTop - size(3)) pixel = SignatureArt.Mix(pixel, Weed, .5f);
-                if (submarine)
+                if (belowLanding)
                 {
                     var deep = Mathf.Min(1f, (float)(y - landingTop) / (p.H - landingTop));
                     pixel = SignatureArt.Mix(SignatureArt.Mix(pixel, Weed, SpeedFx.Hash(step / size(3), y / size(2)) > Leap ? .6f : .25f),
@@ -823,7 +823,7 @@ public sealed class AquaJetWakeScene : CutawayScene
         var box = Sprite.Bounds(0);
         var body = (origin - box.GetCenter()).Floor();
         // The glow anchor is the Tail point rotated with the body about the racer's centre.
-        var globule = origin + (body + _look.Tail - origin).Rotated(tilt);
+        var glowAt = origin + (body + _look.Tail - origin).Rotated(tilt);
 
         Bubbles(pen, t, along);
 
@@ -839,17 +839,17 @@ public sealed class AquaJetWakeScene : CutawayScene
         else if (t < _breakAt)
         {
             var radius = _look.Fills ? 6f : 8f;
-            pen.Oval(globule, new(radius, radius * .75f), new Color(SignatureArt.Rgb(230, 250, 244), .3f));
+            pen.Oval(glowAt, new(radius, radius * .75f), new Color(SignatureArt.Rgb(230, 250, 244), .3f));
             for (var ray = 0; ray < 2; ray++)
             {
                 var d = t * 40 + ray * Mathf.Pi;
-                pen.Line(globule, globule + new Vector2(Mathf.Cos(d) * radius, Mathf.Sin(d) * radius * .75f), new Color(Foam, .7f));
+                pen.Line(glowAt, glowAt + new Vector2(Mathf.Cos(d) * radius, Mathf.Sin(d) * radius * .75f), new Color(Foam, .7f));
             }
         }
 
         Sprite.DrawTurned(c, id, body, Wet, tilt, origin, false);
         if (pump > -.04f && pump < .30f)
-            Jet.Draw(c, 5 + Math.Clamp(SignatureArt.Step(pump + .04f, 18), 0, 4), globule.Floor(), 48, false, 0, 96, Colors.White);
+            Jet.Draw(c, 5 + Math.Clamp(SignatureArt.Step(pump + .04f, 18), 0, 4), glowAt.Floor(), 48, false, 0, 96, Colors.White);
         if (pump > -.04f && pump < Leap && t < _breakAt)
         {
             var gush = new Vector2(box.Size.Y * .5f + 5f, box.Size.X * .5f + 3);

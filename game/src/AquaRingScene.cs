@@ -409,8 +409,8 @@ public sealed class AquaRingScene : CutawayScene
                 if (Dither(x, y, 0.5f)) p.Put(x, y, SignatureArt.Mix(Grout, LimeDeep, Gather));
 
         // The raised fountain: a stone ring with decreasing tiers and a tall spout.
-        int cxf = Ox(FountainX);
-        Fountain(p, cxf, At(0));
+        int spoutX = Ox(FountainX);
+        Fountain(p, spoutX, At(0));
         _back2 = p.Texture();
     }
 
@@ -563,9 +563,9 @@ public sealed class AquaRingScene : CutawayScene
         {
             // Each 1-px row is drawn from a shifted source column, so the source is 1 px wider on
             // each side. The bake is 2 px wider than the view to leave room for the ±1 px wobble.
-            int rowk = k > 0.05f ? Mathf.RoundToInt(Mathf.Sin((y * 0.7f) + (t * 20)) * k * (y > ground ? 1f : 0.8f)) : 0;
+            int shift = k > 0.05f ? Mathf.RoundToInt(Mathf.Sin((y * 0.7f) + (t * 20)) * k * (y > ground ? 1f : 0.8f)) : 0;
             c.DrawTextureRectRegion(_back1, new Rect2(0, y, w, 1),
-                new Rect2(1 - rowk, y, w, 1));
+                new Rect2(1 - shift, y, w, 1));
         }
 
         // Foam flecks drift across the back once the heat has gone.
@@ -702,9 +702,9 @@ public sealed class AquaRingScene : CutawayScene
             // without any per-pixel work.
             for (int y = (int)box.Position.Y; y < (int)box.End.Y; y += 2)
             {
-                var wav = new Vector2(Mathf.Round(quiver * 2.4f * Mathf.Sin((y * 0.45f) + (t * 26))), 0);
-                Sprite.Draw(c, frame, at + wav, Colors.White, false, y, y + 2);
-                Sprite.Draw(c, frame, at + wav, Water with { A = 0.5f * quiver }, true, y, y + 2);
+                var wave = new Vector2(Mathf.Round(quiver * 2.4f * Mathf.Sin((y * 0.45f) + (t * 26))), 0);
+                Sprite.Draw(c, frame, at + wave, Colors.White, false, y, y + 2);
+                Sprite.Draw(c, frame, at + wave, Water with { A = 0.5f * quiver }, true, y, y + 2);
             }
         }
 

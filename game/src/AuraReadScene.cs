@@ -106,20 +106,20 @@ public sealed class AuraReadScene : CutawayScene
         _cells1 = CloseCells(cells);
         _o2 = LayoutAt(cells);
         int w0 = cells.X + 4, h0 = cells.Y + 4;
-        int luminous = (int)(_cells1.Y * Glint);
+        int farHorizon = (int)(_cells1.Y * Glint);
 
         // The close: a sky over dark ground, and far stalks wider than the view for the
         // orbit's parallax (seeded: recolouring must shift nothing).
         var sky1 = new Bake(_cells1.X, _cells1.Y);
-        sky1.Gradient(0, luminous,
+        sky1.Gradient(0, farHorizon,
             [Rgb(22, 32, 74), Rgb(42, 62, 112), Rgb(84, 104, 150), Rgb(140, 158, 188)]);
-        sky1.Gradient(luminous, _cells1.Y, [Rgb(54, 70, 84), Rgb(34, 48, 58)]);
+        sky1.Gradient(farHorizon, _cells1.Y, [Rgb(54, 70, 84), Rgb(34, 48, 58)]);
         _sky1 = sky1.Texture();
 
         // Wider by Close(40) because the far layer is shifted by Close(20) plus up to Close(20)
         // either way; the near layer below uses Close(NearSweep) on each side the same way.
         var far1 = new Bake(_cells1.X + Close(40), _cells1.Y);
-        Stalks(far1, luminous, Close(3), Close(9), Rgb(96, 118, 150), Rgb(116, 136, 166), 3);
+        Stalks(far1, farHorizon, Close(3), Close(9), Rgb(96, 118, 150), Rgb(116, 136, 166), 3);
         _far1 = far1.Texture();
 
         // Four near stalks framing him in the foreground.
@@ -162,19 +162,19 @@ public sealed class AuraReadScene : CutawayScene
     /// joint rings; seeded, so they never shift.</summary>
     private static void Stalks(Bake bake, int foot, int thin, int thick, Color color, Color light, int seed)
     {
-        var meet = new Random(seed);
-        int x = meet.Next(thick * 2);
+        var rng = new Random(seed);
+        int x = rng.Next(thick * 2);
         while (x < bake.Width)
         {
             // Max(1, …) keeps the range above zero when thick is less than thin, so the width then
             // stays at thin.
-            int w = thin + meet.Next(Math.Max(1, thick - thin + 1));
-            int lean = meet.Next(3) - 1;
-            int joint = 8 * w + meet.Next(10);
+            int w = thin + rng.Next(Math.Max(1, thick - thin + 1));
+            int lean = rng.Next(3) - 1;
+            int joint = 8 * w + rng.Next(10);
             Stalk(bake, x, w, lean, joint, foot, color, light, seed);
             // The step is at least thick, so the loop always moves forward and ends past the
             // width.
-            x += thick + meet.Next(thick * 4 + 4);
+            x += thick + rng.Next(thick * 4 + 4);
         }
     }
 
@@ -294,9 +294,9 @@ public sealed class AuraReadScene : CutawayScene
         c.DrawTexture(_near1, new Vector2(-Close(36) + Mathf.Round(a * Close(36)), 0));
 
         // The detect glint at his eye, once.
-        int sniff = Step(t - Glint, 12);
+        int glintFrame = Step(t - Glint, 12);
         // The glint plays its five frames once, starting at Glint, at 12 per second.
-        if (t >= Glint && sniff < 5) Detect.Draw(c, sniff, (at + Eye(frame)).Floor(), to: 48);
+        if (t >= Glint && glintFrame < 5) Detect.Draw(c, glintFrame, (at + Eye(frame)).Floor(), to: 48);
 
         // The close darkens to 60% night over 0.17 s from 0.88 s.
         float cover = Mathf.Clamp((t - 0.88f) / 0.17f, 0, 1);
@@ -384,18 +384,18 @@ public sealed class AuraReadScene : CutawayScene
         {
             // The trail grows to 360 pixels, eased over 0.9 s from 0.15 s after the stage starts;
             // it is dimmer until Found.
-            float glode = EaseOut((t - StageFrom - 0.15f) / 0.9f);
+            float grow = EaseOut((t - StageFrom - 0.15f) / 0.9f);
             float show = t >= Found ? 1f : 0.6f;
             float x0 = o.X + RacerX + 16;
-            for (float x = x0; x < x0 + glode * 360; x += 4)
+            for (float x = x0; x < x0 + grow * 360; x += 4)
                 pen.Box(new Rect2(Mathf.Floor(x), o.Y + Feet - 1, 3, 2), ((int)((x - x0) / 4 + Step(t, 16)) % 3 != 0 ? _aura[3] : _aura[2]) with { A = show });
 
             if (t >= Found)
             {
                 // This spot sits near the first rival's foot.
                 Vector2 foot = (o + new Vector2(284, 94)).Floor();
-                int sense = Step(t - Found, 12);
-                if (sense < 5) Detect.Draw(c, sense, foot, to: 48);
+                int footFrame = Step(t - Found, 12);
+                if (footFrame < 5) Detect.Draw(c, footFrame, foot, to: 48);
                 else pen.Sparkle(foot, 2 + Step(t, 12) % 2, _aura[3], Godot.Colors.White);
             }
         }

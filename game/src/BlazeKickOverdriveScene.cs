@@ -575,9 +575,9 @@ public sealed class BlazeKickOverdriveScene : CutawayScene
         if (since < 0 || since >= 0.30f) return Vector2I.Zero;
         // The shake lasts 0.3 seconds after the hit, at 2 pixels for the first half and 1 pixel
         // after that.
-        var app = Jolt(since < 0.15f ? 2 : 1);
-        return new Vector2I(SignatureArt.Step(t, 24) % 2 == 0 ? app : -app,
-            SignatureArt.Step(t, 24) % 3 == 0 ? app : 0);
+        var jolt = Jolt(since < 0.15f ? 2 : 1);
+        return new Vector2I(SignatureArt.Step(t, 24) % 2 == 0 ? jolt : -jolt,
+            SignatureArt.Step(t, 24) % 3 == 0 ? jolt : 0);
     }
 
     public override Vector2 CardShift(float t, Vector2 screen)
@@ -617,7 +617,7 @@ public sealed class BlazeKickOverdriveScene : CutawayScene
                 new(beamX + 10 + 70 * wire, h2), new(beamX - 30, h2)], Sun with { A = 0.18f * wire });
         }
 
-        var rustle = (o2 + new Vector2(WallX - 4, Ground - 80)).Floor();
+        var wallSpot = (o2 + new Vector2(WallX - 4, Ground - 80)).Floor();
         var boardAt = (o2 + new Vector2(WallX + WallW / 2, Ground + 4)).Floor();
         if (after >= 0)
         {
@@ -638,7 +638,7 @@ public sealed class BlazeKickOverdriveScene : CutawayScene
         // run.
         var feet = o2 + ps - new Vector2(shown.GetCenter().X - exit * 320, shown.End.Y - 1);
         var at = feet.Floor();
-        var huff = _look.Flare;
+        var flames = _look.Flare;
         var (wrist, off) = Wrists(frame);
 
         // While it slides behind the drift, no body, trail or flame is drawn, so only the glow on
@@ -672,10 +672,10 @@ public sealed class BlazeKickOverdriveScene : CutawayScene
             var drag = -8f - 14 * exit - (running ? 6 : 0);
             foreach (var hand in new[] { at + wrist, at + off })
             {
-                SignatureArt.Tongue(pen, hand.X, hand.Y + 2, huff * 22 * SignatureArt.Flicker((int)hand.X, t, 0.2f),
-                    huff * 10, huff * drag);
-                SignatureArt.Tongue(pen, hand.X - 2, hand.Y + 2, huff * 13 * SignatureArt.Flicker((int)hand.X + 3, t, 0.2f),
-                    huff * 7, huff * drag * 1.3f);
+                SignatureArt.Tongue(pen, hand.X, hand.Y + 2, flames * 22 * SignatureArt.Flicker((int)hand.X, t, 0.2f),
+                    flames * 10, flames * drag);
+                SignatureArt.Tongue(pen, hand.X - 2, hand.Y + 2, flames * 13 * SignatureArt.Flicker((int)hand.X + 3, t, 0.2f),
+                    flames * 7, flames * drag * 1.3f);
             }
             // The kick's burst at the foot just before it lands.
             if (running && after < 0 && t >= hit - 0.14f)
@@ -689,7 +689,7 @@ public sealed class BlazeKickOverdriveScene : CutawayScene
         // is gone and the burst, chunks and steam take its place.
         if (after < 0)
         {
-            c.DrawTexture(_wall, rustle);
+            c.DrawTexture(_wall, wallSpot);
             // While it slides in behind the drift, the drift glows where it will break.
             if (airborne)
             {

@@ -540,16 +540,16 @@ public sealed class BonemerangScene : CutawayScene
 				Color c = SignatureArt.Mix(
 					SkyAt(up, Mathf.Clamp((x - eastFrom) / (p.W - eastFrom), 0f, 1f), x, y),
 					Salt, .32f);
-				float wgt = moonR * (0.55f + below / (p.H - horizon) * 0.9f);
-				if (Mathf.Abs(x + .5f - moonX) < wgt)
+				float spread = moonR * (0.55f + below / (p.H - horizon) * 0.9f);
+				if (Mathf.Abs(x + .5f - moonX) < spread)
 				{
-					float nsy = SpeedFx.Hash((int)(x / System.Math.Max(1f, moonR * 0.18f)) + seed, y);
-					float str = 1f - Mathf.Abs(x + .5f - moonX) / wgt;
-					if (nsy < str * 0.75f)
+					float noise = SpeedFx.Hash((int)(x / System.Math.Max(1f, moonR * 0.18f)) + seed, y);
+					float str = 1f - Mathf.Abs(x + .5f - moonX) / spread;
+					if (noise < str * 0.75f)
 					{
 						// Clustered glints rather than a dusting picked
 						// one cell at a time.
-						c = SignatureArt.Mix(c, Glitter, nsy < str * 0.3f ? 0.9f : 0.5f);
+						c = SignatureArt.Mix(c, Glitter, noise < str * 0.3f ? 0.9f : 0.5f);
 					}
 				}
 				p.Put(x, y, c);
@@ -685,10 +685,10 @@ public sealed class BonemerangScene : CutawayScene
 		// flipped.
 		Vector2 Px(Vector2 q) => spot + (arms ? new Vector2(Sprite.Size.X - 1 - q.X, q.Y) : q);
 		// Once the bone is thrown, the body is drawn without it so the bone isn't shown twice.
-		var bgy = cast ? _rest : Sprite;
+		var body = cast ? _rest : Sprite;
 		// The reflection in the salt, flipped about the feet.
 		c.DrawSetTransform(new Vector2(0, 2 * feet.Y), 0, new Vector2(1, -1));
-		bgy.Draw(c, f, spot, SignatureArt.Rgb(150, 132, 186) with { A = .55f }, arms: arms);
+		body.Draw(c, f, spot, SignatureArt.Rgb(150, 132, 186) with { A = .55f }, arms: arms);
 		c.DrawSetTransform(Vector2.Zero);
 		// Drifting streaks over the reflection.
 		for (int k = 0; k < 4; k++)
@@ -698,9 +698,9 @@ public sealed class BonemerangScene : CutawayScene
 				(new Vector2(spot.X + Sprite.Size.X + 4, ry)).Floor(),
 				SignatureArt.Mix(SkyStops[3], Salt, .3f) with { A = .6f });
 		}
-		bgy.Draw(c, f, spot + new Vector2(-1, 0), MoonLit, sheen: true, arms: arms);
-		bgy.Draw(c, f, spot + new Vector2(0, -1), Moon with { A = .8f }, sheen: true, arms: arms);
-		bgy.Draw(c, f, spot, SignatureArt.Rgb(204, 194, 226), arms: arms);
+		body.Draw(c, f, spot + new Vector2(-1, 0), MoonLit, sheen: true, arms: arms);
+		body.Draw(c, f, spot + new Vector2(0, -1), Moon with { A = .8f }, sheen: true, arms: arms);
+		body.Draw(c, f, spot, SignatureArt.Rgb(204, 194, 226), arms: arms);
 		if (!_look.Skilled)
 		{
 			float e = t - .36f;

@@ -798,30 +798,30 @@ public sealed class BraveBirdDiveScene : CutawayScene
         var centre = origin + data.At;
         var dir = new Vector2(Mathf.Sin(data.Angle), -Mathf.Cos(data.Angle));
         var frame = Frame(t);
-        var measuring = Sprite.Bounds(0);
+        var box0 = Sprite.Bounds(0);
 
         for (int offset = 0; offset < _flock.Launch.Length; offset++)
         {
             var go = _look.Recoil == Recoil.Tumble ? 1.9f + 0.05f * offset : 1.6f + 0.04f * offset;
             var flown = t - go;
             var snap = 2.55f;
-            var til = _flock.Launch[offset] + new Vector2(Mathf.Sin(t * 7f + offset) * 2, Mathf.Cos(t * 6f + offset * 2) * 2);
+            var hover = _flock.Launch[offset] + new Vector2(Mathf.Sin(t * 7f + offset) * 2, Mathf.Cos(t * 6f + offset * 2) * 2);
             if (_look.Recoil == Recoil.Wobble && t > 1.5f && t < go)
-                til += new Vector2(offset == 0 ? 6 : -6, offset == 0 ? 4 : -4) * Mathf.Sin((t - 1.5f) / 0.1f * Mathf.Pi);
+                hover += new Vector2(offset == 0 ? 6 : -6, offset == 0 ? 4 : -4) * Mathf.Sin((t - 1.5f) / 0.1f * Mathf.Pi);
 
             if (flown > 0)
             {
-                til += new Vector2(-60 - offset * 30, -160) * flown * flown * 3 + new Vector2(0, -30 * flown);
+                hover += new Vector2(-60 - offset * 30, -160) * flown * flown * 3 + new Vector2(0, -30 * flown);
                 snap = Mathf.Lerp(2.55f, offset % 2 == 0 ? 0.3f : 5.9f, SignatureArt.EaseOut(flown / 0.3f));
             }
 
             // Flock birds follow the dive path as if it ended at 62 px, plus their launch offset
             // and a small bob.
-            var wing = (Vector2)_o2 + Diving(t, 62f) + til;
+            var wing = (Vector2)_o2 + Diving(t, 62f) + hover;
             // Birds flown off the top or left are skipped.
             if (wing.Y < -60 || wing.X < -60) continue;
             if (flown < 0.2f) AuraAt(c, wing, snap, 0.3f);
-            var corner = (wing - measuring.GetCenter()).Floor();
+            var corner = (wing - box0.GetCenter()).Floor();
             Sprite.DrawTurned(c, frame + offset * 5, corner, Night, snap - _look.Head, wing);
             if (_look.Recoil == Recoil.Wobble && t > 1.5f && t < go + 0.2f && offset == 0)
                 Cross(pen, wing + new Vector2(10, -18), SignatureArt.Step(t, 8f) % 2 == 0);
@@ -840,7 +840,7 @@ public sealed class BraveBirdDiveScene : CutawayScene
         }
 
         if (onScreen) AuraAt(c, centre, data.Angle, strength * 0.85f);
-        var origin1 = (centre - measuring.GetCenter()).Floor();
+        var origin1 = (centre - box0.GetCenter()).Floor();
         Sprite.DrawTurned(c, frame, origin1, Colors.White.Lerp(Glow, onScreen ? 0.2f : 0f), data.Roll, centre);
         if (onScreen)
         {

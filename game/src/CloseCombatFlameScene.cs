@@ -334,15 +334,15 @@ public sealed class CloseCombatFlameScene : CutawayScene {
   private void Garden (SignatureArt.Bake b, int x0, int x1) {
     var gy = W (x0, 26);
     int t = (int)gy.Y, f = (int)W (0, 88).Y;
-    int gx = (int)gy.X, gxa = (int)W (x1, 0).X;
+    int gx = (int)gy.X, gx1 = (int)W (x1, 0).X;
     for (int y = t; y < f; y++) {
       float u = (y - t) / (float)(f - t);
       var col = u < 0.62f ? SignatureArt.Mix (Rgb (255, 210, 140), Rgb (255, 180, 108), u / 0.62f)
       : u < 0.78f ? Rgb (176, 104, 102) : Rgb (120, 76, 50);
-      for (int x = gx; x < gxa; x++)
+      for (int x = gx; x < gx1; x++)
         b.Put (x, y, col);
     }
-    for (int x = gx; x < gxa; x++) {
+    for (int x = gx; x < gx1; x++) {
       int d = (int)(5 + 3 * Mathf.Sin (x * 0.3f));
       for (int y = t + (int)((f - t) * 0.62f) - d; y < t + (int)((f - t) * 0.62f); y++) b.Put (x, y, Rgb (204, 128, 112));
     }
@@ -350,9 +350,9 @@ public sealed class CloseCombatFlameScene : CutawayScene {
     b.Line (new[] { new Vector2 (gx + 21, f - 12), new Vector2 (gx + 23, t + 20) }, Rgb (60, 34, 24));
     foreach (var (cx, cy, r, c) in new[] { (14, 18, 7, Rgb (176, 40, 26)), (26, 14, 8, Rgb (214, 70, 30)), (20, 8, 6, Rgb (236, 112, 40)), (8, 12, 5, Rgb (200, 56, 28)), (28, 24, 5, Rgb (176, 40, 26)) })
       b.Oval (gx + cx - r, t + cy - r, gx + cx + r, t + cy + r, c);
-    for (int y = f - 6; y < f; y++) b.Line (new[] { new Vector2 (gx, y), new Vector2 (gxa - 1, y) }, y == f - 6 ? Rgb (92, 54, 30) : Rgb (140, 86, 48));
+    for (int y = f - 6; y < f; y++) b.Line (new[] { new Vector2 (gx, y), new Vector2 (gx1 - 1, y) }, y == f - 6 ? Rgb (92, 54, 30) : Rgb (140, 86, 48));
     b.Line (new[] { new Vector2 (gx, t), new Vector2 (gx, f) }, WoodDark);
-    b.Line (new[] { new Vector2 (gxa - 1, t), new Vector2 (gxa - 1, f) }, WoodDark);
+    b.Line (new[] { new Vector2 (gx1 - 1, t), new Vector2 (gx1 - 1, f) }, WoodDark);
   }
 
   // The hole's radius: below zero until the burn starts, closing in over the last 0.12s before Through, then
@@ -573,12 +573,12 @@ public sealed class CloseCombatFlameScene : CutawayScene {
 
     // Her, with the fire spin behind and in front of her from the roar.
     var fe = Feet (t);
-    float exs = SignatureArt.EaseIn ((t - ExitFrom) / 0.3f);
+    float exit = SignatureArt.EaseIn ((t - ExitFrom) / 0.3f);
     // She uses the faster frame rate while airborne, on the flight in and on lifted flurry hits.
     bool hopping = t < Land || (t is >= Flurry and < 2.54f && fe.Y < Floor);
     int frame = SignatureArt.Step (t, hopping ? BlastFrom : 20);
     var bounds = Sprite.Bounds (frame);
-    var mouth = (Q (fe.X, fe.Y) - new Vector2 (bounds.GetCenter ().X - exs * 320, bounds.End.Y - 1)).Floor ();
+    var mouth = (Q (fe.X, fe.Y) - new Vector2 (bounds.GetCenter ().X - exit * 320, bounds.End.Y - 1)).Floor ();
     var center = mouth + bounds.GetCenter ();
     float open = SignatureArt.EaseOut ((t - Roar) / 0.2f);
     int br = SignatureArt.Step (t - Roar, 16);
@@ -599,13 +599,13 @@ public sealed class CloseCombatFlameScene : CutawayScene {
       var pb = (Q (prev.X, prev.Y) - new Vector2 (bounds.GetCenter ().X, bounds.End.Y - 1)).Floor ();
       Sprite.Draw (c, frame, pb, Rgb (255, 150, 60) with { A = 0.45f }, true);
     }
-    for (int i = 3; i >= 1 && exs > 0; i--)
+    for (int i = 3; i >= 1 && exit > 0; i--)
       Sprite.Draw (c, frame, (mouth - new Vector2 (i * 22, 0)), Rgb (255, 160, 60) with { A = (4 - i) / 7f }, true);
     Sprite.Draw (c, frame, mouth, Godot.Colors.White);
     if (t is >= Roar and < 1.56f || t is >= Finish and < 2.41f)
       Sprite.Draw (c, frame, mouth, Godot.Colors.White with { A = Bright (0.6f) }, true);
     if (FlameBase (frame) is Vector2 o)
-      Roaring (pen, mouth + o, t, 0.7f + 0.8f * open, -10 * exs);
+      Roaring (pen, mouth + o, t, 0.7f + 0.8f * open, -10 * exit);
     if (t >= Roar && br < 8)
       Spin.Draw (c, (br / 2) * 2 + 1, center.Floor (), 48, false, 0, WallFoot);
     if (t >= Roar && t < CardFrom) {
@@ -639,7 +639,7 @@ public sealed class CloseCombatFlameScene : CutawayScene {
     }
 
     DrawChips (pen, t);
-    _embers2.Draw (c, t, Vector2.Zero, 20 + 60 * exs);
+    _embers2.Draw (c, t, Vector2.Zero, 20 + 60 * exit);
 
     int imp = Impact (t);
     if (imp >= 0) {

@@ -171,7 +171,7 @@ public sealed class DoesntFeelPainScene : CutawayScene
     private static ImageTexture BakeGates(int width, int height, float s, Vector2 o, float beam, float path, float gap, int seed)
     {
         var bake = new SignatureArt.Bake(width, height);
-        float cedar = Mathf.Round(gap * 0.74f);
+        float pillar = Mathf.Round(gap * 0.74f);
         for (int y = 0; y < height; y++)
         for (int x = 0; x < width; x++)
         {
@@ -184,23 +184,23 @@ public sealed class DoesntFeelPainScene : CutawayScene
             {
                 float g = beam - v;
                 color = Rgb(70, 30, 26);
-                if (g >= 1 && g < 4.5f && at < cedar)
-                    color = at < 1 ? VermLit : at > cedar - 1.2f ? VermDark : Verm;
-                else if (g >= 6 && g < 9.5f && (at < cedar + 1 || at > gap - 1))
+                if (g >= 1 && g < 4.5f && at < pillar)
+                    color = at < 1 ? VermLit : at > pillar - 1.2f ? VermDark : Verm;
+                else if (g >= 6 && g < 9.5f && (at < pillar + 1 || at > gap - 1))
                     color = g < 7 ? LacquerLit : Lacquer;
-                else if (g is >= 9.5f and < 11f && at > cedar - 1 && at < cedar + 2)
+                else if (g is >= 9.5f and < 11f && at > pillar - 1 && at < pillar + 2)
                     color = Lacquer;
                 else if (g >= 11) color = Rgb(44, 22, 22);
             }
             else if (v < path)
             {
                 float g = path - v;
-                if (at < cedar)
-                    color = g < 5 ? g > 4.2f ? LacquerLit : Lacquer : at < 1 ? VermLit : at > cedar - 1.2f ? VermDark : Verm;
+                if (at < pillar)
+                    color = g < 5 ? g > 4.2f ? LacquerLit : Lacquer : at < 1 ? VermLit : at > pillar - 1.2f ? VermDark : Verm;
                 else
                 {
                     float grain = SpeedFx.Hash((int)(u / 2) + seed, (int)(v / 2));
-                    float across = (at - cedar) / (gap - cedar);
+                    float across = (at - pillar) / (gap - pillar);
                     color = SpeedFx.Hash((int)(u / gap) + seed * 3, 7) > 0.55f && Mathf.Abs(across - 0.5f) < 0.22f && v < path - 10 ? Cedar
                         : grain > 0.78f ? LeafLit : grain < 0.22f ? LeafDark : Leaf;
                     // Glow fades in over the 16 units just above the gravel. It is thresholded
@@ -216,9 +216,9 @@ public sealed class DoesntFeelPainScene : CutawayScene
                 float g = v - path;
                 // Each post's light pool leans by half a unit per row below the path, and it
                 // widens by 0.06 units per row.
-                float rung = Mathf.PosMod(u + g * 0.5f, gap) - cedar;
+                float rung = Mathf.PosMod(u + g * 0.5f, gap) - pillar;
                 float rungWidth = g * 0.06f;
-                bool post = rung > -rungWidth && rung < gap - cedar + rungWidth;
+                bool post = rung > -rungWidth && rung < gap - pillar + rungWidth;
                 // The pool is brightest at the path edge and gone 34 rows down.
                 float pool = post ? Mathf.Clamp(1 - g / 34, 0, 1) : 0;
                 float grit = SpeedFx.Hash((int)(u * 1.3f) + seed, (int)(v * 1.3f));
@@ -465,13 +465,13 @@ public sealed class DoesntFeelPainScene : CutawayScene
             SideRival(pen, o + new Vector2(x, i == 0 ? FarLane : NearLane), 1, frame1 + i);
         }
         // A rival sits dazed, then slides away.
-        var sbFeet = o + new Vector2(40, 130);
+        var rivalFeet = o + new Vector2(40, 130);
         bool asleep = t > 2.85f;
         // After 2.85 s the rival slides away on a quadratic curve, 600·dt². After 0.5 s it has
         // moved 150.
-        var sbAt = asleep ? sbFeet + new Vector2(150 * (t - 2.85f) * (t - 2.85f) * 4, 0) : sbFeet;
-        SideRival(pen, sbAt, 1, asleep ? SignatureArt.Step(t, 10) : 0, 0, !asleep);
-        if (!asleep) Dazed(c, sbAt + new Vector2(6, -34), t, 10);
+        var rivalAt = asleep ? rivalFeet + new Vector2(150 * (t - 2.85f) * (t - 2.85f) * 4, 0) : rivalFeet;
+        SideRival(pen, rivalAt, 1, asleep ? SignatureArt.Step(t, 10) : 0, 0, !asleep);
+        if (!asleep) Dazed(c, rivalAt + new Vector2(6, -34), t, 10);
         float contact = t - Arrive;
         bool crawling = t >= Turn && t < Back;
         float hop = contact is >= 0 and < 0.16f ? 3 * Mathf.Sin(Mathf.Pi * contact / 0.16f) : 0;

@@ -151,8 +151,8 @@ public sealed partial class DreepyDartsScene
 		for (var x = tx - outer + u; x < tx + outer - u; x += 2 * u)
 		{
 			var inside = x > tx;
-			var lifeguard = x >= tx - outer + 3 * u && x < tx - outer + 5 * u;
-			p.Box(x, topY + 2 * u, x + u, topY + baseH - u, lifeguard ? Hole : inside ? GlassLit : Glass);
+			var hole = x >= tx - outer + 3 * u && x < tx - outer + 5 * u;
+			p.Box(x, topY + 2 * u, x + u, topY + baseH - u, hole ? Hole : inside ? GlassLit : Glass);
 		}
 		p.Box(tx - outer - u, topY, tx + outer + u, topY + u, ShedDark);
 		p.Box(tx, topY - 7 * u, tx + Math.Max(1, u / 2), topY, ShedDark);

@@ -59,15 +59,15 @@ public sealed partial class DreepyDartsScene
 		var sheet = Sprite.Bounds();
 		var ground = Close(0, GroundC).Y - Far(1);
 		var feet = new Vector2(Close(50, 0).X, ground - _look.Float + Mathf.Round(Mathf.Sin(t * 5) * 1.2f));
-		float hiss = 0;
+		float recoil = 0;
 		// The non-ghost host recoils by 2 pixels, then by 1, just after a launch.
-		foreach (var d in _darts) { var e = t - d.Launch; if (!d.Ghost && e is >= 0 and < .12f) hiss = e < .06f ? 2 : 1; }
-		var at = new Vector2(Mathf.Floor(feet.X - sheet.GetCenter().X) - hiss, feet.Y - sheet.End.Y);
-		var soot = new Vector2(feet.X, ground);
+		foreach (var d in _darts) { var e = t - d.Launch; if (!d.Ghost && e is >= 0 and < .12f) recoil = e < .06f ? 2 : 1; }
+		var at = new Vector2(Mathf.Floor(feet.X - sheet.GetCenter().X) - recoil, feet.Y - sheet.End.Y);
+		var shadowAt = new Vector2(feet.X, ground);
 		var mat = new Vector2(sheet.Size.X * .3f, 2);
 		var shade = Rgb(52, 50, 78);
 		shade.A = .45f;
-		pen.Oval(soot, mat, shade);
+		pen.Oval(shadowAt, mat, shade);
 		// Darts still waiting to launch count as home, so the host is drawn whole until the first
 		// launch.
 		DrawHost(c, at, d => t < d.Launch);

@@ -448,9 +448,9 @@ public sealed class DustStormScene : CutawayScene
                 pen.Box(new Rect2(clodAt, new Vector2(size * pm, size * pm).Ceil()), size == 3 ? EarthDark : size == 2 ? Dust : DustLit);
             }
 
-            int tomb = SignatureArt.Step(dig, 16f);
-            if (tomb < 4)                        // the kick under it
-                _tomb.Draw(c, tomb, (feet + new Vector2(-6f * pm, 0f)).Floor(), 52, false, 0, 96);
+            int kick = SignatureArt.Step(dig, 16f);
+            if (kick < 4)                        // the kick under it
+                _tomb.Draw(c, kick, (feet + new Vector2(-6f * pm, 0f)).Floor(), 52, false, 0, 96);
             if (_look.Way == Way.Rake)           // the scratch: two claw swipes
                 foreach (var wave in new[] { 0f, 0.13f })
                 {
@@ -468,12 +468,12 @@ public sealed class DustStormScene : CutawayScene
     {
         // Before CardFrom the card sits a full screen width plus 50 off to the left, then eases
         // into place over 0.3 s.
-        float slotted = -(screen.X + 50f) * (1f - SignatureArt.EaseOut((t - CardFrom) / 0.3f));
+        float slide = -(screen.X + 50f) * (1f - SignatureArt.EaseOut((t - CardFrom) / 0.3f));
         if (t >= 2.05f && t < 2.17f)
-            slotted += Jolt(SignatureArt.Step(t, 30f) % 2 == 0 ? 4 : -4);
+            slide += Jolt(SignatureArt.Step(t, 30f) % 2 == 0 ? 4 : -4);
         // At ExitFrom the card eases a full screen width out to the right over 0.2 s, on top of
         // any slot-in still left.
-        return new Vector2(Snap(slotted + screen.X * SignatureArt.EaseIn((t - ExitFrom) / 0.2f)), 0f);
+        return new Vector2(Snap(slide + screen.X * SignatureArt.EaseIn((t - ExitFrom) / 0.2f)), 0f);
     }
 
     /// <summary>The stage scroll: a steady run from the stage's start, speeding up at the exit.</summary>

@@ -125,7 +125,7 @@ public sealed class EmergencyRationsScene : CutawayScene
 		_leek = [.. leeks];
 
 		// her beak: the saturated colours along the bottom of her body; her eye: near-white.
-		var charcoal = new HashSet<uint>(); var skin = new HashSet<uint>();
+		var beakKeys = new HashSet<uint>(); var eyeKeys = new HashSet<uint>();
 		// Only every fourth frame is scanned, so a colour that shows up only in the skipped frames
 		// never enters the beak or eye sets.
 		for (int i = 0; i < n; i += 4)               // one pose in four reads her whole palette
@@ -137,25 +137,25 @@ public sealed class EmergencyRationsScene : CutawayScene
 					{
 						// Only the lowest 6 rows of each body box are read for the beak colours,
 						// and only bright, saturated pixels among them.
-						if (y >= body.End.Y - 6 && c.S > 0.4f && c.V > 0.4f) charcoal.Add(Key(c));
-						if (Luma(c) > 0.92f && c.S < 0.1f) skin.Add(Key(c));
+						if (y >= body.End.Y - 6 && c.S > 0.4f && c.V > 0.4f) beakKeys.Add(Key(c));
+						if (Luma(c) > 0.92f && c.S < 0.1f) eyeKeys.Add(Key(c));
 					}
 		}
 		var whole = new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y);
 		var leekKeys = new HashSet<uint>();
 		foreach (var lc in _leek) leekKeys.Add(Key(lc));
-		var reaches = Sprite.Find(leekKeys, whole, true);
+		var leekBoxes = Sprite.Find(leekKeys, whole, true);
 		// The beak is searched in the top 60% of the sheet and the eye in the top 50%, so that
 		// matching colours lower on the body are ignored.
-		var chars = Sprite.Find(charcoal, new Rect2I(0, 0, Sprite.Size.X, (int)(Sprite.Size.Y * 0.6f)), true);
-		var eyes = Sprite.Find(skin, new Rect2I(0, 0, Sprite.Size.X, (int)(Sprite.Size.Y * 0.5f)), true);
+		var beaks = Sprite.Find(beakKeys, new Rect2I(0, 0, Sprite.Size.X, (int)(Sprite.Size.Y * 0.6f)), true);
+		var eyes = Sprite.Find(eyeKeys, new Rect2I(0, 0, Sprite.Size.X, (int)(Sprite.Size.Y * 0.5f)), true);
 		// Without a leek run or a beak run in frame 0 there is no fallback pose to borrow from, so
 		// the scene declines to play; later frames that miss either one reuse frame 0's box.
-		if (reaches[0] is not Rect2 r0 || chars[0] is not Rect2 c0) return false;
+		if (leekBoxes[0] is not Rect2 r0 || beaks[0] is not Rect2 c0) return false;
 		_tip = new Vector2[n]; _mouth = new Vector2[n]; _eye = new Vector2[n];
 		for (int i = 0; i < n; i++)
 		{
-			var l = reaches[i] ?? r0; var g = chars[i] ?? c0;
+			var l = leekBoxes[i] ?? r0; var g = beaks[i] ?? c0;
 			// The tip is the top-centre of the leek's box in that frame.
 			_tip[i] = new(l.Position.X + l.Size.X / 2, l.Position.Y);
 			// The mouth point sits at 45% across and halfway down the beak's box.
@@ -897,7 +897,7 @@ public sealed class EmergencyRationsScene : CutawayScene
 		var body = new Vector2(Mathf.Round(lx), o.Y + Lane - SignatureArt.Step(t, 9f) % 2);
 		var feet = new Vector2(body.X - Mathf.Round(Sprite.Size.X / 2f), body.Y - _bottom);
 		// She leans further forward after the exit, 0.22 rad against 0.14.
-		float luck = t > ExitFrom ? 0.22f : 0.14f;
+		float lean = t > ExitFrom ? 0.22f : 0.14f;
 		var center = feet + new Vector2(Sprite.Size.X / 2f, _bottom);
 		pen.Oval(new Vector2(lx, o.Y + Lane + 1).Floor(), new Vector2(12, 2), new Color(Gap, 0.6f));
 		// a puff at each stride she has passed
@@ -914,15 +914,15 @@ public sealed class EmergencyRationsScene : CutawayScene
 			for (int k = 3; k >= 1; k--)
 			{
 				var sh = new Vector2(-k * 14, 0);
-				Sprite.DrawTurned(c, frame, feet + sh, new Color(Colors.White, 0.12f * (4 - k)), luck, center + sh, true);
+				Sprite.DrawTurned(c, frame, feet + sh, new Color(Colors.White, 0.12f * (4 - k)), lean, center + sh, true);
 			}
-		Sprite.DrawTurned(c, frame, feet, Colors.White, luck, center);
+		Sprite.DrawTurned(c, frame, feet, Colors.White, lean, center);
 		if (rival.X > -30 && rival.X < _width2 + 30) DrawRival(pen, rival.Floor(), 1.15f, bs + 1);   // his own off-beat
 		Props(pen, o, sx, _height2);
 
 		// ----- her leek sweeps at the stall -----
 		float sw = (t - Swipe) / 0.12f;
-		var tip = Turn(feet + _tip[frame] + new Vector2(2, 20), center, luck);
+		var tip = Turn(feet + _tip[frame] + new Vector2(2, 20), center, lean);
 		if (sw is >= 0 and < 1.6f)
 			Swoosh(pen, tip, 30, -0.6f, -0.6f + 2.4f * Mathf.Min(1, sw), Mathf.Min(1, 1.6f - sw));
 		if (t >= Swipe + 0.04f && t < Catch)
@@ -933,14 +933,14 @@ public sealed class EmergencyRationsScene : CutawayScene
 			// Her mouth is taken from where she will be at Catch, not where she is now, so the
 			// berry lands where her mouth will be at the catch.
 			int who = SignatureArt.Step(Catch, 18f) % Sprite.Count; // her pose at the catch
-			var frog = new Vector2(Mathf.Round(o.X + RacerX(Catch) - Mathf.Round(sx)) - Mathf.Round(Sprite.Size.X / 2f), o.Y + Lane - _bottom);
-			var from = Turn(frog + _mouth[who], frog + new Vector2(Sprite.Size.X / 2f, _bottom), luck);
+			var catchAt = new Vector2(Mathf.Round(o.X + RacerX(Catch) - Mathf.Round(sx)) - Mathf.Round(Sprite.Size.X / 2f), o.Y + Lane - _bottom);
+			var from = Turn(catchAt + _mouth[who], catchAt + new Vector2(Sprite.Size.X / 2f, _bottom), lean);
 			// A higher arc than the card's, peaking 26 pixels above the straight line.
 			var p = slot.Lerp(from, g) + new Vector2(0, -104 * g * (1 - g));
 			Berry(pen, p, 2.5f, 0, t * 24);
 			if (g < 0.3f) pen.Sparkle(slot + new Vector2(0, 3), 3, new Color(Colors.White, 1 - g / 0.3f), null, null);
 		}
-		var mouth = Turn(feet + _mouth[frame], center, luck);
+		var mouth = Turn(feet + _mouth[frame], center, lean);
 		Juice(pen, mouth, (t - Catch) / 0.3f, 0, 7f);
 		for (int k = 0; k < 2; k++)
 		{

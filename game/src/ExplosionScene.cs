@@ -497,9 +497,9 @@ public sealed class ExplosionScene : CutawayScene
         var hub = at2 + box.GetCenter();
 
         // A glow spreading on the floor under him.
-        var sprungBottom = new Vector2(hub.X, slot);
+        var glowAt = new Vector2(hub.X, slot);
         var flash = new Vector2(box.Size.X * (0.6f + 0.6f * boom), Close(3f));
-        pen.Oval(sprungBottom, flash, fire[1] with { A = 0.2f + 0.4f * boom });
+        pen.Oval(glowAt, flash, fire[1] with { A = 0.2f + 0.4f * boom });
 
         Sprite.Draw(c, racer, at2, Colors.White, false, 0, int.MaxValue, true);
 

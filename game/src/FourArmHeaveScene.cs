@@ -699,11 +699,11 @@ public sealed class FourArmHeaveScene : CutawayScene
 		{
 			Vector2 foot = new Vector2(Mathf.Floor(o.X + rest.X), o.Y - crane).Floor();
 			// At 14 fps the four dust frames cover about 0.29 s.
-			int square = SignatureArt.Step(lp, 14f);
-			if (square < 4)
+			int dustFrame = SignatureArt.Step(lp, 14f);
+			if (dustFrame < 4)
 			{
-				Dust.Draw(c, square, foot + new Vector2(-18, 4), 62, false, 0, 96, SignatureArt.Rgb(200, 210, 222));
-				Dust.Draw(c, square, foot + new Vector2(18, 4), 62, true, 0, 96, SignatureArt.Rgb(220, 226, 236));
+				Dust.Draw(c, dustFrame, foot + new Vector2(-18, 4), 62, false, 0, 96, SignatureArt.Rgb(200, 210, 222));
+				Dust.Draw(c, dustFrame, foot + new Vector2(18, 4), 62, true, 0, 96, SignatureArt.Rgb(220, 226, 236));
 			}
 			// And the shudder of the two feet going in on the lip.
 			if (lp < 0.1f)

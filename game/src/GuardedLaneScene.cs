@@ -508,8 +508,8 @@ public sealed class GuardedLaneScene : CutawayScene
 		var span = t - Shut;
 		// The close view only shakes for 0.12 s after Shut. (1, 1) is the resting offset.
 		if (span < 0f || span >= 0.12f) return new(1, 1);
-		var dart = Jolt(_look.Way == Way.Bulk || Step(t, 30f) % 3 == 0 ? 1 : 0);
-		return new(1 + (Step(t, 30f) % 2 == 0 ? dart : -dart), 1 + (Step(t, 30f) % 2 == 0 ? dart : 0));
+		var shake = Jolt(_look.Way == Way.Bulk || Step(t, 30f) % 3 == 0 ? 1 : 0);
+		return new(1 + (Step(t, 30f) % 2 == 0 ? shake : -shake), 1 + (Step(t, 30f) % 2 == 0 ? shake : 0));
 	}
 
 	public override void PaintClose(CanvasItem c, float t)

@@ -451,8 +451,8 @@ public sealed class HeadacheScene : CutawayScene
         if (h > 0.05f)
         {
             // A faint pressure-flush over the body on the pulse.
-            var magenta = Psychic; magenta.A = Bright(0.45f * h);
-            Sprite.DrawTurned(c, frame, feet, magenta, tilt, spot, true);
+            var flush = Psychic; flush.A = Bright(0.45f * h);
+            Sprite.DrawTurned(c, frame, feet, flush, tilt, spot, true);
         }
 
         // The rings ring on each throb.
@@ -757,10 +757,10 @@ public sealed class HeadacheScene : CutawayScene
         float reach = Reaches(at);
         // Once the burst reaches a bulb it stays dark until it relights,
         // later the farther right it stands.
-        float slow = 2.5f + Mathf.Clamp((at.X + 40) / 600f, 0, 1) * 0.6f;
+        float relight = 2.5f + Mathf.Clamp((at.X + 40) / 600f, 0, 1) * 0.6f;
         // Between arrival and the relight time the bulb stays dark; a never-reached bulb has reach
         // MaxValue and skips this.
-        if (t >= reach && t < slow)
+        if (t >= reach && t < relight)
             return false;
         // Only the aimed look; the circle reaches every bulb, so this branch is for those outside
         // the cone.

@@ -345,11 +345,11 @@ public sealed class HealingCoreScene : CutawayScene {
                 far.Put(x, y, y <= (int)detail ? ReefFarLit : ReefFar);
             }
         }
-        var rub = new Random(125);
+        var rng = new Random(125);
         // The same Random keeps going into the kelp loop below, so changing the rock count here
         // also changes the kelp.
         for (int i = 0; i < 18; i++) {
-            int cx = rub.Next(380) + 10, r = 4 + rub.Next(7), d = 8 + rub.Next(6);
+            int cx = rng.Next(380) + 10, r = 4 + rng.Next(7), d = 8 + rng.Next(6);
             far.Oval(cx - r, d - r * 2 / 3, cx + r, d + r * 2 / 3, ReefFar);
             far.Oval(cx - r + 2, d - r * 2 / 3, cx + r - 2, d - r * 2 / 3 + 1, ReefFarLit);
         }
@@ -364,9 +364,9 @@ public sealed class HealingCoreScene : CutawayScene {
             }
         }
         for (int i = 0; i < 9; i++) {
-            int tx = 20 + i * 44 + rub.Next(14), form = i % 3;
+            int tx = 20 + i * 44 + rng.Next(14), form = i % 3;
             if (form == 0) {
-                for (int a = 30 + rub.Next(26), r = 0; r < a; r++) {
+                for (int a = 30 + rng.Next(26), r = 0; r < a; r++) {
                     int x = tx + (int)Mathf.Round(3f * Mathf.Sin(r * 0.12f + i));
                     near.Put(x, kelpAt - r, Kelp);
                     near.Put(x + 1, kelpAt - r, r % 3 == 0 ? KelpLit : Kelp);
@@ -376,13 +376,13 @@ public sealed class HealingCoreScene : CutawayScene {
                 }
             } else if (form == 1) {
                 for (int a = 0; a < 7; a++) {
-                    float ang = -Mathf.Pi / 2 + (a - 3) * 0.24f, L = 18 + rub.Next(8);
+                    float ang = -Mathf.Pi / 2 + (a - 3) * 0.24f, L = 18 + rng.Next(8);
                     var tip = new Vector2(tx, kelpAt) + Vector2.FromAngle(ang) * L;
                     near.Line(new[] { new Vector2(tx, kelpAt), tip }, Reef);
                     near.Put((int)tip.X, (int)tip.Y, ReefLit);
                 }
             } else {
-                int r = 9 + rub.Next(8);
+                int r = 9 + rng.Next(8);
                 near.Oval(tx - r, kelpAt - r, tx + r, kelpAt + 2, Reef);
                 near.Oval(tx - r + 3, kelpAt - r, tx + r - 4, kelpAt - r + 1, ReefLit);
             }
@@ -529,9 +529,9 @@ public sealed class HealingCoreScene : CutawayScene {
 
         // Fish come from the bite spots of the current frame, so each fish leaves from the hole it
         // leaves behind.
-        var gems = _bites[Mathf.PosMod(step, Sprite.Count)];
-        for (int i = 0; i < gems.Length; i++) {
-            var (P, dir, size) = gems[i];
+        var bites = _bites[Mathf.PosMod(step, Sprite.Count)];
+        for (int i = 0; i < bites.Length; i++) {
+            var (P, dir, size) = bites[i];
             var from = core + P - dir * (size * 0.4f);
             float fishSize = Close(16f);
             if (t < Wash) {
@@ -562,7 +562,7 @@ public sealed class HealingCoreScene : CutawayScene {
         foreach (float b in GrowAt) {
             float k = (t - b) / 0.18f;
             if (k >= 0f && k < 1f) {
-                foreach (var (P, dir, _) in gems) {
+                foreach (var (P, dir, _) in bites) {
                     pen.Sparkle((core + P + dir * Close(2f)).Floor(), 1 + (int)(Close(3f) * Mathf.Sin(Mathf.Pi * k)), _light, Colors.White, null);
                 }
             }
@@ -651,8 +651,8 @@ public sealed class HealingCoreScene : CutawayScene {
         if (t >= Spotted) {
             // The chaser enters from 46 left of the stage, easing 104 right over 0.45 seconds
             // starting 0.1 after Spotted.
-            var coo = At(0f, 0f) + new Vector2(-46f + 104f * SignatureArt.EaseOut((t - Spotted - 0.1f) / 0.45f), Lane + 6f + Mathf.Round(2f * Mathf.Sin(local * 3f + 1f)));
-            Chaser(pen, coo, t);
+            var chaserAt = At(0f, 0f) + new Vector2(-46f + 104f * SignatureArt.EaseOut((t - Spotted - 0.1f) / 0.45f), Lane + 6f + Mathf.Round(2f * Mathf.Sin(local * 3f + 1f)));
+            Chaser(pen, chaserAt, t);
         }
 
         for (int i = 0; i < 3 && t >= 2.05f; i++) {

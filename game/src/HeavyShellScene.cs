@@ -836,8 +836,8 @@ public sealed class HeavyShellScene : CutawayScene
         const float chargeProp = Charge2;
         // The back is measured on the frame shown at the moment of the slam, so the aim does not
         // shift between frames.
-        int ssOr = SignatureArt.Step(Slam, 10);
-        float aimBack = feet.X + BackAt(ssOr,
+        int slamFrame = SignatureArt.Step(Slam, 10);
+        float aimBack = feet.X + BackAt(slamFrame,
             (int)(at.Y - 24 * chargeProp - feet.Y)) - 13 * chargeProp;
         if (t >= Charge)
         {
@@ -1054,12 +1054,12 @@ public sealed class HeavyShellScene : CutawayScene
         DrawPave(c, pen, _pave2, cam, sun, width);
 
         // The wall over the pave: the strips tile; the glare lies on it.
-        var wallhit = new Color(1, 1, 1, sun);
+        var glare = new Color(1, 1, 1, sun);
         for (float x = -Mathf.PosMod(Mathf.Round(cam), WallPeriod); x < width; x += WallPeriod)
         {
             c.DrawTexture(_wall2, new Vector2(x, _o2.Y + WallTop - 2));
             if (sun > 0)
-                c.DrawTexture(_wallSun2, new Vector2(x, _o2.Y + WallTop - 2), wallhit);
+                c.DrawTexture(_wallSun2, new Vector2(x, _o2.Y + WallTop - 2), glare);
         }
 
         // The dust of the landing behind the wall.
@@ -1163,13 +1163,13 @@ public sealed class HeavyShellScene : CutawayScene
         float cam = Cam(t);
         const float s = 1.15f;
         int ss = SignatureArt.Step(t, 14);
-        int ssOr = SignatureArt.Step(Slam2, 10);
+        int slamFrame = SignatureArt.Step(Slam2, 10);
         // Everything is worked out against the racer's place at the slam and converted back to
         // world x by adding Cam(Slam2), so the charge meets her back in screen space.
         var feet = new Vector2(o.X + RacerX(Slam2) - Cam(Slam2), o.Y + Lane);
         var at = new Vector2(feet.X - Mathf.Round(Sprite.Size.X / 2f), feet.Y - _bottom);
         int y = (int)(o.Y + RivalLane - 24 * s - at.Y);
-        float aimBack = at.X + BackAt(ssOr, y) - 13 * s - o.X + Cam(Slam2);
+        float aimBack = at.X + BackAt(slamFrame, y) - 13 * s - o.X + Cam(Slam2);
         float line = o.Y + RivalLane - 18 * s;
         // The charge.
         if (t < Slam2)

@@ -137,7 +137,7 @@ public sealed class InvisibleWallScene : CutawayScene
             for (var x = (int)head.Position.X; x < (int)head.End.X; x++)
                 if (Sprite.ColorAt(0, x, y) is { } col && col.V > 0.78f && col.S < 0.1f)
                     whites.Add(((uint)col.R8 << 16) | ((uint)col.G8 << 8) | (uint)col.B8);
-        var mobile = Sprite.Patches(whites, new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y));
+        var whitePatches = Sprite.Patches(whites, new Rect2I(0, 0, Sprite.Size.X, Sprite.Size.Y));
         _back = new Rect2?[Sprite.Count];
         _front = new Rect2?[Sprite.Count];
         for (var f = 0; f < Sprite.Count; f++)
@@ -145,7 +145,7 @@ public sealed class InvisibleWallScene : CutawayScene
             var body = Sprite.Bounds(f);
             var mid = body.GetCenter().X;
             var band = body.Size.X * 0.25f;
-            foreach (var p in mobile[f] ?? Array.Empty<Rect2>())
+            foreach (var p in whitePatches[f] ?? Array.Empty<Rect2>())
             {
                 // Patches narrower or shorter than 3 cells are skipped as specks. So are patches
                 // whose top lies below 72% of the body's height, which keeps white near the feet

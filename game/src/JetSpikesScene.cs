@@ -392,7 +392,7 @@ public sealed class JetSpikesScene : CutawayScene
     {
         // The flume's centre height at stage x: FlumeY at the stage origin, falling Slope px per
         // px of travel.
-        float ColeY(float bx) => o.Y + FlumeY + Slope * (bx - o.X);
+        float FlumeAt(float bx) => o.Y + FlumeY + Slope * (bx - o.X);
         int deck = o.Y + (int)PoolY - 16, pool = o.X + (int)Lip - FlumeY, rail = o.Y + (int)PoolY + Gap;
         for (int x = 0; x < b.Width; x++)
         {
@@ -432,7 +432,7 @@ public sealed class JetSpikesScene : CutawayScene
         {
             // Each post runs from just under the flume's centre (+7) down to the paving at deck +
             // 6.
-            int deckY = (int)ColeY(lx) + 7, bottom = deck + 6;
+            int deckY = (int)FlumeAt(lx) + 7, bottom = deck + 6;
             for (int y = deckY; y < bottom; y++)
             {
                 b.Put(lx, y, Steel);
@@ -443,7 +443,7 @@ public sealed class JetSpikesScene : CutawayScene
             // The last post has no following post before the lip, so it gets no cross-brace.
             if (next < o.X + Lip - 8f)
             {
-                int nextDeck = (int)ColeY(next) + 7;
+                int nextDeck = (int)FlumeAt(next) + 7;
                 b.Line(new[] { new Vector2(lx + 1, deckY + 4), new Vector2(next, bottom - 6) }, SteelShade);
                 b.Line(new[] { new Vector2(lx + 1, bottom - 6), new Vector2(next, nextDeck + 4) }, SteelShade);
             }
@@ -452,7 +452,7 @@ public sealed class JetSpikesScene : CutawayScene
         // water, the front rim and the glass front.
         for (int x = 0; x <= o.X + (int)Lip && x < b.Width; x++)
         {
-            int bottom = (int)ColeY(x);
+            int bottom = (int)FlumeAt(x);
             for (int y = bottom - 8; y <= bottom + 7; y++)
             {
                 int d = y - bottom;
@@ -478,7 +478,7 @@ public sealed class JetSpikesScene : CutawayScene
             }
         }
         // The flume's end cap at the lip.
-        int nx = o.X + (int)Lip, ny = (int)ColeY(nx);
+        int nx = o.X + (int)Lip, ny = (int)FlumeAt(nx);
         for (int y = ny - 8; y <= ny + 7; y++)
         {
             b.Put(nx, y, GlassDark);
@@ -901,10 +901,10 @@ public sealed class JetSpikesScene : CutawayScene
         }
 
         var (r, h, roll) = RivalAt(t);
-        float cole = Mathf.Atan(Slope);
+        float slopeAngle = Mathf.Atan(Slope);
         bool flash = Struck(t, Fire2, Flight2);
         // The rival is pitched by the slope's angle plus its own flip.
-        RivalAt(p, (o + r - new Vector2(0, 5)).Floor(), 1, cole + roll, h, SignatureArt.Step(t, 8) % 2, flash);
+        RivalAt(p, (o + r - new Vector2(0, 5)).Floor(), 1, slopeAngle + roll, h, SignatureArt.Step(t, 8) % 2, flash);
 
         float under;
         Vector2 fp = Feet(t, out under);

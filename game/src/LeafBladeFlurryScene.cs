@@ -181,14 +181,14 @@ public sealed class LeafBladeFlurryScene : CutawayScene
 
         // The foreground is another Drop taller again because it scrolls at 1.5× the tilt, up to
         // 180 rows.
-        var neart = new SignatureArt.Bake(o2w, oh + Drop);
+        var near2 = new SignatureArt.Bake(o2w, oh + Drop);
         for (int i = 0; i < 22; i++)
         {
             bool left = i % 2 == 0;
-            LeafShape(neart, new(left ? _o2.X - 6 + rg.Next(26) : _o2.X + 300 + rg.Next(26), rg.Next(neart.Height)),
+            LeafShape(near2, new(left ? _o2.X - 6 + rg.Next(26) : _o2.X + 300 + rg.Next(26), rg.Next(near2.Height)),
                 30 + rg.Next(16), 10 + rg.Next(4), (left ? 0.2f : 2.6f) + (float)rg.NextDouble() * 0.6f, Near[i % 3], Near[0]);
         }
-        _near2 = neart.Texture();
+        _near2 = near2.Texture();
         _drift2 = Drift(30, o2w, o2h, 6, 5);
     }
 

@@ -408,18 +408,18 @@ public sealed class LegendaryExtremeSpeedScene : CutawayScene
             float u = 0.35f + i * 0.2f;
             // Branch points lie at 0.35, 0.55, 0.75 and 0.95 along the stem. Below 0.5 they sit on
             // the lower segment, and above it on the upper.
-            var foliage = u < 0.5f
+            var branch = u < 0.5f
                 ? stem[0].Lerp(stem[1], u * 2) : stem[1].Lerp(stem[2], u * 2 - 1);
             // CloseFrom here sets how fast the branches shorten toward the top, so it ties pine
             // shape to that timing constant.
             int reach = (int)(height * (0.42f - i * CloseFrom));
             int side = i % 2 == 0 ? 1 : -1;
-            var tip = foliage + new Vector2(side * reach, -2 - rng.Next(3));
-            b.Line(new[] { foliage, tip }, ink);
-            b.Oval((int)Math.Min(foliage.X, tip.X) - 1, (int)tip.Y - 3,
-                (int)Math.Max(foliage.X, tip.X) + 1, (int)tip.Y + 1, soft);
-            b.Oval((int)Math.Min(foliage.X, tip.X) + 1, (int)tip.Y - 3,
-                (int)Math.Max(foliage.X, tip.X) - 1, (int)tip.Y, ink);
+            var tip = branch + new Vector2(side * reach, -2 - rng.Next(3));
+            b.Line(new[] { branch, tip }, ink);
+            b.Oval((int)Math.Min(branch.X, tip.X) - 1, (int)tip.Y - 3,
+                (int)Math.Max(branch.X, tip.X) + 1, (int)tip.Y + 1, soft);
+            b.Oval((int)Math.Min(branch.X, tip.X) + 1, (int)tip.Y - 3,
+                (int)Math.Max(branch.X, tip.X) - 1, (int)tip.Y, ink);
         }
     }
 

@@ -585,10 +585,10 @@ public sealed class LongTongueScene : CutawayScene
         }
         var c = t - Lands;
         // A 4 px bounce over the first 0.16 s after landing.
-        var squeal = c < 0.16f ? 4f * Mathf.Sin(Mathf.Pi * c / 0.16f) : 0f;
+        var bounce = c < 0.16f ? 4f * Mathf.Sin(Mathf.Pi * c / 0.16f) : 0f;
         // From landing on, the bundle moves left by exactly the lane's scroll since Lands, so it
         // stays put on the ground.
-        return (b - new Vector2(Scroll1(t) - Scroll1(Lands), squeal), 0f);
+        return (b - new Vector2(Scroll1(t) - Scroll1(Lands), bounce), 0f);
     }
 
     static float Rival1X(float t) => 116f + 10f * t;
@@ -896,13 +896,13 @@ public sealed class LongTongueScene : CutawayScene
         }
 
         // Hearts rising from him one after another, fading near the top.
-        foreach (var hunt in new[] { 1.58f, 1.86f, 2.12f, 2.38f })
+        foreach (var heartAt in new[] { 1.58f, 1.86f, 2.12f, 2.38f })
         {
-            var f = (t - hunt) / 0.6f;
+            var f = (t - heartAt) / 0.6f;
             if (f < 0 || f >= 1) continue;
             // The hash gives each heart a fixed horizontal place; it rises Left (34) px over its
             // 0.6 s.
-            var tap = at3 + _eye[Mathf.PosMod(step, Sprite.Count)] + new Vector2(-8 + 22 * SpeedFx.Hash((int)(hunt * 100), 3) + 4 * Mathf.Sin(f * 8), -16 - Left * f);
+            var tap = at3 + _eye[Mathf.PosMod(step, Sprite.Count)] + new Vector2(-8 + 22 * SpeedFx.Hash((int)(heartAt * 100), 3) + 4 * Mathf.Sin(f * 8), -16 - Left * f);
             StatusSheet.Draw(c, Heart + Math.Min(3, SignatureArt.Step(f * 0.6f, 12)), tap.Floor(),
                 48, false, 0, Period1, new Color(1, 1, 1, f > 0.7f ? (1 - f) / (1 - 0.7f) : 1));
         }

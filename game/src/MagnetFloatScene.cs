@@ -556,8 +556,8 @@ public sealed partial class MagnetFloatScene : CutawayScene
 
         // The frame advances at 14 per second while hovering and slows to 5 after the drop,
         // reading as lost power.
-        int sget = t < Drop ? SignatureArt.Step(t, 14) : SignatureArt.Step(t, 5);
-        Rect2 body = Sprite.Bounds(sget);
+        int hoverFrame = t < Drop ? SignatureArt.Step(t, 14) : SignatureArt.Step(t, 5);
+        Rect2 body = Sprite.Bounds(hoverFrame);
         float bob = h1 * 0.42f + Close(3) * Mathf.Sin(t * 5);
         // fall is the rise that puts the body's bottom on the tuft line yb plus one close pixel,
         // so landing height follows each frame's bounds.
@@ -571,14 +571,14 @@ public sealed partial class MagnetFloatScene : CutawayScene
         float spent = Mathf.Clamp((t - Sputter) / Sputter, 0, 1);
         Glow(pen, mid, body.Size.X * 0.6f, power, yb);
         // The glow is drawn before the sprite so the sprite covers it.
-        Sprite.DrawTurned(c, sget, at, Colors.White, angle, mid);   // the glow sits behind the body
+        Sprite.DrawTurned(c, hoverFrame, at, Colors.White, angle, mid);   // the glow sits behind the body
         if (spent > 0)
-            _drained.DrawTurned(c, sget, at, new Color(1, 1, 1, spent), angle, mid);
+            _drained.DrawTurned(c, hoverFrame, at, new Color(1, 1, 1, spent), angle, mid);
 
         // the lids droop as the power goes, and a little more on landing
-        Lids(pen, sget, at, mid, angle, Mathf.Clamp((t - 0.5f) / 0.18f, 0, 1) * 0.6f
+        Lids(pen, hoverFrame, at, mid, angle, Mathf.Clamp((t - 0.5f) / 0.18f, 0, 1) * 0.6f
             + (t >= Land ? 0.25f : 0f));
-        Vector2[] magnets = _magnets[Mathf.PosMod(sget, _magnets.Length)];
+        Vector2[] magnets = _magnets[Mathf.PosMod(hoverFrame, _magnets.Length)];
         // sparks from the magnets, flickering with the power
         for (int i = 0; i < magnets.Length; i++)
         {

@@ -738,10 +738,10 @@ public sealed class NeverGivesUpScene : CutawayScene
         {
             float pt = t - Punches[i];
             if (pt is < 0 or >= 0.16f) continue;
-            int rsf = Mathf.PosMod(f, Sprite.Count);
-            if (_gloves[rsf].Length == 0) break;
+            int gloveFrame = Mathf.PosMod(f, Sprite.Count);
+            if (_gloves[gloveFrame].Length == 0) break;
             // The punches take the gloves in turn.
-            var g = _gloves[rsf][i % _gloves[rsf].Length];
+            var g = _gloves[gloveFrame][i % _gloves[gloveFrame].Length];
             var pt2 = Point(f, at, 0, lean2, g.GetCenter()) + new Vector2(12 + 40 * pt, -2 + i % 2 * 4);
             _burst.Draw(c, pt < 0.05f ? 0 : Little, pt2.Floor(), 48, false, 0, 96, new Color(1, 1, 1, 1 - pt / 0.16f));
             for (int k = 0; k < 3; k++)    // short pale smears behind the star

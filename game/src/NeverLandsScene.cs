@@ -316,7 +316,7 @@ public sealed class NeverLandsScene : CutawayScene
             return;
         }
         Rect2 bounds = Sprite.Bounds(frame);
-        Vector2 shrug = at + new Vector2(bounds.GetCenter().X, bounds.End.Y);
+        Vector2 foot = at + new Vector2(bounds.GetCenter().X, bounds.End.Y);
         Vector2 hinge = at + _shoulders[Mathf.PosMod(frame, _shoulders.Length)];
         // Two ghost wings are drawn, d = 2 then d = 1, at flap offsets of ±0.34 per step with
         // alpha 0.32·blur/d. Drawing the fainter one first puts the brighter one on top.
@@ -326,7 +326,7 @@ public sealed class NeverLandsScene : CutawayScene
             _wing.DrawTurned(c, frame, at, _feather with { A = .32f * blur / d }, Angle(p), hinge, true);
         }
 
-        _body.DrawTurned(c, frame, at, Colors.White, tilt, shrug);
+        _body.DrawTurned(c, frame, at, Colors.White, tilt, foot);
         _wing.DrawTurned(c, frame, at, Colors.White, Angle(flap) + tilt, hinge);
     }
 

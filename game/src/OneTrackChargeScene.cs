@@ -508,8 +508,8 @@ public sealed class OneTrackChargeScene : CutawayScene
             // No puff is born before the stage starts.
             if (born < StageFrom) continue;
             float a = (t - born) / 0.5f;
-            var psx = lane + new Vector2(RacerX(born) - fb.Size.X * FarRate, 132);
-            Puff(p, psx + new Vector2(-14 * a, -8 * a - 1), 5 + 2 * (puff % 3), a);
+            var puffAt = lane + new Vector2(RacerX(born) - fb.Size.X * FarRate, 132);
+            Puff(p, puffAt + new Vector2(-14 * a, -8 * a - 1), 5 + 2 * (puff % 3), a);
         }
         for (int trail = 3; trail >= 1; trail--)
             Sprite.DrawTurned(c, look, spot - new Vector2(trail * 14, 0), SandLit with { A = (4 - trail) / 9f }, angle, pivot - new Vector2(trail * 14, 0), true);

@@ -425,7 +425,7 @@ public sealed class PendulumScene : CutawayScene
 		Vector2 R(float x, float y) => new Vector2(x, y) * s;
 		// The head leans with the sway and, as the droop grows, tips forward by 3 and down by 4.
 		var head = new Vector2(6f + sway * 2f + droop * 3f, -36f + droop * 4f);
-		var cst = step % 2 == 0;
+		var evenStep = step % 2 == 0;
 		// The body is drawn three times: two faint rim offsets up and to the sides, then the body
 		// on top, so only the rim's edge shows.
 		foreach (var (at, c) in new[] { (new Vector2(-1, -1), RivalRim with { A = rim }), (new Vector2(1, -1), RivalRim with { A = rim * 0.6f }), (Vector2.Zero, body) })
@@ -433,8 +433,8 @@ public sealed class PendulumScene : CutawayScene
 			var m = feet + at;
 			Vector2 P(Vector2 p) => (m + p * s).Floor();
 			var legR = System.Math.Max(1, (int)(3.5f * s));
-			var near = walking ? (cst ? new Vector2(7f, -1f) : new Vector2(-6f, -1f)) : new Vector2(-4f, -1f);
-			var far = walking ? (cst ? new Vector2(-5f, -1f) : new Vector2(8f, -1f)) : new Vector2(4f, -1f);
+			var near = walking ? (evenStep ? new Vector2(7f, -1f) : new Vector2(-6f, -1f)) : new Vector2(-4f, -1f);
+			var far = walking ? (evenStep ? new Vector2(-5f, -1f) : new Vector2(8f, -1f)) : new Vector2(4f, -1f);
 			foreach (var k in new[] { near, far })
 			{
 				pen.Line(P(new Vector2(k.X * 0.4f, -12f)), P(new Vector2(k.X, k.Y - 1)), c, legR);
@@ -449,7 +449,7 @@ public sealed class PendulumScene : CutawayScene
 			pen.Oval(pt + R(7f, 2f).Floor(), R(4.5f, 3f), c);               //the muzzle
 			pen.Polygon(new[] { pt + R(-5f, -3f), pt + R(-7f, -13f), pt + R(0f, -6f) }, c);
 			pen.Polygon(new[] { pt + R(2f, -5f), pt + R(5f, -13f), pt + R(6f, -3f) }, c);
-			var stretch = walking ? (cst ? new Vector2(13f, -18f) : new Vector2(9f, -14f)) : new Vector2(8f + droop * 2f, -12f + droop * 2f);
+			var stretch = walking ? (evenStep ? new Vector2(13f, -18f) : new Vector2(9f, -14f)) : new Vector2(8f + droop * 2f, -12f + droop * 2f);
 			stretch = stretch.Lerp(new Vector2(18f, -26f + droop * 2f), arms);
 			pen.Line(P(new Vector2(4f + crossed, -24f + crossed)), P(stretch), c, System.Math.Max(1, (int)(3 * s)));
 			pen.Disc(P(stretch), 2 * s, c);
@@ -614,10 +614,10 @@ public sealed class PendulumScene : CutawayScene
 		var nod = SignatureArt.EaseOut((t - Sleep + 0.1f) / 0.3f);
 		var swing = Swing(t, frame) * strength;
 		var feet = new Vector2(sleeper, o1.Y + Feet - 2);
-		const float twe = 1f;
-		DrawSleeper(pen, feet, twe, SignatureArt.Step(t, t < Lull ? 12f : t < Sleep ? 8f : 4f), true, swing, 0.5f * nod, nod,
+		const float scale = 1f;
+		DrawSleeper(pen, feet, scale, SignatureArt.Step(t, t < Lull ? 12f : t < Sleep ? 8f : 4f), true, swing, 0.5f * nod, nod,
 			t >= Lull + 0.1f, t, Rival, Droop);
-		var tip = (feet + new Vector2(9f + swing * 2f + nod * 1.5f, -37f + nod * 2f) * twe).Floor();
+		var tip = (feet + new Vector2(9f + swing * 2f + nod * 1.5f, -37f + nod * 2f) * scale).Floor();
 		var racer = RacerX(t);
 		var at = new Vector2(o1.X + racer - cam - Sprite.Size.X / 2, o1.Y + Feet - _bottom + SignatureArt.Step(t, 8f) % 2);
 		pen.Oval(new Vector2(o1.X + racer - cam, o1.Y + Feet), new Vector2(16f, 2f), Shade with { A = 0.35f });

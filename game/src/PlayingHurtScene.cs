@@ -437,12 +437,12 @@ public sealed class PlayingHurtScene : CutawayScene
 				var c = n > 0.9f ? CarpetLit : n < 0.08f ? CarpetDeep
 					: m > 0.82f ? CarpetShade : Carpet;
 				if (SpeedFx.Hash(x / 6 + y / 3 * 101, seed + 2) > 0.94f && n > 0.3f) c = Road;
-				foreach (var zero in stripes)
+				foreach (var stripe in stripes)
 				{
 					// Each stripe fans out with depth and leans right by 0.9 cells per row,
 					// matching the per-row scroll rate Depth gives the road when PaintStage draws
 					// it.
-					var zx = zero * scale + y * 0.9f;
+					var zx = stripe * scale + y * 0.9f;
 					var half = Spring + y * 0.05f;
 					if (Mathf.Abs(x - zx) < half)
 					{

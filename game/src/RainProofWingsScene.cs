@@ -814,13 +814,13 @@ public sealed class RainProofWingsScene : CutawayScene
 		// The rival stands 10 units before wall 3, on terrace 2's rim.
 		var a = WallX(RivalWall) - 10f;
 		var rim = Rim(RivalWall - 1);
-		const float morgue = 10f;
+		const float lift = 10f;
 		// The rival bobs at the riser's edge, slips and falls, then lies still.
 		if (t < Slip)
-			return (new Godot.Vector2(a, rim - morgue - 8f - 4f * Mathf.Abs(Mathf.Sin(t * 8f))), -MathF.PI / 2 + .15f * Mathf.Sin(t * 16f));
+			return (new Godot.Vector2(a, rim - lift - 8f - 4f * Mathf.Abs(Mathf.Sin(t * 8f))), -MathF.PI / 2 + .15f * Mathf.Sin(t * 16f));
 		var u = t - Slip;
 		if (u < .14f)
-			return (new Godot.Vector2(a, rim - morgue - 12f * (1f - u / .14f) * (1f - u / .14f)), -MathF.PI / 2 * (1f - u / .14f));
+			return (new Godot.Vector2(a, rim - lift - 12f * (1f - u / .14f) * (1f - u / .14f)), -MathF.PI / 2 * (1f - u / .14f));
 		return (new Godot.Vector2(a - 8f * Math.Min(1f, (u - .14f) / .10f), rim - 7f), .10f * Mathf.Sin(t * 5f));
 	}
 	// The terrace's stage: the bakes, the camera and the loops drawn in the same
@@ -905,8 +905,8 @@ public sealed class RainProofWingsScene : CutawayScene
 
 		// The user: walking down the terraces.
 		var (pos, rot, peeked) = TerracePose(t);
-		var rp2 = Screen(pos);
-		var mid = rp2.Floor();
+		var screenAt = Screen(pos);
+		var mid = screenAt.Floor();
 		var frame = SignatureArt.Step(t, _kind == 0 ? 12 : 24);
 		// A splash on each landing.
 		if (peeked >= 0 && peeked < 1)

@@ -558,8 +558,8 @@ public sealed class RunForItScene : CutawayScene
         }
 
         // The racer, bobbing as it runs.
-        int imm = SignatureArt.Step(t, 18);
-        Rect2 box = Sprite.Bounds(imm);
+        int frame = SignatureArt.Step(t, 18);
+        Rect2 box = Sprite.Bounds(frame);
         float leap = Mathf.Abs(Mathf.Sin(t * 26)) * 3;
         Vector2 poseAt = new(o.X + racer, Y(Road) - box.Size.Y / 2 - leap);
         Vector2 at = poseAt.Floor();
@@ -578,11 +578,11 @@ public sealed class RunForItScene : CutawayScene
         float fade = SignatureArt.EaseOut((t - Lands2) / 0.2f);
         if (fade > 0)
             for (int k = 3; k >= 1; k--)
-                Sprite.DrawTurned(c, imm, center - new Vector2(k * (8 + 6 * fade), 0), _glow with { A = (4 - k) / 10f }, 0.16f, at - new Vector2(k * 10, 0), true);
-        Sprite.DrawTurned(c, imm, center, Colors.White, 0.12f + 0.06f * fade, at, false);
+                Sprite.DrawTurned(c, frame, center - new Vector2(k * (8 + 6 * fade), 0), _glow with { A = (4 - k) / 10f }, 0.16f, at - new Vector2(k * 10, 0), true);
+        Sprite.DrawTurned(c, frame, center, Colors.White, 0.12f + 0.06f * fade, at, false);
 
         // The offset is turned by the same lean as the sprite, so the sparkle stays on the egg.
-        Vector2 egg = at + (Egg(imm) - box.GetCenter()).Rotated(0.12f + 0.06f * fade);
+        Vector2 egg = at + (Egg(frame) - box.GetCenter()).Rotated(0.12f + 0.06f * fade);
         if (SignatureArt.Step(t, 6) % 2 == 0)         // twinkles
         {
             Vector2 s = egg + new Vector2(-3, -3);
@@ -592,12 +592,12 @@ public sealed class RunForItScene : CutawayScene
         {
             float age = Mathf.PosMod(t * 5 + k * 0.37f, 1);
             float y = at.Y - box.Size.Y * 0.4f + k * box.Size.Y * 0.16f;
-            float lenx = at.X - box.Size.X * 0.55f - age * 60;
-            Vector2 estim = new Vector2(lenx, y);
-            Vector2 emet = new Vector2(lenx - 10 - k % 3 * 6, y);
+            float streakX = at.X - box.Size.X * 0.55f - age * 60;
+            Vector2 tip = new Vector2(streakX, y);
+            Vector2 tail = new Vector2(streakX - 10 - k % 3 * 6, y);
             Color blade = StrawLit;
             blade.A = 1 - age;
-            pen.Line(estim, emet, blade);
+            pen.Line(tip, tail, blade);
         }
 
         // The second ball comes in from the left edge, bounces and is away.
@@ -642,10 +642,10 @@ public sealed class RunForItScene : CutawayScene
                     Vector2 d = Vector2.FromAngle(-Mathf.Pi / 2 + k * 0.6f);
                     pen.Line((head + d * 3).Floor(), (head + d * 7).Floor(), Shock);
                 }
-                Vector2 ampal = egg + new Vector2(-6, -10 - u * 14);
+                Vector2 heartAt = egg + new Vector2(-6, -10 - u * 14);
                 Color c2 = _heart;
                 c2.A = 1 - u;
-                Heart(pen, ampal.Floor(), 6, c2);
+                Heart(pen, heartAt.Floor(), 6, c2);
                 Color clash = _glow;
                 clash.A = 1 - u;
                 pen.Ring(egg, 4 + u * 6, clash);

@@ -530,11 +530,11 @@ public sealed class SidewaysScene : CutawayScene
 
         // A rival further down the pier, then Krabby walking toward the
         // camera until it dashes off to the right.
-        int watched = SignatureArt.Step(t, 10f);
+        int rivalStep = SignatureArt.Step(t, 10f);
         // drop slides the near rivals inward after Squeeze, and after Out+0.04 adds Horizon1 more
         // units so they step in behind the dash.
         float drop = 8f * SignatureArt.EaseOut((t - Squeeze) / 0.16f) + Horizon1 * SignatureArt.EaseIn((t - Out - 0.04f) / 0.09999999f);
-        FrontRival(pen, C(100f, 58.347824f), C(PostGap), watched + 1, -1);
+        FrontRival(pen, C(100f, 58.347824f), C(PostGap), rivalStep + 1, -1);
         // Frames play 2.4 times faster once the dash starts.
         int stride = SignatureArt.Step(t, _look.Fps * (t > Out ? 2.4f : 1f));
         var foot = Sprite.Bounds(stride);
@@ -607,8 +607,8 @@ public sealed class SidewaysScene : CutawayScene
         }
 
         // The near rivals step in from both sides.
-        FrontRival(pen, C(22f + drop, 78.8f), C(1.40f), watched, 1);
-        FrontRival(pen, C(138f - drop, 78.8f), C(1.40f), watched + 1, -1);
+        FrontRival(pen, C(22f + drop, 78.8f), C(1.40f), rivalStep, 1);
+        FrontRival(pen, C(138f - drop, 78.8f), C(1.40f), rivalStep + 1, -1);
 
         // The strike flash at the bump.
         float squeeze = t - Bump;
@@ -811,12 +811,12 @@ public sealed class SidewaysScene : CutawayScene
         Gull(pen, t, scroll);
 
         // A rival flinching back from the landing.
-        int clearing = SignatureArt.Step(t, 9f);
+        int rivalFrame = SignatureArt.Step(t, 9f);
         // The rival leans back six pixels after the landing and returns after 0.25 seconds.
         float squeeze = 6f * SignatureArt.EaseOut((t - Land) / 0.12f) * (1f - SignatureArt.EaseIn((t - Land - 0.25f) / LookLeft));
-        SideRival(pen, origin + new Vector2(170f - squeeze, 122f + Mathf.Round(Mathf.Sin(t * 18f) * 1f)), 1f, clearing);
+        SideRival(pen, origin + new Vector2(170f - squeeze, 122f + Mathf.Round(Mathf.Sin(t * 18f) * 1f)), 1f, rivalFrame);
         // Another rival further back.
-        SideRival(pen, origin + new Vector2(66f, 122f + Mathf.Round(Mathf.Sin(t * 18f + 2f) * 1f)), 0.95f, clearing + 1);
+        SideRival(pen, origin + new Vector2(66f, 122f + Mathf.Round(Mathf.Sin(t * 18f + 2f) * 1f)), 0.95f, rivalFrame + 1);
 
         // Krabby: shuffling on the box, climbing onto the rail, scooting
         // along it, dropping to the deck, then dashing off.
@@ -875,7 +875,7 @@ public sealed class SidewaysScene : CutawayScene
 
         // A rival who edges aside as it climbs.
         SideRival(pen, origin + new Vector2(t < Climb ? 98f : 98f + 18f * SignatureArt.EaseOut((t - Climb) / 0.4f),
-            125f + Mathf.Round(Mathf.Sin(t * 18f + 1f) * 1f)), 1.08f, clearing + 1);
+            125f + Mathf.Round(Mathf.Sin(t * 18f + 1f) * 1f)), 1.08f, rivalFrame + 1);
     }
 
     /// <summary>A rival seen side-on, stepping in place.</summary>

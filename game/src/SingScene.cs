@@ -259,8 +259,8 @@ public sealed class SingScene : CutawayScene
         if (t >= Eyes)
         {   // sparkles at the eyes, then notes drifting out to either side of the singer
             float sparkleIn = Mathf.Clamp((t - Eyes) / 0.15f, 0, 1);
-            int barb = _look.Touch == Touch.Shines ? Close(9) : Close(6);
-            foreach (var e in eyes) { var at2 = (at + e).Floor(); pen.Sparkle(at2, Math.Max(1, (int)(barb * sparkleIn * (0.8f + 0.2f * Mathf.Sin(t * 25)))), Colors.White, Light); }
+            int sparkle = _look.Touch == Touch.Shines ? Close(9) : Close(6);
+            foreach (var e in eyes) { var at2 = (at + e).Floor(); pen.Sparkle(at2, Math.Max(1, (int)(sparkle * sparkleIn * (0.8f + 0.2f * Mathf.Sin(t * 25)))), Colors.White, Light); }
             bool cracks = _look.Touch == Touch.Cracks;
             // A cracked voice gives five notes instead of eight. Notes start 0.06 s apart, and odd
             // ones go left.
@@ -434,18 +434,18 @@ public sealed class SingScene : CutawayScene
             if (caught <= 0) continue;
             // A lash on every eighth column, since x steps by 2. Top lashes are 4 long and bottom
             // lashes 2.
-            int beard = x % 8 == 0 ? (top ? 4 : 2) : 0;
+            int lash = x % 8 == 0 ? (top ? 4 : 2) : 0;
             if (top)
             {
                 pen.Box(new(x, 0, 2, caught), Lid);
                 pen.Box(new(x, caught, 2, 1), LidEdge);
-                if (beard > 0) pen.Box(new(x + 1, caught, 1, beard), Lid);   // a lash
+                if (lash > 0) pen.Box(new(x + 1, caught, 1, lash), Lid);   // a lash
             }
             else
             {
                 pen.Box(new(x, height - caught, 2, caught), Lid);
                 pen.Box(new(x, height - caught - 1, 2, 1), LidEdge);
-                if (beard > 0) pen.Box(new(x + 1, height - caught - beard, 1, beard), Lid);
+                if (lash > 0) pen.Box(new(x + 1, height - caught - lash, 1, lash), Lid);
             }
         }
     }

@@ -337,7 +337,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
         var p = Pen(c);
         c.DrawTexture(_back1, Vector2.Zero);
 
-        float fuming = Mathf.Floor(w * 0.48f);
+        float midX = Mathf.Floor(w * 0.48f);
         // One glint blinks in a 0.45 s cycle; in the last 30 % of each cycle it slides down the
         // screen.
         float shake = Mathf.PosMod(t, 0.45f) / 0.45f;
@@ -375,7 +375,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
             tilt = SkyParallax * Mathf.Sin(j * FromX);
         }
         Rect2 box = Sprite.Bounds(step);
-        var mid = new Vector2(fuming, pool + 2 - Mathf.Round(box.Size.Y * 0.3f) - Mathf.Round(head));
+        var mid = new Vector2(midX, pool + 2 - Mathf.Round(box.Size.Y * 0.3f) - Mathf.Round(head));
         Vector2 pivot = mid - box.GetCenter();
         Vector2 pos = pivot.Floor();
 
@@ -390,17 +390,17 @@ public sealed class SplashOfDestinyScene : CutawayScene
             for (int y = (int)Mathf.Max(-2, top); y < pool + 2; y++)
             {
                 float f = (y - top) / Mathf.Max(1, pool - top);
-                int gal = (int)(4 + 6 * f + Mathf.Sin(y * Coil + t * FromX));
-                p.Row((int)fuming - gal, y, gal * 2 + 1, PuddleDeep);
-                p.Row((int)fuming - gal + 2, y, 3, Spray);
-                p.Dot(new Vector2(fuming - gal, y), Glint);
-                p.Dot(new Vector2(fuming + gal, y), Spray);
+                int spread = (int)(4 + 6 * f + Mathf.Sin(y * Coil + t * FromX));
+                p.Row((int)midX - spread, y, spread * 2 + 1, PuddleDeep);
+                p.Row((int)midX - spread + 2, y, 3, Spray);
+                p.Dot(new Vector2(midX - spread, y), Glint);
+                p.Dot(new Vector2(midX + spread, y), Spray);
             }
             // Both spout sprites stay fully opaque for 0.25 s after launch, then fade out over
             // 0.17 s, ending at 0.42 s, shortly after the column block ends at 1.18.
             Color fade = new(1, 1, 1, j < 0.25f ? 1f : 1f - (j - 0.25f) / 0.17f);
-            Water.Draw(c, Spout, new Vector2(fuming - 12, pool + 1), 95, false, 0, 96, fade);
-            Water.Draw(c, Spout, new Vector2(fuming + 13, pool + 1), 95, true, 0, 96, fade);
+            Water.Draw(c, Spout, new Vector2(midX - 12, pool + 1), 95, false, 0, 96, fade);
+            Water.Draw(c, Spout, new Vector2(midX + 13, pool + 1), 95, true, 0, 96, fade);
         }
         // A tail of Spray left behind the streamlined fish.
         if (t >= Launch)
@@ -413,7 +413,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
         // The water around the fish while it is still low in the pool.
         if (head < box.Size.Y * 0.3f)
         {
-            var rim = new Vector2(fuming, pool + 3);
+            var rim = new Vector2(midX, pool + 3);
             p.Oval(rim, new Vector2(box.Size.X * 0.62f, Math.Max(3, half * 0.55f)), Puddle);
             p.Oval(rim + new Vector2(0, 1), new Vector2(box.Size.X * 0.5f, Math.Max(2, half * 0.35f)), PuddleDeep);
             p.Ring(rim, new Vector2(box.Size.X * 0.62f + 1f, Math.Max(3, half * 0.55f) + 1), new Color(Glint, Coil));
@@ -427,7 +427,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
             for (int i = 0; i < 6; i++)
             {
                 float side = i % 2 == 0 ? -1 : 1, reach = 6 + i * 3;
-                var drop = new Vector2(fuming + side * (box.Size.X * 0.35f + reach * e),
+                var drop = new Vector2(midX + side * (box.Size.X * 0.35f + reach * e),
                     pool - 2 - 22 * e + 34 * e * e * (1 + i * 0.1f));
                 // Drops are hidden once they fall below the pool's surface.
                 if (drop.Y >= pool + 2) continue;
@@ -439,7 +439,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
         {
             float e = (t - at) / SkyParallax;
             if (e is < 0 or >= 1) continue;
-            p.Ring(new Vector2(fuming, pool + 1),
+            p.Ring(new Vector2(midX, pool + 1),
                 new Vector2(w * (0.06f + 0.22f * e), half * (0.25f + 0.65f * e)), new Color(Glint, 0.9f * (1 - e)));
         }
 
@@ -450,7 +450,7 @@ public sealed class SplashOfDestinyScene : CutawayScene
             // k goes from 0 to 1 between 0.04 s after Splash1 and Plink, carrying the scale in an
             // arc 26 px high from the pool up to the head.
             float k = (t - Splash1 - 0.04f) / (Plink - Splash1 - 0.04f);
-            var start = new Vector2(fuming + box.Size.X * SkyParallax, pool - 2);
+            var start = new Vector2(midX + box.Size.X * SkyParallax, pool - 2);
             Vector2 mote = start.Lerp(scaleAt, k) - new Vector2(0, 26 * Mathf.Sin(Mathf.Pi * k));
             p.Box(new Rect2(mote.Floor(), new Vector2(2, 3)), Spray);
             p.Dot(mote.Floor(), Glint);
@@ -479,12 +479,12 @@ public sealed class SplashOfDestinyScene : CutawayScene
             for (int i = 0; i < 14; i++)
             {
                 float streak = -10 + flight * (160 + FromX * SpeedFx.Hash(i, 3)) * 1.6f - i * 6;
-                Vector2 at = new(fuming + (SpeedFx.Hash(i, 5) - 0.5f) * w * SkyParallax, streak);
+                Vector2 at = new(midX + (SpeedFx.Hash(i, 5) - 0.5f) * w * SkyParallax, streak);
                 if (streak < pool && streak > -4) p.Box(new Rect2(at.Floor(), new Vector2(1, 3)), Spray);
             }
             // The scale falls at 38 px/s and stops 14 rows above the pool line.
             float fallen = Mathf.Min(flight * 38, pool - 14);
-            var dotAt = new Vector2(fuming + 12 * Mathf.Sin(flight * 7), -6 + fallen);
+            var dotAt = new Vector2(midX + 12 * Mathf.Sin(flight * 7), -6 + fallen);
             Vector2 loc = dotAt.Floor();
             bool round = Mathf.Sin(flight * 14) > 0;
             p.Oval(loc, new Vector2(round ? 3 : 1, 3), _scale);

@@ -106,11 +106,11 @@ public sealed class SporeCapScene : CutawayScene
         _spot = SignatureArt.Mix(_capLight, Colors.White, 0.5f);
         // Starts below any possible score, so the first qualifying colour always replaces the pale
         // default.
-        float darting = -1f;
+        float bestScore = -1f;
         foreach (var (c, n) in counts.Values)
             if (n >= 8 && HueGap(c, dominant) >= 0.025f && c.S > 0.35f && c.V > 0.6f
-                && c.V + n * 0.001f > darting)
-                (_spot, darting) = (c, c.V + n * 0.001f);
+                && c.V + n * 0.001f > bestScore)
+                (_spot, bestScore) = (c, c.V + n * 0.001f);
         // Colours near the spot’s hue count as cap too.
         foreach (var (c, n) in counts.Values)
             if (HueGap(c, _spot) < 0.03f && c.S > 0.35f) cap.Add(Key(c));
@@ -756,8 +756,8 @@ public sealed class SporeCapScene : CutawayScene
         // Aligns the lowest body row of any frame with the ground line.
         var top = new Vector2(wheels.X - Mathf.Round(Sprite.Size.X / 2f), wheels.Y - _bottom);
         var bottom = new Vector2(wheels.X, wheels.Y + 1);
-        var bike = new Vector2(Sprite.Size.X * TiltFor, 2f);
-        pen.Oval(bottom, bike, MudDark with { A = 0.6f });
+        var shadow = new Vector2(Sprite.Size.X * TiltFor, 2f);
+        pen.Oval(bottom, shadow, MudDark with { A = 0.6f });
         Sprite.Draw(c, frame, top);
 
         // The cap’s pulsing glow while it swells, and the flash on the burst.
@@ -879,10 +879,10 @@ public sealed class SporeCapScene : CutawayScene
         // A damped swing of up to 0.6 rad at 22 rad/s that decays at rate 3, so it has mostly died
         // out within about a second.
         float swing = since < 0 ? 0f : 0.6f * Mathf.Sin(since * 22f) * Mathf.Exp(-since * 3f);
-        var knop = new Vector2(o.X + BellX, o.Y + BellTop);
-        var hang = knop + Vector2.Down.Rotated(swing) * Cord;
+        var pivot = new Vector2(o.X + BellX, o.Y + BellTop);
+        var hang = pivot + Vector2.Down.Rotated(swing) * Cord;
         Vector2 Bell(float x, float y) => (hang + new Vector2(x, y).Rotated(swing)).Floor();
-        pen.Line(knop.Floor(), hang.Floor(), CordColor);
+        pen.Line(pivot.Floor(), hang.Floor(), CordColor);
         pen.Polygon(new[] { Bell(-2, 0), Bell(2, 0), Bell(4, 6), Bell(5, 8), Bell(-5, 8), Bell(-4, 6) }, Brass);
         pen.Line(Bell(-1, 1), Bell(-3, 7), BrassLit);
         pen.Line(Bell(-5, 8), Bell(5, 8), BrassDark);

@@ -500,7 +500,7 @@ public sealed class StampedeScene : CutawayScene
         if (t is >= .62f and < Charge) pos.Y += Step(t, 20f) % 2; // stomping
         // A triangle pulse for each lash that peaks 0.05 s after it and lasts 0.1 s each side. It
         // drives the red fury tint.
-        float abandon = 0f; foreach (var at in CloseLashes) abandon = Math.Max(abandon, 1f - Math.Abs(t - at - .05f) / .1f);
+        float fury = 0f; foreach (var at in CloseLashes) fury = Math.Max(fury, 1f - Math.Abs(t - at - .05f) / .1f);
         if (t >= Charge)
         {
             // Afterimages are drawn farthest first and fade from alpha 0.1 up to 0.3 toward him.
@@ -511,7 +511,7 @@ public sealed class StampedeScene : CutawayScene
             }
         }
         Sprite.Draw(c, f, pos);
-        if (abandon > 0) Sprite.Draw(c, f, pos, Rgb(255, 80, 40) with { A = .25f * abandon }, true); // the fury
+        if (fury > 0) Sprite.Draw(c, f, pos, Rgb(255, 80, 40) with { A = .25f * fury }, true); // the fury
         foreach (var at in CloseLashes) Lash(pen, pos, f, t - at, 1f);
         var nose = pos + Nose(f);
         foreach (float d in new[] { .1f, .38f, .56f }) // the snorts

@@ -462,9 +462,9 @@ public sealed class StingAndGoScene : CutawayScene
                 var drop = t - 0.3f;
                 // The drop falls from rest after 0.3 s under a constant pull: y grows by
                 // Close(220)·drop².
-                var spider = Close(112f, 10f) + new Vector2(0f, drop > 0f ? Close(220f) * drop * drop : 0f);
-                pen.Disc(spider.Floor(), Close(1.6f), SignatureArt.Rgb(220, 240, 250) with { A = 0.85f });
-                pen.Dot((spider + new Vector2(-1f, -1f)).Floor(), Colors.White, 1);
+                var dropAt = Close(112f, 10f) + new Vector2(0f, drop > 0f ? Close(220f) * drop * drop : 0f);
+                pen.Disc(dropAt.Floor(), Close(1.6f), SignatureArt.Rgb(220, 240, 250) with { A = 0.85f });
+                pen.Dot((dropAt + new Vector2(-1f, -1f)).Floor(), Colors.White, 1);
                 Sprite.DrawTurned(c, frame, step, Colors.White, sway, hang, false);
 
                 // The harden: a bright band sweeping across the body.
@@ -1125,7 +1125,7 @@ public sealed class StingAndGoScene : CutawayScene
         }
 
         var cam = Cam(t);
-        var warper = Warp(t);
+        var warped = Warp(t);
 
         var horizon = _o2.Y + Horizon;
         // Three layers scrolled at 0.08 and 0.4 of the camera, then the ground rows. The source x
@@ -1143,14 +1143,14 @@ public sealed class StingAndGoScene : CutawayScene
             c.DrawTextureRectRegion(_ground2, new Rect2(0f, n, _width2, 1f), new Rect2(Mathf.Round(cam * perspective), z, _width2, 1f));
         }
 
-        Shafts(pen, _width2, _height2, 1, warper, 0.14f);
+        Shafts(pen, _width2, _height2, 1, warped, 0.14f);
         // Bars closing in from top and bottom while slow motion runs.
         var warm = Mathf.Clamp((t - SlowFrom) / 0.05f, 0f, 1f) * (1f - Mathf.Clamp((t - SlowTo + 0.05f) / 0.05f, 0f, 1f));
         Vector2 foot = Screen(new Vector2(Mathf.Round(RivalX(t)), RivalLane));
-        DrawRival(pen, t, warper, foot);
+        DrawRival(pen, t, warped, foot);
 
         Rect2 b = Sprite.Bounds(0);
-        var fr = Mathf.PosMod(SignatureArt.Step(warper, _look.Fps), _look.Idle);
+        var fr = Mathf.PosMod(SignatureArt.Step(warped, _look.Fps), _look.Idle);
         Vector2 tip;
         var shadowColor = SignatureArt.Rgb(40, 30, 24) with { A = 0.4f };
 
@@ -1183,7 +1183,7 @@ public sealed class StingAndGoScene : CutawayScene
             Sprite.DrawTurned(c, fr, off, Colors.White, turn, pivot, false);
 
             // The barb grows out around the stab and goes again before the snap.
-            var barb = Mathf.Clamp((warper - (Warp(StabAt) - 0.18f)) / 0.06f, 0f, 1f) * (1f - Mathf.Clamp((t - SnapAt + 0.2f) / 0.1f, 0f, 1f));
+            var barb = Mathf.Clamp((warped - (Warp(StabAt) - 0.18f)) / 0.06f, 0f, 1f) * (1f - Mathf.Clamp((t - SnapAt + 0.2f) / 0.1f, 0f, 1f));
             // The tip offset is measured on the unturned sprite, so it is rotated about the same
             // pivot the sprite was drawn with.
             tip = (pivot + (off + _tip[0] - pivot).Rotated(turn)).Floor();
@@ -1240,7 +1240,7 @@ public sealed class StingAndGoScene : CutawayScene
                 }
             }
 
-            var lift = _look.Way == Way.Fly ? -14f + Mathf.Round(Mathf.Sin(warper * 9f) * 2f) : -Mathf.Round(Mathf.Abs(Mathf.Sin(warper * 14f)) * 1.5f);
+            var lift = _look.Way == Way.Fly ? -14f + Mathf.Round(Mathf.Sin(warped * 9f) * 2f) : -Mathf.Round(Mathf.Abs(Mathf.Sin(warped * 14f)) * 1.5f);
             Vector2 racer = Screen(new Vector2(Mathf.Round(RacerX(t) + bounce), Lane + lift));
 
             var off = new Vector2(Mathf.Floor(racer.X - b.GetCenter().X), racer.Y - b.End.Y);
@@ -1307,8 +1307,8 @@ public sealed class StingAndGoScene : CutawayScene
         foreach (var (pos, size, seed) in _motes)
         {
             var m = new Vector2(
-                Mathf.PosMod(pos.X - (cam * (0.3f + (seed * 0.3f))) + (Mathf.Sin((warper * 1.3f) + size) * size), _width2),
-                Mathf.PosMod(pos.Y - (warper * (6 + (seed * 3))), _height2));
+                Mathf.PosMod(pos.X - (cam * (0.3f + (seed * 0.3f))) + (Mathf.Sin((warped * 1.3f) + size) * size), _width2),
+                Mathf.PosMod(pos.Y - (warped * (6 + (seed * 3))), _height2));
             pen.Dot(m.Floor(), (seed == 2 ? Colors.White : Bokeh) with { A = 0.75f }, 1);
         }
 

@@ -549,13 +549,13 @@ public sealed class StingingDriftScene : CutawayScene
 			new Vector2(-1f, 0.42f));
 
 		// A copy, so the rival points added below don't change the tentacle list.
-		var apparatus = new List<Vector2>(near);
+		var points = new List<Vector2>(near);
 		for (int i = 0; i < Stings.Length; i++)
 		{
 			(Vector2 place, int shape, float reel, float kick) = Rival(i, t);
 			Vector2 spot = (origin + place).Floor();
-			apparatus.Add(spot); // The rivals light the specks around them too.
-			apparatus.Add(spot + new Vector2(-16, 4));
+			points.Add(spot); // The rivals light the specks around them too.
+			points.Add(spot + new Vector2(-16, 4));
 			// Rivals well off screen still light specks but are not drawn.
 			if (spot.X < -40 || spot.X > _width2 + 40) continue;
 			int beat = SignatureArt.Step(t, kick > 0 ? 5 : 10) % 2;
@@ -591,7 +591,7 @@ public sealed class StingingDriftScene : CutawayScene
 		}
 
 		// The specks, the diver and its glow.
-		Specks(pen, new Rect2(0, seafloor + 2, _width2, _height2 - seafloor), t, apparatus, 14f, pan);
+		Specks(pen, new Rect2(0, seafloor + 2, _width2, _height2 - seafloor), t, points, 14f, pan);
 		Sprite.DrawTurned(c, frame, anchor, Colors.White, lean, mid);
 		float flame = 0.3f;
 		foreach (float local in Stings)

@@ -644,8 +644,8 @@ namespace TorsaTec.Game
 			// then the water under it - scrolled against him so it really
 			// runs past.
 			int cw = _width2 + ArchTile;
-			const int Chigh = 62;
-			var channel = new SignatureArt.Bake(cw, Chigh);
+			const int ChannelTall = 62;
+			var channel = new SignatureArt.Bake(cw, ChannelTall);
 			Ashlar(channel, 0, cw, 0, 4, 2, 7);
 			for (int x = 0; x < cw; x++) { channel.Put(x, 0, StoneLight); }
 			Ashlar(channel, 0, cw, 4, 20, 4, 8, 0.35f);
@@ -656,9 +656,9 @@ namespace TorsaTec.Game
 				if (SpeedFx.Hash(x, 5) < 0.08f) { channel.Put(x, 6 + (int)(SpeedFx.Hash(x, 6) * 11f), Flowers[x % 3]); }
 				if (SpeedFx.Hash(x, 8) < 0.6f) { channel.Put(x, 18, Moss); }
 			}
-			for (int y = 20; y < Chigh; y++)
+			for (int y = 20; y < ChannelTall; y++)
 			{
-				float away = (float)(y - 20) / (Chigh - 20);
+				float away = (float)(y - 20) / (ChannelTall - 20);
 				for (int x = 0; x < cw; x++)
 				{
 					Color tone = SignatureArt.Mix(WaterDeep, Water, Mathf.Round(Mathf.Clamp(away * 1.8f, 0f, 1f) * 3f) / 3f);

@@ -169,7 +169,7 @@ public sealed class TailFlameScene : CutawayScene
 		// Steps at 24 per second divided by 4 give a slow vertical rock of one unit per four
 		// frames; the backdrop moves opposite to the sprite.
 		var rock = SignatureArt.Step(t, 24f) / 4;
-		var mul = _look.Flare;
+		var flare = _look.Flare;
 		c.DrawTexture(_back1, new(0, -rock));
 		var frame = _look.CloseFrame + SignatureArt.Step(t, 8f);
 		var at = _o1 + new Vector2(_look.At.X, _look.At.Y + rock);
@@ -185,12 +185,12 @@ public sealed class TailFlameScene : CutawayScene
 			// A burst at the flame for its first few frames once the fire starts.
 			if (t >= 0.25f && spark < 4) SignatureArt.Fire.Draw(c, 40 + spark, at + flame.GetCenter(), 47);
 			var pen = Pen(c);
-			SignatureArt.Tongue(pen, base_.X - 3f * fan * mul, base_.Y,
-				mul * (6 + 28 * fan) * 0.55f * SignatureArt.Flicker(0, t, 0.12f), mul * (5 + 9 * fan) * 0.7f, -5, 1);
-			SignatureArt.Tongue(pen, base_.X + 3f * fan * mul, base_.Y,
-				mul * (6 + 28 * fan) * 0.6f * SignatureArt.Flicker(1, t, 0.12f), mul * (5 + 9 * fan) * 0.7f, 2, 1);
+			SignatureArt.Tongue(pen, base_.X - 3f * fan * flare, base_.Y,
+				flare * (6 + 28 * fan) * 0.55f * SignatureArt.Flicker(0, t, 0.12f), flare * (5 + 9 * fan) * 0.7f, -5, 1);
+			SignatureArt.Tongue(pen, base_.X + 3f * fan * flare, base_.Y,
+				flare * (6 + 28 * fan) * 0.6f * SignatureArt.Flicker(1, t, 0.12f), flare * (5 + 9 * fan) * 0.7f, 2, 1);
 			SignatureArt.Tongue(pen, base_.X, base_.Y,
-				mul * (6 + 28 * fan) * SignatureArt.Flicker(2, t, 0.12f), mul * (5 + 9 * fan), -2, 1);
+				flare * (6 + 28 * fan) * SignatureArt.Flicker(2, t, 0.12f), flare * (5 + 9 * fan), -2, 1);
 		}
 		_embers1.Draw(c, t);
 	}

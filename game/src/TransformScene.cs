@@ -197,14 +197,14 @@ public sealed class TransformScene : CutawayScene
         // tower in the far bank, the saloon, the castle and the town houses
         // ahead of the lot. Each re-spawns out of sight, and each has its own
         // speed, which is all the parallax there is.
-        var skyy = new SignatureArt.Bake(_width2, at.Y + Fronts + 2);
-        skyy.Gradient(0, at.Y + Horizon + 4, SkyStops);
+        var sky2 = new SignatureArt.Bake(_width2, at.Y + Fronts + 2);
+        sky2.Gradient(0, at.Y + Horizon + 4, SkyStops);
         // Below the horizon the sky is filled with stage shade, so gaps between tiled stages never
         // show sky colour.
-        for (int y = at.Y + Horizon + 4; y < skyy.Height; y++)
-            for (int x = 0; x < skyy.Width; x++)
-                skyy.Put(x, y, StageShade);
-        _sky2 = skyy.Texture();
+        for (int y = at.Y + Horizon + 4; y < sky2.Height; y++)
+            for (int x = 0; x < sky2.Width; x++)
+                sky2.Put(x, y, StageShade);
+        _sky2 = sky2.Texture();
         // This texture is exactly StagePeriod wide so it tiles seamlessly. The water tower at 262
         // spans 261 to 283, inside the 300.
         var stage = new SignatureArt.Bake(StagePeriod, at.Y + Fronts + 2);

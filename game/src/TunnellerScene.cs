@@ -234,14 +234,14 @@ public sealed class TunnellerScene : CutawayScene
         // A fixed seed gives the same trees, tufts and reeds on every bake; the tree loop, the
         // tufts and the reeds share this one generator in that order, so reordering them changes
         // all three.
-        var rtr = new System.Random(5);
-        int xpos = rtr.Next(10);                       // trees on the far bank
+        var rng = new System.Random(5);
+        int xpos = rng.Next(10);                       // trees on the far bank
         while (xpos < w)
         {
             // Each tree steps on 10 to 29 pixels, so the far bank is never left bare for long and
             // trees never stack.
-            Tree(b, xpos, grass + 2, 10 + rtr.Next(10), rtr, 1);
-            xpos += 10 + rtr.Next(20);
+            Tree(b, xpos, grass + 2, 10 + rng.Next(10), rng, 1);
+            xpos += 10 + rng.Next(20);
         }
 
         // Water ground first, so the ice edges paint cleanly over it.
@@ -276,7 +276,7 @@ public sealed class TunnellerScene : CutawayScene
         {
             // The tuft's y starts two rows below the shore so a two-pixel tuft never pokes above
             // it.
-            int x = rtr.Next(w), y = shore + 2 + rtr.Next(h - shore - 2), len = 1 + rtr.Next(2);
+            int x = rng.Next(w), y = shore + 2 + rng.Next(h - shore - 2), len = 1 + rng.Next(2);
             for (int k = 0; k < len; k++) b.Put(x, y - k, k == len - 1 ? Grass : GrassDark);
         }
 
@@ -284,16 +284,16 @@ public sealed class TunnellerScene : CutawayScene
         int rx = (int)(w * 0.74f);
         while (rx < w)                                    // reeds, right of the dig only
         {
-            int tall = 14 + rtr.Next(16);
-            int at = shore + 6 + rtr.Next(10);
+            int tall = 14 + rng.Next(16);
+            int at = shore + 6 + rng.Next(10);
             // The lean runs -1..3, so most reeds tip right.
-            float lean = ((float)rtr.NextDouble() * 4f) - 1f;
+            float lean = ((float)rng.NextDouble() * 4f) - 1f;
             b.Line(new Vector2(rx, at), new Vector2(rx + lean, at - tall),
-                rtr.Next(2) == 0 ? Reed : ReedDark);
+                rng.Next(2) == 0 ? Reed : ReedDark);
             b.Put((int)(rx + lean), at - tall, Frost);     // the head carries the rime
             b.Put((int)(rx + (lean * 0.7f)), at - (tall * 7 / 10), Frost);
-            if (rtr.Next(3) == 0) b.Oval((int)(rx + lean) - 1, at - tall - 4, (int)(rx + lean) + 1, at - tall, ReedDark);
-            rx += 2 + rtr.Next(3);
+            if (rng.Next(3) == 0) b.Oval((int)(rx + lean) - 1, at - tall - 4, (int)(rx + lean) + 1, at - tall, ReedDark);
+            rx += 2 + rng.Next(3);
         }
         _back1 = b.Texture();
     }
@@ -362,19 +362,19 @@ public sealed class TunnellerScene : CutawayScene
         int w = _width2, h = _height2, track = w + Track + 8;
 
         // The sky above the ground: gradient, sun and the far hills.
-        var srb = new SignatureArt.Bake(w, h + Above);
+        var sky = new SignatureArt.Bake(w, h + Above);
         // The sky texture is Above rows taller so it can slide down as the stage tilts without
         // showing its top.
-        int ledger = Above + o.Y;
-        srb.Gradient(0, ledger + Surface, SkyCold);
-        SunDisc(srb, StageX(48f), ledger + 20, 6);
+        int groundTop = Above + o.Y;
+        sky.Gradient(0, groundTop + Surface, SkyCold);
+        SunDisc(sky, StageX(48f), groundTop + 20, 6);
         for (int x = 0; x < w; x++)
         {
-            float top = ledger + Surface - 12 - (5f * Mathf.Sin((x * 0.021f) + 2f)) - (3f * Mathf.Sin(x * 0.067f));
+            float top = groundTop + Surface - 12 - (5f * Mathf.Sin((x * 0.021f) + 2f)) - (3f * Mathf.Sin(x * 0.067f));
             for (int y = (int)top; y < h + Above; y++)
-                srb.Put(x, y, y < top + 1f ? FarHillLight : Dither(x, y, 0.3f) ? FarHillLight : FarHill);
+                sky.Put(x, y, y < top + 1f ? FarHillLight : Dither(x, y, 0.3f) ? FarHillLight : FarHill);
         }
-        _sky2 = srb.Texture();
+        _sky2 = sky.Texture();
 
         var b = new SignatureArt.Bake(track, h);
         var r = new System.Random(13);
@@ -852,13 +852,13 @@ public sealed class TunnellerScene : CutawayScene
         float hit = t - Boulder;
         if (hit is >= 0f and < 0.75f)
         {
-            var brk = S(Rock0);
-            if (hit < 0.12f) _dig.Draw(c, Pop, brk, 48, false, 0, 96);   // the catch's first frame
+            var rock = S(Rock0);
+            if (hit < 0.12f) _dig.Draw(c, Pop, rock, 48, false, 0, 96);   // the catch's first frame
             for (int i = 0; i < 7; i++)                    // shards fly out, then are drawn into the Onix
             {
                 var ang = Mathf.Tau * i / 7f + 0.4f;
                 var dist = SignatureArt.EaseOut(System.Math.Min(1f, hit / 0.22f)) * (14f + (8 * SpeedFx.Hash(i, 81)));
-                var a = brk + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * dist;
+                var a = rock + new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * dist;
                 // Shards fly out over the first 0.22 s, then are pulled into the head over the
                 // next 0.4 s and vanish when they arrive.
                 var s = SignatureArt.EaseIn(Mathf.Clamp((hit - 0.22f) / 0.4f, 0f, 1f));

@@ -513,8 +513,8 @@ public sealed class UndergroundScene : CutawayScene
         // Even steps swing the legs toward the camera, odd steps away, which gives the run cycle.
         bool toCamera = (step % 2) == 0;
         Vector2 shadow = (feet + new Vector2(22f * s, 0)).Floor();
-        Vector2 octl = (new Vector2(24f * s, System.Math.Max(1f, 2f * s)));
-        pen.Oval(shadow, octl, Shadow with { A = .55f });
+        Vector2 shadowSize = (new Vector2(24f * s, System.Math.Max(1f, 2f * s)));
+        pen.Oval(shadow, shadowSize, Shadow with { A = .55f });
         // Hip back, shoulders ahead, one arm forward and one back.
         Vector2 hip = feet + new Vector2(0f, -12f * s) - new Vector2(0f, hop);
         int leg = System.Math.Max(1, (int)Mathf.Round(3.4f * s)), limb = System.Math.Max(1, (int)Mathf.Round(2.4f * s));
@@ -607,11 +607,11 @@ public sealed class UndergroundScene : CutawayScene
         float earth = C(HomeX1) + _c0.X + (C(Burrow1) * Math.Max(0f, t - Gone));
         // The hole stays put on the ground while the camera tracks, so it drifts back at Track1
         // per second.
-        Vector2 grave = C(HomeX1, Lane1) - new Vector2(C(Track1) * Math.Max(0f, t - Gone), 0f);
+        Vector2 hole = C(HomeX1, Lane1) - new Vector2(C(Track1) * Math.Max(0f, t - Gone), 0f);
         if (t >= Gone)
         {
             // The furrow from the hole to the ridge.
-            Furrow(pen, grave.X, Math.Min(earth - C(10f), w), ground, C(2.2f), cam);
+            Furrow(pen, hole.X, Math.Min(earth - C(10f), w), ground, C(2.2f), cam);
             // Once the ridge is 60 units past the right edge it is no longer drawn.
             if (earth < w + C(60f))
             {
@@ -669,7 +669,7 @@ public sealed class UndergroundScene : CutawayScene
             {
                 // The burst fades from full to nothing over its first .12 seconds.
                 float boom = 1f - (df / .12f);
-                _heap.Draw(c, Burst, (grave - new Vector2(0, C(10f))).Floor(), 48, false, 0, 96, Colors.White with { A = boom });
+                _heap.Draw(c, Burst, (hole - new Vector2(0, C(10f))).Floor(), 48, false, 0, 96, Colors.White with { A = boom });
             }
 
             for (int i = 0; i < 10; i++)
@@ -678,7 +678,7 @@ public sealed class UndergroundScene : CutawayScene
                 float spread = C((46 + (i * 7)) * 1f);
                 // Clods fly out to both sides, first rising, then falling under a pull of 150
                 // close units per second squared.
-                Vector2 at = grave + new Vector2(dir * (C(4f) + (spread * .4f * df)), -C(2f) - (spread * df) + (C(150f) * df * df));
+                Vector2 at = hole + new Vector2(dir * (C(4f) + (spread * .4f * df)), -C(2f) - (spread * df) + (C(150f) * df * df));
                 // Clods that fall back to the ground line are gone.
                 if (at.Y >= ground)
                 {
@@ -816,11 +816,11 @@ public sealed class UndergroundScene : CutawayScene
         float shake = _kind.Trio && t < 2.16f ? Mathf.Round(Mathf.Sin(t * 60f) * .6f) : 0;
         SideRival(pen, o + new Vector2(Track1, RivalX1 + Mathf.Round(Mathf.Sin((t * 18f) + 1f))), 1f, step + 1);
         SideRival(pen, o + new Vector2(262, RivalX1 + Mathf.Round(Mathf.Sin((t * 18f) + 2f))), 1f, step);
-        float popped = o.X + RidgeX(t);
+        float ridgeX = o.X + RidgeX(t);
         // The furrow runs up to the ridge, then to the hole.
         if (t < Pop)
         {
-            Furrow(pen, -2, popped - 12, ground, 1.5f, cam);
+            Furrow(pen, -2, ridgeX - 12, ground, 1.5f, cam);
         }
         else
         {
@@ -835,16 +835,16 @@ public sealed class UndergroundScene : CutawayScene
 
         if (t < Pop)
         {
-            Ridge(pen, c, popped, ground, 1.5f, t, true);
+            Ridge(pen, c, ridgeX, ground, 1.5f, t, true);
         }
 
         // The rival's hops, as the ridge passes and after the pop, and its flinch back at the pop.
         float squash = 0, pop = 0;
         // The rival hops as the ridge passes, in time with the bounce cue.
-        float boo = t - PassAt;
-        if (boo >= 0f && boo < Look)
+        float passed = t - PassAt;
+        if (passed >= 0f && passed < Look)
         {
-            squash = 7f * Mathf.Sin(Mathf.Pi * boo / Look);
+            squash = 7f * Mathf.Sin(Mathf.Pi * passed / Look);
         }
 
         float dm = t - Pop;

@@ -650,7 +650,7 @@ public sealed class ViceGripScene : CutawayScene
             var landD = new Vector2(throatR.X - 72, o.Y + Lane - 24 * s);
             Vector2 ballAt;
             float orbitA;
-            bool vicioso;
+            bool dizzy;
             if (t < Land)
             {
                 var k = (t - Release) / (Land - Release);
@@ -659,7 +659,7 @@ public sealed class ViceGripScene : CutawayScene
                 ballAt = throatR.Lerp(landD, k) + new Vector2(0, -224 * k * (1 - k));
                 // During flight the rival turns one full backward spin.
                 orbitA = ViceGripScene.HeldSpin + Lean(Release) - k * 2 * Mathf.Pi;
-                vicioso = false;
+                dizzy = false;
             }
             else
             {
@@ -671,20 +671,20 @@ public sealed class ViceGripScene : CutawayScene
                 // Once the bounce ends he is set upright at -π/2 instead of keeping the turn he
                 // had built up.
                 if (k >= 1) orbitA = -Mathf.Pi / 2;
-                vicioso = t >= Planted;
+                dizzy = t >= Planted;
             }
 
             ballAt.X -= drift;
             // The dizzy rival sits 10 px lower, to rest on the road.
-            if (vicioso) ballAt += new Vector2(0, 10);
-            DrawRival(p, ballAt.Floor(), s, 0, !vicioso, orbitA, vicioso);
+            if (dizzy) ballAt += new Vector2(0, 10);
+            DrawRival(p, ballAt.Floor(), s, 0, !dizzy, orbitA, dizzy);
             var j = (t - Land) / 0.4f;
             Puff(p, new Vector2(landD.X - drift, o.Y + Lane), 6, j, -1);
             Puff(p, new Vector2(landD.X - drift, o.Y + Lane), 5, j, 1);
             // The impact flash shows for the first 0.16 s after landing and fades out.
             if (j is >= 0 and < 0.4f)
                 _impact(c, new Vector2(landD.X - drift, o.Y + Lane - 8), 1 - j / 0.4f);
-            if (vicioso) _hit(c, ballAt + new Vector2(-14, -14), 6 + SignatureArt.Step(t, 8) % 3);
+            if (dizzy) _hit(c, ballAt + new Vector2(-14, -14), 6 + SignatureArt.Step(t, 8) % 3);
             var loose = (t - Release) / 0.25f;
             if (loose is < 1 and >= 0)
                 _megahorn(c, Turn(body + _gap[frame], head, lean), 4, 1 - loose);
@@ -694,9 +694,9 @@ public sealed class ViceGripScene : CutawayScene
         if (wild > 0)
             for (int i = 0; i < 14; i++)
             {
-                var fx = o.Y + 30 + SpeedFx.Hash(i, 71) * 96;
-                var fby = Mathf.PosMod(SpeedFx.Hash(i, 73) * _width2 - 400 * (t - ExitFrom), _width2);
-                p.Line(new Vector2(fby, fx).Floor(), new Vector2(fby + 10 + 16 * SpeedFx.Hash(i, 75), fx).Floor(), Dustmote with { A = 0.6f * Mathf.Min(1, wild) });
+                var dustY = o.Y + 30 + SpeedFx.Hash(i, 71) * 96;
+                var dustX = Mathf.PosMod(SpeedFx.Hash(i, 73) * _width2 - 400 * (t - ExitFrom), _width2);
+                p.Line(new Vector2(dustX, dustY).Floor(), new Vector2(dustX + 10 + 16 * SpeedFx.Hash(i, 75), dustY).Floor(), Dustmote with { A = 0.6f * Mathf.Min(1, wild) });
             }
 
         void _hit(CanvasItem ct, Vector2 at, int which)

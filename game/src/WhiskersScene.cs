@@ -1007,9 +1007,9 @@ public sealed class WhiskersScene : CutawayScene
         }
 
         Washing(pen, fb + 15f, fb + 315f, o.Y + Eaves + 6, 9, t, 1.25f, wind);
-        float physical = -pan;
-        board.DrawTexture(_front2, new Vector2(physical, 0));
-        var basket = new Vector2(o.X + BasketX + physical, o.Y + BasketY);
+        float frontX = -pan;
+        board.DrawTexture(_front2, new Vector2(frontX, 0));
+        var basket = new Vector2(o.X + BasketX + frontX, o.Y + BasketY);
         DrawBasket(pen, basket, true);
         // The basket front is drawn under the racer unless it is inside. Otherwise the front is
         // drawn after the racer below, so it appears to sit in the basket.
@@ -1022,7 +1022,7 @@ public sealed class WhiskersScene : CutawayScene
         Vector2 at = pose.at;
         float angle = pose.angle;
         bool reel = pose.reel;
-        Vector2 pos = (Vector2)o + at + new Vector2(physical, 0);
+        Vector2 pos = (Vector2)o + at + new Vector2(frontX, 0);
         int frame = reel ? SignatureArt.Step(t, 3) : SignatureArt.Step(t, 6);
         Rect2 box = Sprite.Bounds(frame);
         Vector2 baseAt = (pos - new Vector2(box.GetCenter().X, box.End.Y)).Floor();
@@ -1078,10 +1078,10 @@ public sealed class WhiskersScene : CutawayScene
             bool sock = !_look.Curls || pop != 2;
             float mid = sock ? Pose(Hops[pop]).at.X : Start + _look.Walk * (Hops[pop] - StageFrom);
             // Each rival crosses at 150 px/s, centred on the racer at its hop time.
-            Vector2 rat = (Vector2)o + new Vector2(mid + c * 150 + physical, 88 - (sock ? LeapFrog(c, box.Size.Y) : 0.0f));
-            if (!(rat.X < -30) && !(rat.X > _width2 + 30))
+            Vector2 rivalAt = (Vector2)o + new Vector2(mid + c * 150 + frontX, 88 - (sock ? LeapFrog(c, box.Size.Y) : 0.0f));
+            if (!(rivalAt.X < -30) && !(rivalAt.X > _width2 + 30))
             {
-                Runner(pen, rat, 1.2f, SignatureArt.Step(t, 12f) % 2, sock && Mathf.Abs(c) < HopTime ? 1 : 0);
+                Runner(pen, rivalAt, 1.2f, SignatureArt.Step(t, 12f) % 2, sock && Mathf.Abs(c) < HopTime ? 1 : 0);
             }
         }
 

@@ -512,8 +512,8 @@ namespace TorsaTec.Game
                 pos.Y += Mathf.Round(Close(4f) * u);
                 tilt = 0.12f * u;
             }
-            var sprF = Sprite.Bounds(frame2);
-            var hind = pos + new Vector2(sprF.GetCenter().X, sprF.End.Y);
+            var box2 = Sprite.Bounds(frame2);
+            var hind = pos + new Vector2(box2.GetCenter().X, box2.End.Y);
 
             if (_mane.Length > 0 && _mane[Mathf.PosMod(frame2, _mane.Length)] is Rect2 r0)
             {
@@ -555,7 +555,7 @@ namespace TorsaTec.Game
                 {
                     // Each ember cycles its life in 0.625 s, phase-shifted by its hash.
                     float life = Mathf.PosMod(t * 1.6f + SpeedFx.Hash(i, 8), 1f);
-                    var hoof = pos + new Vector2(sprF.End.X - sprF.Size.X * 0.4f, sprF.Position.Y + sprF.Size.Y * Stride)
+                    var hoof = pos + new Vector2(box2.End.X - box2.Size.X * 0.4f, box2.Position.Y + box2.Size.Y * Stride)
                         + new Vector2(-life * Close(150f), -life * Close(20f) + Close(12f) * (SpeedFx.Hash(i, 9) - 0.5f) * 2f);
                     // One ember in five skips each 1/12 s step, which makes the trail sparkle.
                     if ((SignatureArt.Step(t, 12f) + i) % 5 != 0) c.DrawRect(new Rect2(hoof.Floor(), Vector2.One * (life < 0.3f ? 2f : 1f)), _ramp[Math.Min(_ramp.Length - 1, 1 + i % 3)]);
@@ -697,11 +697,11 @@ namespace TorsaTec.Game
             float racerX = RacerX(t);
             float hook = run + racerX; // her position in run coordinates
             int frame = Frame(t);
-            var sprF = Sprite.Bounds(frame);
+            var box = Sprite.Bounds(frame);
             float flameK = SignatureArt.EaseOut((t - StageFrom) / 0.35f) * (0.75f + 0.25f * SignatureArt.EaseOut((t - Surge) / 0.40f));
 
             // Scorched lane and flame tongues left where her hind legs passed, smoke rising from the older ones.
-            float footX = hook + sprF.Position.X + sprF.Size.X * 0.30f, back = Mathf.Round(o.X + footX - run);
+            float footX = hook + box.Position.X + box.Size.X * 0.30f, back = Mathf.Round(o.X + footX - run);
             if (back > 0f) c.DrawRect(new Rect2(0, o.Y + Lane, back, 2), T(SignatureArt.Mix(TurfDark, ShadeDeep, 0.5f)));
             // Tongues sit on a 7 px grid in run coordinates, so each stays fixed to the ground as
             // the view scrolls; the grid starts 40 px behind the left edge.
@@ -723,18 +723,18 @@ namespace TorsaTec.Game
 
             // Shadow, trailing ghosts, the mane and the racer.
             float bob = Bob(t, 3f);
-            var pos = new Vector2(o.X + racerX, o.Y + Lane - sprF.End.Y - bob);
+            var pos = new Vector2(o.X + racerX, o.Y + Lane - box.End.Y - bob);
             var spr = _tone ? _sepia : Sprite;
-            c.DrawRect(new Rect2(o.X + racerX + sprF.Position.X + 6, o.Y + Lane, sprF.Size.X - 12, 2), T(TurfDark) with { A = 0.6f });
+            c.DrawRect(new Rect2(o.X + racerX + box.Position.X + 6, o.Y + Lane, box.Size.X - 12, 2), T(TurfDark) with { A = 0.6f });
             float finishB = 0.06f * SignatureArt.EaseIn((t - ExitFrom) / 0.15f);
-            var hindB = pos + new Vector2(sprF.GetCenter().X, sprF.End.Y);
+            var hindB = pos + new Vector2(box.GetCenter().X, box.End.Y);
             float stretch = Mathf.Clamp((t - ExitFrom) / 0.12f, 0f, 1f); // ghosts spread as she sprints off
             // Ghosts are skipped in the photo; older ghosts are fainter, at alpha 3/7, 2/7 and
             // 1/7.
             for (int i = 3; i >= 1 && stretch > 0f && !_tone; i--)
                 spr.DrawTurned(c, frame, pos - new Vector2(i * 26 * stretch, 0), new Color(1, 1, 1, (4 - i) / 7f), finishB, hindB - new Vector2(i * 26 * stretch, 0));
             int spark = SignatureArt.Step(t - Surge, 12f);
-            if (t >= Surge && spark < 3 && !_tone) _fire.Draw(c, 40 + spark, (pos + new Vector2(sprF.Position.X + sprF.Size.X * 0.25f, sprF.GetCenter().Y)).Floor(), 48);
+            if (t >= Surge && spark < 3 && !_tone) _fire.Draw(c, 40 + spark, (pos + new Vector2(box.Position.X + box.Size.X * 0.25f, box.GetCenter().Y)).Floor(), 48);
             Mane(pen, frame, pos, flameK, 1f + 0.25f * SignatureArt.EaseIn((t - ExitFrom) / 0.20f), t, _tone ? _sepiaRamp : _ramp);
             spr.DrawTurned(c, frame, pos, Colors.White, finishB, hindB);
             if (t >= StageFrom && t < 1.13f) Sprite.DrawTurned(c, frame, pos, new Color(1, 1, 1, Bright(0.5f)), finishB, hindB, additive: true);
@@ -744,7 +744,7 @@ namespace TorsaTec.Game
             if (spin < 0.35f && !_tone)
                 foreach (float h in new[] { 0.28f, 0.74f })
                 {
-                    var pebble = new Vector2(pos.X + sprF.Position.X + sprF.Size.X * h, o.Y + Lane);
+                    var pebble = new Vector2(pos.X + box.Position.X + box.Size.X * h, o.Y + Lane);
                     for (int i = 0; i < 5; i++)
                     {
                         float ang = Mathf.Pi * (StageFrom + 0.35f * SpeedFx.Hash(i, SignatureArt.Step(t, 30f)));
