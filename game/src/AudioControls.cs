@@ -139,17 +139,17 @@ public partial class AudioControls : HBoxContainer
         _music.TooltipText = AudioSettings.Music ? GameText.Get("race.audio.music-on") : GameText.Get("race.audio.music-off");
     }
 
-    /// <summary>The theme's own looks: a field box's well, the pressed button's grabbie.</summary>
+    /// <summary>The theme's own looks: a field box's well, the pressed button's box.</summary>
     private void StyleSlider()
     {
         var well = GetThemeStylebox("normal", "LineEdit");
-        var grabbie = GetThemeStylebox("pressed", "Button");
+        var pressed = GetThemeStylebox("pressed", "Button");
         var gold = GetThemeColor("caret_color", "LineEdit");
         var ink = GetThemeColor("font_color", "Button");
 
         _volume.AddThemeStyleboxOverride("slider", Thin(well));
-        _volume.AddThemeStyleboxOverride("grabber_area", Thin(grabbie));
-        _volume.AddThemeStyleboxOverride("grabber_area_highlight", Thin(grabbie));
+        _volume.AddThemeStyleboxOverride("grabber_area", Thin(pressed));
+        _volume.AddThemeStyleboxOverride("grabber_area_highlight", Thin(pressed));
 
         _volume.AddThemeIconOverride("grabber", Knob(ink, gold));
         _volume.AddThemeIconOverride("grabber_highlight", Knob(gold, ink));

@@ -270,9 +270,9 @@ public static class CampCards
         row.AddChild(l);
         // Only the lines after the first line of SessionTip are shown here. A tip with no newline
         // leaves an empty label, and that label is still added under the row.
-        Label anatomy = CareerTheme.Text(string.Join("\n", CareerCardLook.SessionTip(cards).Split('\n').Skip(1)),
+        Label detail = CareerTheme.Text(string.Join("\n", CareerCardLook.SessionTip(cards).Split('\n').Skip(1)),
             CareerTheme.LabelSemi, 14, CareerTheme.Muted);
-        anatomy.AutowrapMode = TextServer.AutowrapMode.WordSmart;
-        into.AddChild(anatomy);
+        detail.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        into.AddChild(detail);
     }
 }

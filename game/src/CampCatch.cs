@@ -143,7 +143,7 @@ public partial class CampCatch : Control
         var rule = Run.Content.WildRules.Tier(c.Rarity);
         var shown = rule == null ? null : CareerShown.Shown(rule);
         var label = (shown ?? c.Rarity).ToUpperInvariant();
-        var css = (sp != null ? GameText.Name(sp) : c.Name).ToUpperInvariant();
+        var caught = (sp != null ? GameText.Name(sp) : c.Name).ToUpperInvariant();
         // A shiny non-visitor shows the shiny word in place of the rarity; a visitor shows its own
         // label and gets a plain rarity chip below unless it is shiny.
         var tag = Visitor ? CareerVisitLook.Label(c) : c.Shiny ? GameText.Get("camp.word.shiny") : label;
@@ -165,8 +165,8 @@ public partial class CampCatch : Control
         which.AddChild(CareerTheme.Text(GameText.Format(spot.Length > 0 ? "camp.catch.level-where" : "camp.word.level",
             CampExplain.Args(("level", c.Level), ("where", spot))), CareerTheme.Label, 15, CareerTheme.Muted));
         var title = CareerTheme.Text(Visitor
-            ? GameText.Format("camp.catch.title", CampExplain.Args(("name", css)))
-            : GameText.Format("camp.catch.title-word", CampExplain.Args(("word", CareerLureLook.Word(c.Source, c.Shiny)), ("name", css))), CareerTheme.Display, 32);
+            ? GameText.Format("camp.catch.title", CampExplain.Args(("name", caught)))
+            : GameText.Format("camp.catch.title-word", CampExplain.Args(("word", CareerLureLook.Word(c.Source, c.Shiny)), ("name", caught))), CareerTheme.Display, 32);
         CareerTheme.Fit(title, 520, 32, 22);
         col.AddChild(title);
 
@@ -220,7 +220,7 @@ public partial class CampCatch : Control
         }
         var how = c.How switch
         {
-            "friend" => GameText.Format("camp.catch.throw.friend", CampExplain.Args(("name", css))),
+            "friend" => GameText.Format("camp.catch.throw.friend", CampExplain.Args(("name", caught))),
             "join" => GameText.Get("camp.catch.throw.join"),
             "egg" => GameText.Get("camp.catch.throw.egg"),
             "event" => GameText.Get("camp.catch.throw.event"),

@@ -282,8 +282,8 @@ public static class CampExplain
             adds = GameText.Format("camp.tip.partner.adds", Args(("pct", Pct(view.TrainingH))));
         var backsTo = new[] { CareerCardLook.RaisedLine(view, run.Pack), CareerCardLook.EvolvesLine(view, run.Content, run.Pack) }.Where(w => w is not null);
         string grows = string.Concat(backsTo.Select(w => " " + w + "."));
-        if (CareerCardLook.BoostLine(view) is { } hungry)
-            grows += " " + CareerCardLook.Plain(hungry);
+        if (CareerCardLook.BoostLine(view) is { } boost)
+            grows += " " + CareerCardLook.Plain(boost);
         var gauge = Args(("gauge", bond), ("max", p.Bond.Max), ("level", run.Deck[j].BondLevel));
         return new PartnerWords(
             TurnsUp: GameText.Format("camp.tip.partner.turns-up", Args(("facility", CareerShown.Shown(focus)))),

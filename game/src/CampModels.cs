@@ -178,11 +178,11 @@ public static class CampRowModel
         // The energy after the action is held within 0 to the energy maximum. With 90 of 100
         // energy and a cost of +30, it shows 100.
         int after = Math.Clamp(state.Energy + cost, 0, state.EnergyMax);
-        var evolvers = o.Partners.Where(p => p.Hint).Select(p => p.Name).ToList();
+        var hints = o.Partners.Where(p => p.Hint).Select(p => p.Name).ToList();
 
         return new CampPreview(
             o.Action, o.Gains, o.BondGains, o.BondMultiplier, cost, after, o.FailPercent,
-            o.SkillPoints, o.Evolves, o.Cures, evolvers,
+            o.SkillPoints, o.Evolves, o.Cures, hints,
             o.Action.Kind == ActionKind.Train ? o.Action.Facility : null);
     }
 

@@ -200,10 +200,10 @@ public partial class CampMon : Node2D
         int unit = PixelScale;
 
         // Offset that puts the body back on the pixel grid.
-        var atv = Position / unit;
+        var grid = Position / unit;
         // With pixel mode on, `at` is the gap from the true position to the nearest grid point,
         // added to every drawn shape. Example: scale 2 and x 7 gives 8 - 7 = 1.
-        var at = PixelCanvas.On ? atv.Round() * unit - Position : Vector2.Zero;
+        var at = PixelCanvas.On ? grid.Round() * unit - Position : Vector2.Zero;
         var raise = PixelCanvas.On ? Mathf.Round(Lift / unit) * unit : Lift;
 
         var pen = new PixelPen(this, PixelCanvas.On ? unit : 1, at);
@@ -299,9 +299,9 @@ public partial class CampMon : Node2D
             if (GaugeRole is { } role)
             {
                 // The swatch sits one unit-gap to the left of the bar and shares its height.
-                var school = new Rect2(bar.Position - new Vector2(5 * unit, 0), new Vector2(4 * unit, bar.Size.Y));
-                DrawRect(school.Grow(unit), frame);
-                DrawRect(school, role);
+                var swatch = new Rect2(bar.Position - new Vector2(5 * unit, 0), new Vector2(4 * unit, bar.Size.Y));
+                DrawRect(swatch.Grow(unit), frame);
+                DrawRect(swatch, role);
             }
 
             DrawRect(bar, new Color(0.12f, 0.16f, 0.27f, 0.75f));

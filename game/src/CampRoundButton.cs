@@ -165,12 +165,12 @@ public partial class CampRoundButton : Control
         {
             // The big key is drawn as one stack, bottom up: the glow, the drop under it, the white
             // rim, the accent ring and the face.
-            Color ochre = CareerTheme.Accent;
-            DrawCircle(Size / 2, r + 10 * K, new Color(ochre, _on ? .22f : .10f));
+            Color accent = CareerTheme.Accent;
+            DrawCircle(Size / 2, r + 10 * K, new Color(accent, _on ? .22f : .10f));
             DrawCircle(Size / 2 + new Vector2(0, 6 * K), r, new Color(Shade, .28f));
             DrawCircle(c, r, Colors.White);
-            fill = _on ? CareerTheme.FillFor(ochre) : new Color("7a86a0");
-            DrawCircle(c, r - 5 * K, _on ? ochre : fill.Lightened(.15f));
+            fill = _on ? CareerTheme.FillFor(accent) : new Color("7a86a0");
+            DrawCircle(c, r - 5 * K, _on ? accent : fill.Lightened(.15f));
             DrawCircle(c + new Vector2(0, 4 * K), r - 7 * K, fill);
             done = onInk = Colors.White;
         }

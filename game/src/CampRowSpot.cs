@@ -168,11 +168,11 @@ public partial class CampRowSpot : Control
 		// Stats for points (advance.svg): a small gold outer spot marks it, so it
 		// is visible before the run and not only found at the final reckoning.
 		_most = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false, ZIndex = 1 };
-		var market = CareerTheme.Box(new Color("f2b600"), null, Mathf.RoundToInt(7 * K), 0, false, 99);
-		market.ShadowColor = new Color(0.12f, 0.16f, 0.27f, 0.2f);
-		market.ShadowOffset = new Vector2(0, 2 * K);
-		market.ShadowSize = 1;
-		_most.AddThemeStyleboxOverride("panel", market);
+		var box = CareerTheme.Box(new Color("f2b600"), null, Mathf.RoundToInt(7 * K), 0, false, 99);
+		box.ShadowColor = new Color(0.12f, 0.16f, 0.27f, 0.2f);
+		box.ShadowOffset = new Vector2(0, 2 * K);
+		box.ShadowSize = 1;
+		_most.AddThemeStyleboxOverride("panel", box);
 		_most.AddChild(CareerTheme.Text(GameText.Get("camp.row.points-most").ToUpperInvariant(),
 			CareerTheme.Label, SmallSize - 1, new Color("1f2a44")));
 		AddChild(_most);

@@ -330,10 +330,10 @@ public partial class CampShop : Control
         KeywordLine pointsLabel = Line(GameText.Get("shop.points"), CareerTheme.Label, 17, CareerTheme.Muted);
         pointsLabel.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         wallet.AddChild(pointsLabel);
-        Color asset = CareerTheme.GoldText;
-        _points = CareerTheme.Text("", CareerTheme.Data, 38, asset);
+        Color gold = CareerTheme.GoldText;
+        _points = CareerTheme.Text("", CareerTheme.Data, 38, gold);
         wallet.AddChild(_points);
-        Label unit = CareerTheme.Text(GameText.Get("camp.shop.sp"), CareerTheme.Label, 18, asset);
+        Label unit = CareerTheme.Text(GameText.Get("camp.shop.sp"), CareerTheme.Label, 18, gold);
         unit.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         wallet.AddChild(unit);
 
@@ -844,12 +844,12 @@ public partial class CampShop : Control
             return;
         }
 
-        Color direction = worthValue > 0 ? CareerTheme.Readable(CareerTheme.Good) : worthValue < 0 ? CareerTheme.Readable(CareerTheme.Bad) : CareerTheme.Muted;
+        Color worthColor = worthValue > 0 ? CareerTheme.Readable(CareerTheme.Good) : worthValue < 0 ? CareerTheme.Readable(CareerTheme.Bad) : CareerTheme.Muted;
 
         // Worded from this row's own effect, so each way of helping says what it does.
         EffectWay way = j.Effect?.Way ?? EffectWay.Own;
         KeywordArgs args = ShopWords.WorthArgs(worthValue, j.Effect, racedAs, j.Item.Skill.Speed);
-        cell.AddChild(new KeywordLink { Id = "worth", Words = GameText.Format(ShopWords.WorthNumberKey(worthValue, way), args), Ink = direction, Font = CareerTheme.Data, FontSize = CareerTheme.Size(WorthSize), Context = new KeywordContext(id => id == "worth" ? args : null) });
+        cell.AddChild(new KeywordLink { Id = "worth", Words = GameText.Format(ShopWords.WorthNumberKey(worthValue, way), args), Ink = worthColor, Font = CareerTheme.Data, FontSize = CareerTheme.Size(WorthSize), Context = new KeywordContext(id => id == "worth" ? args : null) });
         Label words = CareerTheme.Text(GameText.Format(ShopWords.WorthWordsKey(worthValue, way), args), CareerTheme.Label, 14, CareerTheme.Muted);
         words.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         cell.AddChild(words);

@@ -358,9 +358,9 @@ public partial class CareerCamp
             owner._evolutionShown = step.offer.Turn;
             // EverstoneHeld is read before and after the bot's Evolve choice. botHolds is true
             // only when the bot stops the evolution and the stone was newly held by that choice.
-            var stoned = owner._run.EverstoneHeld;
+            var heldBefore = owner._run.EverstoneHeld;
             step.botStops = owner._policy != null && CareerPolicies.Evolve(owner._run, owner._policy) != null;
-            step.botHolds = step.botStops && !stoned && owner._run.EverstoneHeld;
+            step.botHolds = step.botStops && !heldBefore && owner._run.EverstoneHeld;
             Pause(step.Guide);
         }
 

@@ -646,8 +646,8 @@ public partial class CareerCamp : Control
 			_goalCard.ForcePose(3);
 			await ToSignal(GetTree().CreateTimer(4.5), SceneTreeTimer.SignalName.Timeout);
 
-			var towel = GetTree().CreateTimer(60);
-			_goalCard.ShowRoom(towel);
+			var timer = GetTree().CreateTimer(60);
+			_goalCard.ShowRoom(timer);
 			await ToSignal(GetTree().CreateTimer(1.5), SceneTreeTimer.SignalName.Timeout);
 
 			// The card is checked again and shows the success.

@@ -141,7 +141,7 @@ public partial class CareerCamp : Control
     {
         var pages = new List<ChanseyPage>();
         var values = new Dictionary<string, string> { ["racer"] = RacerName };
-        var lay = _content.Rules.Facilities;
+        var facilities = _content.Rules.Facilities;
         switch (key)
         {
             case "tired":
@@ -177,13 +177,13 @@ public partial class CareerCamp : Control
             case "partner":
             {
                 var spot = _preview?.Layout.FirstOrDefault(s => s.Facility != null);
-                int on = spot == null ? -1 : Array.FindIndex(lay, f => f.Key == spot.Facility);
+                int on = spot == null ? -1 : Array.FindIndex(facilities, f => f.Key == spot.Facility);
                 // This needs a spot with a partner and a facility that exists both in the rules
                 // and among the spots on screen. If either is missing, the tip shows nothing.
                 if (spot == null || on < 0 || on >= _spots.Count) break;
                 values["partner"] = SpeciesOrNull(spot.Species) is { } met
                     ? GameText.Name(met) : spot.Name;
-                values["facility"] = CareerShown.Shown(lay[on]);
+                values["facility"] = CareerShown.Shown(facilities[on]);
                 pages.Add(Shown(GameText.Get("guide.tip.partner"), "Happy",
                     [_spots[on].FirstFace ?? (Control)_spots[on]],
                     true, false, values: values));
@@ -208,13 +208,13 @@ public partial class CareerCamp : Control
                 var meet = _preview?.Options
                     .Where(x => x.Action.Kind == ActionKind.Train && x.BondMultiplier > 100)
                     .MaxBy(x => x.BondMultiplier);
-                int on = meet == null ? -1 : Array.FindIndex(lay, f => f.Key == meet.Action.Facility);
+                int on = meet == null ? -1 : Array.FindIndex(facilities, f => f.Key == meet.Action.Facility);
                 var spot = on < 0 ? null : meet.Bonded.FirstOrDefault();
                 if (spot == null || on >= _spots.Count) break;
                 values["partner"] = SpeciesOrNull(spot.Species) is { } met
                     ? GameText.Name(met)
                     : spot.Name;
-                values["facility"] = CareerShown.Shown(lay[on]);
+                values["facility"] = CareerShown.Shown(facilities[on]);
                 pages.Add(Shown(GameText.Get("guide.tip.rainbow"), "Joyous",
                     [_spots[on]], true, false, () => Choose(meet.Action), values: values));
                 break;
@@ -229,8 +229,8 @@ public partial class CareerCamp : Control
             case "place-level":
             {
                 int place = GuideFacts.LeveledPlace(_run);
-                if (place < 0 || place >= _spots.Count || place >= lay.Length) break;
-                values["facility"] = CareerShown.Shown(lay[place]);
+                if (place < 0 || place >= _spots.Count || place >= facilities.Length) break;
+                values["facility"] = CareerShown.Shown(facilities[place]);
                 values["level"] = GuideFacts.PlaceLevelOf(_run, place)
                     .ToString(CultureInfo.InvariantCulture);
                 values["every"] = _content.Rules.FacilityLevels.Every
@@ -246,7 +246,7 @@ public partial class CareerCamp : Control
                 // The catch tip only comes up when the preview has a wild tag, so the tag is read
                 // without a null check.
                 var tag = _preview.Wild;
-                int on = Array.FindIndex(lay, f => f.Key == tag.Facility);
+                int on = Array.FindIndex(facilities, f => f.Key == tag.Facility);
                 var targets = on >= 0 && on < _spots.Count
                     && _spots[on].Badge is { } badge
                     ? new Control[] { badge } : new Control[] { _wildTag, _wildHit };
@@ -306,8 +306,8 @@ public partial class CareerCamp : Control
                 // The stat pages need no facility. The training pages need at least one facility
                 // and one spot, and the worked-number page needs a preview offer for the first
                 // facility.
-                if (lay.Length == 0 || first == null) break;
-                var facility = lay[0];
+                if (facilities.Length == 0 || first == null) break;
+                var facility = facilities[0];
                 var action = CareerAction.Train(facility.Key);
                 var offer = _preview?.Options
                     .FirstOrDefault(x => x.Action == action);

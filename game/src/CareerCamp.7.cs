@@ -424,7 +424,7 @@ public partial class CareerCamp : Control
         _pointer = new CampPointer { Position = new Vector2(700, 470) };
         layer.AddChild(_pointer);
         var ab = _run!.Species.Abilities.FirstOrDefault(x => !x.Hidden);
-        string stx = Hud.StyleName(_run.BuildStyle).ToUpperInvariant() +
+        string style = Hud.StyleName(_run.BuildStyle).ToUpperInvariant() +
             (_run.StyleGradeOf(_run.BuildStyle) is {} sg ? $" · {sg}" : "");
         string? skill = _run.State.Skills.Select(k => CareerCardLook.SkillName(_run.Pack, k)).FirstOrDefault(n => n != null);
         string? partner = _run.Deck.Count > 1 ? _run.Partner(1).Name : null;

@@ -220,9 +220,9 @@ public static class CareerCoachLook {
 		// the tip says so.
 		if (h.Teaches == null) {
 			// Pre-r132 saves kept no assignment
-			var archive = Text(GameText.Get("coach.hall.not-picked"), LabelSemi, 14, Muted);
-			archive.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-			row.AddChild(archive);
+			var notPicked = Text(GameText.Get("coach.hall.not-picked"), LabelSemi, 14, Muted);
+			notPicked.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+			row.AddChild(notPicked);
 			tip += " " + GameText.Get("coach.hall.old");
 		}
 		if (h.CoachList.Count > 0) {

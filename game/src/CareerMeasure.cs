@@ -186,7 +186,7 @@ public static class CareerMeasure
                     foreach (var (text, size) in words.Drawn)
                         if (text.Trim().Length > 0)
                             texts.Add((size * local, $"{c.GetType().Name} draws '{Clip(text)}' {size}px"));
-                bool Wordsful()
+                bool ShowsWords()
                 {
                     // Unlike the text checks above, this counts any non-empty text, even text that
                     // is only whitespace.
@@ -198,7 +198,7 @@ public static class CareerMeasure
                 }
                 // Controls inside a scroll container are left out, because scrolling can bring
                 // them inside the safe area.
-                if (hasSafe && !popup && (Acts(c) || Wordsful()) && !InScroll(c))
+                if (hasSafe && !popup && (Acts(c) || ShowsWords()) && !InScroll(c))
                     if (r.Position.X < safe.Position.X - 1f || r.End.X > safe.End.X + 1f ||
                         r.Position.Y < safe.Position.Y - 1f || r.End.Y > safe.End.Y + 1f)
                         unsafeOnes.Add($"{c.GetType().Name} '{Words(c)}' {r.Position.X * pt:0},{r.Position.Y * pt:0} {width:0}x{height:0} pt");

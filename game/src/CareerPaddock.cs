@@ -979,13 +979,13 @@ public partial class CareerPaddock : Control
         };
         race.AddThemeFontOverride("font", CareerTheme.Display);
         race.AddThemeFontSizeOverride("font_size", CareerTheme.Size(phone ? F(26) : 30));
-        var fadius = (int)P(10);
-        var fnormal = CareerTheme.Box(CareerTheme.AccentFill, null, 14, 0, true, fadius);
-        Shadow(fnormal);
-        race.AddThemeStyleboxOverride("normal", fnormal);
-        race.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), TalkLook.Ink, 14, 0, true, fadius));
-        race.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), null, 14, 0, true, fadius));
-        race.AddThemeStyleboxOverride("hover_pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), null, 14, 0, true, fadius));
+        var radius = (int)P(10);
+        var normalBox = CareerTheme.Box(CareerTheme.AccentFill, null, 14, 0, true, radius);
+        Shadow(normalBox);
+        race.AddThemeStyleboxOverride("normal", normalBox);
+        race.AddThemeStyleboxOverride("hover", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.07f), TalkLook.Ink, 14, 0, true, radius));
+        race.AddThemeStyleboxOverride("pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), null, 14, 0, true, radius));
+        race.AddThemeStyleboxOverride("hover_pressed", CareerTheme.Box(CareerTheme.AccentFill.Darkened(0.15f), null, 14, 0, true, radius));
         foreach (var c in new[] { "font_color", "font_hover_color", "font_pressed_color", "font_hover_pressed_color", "font_focus_color" })
             race.AddThemeColorOverride(c, CareerTheme.OnAccent);
         // The race button sits in the bottom-right corner of the area.
@@ -1396,16 +1396,16 @@ public partial class CareerPaddock : Control
         body.OffsetRight = -P(10);
         button.AddChild(body);
         var nameSize = F(13);
-        var shpLabel = CareerTheme.Text(herb == null ? GameText.Format("paddock.calm.herb-out", new KeywordArgs().Set("item", herbName)) : GameText.Format(held ? "paddock.calm.herb-held" : "paddock.calm.herb-hold", new KeywordArgs().Set("item", herbName)),
+        var herbLabel = CareerTheme.Text(herb == null ? GameText.Format("paddock.calm.herb-out", new KeywordArgs().Set("item", herbName)) : GameText.Format(held ? "paddock.calm.herb-held" : "paddock.calm.herb-hold", new KeywordArgs().Set("item", herbName)),
             CareerTheme.Label, nameSize, herb == null ? TalkLook.Muted : TalkLook.Ink);
-        shpLabel.ClipText = true;
-        shpLabel.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
-        body.AddChild(shpLabel);
-        var shpSub = CareerTheme.Text(herb == null ? GameText.Get("paddock.herb.none") : GameText.Get(held ? "paddock.calm.herb-held-does" : "paddock.calm.herb-does"),
+        herbLabel.ClipText = true;
+        herbLabel.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        body.AddChild(herbLabel);
+        var herbSub = CareerTheme.Text(herb == null ? GameText.Get("paddock.herb.none") : GameText.Get(held ? "paddock.calm.herb-held-does" : "paddock.calm.herb-does"),
             CareerTheme.LabelSemi, F(11), held ? TalkLook.Ink : TalkLook.Muted);
-        shpSub.ClipText = true;
-        shpSub.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
-        body.AddChild(shpSub);
+        herbSub.ClipText = true;
+        herbSub.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
+        body.AddChild(herbSub);
         if (herb != null)
             button.Pressed += () => SetHerb(!held);
         InfoTips.Attach(button, () => PaddockText.Herb(Run.Pack, herb, herb != null ? Run.HeldCount(herb) : 0, held));

@@ -120,9 +120,9 @@ public partial class CareerRainbowPortrait : Godot.Control
             // side. A 40 px art at Side 128 gives 116/40 = 2, so 80 px; art larger than 116 still
             // draws at 1 and overflows the well.
             int scale = System.Math.Max(1, (int)((Side - 12) / System.Math.Max(sz.X, sz.Y)));
-            Godot.Vector2 dsz = sz * scale;
+            Godot.Vector2 drawn = sz * scale;
             // Centring splits the leftover evenly: (128 - 80) / 2 puts the 80 px art at 24,24.
-            DrawTextureRect(Art, new Godot.Rect2((rect.Size - dsz) / 2f, dsz), false);
+            DrawTextureRect(Art, new Godot.Rect2((rect.Size - drawn) / 2f, drawn), false);
         }
         if (Gold)                                       // earned: the gold frame (two-tone edge)
         {

@@ -202,9 +202,9 @@ public static class CareerRainbowLook
             int until = (partners.Bond.BondTrainingAt - gauge + partners.Bond.PerSession - 1) / Math.Max(1, partners.Bond.PerSession);
             reading = GameText.Format("rainbow.partner.soon", until, CareerTheme.Args(("from", partners.Bond.BondTrainingAt.ToString()), ("facility", CareerShown.Shown(specialty)), ("bonus", CardView.Percent(view.BondTrainingH))));
         }
-        string care = string.Join("\n", CareerCardLook.StoryTip(view, run.Pack, run.StoryGiven(index)));
+        string story = string.Join("\n", CareerCardLook.StoryTip(view, run.Pack, run.StoryGiven(index)));
         // Empty tips are dropped so the card never ends on a blank line.
-        var lines = new[] { CareerCardLook.Tip(view, run.Pack, run.Content), care }.Where(w => w.Length > 0);
+        var lines = new[] { CareerCardLook.Tip(view, run.Pack, run.Content), story }.Where(w => w.Length > 0);
         string tip = string.Join("\n", lines);
         return tip.Length > 0 ? $"{head}\n{reading}\n{tip}" : $"{head}\n{reading}";
     }

@@ -76,8 +76,8 @@ public partial class CareerScreen : Control
         _portrait.Texture = CareerArt.Portrait(species, _run.Start.Shiny);
         _portraitFrame.AddThemeStyleboxOverride("panel", CareerTheme.Box(CareerTheme.Inset, kind, 2, 2, false, 8));
         // A shiny trainee's name carries the shiny prefix.
-        var fronting = _run.Start.Shiny ? CareerScreenWords.ShinyName(GameText.Name(species)) : GameText.Name(species);
-        _name.Text = fronting.ToUpperInvariant();
+        var shownName = _run.Start.Shiny ? CareerScreenWords.ShinyName(GameText.Name(species)) : GameText.Name(species);
+        _name.Text = shownName.ToUpperInvariant();
         FitName(); // one line, shrink to fit
         _name.AddThemeColorOverride("font_shadow_color", CareerTheme.Skin.Light ? new Color(kind, 0.35f) : kind.Darkened(0.2f));
         _name.AddThemeConstantOverride("shadow_offset_x", 0);

@@ -493,24 +493,24 @@ public partial class CareerScreen
         {
             // The stone-use cases come before the plain evolution ones; otherwise the plain cases
             // would match first and ask the policy about cancelling.
-            case CareerEvolutionPanel tinker when tinker.Use != null && _momentStep == 0 && _momentClock >= shown:
+            case CareerEvolutionPanel usePanel when usePanel.Use != null && _momentStep == 0 && _momentClock >= shown:
                 if (MomentShot("use"))
                 {
                     return;
                 }
 
                 // A stone's use: shown a beat, then accepted.
-                tinker.Light(false, false);
+                usePanel.Light(false, false);
                 _momentStep = 1;
                 _momentClock = 0;
                 break;
-            case CareerEvolutionPanel tinker when tinker.Use != null && _momentStep == 1 &&
+            case CareerEvolutionPanel usePanel when usePanel.Use != null && _momentStep == 1 &&
                     _momentClock >= pace * 0.6:
-                tinker.Decide(false, false);
+                usePanel.Decide(false, false);
                 _momentStep = 2;
                 _momentClock = 0;
                 break;
-            case CareerEvolutionPanel tinker when tinker.Use != null && _momentStep == 2 && _momentClock >= shown:
+            case CareerEvolutionPanel usePanel when usePanel.Use != null && _momentStep == 2 && _momentClock >= shown:
                 if (MomentShot("use-result"))
                 {
                     return;
@@ -518,28 +518,28 @@ public partial class CareerScreen
 
                 if (_momentClock >= pace)
                 {
-                    tinker.Close();
+                    usePanel.Close();
                 }
 
                 break;
-            case CareerEvolutionPanel tinker when _momentStep == 0 && _momentClock >= shown:
+            case CareerEvolutionPanel usePanel when _momentStep == 0 && _momentClock >= shown:
                 if (MomentShot("evolution"))
                 {
                     return;
                 }
 
-                _botCancels = _policy!.CancelsEvolution(_run, tinker.Offer);
-                _botEverstone = _botCancels && tinker.Offer.Everstone != null && _policy.HoldsEverstone(_run, tinker.Offer);
-                tinker.Light(_botCancels, _botEverstone);
+                _botCancels = _policy!.CancelsEvolution(_run, usePanel.Offer);
+                _botEverstone = _botCancels && usePanel.Offer.Everstone != null && _policy.HoldsEverstone(_run, usePanel.Offer);
+                usePanel.Light(_botCancels, _botEverstone);
                 _momentStep = 1;
                 _momentClock = 0;
                 break;
-            case CareerEvolutionPanel tinker when _momentStep == 1 && _momentClock >= pace * 0.6:
-                tinker.Decide(_botCancels, _botEverstone);
+            case CareerEvolutionPanel usePanel when _momentStep == 1 && _momentClock >= pace * 0.6:
+                usePanel.Decide(_botCancels, _botEverstone);
                 _momentStep = 2;
                 _momentClock = 0;
                 break;
-            case CareerEvolutionPanel tinker when _momentStep == 2 && _momentClock >= shown:
+            case CareerEvolutionPanel usePanel when _momentStep == 2 && _momentClock >= shown:
                 if (MomentShot("evolution-result"))
                 {
                     return;
@@ -547,7 +547,7 @@ public partial class CareerScreen
 
                 if (_momentClock >= pace)
                 {
-                    tinker.Close();
+                    usePanel.Close();
                 }
 
                 break;

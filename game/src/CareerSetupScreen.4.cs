@@ -127,13 +127,13 @@ public partial class CareerSetupScreen
 	// and how many eggs are boxed. Choosing it opens the egg box.
 	private Control EggButton(CareerEgg egg, int boxed)
 	{
-		var chick = CareerTheme.Readable(CareerEggLook.Hatched);
+		var hatched = CareerTheme.Readable(CareerEggLook.Hatched);
 		var card = new CareerCard { SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, CustomMinimumSize = new Vector2(0, CareerTheme.Tap(34)) };
 		var row = CardRow(card, 4);
 		row.AddThemeConstantOverride("separation", 6);
 		// With no parked egg the plain look is drawn at half alpha, marking it as a placeholder.
 		row.AddChild(new CareerEggIcon { Look = egg != null ? CareerEggLook.Of(_pack, egg.Species) : CareerEggLook.Plain, CustomMinimumSize = new Vector2(15, 18), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, Modulate = egg != null ? Colors.White : new Color(1, 1, 1, 0.5f) });
-		var what = CareerTheme.Text(egg != null ? GameText.Format("setup.screen.carries.egg", new KeywordArgs().Set("species", GameText.SpeciesName(_pack, egg.Species).ToUpperInvariant())) : GameText.Get("setup.screen.carries.no-egg"), CareerTheme.Label, 15, egg != null ? chick : CareerTheme.Muted);
+		var what = CareerTheme.Text(egg != null ? GameText.Format("setup.screen.carries.egg", new KeywordArgs().Set("species", GameText.SpeciesName(_pack, egg.Species).ToUpperInvariant())) : GameText.Get("setup.screen.carries.no-egg"), CareerTheme.Label, 15, egg != null ? hatched : CareerTheme.Muted);
 		what.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
 		row.AddChild(what);
 		// The inherited chips follow the name, moved out of their flow container into a plain row.

@@ -79,8 +79,8 @@ public partial class CareerSetupScreen
 			var opening = TorsaTec.Career.CareerSetup.IsFirstCareer(_content, _collection);
 			_goalsSub.Text = CareerSetupGoals.Sub(_content, _pack, rs, Difficulty, opening);
 			// The button says how many goals there are to show.
-			var golden = _content.ForRacer(rs.Key).Scenario.Goals.Count();
-			_goalsAllButton.Text = _goalsAll ? GameText.Get("career.goals.fewer") : GameText.Format("career.goals.all", new KeywordArgs().Set("count", golden.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+			var goalCount = _content.ForRacer(rs.Key).Scenario.Goals.Count();
+			_goalsAllButton.Text = _goalsAll ? GameText.Get("career.goals.fewer") : GameText.Format("career.goals.all", new KeywordArgs().Set("count", goalCount.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 			_goalsBody.AddChild(CareerSetupGoals.For(_content, _pack, rs, _goalsAll, Difficulty, opening));
 		}
 

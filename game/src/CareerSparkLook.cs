@@ -278,13 +278,13 @@ public static class CareerSparkLook
                 GreenOff.OwnLine => GameText.Get("coach.spark.line.signature-own"),
                 _ => GameText.Get("coach.spark.line.signature-before"),
             });
-        var were = sparks.Where(s => s.Kind == SparkKind.Skill).ToList();
-        if (were.Count > 0)
+        var skillSparks = sparks.Where(s => s.Kind == SparkKind.Skill).ToList();
+        if (skillSparks.Count > 0)
         {
             // The chance of a plain skill spark, a gold one and the favourite, each where present.
-            int? eachChance = were.FirstOrDefault(s => s.Stars < 2)?.Chance;
-            int? eachGold = were.FirstOrDefault(s => s.Stars == 2 && !s.Favourite)?.Chance;
-            int? eachFav = were.FirstOrDefault(s => s.Favourite)?.Chance;
+            int? eachChance = skillSparks.FirstOrDefault(s => s.Stars < 2)?.Chance;
+            int? eachGold = skillSparks.FirstOrDefault(s => s.Stars == 2 && !s.Favourite)?.Chance;
+            int? eachFav = skillSparks.FirstOrDefault(s => s.Favourite)?.Chance;
             // Plain is preferred over gold when only one of the two is paired with the favourite
             // chance.
             int? eachAny = eachChance ?? eachGold;
@@ -302,21 +302,21 @@ public static class CareerSparkLook
                     .Set("chance", Whole(eachAny ?? eachFav.GetValueOrDefault()), Tone.Plain));
             // OrderByDescending is stable, so skill sparks with equal stars keep their incoming
             // order; only the top `skills` are shown as chips.
-            var grades = were.OrderByDescending(s => s.Stars).ToList();
+            var grades = skillSparks.OrderByDescending(s => s.Stars).ToList();
             Line(SparkColor.White, GameText.Format("coach.spark.skills", new KeywordArgs()
-                    .Set("n", were.Count.ToString(Inv), Tone.Plain)),
+                    .Set("n", skillSparks.Count.ToString(Inv), Tone.Plain)),
                 grades.Take(skills), grades.Count - Math.Min(grades.Count, skills), each);
         }
-        var wera = sparks.Where(s => s.Kind == SparkKind.Race).ToList();
-        if (wera.Count > 0)
+        var raceSparks = sparks.Where(s => s.Kind == SparkKind.Race).ToList();
+        if (raceSparks.Count > 0)
         {
             // The race line prints one chance, or the min-to-max band when the races differ.
-            var chances = wera.Select(s => s.ChanceTenths).Where(c => c > 0).ToList();   // races that draw
+            var chances = raceSparks.Select(s => s.ChanceTenths).Where(c => c > 0).ToList();   // races that draw
             // Reversing before the sort puts the last race first, and OrderByDescending is stable,
             // so among equal stars the later wins come first.
-            var order = wera.AsEnumerable().Reverse().OrderByDescending(s => s.Stars).ToList();
+            var order = raceSparks.AsEnumerable().Reverse().OrderByDescending(s => s.Stars).ToList();
             Line(SparkColor.White, GameText.Format("coach.spark.wins",
-                    new KeywordArgs().Set("n", wera.Count.ToString(Inv), Tone.Plain)),
+                    new KeywordArgs().Set("n", raceSparks.Count.ToString(Inv), Tone.Plain)),
                 order.Take(wins), order.Count - Math.Min(order.Count, wins),
                 chances.Count == 0 ? null
                     : (chances.Min() == chances.Max()

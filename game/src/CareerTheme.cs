@@ -427,10 +427,10 @@ public static class CareerTheme
     public static PanelContainer Chip(string text, Color fill, int size = 15, Color? ink = null, int padX = 8, Font font = null)
     {
         // An explicit ink is kept. The fill is stepped to suit the ink, not the other way round.
-        Color borneInk = ink ?? TextOn(fill);
+        Color chipInk = ink ?? TextOn(fill);
         PanelContainer chip = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
-        chip.AddThemeStyleboxOverride("panel", Box(FillFor(fill, borneInk, 4.55f), null, padX, 1));
-        Label label = Text(text, font ?? Label, size, borneInk);
+        chip.AddThemeStyleboxOverride("panel", Box(FillFor(fill, chipInk, 4.55f), null, padX, 1));
+        Label label = Text(text, font ?? Label, size, chipInk);
         label.HorizontalAlignment = HorizontalAlignment.Center;
         chip.AddChild(label);
         return chip;

@@ -108,9 +108,9 @@ public partial class CareerBar : Control
         if (Preview < 0)
         {
             Segment(0, p, Fill);
-            if (Cost is { } shed)
+            if (Cost is { } cost)
             {
-                Segment(p, v, shed);
+                Segment(p, v, cost);
                 float from = 1 + p * w, to = 1 + v * w;
                 // Hatch strokes start 3px in, step 6px and are cut off 1px before the lost
                 // segment's right edge, so short losses may show no strokes.

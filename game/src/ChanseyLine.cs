@@ -380,10 +380,10 @@ public partial class ChanseyLine : CanvasLayer
             var target = full.Intersection(view);
 
             // A ring laid round the thing itself.
-            var amber = new StyleBoxFlat { DrawCenter = false, BorderColor = Godot.Colors.White, AntiAliasing = true };
-            amber.SetBorderWidthAll(4);
-            amber.SetCornerRadiusAll(14);
-            DrawStyleBox(amber, target);
+            var ring = new StyleBoxFlat { DrawCenter = false, BorderColor = Godot.Colors.White, AntiAliasing = true };
+            ring.SetBorderWidthAll(4);
+            ring.SetCornerRadiusAll(14);
+            DrawStyleBox(ring, target);
 
             // ripple runs from 0 to 1 every 1.4 s. The gold ring grows from 4 to 20 px out while
             // it fades from 0.95 alpha to nothing.

@@ -328,14 +328,14 @@ public partial class FreeRaceSheet : Control
         if (Others <= 0) return;
         // The three counts always add to 12: with Others = 4 the field shows 5 Hall racers and 7
         // CPU.
-        var ards = new KeywordArgs()
+        var args = new KeywordArgs()
             .Set("size", 12.ToString(Inv))
             .Set("racers", (Others + 1).ToString(Inv))
             .Set("cpu", (12 - Others - 1).ToString(Inv));
         // Once 11 Hall racers join, no CPU lane is left, so the wording drops the CPU part.
-        _fieldValue.Text = _field == "random" ? GameText.Format("free-race.field-random", ards)
-            : Others >= 11 ? GameText.Format("free-race.field-hall", ards)
-            : GameText.Format("free-race.field-hall-cpu", ards);
+        _fieldValue.Text = _field == "random" ? GameText.Format("free-race.field-random", args)
+            : Others >= 11 ? GameText.Format("free-race.field-hall", args)
+            : GameText.Format("free-race.field-hall-cpu", args);
         _fieldRow.TooltipText = _field == "random" ? GameText.Get("free-race.field-tip-random") : GameText.Get("free-race.field-tip-hall");
     }
 

@@ -193,17 +193,17 @@ public partial class HomePage : MenuPage
                 // Nested ternary: on the real state, the place stored earlier this same week is
                 // the point of comparison, or null when there is none; the fake pass makes one up
                 // three places lower, so it always shows an upward move.
-                int? opponents = real ? HomeSeen.TeamWeek == team.Week && HomeSeen.TeamPlace > 0 ? HomeSeen.TeamPlace : null : place + 3;
+                int? lastPlace = real ? HomeSeen.TeamWeek == team.Week && HomeSeen.TeamPlace > 0 ? HomeSeen.TeamPlace : null : place + 3;
                 var args = new KeywordArgs().Set("place", GameText.Ordinal(place)).Set("n", team.Number.ToString(CultureInfo.InvariantCulture));
                 // Comparisons against a null int? are false, so with no earlier place the line
                 // falls through to the plain place text.
-                var line = opponents > place ? GameText.Format("menu.home.tray.team-up", args)
-                    : opponents < place ? GameText.Format("menu.home.tray.team-down", args)
+                var line = lastPlace > place ? GameText.Format("menu.home.tray.team-up", args)
+                    : lastPlace < place ? GameText.Format("menu.home.tray.team-down", args)
                     : GameText.Format("menu.home.tray.team-place", args);
                 // The key carries the night, so the card returns after each new result even if the
                 // previous one was never opened.
                 items.Add(new TrayItem($"team {HomeSeen.Night(team)}", () => Icon("trophy"), GameText.Get("team-trials.title"), line,
-                    opponents is { } now && now != place ? () => Move(now - place) : team.Change > 0 ? () => Count($"+{team.Change}") : () => null,
+                    lastPlace is { } now && now != place ? () => Move(now - place) : team.Change > 0 ? () => Count($"+{team.Change}") : () => null,
                     () => _race?.OpenTeam()));
             }
             // A squad racer that would win a seat on the team, shown once per racer and seat.
@@ -501,7 +501,7 @@ public partial class HomePage : MenuPage
         // With nothing in the hall yet the pill reads as the first start.
         var first = !playing && !(CareerFiles.ReadCollection()?.Hall.Count > 0);
         // The enter hint only where there is a keyboard: not on a phone or a touchscreen.
-        var toss = !_s.Phone && !DisplayServer.IsTouchscreenAvailable();
+        var keyHint = !_s.Phone && !DisplayServer.IsTouchscreenAvailable();
         _go = Track(new FreeChip { Stripe = false, Cursor = false, PadX = 22, PadY = 10, Fill = 4, On = true });
         // On a narrow screen a running career's pill rises to leave room for the NEW chip beneath it.
         float goUp = !_s.Wide && playing ? 54 : 4;
@@ -535,7 +535,7 @@ public partial class HomePage : MenuPage
         var title = playing ? GameText.Get("menu.home.continue") : first ? GameText.Get("menu.home.start") : GameText.Get("menu.home.new-title");
         // For example, on a wide screen with the enter hint: 440 - 44 - 76 - 16 - 46 = 258 pixels
         // for the title.
-        var room = GoRoom() - Portrait - 16 - (toss ? 46 : 0);
+        var room = GoRoom() - Portrait - 16 - (keyHint ? 46 : 0);
         // The title is measured in upper case, presumably because the display style draws it that
         // way, so the size fits the widest form.
         var titleSize = Shrink(title.ToUpperInvariant(), room, T(44), 26);
@@ -546,11 +546,11 @@ public partial class HomePage : MenuPage
             var sub = GameText.Format("menu.home.go-line", new KeywordArgs().Set("racer", GameText.Name(i.Racer))
                 .Set("year", i.Year).Set("turn", i.Turn.ToString()));
             var goal = i.Goal == null ? GameText.Get("menu.goal.finale") : i.Goal.Turn <= i.Turn ? GameText.Get("menu.home.go-goal-today") : GameText.Format("menu.home.go-goal", i.Goal.Turn - i.Turn);
-            var backoff = Math.Max(11, _s.TextFloor);
-            mid.AddChild(Fit(MenuStyle.Body(sub, MenuStyle.FitSize(sub, MenuStyle.Semi, room, T(16), backoff), MenuStyle.OnAccent)));
-            mid.AddChild(Fit(MenuStyle.Body(goal, MenuStyle.FitSize(goal, MenuStyle.Semi, room, T(14), backoff), MenuStyle.OnAccent)));
+            var minSize = Math.Max(11, _s.TextFloor);
+            mid.AddChild(Fit(MenuStyle.Body(sub, MenuStyle.FitSize(sub, MenuStyle.Semi, room, T(16), minSize), MenuStyle.OnAccent)));
+            mid.AddChild(Fit(MenuStyle.Body(goal, MenuStyle.FitSize(goal, MenuStyle.Semi, room, T(14), minSize), MenuStyle.OnAccent)));
         }
-        if (toss)
+        if (keyHint)
         {
             var enter = MenuStyle.Chip("↵", MenuStyle.OnAccent, MenuStyle.AccentFill, 14, null);
             enter.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
