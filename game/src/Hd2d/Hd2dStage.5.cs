@@ -130,8 +130,8 @@ public sealed partial class Hd2dStage : Node3D
 
 			// World units per pixel at the pack's depth: 2·depth·tan(fov/2)/view height. With a
 			// depth of 10, a 60° lens and a 720-pixel view, one pixel is about 0.016 units.
-			var woo = 2f * (c - this._camera.Position).Dot(-rig.Back) * half / screen.view.Y;
-			offset += rig.Right * (-ap.X * woo) + rig.Up * (ap.Y * woo);
+			var unitsPerPixel = 2f * (c - this._camera.Position).Dot(-rig.Back) * half / screen.view.Y;
+			offset += rig.Right * (-ap.X * unitsPerPixel) + rig.Up * (ap.Y * unitsPerPixel);
 		}
 
 		return ok;
@@ -154,10 +154,10 @@ public sealed partial class Hd2dStage : Node3D
 				continue;
 			var flat = Hd2dCurve.Unwarp(racers[i] - Vector3.Up);
 			var foot = this._camera.UnprojectPosition(racers[i]).Y / screen.view.Y;
-			var whee = this._camera.UnprojectPosition(Hd2dCurve.Warp(new Vector3(flat.X, flat.Y + 30f * U, 0f))).Y / screen.view.Y;
-			var rump = this._camera.UnprojectPosition(Hd2dCurve.Warp(new Vector3(flat.X, flat.Y, 11f))).Y / screen.view.Y;
-			top = Mathf.Min(top, Mathf.Min(whee, foot - 0.12f));
-			low = Mathf.Max(low, Mathf.Max(rump, foot + 0.06f));
+			var headY = this._camera.UnprojectPosition(Hd2dCurve.Warp(new Vector3(flat.X, flat.Y + 30f * U, 0f))).Y / screen.view.Y;
+			var nearY = this._camera.UnprojectPosition(Hd2dCurve.Warp(new Vector3(flat.X, flat.Y, 11f))).Y / screen.view.Y;
+			top = Mathf.Min(top, Mathf.Min(headY, foot - 0.12f));
+			low = Mathf.Max(low, Mathf.Max(nearY, foot + 0.06f));
 		}
 
 		// When no racer could be measured, because every one is behind the camera, the span falls

@@ -175,12 +175,12 @@ public sealed partial class Hd2dTerrain
         var spots = new (float X, Image Board)[count];
         for (int i = 0; i < count; i++)
         {
-            var (knew, firstLine) = TrackRenderer.SignText(g.Course, i);
-            string flavour = knew + "\n" + firstLine;
+            var (name, length) = TrackRenderer.SignText(g.Course, i);
+            string words = name + "\n" + length;
             // Faces are cached by their two text lines, so segments with the same wording share
             // one Image. This also lets Painted and the atlas reuse it.
-            if (!NameBoards.TryGetValue(flavour, out var board))
-                NameBoards[flavour] = board = NameBoard(new[] { knew, firstLine });
+            if (!NameBoards.TryGetValue(words, out var board))
+                NameBoards[words] = board = NameBoard(new[] { name, length });
             float boardWidth = board.GetWidth() * U;
             float postX = (g.StartX[i] + 30f) * U;
             float toFoot = postX - postHalf - KerbTurning - boardWidth;

@@ -193,14 +193,14 @@ public sealed partial class Hd2dTerrain : Node3D
                         if (hedge is null) break;
                         var hedges = Hd2dVoxel.Of(hedge, Hd2dVoxel.Shape.Puff, 0.8f);
                         if (hedges is null) break;
-                        float hedged = hedges.Mesh.GetAabb().End.Z * 2;
-                        float at = TownFront - hedged;
+                        float hedgeDepth = hedges.Mesh.GetAabb().End.Z * 2;
+                        float at = TownFront - hedgeDepth;
                         // A bush every 42. The loop stops once post + RailBefore reaches X1, so
                         // the last bush stays inside the yard.
                         for (float post = p.X0; post + RailBefore < p.X1; post += 42)
                         {
                             float x2 = (post + RailBefore) * U;
-                            float back = LowestUnder(x2 - 1, x2 + 1, at - hedged, TownFront);
+                            float back = LowestUnder(x2 - 1, x2 + 1, at - hedgeDepth, TownFront);
                             // A turn within ±25°, and half of the bushes are turned a further
                             // 180°. Both are seeded by the post position, so the hedge is the same
                             // each build.
@@ -210,7 +210,7 @@ public sealed partial class Hd2dTerrain : Node3D
                             Add(hedges, () => hedges.Material, x2,
                                 Place(new Vector3(x2, back + 1 - 2 * Sink(hedge), at), spin));
                         }
-                        _townAreas.Add((x, end, at - hedged, TownFront, true));
+                        _townAreas.Add((x, end, at - hedgeDepth, TownFront, true));
                     }
                     break;
             }

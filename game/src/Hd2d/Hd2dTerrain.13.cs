@@ -375,7 +375,7 @@ public sealed partial class Hd2dTerrain : Node3D
 					// Creatures with no room are counted by species for the log line.
 					if (home is not { } h) { missed.Add(bits[0]); continue; }
 					if (does != WildDoes.High) taken.Add(h); // the exhibit is no crowd of its own
-					var brain = new Sprite3D
+					var creature = new Sprite3D
 					{
 						Texture = rest.Texture,
 						RegionEnabled = true,
@@ -389,10 +389,10 @@ public sealed partial class Hd2dTerrain : Node3D
 						Offset = new Vector2(0, does == WildDoes.Hang ? rest.Extent(0).Item1 - rest.FrameHeight / 2f
 							: set.FeetBelowCentre)
 					};
-					_wildRoot!.AddChild(brain);
+					_wildRoot!.AddChild(creature);
 					var me = new WildOne
 					{
-						Node = brain,
+						Node = creature,
 						Anim = rest,
 						Moving = moving,
 						Does = does,
@@ -420,8 +420,8 @@ public sealed partial class Hd2dTerrain : Node3D
 						(int refLo, int refHi) = high.Extent(2);
 						// Sky-high sprites are scaled so the measured frame span fills 6.5 units;
 						// the span is floored at 8 pixels to stop tiny frames from growing huge.
-						brain.PixelSize = 6.5f / Mathf.Max(8, refHi - refLo);
-						me.Span = set.HalfWidth * 2 * brain.PixelSize * 0.8f;
+						creature.PixelSize = 6.5f / Mathf.Max(8, refHi - refLo);
+						me.Span = set.HalfWidth * 2 * creature.PixelSize * 0.8f;
 						_wildRoot!.AddChild(me.Shadow = WildShadow(1f, 0.3f));
 						me.Node.Visible = me.Shadow.Visible = false;
 					}

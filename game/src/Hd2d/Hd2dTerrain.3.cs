@@ -27,7 +27,7 @@ public sealed partial class Hd2dTerrain : Node3D
         float width = picture.GetWidth() * 2f * U, height = picture.GetHeight() * 2f * U;
         float body = 0.5f;
 
-        var man = PropMaterial(picture, voxel);  // the canopy
+        var canopy = PropMaterial(picture, voxel);  // the canopy
         const GeometryInstance3D.ShadowCastingSetting cast
             = GeometryInstance3D.ShadowCastingSetting.On;
         foreach (var entry in trees)
@@ -50,14 +50,14 @@ public sealed partial class Hd2dTerrain : Node3D
             var pin = new Vector4(point.X, point.Y - height / 2f, point.Z, bend);
             // Each tree gets its own copy so its hang pin does not overwrite the shared canopy
             // material used by other trees.
-            var rider = (ShaderMaterial)man.Duplicate(false);
-            rider.SetShaderParameter("hung", true);
-            rider.SetShaderParameter("hung_on", pin);
+            var pinned = (ShaderMaterial)canopy.Duplicate(false);
+            pinned.SetShaderParameter("hung", true);
+            pinned.SetShaderParameter("hung_on", pin);
             // The berries take the canopy's sway so both move together about the same pin.
-            var ride = PropMaterial(berry, true, (float)man.GetShaderParameter("sway"));
+            var ride = PropMaterial(berry, true, (float)canopy.GetShaderParameter("sway"));
             ride.SetShaderParameter("hung", true);
             ride.SetShaderParameter("hung_on", pin);
-            AddBodies(into, voxel, rider, spots, cast);
+            AddBodies(into, voxel, pinned, spots, cast);
             var held = Berries(depth, berry, mapped, point, bend, height);
             AddBodies(into, berry, ride, held, cast);
             // Counts one canopy per tree plus one berry body per berry placed.

@@ -354,10 +354,10 @@ public sealed partial class Hd2dTerrain : Node3D
             if (x1 - x0 < 1e-3f) continue;
             var c = KerbStripeColour(x0, x1);
             float s0 = Share(x0), s1 = Share(x1), y0 = HeightAt(x0, 0), y1 = HeightAt(x1, 0);
-            var faceing = new Vector3(0, 0, way);
+            var facing = new Vector3(0, 0, way);
             // Two faces: the painted top, and the dark wall behind it.
-            Quad(st, Back(x0, y0, s0), Back(x1, y1, s1), Top(x1, y1, s1), Top(x0, y0, s0), c, faceing);
-            Quad(st, Top(x0, y0, s0), Top(x1, y1, s1), Foot(x1, y1, s1), Foot(x0, y0, s0), c.Darkened(WallFrom), faceing);
+            Quad(st, Back(x0, y0, s0), Back(x1, y1, s1), Top(x1, y1, s1), Top(x0, y0, s0), c, facing);
+            Quad(st, Top(x0, y0, s0), Top(x1, y1, s1), Foot(x1, y1, s1), Foot(x0, y0, s0), c.Darkened(WallFrom), facing);
         }
     }
 

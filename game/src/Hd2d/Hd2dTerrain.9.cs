@@ -152,19 +152,19 @@ public sealed partial class Hd2dTerrain : Node3D
 
 			if (Fbm(x * 0.04f, (back * 0.04f) + 9f, 3) < wood)
 			{
-				float fancy = placer.Randf();
+				float roll = placer.Randf();
 				var spot = new Vector3(x, LandAt(x, back), FarZ - back);
-				if (fancy < rocks)
+				if (roll < rocks)
 				{
 					// A rock standing on the horizon like a tree, so a mountain isn't bare.
 					Billboard(trees[placer.RandiRange(0, trees.Length - 1)], spot,
 						treeHeight * placer.RandfRange(0.7f, 1), false);
 				}
-				else if (fancy < TabletWallGlow && back < 120 && tents)
+				else if (roll < TabletWallGlow && back < 120 && tents)
 				{
 					Billboard(wall, spot, placer.RandfRange(0.8f, 1.3f), false);
 				}
-				else if (fancy < (tents ? 0.24f : WallFrom) && back < TentTexels)
+				else if (roll < (tents ? 0.24f : WallFrom) && back < TentTexels)
 				{
 					Billboard(Boulder(stonesOf, placer.RandiRange(0, 3)), spot,
 						placer.RandfRange(0.5f, 1), false);
