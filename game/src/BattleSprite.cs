@@ -75,15 +75,15 @@ public sealed class BattleSprite
 		var cut = plainFrames.Select(f => ((int)f.Source.Position.X, (int)f.Source.Position.Y,
 			(int)f.Source.Size.X, (int)f.Source.Size.Y)).ToList();
 		// The painting is cut along the plain frames' sheet rects as (x, y, w, h).
-		var web = SkinArt.Paint(plain, $"res://content/pokemon/battle/shiny/{dex}.png", dex.ToString("0000"), skin, SkinSurface.Battle, null, (_, _) => cut, "battle");
-		if (web == null) return sprite;
+		var dressed = SkinArt.Paint(plain, $"res://content/pokemon/battle/shiny/{dex}.png", dex.ToString("0000"), skin, SkinSurface.Battle, null, (_, _) => cut, "battle");
+		if (dressed == null) return sprite;
 		// Keys from the undressed sprite line up only when both sheets share frame rects and size.
 		// Otherwise the painted sheet keys itself.
 		var similar = plainSize == size && plainFrames.SequenceEqual(frames);
-		var run = new BattleSprite(web.Texture, plainFrames, plainSize, similar ? sprite._pixels : null);
+		var run = new BattleSprite(dressed.Texture, plainFrames, plainSize, similar ? sprite._pixels : null);
 		// The skin's cutaway effect, when it has one, lights the painted frames and runs its particles.
 		if (SkinFx.For(skin, dex.ToString("0000"), "cutaway") is { } fx)
-			run._skin = new SkinRun(fx, web.Fx, run);
+			run._skin = new SkinRun(fx, dressed.Fx, run);
 		return run;
 	}
 

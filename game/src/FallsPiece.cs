@@ -31,16 +31,16 @@ public sealed class FallsPiece : StagePiece
 
     public override void Begin()
     {
-        var brave = Workers.ToList();
+        var crew = Workers.ToList();
         if (Variant == 0)
         {
             Vector2[] rank = { At(216, 114), At(160, 110), At(272, 110), At(118, 98),
                                At(314, 98),  At(216, 90),  At(356, 110) };
             // Stops at whichever runs out first, workers or the seven slots. Workers beyond seven
             // get no position and no swim entry.
-            for (int i = 0; i < brave.Count && i < rank.Length; i++)
+            for (int i = 0; i < crew.Count && i < rank.Length; i++)
             {
-                var k = brave[i]; k.Position = rank[i]; k.Submerge = 0.55f;
+                var k = crew[i]; k.Position = rank[i]; k.Submerge = 0.55f;
                 k.Beat(4, "Walk");
                 _home[k] = rank[i]; _swim[k] = rank[i];
             }

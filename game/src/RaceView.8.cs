@@ -199,7 +199,7 @@ public partial class RaceView : Node2D
             if (e.Source.StartsWith("move:", StringComparison.Ordinal))
             {
                 var move = _pack.GetMove(e.Source["move:".Length..]);
-                bool woreLook = e.Line?.Key == "event.move.unleash"
+                bool showsUse = e.Line?.Key == "event.move.unleash"
                     || RaceEventReading.Countered(e) || RaceEventReading.RageBurst(e);
                 // A wind-up line only starts the charge. The move itself is filed from its later
                 // line, so filing it here too would double the animation.
@@ -208,7 +208,7 @@ public partial class RaceView : Node2D
                 // A line that does not show this move's own use is not drawn as a use, unless it
                 // was an unleash, counter or rage burst. Such a line can still leave a landed
                 // field hazard behind.
-                if (RaceEventReading.UsedMove(e) != move.Key && !woreLook)
+                if (RaceEventReading.UsedMove(e) != move.Key && !showsUse)
                 {
                     // Only a landed field move files a hazard.
                     if (move.Family == MoveFamily.HazardLay && e.Landed == true)

@@ -114,9 +114,9 @@ public partial class RacerNode : Node2D
             if (b is >= 0f and < 1f) DrawDigBurst(canvas, b, _ground);
             if (a < 0) return;                               // still above ground
             float u = a / 0.95f;                            // hole sealing behind
-            const float fistoSize = 26f;
+            const float moundEvery = 26f;
             // One mound per 26px of travel, kept between 2 and 6; e.g. 100px gives 3.
-            int n = Mathf.Clamp((int)((dst - src).Length() / fistoSize), 2, 6);
+            int n = Mathf.Clamp((int)((dst - src).Length() / moundEvery), 2, 6);
             for (int i = 0; i < n; i++)
             {
                 float t = (i + 0.5f) / n;
@@ -276,12 +276,12 @@ public partial class RacerNode : Node2D
             for (int i = 0; i < 3; i++)
             {
                 // The three coins leave 0.08s apart and each flies 0.65s.
-                float fistoY = (g - 0.08f - i * 0.08f) / 0.65f;
-                if (fistoY is < 0 or >= 1) continue;
-                var fistoX = outside + new Vector2((i - 1) * s * 0.7f * fistoY,
-                    -Mathf.Sin(fistoY * Mathf.Pi) * (body + h) - fistoY * body * 0.3f);
-                SignatureMotifs.Draw(canvas, motif, fistoX, h * 0.5f,
-                    g * 14 + i, i, col, Mathf.Min(1f, (1 - fistoY) * 4f), true);
+                float flight = (g - 0.08f - i * 0.08f) / 0.65f;
+                if (flight is < 0 or >= 1) continue;
+                var coinAt = outside + new Vector2((i - 1) * s * 0.7f * flight,
+                    -Mathf.Sin(flight * Mathf.Pi) * (body + h) - flight * body * 0.3f);
+                SignatureMotifs.Draw(canvas, motif, coinAt, h * 0.5f,
+                    g * 14 + i, i, col, Mathf.Min(1f, (1 - flight) * 4f), true);
             }
             return;
         }
@@ -319,10 +319,10 @@ public partial class RacerNode : Node2D
             // After 0.6s the swing is over; breaking lets the splash below draw.
             if (t >= 1) break;
             // a fist swings in from behind his head to the rival and back
-            var fistoStart = new Vector2(-sAway.X * (s + h * 0.6f), _headY - h * 1.2f);
-            var fistoPos = t < 0.5f ? target.Lerp(fistoStart, SignatureArt.EaseOut(t / 0.5f))
-                : fistoStart.Lerp(target, (t - 0.5f) / 0.5f * ((t - 0.5f) / 0.5f));
-            SignatureMotifs.Draw(canvas, motif, fistoPos,
+            var fistStart = new Vector2(-sAway.X * (s + h * 0.6f), _headY - h * 1.2f);
+            var fistAt = t < 0.5f ? target.Lerp(fistStart, SignatureArt.EaseOut(t / 0.5f))
+                : fistStart.Lerp(target, (t - 0.5f) / 0.5f * ((t - 0.5f) / 0.5f));
+            SignatureMotifs.Draw(canvas, motif, fistAt,
                 h * 1 * (t < 0.5f ? Mathf.Min(1f, 0.4f + t * 4) : 1f - 0.5f * (t - 0.5f) / 0.5f),
                 t * 6, 0, col, 1, true);
             break;

@@ -40,10 +40,10 @@ public partial class RacerNode : Node2D
                 // A parabola in p: the drop rises at first, tops out near p 0.27 and lands below
                 // its start by p 1.
                 Vector2 drop = at + drift + new Vector2(0f, -16f * p + 30f * p * p - 4f) * u;
-                float drp = 2.2f * size;
-                CircleBatch.Stamp(canvas, drop, drp + 1f, shade);
-                CircleBatch.Stamp(canvas, drop, drp, glow);
-                CircleBatch.Stamp(canvas, drop + new Vector2(-0.6f, -0.6f) * drp, drp * 0.35f, new Color(1f, 1f, 1f, alpha));
+                float dropR = 2.2f * size;
+                CircleBatch.Stamp(canvas, drop, dropR + 1f, shade);
+                CircleBatch.Stamp(canvas, drop, dropR, glow);
+                CircleBatch.Stamp(canvas, drop + new Vector2(-0.6f, -0.6f) * dropR, dropR * 0.35f, new Color(1f, 1f, 1f, alpha));
                 break;
             case Trail.Spark: // a forked bolt flash-fading behind the racer
                 // Spark and Steel draw nothing in the latter part of their life, giving a short

@@ -15,7 +15,7 @@ public partial class RacerNode : Node2D
 	/// that clears and refills them keeps every outside reference to them valid.
 	/// </summary>
 	public readonly List<double> AbilityTimes = new();
-	public readonly List<(double T, string Content, bool Manto)> Signatures = new();
+	public readonly List<(double T, string Content, bool Star)> Signatures = new();
 	public readonly List<(double T, double Until, string Content, bool Star)> SignatureSpells = new();
 
 	public readonly List<MoveUse> Moves = new();

@@ -184,8 +184,8 @@ public partial class RacerNode : Node2D
                 float gust = Mathf.PosMod(stepT * 0.7f, 1.6f);
                 if (gust < 1f)
                 {
-                    var msh = new Vector2(bx + w * (0.2f + 0.6f * gust), by + t + 2).Round();
-                    canvas.DrawLine(msh, msh + new Vector2(-6, 10), new Color(Colors.White, 0.85f * alpha), 2f);
+                    var streak = new Vector2(bx + w * (0.2f + 0.6f * gust), by + t + 2).Round();
+                    canvas.DrawLine(streak, streak + new Vector2(-6, 10), new Color(Colors.White, 0.85f * alpha), 2f);
                 }
                 // Frost motes drifting up off the block.
                 for (int i = 0; i < 3; i++)

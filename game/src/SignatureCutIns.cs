@@ -214,31 +214,31 @@ public partial class SignatureCutIns : Control
 
         float tagX = at.X + Box + 12, tagW = tail - lean - 10 - tagX;
         string tag = GameText.Get("race.hud.signature-tag");   // INTERFACE.md §119 styled-tag-chip
-        float tagSateen = UiTheme.Label.GetStringSize(tag, HorizontalAlignment.Left, -1, 13).X;
-        DrawRect(new Rect2(tagX, at.Y + 24, tagSateen + 10, 17), UiTheme.AccentFill);   // one restrained moment
+        float tagTextW = UiTheme.Label.GetStringSize(tag, HorizontalAlignment.Left, -1, 13).X;
+        DrawRect(new Rect2(tagX, at.Y + 24, tagTextW + 10, 17), UiTheme.AccentFill);   // one restrained moment
         DrawString(UiTheme.Label, new Vector2(tagX + 5, at.Y + 37), tag,
             HorizontalAlignment.Left, -1, 13, UiTheme.OnAccent);
         if (c.Level is int level) // the Signature's level, where the race shows levels
         {
             string badge = GameText.Format("signature.level", new KeywordArgs().Set("level", level.ToString())).ToUpperInvariant();
             float badgeW = UiTheme.Label.GetStringSize(badge, HorizontalAlignment.Left, -1, 13).X;
-            var badgeRect = new Rect2(tagX + tagSateen + 14, at.Y + 24, badgeW + 10, 17);
+            var badgeRect = new Rect2(tagX + tagTextW + 14, at.Y + 24, badgeW + 10, 17);
             DrawRect(badgeRect, dark);
             DrawRect(badgeRect, UiTheme.Gold, false, 2);
             DrawString(UiTheme.Label, new Vector2(badgeRect.Position.X + 5, at.Y + 37), badge,
                 HorizontalAlignment.Left, -1, 13, CareerTheme.LegibleOn(UiTheme.Gold, 4.5f, false, dark));
             // The badge width is folded into the tag's width so the Racer's name and the effect
             // sticker land after the badge.
-            tagSateen += badgeW + 14;
+            tagTextW += badgeW + 14;
         }
-        DrawString(UiTheme.Label, new Vector2(tagX + tagSateen + 18, at.Y + 38), c.Name.ToUpperInvariant(),
+        DrawString(UiTheme.Label, new Vector2(tagX + tagTextW + 18, at.Y + 38), c.Name.ToUpperInvariant(),
             HorizontalAlignment.Left, -1, 16, new Color(1, 1, 1, 0.95f));
         RaceEffect what = c.Effect;
         if (what != null)                                    // ability-activation §25: what the Racer did right now
         {
             // The sticker is placed after the Racer's name. That name is measured at the default
             // size while it is drawn at 16, so the two measures can differ.
-            float ex = tagX + tagSateen + 18 + UiTheme.Label.GetStringSize(c.Name.ToUpperInvariant()).X + 14;
+            float ex = tagX + tagTextW + 18 + UiTheme.Label.GetStringSize(c.Name.ToUpperInvariant()).X + 14;
             string lasts = EffectLook.Name(what.Key) + "  " + EffectLook.Lasts(what);
             float lastsW = UiTheme.Label.GetStringSize(lasts, HorizontalAlignment.Left, -1, 15).X;
             // a tinted sticker for the icon-and-label moment on the named surface

@@ -657,13 +657,13 @@ namespace TorsaTec.Game
 					foreach (var (pos, age, h, seed) in Stars)
 					{
 						float out_ = h * (0.85f + 0.4f * age);
-						float inn = h * (1.5f + 0.9f * age) * (1 - 0.5f * age);
+						float inner = h * (1.5f + 0.9f * age) * (1 - 0.5f * age);
 						var core = new Color(1, 1, 1, 1 - age * age);
 						var halo = new Color(0.1f, 0.08f, 0.15f, 0.6f * (1 - age));
 						for (int k = 0; k < 10; k++)
 						{
 							var d = Vector2.FromAngle((k + 0.6f * Hash(seed, k)) / 10 * Mathf.Tau);
-							float len = inn * (0.75f + 0.5f * Hash(seed, k + 50));
+							float len = inner * (0.75f + 0.5f * Hash(seed, k + 50));
 							var across = d.Orthogonal() * (2.5f + h * 0.06f);
 							var tip = pos + d * out_;
 							var root = pos + d * len;
@@ -921,16 +921,16 @@ namespace TorsaTec.Game
 						// Each glint lasts 0.14 s.
 						float age = (Finish - delay) / 0.14f;
 						if (age < 0 || age >= 1) continue;
-						var formerly = new Vector2(size.X * Hash(i, b * 17 + 2), size.Y * (0.08f + 0.42f * Hash(i, b * 17 + 3)));
+						var glintAt = new Vector2(size.X * Hash(i, b * 17 + 2), size.Y * (0.08f + 0.42f * Hash(i, b * 17 + 3)));
 						// Glints that land on the runners' area are skipped.
-						if (Keep.HasPoint(formerly)) continue;
+						if (Keep.HasPoint(glintAt)) continue;
 						float r = (5 + 7 * Hash(i, b * 17 + 4)) * (1 - age * 0.5f);
 						var c = new Color(1, 1, 1, (1 - age) * (Calm ? 0.5f : 1));
-						DrawCircle(formerly, r * 0.55f, c);
-						DrawPrimitive([formerly + new Vector2(-r * 2.2f, 0), formerly + new Vector2(0, -r * 0.25f), formerly + new Vector2(r * 2.2f, 0)], [c, c, c], null);
-						DrawPrimitive([formerly + new Vector2(-r * 2.2f, 0), formerly + new Vector2(r * 2.2f, 0), formerly + new Vector2(0, r * 0.25f)], [c, c, c], null);
-						DrawPrimitive([formerly + new Vector2(0, -r * 2.2f), formerly + new Vector2(r * 0.25f, 0), formerly + new Vector2(0, r * 2.2f)], [c, c, c], null);
-						DrawPrimitive([formerly + new Vector2(0, -r * 2.2f), formerly + new Vector2(0, r * 2.2f), formerly + new Vector2(-r * 0.25f, 0)], [c, c, c], null);
+						DrawCircle(glintAt, r * 0.55f, c);
+						DrawPrimitive([glintAt + new Vector2(-r * 2.2f, 0), glintAt + new Vector2(0, -r * 0.25f), glintAt + new Vector2(r * 2.2f, 0)], [c, c, c], null);
+						DrawPrimitive([glintAt + new Vector2(-r * 2.2f, 0), glintAt + new Vector2(r * 2.2f, 0), glintAt + new Vector2(0, r * 0.25f)], [c, c, c], null);
+						DrawPrimitive([glintAt + new Vector2(0, -r * 2.2f), glintAt + new Vector2(r * 0.25f, 0), glintAt + new Vector2(0, r * 2.2f)], [c, c, c], null);
+						DrawPrimitive([glintAt + new Vector2(0, -r * 2.2f), glintAt + new Vector2(0, r * 2.2f), glintAt + new Vector2(-r * 0.25f, 0)], [c, c, c], null);
 					}
 			}
 

@@ -25,7 +25,7 @@ public static class TeamTrialsSample
         var scenario = content.Scenario;
         // Each racer's seed is its identity: the team picks and the results below find racers by
         // it, so the six seeds must stay distinct.
-        TeamRacer Mow(ulong seed, string species, string grade, int score)
+        TeamRacer Build(ulong seed, string species, string grade, int score)
         {
             var sp = pack.GetSpecies(species);
             // The final turn's rival a little above its field par, then dressed to the
@@ -48,12 +48,12 @@ public static class TeamTrialsSample
                 st.Speed + st.Stamina + st.Power + st.Guts + st.Focus,
                 CareerAction.StyleKey(built.Style), false, OnlineJson.Write(built));
         }
-        var oak = Mow(101UL, "jolteon", "S", 5400);
-        var wiggs = Mow(102UL, "lapras", "S", 5250);
-        var day = Mow(103UL, "charizard", "A", 4800);
-        var przewalski = Mow(104UL, "arcanine", "A", 4650);
-        var masters = Mow(105UL, "dragonite", "A", 4500);
-        var clover = Mow(106UL, "rapidash", "B", 3900);
+        var oak = Build(101UL, "jolteon", "S", 5400);
+        var wiggs = Build(102UL, "lapras", "S", 5250);
+        var day = Build(103UL, "charizard", "A", 4800);
+        var przewalski = Build(104UL, "arcanine", "A", 4650);
+        var masters = Build(105UL, "dragonite", "A", 4500);
+        var clover = Build(106UL, "rapidash", "B", 3900);
         var racers = new[] { oak, wiggs, day, przewalski, masters, clover };
         // With spare set, the long pick is dropped and the team has three slots, leaving that
         // distance open.

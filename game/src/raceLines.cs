@@ -24,7 +24,7 @@ public static class RaceLines
         var line = e.Line;
         if (line == null)
             return e.Text;
-        var para = new KeywordArgs();
+        var args = new KeywordArgs();
         long? n = null;
         foreach (var a in line.Args) {
             var shown = Show(a, pack, racer, words, course);
@@ -32,7 +32,7 @@ public static class RaceLines
             // English fragments are never mixed.
             if (shown == null)
                 return e.Text;
-            para.Set(a.Name, shown);
+            args.Set(a.Name, shown);
             // Only a numeric argument named "n" drives plural choice; it is still rendered like
             // any other argument.
             if (a.Name == "n" && a.Kind == LineArgKind.Number && long.TryParse(a.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var count))
@@ -47,7 +47,7 @@ public static class RaceLines
         shape ??= Content(line.Key, e.Text, words) is var rendered && rendered != e.Text ? rendered : null;
         // A shape is filled only when every placeholder it uses has an argument; otherwise the
         // whole line stays English rather than showing a half-filled sentence.
-        return shape != null && GameTextMarkup.Complete(shape, para) ? GameTextMarkup.Fill(shape, para) : e.Text;
+        return shape != null && GameTextMarkup.Complete(shape, args) ? GameTextMarkup.Fill(shape, args) : e.Text;
     }
 
     // Translated content for a key, or the given English when there is none.

@@ -778,12 +778,12 @@ public partial class ArtBench : Node
     {
         var props = new ArtMesh();
         var rng = new Rng(9);
-        foreach (var (bx, bz, afire) in new[] { (-30f, -4f, 11f), (-24f, -8f, 10f) })
+        foreach (var (bx, bz, hub) in new[] { (-30f, -4f, 11f), (-24f, -8f, 10f) })
         {
             // Turbine returns the rotor separately; it is merged at the hub height, 0.55 in front
             // of the tower.
-            var rotor = Kit.Towers.Turbine(props, new Vector3(bx, 0, bz), afire, 0.3f);
-            props.Merge(rotor, new Vector3(bx, afire, bz + 0.55f));
+            var rotor = Kit.Towers.Turbine(props, new Vector3(bx, 0, bz), hub, 0.3f);
+            props.Merge(rotor, new Vector3(bx, hub, bz + 0.55f));
         }
         Kit.Towers.Palace(props, new Vector3(-10, 0, -3), 12f, 7f);
         for (int i = 0; i < 5; i++)

@@ -45,13 +45,13 @@ public static class ArtMeshes {
             }
             mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
             // No material — warn and leave the surface undressed.
-            var unclaimed = material(s.Material);
-            if (unclaimed is null) {
+            var mat = material(s.Material);
+            if (mat is null) {
                 GD.PushWarning("art kit: no material " + s.Material);
             } else {
                 // The surface just added is always the last one, so its index is the count minus
                 // one.
-                mesh.SurfaceSetMaterial(mesh.GetSurfaceCount() - 1, unclaimed);
+                mesh.SurfaceSetMaterial(mesh.GetSurfaceCount() - 1, mat);
             }
         }
         return mesh;

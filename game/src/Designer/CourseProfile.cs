@@ -150,15 +150,15 @@ public partial class CourseProfile : Control
             if (s.Fork is { } fork)
             {
                 // Forks show as a darker side hop arcing above the profile.
-                var wrig = new Vector2[13];
+                var hop = new Vector2[13];
                 for (int p = 0; p <= 12; p++)
                 {
                     float t = p / 12f;
                     // Starts 4 px above the band and rises 20 px at its middle (80·0.25), so the
                     // arc stays inside the space above Top.
-                    wrig[p] = new Vector2(x + w * t, 26f - 80 * t * (1 - t));
+                    hop[p] = new Vector2(x + w * t, 26f - 80 * t * (1 - t));
                 }
-                DrawPolyline(wrig, CourseMap.KindColor(new Segment(fork.Kind, fork.Length)).Darkened(0.25f), 3, true);
+                DrawPolyline(hop, CourseMap.KindColor(new Segment(fork.Kind, fork.Length)).Darkened(0.25f), 3, true);
             }
 
             if (i == Selected)

@@ -440,8 +440,8 @@ public partial class IntroFilm : Godot.Node
                     shafts.Add((Place(shot, r[0], r[1], r[2]), r[3], r[4],
                                 Mathf.Lerp(r[5], r[6], we), r.Length > 7 && r[7] > .5f));
         _fx.Shafts(shafts, _stage.SunLight, camera);
-        if (fx?.Bursts is { } chiefs)
-            foreach (JsonElement[] b in chiefs) {
+        if (fx?.Bursts is { } bursts)
+            foreach (JsonElement[] b in bursts) {
                 float at = b[3].GetSingle();
                 // A burst fires only on the frame that crosses its time, the same way dust does.
                 if (k >= at && before < at)
