@@ -1,5 +1,3 @@
-using GC = System.Collections.Generic;
-
 namespace TorsaTec.Game;
 
 using TorsaTec.Career;
@@ -35,10 +33,10 @@ public sealed class CareerSession
     public required CareerRun Run { get; init; }
 
     /// <summary>Every report the run has made.</summary>
-    public required GC.List<TurnReport> Reports { get; init; }
+    public required List<TurnReport> Reports { get; init; }
 
     /// <summary>The policy's picks in order.</summary>
-    public GC.List<EventResult> Answers { get; init; } = new();
+    public List<EventResult> Answers { get; init; } = new();
 
     /// <summary>True once the run's recap has been shown.</summary>
     public bool ResultsShown { get; set; }
