@@ -23,8 +23,7 @@ public static class CampTip
 
     public static void Attach(Control target, Func<CampTipText> text)
     {
-        // The key equals Meta.
-        target.SetMeta("camp_tip", true);
+        target.SetMeta(Meta, true);
         // Touch: a bigger bound so a small control can be picked, and a roomy
         // height. A button keeps its own size.
         if (target is not BaseButton)

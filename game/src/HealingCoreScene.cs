@@ -337,9 +337,9 @@ public sealed class HealingCoreScene : CutawayScene {
         int farH = _height2 - (o.Y + FarTop), nearH = _height2 - (o.Y + NearTop - 34);
         var far = new SignatureArt.Bake(TileW, Math.Max(1, farH));
         for (int x = 0; x < TileW; x++) {
-            // The 400 matches TileW, so every sine has a whole number of periods across the tile
+            // Over TileW, every sine has a whole number of periods across the tile
             // and the strip wraps without a seam.
-            float tt = 2f * Mathf.Pi * x / 400;
+            float tt = 2f * Mathf.Pi * x / TileW;
             float detail = 8f + 4f * Mathf.Sin(tt * 3f) + 3f * Mathf.Sin(tt * 7f + 1f) + 2f * Mathf.Sin(tt * 13f + 2f);
             for (int y = (int)detail; y < far.Height; y++) {
                 far.Put(x, y, y <= (int)detail ? ReefFarLit : ReefFar);

@@ -732,7 +732,7 @@ public sealed class RainProofWingsScene : CutawayScene
 		var u = Mathf.Clamp((t - StageFrom) / 1.9f, 0f, 1f);
 		var x = CamFrom + CamRun * u;
 		// Y drops by 28 per 80 x, the same as Riser per Tread, so the camera follows the slope.
-		return new Godot.Vector2(x, CamY0 - x * 28f / Tread);
+		return new Godot.Vector2(x, CamY0 - x * Riser / Tread);
 	}
 	float Along(float t)
 	{

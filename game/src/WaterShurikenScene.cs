@@ -254,8 +254,8 @@ public sealed class WaterShurikenScene : CutawayScene
         }
         Ledge(stage, _origin.X + LedgeL, _origin.X + LedgeR, _origin.Y + Path, _origin.Y + Pool + 4);
         _back2 = stage.Texture();
-        // 94 matches FallsR - FallsL, and 104 covers the drop from Lip to Pool.
-        _curtain2 = Curtain(94, 104, 46, false);
+        // The curtain spans the falls, and covers the drop from Lip to Pool.
+        _curtain2 = Curtain(FallsR - FallsL, Pool - Lip, 46, false);
 
         var stageFront = new SignatureArt.Bake(stageWidth, _height2);
         stageFront.Gradient(_origin.Y + Pool - 2, _height2, new[] { PoolTop, SignatureArt.Rgb(22, 44, 82), PoolDeep });
