@@ -116,7 +116,7 @@ public partial class CareerCamp : Control
     }
 
     /// <summary>
-    /// BATTLE REPLAY's demo pass 3: the same week, walked down to the last
+    /// The races demo: the same week, walked down to the last
     /// race, then the picker shown with one pick lit — the race it picked on
     /// (the name ticked, the pen a face's width), or INTERNAL while it still
     /// lacks the entry — and one pick click opens the tier's first battle,

@@ -11,7 +11,7 @@ using Color = Godot.Color;
 
 namespace TorsaTec.Game;
 
-// Coaches preround look, r97. Not in sim and not on save
+// Coaches preround look. Not in sim and not on save
 public static class CareerCoachLook {
 	static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -188,7 +188,7 @@ public static class CareerCoachLook {
 		}
 	}
 
-	// A mastered horse's teaches assignment, win screen and hall book (r132).
+	// A mastered horse's teaches assignment, win screen and hall book.
 	// Only a keeper can acquire one, so the row never shows on a death or a
 	// missed deadline
 	public static Control? TeachesRow(CareerRun run, HaulPaid paid) {
@@ -219,7 +219,7 @@ public static class CareerCoachLook {
 		// With no stored assignment the line still shows the lessons, marked as not picked, and
 		// the tip says so.
 		if (h.Teaches == null) {
-			// Pre-r132 saves kept no assignment
+			// Older saves kept no assignment
 			var notPicked = Text(GameText.Get("coach.hall.not-picked"), LabelSemi, 14, Muted);
 			notPicked.SizeFlagsVertical = SizeFlags.ShrinkCenter;
 			row.AddChild(notPicked);
