@@ -518,8 +518,8 @@ public partial class RacerNode : Node2D
             }
         }
 
-        RacerAction nodding = _action;
-        bool movingForward = nodding is RacerAction.Run or RacerAction.Burst || (nodding == RacerAction.Wade && _speed > 8);
+        RacerAction action = _action;
+        bool movingForward = action is RacerAction.Run or RacerAction.Burst || (action == RacerAction.Wade && _speed > 8);
         float nod = movingForward && _hop == 0 && !_swimming ? 0.05f + (0.12f * Mathf.Max(_pace, steps)) : 0;
         // Pulling up leans back at a fixed amount and overrides the forward nod, but only on foot.
         if (PullingUp && _hop == 0 && !_swimming)

@@ -20,15 +20,15 @@ public static class SkinWardrobe
     public static IReadOnlyList<SkinProgress> Progress(ContentPack pack)
     {
         string scores = CareerFiles.CollectionPath;
-        string triage = $"{SkinArt.Version}|{Modified(scores)}|{Modified(RecordsPath)}";
+        string cacheKey = $"{SkinArt.Version}|{Modified(scores)}|{Modified(RecordsPath)}";
         // The cache key joins the art version with both files' modification times, so new skin art
         // or a change to either file forces a fresh read.
-        if (_read is { } cached && cached.Print == triage) return cached.Progress;
+        if (_read is { } cached && cached.Print == cacheKey) return cached.Progress;
         // The print is the modification times of both files the wardrobe reads - the collection
         // and the trainer records - so a change to either forgets the read.
         var collection = CareerFiles.ReadCollection();
         var read = Read(pack, collection, collection?.Hall ?? []);
-        _read = (triage, read, collection);
+        _read = (cacheKey, read, collection);
         // Cached looks are built from the progress being replaced, so they are dropped together
         // with it.
         _looks.Clear();
@@ -67,8 +67,8 @@ public static class SkinWardrobe
     static ulong Modified(string path) => FileAccess.FileExists(path) ? FileAccess.GetModifiedTime(path) : 0;
     public static void KeepRecords(Online.TrainerRecords records)
     {
-        // G24 - rewrite only what changed: every race reads the records and the Trainer screens
-        // call this on entry, and the triage fingerprint is the file's modification time, so an
+        // Rewrite only what changed: every race reads the records and the Trainer screens
+        // call this on entry, and the cache key holds the file's modification time, so an
         // unconditional write re-armed the very read it guards on each of them.
         string json = Online.OnlineJson.Write(records);
         if (FileAccess.FileExists(RecordsPath) && FileAccess.GetFileAsString(RecordsPath) == json)
@@ -90,7 +90,7 @@ public static class SkinWardrobe
         => FileAccess.FileExists(RecordsPath)
             ? Online.OnlineJson.Read<Online.TrainerRecords>(FileAccess.GetFileAsString(RecordsPath)) : null;
 
-    // G12 - one fact, one place: the wardrobe reads the ledger (Earned / Unseen), which in turn
+    // One fact, one place: the wardrobe reads the ledger (Earned / Unseen), which in turn
     // reads the shared unlock point (Design.Skins.SkinUnlocks) the Gallery also shows skins by.
     public static IEnumerable<SkinProgress> Earned(ContentPack pack)
         => Progress(pack).Where(p => p.Earned);
@@ -154,7 +154,7 @@ public static class SkinWardrobe
     }
     static (bool Shiny, bool Rare) Shine(ContentPack pack, Species species)
     {
-        Progress(pack); // G12 - the read fixes the collection
+        Progress(pack); // the read fixes the collection
         // The shiny flags come only from catches of this exact species, not from the rest of its
         // line.
         var entries = (_read?.Collection?.Entries ?? []).Where(e => e.Species == species.Key).ToArray();
