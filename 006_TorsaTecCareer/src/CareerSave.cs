@@ -25,7 +25,7 @@ public sealed record CareerSave(int Version, CareerStart Start, string[] Choices
     /// <summary>The start these choices are measured against — a v0 save predates goals, so its rivals were fixed.</summary>
     [JsonIgnore]
     public CareerStart Begins
-        => Version >= 2 || Start.ScenarioGoals ? Start : Start with { ScenarioGoals = true };
+        => Version >= CareerRun.OwnGoalsVersion || Start.ScenarioGoals ? Start : Start with { ScenarioGoals = true };
 }
 
 /// <summary>What the roster screens remember between visits.</summary>
