@@ -1,8 +1,0 @@
-using Godot;
-
-namespace TorsaTec.Game
-{
-	public partial class CareerScreen : Control
-	{
-	}
-}
