@@ -117,7 +117,7 @@ public partial class RacerNode : Node2D
             // While spinning, the facing steps one row every 0.1 s, offset by the racer's index so
             // neighbours don't spin in sync. PosMod keeps the row in 0..7.
             _facing = Mathf.PosMod(-(int)(down * 10) - Info.Index, 8);
-            _action = RacerAction.Swim;
+            _action = RacerAction.Run;
         }
         if (_action == RacerAction.Finished && _speed < 3f)
             _facing = 0;
