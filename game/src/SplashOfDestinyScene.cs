@@ -528,9 +528,9 @@ public sealed class SplashOfDestinyScene : CutawayScene
         int hop = (int)beat;
         float part = beat - hop;
         float length = hop >= 2 ? 30f : 18f;
-        // Here hop + part is the number of hops made so far, so the x coordinate moves smoothly
-        // across each hop.
-        return new Vector2(ToX + (hop + part) * length, Horizon + 6f - (hop < 2 ? 10f : 7f) * Mathf.Sin(Mathf.Pi * part));
+        // Here hop + part is the number of hops made so far: the first two take 18 px each and
+        // the rest 30, so the x coordinate moves smoothly across each hop.
+        return new Vector2(ToX + Math.Min(hop, 2) * 18f + (hop - Math.Min(hop, 2) + part) * length, Horizon + 6f - (hop < 2 ? 10f : 7f) * Mathf.Sin(Mathf.Pi * part));
     }
 
     public override Vector2I StageView(float t)
