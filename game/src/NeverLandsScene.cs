@@ -243,7 +243,7 @@ public sealed class NeverLandsScene : CutawayScene
         float mouth = r * .36f, junction = sy + silkHeight;
         for (int dx = (int)-mouth; dx <= (int)mouth; dx++) b.Put((int)(cx + dx), (int)junction, Mouth);
 
-        float rimY = sy + CardFrom * r;
+        float rimY = sy + 1.75f * r;
         float spread = Math.Max(1.5f, r * .26f), brimH = Math.Max(2, r * .2f);
         if (r >= 8)
         {
