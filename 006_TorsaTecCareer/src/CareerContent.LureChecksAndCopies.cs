@@ -326,7 +326,7 @@ public sealed partial class CareerContent
         if (cards == Cards) return this;
         // Any table other than CardsV6 is cached as the V9 copy, so only these two alternate
         // tables ever get a copy.
-        lock (_lines) return cards == CardsV6 ? _cardsV6 ??= FromCardsOf() : _cardsV9 ??= FromCardsOf();
+        lock (_lines) return cards == CardsV6 ? _cardsV6 ??= FromCardsOf(cards) : _cardsV9 ??= FromCardsOf(cards);
     }
 
     /// <summary>The line goal table's key this species resolves to, walking back its evolutions up to eight steps - null when no line goals answer for it.</summary>

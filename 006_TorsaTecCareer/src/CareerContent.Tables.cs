@@ -120,7 +120,7 @@ public sealed partial class CareerContent
     /// <summary>The card table a start deals from: the current one.</summary>
     private CardTable CardsFor(CareerStart start) => Cards;
 
-    private CareerContent FromCardsOf() => WithCards(CardsFor(null));
+    private CareerContent FromCardsOf(CardTable cards) => WithCards(cards);
 
     /// <summary>The facility a species is a partner for: the one its specialty in partners.json names, else the one training its best stat.</summary>
     public int Specialty(Species species)
